@@ -1,0 +1,36 @@
+using System;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using AlraDex.Core.Localization;
+using AlraDex.ViewRange.Views;
+
+namespace AlraDex.ViewRange.Commands
+{
+    /// <summary>Entry point that opens the view range dialog for the active view.</summary>
+    [Transaction(TransactionMode.Manual)]
+    [Regeneration(RegenerationOption.Manual)]
+    public class ViewRangeCommand : IExternalCommand
+    {
+        /// <summary>
+        /// Manual transaction mode means this command opens no transaction itself; any model change
+        /// goes through the window.
+        /// </summary>
+        public Result Execute(ExternalCommandData d, ref string s, ElementSet e)
+        {
+            UIDocument uidoc = d.Application.ActiveUIDocument;
+            // Unsupported documents or views get a message and Cancelled, and no window is
+            // created.
+            if (uidoc == null || uidoc.Document == null || !FilteredViewDetector.IsPlanPrintEdit(uidoc.Document, uidoc.ActiveView))
+            {
+                TaskDialog.Show(RB.Label("dialog.title"), RB.Label("dialog.unavailable"));
+                return Result.Cancelled;
+            }
+            AlraDex.Core.Diagnostics.AbortInstrumentation.LogAndClear();
+            Func<ViewRangeWindow> createWindow = () => new ViewRangeWindow(uidoc);
+            // AfterClose is passed as the callback that takes the window.
+            AlraDex.Core.Windows.RevitOwnedDialog.Show(createWindow(), null, w => w.AfterClose());
+            return Result.Succeeded;
+        }
+    }
+}

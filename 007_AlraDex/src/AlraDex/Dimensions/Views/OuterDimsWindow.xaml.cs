@@ -1,0 +1,29 @@
+using System;
+using System.Windows;
+using App.GridDimensioning;
+using Autodesk.Revit.UI;
+using AlraDex.Core.Themes;
+
+namespace AlraDex.Dimensions.Views {
+  public partial class OuterDimsWindow : Window {
+    public OuterDimsWindow(UIDocument uidoc) {
+      // Theme resources must exist before InitializeComponent loads XAML that may reference them.
+      ThemeManager.EnsureInitialized();
+      InitializeComponent();
+      var vm = new DimensionsViewModel(uidoc) { OwnerWindow = this };
+      DataContext = vm;
+      // Lets the view model release what it holds when the window closes.
+      Closed += (s, e) => vm.Cleanup();
+      // The window works without an icon, so a rendering failure is swallowed.
+      try { Icon = ToolIcons.Render(ToolKind.Outer, 32); } catch { }
+    }
+
+    private void Close_Click(object sender, RoutedEventArgs e) { Close(); }
+
+    protected override void OnSourceInitialized(EventArgs e) {
+      base.OnSourceInitialized(e);
+      // Done here because the window handle first exists at this point.
+      ThemeManager.TitleBar(this);
+    }
+  }
+}

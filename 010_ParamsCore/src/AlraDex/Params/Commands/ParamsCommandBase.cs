@@ -1,0 +1,29 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using ParamsCore;
+using AlraDex.Core.Host;
+using AlraDex.Params.Views;
+
+namespace AlraDex.Params.Commands;
+
+public abstract class ParamsCommandBase : IExternalCommand
+{
+    protected abstract FillMode Tool { get; }
+
+    public Result Execute(ExternalCommandData commandData, ref string message, Autodesk.Revit.DB.ElementSet elements)
+    {
+        var uiApp = commandData.Application;
+        var uiDoc = uiApp.ActiveUIDocument;
+        // There is no active document when no project is open; the command fails with a message
+        // instead of opening the window.
+        if (uiDoc == null)
+        {
+            message = "Нет открытого документа.";
+            return Result.Failed;
+        }
+
+        // The tool's enum name serves as the activity name, and the window is built only inside
+        // the callback.
+        return HostActivity.Run(Tool.ToString(), uiDoc, () => new ParamsWindow(uiDoc, Tool), out message);
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace RevitElementAudit {
+
+/// <summary>
+/// Values are distinct bits, so kinds combine with bitwise OR; Walls | Columns is 3.
+/// </summary>
+[Flags]
+public enum ElementKinds {
+    None = 0,
+    Walls = 1,
+    Columns = 2,
+    Other = 4
+}
+
+}

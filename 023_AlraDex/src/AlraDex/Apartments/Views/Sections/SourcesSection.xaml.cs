@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+using AlraDex.Core.Themes;
+
+namespace AlraDex.Apartments.Views.Sections
+{
+    public partial class SourcesSection : UserControl
+    {
+        public SourcesSection()
+        {
+            // Theme setup has to run before InitializeComponent loads the XAML.
+            ThemeManager.EnsureInitialized();
+            InitializeComponent();
+        }
+    }
+}

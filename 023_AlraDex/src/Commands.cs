@@ -1,0 +1,1 @@
+using AlraDex.Core.Views;using System;namespace ApartmentRooms{public class RelayCommand:RevitCommand{public RelayCommand(Action<object>execute,Predicate<object>canExecute=null):base(execute,canExecute){}}}

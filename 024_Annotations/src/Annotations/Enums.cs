@@ -1,0 +1,24 @@
+using System;
+
+namespace Annotations
+{
+    public enum MarkStyle
+    {
+        Warnings,
+        Duplicates,
+        Mirrored,
+        NoMark
+    }
+
+    /// <summary>
+    /// Distinct bits let shapes combine, e.g. Point | Box = 5.
+    /// </summary>
+    [Flags]
+    public enum AnnotationShapes
+    {
+        None = 0,
+        Point = 1 << 0,
+        Line = 1 << 1,
+        Box = 1 << 2
+    }
+}

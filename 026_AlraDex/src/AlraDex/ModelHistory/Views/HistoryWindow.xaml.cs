@@ -1,0 +1,46 @@
+using System.Windows;
+using Autodesk.Revit.UI;
+using Helpers;
+using AlraDex.Core.Themes;
+
+namespace AlraDex.ModelHistory.Views
+{
+    /// <summary>
+    /// The record of what has changed in this model, bound to a
+    /// <see cref="HistoryViewModel"/>.
+    /// </summary>
+    public partial class HistoryWindow : Window
+    {
+        private readonly HistoryViewModel _vm;
+
+        public HistoryWindow(UIDocument uidoc)
+        {
+            ThemeManager.EnsureInitialized();
+            InitializeComponent();
+
+            _vm = new HistoryViewModel(uidoc);
+            DataContext = _vm;
+            // Set before Loaded so Attach can already use the owner window.
+            _vm.OwnerWindow = this;
+
+            // Attach and Detach are paired with the window's lifetime, so handlers hooked by
+            // Attach are released when it closes.
+            Loaded += delegate { _vm.Attach(); };
+            Closed += delegate { _vm.Detach(); };
+
+            try
+            {
+                // Icon failures are swallowed: the window opens without an icon rather than
+                // failing.
+                Icon = HistoryIcon.CreateIcon(32);
+            }
+            catch { /* cosmetic */ }
+        }
+
+        protected override void OnSourceInitialized(System.EventArgs e)
+        {
+            base.OnSourceInitialized(e);
+            ThemeManager.TitleBar(this);
+        }
+    }
+}

@@ -1,0 +1,124 @@
+namespace Common {
+    using System;
+    using System.Collections.Generic;
+
+    /// <summary>
+    /// OnStartup receives the Revit application during load; OnShutdown takes no argument.
+    /// </summary>
+    public interface IAppLifecycle {
+        void OnStartup(Autodesk.Revit.UI.UIControlledApplication application);
+        void OnShutdown();
+    }
+
+    public interface IElementSelection {
+        int Count { get; }
+        IEnumerable<Autodesk.Revit.DB.ElementId> Ids { get; }
+        /// <summary>
+        /// Maps a Cloud.C change against the current selection and returns z.
+        /// </summary>
+        z Resolve(global::Cloud.C change);
+    }
+
+    public enum LineStyle {
+        None,
+        Hair,
+        Thin,
+        Medium,
+        Thick,
+        Double,
+        Dotted,
+        Dashed,
+        DashDot,
+        DashDotDot,
+        SlantDashDot,
+        MediumDashed,
+        MediumDashDot,
+        MediumDashDotDot
+    }
+
+    public enum VerticalAlignment {
+        Bottom,
+        Top,
+        Center,
+        Justify,
+        Distributed
+    }
+
+    /// <summary>
+    /// Flags: states can be combined by bitwise OR, and None (0) means no bit is set; each value
+    /// must stay a distinct power of two.
+    /// </summary>
+    [Flags]
+    public enum UndoState {
+        None = 0,
+        Done = 1,
+        Undone = 2,
+        Redone = 4,
+        RolledBack = 8
+    }
+
+    /// <summary>
+    /// None is the zero value, so an unset result reads as no resolution.
+    /// </summary>
+    public enum ConflictResolution {
+
+        None,
+        Kept,
+        Replaced,
+        Returned,
+    }
+
+    /// <summary>
+    /// Idle is the zero value and therefore the state of a new or default worker.
+    /// </summary>
+    public enum WorkerState {
+        Idle,
+        Wait,
+        Deliver,
+        Blocked,
+        Return,
+        Check
+    }
+}
+
+namespace Common {
+    public enum ThemeMode {
+        Dark,
+        Light
+    }
+
+    public enum TextStyle {
+        Normal,
+        Title,
+        Subtitle,
+        Header,
+        Label,
+        Muted,
+        Ok,
+        Warn,
+        Fail,
+        Accent,
+        TileNumber,
+        TileCaption,
+        BarFilled,
+        BarEmpty,
+        Percent,
+        Banner,
+        BannerMuted,
+        KpiGood,
+        KpiWarn,
+        KpiBad,
+        Rule
+    }
+
+    public enum HorizontalAlignment {
+        General,
+        Left,
+        Center,
+        Right,
+        Fill,
+        Justify,
+        CenterContinuous,
+        Distributed
+    }
+}

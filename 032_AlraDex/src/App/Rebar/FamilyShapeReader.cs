@@ -1,0 +1,286 @@
+namespace App.Rebar
+{
+public static class FamilyShapeReader
+{
+/// <summary>
+/// A hint axis within this angle of the local Z or X axis counts as aligned.
+/// </summary>
+private static readonly double AxisCos = System.Math.Cos(0.03490658503988659);
+private const double MmToFeet = 0.0032808398950131233;
+private const double RectangleTolerance = 0.06;
+private const double RoundRatio = 0.7853981633974483;
+private const double RoundTolerance = 0.05;
+/// <summary>
+/// Measures a beam or column in its own family coordinates; returns null with a message in q on any
+/// failure, and a round section is recognised by its volume ratio to the bounding box.
+/// </summary>
+public static BarSection GetShapeInfo(Autodesk.Revit.DB.Element p, out string q)
+{
+q = null;
+Autodesk.Revit.DB.FamilyInstance familyInstance = p as Autodesk.Revit.DB.FamilyInstance;
+if (familyInstance == null)
+{
+q = Resources.StringTable.Text257();
+return null;
+}
+Autodesk.Revit.DB.Transform transform;
+try
+{
+transform = familyInstance.GetTransform();
+}
+catch
+{
+q = Resources.StringTable.Text258();
+return null;
+}
+if (transform == null)
+{
+q = Resources.StringTable.Text258();
+return null;
+}
+Autodesk.Revit.DB.Solid solid = GetLargestSolid(p);
+if (solid == null)
+{
+q = Resources.StringTable.Text259();
+return null;
+}
+Autodesk.Revit.DB.Solid solid2;
+// Undoing the instance transform lines the bounding box up with the family axes, so its extents
+// are true section sizes rather than world-aligned ones.
+try
+{
+solid2 = Autodesk.Revit.DB.SolidUtils.CreateTransformed(solid, transform.Inverse);
+}
+catch
+{
+q = Resources.StringTable.Text260();
+return null;
+}
+Autodesk.Revit.DB.BoundingBoxXYZ boundingBoxXYZ;
+try
+{
+boundingBoxXYZ = solid2.GetBoundingBox();
+}
+catch
+{
+q = Resources.StringTable.Text261();
+return null;
+}
+if (boundingBoxXYZ == null)
+{
+q = Resources.StringTable.Text261();
+return null;
+}
+double num = boundingBoxXYZ.Max.X - boundingBoxXYZ.Min.X;
+double num2 = boundingBoxXYZ.Max.Y - boundingBoxXYZ.Min.Y;
+double num3 = boundingBoxXYZ.Max.Z - boundingBoxXYZ.Min.Z;
+// A flat or degenerate box cannot be a bar host, and these extents are later used as divisors.
+if (num < 1E-06 || num2 < 1E-06 || num3 < 1E-06)
+{
+q = Resources.StringTable.Text262();
+return null;
+}
+bool axisIsZ;
+bool axisIsX;
+switch (GetAxisHint(familyInstance, transform))
+{
+case 'Z':
+{
+axisIsZ = true;
+axisIsX = false;
+break;
+}
+case 'X':
+{
+axisIsZ = false;
+axisIsX = true;
+break;
+}
+default:
+{
+// With no usable hint the longest box extent is taken as the axis; a tie between X and Z resolves
+// to Z.
+axisIsZ = num3 >= num && num3 >= num2;
+axisIsX = !axisIsZ && num >= num2 && num >= num3;
+break;
+}
+}
+if (!axisIsZ && !axisIsX)
+{
+q = Resources.StringTable.Text263();
+return null;
+}
+double hostAxisLength2;
+double hostCrossX;
+double hostCrossY;
+double hostAxisStart;
+double centerU;
+double centerV;
+if (axisIsZ)
+{
+hostAxisLength2 = num;
+hostCrossX = num2;
+hostCrossY = num3;
+hostAxisStart = boundingBoxXYZ.Min.Z;
+centerU = (boundingBoxXYZ.Min.X + boundingBoxXYZ.Max.X) / 2.0;
+centerV = (boundingBoxXYZ.Min.Y + boundingBoxXYZ.Max.Y) / 2.0;
+}
+else
+{
+hostAxisLength2 = num2;
+hostCrossX = num3;
+hostCrossY = num;
+hostAxisStart = boundingBoxXYZ.Min.X;
+centerU = (boundingBoxXYZ.Min.Y + boundingBoxXYZ.Max.Y) / 2.0;
+centerV = (boundingBoxXYZ.Min.Z + boundingBoxXYZ.Max.Z) / 2.0;
+}
+bool isRound = false;
+try
+{
+double num4 = hostAxisLength2 * hostCrossX * hostCrossY;
+if (num4 > 0.0)
+{
+// Solid volume over box volume is about 1 for a rectangle and about pi/4, roughly 0.785, for a
+// cylinder.
+double num5 = solid2.Volume / num4;
+if (System.Math.Abs(num5 - 1.0) <= 0.06)
+{
+isRound = false;
+}
+else if (System.Math.Abs(num5 - System.Math.PI / 4.0) <= 0.05 && System.Math.Abs(hostAxisLength2 - hostCrossX) / System.Math.Max(hostAxisLength2, hostCrossX) <= 0.05)
+{
+isRound = true;
+}
+else
+{
+q = Resources.StringTable.Text264();
+}
+}
+}
+catch
+{
+}
+// A shape that is neither rectangular nor round leaves q set and is rejected here.
+if (q != null)
+{
+return null;
+}
+return new BarSection
+{
+ToWorld = transform,
+Width = hostAxisLength2,
+Height = hostCrossX,
+Length = hostCrossY,
+AxisStart = hostAxisStart,
+CenterU = centerU,
+CenterV = centerV,
+AxisIsZ = axisIsZ,
+IsRound = isRound,
+LocalSolid = solid2
+};
+}
+/// <summary>
+/// Returns 'Z', 'X' or '?' from the location line, or from the transform Z for a column with no
+/// line.
+/// </summary>
+private static char GetAxisHint(Autodesk.Revit.DB.FamilyInstance p, Autodesk.Revit.DB.Transform q)
+{
+try
+{
+Autodesk.Revit.DB.XYZ x = null;
+Autodesk.Revit.DB.Line line = (p.Location as Autodesk.Revit.DB.LocationCurve)?.Curve as Autodesk.Revit.DB.Line;
+if (line != null)
+{
+x = line.Direction;
+}
+else if (p.StructuralType == Autodesk.Revit.DB.Structure.StructuralType.Column)
+{
+x = q.BasisZ;
+}
+if (x == null || x.IsZeroLength())
+{
+return '?';
+}
+// The direction is brought into family coordinates so it can be compared with the bounding box
+// axes.
+Autodesk.Revit.DB.XYZ xYZ = q.Inverse.OfVector(x).Normalize();
+if (System.Math.Abs(xYZ.Z) >= AxisCos)
+{
+return 'Z';
+}
+if (System.Math.Abs(xYZ.X) >= AxisCos)
+{
+return 'X';
+}
+}
+catch
+{
+}
+return '?';
+}
+private static Autodesk.Revit.DB.Solid GetLargestSolid(Autodesk.Revit.DB.Element p)
+{
+Autodesk.Revit.DB.GeometryElement geometryElement;
+try
+{
+geometryElement = p.get_Geometry(new Autodesk.Revit.DB.Options
+{
+DetailLevel = Autodesk.Revit.DB.ViewDetailLevel.Fine
+});
+}
+catch
+{
+return null;
+}
+if (geometryElement == null)
+{
+return null;
+}
+Autodesk.Revit.DB.Solid solid = null;
+foreach (Autodesk.Revit.DB.Solid item in EnumerateSolids(geometryElement))
+{
+// Solids at or below 1E-09 volume are skipped, so an element with only empty solids yields null.
+if (!(item.Volume <= 1E-09) && (solid == null || item.Volume > solid.Volume))
+{
+solid = item;
+}
+}
+return solid;
+}
+/// <summary>
+/// Recurses into nested instances, so solids at any depth are considered.
+/// </summary>
+private static System.Collections.Generic.IEnumerable<Autodesk.Revit.DB.Solid> EnumerateSolids(Autodesk.Revit.DB.GeometryElement p)
+{
+foreach (Autodesk.Revit.DB.GeometryObject item in p)
+{
+if (item is Autodesk.Revit.DB.Solid solid)
+{
+yield return solid;
+continue;
+}
+if (!(item is Autodesk.Revit.DB.GeometryInstance geometryInstance))
+{
+continue;
+}
+Autodesk.Revit.DB.GeometryElement instanceGeometry;
+try
+{
+instanceGeometry = geometryInstance.GetInstanceGeometry();
+}
+catch
+{
+continue;
+}
+if (instanceGeometry == null)
+{
+continue;
+}
+foreach (Autodesk.Revit.DB.Solid item2 in EnumerateSolids(instanceGeometry))
+{
+yield return item2;
+}
+}
+}
+}
+}
