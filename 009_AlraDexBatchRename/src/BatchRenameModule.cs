@@ -16,7 +16,7 @@ namespace AlraDex.BatchRename
 
         public void Register(UIControlledApplication app, string tabName)
         {
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Правка", RibbonSection.Utilities);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Правка", RibbonSection.Common);
 
             // PushButtonData needs the path of the assembly that holds the command class, so the
             // button runs this module's own command.

@@ -95,6 +95,34 @@ namespace AlraDex.BatchRename.Matching
         }
 
         /// <summary>
+        /// Check the rules before they are applied: negative trims, a zero numbering step,
+        /// a digit count out of range and an invalid regex. Returns a message to show,
+        /// or null when the rules are fine.
+        /// </summary>
+        public string Validate()
+        {
+            if (TrimStart < 0 || TrimEnd < 0) return "Количество удаляемых символов не может быть отрицательным.";
+            // Numbering with a zero step would give every row the same number and so duplicate
+            // names.
+            if (Numbering && NumberStep == 0) return "Шаг нумерации не может быть нулевым, номера не будут меняться.";
+            if (Numbering && (NumberDigits < 1 || NumberDigits > 9)) return "Разрядность номера должна быть от 1 до 9.";
+            if (UseRegex && !string.IsNullOrEmpty(FindText))
+            {
+                try
+                {
+                    // Constructed only to see whether the pattern parses; the match itself is done
+                    // in Apply.
+                    new Regex(FindText);
+                }
+                catch (ArgumentException ex)
+                {
+                    return "Неверное регулярное выражение: " + Core.RevitErrors.Explain(ex);
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
         /// Order: trims, find/replace, case, prefix, suffix, numbering. Case runs before prefix and
         /// suffix, so those keep their typed case; the number goes outside both.
         /// </summary>

@@ -12,6 +12,7 @@ using System.Windows.Threading;
 using System.Xml.Serialization;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using AlraDex.BatchRename.Matching;
 using AlraDex.BatchRename.Models;
 using AlraDex.BatchRename.Services;
 using AlraDex.BatchRename.Views;
@@ -49,13 +50,13 @@ namespace AlraDex.BatchRename.ViewModels
             Targets = RenameTarget.All.ToList();
             _selectedTarget = RenameTarget.ByKind(_settings.Target);
 
-            CaseOptions = new List<Option<LetterCase>>
+            CaseOptions = new List<Option<CaseStyle>>
             {
-                new Option<LetterCase>(LetterCase.Keep, "как есть"),
-                new Option<LetterCase>(LetterCase.Upper, "Всё прописными"),
-                new Option<LetterCase>(LetterCase.Lower, "всё строчными"),
-                new Option<LetterCase>(LetterCase.Sentence, "Как в предложении"),
-                new Option<LetterCase>(LetterCase.Title, "Каждое Слово")
+                new Option<CaseStyle>(CaseStyle.None, "как есть"),
+                new Option<CaseStyle>(CaseStyle.Upper, "Всё прописными"),
+                new Option<CaseStyle>(CaseStyle.Lower, "всё строчными"),
+                new Option<CaseStyle>(CaseStyle.Sentence, "Как в предложении"),
+                new Option<CaseStyle>(CaseStyle.Title, "Каждое Слово")
             };
             PlacementOptions = new List<Option<NumberPlacement>>
             {
@@ -136,7 +137,7 @@ namespace AlraDex.BatchRename.ViewModels
         public ObservableCollection<RenameItemViewModel> Items { get; }
         public ICollectionView ItemsView { get; }
         public List<RenameTarget> Targets { get; }
-        public List<Option<LetterCase>> CaseOptions { get; }
+        public List<Option<CaseStyle>> CaseOptions { get; }
         public List<Option<NumberPlacement>> PlacementOptions { get; }
 
         /// <summary>Родительское окно: владелец модальных окон.</summary>
@@ -263,8 +264,8 @@ namespace AlraDex.BatchRename.ViewModels
             set { if (Set(ref _useRegex, value)) Recalc(); }
         }
 
-        private LetterCase _case;
-        public LetterCase Case
+        private CaseStyle _case;
+        public CaseStyle Case
         {
             get { return _case; }
             set { if (Set(ref _case, value)) Recalc(); }
@@ -539,7 +540,7 @@ namespace AlraDex.BatchRename.ViewModels
             ReplaceText = string.Empty;
             MatchCase = false;
             UseRegex = false;
-            Case = LetterCase.Keep;
+            Case = CaseStyle.None;
             Prefix = string.Empty;
             Suffix = string.Empty;
             Numbering = false;

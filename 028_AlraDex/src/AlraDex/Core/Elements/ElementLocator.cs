@@ -11,7 +11,7 @@ namespace AlraDex.Core.Elements
     /// </summary>
     public static class ElementIds
     {
-        public static long Number(ElementId id)
+        public static long Number(this ElementId id)
         {
             // An invalid id maps to 0, the same as null. From never turns 0 back into an id.
             if (id == null || id == ElementId.InvalidElementId)
