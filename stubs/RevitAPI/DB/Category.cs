@@ -1,0 +1,103 @@
+// Stand-in for Revit's API: a plain in-memory model, not Revit.
+// Host-side set-up: `new Category(builtInCategory, name)`; a category given to an element is added
+// to its document's `Settings.Categories` by `Document.Add`.
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum CategoryType
+    {
+        Invalid,
+        Model,
+        Annotation,
+        Internal,
+        AnalyticalModel,
+    }
+
+    public class Category
+    {
+        public Category(BuiltInCategory builtInCategory, string name, CategoryType type = CategoryType.Model)
+        {
+            BuiltInCategory = builtInCategory;
+            Id = new ElementId(builtInCategory);
+            Name = name;
+            CategoryType = type;
+        }
+
+        public ElementId Id { get; }
+
+        public string Name { get; }
+
+        public BuiltInCategory BuiltInCategory { get; }
+
+        public CategoryType CategoryType { get; }
+
+        public bool IsTagCategory { get; set; }
+
+        public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
+
+        public Category Parent { get; set; }
+    }
+
+    /// <summary>A list of categories.</summary>
+    public class Categories : IEnumerable<Category>
+    {
+        private readonly List<Category> _items = new List<Category>();
+
+        public int Size => _items.Count;
+
+        public bool Contains(Category category) => _items.Contains(category);
+
+        public void Add(Category category) => _items.Add(category);
+
+        public Category get_Item(BuiltInCategory category) => _items.FirstOrDefault(c => c.BuiltInCategory == category);
+
+        public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>Subcategories of a category.</summary>
+    public class CategoryNameMap : IEnumerable<Category>
+    {
+        private readonly List<Category> _items = new List<Category>();
+
+        public int Size => _items.Count;
+
+        /// <summary>Host-side set-up: adds a subcategory.</summary>
+        public void Add(Category category) => _items.Add(category);
+
+        public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>A set of categories.</summary>
+    public class CategorySet : IEnumerable<Category>
+    {
+        private readonly List<Category> _items = new List<Category>();
+
+        public int Size => _items.Count;
+
+        public bool IsEmpty => _items.Count == 0;
+
+        public bool Insert(Category category)
+        {
+            if (_items.Contains(category))
+            {
+                return false;
+            }
+
+            _items.Add(category);
+            return true;
+        }
+
+        public bool Contains(Category category) => _items.Contains(category);
+
+        public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}

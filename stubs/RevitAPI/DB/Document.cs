@@ -1,0 +1,146 @@
+// Stand-in for Revit's API: a plain in-memory model, not Revit.
+// Host-side set-up: `new Document(title)` makes an empty model; `Add(element)` puts an element in it,
+// gives it the next id and registers its category in `Settings.Categories`.
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>A model: its elements by id.</summary>
+    public class Document
+    {
+        private readonly Dictionary<ElementId, Element> _elements = new Dictionary<ElementId, Element>();
+        private readonly List<FailureMessageAccessor> _failures = new List<FailureMessageAccessor>();
+        private long _nextId = 100000;
+
+        public Document(string title)
+        {
+            Title = title;
+        }
+
+        public string Title { get; set; }
+
+        public string PathName { get; set; } = string.Empty;
+
+        public bool IsWorkshared { get; set; }
+
+        /// <summary>Host-side set-up: the central model's path of a workshared document.</summary>
+        public string CentralPath { get; set; }
+
+        public bool IsLinked { get; set; }
+
+        public bool IsFamilyDocument { get; set; }
+
+        public bool IsValidObject { get; private set; } = true;
+
+        public Application Application { get; set; }
+
+        public Settings Settings { get; } = new Settings();
+
+        /// <summary>The transaction now open on this document, if any.</summary>
+        public Transaction OpenTransaction { get; internal set; }
+
+        public bool IsModifiable => OpenTransaction != null;
+
+        internal IEnumerable<Element> Elements => _elements.Values;
+
+        /// <summary>Host-side set-up: adds the element, gives it an id and returns it.</summary>
+        public T Add<T>(T element)
+            where T : Element
+        {
+            element.Id = new ElementId(_nextId++);
+            element.Document = this;
+            _elements[element.Id] = element;
+            if (element.Category != null && !Settings.Categories.Contains(element.Category))
+            {
+                Settings.Categories.Add(element.Category);
+            }
+
+            return element;
+        }
+
+        public Element GetElement(ElementId id)
+        {
+            return id != null && _elements.TryGetValue(id, out Element element) ? element : null;
+        }
+
+        public ICollection<ElementId> Delete(ElementId id)
+        {
+            if (id == null || !_elements.TryGetValue(id, out Element element))
+            {
+                return new List<ElementId>();
+            }
+
+            _elements.Remove(id);
+            element.MarkDeleted();
+            return new List<ElementId> { id };
+        }
+
+        public ModelPath GetWorksharingCentralModelPath()
+        {
+            if (!IsWorkshared)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not workshared.");
+            }
+
+            return string.IsNullOrEmpty(CentralPath) ? null : new ModelPath(CentralPath);
+        }
+
+        /// <summary>Loads the family file as a Family element; false when the existing one is kept.</summary>
+        public bool LoadFamily(string filename, IFamilyLoadOptions familyLoadOptions, out Family family)
+        {
+            family = null;
+            if (!IsModifiable)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
+            }
+
+            if (!System.IO.File.Exists(filename))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The file " + filename + " does not exist.");
+            }
+
+            string name = System.IO.Path.GetFileNameWithoutExtension(filename);
+            Family existing = _elements.Values.OfType<Family>().FirstOrDefault(f => f.Name == name);
+            if (existing != null)
+            {
+                if (familyLoadOptions == null || !familyLoadOptions.OnFamilyFound(false, out _))
+                {
+                    return false;
+                }
+
+                family = existing;
+                return true;
+            }
+
+            family = Add(new Family { Name = name });
+            return true;
+        }
+
+        /// <summary>Host-side set-up: a failure the open transaction meets when it commits.</summary>
+        public void PostFailure(string description, FailureSeverity severity, bool hasResolutions, params ElementId[] failing)
+        {
+            _failures.Add(new FailureMessageAccessor(description, severity, failing, hasResolutions));
+        }
+
+        internal FailuresAccessor TakeFailures(Transaction transaction)
+        {
+            var failures = new FailuresAccessor(this, transaction, new List<FailureMessageAccessor>(_failures));
+            _failures.Clear();
+            return failures;
+        }
+
+        /// <summary>Host-side: the document is closed; its object is no longer valid.</summary>
+        public void Close()
+        {
+            IsValidObject = false;
+        }
+    }
+
+    /// <summary>A document's settings: its categories.</summary>
+    public class Settings
+    {
+        public Categories Categories { get; } = new Categories();
+    }
+}

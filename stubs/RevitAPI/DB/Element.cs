@@ -1,0 +1,86 @@
+// Stand-in for Revit's API: a plain in-memory model, not Revit.
+// Host-side set-up: elements are built with `new Element()` (or a subclass) and given to
+// `Document.Add`, which assigns the id; `SetParameter(name, value)` adds or sets a named parameter.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>An object of a document.</summary>
+    public class Element
+    {
+        private readonly List<Parameter> _parameters = new List<Parameter>();
+        private bool _deleted;
+
+        public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
+
+        public virtual string Name { get; set; } = string.Empty;
+
+        public Category Category { get; set; }
+
+        public Document Document { get; internal set; }
+
+        /// <summary>False once the element is deleted from its document.</summary>
+        public bool IsValidObject => !_deleted;
+
+        /// <summary>The id of the element's type; host-side set-up sets it.</summary>
+        public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
+
+        /// <summary>Host-side set-up: the model-space box get_BoundingBox returns.</summary>
+        public BoundingBoxXYZ BoundingBox { get; set; }
+
+        public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
+
+        public ParameterSet Parameters => new ParameterSet(_parameters);
+
+        public ElementId GetTypeId() => TypeId;
+
+        public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
+
+        public Parameter get_Parameter(BuiltInParameter parameter) => _parameters.FirstOrDefault(p => p.BuiltIn == parameter);
+
+        /// <summary>Host-side set-up: adds the named parameter (or sets it) and returns it.</summary>
+        public Parameter SetParameter(string name, object value)
+        {
+            Parameter parameter = LookupParameter(name);
+            if (parameter == null)
+            {
+                parameter = new Parameter(this, new Definition(name), value);
+                _parameters.Add(parameter);
+            }
+            else
+            {
+                parameter.Store(value);
+            }
+
+            return parameter;
+        }
+
+        /// <summary>Host-side set-up: adds or sets a built-in parameter.</summary>
+        public Parameter SetParameter(BuiltInParameter builtIn, object value)
+        {
+            Parameter parameter = get_Parameter(builtIn);
+            if (parameter == null)
+            {
+                parameter = new Parameter(this, new Definition(builtIn.ToString()), value) { BuiltIn = builtIn };
+                _parameters.Add(parameter);
+            }
+            else
+            {
+                parameter.Store(value);
+            }
+
+            return parameter;
+        }
+
+        internal void MarkDeleted()
+        {
+            _deleted = true;
+        }
+    }
+
+    /// <summary>An element that is a type (family type, view family type ...).</summary>
+    public class ElementType : Element
+    {
+    }
+}

@@ -1,0 +1,41 @@
+// Stand-in for Revit's API: a plain in-memory model, not Revit.
+namespace Autodesk.Revit.DB
+{
+    public abstract class Curve
+    {
+        public abstract XYZ GetEndPoint(int index);
+
+        public abstract double Length { get; }
+    }
+
+    /// <summary>A straight segment between two points.</summary>
+    public class Line : Curve
+    {
+        private readonly XYZ _start;
+        private readonly XYZ _end;
+
+        private Line(XYZ start, XYZ end)
+        {
+            _start = start;
+            _end = end;
+        }
+
+        public XYZ Origin => _start;
+
+        public XYZ Direction => _end.Subtract(_start).Normalize();
+
+        public override double Length => _start.DistanceTo(_end);
+
+        public static Line CreateBound(XYZ start, XYZ end)
+        {
+            if (start.IsAlmostEqualTo(end, 1e-6))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The points are too close to make a line.");
+            }
+
+            return new Line(start, end);
+        }
+
+        public override XYZ GetEndPoint(int index) => index == 0 ? _start : index == 1 ? _end : throw new Autodesk.Revit.Exceptions.ArgumentException("Index must be 0 or 1.");
+    }
+}

@@ -1,0 +1,135 @@
+// Stand-in for Revit's API: a plain in-memory model, not Revit.
+// Host-side set-up: views are added to a document like any element (`doc.Add(new View3D())`,
+// `doc.Add(new ViewFamilyType(ViewFamily.ThreeDimensional))`). A view keeps what it is told
+// (isolated ids, section box, styles); nothing is drawn.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum ViewDetailLevel
+    {
+        Undefined,
+        Coarse,
+        Medium,
+        Fine,
+    }
+
+    public enum DisplayStyle
+    {
+        Undefined,
+        Wireframe,
+        HLR,
+        Shading,
+        ShadingWithEdges,
+        Rendering,
+        Realistic,
+        FlatColors,
+        RealisticWithEdges,
+    }
+
+    public enum TemporaryViewMode
+    {
+        RevealHiddenElements,
+        TemporaryHideIsolate,
+        WorksharingDisplay,
+        RevealConstraints,
+    }
+
+    public enum ViewFamily
+    {
+        Invalid,
+        ThreeDimensional,
+        FloorPlan,
+        CeilingPlan,
+        Section,
+        Elevation,
+        Drafting,
+        Legend,
+        Schedule,
+        Sheet,
+    }
+
+    public class View : Element
+    {
+        private string _name = string.Empty;
+
+        public override string Name
+        {
+            get => _name;
+            set
+            {
+                if (Document != null && Document.Elements.OfType<View>().Any(v => v != this && v.Name == value))
+                {
+                    throw new Autodesk.Revit.Exceptions.ArgumentException("The name " + value + " is already in use.");
+                }
+
+                _name = value;
+            }
+        }
+
+        public bool IsTemplate { get; set; }
+
+        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
+
+        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
+
+        public DisplayStyle DisplayStyle { get; set; } = DisplayStyle.HLR;
+
+        /// <summary>Host-side: the ids isolated by IsolateElementsTemporary, empty when none.</summary>
+        public IList<ElementId> TemporaryIsolated { get; private set; } = new List<ElementId>();
+
+        public void IsolateElementsTemporary(ICollection<ElementId> elementIds)
+        {
+            TemporaryIsolated = elementIds.ToList();
+        }
+
+        public void DisableTemporaryViewMode(TemporaryViewMode mode)
+        {
+            if (mode == TemporaryViewMode.TemporaryHideIsolate)
+            {
+                TemporaryIsolated = new List<ElementId>();
+            }
+        }
+    }
+
+    public class View3D : View
+    {
+        private BoundingBoxXYZ _sectionBox;
+
+        public bool IsSectionBoxActive { get; set; }
+
+        /// <summary>A new isometric view of the type; needs an open transaction.</summary>
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
+        {
+            if (!document.IsModifiable)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
+            }
+
+            if (!(document.GetElement(viewFamilyTypeId) is ViewFamilyType type) || type.ViewFamily != ViewFamily.ThreeDimensional)
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not a 3D view type.");
+            }
+
+            var view = new View3D { TypeId = viewFamilyTypeId };
+            document.Add(view);
+            view.Name = "{3D} " + view.Id;
+            return view;
+        }
+
+        public void SetSectionBox(BoundingBoxXYZ box) => _sectionBox = box;
+
+        public BoundingBoxXYZ GetSectionBox() => _sectionBox;
+    }
+
+    public class ViewFamilyType : ElementType
+    {
+        public ViewFamilyType(ViewFamily viewFamily)
+        {
+            ViewFamily = viewFamily;
+        }
+
+        public ViewFamily ViewFamily { get; }
+    }
+}
