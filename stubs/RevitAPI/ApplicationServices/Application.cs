@@ -14,10 +14,6 @@ namespace Autodesk.Revit.ApplicationServices
 
         public string VersionBuild { get; set; } = "24.0.0.0";
 
-        public string VersionName { get; set; } = "Autodesk Revit 2024";
-
-        public string SubVersionNumber { get; set; } = "2024";
-
         public string Username { get; set; } = Environment.UserName;
 
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
@@ -80,10 +76,6 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber => Application.VersionNumber;
 
         public string VersionBuild => Application.VersionBuild;
-
-        public string VersionName => Application.VersionName;
-
-        public string SubVersionNumber => Application.SubVersionNumber;
 
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged
         {

@@ -9,11 +9,8 @@ namespace Autodesk.Revit.DB
 {
     public enum CategoryType
     {
-        Invalid,
         Model,
         Annotation,
-        Internal,
-        AnalyticalModel,
     }
 
     public class Category
@@ -51,8 +48,6 @@ namespace Autodesk.Revit.DB
         public bool Contains(Category category) => _items.Contains(category);
 
         public void Add(Category category) => _items.Add(category);
-
-        public Category get_Item(BuiltInCategory category) => _items.FirstOrDefault(c => c.BuiltInCategory == category);
 
         public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
 

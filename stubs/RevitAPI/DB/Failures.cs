@@ -8,10 +8,8 @@ namespace Autodesk.Revit.DB
 {
     public enum FailureSeverity
     {
-        None,
         Warning,
         Error,
-        DocumentCorruption,
     }
 
     public enum FailureProcessingResult
@@ -19,7 +17,6 @@ namespace Autodesk.Revit.DB
         Continue,
         ProceedWithRollBack,
         ProceedWithCommit,
-        WaitForUserInput,
     }
 
     public interface IFailuresPreprocessor

@@ -1,6 +1,6 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
-// Spec ids follow Revit's naming: measurable specs live under "autodesk.spec.aec:", the plain
-// ones (text, yes/no, integer) under "autodesk.spec:".
+// The ids are the stand-in's own: measurable specs (those with units) start "autodesk.spec.aec:",
+// all others (text, yes/no, integers, references) don't.
 using System;
 
 namespace Autodesk.Revit.DB
@@ -37,19 +37,19 @@ namespace Autodesk.Revit.DB
 
     public static class SpecTypeId
     {
-        public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
-
         public static ForgeTypeId Area { get; } = new ForgeTypeId("autodesk.spec.aec:area-2.0.0");
 
-        public static ForgeTypeId Volume { get; } = new ForgeTypeId("autodesk.spec.aec:volume-2.0.0");
-
-        public static ForgeTypeId Angle { get; } = new ForgeTypeId("autodesk.spec.aec:angle-2.0.0");
+        public static ForgeTypeId Currency { get; } = new ForgeTypeId("autodesk.spec.aec:currency-2.0.0");
 
         public static ForgeTypeId Number { get; } = new ForgeTypeId("autodesk.spec.aec:number-2.0.0");
 
         public static class String
         {
             public static ForgeTypeId Text { get; } = new ForgeTypeId("autodesk.spec:spec.string-2.0.0");
+
+            public static ForgeTypeId MultilineText { get; } = new ForgeTypeId("autodesk.spec.string:multilineText-2.0.0");
+
+            public static ForgeTypeId Url { get; } = new ForgeTypeId("autodesk.spec.string:url-2.0.0");
         }
 
         public static class Boolean
@@ -60,16 +60,23 @@ namespace Autodesk.Revit.DB
         public static class Int
         {
             public static ForgeTypeId Integer { get; } = new ForgeTypeId("autodesk.spec:spec.int64-2.0.0");
+
+            public static ForgeTypeId NumberOfPoles { get; } = new ForgeTypeId("autodesk.spec.aec.electrical:numberOfPoles-2.0.0");
+        }
+
+        public static class Reference
+        {
+            public static ForgeTypeId Image { get; } = new ForgeTypeId("autodesk.spec.reference:image-1.0.0");
+
+            public static ForgeTypeId LoadClassification { get; } = new ForgeTypeId("autodesk.spec.reference:loadClassification-1.0.0");
+
+            public static ForgeTypeId Material { get; } = new ForgeTypeId("autodesk.spec.reference:material-1.0.0");
         }
     }
 
     public static class UnitTypeId
     {
-        public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
-
         public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
-
-        public static ForgeTypeId Meters { get; } = new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
     }
 
     /// <summary>Unit conversion; the internal unit of length is the foot.</summary>
@@ -92,19 +99,9 @@ namespace Autodesk.Revit.DB
         // How many of the unit make one foot.
         private static double FeetPer(ForgeTypeId unit)
         {
-            if (unit == UnitTypeId.Feet)
-            {
-                return 1;
-            }
-
             if (unit == UnitTypeId.Millimeters)
             {
                 return 304.8;
-            }
-
-            if (unit == UnitTypeId.Meters)
-            {
-                return 0.3048;
             }
 
             throw new Autodesk.Revit.Exceptions.ArgumentException("The unit " + unit + " is not known here.");

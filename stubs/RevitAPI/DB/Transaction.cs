@@ -12,9 +12,6 @@ namespace Autodesk.Revit.DB
         Started,
         RolledBack,
         Committed,
-        Pending,
-        Error,
-        Proceed,
     }
 
     /// <summary>Start/end bookkeeping shared by Transaction, TransactionGroup and SubTransaction.</summary>

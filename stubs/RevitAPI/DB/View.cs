@@ -10,7 +10,6 @@ namespace Autodesk.Revit.DB
     public enum ViewDetailLevel
     {
         Undefined,
-        Coarse,
         Medium,
         Fine,
     }
@@ -18,14 +17,7 @@ namespace Autodesk.Revit.DB
     public enum DisplayStyle
     {
         Undefined,
-        Wireframe,
-        HLR,
-        Shading,
         ShadingWithEdges,
-        Rendering,
-        Realistic,
-        FlatColors,
-        RealisticWithEdges,
     }
 
     public enum TemporaryViewMode
@@ -41,13 +33,9 @@ namespace Autodesk.Revit.DB
         Invalid,
         ThreeDimensional,
         FloorPlan,
-        CeilingPlan,
         Section,
         Elevation,
         Drafting,
-        Legend,
-        Schedule,
-        Sheet,
     }
 
     public class View : Element
@@ -74,7 +62,7 @@ namespace Autodesk.Revit.DB
 
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
 
-        public DisplayStyle DisplayStyle { get; set; } = DisplayStyle.HLR;
+        public DisplayStyle DisplayStyle { get; set; }
 
         /// <summary>Host-side: the ids isolated by IsolateElementsTemporary, empty when none.</summary>
         public IList<ElementId> TemporaryIsolated { get; private set; } = new List<ElementId>();

@@ -33,17 +33,6 @@ namespace Autodesk.Revit.UI
             _handler = handler;
         }
 
-        public bool IsPending
-        {
-            get
-            {
-                lock (Raised)
-                {
-                    return Raised.Contains(this);
-                }
-            }
-        }
-
         public static ExternalEvent Create(IExternalEventHandler handler)
         {
             if (handler == null)

@@ -6,29 +6,16 @@ using Autodesk.Revit.UI.Events;
 
 namespace Autodesk.Revit.UI
 {
-    public enum RibbonItemType
-    {
-        PushButton,
-        PulldownButton,
-        SplitButton,
-        ToggleButton,
-        RadioButtonGroup,
-        ComboBoxMember,
-        ComboBox,
-        TextBox,
-    }
-
     /// <summary>An item placed on a ribbon panel.</summary>
     public abstract class RibbonItem
     {
-        protected RibbonItem(RibbonItemData data, RibbonItemType type)
+        protected RibbonItem(RibbonItemData data)
         {
             Name = data.Name;
             ItemText = data.Text;
             ToolTip = data.ToolTip;
             LongDescription = data.LongDescription;
-            ItemType = type;
-        }
+                    }
 
         public string Name { get; }
 
@@ -38,8 +25,6 @@ namespace Autodesk.Revit.UI
 
         public string LongDescription { get; set; }
 
-        public RibbonItemType ItemType { get; }
-
         public bool Visible { get; set; } = true;
 
         public bool Enabled { get; set; } = true;
@@ -47,8 +32,8 @@ namespace Autodesk.Revit.UI
 
     public abstract class RibbonButton : RibbonItem
     {
-        protected RibbonButton(ButtonData data, RibbonItemType type)
-            : base(data, type)
+        protected RibbonButton(ButtonData data)
+            : base(data)
         {
             Image = data.Image;
             LargeImage = data.LargeImage;
@@ -63,7 +48,7 @@ namespace Autodesk.Revit.UI
     public class PushButton : RibbonButton
     {
         public PushButton(PushButtonData data)
-            : base(data, RibbonItemType.PushButton)
+            : base(data)
         {
             AssemblyName = data.AssemblyName;
             ClassName = data.ClassName;
@@ -83,7 +68,7 @@ namespace Autodesk.Revit.UI
         private readonly List<RibbonItem> _items = new List<RibbonItem>();
 
         public PulldownButton(PulldownButtonData data)
-            : base(data, RibbonItemType.PulldownButton)
+            : base(data)
         {
         }
 
@@ -94,10 +79,6 @@ namespace Autodesk.Revit.UI
             return button;
         }
 
-        public void AddSeparator()
-        {
-        }
-
         public IList<RibbonItem> GetItems() => new List<RibbonItem>(_items);
     }
 
@@ -105,7 +86,7 @@ namespace Autodesk.Revit.UI
     public class TextBox : RibbonItem
     {
         public TextBox(TextBoxData data)
-            : base(data, RibbonItemType.TextBox)
+            : base(data)
         {
             Image = data.Image;
         }
@@ -123,12 +104,5 @@ namespace Autodesk.Revit.UI
         public bool ShowImageAsButton { get; set; }
 
         public event EventHandler<TextBoxEnterPressedEventArgs> EnterPressed;
-
-        /// <summary>Host-side: the user typed text and pressed Enter.</summary>
-        public void PressEnter(string text, UIApplication application)
-        {
-            Value = text;
-            EnterPressed?.Invoke(this, new TextBoxEnterPressedEventArgs(application));
-        }
     }
 }

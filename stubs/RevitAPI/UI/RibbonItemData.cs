@@ -18,8 +18,6 @@ namespace Autodesk.Revit.UI
         public string ToolTip { get; set; }
 
         public string LongDescription { get; set; }
-
-        public ImageSource ToolTipImage { get; set; }
     }
 
     public abstract class ButtonData : RibbonItemData

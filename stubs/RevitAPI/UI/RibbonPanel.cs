@@ -56,10 +56,6 @@ namespace Autodesk.Revit.UI
             SlideOutStart = _items.Count;
         }
 
-        public void AddSeparator()
-        {
-        }
-
         public IList<RibbonItem> GetItems() => new List<RibbonItem>(_items);
 
         private IList<RibbonItem> Stack(params RibbonItemData[] data)

@@ -60,18 +60,11 @@ namespace Autodesk.Revit.UI
             _tabs[tabName] = new List<RibbonPanel>();
         }
 
-        public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel("Add-Ins", panelName);
-
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
             if (!_tabs.TryGetValue(tabName, out List<RibbonPanel> panels))
             {
-                if (tabName != "Add-Ins")
-                {
-                    throw new Autodesk.Revit.Exceptions.ArgumentException("No tab named " + tabName + ".");
-                }
-
-                _tabs[tabName] = panels = new List<RibbonPanel>();
+                throw new Autodesk.Revit.Exceptions.ArgumentException("No tab named " + tabName + ".");
             }
 
             if (panels.Any(p => p.Name == panelName))
@@ -93,8 +86,6 @@ namespace Autodesk.Revit.UI
 
             return new List<RibbonPanel>(panels);
         }
-
-        public List<RibbonPanel> GetRibbonPanels() => _tabs.TryGetValue("Add-Ins", out List<RibbonPanel> panels) ? new List<RibbonPanel>(panels) : new List<RibbonPanel>();
 
         /// <summary>Host-side: the tabs created, in order.</summary>
         public IList<string> GetRibbonTabs() => _tabs.Keys.ToList();

@@ -8,9 +8,6 @@ namespace Autodesk.Revit.UI.Events
 {
     public class IdlingEventArgs : EventArgs
     {
-        public void SetRaiseWithoutDelay()
-        {
-        }
     }
 
     /// <summary>A dialog is about to show; a handler may answer it instead of the user.</summary>

@@ -6,7 +6,7 @@ using Autodesk.Revit.DB;
 namespace Autodesk.Revit.UI.Selection
 {
     /// <summary>What the user has selected in a document: element ids, or references into links.</summary>
-    public class Selection
+    public partial class Selection
     {
         private readonly Document _document;
         private List<Reference> _references = new List<Reference>();
