@@ -32,16 +32,19 @@ namespace Autodesk.Revit.UI
 
     public abstract class RibbonButton : RibbonItem
     {
+        private object _image;
+        private object _largeImage;
+
         protected RibbonButton(ButtonData data)
             : base(data)
         {
-            Image = data.Image;
-            LargeImage = data.LargeImage;
+            _image = data.ImageValue;
+            _largeImage = data.LargeImageValue;
         }
 
-        public ImageSource Image { get; set; }
+        public ImageSource Image { get => (ImageSource)_image; set => _image = value; }
 
-        public ImageSource LargeImage { get; set; }
+        public ImageSource LargeImage { get => (ImageSource)_largeImage; set => _largeImage = value; }
     }
 
     /// <summary>A button that runs its command class.</summary>
@@ -85,13 +88,15 @@ namespace Autodesk.Revit.UI
     /// <summary>A text field on the ribbon.</summary>
     public class TextBox : RibbonItem
     {
+        private object _image;
+
         public TextBox(TextBoxData data)
             : base(data)
         {
-            Image = data.Image;
+            _image = data.ImageValue;
         }
 
-        public ImageSource Image { get; set; }
+        public ImageSource Image { get => (ImageSource)_image; set => _image = value; }
 
         public object Value { get; set; }
 

@@ -1,5 +1,6 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
 // What an add-in gives a panel to make a ribbon item; the panel copies it into the item it makes.
+// Images are kept in object fields, so that a ribbon without images runs where WPF does not.
 using System.Windows.Media;
 
 namespace Autodesk.Revit.UI
@@ -22,15 +23,18 @@ namespace Autodesk.Revit.UI
 
     public abstract class ButtonData : RibbonItemData
     {
+        internal object ImageValue;
+        internal object LargeImageValue;
+
         protected ButtonData(string name, string text)
             : base(name)
         {
             Text = text;
         }
 
-        public ImageSource Image { get; set; }
+        public ImageSource Image { get => (ImageSource)ImageValue; set => ImageValue = value; }
 
-        public ImageSource LargeImage { get; set; }
+        public ImageSource LargeImage { get => (ImageSource)LargeImageValue; set => LargeImageValue = value; }
     }
 
     /// <summary>A button that runs an external command class of an assembly.</summary>
@@ -60,11 +64,13 @@ namespace Autodesk.Revit.UI
 
     public class TextBoxData : RibbonItemData
     {
+        internal object ImageValue;
+
         public TextBoxData(string name)
             : base(name)
         {
         }
 
-        public ImageSource Image { get; set; }
+        public ImageSource Image { get => (ImageSource)ImageValue; set => ImageValue = value; }
     }
 }
