@@ -557,7 +557,7 @@ namespace AlraDex.BatchRename.ViewModels
 
         // ----------------------- живой список и синхронизация -----------------------
 
-        public WatchMode WatchMode { get { return WatchMode.Background; } }
+        public WatchMode WatchMode { get { return WatchMode.Immediately; } }
         public bool WatchOwnEdits { get { return false; } }
 
         /// <summary>
