@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using AlraDex.Core;
 
 namespace Common
 {
@@ -127,7 +128,7 @@ namespace Common
 
     private static string Describe(Exception aa)
     {
-      string ab = ExceptionFormatter.A(aa) ?? string.Empty;
+      string ab = RevitErrors.Explain(aa) ?? string.Empty;
       // Long exception text is cut to 200 characters plus a marker, keeping one failure entry
       // short.
       if (ab.Length <= 200)

@@ -2,23 +2,6 @@ namespace Common {
     using System;
     using System.Collections.Generic;
 
-    /// <summary>
-    /// OnStartup receives the Revit application during load; OnShutdown takes no argument.
-    /// </summary>
-    public interface IAppLifecycle {
-        void OnStartup(Autodesk.Revit.UI.UIControlledApplication application);
-        void OnShutdown();
-    }
-
-    public interface IElementSelection {
-        int Count { get; }
-        IEnumerable<Autodesk.Revit.DB.ElementId> Ids { get; }
-        /// <summary>
-        /// Maps a Cloud.C change against the current selection and returns z.
-        /// </summary>
-        z Resolve(global::Cloud.C change);
-    }
-
     public enum LineStyle {
         None,
         Hair,

@@ -1,11 +1,4 @@
 namespace Common {
-    public enum CommitMode {
-        Immediate,
-        OnReturn
-    }
-}
-
-namespace Common {
     /// <summary>
     /// Stored as a byte, so at most 256 kinds fit; None is the zero value and so the default of an
     /// unset field.

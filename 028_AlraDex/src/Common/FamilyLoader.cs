@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
+using AlraDex.Core;
 
 namespace Common
 {
@@ -40,7 +41,7 @@ namespace Common
       List<string> ae = new List<string>();
       string ag;
       Family aj;
-      using (Transaction af = global::Common.Transactions.BeginTransaction(aa, kz.TextResources.N()))
+      using (Transaction af = ApiContext.Begin(aa, kz.TextResources.N()))
       {
         foreach (string ai in ab)
         {
@@ -59,12 +60,12 @@ namespace Common
           }
           catch (Exception ak)
           {
-            ae.Add(ExceptionFormatter.A(System.IO.Path.GetFileNameWithoutExtension(ai), ak));
+            ae.Add(RevitErrors.Line(System.IO.Path.GetFileNameWithoutExtension(ai), ak));
           }
         }
-        if (!Transactions.TryCommit(af, out ag))
+        if (!ApiContext.Commit(af, out ag))
         {
-          ac = Transactions.CombineMessage(kz.TextResources.O(), ag);
+          ac = ApiContext.RolledBack(kz.TextResources.O(), ag);
           return 0;
         }
       }

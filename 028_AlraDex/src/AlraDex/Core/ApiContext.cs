@@ -5,14 +5,17 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using AlraDex.Core.Elements;
+using AlraDex.Core.Queue;
+using AlraDex.Core.Watch;
 
-namespace Common
+namespace AlraDex.Core
 {
   /// <summary>
   /// Opens model edits only after the edit gate passes, wires a failure collector onto each
   /// transaction, and turns a failed commit into a short readable message.
   /// </summary>
-  public static class Transactions
+  public static class ApiContext
   {
     public const string LostMessage = "Revit не дал начать правку модели, модель не изменена. Повторите действие. Если отказ повторяется, закройте окно и запустите инструмент заново, набранные настройки сохранятся в пресете.";
 
@@ -37,12 +40,12 @@ namespace Common
     private static readonly ConditionalWeakTable<Transaction, FailureCollector> Watched = new ConditionalWeakTable<Transaction, FailureCollector>();
 
     /// <summary>
-    /// Throwing form of TryBeginTransaction: the message is the recorded refusal, or a generic text
+    /// Throwing form of Start: the message is the recorded refusal, or a generic text
     /// when the failure left none.
     /// </summary>
-    public static Transaction BeginTransaction(Document aa, string ab)
+    public static Transaction Begin(Document aa, string ab)
     {
-      Transaction ac = TryBeginTransaction(aa, ab);
+      Transaction ac = Start(aa, ab);
       if (ac == null)
       {
         throw new InvalidOperationException((Refusal ?? kz.TextResources.A()));
@@ -50,7 +53,7 @@ namespace Common
       return ac;
     }
 
-    public static Transaction TryBeginTransaction(Document aa, string ab)
+    public static Transaction Start(Document aa, string ab)
     {
       // Cleared first so Refusal only ever describes this attempt, never an earlier one.
       _refusal = null;
@@ -62,7 +65,7 @@ namespace Common
       {
         return null;
       }
-      global::Cloud.c.A(ab);
+      ModelWatch.Starting(ab);
       Transaction ac;
       try
       {
@@ -98,9 +101,9 @@ namespace Common
       return ac;
     }
 
-    public static TransactionGroup BeginTransactionGroup(Document aa, string ab)
+    public static TransactionGroup BeginGroup(Document aa, string ab)
     {
-      TransactionGroup ac = TryBeginTransactionGroup(aa, ab);
+      TransactionGroup ac = StartGroup(aa, ab);
       if (ac == null)
       {
         throw new InvalidOperationException((Refusal ?? kz.TextResources.A()));
@@ -109,10 +112,10 @@ namespace Common
     }
 
     /// <summary>
-    /// Same steps as TryBeginTransaction, except that no failure collector is attached to the
+    /// Same steps as Start, except that no failure collector is attached to the
     /// group.
     /// </summary>
-    public static TransactionGroup TryBeginTransactionGroup(Document aa, string ab)
+    public static TransactionGroup StartGroup(Document aa, string ab)
     {
       _refusal = null;
       if (aa == null)
@@ -123,7 +126,7 @@ namespace Common
       {
         return null;
       }
-      global::Cloud.c.A(ab);
+      ModelWatch.Starting(ab);
       TransactionGroup ac;
       try
       {
@@ -158,15 +161,15 @@ namespace Common
     public static string Refusal => _refusal;
 
     /// <summary>
-    /// Returns false and records a refusal when u reports it is active or when F rejects the
-    /// application; any other case allows the edit.
+    /// Returns false and records a refusal while a delivery is active or when no Revit call is on
+    /// the stack; any other case allows the edit.
     /// </summary>
     internal static bool CanEditModel(Document aa, string ab)
     {
-      if (u.Active)
+      if (DeliveryGuard.Active)
       {
         _refusal = kz.TextResources.a();
-        string ad = u.Window;
+        string ad = DeliveryGuard.Window;
         string ae = DescribeCaller();
         bool ag;
         lock (Logged)
@@ -175,19 +178,12 @@ namespace Common
         }
         if (ag)
         {
-          global::Common.Log.Write(kz.TextResources.C() + ab + kz.TextResources.c() + ad + kz.TextResources.D() + (string.IsNullOrEmpty(ae) ? string.Empty : kz.TextResources.d() + ae + kz.TextResources.E()));
+          Diagnostics.Line(kz.TextResources.C() + ab + kz.TextResources.c() + ad + kz.TextResources.D() + (string.IsNullOrEmpty(ae) ? string.Empty : kz.TextResources.d() + ae + kz.TextResources.E()));
         }
         return false;
       }
 
-      Application ac = null;
-      try
-      {
-        // Reading Application may throw; it is left null and F.A decides what that means.
-        ac = aa.Application;
-      }
-      catch { }
-      if (F.A(ac))
+      if (RevitCallStack.Inside())
       {
         return true;
       }
@@ -203,7 +199,7 @@ namespace Common
       }
       if (af)
       {
-        global::Common.Log.Write(kz.TextResources.C() + ab + kz.TextResources.F() + (string.IsNullOrEmpty(ah) ? string.Empty : kz.TextResources.d() + ah + kz.TextResources.E()));
+        Diagnostics.Line(kz.TextResources.C() + ab + kz.TextResources.F() + (string.IsNullOrEmpty(ah) ? string.Empty : kz.TextResources.d() + ah + kz.TextResources.E()));
       }
       return false;
     }
@@ -226,7 +222,7 @@ namespace Common
         {
           System.Reflection.MethodBase ag = af?.GetMethod();
           Type ah = ag == null ? null : ag.DeclaringType;
-          if (ah == null || ah == typeof(Transactions))
+          if (ah == null || ah == typeof(ApiContext))
           {
             continue;
           }
@@ -273,7 +269,7 @@ namespace Common
     /// Returns true only on Committed. A thrown commit is rolled back if still open; any other
     /// status gives the collected failure summary, or null when none were collected.
     /// </summary>
-    public static bool TryCommit(Transaction aa, out string ab)
+    public static bool Commit(Transaction aa, out string ab)
     {
       ab = null;
       if (aa == null)
@@ -289,7 +285,7 @@ namespace Common
       }
       catch (Exception ae)
       {
-        ab = ExceptionFormatter.A(ae);
+        ab = RevitErrors.Explain(ae);
         try
         {
           // Rolled back only while still open, because RollBack on a transaction that has ended
@@ -315,7 +311,7 @@ namespace Common
       return false;
     }
 
-    public static string CombineMessage(string aa, string ab)
+    public static string RolledBack(string aa, string ab)
     {
       // A null title becomes a default text; an empty or whitespace detail gives the title with a
       // fixed suffix instead of an empty tail.
@@ -351,7 +347,7 @@ namespace Common
         }
         catch { }
         // Continue always, letting Revit decide the outcome while the messages are kept for
-        // TryCommit.
+        // Commit.
         return FailureProcessingResult.Continue;
       }
 
@@ -367,7 +363,7 @@ namespace Common
         {
           return;
         }
-        ab = ExceptionFormatter.A(ab.Trim());
+        ab = RevitErrors.Explain(ab.Trim());
         try
         {
           var ac = aa.GetFailingElementIds();
@@ -375,7 +371,7 @@ namespace Common
           {
             // At most 10 ids are listed; with 25 failing ids, 10 are shown plus a count of 15
             // more.
-            List<string> ad = ac.Take(10).Select<ElementId, string>(global::Cloud.z.a).ToList();
+            List<string> ad = ac.Take(10).Select<ElementId, string>(ElementIds.Text).ToList();
             ab = ab + kz.TextResources.KM() + string.Join(kz.TextResources.fl(), (IEnumerable<string>)ad) + (ac.Count > ad.Count ? kz.TextResources.fY() + (ac.Count - ad.Count).ToString() : kz.TextResources.CU()) + kz.TextResources.E();
           }
         }

@@ -2,9 +2,9 @@ using System;
 using System.IO;
 using System.Text;
 
-namespace Common
+namespace AlraDex.Core
 {
-  public static class Log
+  public static class Diagnostics
   {
     /// <summary>
     /// 128 KiB; above this the file is trimmed before the next append.
@@ -13,12 +13,12 @@ namespace Common
 
     private static readonly object Gate = new object();
 
-    public static string Path => ProfilePaths.Combine(new string[]
+    public static string Path => ProfileFolder.PathOf(new string[]
             {
 			kz.TextResources.K()        }
         );
 
-    public static void Write(string aa)
+    public static void Line(string aa)
     {
       if (string.IsNullOrWhiteSpace(aa))
       {

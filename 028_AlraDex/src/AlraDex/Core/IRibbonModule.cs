@@ -1,7 +1,7 @@
-namespace Common {
+namespace AlraDex.Core {
 
     /// <summary>
-    /// Order decides where the module sits among others; Initialize receives the ribbon tab name to
+    /// Order decides where the module sits among others; Register receives the ribbon tab name to
     /// place its controls on.
     /// </summary>
     public interface IRibbonModule {
@@ -10,6 +10,6 @@ namespace Common {
 
         int Order { get; }
 
-        void Initialize(Autodesk.Revit.UI.UIControlledApplication application, string tabName);
+        void Register(Autodesk.Revit.UI.UIControlledApplication application, string tabName);
     }
 }

@@ -1,9 +1,9 @@
 using System;
 using System.IO;
 
-namespace Common
+namespace AlraDex.Core
 {
-  public static class ProfilePaths
+  public static class ProfileFolder
   {
     public const string OverrideVariable = "ALRADEX_PROFILE_DIR";
 
@@ -82,10 +82,10 @@ namespace Common
         return;
       }
       _reported = aa;
-      Log.Write((ab != null) ? (kz.TextResources.w() + ab) : (kz.TextResources.W() + aa));
+      Diagnostics.Line((ab != null) ? (kz.TextResources.w() + ab) : (kz.TextResources.W() + aa));
     }
 
-    public static string Combine(params string[] parts)
+    public static string PathOf(params string[] parts)
     {
       // Root goes first and the parts follow it; a rooted part makes Path.Combine drop everything
       // before it.

@@ -4,10 +4,10 @@ using System.Linq;
 using Autodesk.Revit.UI;
 using AlraDex.Core.Ribbon;
 
-namespace Common
+namespace AlraDex.Core
 {
     // ribbon layout engine — centralized panel creation + dedup of panel names between components
-    public static class RibbonPanelManager
+    public static class RibbonHelper
     {
         // tab|title → section that owns that native panel name
         private static readonly Dictionary<string, RibbonSection> NameOwners = new(StringComparer.Ordinal);
@@ -16,7 +16,7 @@ namespace Common
         /// Runs once per panel request; the same owner asking again for the same tab and title gets
         /// the existing panel back rather than a second one.
         /// </summary>
-        public static RibbonPanel CreateOrGetPanel(UIControlledApplication app, string tab, string title, RibbonSection owner)
+        public static RibbonPanel GetOrCreatePanel(this UIControlledApplication app, string tab, string title, RibbonSection owner)
         {
             var name = Resolve(tab, title, owner);
 
@@ -34,7 +34,9 @@ namespace Common
                 if (name != title) { try { panel.Title = title; } catch { } }
             }
 
-            RibbonLayout.Register(panel, owner);
+            // An Always panel is left out of the layout, whose Apply hides every registered panel
+            // outside Common and the selected section.
+            if (owner != RibbonSection.Always) RibbonLayout.Register(panel, owner);
             return panel;
         }
 
@@ -61,13 +63,13 @@ namespace Common
 
         private class ButtonEntry { public RibbonPanel Panel; public PushButtonData Data; public bool IconOnly; }
 
-        public static void AddVisibleButton(RibbonPanel panel, PushButtonData data, bool iconOnly = false)
+        public static void Stack(RibbonPanel panel, PushButtonData data, bool iconOnly = false)
         {
             if (panel == null || data == null) return;
             Small.Add(new ButtonEntry { Panel = panel, Data = data, IconOnly = iconOnly });
         }
 
-        public static void AddHiddenButton(RibbonPanel panel, PushButtonData data)
+        public static void SlideOut(RibbonPanel panel, PushButtonData data)
         {
             if (panel == null || data == null) return;
             Hidden.Add(new ButtonEntry { Panel = panel, Data = data });

@@ -140,6 +140,13 @@ namespace AlraDex.Core.Queue
             Put(Reported(action, what), what, quiet, true, null);
         }
 
+        // As Defer, and dropped runs when the work is cancelled instead of run.
+        public void Defer(Action<TContext> action, string what, bool quiet, Action dropped)
+        {
+            if (action == null) throw new ArgumentNullException("action");
+            Put(Reported(action, what), what, quiet, true, dropped);
+        }
+
         // Holds the gate from posting until the work has run or been cancelled.
         public void Post(WorkGate gate, Action<TContext> action, string what)
         {

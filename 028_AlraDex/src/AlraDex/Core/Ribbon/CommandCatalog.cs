@@ -75,7 +75,7 @@ namespace AlraDex.Core.Ribbon
             foreach (RibbonPanel panel in panels)
             {
                 RibbonSection section = RibbonLayout.SectionOf(panel);
-                string panelName = PanelKeys.Text(panel);
+                string panelName = RibbonHelper.GetPanelTitle(panel);
                 string panelInner;
                 // When Name throws, the display key stands in for the panel name used in command
                 // ids.
@@ -204,7 +204,7 @@ namespace AlraDex.Core.Ribbon
             }
             catch (Exception e)
             {
-                return ErrorText.Format(e);
+                return RevitErrors.Explain(e);
             }
         }
 

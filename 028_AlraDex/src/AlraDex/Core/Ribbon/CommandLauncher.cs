@@ -74,7 +74,7 @@ namespace AlraDex.Core.Ribbon
 
         private static void Note(CommandEntry entry, string how, string problem)
         {
-            DiagnosticLog.Write("поиск на ленте: «" + entry.Title + "», " + how + ": "
+            Diagnostics.Line("поиск на ленте: «" + entry.Title + "», " + how + ": "
                             + (problem == null ? "запущена" : "отказ: " + problem));
         }
 
@@ -213,7 +213,7 @@ namespace AlraDex.Core.Ribbon
             }
             catch (Exception e)
             {
-                DiagnosticLog.Write("поиск на ленте: данные команды не собрались: " + e.Message);
+                Diagnostics.Line("поиск на ленте: данные команды не собрались: " + e.Message);
                 return null;
             }
         }

@@ -115,7 +115,7 @@ namespace AlraDex.Core.Ribbon
             {
                 // RibbonSection.Always is not in SectionInfo.All, so this panel never gets a
                 // selector item or a placeholder.
-                var panel = PanelKeys.GetPanel(app, tabName, "Раздел", RibbonSection.Always);
+                var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Раздел", RibbonSection.Always);
 
                 var assembly = Assembly.GetExecutingAssembly().Location;
                 _selector = panel.AddItem(new PulldownButtonData("AlraDexSection", "Раздел")) as PulldownButton;
@@ -165,7 +165,7 @@ namespace AlraDex.Core.Ribbon
 
             // The search field is created even when the selector above failed.
             try { RibbonSearch.Create(app, tabName); }
-            catch (Exception ex) { DiagnosticLog.Note("лента: поле поиска не встало: " + ex.Message); }
+            catch (Exception ex) { Diagnostics.Line("лента: поле поиска не встало: " + ex.Message); }
         }
 
         //----- приоритеты панелей ------------------------------------------
@@ -270,7 +270,7 @@ namespace AlraDex.Core.Ribbon
 
                 try
                 {
-                    var panel = PanelKeys.GetPanel(app, tabName, info.Title, info.Section);
+                    var panel = RibbonHelper.GetOrCreatePanel(app, tabName, info.Title, info.Section);
                     var item = new PushButtonData(
                         "AlraDexSoon" + info.Section,
                         "В разра-\nботке",
@@ -429,7 +429,7 @@ namespace AlraDex.Core.Ribbon
         {
             get
             {
-                var folder = AppPaths.Root;
+                var folder = ProfileFolder.Root;
                 // The folder is created on every read of the path, so a missing folder does not
                 // stop the first save.
                 Directory.CreateDirectory(folder);
@@ -502,7 +502,7 @@ namespace AlraDex.Core.Ribbon
         public static void Create(UIControlledApplication app, string tabName)
         {
             //Поле поиска встаёт на ту же панель, что и переключатель разделов.
-            _panel = PanelKeys.GetPanel(app, tabName, "Раздел", RibbonSection.Always);
+            _panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Раздел", RibbonSection.Always);
             try { _panel.Title = "Раздел и поиск"; } catch { }
         }
 
@@ -538,7 +538,7 @@ namespace AlraDex.Core.Ribbon
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog.Note("лента: кабинет над полем поиска не встал: " + ex.Message);
+                    Diagnostics.Line("лента: кабинет над полем поиска не встал: " + ex.Message);
                 }
             }
             // If stacking failed or returned fewer than two items, the field is added on its own.
@@ -596,7 +596,7 @@ namespace AlraDex.Core.Ribbon
             }
             catch (Exception ex)
             {
-                DiagnosticLog.Note("лента: поиск не подключился к полю: " + ex.Message);
+                Diagnostics.Line("лента: поиск не подключился к полю: " + ex.Message);
             }
         }
 
@@ -654,7 +654,7 @@ namespace AlraDex.Core.Ribbon
             if (!_announced)
             {
                 _announced = true;
-                DiagnosticLog.Note("лента: поле поиска подключено (" + box.GetType().FullName + ")");
+                Diagnostics.Line("лента: поле поиска подключено (" + box.GetType().FullName + ")");
             }
         }
 
@@ -710,7 +710,7 @@ namespace AlraDex.Core.Ribbon
             }
             catch (Exception ex)
             {
-                DiagnosticLog.Note("лента: список поиска не построился: " + ex.Message);
+                Diagnostics.Line("лента: список поиска не построился: " + ex.Message);
                 Close();
             }
         }
@@ -896,9 +896,9 @@ namespace AlraDex.Core.Ribbon
             catch
             {
             }
-            // The launch is handed to RevitDispatcher with a description; a returned error is
+            // The launch is handed to RevitQueue with a description; a returned error is
             // shown in a message box.
-            RevitDispatcher.RunOutsideSuspended(app =>
+            RevitQueue.Post(app =>
             {
                 var error = CommandLauncher.Launch(app, entry, null);
                 if (error != null)
@@ -950,7 +950,7 @@ namespace AlraDex.Core.Ribbon
                 return;
             }
             _ranAt = DateTime.UtcNow;
-            // Launched directly with the event's application, not through RevitDispatcher as Run
+            // Launched directly with the event's application, not through RevitQueue as Run
             // does.
             var error = CommandLauncher.Launch(app, entry, null);
             if (error != null)

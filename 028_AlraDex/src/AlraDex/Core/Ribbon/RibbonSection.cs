@@ -8,6 +8,8 @@ namespace AlraDex.Core.Ribbon {
         Bim,
         Ar,
         Kr,
-        Ios
+        Ios,
+        // A panel outside every section: the visibility list leaves it out.
+        None
     }
 }

@@ -136,7 +136,7 @@ namespace AlraDex.Core.Ribbon
                 return;
 
             CurrentGaveUp = true;
-            DiagnosticLog.Write("лента: выделить открытый раздел в списке не вышло, отмечаю галочкой на иконке");
+            Diagnostics.Line("лента: выделить открытый раздел в списке не вышло, отмечаю галочкой на иконке");
             // Handler exceptions are swallowed so they cannot break Arm or the Idling handler.
             try { GaveUp?.Invoke(); }
             catch { }

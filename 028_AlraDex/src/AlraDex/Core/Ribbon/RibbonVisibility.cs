@@ -32,7 +32,7 @@ namespace AlraDex.Core.Ribbon
         static readonly List<RibbonEntry> _entries = new List<RibbonEntry>();
         static string FilePath
         {
-            get { return AppPaths.Combine(new[] { "ribbon-hidden.txt" }); }
+            get { return ProfileFolder.PathOf(new[] { "ribbon-hidden.txt" }); }
         }
 
         public static IList<RibbonEntry> Entries { get { return _entries; } }
@@ -73,7 +73,7 @@ namespace AlraDex.Core.Ribbon
                     continue;
                 k++;
 
-                string panelName = PanelKeys.NameOf(panel);
+                string panelName = RibbonHelper.GetPanelTitle(panel);
 
                 System.Collections.Generic.IList<RibbonItem> items;
                 // A panel whose items cannot be read is never added to _panels, so VisibleCount

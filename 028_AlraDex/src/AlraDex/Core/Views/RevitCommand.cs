@@ -1,8 +1,7 @@
 using System;
 using System.Windows.Input;
-using App.Store;
+using AlraDex.Core.Queue;
 using Autodesk.Revit.UI;
-using Batching;
 
 namespace AlraDex.Core.Views
 {
@@ -20,7 +19,7 @@ namespace AlraDex.Core.Views
         /// <summary>
         /// The busy state belongs to this command instance, so other commands are not gated by it.
         /// </summary>
-        private readonly BusyCounter _gate = new BusyCounter();
+        private readonly WorkGate _gate = new WorkGate();
 
         public RevitCommand(Action<object> execute, Predicate<object> canExecute, string what)
         {
@@ -42,7 +41,7 @@ namespace AlraDex.Core.Views
             // prefix remains.
             string what = string.IsNullOrEmpty(_what) ? "кнопка окна " + NameOf(host) : _what;
 
-            RevitDispatcher.A(host, _gate, (UIApplication app) =>
+            RevitQueue.Post(host, _gate, (UIApplication app) =>
                 _execute(parameter), what);
         }
 

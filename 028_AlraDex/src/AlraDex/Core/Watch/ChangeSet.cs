@@ -7,7 +7,7 @@ namespace AlraDex.Core.Watch
     [Flags]
     public enum ChangeOps
     {
-        None = 0, Undone = 1, Redone = 2,
+        None = 0, Undone = 1, Redone = 2, Done = 4, RolledBack = 8,
     }
 
     /// <summary>Что стало с элементом за время накопления изменений.</summary>

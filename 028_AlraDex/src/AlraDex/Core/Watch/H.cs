@@ -1,18 +1,25 @@
 namespace AlraDex.Core.Watch {
     /// <summary>
-    /// WatchMode chooses Immediate or OnReturn delivery; WatchOwnEdits tells whether changes made
+    /// WatchMode chooses Immediately or OnReturn delivery; WatchOwnEdits tells whether changes made
     /// by this add-in are also reported.
     /// </summary>
     public interface IWatchesModel {
-        Common.CommitMode WatchMode { get; }
+        WatchMode WatchMode { get; }
         bool WatchOwnEdits { get; }
-        void ModelChanged(Cloud.C change);
+        void ModelChanged(ModelChange change);
     }
 
     /// <summary>
-    /// Receives Cloud.a changes, unlike IWatchesModel which receives Cloud.C.
+    /// Receives RevitChange reconciliations, unlike IWatchesModel which receives ModelChange.
     /// </summary>
     public interface IFollowsRevit {
-        void RevitChanged(Cloud.a change);
+        void RevitChanged(RevitChange change);
+    }
+
+    /// <summary>
+    /// A watching window that answers, before delivery, whether the pending changes matter to it.
+    /// </summary>
+    public interface IWatchRelevance {
+        bool Matters(ModelChange change);
     }
 }

@@ -122,7 +122,7 @@ namespace AlraDex.Core.Watch
 
                 // A whole-document change examines every held element; otherwise unchanged ones
                 // are skipped without calling alive.
-                if (!set.Whole && kind == ChangeKind.Unchanged)
+                if (!set.Whole && kind == ChangeKind.None)
                     continue;
 
                 if (kind == ChangeKind.Deleted)

@@ -248,7 +248,7 @@ namespace AlraDex.Core.Watch
             if (id == null)
                 return false;
 
-            return Whole || _set.KindOf(Number(id)) != ChangeKind.Unchanged;
+            return Whole || _set.KindOf(Number(id)) != ChangeKind.None;
         }
 
         /// <summary>

@@ -1,0 +1,6 @@
+namespace AlraDex.Core.Watch {
+    public enum WatchMode {
+        Immediately,
+        OnReturn
+    }
+}
