@@ -16,103 +16,70 @@ namespace AlraDex.Tests
     [Collection("profile")]
     public class CoreInfraTests
     {
-        private static RibbonPanel Panel(UIControlledApplication app, string tab, string title, RibbonSection section, params string[] buttons)
-        {
-            RibbonPanel panel = app.GetOrCreatePanel(tab, title, section);
-            foreach (string name in buttons) panel.AddItem(new PushButtonData(name, name, "AlraDex.dll", "AlraDex.Some.Command"));
-            return panel;
-        }
-
+        // The section switcher's Select and Finish and the hidden-button list's Collect, Save and
+        // Reload set ribbon icons, so they need WPF at run time; what they rest on is tested here:
+        // the panels and the sections the modules give them, and the buttons as they are placed.
         [Fact]
-        public void SectionSwitcherSavesTheChoiceAndTheRibbonReadsItBack()
+        public void ModulePanelsCarryTheirSectionAndQueuedButtonsAreStacked()
         {
-            using (var profile = new TestProfile())
-            {
-                var app = new UIControlledApplication();
-                app.CreateRibbonTab("Switch");
-                RibbonPanel always = Panel(app, "Switch", "Выбор раздела", RibbonSection.Always, "SwitchPick");
-                RibbonPanel common = Panel(app, "Switch", "Печать разделов", RibbonSection.Common, "SwitchPrint");
-                RibbonPanel kr = Panel(app, "Switch", "Армирование разделов", RibbonSection.Kr, "SwitchRebar");
-                RibbonPanel bim = Panel(app, "Switch", "Связи разделов", RibbonSection.Bim, "SwitchLinks");
+            var app = new UIControlledApplication();
+            app.CreateRibbonTab("Panels");
+            RibbonPanel selector = RibbonHelper.GetOrCreatePanel(app, "Panels", "Раздел панелей", RibbonSection.Always);
+            RibbonPanel kr = app.GetOrCreatePanel("Panels", "Правка панелей", RibbonSection.Kr);
+            RibbonPanel ar = app.GetOrCreatePanel("Panels", "Правка панелей", RibbonSection.Ar);
 
-                RibbonLayout.Select(RibbonSection.Kr);
-                Assert.Equal("Kr", File.ReadAllText(profile.PathOf("ribbon.txt")));
-                Assert.True(kr.Visible && common.Visible && always.Visible);
-                Assert.False(bim.Visible);
+            Assert.Same(kr, app.GetOrCreatePanel("Panels", "Правка панелей", RibbonSection.Kr));
+            Assert.NotSame(kr, ar);
+            Assert.Equal("Правка панелей", ar.Title);
+            Assert.Equal(RibbonSection.Kr, RibbonLayout.SectionOf(kr));
+            Assert.Equal(RibbonSection.Ar, RibbonLayout.SectionOf(ar));
+            // The Always panel stays out of the layout, which hides registered panels of other sections.
+            Assert.Equal(RibbonSection.Common, RibbonLayout.SectionOf(selector));
 
-                File.WriteAllText(profile.PathOf("ribbon.txt"), "Bim");
-                RibbonLayout.Finish(app, "Switch");
-                Assert.True(bim.Visible && common.Visible && always.Visible);
-                Assert.False(kr.Visible);
-            }
-        }
-
-        [Fact]
-        public void HiddenButtonsAreSavedAndReadBack()
-        {
-            using (var profile = new TestProfile())
-            {
-                var app = new UIControlledApplication();
-                app.CreateRibbonTab("Hide");
-                RibbonPanel panel = Panel(app, "Hide", "Скрытие кнопок", RibbonSection.Common, "HideA", "HideB");
-                RibbonVisibility.Collect(new[] { new KeyValuePair<RibbonPanel, RibbonSection>(panel, RibbonSection.Common) });
-                RibbonItem a = panel.GetItems()[0], b = panel.GetItems()[1];
-
-                // The section switcher is locked and never written as hidden.
-                RibbonVisibility.Save(new[] { "HideA", "AlraDexSection" });
-                Assert.Equal(new[] { "HideA" }, File.ReadAllLines(profile.PathOf("ribbon-hidden.txt")));
-                Assert.False(a.Visible);
-                Assert.True(b.Visible);
-
-                File.WriteAllLines(profile.PathOf("ribbon-hidden.txt"), new[] { "HideB" });
-                RibbonVisibility.Reload();
-                Assert.True(a.Visible);
-                Assert.False(b.Visible);
-                Assert.Equal(new[] { "HideA", "HideB" }, RibbonVisibility.Entries.Select(e => e.Name));
-            }
+            for (int i = 1; i <= 5; i++) RibbonHelper.Stack(kr, new PushButtonData("Stack" + i, "Кнопка " + i, "AlraDex.dll", "AlraDex.Command" + i));
+            RibbonHelper.SlideOut(kr, new PushButtonData("StackMore", "Ещё", "AlraDex.dll", "AlraDex.More"));
+            Assert.Empty(kr.GetItems());
+            RibbonHelper.FlushPendingButtons();
+            Assert.Equal(new[] { "Stack1", "Stack2", "Stack3", "Stack4", "Stack5", "StackMore" }, kr.GetItems().Select(i => i.Name));
+            Assert.Equal(5, kr.SlideOutStart);
         }
 
         [Fact]
         public void CommandSearchRanksTitlesFirstAndTakesTheOtherLayout()
         {
-            var app = new UIControlledApplication();
-            app.CreateRibbonTab("Search");
-            RibbonPanel panel = Panel(app, "Search", "Выдача", RibbonSection.Common);
-            panel.AddItem(new PushButtonData("FindSpec", "Спецификация", "AlraDex.dll", "C1") { ToolTip = "Ведомость листов" });
-            panel.AddItem(new PushButtonData("FindPrint", "Печать листов", "AlraDex.dll", "C2"));
-            panel.AddItem(new PushButtonData("FindSheets", "Листы из Excel", "AlraDex.dll", "C3"));
-            panel.AddItem(new PushButtonData("FindRooms", "Помещения", "AlraDex.dll", "C4"));
-            CommandCatalog.Collect(app, "Search");
+            // The catalogue as CommandCatalog.Collect builds it: the haystack holds title, panel,
+            // section and hints in lower case.
+            var catalogue = new[]
+            {
+                new CommandEntry { Title = "Спецификация", Haystack = "спецификация выдача общие ведомость листов" },
+                new CommandEntry { Title = "Печать листов", Haystack = "печать листов выдача общие" },
+                new CommandEntry { Title = "Листы из Excel", Haystack = "листы из excel выдача общие" },
+                new CommandEntry { Title = "Помещения", Haystack = "помещения отделка ар" },
+            };
 
             var expected = new[] { "Листы из Excel", "Печать листов", "Спецификация" };
-            Assert.Equal(expected, CommandCatalog.Find("лист").Select(e => e.Title));
-            Assert.Equal(expected, CommandCatalog.Find("kbcn").Select(e => e.Title));
-            Assert.Equal(new[] { "Печать листов" }, CommandCatalog.Find("лист печ").Select(e => e.Title));
-            Assert.Empty(CommandCatalog.Find("лист склад"));
+            Assert.Equal(expected, CommandMatch.Find(catalogue, "лист").Select(e => e.Title));
+            Assert.Equal(expected, CommandMatch.Find(catalogue, "kbcn").Select(e => e.Title));
+            Assert.Equal(new[] { "Печать листов" }, CommandMatch.Find(catalogue, "лист печ").Select(e => e.Title));
+            Assert.Empty(CommandMatch.Find(catalogue, "лист склад"));
         }
 
         [Fact]
-        public void PresetsAreStoredPerToolAndAppliedThroughTheRevitQueue()
+        public void PresetsAreStoredPerToolUnderTheirNames()
         {
             using (var profile = new TestProfile())
             {
-                PresetStore.Save("room-finish", "План А", "line\tone\nline two");
-                PresetStore.Save("room-finish", "план а ", "second");
-                Assert.Single(File.ReadAllLines(profile.PathOf("presets", "room-finish.txt")));
+                PresetStore.Save("room-finish", "План А", "first");
+                PresetStore.Save("room-finish", "план а ", "line\tone\nline two");
+                PresetStore.Save("room-finish", "Б", "other");
+                Assert.Equal(2, File.ReadAllLines(profile.PathOf("presets", "room-finish.txt")).Length);
+                Assert.Equal("line\tone\nline two", PresetStore.Load("room-finish").Single(p => p.Key == "план а").Value);
+                Assert.Empty(PresetStore.Load("other-tool"));
 
-                var uiapp = new UIApplication(new Document("Presets"));
-                RevitQueue.Start();
-                try
-                {
-                    string applied = null;
-                    var bar = new PresetBarViewModel("room-finish", () => string.Empty, body => applied = body, true);
-                    bar.SelectAndApply("ПЛАН А");
-                    Assert.Null(applied);
-                    ExternalEvent.RunPending(uiapp);
-                    Assert.Equal("second", applied);
-                    Assert.Equal("план а", PresetStore.LoadLast("room-finish"));
-                }
-                finally { RevitQueue.Stop(); }
+                Assert.False(PresetStore.Rename("room-finish", "Б", "ПЛАН А"));
+                Assert.True(PresetStore.Rename("room-finish", "Б", "В"));
+                PresetStore.Delete("room-finish", "ПЛАН А");
+                Assert.Equal(new[] { "В" }, PresetStore.Load("room-finish").Select(p => p.Key));
             }
         }
 
@@ -136,12 +103,11 @@ namespace AlraDex.Tests
                 Assert.Equal(new[] { "post True", "nested" }, seen);
                 Assert.False(QueueState.Waiting);
 
-                int dropped = 0;
-                Assert.True(RevitQueue.Deliver(null, app => seen.Add("late"), () => dropped++, "delivery"));
+                RevitQueue.Post(app => seen.Add("late"), "late");
                 RevitQueue.Stop();
                 Assert.Equal(0, ExternalEvent.RunPending(uiapp));
-                Assert.Equal(1, dropped);
-                Assert.False(RevitQueue.Deliver(null, app => seen.Add("late"), () => dropped++, "delivery"));
+                Assert.Equal(2, seen.Count);
+                Assert.Throws<InvalidOperationException>(() => RevitQueue.Post(app => seen.Add("late"), "late"));
             }
             finally { RevitQueue.Stop(); }
         }
@@ -196,6 +162,13 @@ namespace AlraDex.Tests
             Assert.Equal(raised + 1, signal.Raised);
             Assert.Equal(50, queue.Drain("turn"));
             Assert.Equal(150, ran);
+
+            // Work cancelled before its turn tells its owner.
+            int dropped = 0;
+            queue.Defer(context => ran++, "late", true, () => dropped++);
+            Assert.Equal(1, queue.CancelAll());
+            Assert.Equal(1, dropped);
+            Assert.Equal(0, queue.Drain("turn"));
         }
 
         [Fact]

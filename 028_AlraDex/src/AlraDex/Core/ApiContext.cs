@@ -65,7 +65,11 @@ namespace AlraDex.Core
       {
         return null;
       }
-      ModelWatch.Starting(ab);
+      // Only the work of a window can be that window's own edit.
+      if (RevitQueue.WindowAtWork)
+      {
+        ModelWatch.Starting(ab);
+      }
       Transaction ac;
       try
       {
@@ -126,7 +130,10 @@ namespace AlraDex.Core
       {
         return null;
       }
-      ModelWatch.Starting(ab);
+      if (RevitQueue.WindowAtWork)
+      {
+        ModelWatch.Starting(ab);
+      }
       TransactionGroup ac;
       try
       {

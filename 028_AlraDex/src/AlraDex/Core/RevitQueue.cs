@@ -21,7 +21,8 @@ namespace AlraDex.Core
         /// <summary>The application of the last turn, reused for work that runs at once.</summary>
         private static UIApplication _application;
 
-        private static Window _workWindow;
+        // Held as an object, so the queue itself never needs WPF loaded.
+        private static object _workWindow;
 
         /// <summary>
         /// Creates the external event and the queue; must run where the Revit API is allowed
@@ -61,7 +62,13 @@ namespace AlraDex.Core
         /// <summary>The window whose work is running now, or null.</summary>
         public static Window WorkWindow
         {
-            get { return InWork ? _workWindow : null; }
+            get { return InWork ? _workWindow as Window : null; }
+        }
+
+        /// <summary>True while the queued work of a window runs.</summary>
+        internal static bool WindowAtWork
+        {
+            get { return InWork && _workWindow != null; }
         }
 
         /// <summary>True while queued work runs on the Revit thread.</summary>
@@ -72,7 +79,7 @@ namespace AlraDex.Core
 
         public static void Post(Action<UIApplication> action, string what)
         {
-            Post(null, action, what);
+            Queue().Post(Owned(null, action), what);
         }
 
         public static void Post(Window owner, Action<UIApplication> action, string what)
@@ -111,7 +118,7 @@ namespace AlraDex.Core
             return queue;
         }
 
-        private static Action<UIApplication> Owned(Window owner, Action<UIApplication> action)
+        private static Action<UIApplication> Owned(object owner, Action<UIApplication> action)
         {
             if (action == null) throw new ArgumentNullException("action");
             return delegate (UIApplication app)
