@@ -92,7 +92,7 @@ default: return new Size(0, 0);
 /// floor puts the prop on the area's bottom edge instead of centring it vertically. stretch only
 /// affects props for which Spans is true.
 /// </summary>
-public static Rect Fit(MascotProp prop, Rect area, bool floor, bool stretch)
+public static Rect Fit(MascotProp prop, Rect area, bool floor, bool stretch = false)
 {
 Size n = Natural(prop);
 // A zero natural width would make the scale divide by zero. An empty or degenerate area yields
