@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using AlraDex.Core.Ribbon;
+using la;
 
 namespace App.Store
 {

@@ -267,10 +267,10 @@ namespace AlraDex.Core.Views
             double width = double.IsInfinity(available.Width) ? ArtWidth : available.Width;
             // The whole scene scales together, never above its full size.
             double fit = Math.Min(1, Math.Min(width / ArtWidth, budget / ArtHeight));
-            // An infinite budget always fits the glyph, and an empty glyph always gives Nothing.
+            // An infinite budget always fits the glyph, and an empty glyph always gives None.
             EmptyLook look = _hasScene && ArtHeight * fit >= MinArtHeight ? EmptyLook.Scene
                 : GlyphHeight <= budget && !string.IsNullOrEmpty(Glyph) ? EmptyLook.Glyph
-                : EmptyLook.Nothing;
+                : EmptyLook.None;
             Show(look);
             // The glyph is always measured, so switching between the scene
             // and the glyph never leaves it with a stale size.

@@ -187,7 +187,7 @@ namespace AlraDex.Core.Views
             var backRow = Row(backdrop, backTall, BackdropCount);
 
             // ---------------------------------------------------- the one zone
-            var area = Empty;
+            var area = Rect.Empty;
             bool extends = true;    // does this prop keep growing past the box
             bool spans = false;     // runs from the teeth out to the backdrop
             bool before = false;    // drawn over the body instead of under it

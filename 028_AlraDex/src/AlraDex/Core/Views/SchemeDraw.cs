@@ -165,7 +165,7 @@ namespace AlraDex.Core.Views
         }
 
         /// <summary>A horizontal level line with a triangular marker near one end and its label on a tail above it.</summary>
-        public static void Level(DrawingContext dc, SchemeInk ink, double x1, double x2, double y, string text, bool markRight, SchemeRole role, bool dashed)
+        public static void Level(DrawingContext dc, SchemeInk ink, double x1, double x2, double y, string text, bool markRight, SchemeRole role, bool dashed = false)
         {
             Pen pen = dashed ? ink.Pen(role, 1d, 8d, 3d) : ink.Pen(role, 1d);
             dc.DrawLine(pen, new Point(x1, y), new Point(x2, y));
@@ -399,7 +399,7 @@ namespace AlraDex.Core.Views
         }
 
         /// <summary>Diagonal hatching over an area, clipped to it โ€” the convention a cut section or a void reads by.</summary>
-        public static void Hatch(DrawingContext dc, SchemeInk ink, Rect area, SchemeRole role, double step)
+        public static void Hatch(DrawingContext dc, SchemeInk ink, Rect area, SchemeRole role, double step = 5)
         {
             Hatch(dc, ink, new RectangleGeometry(area), role, step);
         }

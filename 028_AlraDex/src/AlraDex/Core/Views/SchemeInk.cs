@@ -160,6 +160,12 @@ namespace AlraDex.Core.Views
             return pen;
         }
 
+        /// <summary>A solid pen one unit wide in a role's colour.</summary>
+        public Pen Pen(SchemeRole role)
+        {
+            return Pen(role, 1);
+        }
+
         /// <summary>A pen in a role's colour.</summary>
         public Pen Pen(SchemeRole role, double thickness, params double[] dashes)
         {

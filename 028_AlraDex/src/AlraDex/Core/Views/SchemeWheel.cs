@@ -13,7 +13,8 @@ namespace AlraDex.Core.Views {
         Selected,
         ClashFirst,
         ClashSecond,
-        ClashOverlap
+        ClashOverlap,
+        None
     }
 
     public enum SchemeRole {
@@ -28,7 +29,8 @@ namespace AlraDex.Core.Views {
         Danger,
         ClashFirst,
         ClashSecond,
-        ClashOverlap
+        ClashOverlap,
+        None
     }
 
     /// <summary>
@@ -54,7 +56,8 @@ namespace AlraDex.Core.Views {
     public enum SchemeReach {
         Selection,
         View,
-        Model
+        Model,
+        None
     }
 
     public enum SchemeSeen {
