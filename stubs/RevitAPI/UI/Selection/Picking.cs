@@ -28,6 +28,9 @@ namespace Autodesk.Revit.UI.Selection
 
         public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => Pick(objectType, null);
 
+        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
+            Pick(objectType, selectionFilter);
+
         public IList<Element> PickElementsByRectangle(ISelectionFilter filter, string statusPrompt)
         {
             return Pick(ObjectType.Element, filter).Select(r => _document.GetElement(r.ElementId)).ToList();
