@@ -4,7 +4,7 @@ namespace Cloud {
     }
 
     public interface IChangeMatcher {
-        bool Matches(C change);
+        bool Matches(AlraDex.Core.Watch.ModelChange change);
     }
 
     /// <summary>

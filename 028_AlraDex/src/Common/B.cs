@@ -19,31 +19,6 @@ namespace Common {
         z Resolve(global::Cloud.C change);
     }
 
-    public enum LineStyle {
-        None,
-        Hair,
-        Thin,
-        Medium,
-        Thick,
-        Double,
-        Dotted,
-        Dashed,
-        DashDot,
-        DashDotDot,
-        SlantDashDot,
-        MediumDashed,
-        MediumDashDot,
-        MediumDashDotDot
-    }
-
-    public enum VerticalAlignment {
-        Bottom,
-        Top,
-        Center,
-        Justify,
-        Distributed
-    }
-
     /// <summary>
     /// Flags: states can be combined by bitwise OR, and None (0) means no bit is set; each value
     /// must stay a distinct power of two.
@@ -86,8 +61,46 @@ namespace Common {
         Dark,
         Light
     }
+}
 
-    public enum TextStyle {
+namespace AlraDex.Core.Xlsx {
+    public enum XlsxBorderStyle {
+        None,
+        Hair,
+        Thin,
+        Medium,
+        Thick,
+        Double,
+        Dotted,
+        Dashed,
+        DashDot,
+        DashDotDot,
+        SlantDashDot,
+        MediumDashed,
+        MediumDashDot,
+        MediumDashDotDot
+    }
+
+    public enum XlsxVAlign {
+        Bottom,
+        Top,
+        Center,
+        Justify,
+        Distributed
+    }
+
+    public enum XlsxHAlign {
+        General,
+        Left,
+        Center,
+        Right,
+        Fill,
+        Justify,
+        CenterContinuous,
+        Distributed
+    }
+
+    public enum CellKind {
         Normal,
         Title,
         Subtitle,
@@ -109,16 +122,5 @@ namespace Common {
         KpiWarn,
         KpiBad,
         Rule
-    }
-
-    public enum HorizontalAlignment {
-        General,
-        Left,
-        Center,
-        Right,
-        Fill,
-        Justify,
-        CenterContinuous,
-        Distributed
     }
 }

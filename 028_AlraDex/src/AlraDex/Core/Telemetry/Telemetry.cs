@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using Common;
 
 namespace AlraDex.Core.Telemetry
 {

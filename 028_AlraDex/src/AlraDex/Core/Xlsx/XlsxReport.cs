@@ -5,12 +5,12 @@ using System.IO;
 using System.IO.Compression;
 using System.Text;
 
-namespace Batching
+namespace AlraDex.Core.Xlsx
 {
     /// <summary>
     /// Writes an .xlsx (Office Open XML) without Excel COM.
     /// </summary>
-    public class XlsxWriter
+    public class XlsxReport
     {
         private const string NsMain = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
         private const string NsRel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
@@ -40,7 +40,7 @@ namespace Batching
         {
             public string? Text;
             public double? Number;
-            public CellStyle Kind;
+            public CellKind Kind;
             public int MergeAcross;
         }
 
@@ -90,7 +90,7 @@ namespace Batching
         }
 
         /// <summary>Write a workbook with one sheet per <paramref name="sheets"/> entry. Sheet names are kept unique (Excel OOXML).</summary>
-        public static void WriteWorkbook(IList<Sheet> sheets, string outputPath)
+        public static void Write(IList<Sheet> sheets, string outputPath)
         {
             if (sheets == null || sheets.Count == 0)
             {
@@ -464,7 +464,7 @@ namespace Batching
                 int c = 0;
                 foreach (Cell cell in cells)
                 {
-                    // The style index is the enum value itself, so CellStyle values must equal
+                    // The style index is the enum value itself, so CellKind values must equal
                     // positions in the cellXfs list written by GetStylesXml.
                     int style = (int)cell.Kind;
                     AppendCell(sb, excelRow, c + 1, cell, style);

@@ -5,8 +5,9 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using System.IO.Compression;
+using Batching;
 
-namespace Batching
+namespace AlraDex.Core.Xlsx
 {
     /// <summary>
     /// Reads a worksheet from an .xlsx (Office Open XML) without COM into a map of (row, column letters) to cell text.
@@ -17,7 +18,7 @@ namespace Batching
         private static readonly XNamespace RelNs = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
 
         /// <summary>Returns all sheet names in order from the xlsx. On failure returns empty list.</summary>
-        public static List<string> GetSheetNames(string xlsxPath)
+        public static List<string> SheetNames(string xlsxPath)
         {
             // Names are added as they are read, so an exception part-way returns the names
             // collected so far.
@@ -59,7 +60,7 @@ namespace Batching
         /// <summary>
         /// When <paramref name="sheetName"/> is set, uses the sheet with that name; otherwise the first sheet in the workbook.
         /// </summary>
-        public static Dictionary<(int row, string col), string>? ReadCellValues(string xlsxPath, string? sheetName, out string? failReason)
+        public static Dictionary<(int row, string col), string>? ReadSheet(string xlsxPath, string? sheetName, out string? failReason)
         {
             failReason = null;
             try
@@ -290,7 +291,7 @@ namespace Batching
         }
 
         /// <summary>1-based column number from Excel letter(s) (A→1).</summary>
-        public static int ColumnLetterToNumber(string col)
+        public static int ColToIndex(string col)
         {
             int n = 0;
             string c = (col ?? "A").ToUpperInvariant();
