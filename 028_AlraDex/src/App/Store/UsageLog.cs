@@ -184,7 +184,7 @@ namespace App.Store
 				AppendString(builder, la.Messages.HH(), Session);
 				AppendString(builder, la.Messages.Hh(), eventName);
 				// Plug-in's own version rides on every event.
-				AppendString(builder, la.Messages.HI(), global::Batching.ProductInfo.Version);
+				AppendString(builder, la.Messages.HI(), global::Common.ProductInfo.Version);
 				// Events sent before LogStartup carry no Revit year.
 				if (!string.IsNullOrEmpty(RevitYear))
 				{
