@@ -73,13 +73,14 @@ namespace Batching
             return XmlReader.Create(s, xs);
         }
 
-        /// Text runs inside an inserted-revision element are skipped.
+        /// Text runs inside an inserted-revision element are skipped. The runs are looked up in the
+        /// element's own namespace, so a spreadsheet cell or shared string reads like a document paragraph.
         internal static string GetReadableText(XElement el)
         {
             if (el == null) return string.Empty;
             var sb = new System.Text.StringBuilder();
 
-            foreach (XElement txt in el.Descendants(DocumentNamespace + "t"))
+            foreach (XElement txt in el.Descendants(el.Name.Namespace + "t"))
             {
                 // Runs nested at any depth inside an inserted-revision element are dropped.
                 if (txt.Ancestors(DocumentNamespace + "ins").Any()) continue;

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using AlraDex.Core.Export;
+using AlraDex.Core.Licensing;
+using AlraDex.Core.Xlsx;
+using Xunit;
+
+namespace AlraDex.Tests
+{
+    public class CoreServicesTests
+    {
+        private static string TempFile(string extension)
+        {
+            return Path.Combine(Path.GetTempPath(), "alradex-test-" + Guid.NewGuid().ToString("N") + extension);
+        }
+
+        [Fact]
+        public void XlsxReport_workbook_reads_back_through_both_readers()
+        {
+            string path = TempFile(".xlsx");
+            try
+            {
+                var sheet = new XlsxReport.Sheet { Name = "Сводка" };
+                sheet.Rows.Add(new XlsxReport.Row { Cells = { new XlsxReport.Cell { Text = "Заголовок", Kind = CellKind.Header, MergeAcross = 1 } } });
+                sheet.Rows.Add(new XlsxReport.Row { Cells = { new XlsxReport.Cell { Text = "Стены" }, new XlsxReport.Cell { Number = 12.5 } } });
+                XlsxReport.Write(new List<XlsxReport.Sheet> { sheet, new XlsxReport.Sheet { Name = "Сводка" } }, path);
+
+                Assert.Equal(new[] { "Сводка", "Сводка (2)" }, XlsxReader.SheetNames(path));
+                Dictionary<(int Row, string Column), string> cells = XlsxReader.ReadSheet(path, "сводка", out string note);
+                Assert.Null(note);
+                Assert.Equal("Стены", cells[(2, "A")]);
+                Assert.Equal("12.5", cells[(2, "B")]);
+                Assert.Equal(28, XlsxReader.ColToIndex("AB"));
+
+                XlsxSheet read = XlsxWorkbookReader.ReadSheet(path, "Сводка", out string error);
+                Assert.Null(error);
+                XlsxCell header = read.Cells.Values.Single(c => c.Row == 1 && c.Col == 1);
+                Assert.Equal("Заголовок", header.Text);
+                Assert.True(header.Style.Bold);
+                Assert.Contains(read.Merges, m => m.RowFrom == 1 && m.ColFrom == 1 && m.ColTo == 2);
+                XlsxCell number = read.Cells.Values.Single(c => c.Row == 2 && c.Col == 2);
+                Assert.True(number.IsNumber);
+                Assert.Equal(12.5, number.Number);
+
+                Assert.Null(XlsxReader.ReadSheet(path, "Нет такого", out note));
+                Assert.NotNull(note);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void TableWriter_writes_csv_and_one_sheet_per_table()
+        {
+            string csv = TempFile(".csv"), xlsx = TempFile(".xlsx");
+            try
+            {
+                var rows = new List<IList<string>> { new List<string> { "1;2", "он сказал \"да\"" } };
+                TableWriter.WriteCsv(new List<string> { "A", "B" }, rows, csv);
+                Assert.Equal("A;B\r\n\"1;2\";\"он сказал \"\"да\"\"\"\r\n", File.ReadAllText(csv));
+
+                TableWriter.WriteXlsx(new List<TableWriter.Table>
+                {
+                    new TableWriter.Table { Name = "Квартиры", Header = new List<string> { "Номер" }, Rows = rows },
+                    new TableWriter.Table { Name = "Помещения", Header = new List<string> { "Имя" } }
+                }, xlsx);
+                Assert.Equal(new[] { "Квартиры", "Помещения" }, XlsxReader.SheetNames(xlsx));
+                var cells = XlsxReader.ReadSheet(xlsx, "Квартиры", out _);
+                Assert.Equal("Номер", cells[(1, "A")]);
+                Assert.Equal("1;2", cells[(2, "A")]);
+            }
+            finally
+            {
+                File.Delete(csv);
+                File.Delete(xlsx);
+            }
+        }
+
+        [Fact]
+        public void DecidePaid_asks_for_sign_in_without_a_live_session()
+        {
+            var now = new DateTime(2026, 12, 15, 0, 0, 0, DateTimeKind.Utc);
+            var active = new AccountState { State = SubscriptionState.Active, CheckedAtUtc = now };
+            Assert.Equal(Subscription.PaidVerdict.SignInNeeded, Subscription.DecidePaid(null, now));
+            // A cached Active state without a session (the session is kept only DPAPI-protected)
+            // is not enough, whether the check succeeded or the session was rejected.
+            Assert.Equal(Subscription.PaidVerdict.SignInNeeded, Subscription.DecidePaid(new SubscriptionOutcome { Ok = true, State = active }, now));
+            Assert.Equal(Subscription.PaidVerdict.SignInNeeded, Subscription.DecidePaid(new SubscriptionOutcome { SessionExpired = true, State = active }, now));
+        }
+
+        [Fact]
+        public void Offline_grace_counts_whole_days_and_distrusts_a_clock_set_back()
+        {
+            var checkedAt = new DateTime(2026, 12, 1, 0, 0, 0, DateTimeKind.Utc);
+            var state = new AccountState { CheckedAtUtc = checkedAt };
+            Assert.Equal(int.MaxValue, new AccountState().DaysSinceCheck(checkedAt));
+            Assert.Equal(14, state.DaysSinceCheck(checkedAt.AddDays(14.9)));
+            Assert.True(state.DaysSinceCheck(checkedAt.AddDays(15)) > Subscription.OfflineGraceDays);
+            state.SeeClock(checkedAt.AddDays(20));
+            Assert.Equal(20, state.DaysSinceCheck(checkedAt.AddDays(19.5)));
+            Assert.Equal(int.MaxValue, state.DaysSinceCheck(checkedAt.AddDays(10)));
+        }
+
+        [Fact]
+        public void Seat_list_enrolls_up_to_the_limit_and_keeps_known_machines()
+        {
+            SeatList seats = SeatList.Parse(string.Empty);
+            Assert.True(seats.TouchOrAdd("hw1", "PC-1", 2, "2026-12-01T00:00:00Z"));
+            Assert.True(seats.TouchOrAdd("hw2", "PC-2", 2, "2026-12-01T00:00:00Z"));
+            Assert.False(seats.TouchOrAdd("hw3", "PC-3", 2, "2026-12-01T00:00:00Z"));
+            Assert.True(seats.TouchOrAdd("hw1", "PC-1", 2, "2026-12-02T00:00:00Z"));
+
+            SeatList again = SeatList.Parse(seats.ToJson());
+            Assert.Equal(2, again.Count);
+            Assert.Equal("2026-12-01T00:00:00Z", again.Seats["hw1"].FirstSeen);
+            Assert.Equal("2026-12-02T00:00:00Z", again.Seats["hw1"].LastSeen);
+        }
+    }
+}
