@@ -182,7 +182,7 @@ public sealed class BatchRunner<TItem, TAnswer>
 
     private static void Log(string what, Exception error)
     {
-        try { DiagnosticLog.A("the transport " + what + ": " + ErrorText.C(error)); }
+        try { AlraDex.Core.Diagnostics.Line("the transport " + what + ": " + AlraDex.Core.RevitErrors.Detail(error)); }
         catch { }
     }
 }

@@ -402,7 +402,7 @@ public sealed class FolderWatcher : IDisposable
         try { _changed(files); }
         catch (Exception error)
         {
-            try { DiagnosticLog.A("a screen did not take its answer: " + files.Count + ": " + ErrorText.C(error)); }
+            try { AlraDex.Core.Diagnostics.Line("a screen did not take its answer: " + files.Count + ": " + AlraDex.Core.RevitErrors.Detail(error)); }
             catch { }
         }
     }

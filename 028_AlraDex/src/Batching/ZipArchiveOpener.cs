@@ -31,7 +31,7 @@ namespace Batching
             catch (Exception ex)
             {
                 if (primary != null) primary.Dispose();
-                error = ErrorText.Of(path, ex);
+                error = AlraDex.Core.RevitErrors.ExplainFile(path, ex);
                 return null;
             }
 
@@ -46,7 +46,7 @@ namespace Batching
             }
             catch (Exception ex)
             {
-                error = ErrorText.Of(path, ex);
+                error = AlraDex.Core.RevitErrors.ExplainFile(path, ex);
                 return null;
             }
 
@@ -64,7 +64,7 @@ namespace Batching
                 // With no open stream, nothing else removes the copy, so it is deleted here.
                 if (s != null) s.Dispose();
                 else Delete(temp);
-                error = ErrorText.Of(path, ex);
+                error = AlraDex.Core.RevitErrors.ExplainFile(path, ex);
                 return null;
             }
         }

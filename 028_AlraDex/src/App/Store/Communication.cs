@@ -268,7 +268,7 @@ namespace App.Store
         private static string _mutexName;
         public static string Folder
         {
-            get { return AppPaths.A(new string[] { Messages.gZ() }); }
+            get { return AlraDex.Core.ProfileFolder.PathOf(new string[] { Messages.gZ() }); }
         }
         public static string QueueFile
         {

@@ -125,7 +125,7 @@ namespace App.Store
 
             // Runs later through the dispatcher; the label names the preset and the tool.
             var apply = _apply;
-            RevitDispatcher.Run(OwnerWindow, _ => apply(body), "Apply " + name + " (" + _toolKey + ")");
+            AlraDex.Core.RevitQueue.Post(OwnerWindow, _ => apply(body), "Apply " + name + " (" + _toolKey + ")");
         }
 
         private void Refresh()

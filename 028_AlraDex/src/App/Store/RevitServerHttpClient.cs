@@ -133,7 +133,7 @@ namespace App.Store
             }
             catch (Exception ex)
             {
-                err = ErrorText.Format(ex);
+                err = AlraDex.Core.RevitErrors.Explain(ex);
                 return false;
             }
         }

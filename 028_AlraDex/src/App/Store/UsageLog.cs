@@ -399,7 +399,7 @@ namespace App.Store
 
 			public static string Path
 			{
-				get { return global::Batching.AppPaths.Combine(la.Messages.hE()); }
+				get { return global::AlraDex.Core.ProfileFolder.PathOf(la.Messages.hE()); }
 			}
 
 			private static void EnsureLoaded()

@@ -20,7 +20,7 @@ namespace AlraDex.Core.Licensing
 
         private static string DefaultPath
         {
-            get { return AppPaths.A(new string[] { la.Messages.hd() }); }
+            get { return ProfileFolder.PathOf(new string[] { la.Messages.hd() }); }
         }
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace AlraDex.Core.Licensing
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog.A(la.Messages.iE() + ex.GetType().Name + la.Messages.ag() + ex.Message);
+                    Diagnostics.Line(la.Messages.iE() + ex.GetType().Name + la.Messages.ag() + ex.Message);
                     // Failures are logged and reported as false, never thrown.
                     return false;
                 }

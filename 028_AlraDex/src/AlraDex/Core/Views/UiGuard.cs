@@ -62,7 +62,7 @@ namespace AlraDex.Core.Views
             if (exception == null)
                 return;
             // Each step has its own guard, so a failing log still lets the message reach the user.
-            try { DiagnosticLog.A("сбой (" + (where ?? "окно") + "): " + ErrorText.C(exception)); } catch { }
+            try { Diagnostics.Line("сбой (" + (where ?? "окно") + "): " + RevitErrors.Detail(exception)); } catch { }
             try
             {
                 Window owner = Active();
@@ -73,7 +73,7 @@ namespace AlraDex.Core.Views
             {
                 TelretiaDialog.Message(Active(),
                     "Инструмент не смог выполнить действие." + Environment.NewLine + Environment.NewLine +
-                    ErrorText.a(exception) + Environment.NewLine + Environment.NewLine +
+                    RevitErrors.Explain(exception) + Environment.NewLine + Environment.NewLine +
                     "Окно можно закрыть и открыть заново. Незавершённая правка модели отменена," +
                     " а уже применённые шаги действия могли остаться: проверьте результат.",
                     "AlraDex");

@@ -171,7 +171,7 @@ namespace AlraDex.Core.Xlsx
             }
             catch (Exception ex)
             {
-                failReason = ErrorText.Describe(ex);
+                failReason = RevitErrors.Explain(ex);
                 return null;
             }
         }
