@@ -8,7 +8,7 @@ namespace AlraDex.Updater
     /// <summary>
     /// Настройки прокси для сетевых запросов.
     ///
-    /// Схема переопределения: пусто в <c>updater.conf</c> (прокси и логин)
+    /// Схема переопределения: пусто в <c>updater.config</c> (прокси и логин)
     /// = ставим настройки прокси ОС (реестр IE); непусто = указанный прокси жёстко, с его
     /// логином/паролем; <c>none</c> = без прокси, напрямик. Пароль в конфиге — DPAPI(CurrentUser),
     /// префикс <c>dpapi:</c>.
@@ -65,7 +65,7 @@ namespace AlraDex.Updater
                    "|" + (cfg.ProxyPass ?? string.Empty);
         }
 
-        /// <summary>Запечатать секрет для updater.conf (DPAPI, привязка к пользователю Windows).</summary>
+        /// <summary>Запечатать секрет для updater.config (DPAPI, привязка к пользователю Windows).</summary>
         public static string Protect(string plain)
         {
             if (string.IsNullOrEmpty(plain)) {
@@ -79,7 +79,7 @@ namespace AlraDex.Updater
         }
 
         /// <summary>
-        /// Распечатать секрет из updater.conf. Строка без префикса <c>dpapi:</c> — старый формат
+        /// Распечатать секрет из updater.config. Строка без префикса <c>dpapi:</c> — старый формат
         /// (пароль «как есть»): отдаётся без изменений. На конфиге с другой машины/пользователя
         /// (DPAPI привязан к пользователю Windows) — пустая строка плюс предупреждение в журнал:
         /// лучше без пароля, чем падение всей сети за прокси.

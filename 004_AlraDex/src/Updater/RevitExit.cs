@@ -11,14 +11,16 @@ namespace AlraDex.Updater
     internal static class RevitExit
     {
         /// <summary>
-        /// <c>--pid=&lt;n&gt;</c> или <c>null</c>, если его нет (или он не положителен).
+        /// <c>--pid=&lt;n&gt;</c> или <c>--pid &lt;n&gt;</c> (так запускает расширение) или <c>null</c>, если его нет
+        /// (или он не положителен).
         /// </summary>
         public static int? ParsePid(string[] args)
         {
             if (args == null) {
                 return null;
             }
-            foreach (string a in args) {
+            for (int i = 0; i < args.Length; i++) {
+                string a = args[i] == "--pid" && i + 1 < args.Length ? "--pid=" + args[i + 1] : args[i];
                 int pid;
                 if (a != null && a.StartsWith("--pid=", StringComparison.OrdinalIgnoreCase) &&
                     int.TryParse(a.Substring("--pid=".Length), out pid) && pid > 0) {

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
-using Installer = AlraDex.Payload.Installer;
+using Installer = AlraDex.Updater.Installer;
 
 namespace AlraDex.Updater
 {
