@@ -9,7 +9,7 @@ namespace Common
     internal static class Updater
     {
         private static string UpdaterDir =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlraDex.Catalog");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlraDex");
         private static string UpdaterExe => Path.Combine(UpdaterDir, "AlraDex.Updater.exe");
 
         // bundled updater inside the folder this assembly was loaded from
