@@ -3,48 +3,6 @@ namespace Common {
     using System.Collections.Generic;
 
     /// <summary>
-    /// OnStartup receives the Revit application during load; OnShutdown takes no argument.
-    /// </summary>
-    public interface IAppLifecycle {
-        void OnStartup(Autodesk.Revit.UI.UIControlledApplication application);
-        void OnShutdown();
-    }
-
-    public interface IElementSelection {
-        int Count { get; }
-        IEnumerable<Autodesk.Revit.DB.ElementId> Ids { get; }
-        /// <summary>
-        /// Maps a Cloud.C change against the current selection and returns z.
-        /// </summary>
-        z Resolve(global::Cloud.C change);
-    }
-
-    public enum LineStyle {
-        None,
-        Hair,
-        Thin,
-        Medium,
-        Thick,
-        Double,
-        Dotted,
-        Dashed,
-        DashDot,
-        DashDotDot,
-        SlantDashDot,
-        MediumDashed,
-        MediumDashDot,
-        MediumDashDotDot
-    }
-
-    public enum VerticalAlignment {
-        Bottom,
-        Top,
-        Center,
-        Justify,
-        Distributed
-    }
-
-    /// <summary>
     /// Flags: states can be combined by bitwise OR, and None (0) means no bit is set; each value
     /// must stay a distinct power of two.
     /// </summary>
@@ -86,8 +44,46 @@ namespace Common {
         Dark,
         Light
     }
+}
 
-    public enum TextStyle {
+namespace AlraDex.Core.Xlsx {
+    public enum XlsxBorderStyle {
+        None,
+        Hair,
+        Thin,
+        Medium,
+        Thick,
+        Double,
+        Dotted,
+        Dashed,
+        DashDot,
+        DashDotDot,
+        SlantDashDot,
+        MediumDashed,
+        MediumDashDot,
+        MediumDashDotDot
+    }
+
+    public enum XlsxVAlign {
+        Bottom,
+        Top,
+        Center,
+        Justify,
+        Distributed
+    }
+
+    public enum XlsxHAlign {
+        General,
+        Left,
+        Center,
+        Right,
+        Fill,
+        Justify,
+        CenterContinuous,
+        Distributed
+    }
+
+    public enum CellKind {
         Normal,
         Title,
         Subtitle,
@@ -109,16 +105,5 @@ namespace Common {
         KpiWarn,
         KpiBad,
         Rule
-    }
-
-    public enum HorizontalAlignment {
-        General,
-        Left,
-        Center,
-        Right,
-        Fill,
-        Justify,
-        CenterContinuous,
-        Distributed
     }
 }
