@@ -12,7 +12,7 @@ namespace AlraDex.BatchRename.Models
         /// XmlSerializer persists every public read/write property, so each needs a public setter
         /// and the class a parameterless constructor.
         /// </summary>
-        public RenameTarget Target { get; set; }
+        public TargetKind Target { get; set; }
 
         public int TrimStart { get; set; }
 
