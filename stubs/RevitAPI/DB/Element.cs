@@ -82,5 +82,6 @@ namespace Autodesk.Revit.DB
     /// <summary>An element that is a type (family type, view family type ...).</summary>
     public class ElementType : Element
     {
+        public string FamilyName { get; set; } = string.Empty;
     }
 }

@@ -58,6 +58,8 @@ namespace Autodesk.Revit.DB
 
         public bool IsTemplate { get; set; }
 
+        public ViewType ViewType { get; set; }
+
         public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
 
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;

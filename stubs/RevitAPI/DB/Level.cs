@@ -1,0 +1,11 @@
+// Stand-in for Revit's API: a plain in-memory model, not Revit.
+namespace Autodesk.Revit.DB
+{
+    public class Level : Element
+    {
+    }
+
+    public class Grid : Element
+    {
+    }
+}

@@ -1,0 +1,39 @@
+// Stand-in for Revit's API: a plain in-memory model, not Revit.
+// Host-side set-up: `doc.Add(new ViewSheet { Name = ..., SheetNumber = ... })`.
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>A sheet; its number is unique in the document, as its name is.</summary>
+    public class ViewSheet : View
+    {
+        private string _number = string.Empty;
+
+        public ViewSheet()
+        {
+            ViewType = ViewType.DrawingSheet;
+        }
+
+        public string SheetNumber
+        {
+            get => _number;
+            set
+            {
+                if (Document != null && Document.Elements.OfType<ViewSheet>().Any(s => s != this && s.SheetNumber == value))
+                {
+                    throw new Autodesk.Revit.Exceptions.ArgumentException("The sheet number " + value + " is already in use.");
+                }
+
+                _number = value;
+            }
+        }
+    }
+
+    public class ViewSchedule : View
+    {
+        public ViewSchedule()
+        {
+            ViewType = ViewType.Schedule;
+        }
+    }
+}
