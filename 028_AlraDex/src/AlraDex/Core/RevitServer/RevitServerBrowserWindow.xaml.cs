@@ -6,16 +6,15 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using App.Store;
 using AlraDex.Core.Themes;
 
 namespace AlraDex.Core.RevitServer
 {
     public partial class RevitServerBrowserWindow : Window
     {
-        private readonly BrowserViewModel _vm;
+        private readonly RevitServerBrowserViewModel _vm;
 
-        public RevitServerBrowserWindow(BrowserViewModel vm, ImageSource icon = null)
+        public RevitServerBrowserWindow(RevitServerBrowserViewModel vm, ImageSource icon = null)
         {
             ThemeManager.EnsureInitialized();
             InitializeComponent();
@@ -25,7 +24,7 @@ namespace AlraDex.Core.RevitServer
             vm.OwnerWindow = this;
             // SelectedItem binds only one item while the list allows extended selection. The
             // view-model reads the full selection through this provider.
-            vm.SelectedEntriesProvider = () => EntriesList.SelectedItems.Cast<FolderNode>().ToList();
+            vm.SelectedEntriesProvider = () => EntriesList.SelectedItems.Cast<RsNode>().ToList();
 
             vm.CloseRequested += ok =>
             {
@@ -54,7 +53,7 @@ namespace AlraDex.Core.RevitServer
             var row = ItemsControl.ContainerFromElement(EntriesList, e.OriginalSource as DependencyObject) as ListBoxItem;
             if (row == null) return;
 
-            var entry = row.DataContext as FolderNode;
+            var entry = row.DataContext as RsNode;
             // A double-click bypasses command bindings, so CanExecute is checked here to ignore it
             // while a load is running.
             if (entry != null && _vm.OpenCommand.CanExecute(entry))
