@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using AlraDex.Core.Export;
 using AlraDex.Core.Licensing;
+using AlraDex.Core.Settings;
+using AlraDex.Core.Telemetry;
 using AlraDex.Core.Xlsx;
 using Xunit;
 
@@ -118,6 +121,95 @@ namespace AlraDex.Tests
             Assert.Equal(2, again.Count);
             Assert.Equal("2026-12-01T00:00:00Z", again.Seats["hw1"].FirstSeen);
             Assert.Equal("2026-12-02T00:00:00Z", again.Seats["hw1"].LastSeen);
+        }
+    }
+
+    [Collection("profile")]
+    public class CoreServicesProfileTests
+    {
+        [Fact]
+        public void Telemetry_queues_ndjson_lines_and_opting_out_clears_the_queue()
+        {
+            using (var profile = new TestProfile())
+            {
+                string queue = profile.PathOf("telemetry", "queue.ndjson");
+                Telemetry.ActionResult("ModelExport", "export", "success", 12, 3);
+                Spool.Stop();
+                string line = File.ReadAllLines(queue).Single();
+                Assert.StartsWith("{", line);
+                Assert.Contains("\"event_type\":\"action_result\"", line);
+                Assert.Contains("\"element_count\":3", line);
+
+                Telemetry.Enabled = false;
+                try
+                {
+                    Assert.False(File.Exists(queue));
+                    Telemetry.AppError("ModelExport", "IOException");
+                    Spool.Stop();
+                    Assert.False(File.Exists(queue));
+                }
+                finally
+                {
+                    Telemetry.Enabled = true;
+                }
+            }
+        }
+
+        [Fact]
+        public void Telemetry_queue_past_its_cap_keeps_the_newest_whole_lines()
+        {
+            using (var profile = new TestProfile())
+            {
+                string queue = profile.PathOf("telemetry", "queue.ndjson");
+                Directory.CreateDirectory(Path.GetDirectoryName(queue));
+                string old = "{\"event_type\":\"old\",\"pad\":\"" + new string('x', 100) + "\"}";
+                File.WriteAllLines(queue, Enumerable.Repeat(old, 21000));
+                Telemetry.AppError("ModelExport", "Newest");
+                Spool.Stop();
+                string[] lines = File.ReadAllLines(queue);
+                Assert.True(new FileInfo(queue).Length <= 1024 * 1024);
+                Assert.Contains("Newest", lines.Last());
+                Assert.All(lines.Take(lines.Length - 1), l => Assert.Equal(old, l));
+            }
+        }
+
+        [Fact]
+        public void Settings_bundle_carries_settings_without_secrets_or_personal_files()
+        {
+            string bundle = Path.Combine(Path.GetTempPath(), "alradex-bundle-" + Guid.NewGuid().ToString("N") + ".zip");
+            try
+            {
+                using (var source = new TestProfile())
+                {
+                    Directory.CreateDirectory(source.PathOf("presets"));
+                    File.WriteAllText(source.PathOf("ribbon.txt"), "Ar");
+                    File.WriteAllText(source.PathOf("presets", "tool.txt"), "Мой\tнабор");
+                    File.WriteAllText(source.PathOf("history-db.xml"), "<DbSettings><Host>db</Host><PasswordProtected>c2VjcmV0</PasswordProtected></DbSettings>");
+                    File.WriteAllText(source.PathOf("account.xml"), "<AccountState />");
+                    SettingsBundle.Report saved = SettingsBundle.Save(bundle);
+                    Assert.Null(saved.Problem);
+                    Assert.Equal(3, saved.Files);
+                    Assert.Equal(1, saved.Cleaned);
+                }
+                using (var target = new TestProfile())
+                {
+                    Assert.Equal(new[] { "history-db.xml", "presets/tool.txt", "ribbon.txt" }, SettingsBundle.Peek(bundle, out string problem));
+                    Assert.Null(problem);
+                    Assert.Equal(3, SettingsBundle.Apply(bundle).Files);
+                    Assert.Equal("Мой\tнабор", File.ReadAllText(target.PathOf("presets", "tool.txt")));
+                    Assert.Equal("<DbSettings><Host>db</Host><PasswordProtected></PasswordProtected></DbSettings>", File.ReadAllText(target.PathOf("history-db.xml")));
+                    Assert.False(File.Exists(target.PathOf("account.xml")));
+
+                    using (ZipArchive zip = ZipFile.Open(bundle, ZipArchiveMode.Update)) zip.CreateEntry("../outside.xml");
+                    Assert.Equal(3, SettingsBundle.Peek(bundle, out problem).Count);
+                    using (ZipArchive zip = ZipFile.Open(bundle, ZipArchiveMode.Update)) zip.GetEntry("alradex-profile.txt").Delete();
+                    Assert.NotNull(SettingsBundle.Apply(bundle).Problem);
+                }
+            }
+            finally
+            {
+                File.Delete(bundle);
+            }
         }
     }
 }
