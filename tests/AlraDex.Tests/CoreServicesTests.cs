@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using AlraDex.Core.Db;
 using AlraDex.Core.Export;
 using AlraDex.Core.Licensing;
 using AlraDex.Core.Settings;
 using AlraDex.Core.Telemetry;
 using AlraDex.Core.Xlsx;
+using MySqlConnector;
 using Xunit;
 
 namespace AlraDex.Tests
@@ -80,6 +82,41 @@ namespace AlraDex.Tests
             {
                 File.Delete(csv);
                 File.Delete(xlsx);
+            }
+        }
+
+        /// <summary>Runs where CI has started MariaDB (ALRADEX_TEST_DB); elsewhere there is nothing to check.</summary>
+        [Fact]
+        public void DbSchema_creates_what_is_missing_and_then_nothing()
+        {
+            string server = Environment.GetEnvironmentVariable("ALRADEX_TEST_DB");
+            if (string.IsNullOrEmpty(server)) return;
+            var builder = new MySqlConnectionStringBuilder(server);
+            var settings = new DbSettings { Host = builder.Server, Port = (int)builder.Port, User = builder.UserID,
+                Password = builder.Password, Database = "alradex_test_" + Guid.NewGuid().ToString("N").Substring(0, 8) };
+            var table = new DbTable { Name = "history", PrimaryKey = "id" };
+            table.Columns.Add(new DbColumn("id", "BIGINT NOT NULL AUTO_INCREMENT"));
+            try
+            {
+                SchemaReport first = DbSchema.Ensure(settings, new[] { table });
+                Assert.Null(first.Error);
+                Assert.True(first.DatabaseCreated);
+                Assert.Equal(new[] { "history" }, first.TablesCreated);
+
+                table.Columns.Add(new DbColumn("model_name", "VARCHAR(255) NOT NULL DEFAULT ''"));
+                table.Indexes["ix_model"] = new[] { "model_name" };
+                SchemaReport second = DbSchema.Ensure(settings, new[] { table });
+                Assert.Equal(new[] { "history.model_name" }, second.ColumnsAdded);
+                Assert.Equal(new[] { "history.ix_model" }, second.IndexesAdded);
+                Assert.False(DbSchema.Ensure(settings, new[] { table }).AnythingChanged);
+            }
+            finally
+            {
+                using (var connection = new MySqlConnection(DbSchema.ConnectionString(settings, false)))
+                {
+                    connection.Open();
+                    new MySqlCommand("DROP DATABASE IF EXISTS `" + settings.Database + "`", connection).ExecuteNonQuery();
+                }
             }
         }
 

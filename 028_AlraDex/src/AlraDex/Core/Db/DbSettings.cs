@@ -6,8 +6,8 @@ using App.Security;
 namespace AlraDex.Core.Db
 {
     /// <summary>
-    /// A MySQL/MariaDB connection kept in the profile folder as &lt;name&gt;-db.xml; the password is
-    /// stored DPAPI-protected in PasswordProtected, like the account's session.
+    /// A MySQL/MariaDB connection kept in the profile folder as &lt;name&gt;-db.xml; in the file the
+    /// password is DPAPI-protected (PasswordProtected), like the account's session.
     /// </summary>
     [Serializable]
     public class DbSettings
@@ -18,13 +18,14 @@ namespace AlraDex.Core.Db
         public string User { get; set; } = string.Empty;
 
         [XmlIgnore]
-        public string Password
-        {
-            get { return DpapiProtector.Unprotect(PasswordProtected); }
-            set { PasswordProtected = DpapiProtector.Protect(value ?? string.Empty); }
-        }
+        public string Password { get; set; } = string.Empty;
 
-        public string PasswordProtected { get; set; } = string.Empty;
+        /// <summary>The form the password takes in the file.</summary>
+        public string PasswordProtected
+        {
+            get { return DpapiProtector.Protect(Password); }
+            set { Password = DpapiProtector.Unprotect(value); }
+        }
 
         /// <summary>The password is not required, so an empty password still counts as filled.</summary>
         [XmlIgnore]
