@@ -3,23 +3,6 @@ namespace Common {
     using System.Collections.Generic;
 
     /// <summary>
-    /// OnStartup receives the Revit application during load; OnShutdown takes no argument.
-    /// </summary>
-    public interface IAppLifecycle {
-        void OnStartup(Autodesk.Revit.UI.UIControlledApplication application);
-        void OnShutdown();
-    }
-
-    public interface IElementSelection {
-        int Count { get; }
-        IEnumerable<Autodesk.Revit.DB.ElementId> Ids { get; }
-        /// <summary>
-        /// Maps a Cloud.C change against the current selection and returns z.
-        /// </summary>
-        z Resolve(global::Cloud.C change);
-    }
-
-    /// <summary>
     /// Flags: states can be combined by bitwise OR, and None (0) means no bit is set; each value
     /// must stay a distinct power of two.
     /// </summary>
