@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using SyncOp = Common.UndoState;
+using SyncTouch = Common.ChangeKind;
 
 namespace Batching
 {

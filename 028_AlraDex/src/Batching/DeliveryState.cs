@@ -1,4 +1,6 @@
 using System;
+using Step = AlraDex.Core.Watch.DeliveryStep;
+using SyncMode = AlraDex.Core.Watch.WatchMode;
 
 namespace Batching
 {

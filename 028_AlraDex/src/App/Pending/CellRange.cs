@@ -12,6 +12,6 @@ namespace App.Pending
         /// </summary>
         public bool Contains(int row, int col) => row >= RowFrom && row <= RowTo && col >= ColFrom && col <= ColTo;
         public bool IsTopLeft(int row, int col) => row == RowFrom && col == ColFrom;
-        public override string ToString() => RangeFormatter.A(RowFrom, ColFrom, RowTo, ColTo);
+        public override string ToString() => AlraDex.Core.Xlsx.XlsxRange.Format(RowFrom, ColFrom, RowTo, ColTo);
     }
 }

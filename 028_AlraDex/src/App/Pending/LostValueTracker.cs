@@ -2,6 +2,7 @@ namespace App.Pending
 {
     using System;
     using System.Collections.Generic;
+    using ResolveResult = global::Common.ConflictResolution;
 
     /// <summary>
     /// <c>App.Pending.LostValueTracker`1</c>

@@ -1,6 +1,7 @@
 namespace App.Pending
 {
     using System.Collections.Generic;
+    using Operation = Common.UndoState;
 
     /// <summary>
     /// <c>App.Pending.OperationRequest</c>

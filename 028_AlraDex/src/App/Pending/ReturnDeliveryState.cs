@@ -1,6 +1,8 @@
 namespace App.Pending
 {
     using System;
+    using DeliveryAction = AlraDex.Core.Watch.DeliveryStep;
+    using DeliveryMode = AlraDex.Core.Watch.WatchMode;
 
     /// <summary>
     /// <c>App.Pending.ReturnDeliveryState</c>
