@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using AlraDex.Core;
 using AlraDex.Core.Queue;
 using AlraDex.Core.Ribbon;
@@ -47,7 +48,7 @@ namespace AlraDex
             });
             Step("tab", () => app.CreateRibbonTab(TabName));
             Step("section selector", () => RibbonLayout.CreateSelector(app, TabName));
-            Step("work queue", () => RevitQueue.Start());
+            Step("work queue", () => RevitQueue.Start(app));
 
             foreach (var module in Modules())
             {
@@ -92,8 +93,15 @@ namespace AlraDex
         internal static List<IRibbonModule> Modules()
         {
             var modules = new List<IRibbonModule>();
-            foreach (var type in typeof(AlraDexApplication).Assembly.GetTypes()
-                .Where(t => !t.IsAbstract && !t.IsInterface && typeof(IRibbonModule).IsAssignableFrom(t)))
+            Type[] types;
+            try { types = typeof(AlraDexApplication).Assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException ex)
+            {
+                // The types that did load are still searched; the others are recorded.
+                types = ex.Types.Where(t => t != null).ToArray();
+                failures.AddRange(ex.LoaderExceptions.Select(e => e.Message).Distinct());
+            }
+            foreach (var type in types.Where(t => !t.IsAbstract && !t.IsInterface && typeof(IRibbonModule).IsAssignableFrom(t)))
             {
                 try { modules.Add((IRibbonModule)Activator.CreateInstance(type)); }
                 catch (Exception ex) { failures.Add(type.Name + ": " + (ex.InnerException ?? ex).Message); }
