@@ -99,12 +99,12 @@ namespace AlraDex
             {
                 // The types that did load are still searched; the others are recorded.
                 types = ex.Types.Where(t => t != null).ToArray();
-                failures.AddRange(ex.LoaderExceptions.Select(e => e.Message).Distinct());
+                failures.AddRange(ex.LoaderExceptions.Select(e => e.Message.Trim()).Distinct());
             }
             foreach (var type in types.Where(t => !t.IsAbstract && !t.IsInterface && typeof(IRibbonModule).IsAssignableFrom(t)))
             {
                 try { modules.Add((IRibbonModule)Activator.CreateInstance(type)); }
-                catch (Exception ex) { failures.Add(type.Name + ": " + (ex.InnerException ?? ex).Message); }
+                catch (Exception ex) { failures.Add(type.Name + ": " + (ex.InnerException ?? ex).Message.Trim()); }
             }
             return modules.OrderBy(m => m.Order).ThenBy(m => m.Name, StringComparer.CurrentCulture).ToList();
         }
@@ -114,7 +114,7 @@ namespace AlraDex
             try { action(); }
             catch (Exception ex)
             {
-                failures.Add(what + ": " + (ex.InnerException ?? ex).GetType().Name + ": " + (ex.InnerException ?? ex).Message);
+                failures.Add(what + ": " + (ex.InnerException ?? ex).GetType().Name + ": " + (ex.InnerException ?? ex).Message.Trim());
             }
         }
     }
