@@ -1,10 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using AlraDex.Core.Db;
 using AlraDex.Core.Export;
 using AlraDex.Core.Licensing;
+using AlraDex.Core.Settings;
+using AlraDex.Core.Telemetry;
 using AlraDex.Core.Xlsx;
+using MySqlConnector;
 using Xunit;
 
 namespace AlraDex.Tests
@@ -80,6 +85,41 @@ namespace AlraDex.Tests
             }
         }
 
+        /// <summary>Runs where CI has started MariaDB (ALRADEX_TEST_DB); elsewhere there is nothing to check.</summary>
+        [Fact]
+        public void DbSchema_creates_what_is_missing_and_then_nothing()
+        {
+            string server = Environment.GetEnvironmentVariable("ALRADEX_TEST_DB");
+            if (string.IsNullOrEmpty(server)) return;
+            var builder = new MySqlConnectionStringBuilder(server);
+            var settings = new DbSettings { Host = builder.Server, Port = (int)builder.Port, User = builder.UserID,
+                Password = builder.Password, Database = "alradex_test_" + Guid.NewGuid().ToString("N").Substring(0, 8) };
+            var table = new DbTable { Name = "history", PrimaryKey = "id" };
+            table.Columns.Add(new DbColumn("id", "BIGINT NOT NULL AUTO_INCREMENT"));
+            try
+            {
+                SchemaReport first = DbSchema.Ensure(settings, new[] { table });
+                Assert.Null(first.Error);
+                Assert.True(first.DatabaseCreated);
+                Assert.Equal(new[] { "history" }, first.TablesCreated);
+
+                table.Columns.Add(new DbColumn("model_name", "VARCHAR(255) NOT NULL DEFAULT ''"));
+                table.Indexes["ix_model"] = new[] { "model_name" };
+                SchemaReport second = DbSchema.Ensure(settings, new[] { table });
+                Assert.Equal(new[] { "history.model_name" }, second.ColumnsAdded);
+                Assert.Equal(new[] { "history.ix_model" }, second.IndexesAdded);
+                Assert.False(DbSchema.Ensure(settings, new[] { table }).AnythingChanged);
+            }
+            finally
+            {
+                using (var connection = new MySqlConnection(DbSchema.ConnectionString(settings, false)))
+                {
+                    connection.Open();
+                    new MySqlCommand("DROP DATABASE IF EXISTS `" + settings.Database + "`", connection).ExecuteNonQuery();
+                }
+            }
+        }
+
         [Fact]
         public void DecidePaid_asks_for_sign_in_without_a_live_session()
         {
@@ -118,6 +158,95 @@ namespace AlraDex.Tests
             Assert.Equal(2, again.Count);
             Assert.Equal("2026-12-01T00:00:00Z", again.Seats["hw1"].FirstSeen);
             Assert.Equal("2026-12-02T00:00:00Z", again.Seats["hw1"].LastSeen);
+        }
+    }
+
+    [Collection("profile")]
+    public class CoreServicesProfileTests
+    {
+        [Fact]
+        public void Telemetry_queues_ndjson_lines_and_opting_out_clears_the_queue()
+        {
+            using (var profile = new TestProfile())
+            {
+                string queue = profile.PathOf("telemetry", "queue.ndjson");
+                Telemetry.ActionResult("ModelExport", "export", "success", 12, 3);
+                Spool.Stop();
+                string line = File.ReadAllLines(queue).Single();
+                Assert.StartsWith("{", line);
+                Assert.Contains("\"event_type\":\"action_result\"", line);
+                Assert.Contains("\"element_count\":3", line);
+
+                Telemetry.Enabled = false;
+                try
+                {
+                    Assert.False(File.Exists(queue));
+                    Telemetry.AppError("ModelExport", "IOException");
+                    Spool.Stop();
+                    Assert.False(File.Exists(queue));
+                }
+                finally
+                {
+                    Telemetry.Enabled = true;
+                }
+            }
+        }
+
+        [Fact]
+        public void Telemetry_queue_past_its_cap_keeps_the_newest_whole_lines()
+        {
+            using (var profile = new TestProfile())
+            {
+                string queue = profile.PathOf("telemetry", "queue.ndjson");
+                Directory.CreateDirectory(Path.GetDirectoryName(queue));
+                string old = "{\"event_type\":\"old\",\"pad\":\"" + new string('x', 100) + "\"}";
+                File.WriteAllLines(queue, Enumerable.Repeat(old, 21000));
+                Telemetry.AppError("ModelExport", "Newest");
+                Spool.Stop();
+                string[] lines = File.ReadAllLines(queue);
+                Assert.True(new FileInfo(queue).Length <= 1024 * 1024);
+                Assert.Contains("Newest", lines.Last());
+                Assert.All(lines.Take(lines.Length - 1), l => Assert.Equal(old, l));
+            }
+        }
+
+        [Fact]
+        public void Settings_bundle_carries_settings_without_secrets_or_personal_files()
+        {
+            string bundle = Path.Combine(Path.GetTempPath(), "alradex-bundle-" + Guid.NewGuid().ToString("N") + ".zip");
+            try
+            {
+                using (var source = new TestProfile())
+                {
+                    Directory.CreateDirectory(source.PathOf("presets"));
+                    File.WriteAllText(source.PathOf("ribbon.txt"), "Ar");
+                    File.WriteAllText(source.PathOf("presets", "tool.txt"), "Мой\tнабор");
+                    File.WriteAllText(source.PathOf("history-db.xml"), "<DbSettings><Host>db</Host><PasswordProtected>c2VjcmV0</PasswordProtected></DbSettings>");
+                    File.WriteAllText(source.PathOf("account.xml"), "<AccountState />");
+                    SettingsBundle.Report saved = SettingsBundle.Save(bundle);
+                    Assert.Null(saved.Problem);
+                    Assert.Equal(3, saved.Files);
+                    Assert.Equal(1, saved.Cleaned);
+                }
+                using (var target = new TestProfile())
+                {
+                    Assert.Equal(new[] { "history-db.xml", "presets/tool.txt", "ribbon.txt" }, SettingsBundle.Peek(bundle, out string problem));
+                    Assert.Null(problem);
+                    Assert.Equal(3, SettingsBundle.Apply(bundle).Files);
+                    Assert.Equal("Мой\tнабор", File.ReadAllText(target.PathOf("presets", "tool.txt")));
+                    Assert.Equal("<DbSettings><Host>db</Host><PasswordProtected></PasswordProtected></DbSettings>", File.ReadAllText(target.PathOf("history-db.xml")));
+                    Assert.False(File.Exists(target.PathOf("account.xml")));
+
+                    using (ZipArchive zip = ZipFile.Open(bundle, ZipArchiveMode.Update)) zip.CreateEntry("../outside.xml");
+                    Assert.Equal(3, SettingsBundle.Peek(bundle, out problem).Count);
+                    using (ZipArchive zip = ZipFile.Open(bundle, ZipArchiveMode.Update)) zip.GetEntry("alradex-profile.txt").Delete();
+                    Assert.NotNull(SettingsBundle.Apply(bundle).Problem);
+                }
+            }
+            finally
+            {
+                File.Delete(bundle);
+            }
         }
     }
 }
