@@ -39,11 +39,18 @@ namespace AlraDex.BatchRename
                 // stopping the module's registration.
                 try
                 {
-                    button.LargeImage = Assets.BatchRenameIcon.Create(32);
-                    button.Image = Assets.BatchRenameIcon.Create(16);
+                    SetIcons(button);
                 }
                 catch { }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        static void SetIcons(PushButton button)
+        {
+            button.LargeImage = Assets.BatchRenameIcon.Create(32);
+            button.Image = Assets.BatchRenameIcon.Create(16);
         }
     }
 }

@@ -4,10 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using AlraDex.BatchRename;
 using AlraDex.BatchRename.Matching;
 using AlraDex.BatchRename.Models;
 using AlraDex.BatchRename.Services;
+using AlraDex.Core;
 using AlraDex.Core.Presets;
 using Xunit;
 
@@ -19,6 +21,32 @@ namespace AlraDex.Tests
         private static List<KeyValuePair<ElementId, string>> Proposals(params (Element element, string name)[] pairs)
         {
             return pairs.Select(p => new KeyValuePair<ElementId, string>(p.element.Id, p.name)).ToList();
+        }
+
+        /// <summary>Renames as the window does: in a Revit turn of the work queue.</summary>
+        private static RenameResult ApplyInRevit(Document doc, List<KeyValuePair<ElementId, string>> proposals)
+        {
+            RenameResult result = null;
+            RevitQueue.Start();
+            try
+            {
+                RevitQueue.Post(app => result = RenameService.Apply(doc, RenameTarget.ByKind(TargetKind.Views), proposals), "rename");
+                ExternalEvent.RunPending(new UIApplication(doc));
+            }
+            finally { RevitQueue.Stop(); }
+            return result;
+        }
+
+        [Fact]
+        public void The_module_puts_a_button_on_the_ribbon_that_names_its_command()
+        {
+            var app = new UIControlledApplication();
+            app.CreateRibbonTab("AlraDex");
+
+            new BatchRenameModule().Register(app, "AlraDex");
+
+            var button = (PushButton)app.GetRibbonPanels("AlraDex").Single(p => p.Title == "Правка").GetItems().Single();
+            Assert.True(typeof(IExternalCommand).IsAssignableFrom(typeof(BatchRenameModule).Assembly.GetType(button.ClassName, true)));
         }
 
         [Fact]
@@ -71,9 +99,8 @@ namespace AlraDex.Tests
             View two = doc.Add(new View { Name = "B" });
             View three = doc.Add(new View { Name = "C" });
             doc.Add(new View { Name = "Kept" });
-            RenameTarget target = RenameTarget.ByKind(TargetKind.Views);
 
-            RenameResult result = RenameService.Apply(doc, target, Proposals((one, "B"), (two, "A"), (three, "Kept")));
+            RenameResult result = ApplyInRevit(doc, Proposals((one, "B"), (two, "A"), (three, "Kept")));
 
             Assert.Equal(2, result.Renamed);
             Assert.Equal(new[] { "B", "A", "C" }, new[] { one.Name, two.Name, three.Name });
@@ -89,7 +116,7 @@ namespace AlraDex.Tests
             View one = doc.Add(new View { Name = "A" });
             doc.PostFailure("Ошибка", FailureSeverity.Error, false, one.Id);
 
-            RenameResult result = RenameService.Apply(doc, RenameTarget.ByKind(TargetKind.Views), Proposals((one, "Z")));
+            RenameResult result = ApplyInRevit(doc, Proposals((one, "Z")));
 
             Assert.Equal(0, result.Renamed);
             Assert.Single(result.Failures);
