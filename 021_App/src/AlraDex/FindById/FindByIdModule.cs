@@ -11,7 +11,7 @@ namespace AlraDex.FindById
         public void Register(UIControlledApplication app, string tabName)
         {
             var panel = AlraDex.Core.RibbonHelper.GetOrCreatePanel(app, tabName, "Правка", 
-                AlraDex.Core.Ribbon.RibbonSection.AlraDex);
+                AlraDex.Core.Ribbon.RibbonSection.Bim);
 
             // The internal name "FindById" must stay unique within the panel, and the class name
             // string must match the command's full type name in this assembly, or the button fails
@@ -36,8 +36,8 @@ namespace AlraDex.FindById
                 {
                     // Большая иконка нужна для Large-кнопки (иначе WPF масштабирует 16 px и размывает),
                     // маленькая — для pulldown/stack-режима.
-                    btn.LargeImage = Assets.FindByIdIcon.Create(32);
-                    btn.Image = Assets.FindByIdIcon.Create(16);
+                    btn.LargeImage = App.Navigation.IconFactory.CreateIcon(32);
+                    btn.Image = App.Navigation.IconFactory.CreateIcon(16);
                 }
                 catch { }
             }

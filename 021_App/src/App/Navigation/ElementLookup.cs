@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using System.Globalization;
-using B;
+using AlraDex.Core.Elements;
 using Resources;
 
 namespace App.Navigation
@@ -16,7 +16,7 @@ namespace App.Navigation
         /// </summary>
         public const string HostLabel = "эта модель";
 
-        public ElementRecord Element { get; private set; }
+        public LocatedElement Element { get; private set; }
 
         public string IdText { get; private set; }
 
@@ -57,7 +57,7 @@ namespace App.Navigation
         /// Link rows keep the linked file's title as File so the row can be matched again later;
         /// host rows keep an empty File.
         /// </summary>
-        public static ElementLookup FromElement(ElementRecord record)
+        public static ElementLookup FromElement(LocatedElement record)
         {
             ElementLookup lookup = new ElementLookup { Number = record.Number };
             lookup.File = record.InLink ? record.SourceTitle : string.Empty;
@@ -97,7 +97,7 @@ namespace App.Navigation
         /// <summary>
         /// A null result leaves the row as it is, including Gone and Note, rather than clearing it.
         /// </summary>
-        public void SetElement(ElementRecord found)
+        public void SetElement(LocatedElement found)
         {
             if (found == null)
             {
@@ -123,21 +123,21 @@ namespace App.Navigation
             RaiseAllChanged();
         }
 
-        private void Apply(ElementRecord record)
+        private void Apply(LocatedElement record)
         {
             Element = record;
             Source = record.InLink ? record.SourceTitle : StringTable.Text79();
             Name = DescribeElement(record);
             FoundIn = record.InLink ? record.SourceTitle : string.Empty;
             // A host element, or a link record with no link, gets link number zero.
-            LinkNumber = record.InLink && record.Link != null ? ElementIds.A(record.Link.Id) : 0L;
+            LinkNumber = record.InLink && record.Link != null ? ElementIds.Number(record.Link.Id) : 0L;
             long typeNumber = 0L;
             // Only host elements are asked for a type number; link rows keep zero.
             if (!record.InLink)
             {
                 try
                 {
-                    typeNumber = ElementIds.A(record.Element.GetTypeId());
+                    typeNumber = ElementIds.Number(record.Element.GetTypeId());
                 }
                 catch
                 {
@@ -175,7 +175,7 @@ namespace App.Navigation
         /// Falls back to whichever of category and name is present; if reading the element throws,
         /// the description is empty.
         /// </summary>
-        private static string DescribeElement(ElementRecord record)
+        private static string DescribeElement(LocatedElement record)
         {
             try
             {

@@ -5,7 +5,8 @@ namespace App.Navigation
     using System.Globalization;
     using System.Linq;
     using System.Text;
-    using B;
+    using AlraDex.Core.Elements;
+    using App.Returns;
     using Resources;
 
     public static class IdParser
@@ -16,9 +17,9 @@ namespace App.Navigation
         /// Host numbers are joined in one line; each link element gets its own line with its source
         /// title.
         /// </summary>
-        public static string FormatElements(IEnumerable<ElementRecord> found)
+        public static string FormatElements(IEnumerable<LocatedElement> found)
         {
-            List<ElementRecord> resolved = (found ?? Enumerable.Empty<ElementRecord>()).Where(r => r != null).ToList();
+            List<LocatedElement> resolved = (found ?? Enumerable.Empty<LocatedElement>()).Where(r => r != null).ToList();
             return FormatReport(
                 resolved.Where(r => !r.InLink).Select(r => r.Number),
                 resolved.Where(r => r.InLink).Select(r => new KeyValuePair<long, string>(r.Number, r.SourceTitle)));
@@ -40,9 +41,9 @@ namespace App.Navigation
             return result.ToString().TrimEnd(Array.Empty<char>());
         }
 
-        public static string FormatIds(IEnumerable<ElementRecord> found)
+        public static string FormatIds(IEnumerable<LocatedElement> found)
         {
-            return FormatElements((found ?? Enumerable.Empty<ElementRecord>())
+            return FormatElements((found ?? Enumerable.Empty<LocatedElement>())
                 .Where(r => r != null && !r.InLink)
                 .Select(r => r.Number));
         }
@@ -187,7 +188,7 @@ namespace App.Navigation
             }
             long number;
             // Zero and negative numbers count as unreadable as well.
-            if (!ElementIds.A(numberText, out number) || number <= 0L)
+            if (!ElementIds.TryParse(numberText, out number) || number <= 0L)
             {
                 // Each unreadable text is listed only once.
                 if (!result.Unreadable.Contains(text))
@@ -196,14 +197,14 @@ namespace App.Navigation
                 }
                 return;
             }
-            // The key joins the number and the file path through PathUtil.c, so the same number in
+            // The key joins the number and the file path through ElementLocator.BaseName, so the same number in
             // different files gives separate entries.
-            string key = number.ToString(CultureInfo.InvariantCulture) + StringTable.Text100() + PathUtil.c(file);
+            string key = number.ToString(CultureInfo.InvariantCulture) + StringTable.Text100() + ElementLocator.BaseName(file);
             if (!seen.Add(key))
             {
                 return;
             }
-            result.Entries.Add(new LookupEntry { Number = number, File = file, Raw = text });
+            result.Entries.Add(new ElementEntry { Number = number, File = file, Raw = text });
         }
 
         private static readonly char[] LineBreaks = new char[] { '\r', '\n' };

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using App.Returns;
 
 namespace App.Navigation
 {
@@ -11,7 +12,7 @@ namespace App.Navigation
         /// Entries and unreadable text are kept as separate lists so one bad piece does not hide
         /// the readable ones.
         /// </summary>
-        public List<LookupEntry> Entries = new List<LookupEntry>();
+        public List<ElementEntry> Entries = new List<ElementEntry>();
         public List<string> Unreadable = new List<string>();
     }
 }

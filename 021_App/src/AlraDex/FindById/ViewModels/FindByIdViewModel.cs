@@ -16,7 +16,8 @@ using AlraDex.Core.Elements;
 using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
 using AlraDex.FindById.Models;
-using AlraDex.FindById.Services;
+using App.Navigation;
+using App.Returns;
 
 namespace AlraDex.FindById.ViewModels
 {
@@ -43,7 +44,7 @@ namespace AlraDex.FindById.ViewModels
             CopyCommand          = new UiCommand(delegate { Copy(Got, false); }, delegate { return Got.Count > 0; });
             CopyHostCommand      = new UiCommand(delegate { Copy(Got, true); },
                                                  delegate { return Got.Any(r => !r.InLink); });
-            CopyRowCommand       = new UiCommand(delegate(object row) { CopyRows(new[] { row as IdRowViewModel }); });
+            CopyRowCommand       = new UiCommand(delegate(object row) { CopyRows(new[] { row as ElementLookup }); });
             ClearCommand         = new UiCommand(delegate { InputText = string.Empty; Results.Clear(); Refresh(); });
         }
 
@@ -51,8 +52,8 @@ namespace AlraDex.FindById.ViewModels
 
         /* ---------- списки и их подписи ---------- */
 
-        public ObservableCollection<IdRowViewModel> Got { get; } = new ObservableCollection<IdRowViewModel>();
-        public ObservableCollection<IdRowViewModel> Results { get; } = new ObservableCollection<IdRowViewModel>();
+        public ObservableCollection<ElementLookup> Got { get; } = new ObservableCollection<ElementLookup>();
+        public ObservableCollection<ElementLookup> Results { get; } = new ObservableCollection<ElementLookup>();
 
         public string GotSummary
         {
@@ -75,7 +76,7 @@ namespace AlraDex.FindById.ViewModels
             }
         }
 
-        private static string LinkPart(IEnumerable<IdRowViewModel> rows)
+        private static string LinkPart(IEnumerable<ElementLookup> rows)
         {
             var link = rows.Count(r => r.InLink);
             return link > 0 ? " (из связей: " + link + ")" : string.Empty;
@@ -179,7 +180,7 @@ namespace AlraDex.FindById.ViewModels
             var picked = SelectionReader.Read(_uidoc, locator);
             // Reading the selection replaces the picked list. Picking in links adds to it instead.
             Got.Clear();
-            foreach (var found in picked) { Got.Add(IdRowViewModel.Of(found)); }
+            foreach (var found in picked) { Got.Add(ElementLookup.FromElement(found)); }
             Refresh();
 
             if (Got.Count == 0)
@@ -240,7 +241,7 @@ namespace AlraDex.FindById.ViewModels
                 // twice adds one row.
                 if (Got.Any(r => r.IdText == number && string.Equals(r.Source, located.SourceTitle, StringComparison.OrdinalIgnoreCase)))
                 { continue; }
-                Got.Add(IdRowViewModel.Of(located));
+                Got.Add(ElementLookup.FromElement(located));
                 added++;
             }
             Refresh();
@@ -279,9 +280,9 @@ namespace AlraDex.FindById.ViewModels
         }
 
         /// <summary>Копирует Id только переданных строк.</summary>
-        public void CopyRows(IEnumerable<IdRowViewModel> rows)
+        public void CopyRows(IEnumerable<ElementLookup> rows)
         {
-            var chosen = (rows ?? Enumerable.Empty<IdRowViewModel>()).Where(r => r != null).ToList();
+            var chosen = (rows ?? Enumerable.Empty<ElementLookup>()).Where(r => r != null).ToList();
             if (chosen.Count == 0)
             {
                 Say("Выделите строки в списке, чтобы скопировать их Id.");
@@ -290,11 +291,11 @@ namespace AlraDex.FindById.ViewModels
             Copy(chosen, false);
         }
 
-        private void Copy(IEnumerable<IdRowViewModel> rows, bool hostOnly)
+        private void Copy(IEnumerable<ElementLookup> rows, bool hostOnly)
         {
             // Rows that were not found have no element, so they are never copied.
             var found = rows.Where(r => r.Found).Select(r => r.Element).ToList();
-            var text = hostOnly ? IdText.HostOnly(found) : IdText.Compose(found);
+            var text = hostOnly ? IdParser.FormatIds(found) : IdParser.FormatElements(found);
             if (string.IsNullOrWhiteSpace(text))
             {
                 Say(hostOnly ? "В списке нет элементов основной модели." : "Копировать нечего.");
@@ -321,7 +322,7 @@ namespace AlraDex.FindById.ViewModels
         private void Find()
         {
             if (_uidoc == null || _uidoc.Document == null) { return; }
-            var parsed = IdText.Parse(InputText);
+            var parsed = IdParser.ParseEntries(InputText);
             Results.Clear();
 
             // Only blank input gets this hint. Input made only of unreadable text still shows
@@ -341,16 +342,16 @@ namespace AlraDex.FindById.ViewModels
                 if (located != null)
                 {
                     found.Add(located);
-                    Results.Add(IdRowViewModel.Of(located));
+                    Results.Add(ElementLookup.FromElement(located));
                 }
                 else
                 {
                     // Rows for missing IDs keep their number and file, so a later model change can
                     // find them again.
-                    Results.Add(IdRowViewModel.Missing(entry.Number, entry.File, Reason(locator, entry)));
+                    Results.Add(ElementLookup.FromNumber(entry.Number, entry.File, Reason(locator, entry)));
                 }
             }
-            foreach (var text in parsed.Unreadable) { Results.Add(IdRowViewModel.Unreadable(text)); }
+            foreach (var text in parsed.Unreadable) { Results.Add(ElementLookup.FromText(text)); }
             Refresh();
 
             if (found.Count == 0)
@@ -391,7 +392,7 @@ namespace AlraDex.FindById.ViewModels
         }
 
         /// <summary>Почему Id не нашёлся.</summary>
-        private static string Reason(ElementLocator locator, IdEntry entry)
+        private static string Reason(ElementLocator locator, ElementEntry entry)
         {
             if (entry.FromLink)
             {
@@ -489,24 +490,24 @@ namespace AlraDex.FindById.ViewModels
                 // Only the change between found and gone is reported. A row that was already lost
                 // and is still lost adds nothing, so repeated edits do not repeat the same
                 // message.
-                switch (ReturnNotes.Turn(was, wasGone, row.Found))
+                switch (LookupMessages.GetOutcome(was, wasGone, row.Found))
                 {
                     // IdText can repeat across the picked list and the results list. Each number
                     // is reported once.
-                    case RowTurn.Lost:  if (!disappeared.Contains(row.IdText)) { disappeared.Add(row.IdText); } break;
-                    case RowTurn.Back:  if (!reappeared.Contains(row.IdText))  { reappeared.Add(row.IdText); }  break;
+                    case NavigationState.Lost:  if (!disappeared.Contains(row.IdText)) { disappeared.Add(row.IdText); } break;
+                    case NavigationState.Back:  if (!reappeared.Contains(row.IdText))  { reappeared.Add(row.IdText); }  break;
                 }
             }
 
             Refresh();
 
             /* Молчи, когда сказать нечего. */
-            var said = AlraDex.Core.Watch.Glue.Sentences(ReturnNotes.Lost(disappeared), ReturnNotes.Back(reappeared));
+            var said = AlraDex.Core.Watch.Glue.Sentences(LookupMessages.FormatLostList(disappeared), LookupMessages.FormatBackList(reappeared));
             if (said != null) { Say(said); }
         }
 
         /// <summary>Затронуты ли связи, из которых взяты строки.</summary>
-        private static bool LinksChanged(ModelChange change, List<IdRowViewModel> rows)
+        private static bool LinksChanged(ModelChange change, List<ElementLookup> rows)
         {
             if (change.Touches(new[] { BuiltInCategory.OST_RvtLinks })) { return true; }
             /* Удалён экземпляр связи, из которого взята строка. */
@@ -517,14 +518,14 @@ namespace AlraDex.FindById.ViewModels
         }
 
         /// <summary>Зависит ли строка от связей.</summary>
-        private static bool WatchesLinks(IdRowViewModel row)
+        private static bool WatchesLinks(ElementLookup row)
         {
             /* Всё, что найдено не в основной модели, зависит от связей. */
             return row.FoundIn != string.Empty;
         }
 
         /// <summary>Затронута ли строка основной модели её правкой.</summary>
-        private bool HostTouched(ModelChange change, IdRowViewModel row)
+        private bool HostTouched(ModelChange change, ElementLookup row)
         {
             /* Только строка основной модели: найденная в ней или с её файлом. */
             bool host = row.FoundIn == string.Empty
@@ -539,7 +540,7 @@ namespace AlraDex.FindById.ViewModels
         }
 
         /// <summary>Сверяет строку с моделью, в которой искалась.</summary>
-        private void Recheck(IdRowViewModel row, ElementLocator locator)
+        private void Recheck(ElementLookup row, ElementLocator locator)
         {
             // FoundIn works in three states. An empty string means the row was found in the main
             // model. A file title means it was found in that link. Null means it was never found.
@@ -551,8 +552,8 @@ namespace AlraDex.FindById.ViewModels
                 var own = locator.Locate(row.Number, _uidoc.Document.Title);
                 // If the main-model title also matches a link, the search can return a linked
                 // element. That element is not the same row, so it counts as lost.
-                if (own != null && !own.InLink) { row.Refound(own); }
-                else { row.Lost("удалён в модели"); }
+                if (own != null && !own.InLink) { row.SetElement(own); }
+                else { row.MarkMissing("удалён в модели"); }
                 return;
             }
 
@@ -563,10 +564,10 @@ namespace AlraDex.FindById.ViewModels
                 if (row.LinkNumber > 0)
                 {
                     var inInstance = InLinkInstance(locator, row.LinkNumber, row.Number);
-                    if (inInstance != null) { row.Refound(inInstance); return; }
+                    if (inInstance != null) { row.SetElement(inInstance); return; }
                     // The last argument tells "the link instance was deleted" apart from "the
                     // element was deleted inside the link".
-                    row.Lost(LinkReason(locator, row.FoundIn,
+                    row.MarkMissing(LinkReason(locator, row.FoundIn,
                                         locator.Links.Any(l => ElementIds.Number(l.Id) == row.LinkNumber)));
                     return;
                 }
@@ -574,16 +575,16 @@ namespace AlraDex.FindById.ViewModels
                 // The title is checked again because the search by file may fall back to another
                 // file. In that case the result does not count as found.
                 if (inFile != null && inFile.InLink && ElementLocator.SameFile(inFile.SourceTitle, row.FoundIn))
-                { row.Refound(inFile); }
+                { row.SetElement(inFile); }
                 else
-                { row.Lost(LinkReason(locator, row.FoundIn, true)); }
+                { row.MarkMissing(LinkReason(locator, row.FoundIn, true)); }
                 return;
             }
 
             /* Не найденная раньше строка: ищем по её файлу. */
             var back = locator.Locate(row.Number, row.File);
-            if (back != null) { row.Refound(back); }
-            else { row.Lost(Reason(locator, new IdEntry { Number = row.Number, File = row.File ?? string.Empty })); }
+            if (back != null) { row.SetElement(back); }
+            else { row.MarkMissing(Reason(locator, new ElementEntry { Number = row.Number, File = row.File ?? string.Empty })); }
         }
 
         /// <summary>Элемент с таким номером в загруженной связи с данным номером экземпляра.</summary>
