@@ -448,7 +448,7 @@ namespace AlraDex.FindById.ViewModels
             return problems.Count > 0 ? string.Join("; ", problems) : null;
         }
 
-        public WatchMode WatchMode { get { return WatchMode.Return; } }
+        public WatchMode WatchMode { get { return WatchMode.OnReturn; } }
 
         /// <summary>
         /// Edits made by this window, such as crop and isolation, do not trigger a recheck.

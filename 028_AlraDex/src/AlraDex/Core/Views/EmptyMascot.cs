@@ -267,10 +267,10 @@ namespace AlraDex.Core.Views
             double width = double.IsInfinity(available.Width) ? ArtWidth : available.Width;
             // The whole scene scales together, never above its full size.
             double fit = Math.Min(1, Math.Min(width / ArtWidth, budget / ArtHeight));
-            // An infinite budget always fits the glyph, and an empty glyph always gives Nothing.
+            // An infinite budget always fits the glyph, and an empty glyph always gives None.
             EmptyLook look = _hasScene && ArtHeight * fit >= MinArtHeight ? EmptyLook.Scene
                 : GlyphHeight <= budget && !string.IsNullOrEmpty(Glyph) ? EmptyLook.Glyph
-                : EmptyLook.Nothing;
+                : EmptyLook.None;
             Show(look);
             // The glyph is always measured, so switching between the scene
             // and the glyph never leaves it with a stale size.
@@ -558,111 +558,6 @@ namespace AlraDex.Core.Views
             // Sealing lets the one cached template be shared by every control that uses it.
             template.Seal();
             return template;
-        }
-    }
-
-    /// <summary>
-    /// A larger empty-state picture: the mascot beside a mirror that shows
-    /// him back, or the mascot chained to a building.
-    /// </summary>
-    public sealed class EmptyArt : SchemeElement
-    {
-        public static readonly DependencyProperty PictureProperty =
-            Register("Picture", EmptyPicture.Mirror, typeof(EmptyArt));
-
-        public EmptyPicture Picture
-        {
-            get => (EmptyPicture)GetValue(PictureProperty);
-            set => SetValue(PictureProperty, value);
-        }
-
-        // The floor line and the mascot's size, shared by both pictures.
-        const double Floor = 146;
-        const double Head = 100;
-        // The mirror frame.
-        const double FrameLeft = 128, FrameRight = 212, FrameTop = 14,
-            FrameBottom = 138, Glass = 5;
-        // The building in the chain picture, standing on the floor.
-        const double HouseLeft = 150, HouseRight = 214, HouseTop = 50;
-
-        protected override Size MeasureOverride(Size availableSize)
-        {
-            // None takes no space; both pictures take a fixed 240×160.
-            return Picture == EmptyPicture.None
-                ? new Size(0, 0)
-                : new Size(240, 160);
-        }
-
-        protected override void Draw(DrawingContext dc, SchemeInk ink)
-        {
-            if (Picture == EmptyPicture.Mirror) Mirror(dc, ink);
-            else if (Picture == EmptyPicture.Chain) Chain(dc, ink);
-        }
-
-        /// <summary>
-        /// The mascot standing before a framed mirror that shows him
-        /// reversed.
-        /// </summary>
-        static void Mirror(DrawingContext dc, SchemeInk ink)
-        {
-            dc.DrawLine(ink.Pen(SchemeRole.Thin),
-                new Point(16, Floor + 0.5), new Point(224, Floor + 0.5));
-            // The glass, with the mascot mirrored inside it.
-            Geometry window = MascotProps.Arch(133, 207, 19, 133);
-            dc.DrawGeometry(ink.AccentLight, null, window);
-            // 170 is the glass centre: (133+207)/2.
-            const double backX = 170;
-            dc.PushClip(window);
-            // The matrix maps x to 2·170 − x, flipping the figure about the glass centre: 160
-            // becomes 180. The clip is pushed first, so the flipped figure is cut to the glass;
-            // the pops undo them in reverse.
-            dc.PushTransform(new MatrixTransform(-1, 0, 0, 1, 2 * backX, 0));
-            Mascot.Draw(dc, ink, new Point(backX, 44), Head, 1);
-            dc.Pop();
-            dc.Pop();
-            var dirt = ink.Pen(SchemeRole.New, 1.5);
-            dc.DrawLine(dirt, new Point(176, 34), new Point(185, 26));
-            dc.DrawLine(dirt, new Point(182, 40), new Point(193, 31));
-            var wood = ink.Outline(2.5);
-            dc.DrawGeometry(null, wood, MascotProps.Arch(FrameLeft, FrameRight, FrameTop, FrameBottom));
-            dc.DrawLine(wood, new Point(140, FrameBottom), new Point(132, Floor));
-            dc.DrawLine(wood, new Point(200, FrameBottom), new Point(208, Floor));
-            Mascot.Draw(dc, ink, new Point(64, 44), Head, 1);
-        }
-
-        /// <summary>
-        /// The mascot leaning back, chained by the hand to a ring on a line
-        /// that runs into the building.
-        /// </summary>
-        static void Chain(DrawingContext dc, SchemeInk ink)
-        {
-            dc.DrawLine(ink.Pen(SchemeRole.Thin),
-                new Point(16, Floor + 0.5), new Point(224, Floor + 0.5));
-            // The building is 64 wide and 96 tall, standing on the floor line.
-            var house = new Rect(HouseLeft, HouseTop, HouseRight - HouseLeft,
-                Floor - HouseTop);
-            MascotProps.Building(dc, ink, house, SchemeMark.Other);
-            // The hand's position under the lean is computed first, so the
-            // chain meets the tilted figure.
-            var eye = new Point(62, 44);
-            const double tilt = -12; // degrees the mascot leans
-            // The pivot is Head below the eye, (62, 144), just above the floor at 146, so the
-            // figure leans from its feet.
-            var slope = new RotateTransform(tilt, eye.X, eye.Y + Head);
-            // The hand is found in the tilted frame, about (84, 105), so the chain can be drawn
-            // without the transform and still meet the hand.
-            Point end = slope.Transform(new Point(eye.X + 30, eye.Y + 67));
-            var mirror = new Point(145, end.Y + 6);
-            // The links stop at the ring's left edge (radius 3.5), and the line leaves from its
-            // right edge to the building.
-            MascotProps.Links(dc, ink, end, new Point(mirror.X - 3.5, mirror.Y), SchemeRole.New);
-            dc.DrawEllipse(null, ink.Pen(SchemeRole.Other, 1.5), mirror, 3.5, 3.5);
-            var line = ink.Pen(SchemeRole.Other, 2);
-            dc.DrawLine(line, new Point(mirror.X + 3.5, mirror.Y), new Point(HouseLeft, mirror.Y));
-            // Only the figure is drawn under the tilt; the floor, building and chain stay upright.
-            dc.PushTransform(slope);
-            Mascot.Draw(dc, ink, eye, Head, 1);
-            dc.Pop();
         }
     }
 }
