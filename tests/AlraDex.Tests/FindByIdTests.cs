@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using AlraDex.Core;
 using AlraDex.Core.Elements;
 using AlraDex.FindById.Models;
 using AlraDex.FindById.ViewModels;
@@ -92,10 +93,19 @@ namespace AlraDex.Tests
                 Assert.True(locator.IsUnloadedFile(parsed.Entries[4].File));
                 Assert.False(locator.KnowsFile(parsed.Entries[5].File));
 
+                // The window's commands run in Revit's turn, through the work queue.
                 var vm = new FindByIdViewModel(model.UiDocument);
                 var found = located.Where(l => l != null).ToList();
-                Assert.Null(ElementViewService.Clip(model.UiDocument, vm.ViewName,
-                    ElementViewService.BuildBox(found, vm.MarginMm), found));
+                string problem = "not run";
+                RevitQueue.Start();
+                try
+                {
+                    RevitQueue.Post(app => problem = ElementViewService.Clip(model.UiDocument, vm.ViewName,
+                        ElementViewService.BuildBox(found, vm.MarginMm), found), "crop");
+                    ExternalEvent.RunPending(model.UiDocument.Application);
+                }
+                finally { RevitQueue.Stop(); }
+                Assert.Null(problem);
                 var view = (View3D)model.UiDocument.ActiveView;
                 Assert.Equal(vm.ViewName, view.Name);
                 // The link's wall sits 10 ft along X in the host, so the box reaches past it.
