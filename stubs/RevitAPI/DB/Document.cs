@@ -38,6 +38,10 @@ namespace Autodesk.Revit.DB
 
         public Settings Settings { get; } = new Settings();
 
+        private readonly WorksetTable _worksets = new WorksetTable();
+
+        public WorksetTable GetWorksetTable() => _worksets;
+
         /// <summary>The transaction now open on this document, if any.</summary>
         public Transaction OpenTransaction { get; internal set; }
 

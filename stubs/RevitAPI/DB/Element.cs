@@ -26,6 +26,9 @@ namespace Autodesk.Revit.DB
         /// <summary>The id of the element's type; host-side set-up sets it.</summary>
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
 
+        /// <summary>The element's workset; host-side set-up sets it.</summary>
+        public WorksetId WorksetId { get; set; } = WorksetId.InvalidWorksetId;
+
         /// <summary>Host-side set-up: the model-space box get_BoundingBox returns.</summary>
         public BoundingBoxXYZ BoundingBox { get; set; }
 

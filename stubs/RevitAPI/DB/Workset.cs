@@ -1,0 +1,59 @@
+// Stand-in for Revit's API: a plain in-memory model, not Revit.
+// Host-side set-up: `doc.GetWorksetTable().Add(new Workset(new WorksetId(n), name) { IsOpen = false })` and
+// `element.WorksetId`; an element with no workset keeps WorksetId.InvalidWorksetId.
+using System;
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>A workset's number in its document.</summary>
+    public class WorksetId : IEquatable<WorksetId>
+    {
+        public static readonly WorksetId InvalidWorksetId = new WorksetId(-1);
+
+        public WorksetId(int value)
+        {
+            IntegerValue = value;
+        }
+
+        public int IntegerValue { get; }
+
+        public bool Equals(WorksetId other) => other is object && other.IntegerValue == IntegerValue;
+
+        public override bool Equals(object obj) => Equals(obj as WorksetId);
+
+        public override int GetHashCode() => IntegerValue;
+
+        public static bool operator ==(WorksetId a, WorksetId b) => a is null ? b is null : a.Equals(b);
+
+        public static bool operator !=(WorksetId a, WorksetId b) => !(a == b);
+    }
+
+    public class Workset
+    {
+        public Workset(WorksetId id, string name)
+        {
+            Id = id;
+            Name = name;
+        }
+
+        public WorksetId Id { get; }
+
+        public string Name { get; }
+
+        public bool IsOpen { get; set; } = true;
+
+        public bool IsValidObject => true;
+    }
+
+    /// <summary>A document's worksets by id.</summary>
+    public class WorksetTable
+    {
+        private readonly Dictionary<WorksetId, Workset> _worksets = new Dictionary<WorksetId, Workset>();
+
+        /// <summary>Host-side set-up: adds the workset.</summary>
+        public void Add(Workset workset) => _worksets[workset.Id] = workset;
+
+        public Workset GetWorkset(WorksetId id) => id != null && _worksets.TryGetValue(id, out Workset workset) ? workset : null;
+    }
+}
