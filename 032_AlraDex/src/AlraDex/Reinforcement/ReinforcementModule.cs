@@ -1,3 +1,4 @@
+using App.Rebar;
 using System.IO;
 using System.Reflection;
 using Autodesk.Revit.UI;
@@ -21,14 +22,14 @@ namespace AlraDex.Reinforcement
         {
             // The panel is looked up or created by the module's Name, so renaming Name moves the
             // buttons to another panel.
-            RibbonPanel panel = RibbonHelper.GetOrCreatePanel(app, tabName, Name, RibbonSection.Construction);
+            RibbonPanel panel = RibbonHelper.GetOrCreatePanel(app, tabName, Name, RibbonSection.Kr);
             // Each button names its command class by full type name inside this assembly's file,
             // so renaming a command class breaks its button.
             string asm = Assembly.GetExecutingAssembly().Location;
 
             // The first argument to Add is only used to pick the icon; the string after it is the
             // button's internal name and must stay unique in the panel.
-            Add(panel, asm, RebarTarget.Linear, "RebarLinear", "Колонны\nи балки",
+            Add(panel, asm, InterpolationMode.Linear, "RebarLinear", "Колонны\nи балки",
                 "AlraDex.Reinforcement.Commands.LinearRebarCommand",
                 "Продольные стержни и хомуты в колоннах и балках",
                 "Раскладывает продольную арматуру по периметру сечения и хомуты с шагом, " +
@@ -38,7 +39,7 @@ namespace AlraDex.Reinforcement
                 "равным шагом. Диаметры, шаги и защитный слой задаются в окне. Непригодные " +
                 "элементы помечаются в списке причиной отказа.");
 
-            Add(panel, asm, RebarTarget.Area, "RebarArea", "Плиты\nи стены",
+            Add(panel, asm, InterpolationMode.Area, "RebarArea", "Плиты\nи стены",
                 "AlraDex.Reinforcement.Commands.AreaRebarCommand",
                 "Сетки в плитах, фундаментных плитах и стенах",
                 "Создаёт штатное армирование по площади: Revit держит сетку в границах " +
@@ -49,7 +50,7 @@ namespace AlraDex.Reinforcement
                 "наклонной плитой.");
         }
 
-        private static void Add(RibbonPanel panel, string asmPath, RebarTarget target,
+        private static void Add(RibbonPanel panel, string asmPath, InterpolationMode target,
             string name, string text, string command, string toolTip, string description)
         {
             PushButtonData data = new PushButtonData(name, text, asmPath, command);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Resources;
+using AlraDex.Core.Watch;
 
 namespace App.Rebar
 {
@@ -33,9 +34,9 @@ namespace App.Rebar
             return FormatCountWithUnit(count);
         }
 
-        public static SequenceFormatter<long> CreateFormatter()
+        public static GoneNotice<long> CreateFormatter()
         {
-            return new SequenceFormatter<long>(new Func<string, int, string>(FormatLabel), new Func<string[], string>(TextJoin.Join), (IEqualityComparer<long>)null);
+            return new GoneNotice<long>(new Func<string, int, string>(FormatLabel), new Func<string[], string>(Glue.Spaced), (IEqualityComparer<long>)null);
         }
     }
 }

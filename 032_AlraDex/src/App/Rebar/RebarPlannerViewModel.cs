@@ -17,12 +17,17 @@ using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
+using AlraDex.Core.Elements;
+using AlraDex.Core.Presets;
+using AlraDex.Reinforcement.Models;
+using AlraDex.Reinforcement.Services;
+using AlraDex.Reinforcement.ViewModels;
 using Resources;
 using CatalogItem = App.Rebar.RebarCatalog.CatalogItem;
 
 namespace App.Rebar
 {
-    public partial class RebarPlannerViewModel : INotifyPropertyChanged, IWatchesModel, IPanelModel
+    public partial class RebarPlannerViewModel : INotifyPropertyChanged, IWatchesModel, IWatchRelevance
     {
         private const string DialogTitle = "AlraDex: Армирование";
 
@@ -87,17 +92,17 @@ namespace App.Rebar
         private List<CatalogItem> _areaTypes = new List<CatalogItem>();
         private List<ElementId> _shapeIds = new List<ElementId>();
 
-        private readonly ChoiceMemory<long> _mainChoice = new ChoiceMemory<long>();
-        private readonly ChoiceMemory<long> _stirrupChoice = new ChoiceMemory<long>();
-        private readonly ChoiceMemory<long> _hookChoice = new ChoiceMemory<long>();
-        private readonly ChoiceMemory<long> _areaChoice = new ChoiceMemory<long>();
+        private readonly ChoiceKeeper<long> _mainChoice = new ChoiceKeeper<long>();
+        private readonly ChoiceKeeper<long> _stirrupChoice = new ChoiceKeeper<long>();
+        private readonly ChoiceKeeper<long> _hookChoice = new ChoiceKeeper<long>();
+        private readonly ChoiceKeeper<long> _areaChoice = new ChoiceKeeper<long>();
 
         /// <summary>
         /// Строки, чьих элементов в модели сейчас нет.
         /// </summary>
-        private readonly RowStash<SelectionItem> _droppedRows = new RowStash<SelectionItem>();
+        private readonly DroppedRows<SelectionItem> _droppedRows = new DroppedRows<SelectionItem>();
 
-        private readonly NoteCollector<long> _untold = MessageFormatter.CreateFormatter();
+        private readonly GoneNotice<long> _untold = MessageFormatter.CreateFormatter();
 
         private bool _syncing;
 
@@ -105,7 +110,7 @@ namespace App.Rebar
         public ObservableCollection<string> HookTypes { get; } = new ObservableCollection<string>();
         public ObservableCollection<string> AreaTypes { get; } = new ObservableCollection<string>();
 
-        private readonly BackgroundReload _reload = new BackgroundReload();
+        private readonly App.Store.BusyCounter _reload = new App.Store.BusyCounter();
 
         private string _cover = StringTable.Text22();
         private string _mainBarType = string.Empty;
@@ -124,7 +129,7 @@ namespace App.Rebar
         private string _minorSpacing = StringTable.Text24();
         private bool _bothLayers = true;
 
-        public SectionDiagram Mesh { get; } = new SectionDiagram();
+        public MeshScheme Mesh { get; } = new MeshScheme();
 
         private SchemeRole _coverDimRole = SchemeRole.Muted;
         private string _coverSchemeLabel = string.Empty;
@@ -168,7 +173,7 @@ namespace App.Rebar
 
             CheckAllCommand = new UiCommand(OnCheckAll, null);
 
-            Presets = new PresetHistory(StringTable.Text31() + target.ToString(), CapturePreset, ApplyPreset);
+            Presets = new PresetBarViewModel(StringTable.Text31() + target.ToString(), CapturePreset, ApplyPreset);
 
             _toastTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
             _toastTimer.Tick += OnToastTimeout;
@@ -188,7 +193,7 @@ namespace App.Rebar
 
         public List<ChoiceItem<ConflictPolicy>> ExistingOptions { get; }
 
-        public PresetHistory Presets { get; }
+        public PresetBarViewModel Presets { get; }
 
         public ICommand ReloadCommand { get; }
         public ICommand AddSelectionCommand { get; }
@@ -239,8 +244,8 @@ namespace App.Rebar
                 {
                     // Marks this choice as the user's own so later catalog reloads try to keep it
                     // by id.
-                    _mainChoice.Note();
-                    _untold.NoteAdjusted(StringTable.Text43());
+                    _mainChoice.Forget();
+                    _untold.Settled(StringTable.Text43());
                     RefreshStatus();
                 }
             }
@@ -254,8 +259,8 @@ namespace App.Rebar
                 if (_syncing) return;
                 if (Set(ref _stirrupBarType, value))
                 {
-                    _stirrupChoice.Note();
-                    _untold.NoteAdjusted(StringTable.Text49());
+                    _stirrupChoice.Forget();
+                    _untold.Settled(StringTable.Text49());
                 }
             } }
         public string StirrupSpacing  { get => _stirrupSpacing;  set { if (Set(ref _stirrupSpacing, value))  RecomputeStirrupMetrics(); } }
@@ -265,8 +270,8 @@ namespace App.Rebar
                 if (_syncing) return;
                 if (Set(ref _stirrupHookType, value))
                 {
-                    _hookChoice.Note();
-                    _untold.NoteAdjusted(StringTable.Text54());
+                    _hookChoice.Forget();
+                    _untold.Settled(StringTable.Text54());
                     RecomputeMesh();
                 }
             } }
@@ -275,8 +280,8 @@ namespace App.Rebar
                 if (_syncing) return;
                 if (Set(ref _areaTypeName, value))
                 {
-                    _areaChoice.Note();
-                    _untold.NoteAdjusted(StringTable.Text56());
+                    _areaChoice.Forget();
+                    _untold.Settled(StringTable.Text56());
                     RefreshStatus();
                 }
             } }
@@ -349,7 +354,7 @@ namespace App.Rebar
             Notify(StringTable.Text80());
 
             CoverDimPoints = Line(SecRectLeft, SecRectTop, left, SecRectTop);
-            CoverDimRole = nominal ? SchemeRole.Muted : SchemeRole.Bold;
+            CoverDimRole = nominal ? SchemeRole.Muted : SchemeRole.Body;
             CoverSchemeLabel = nominal
                 ? StringTable.Text16()
                 : StringTable.Text15() + Mm(coverMm) + StringTable.Text13();
@@ -558,7 +563,7 @@ namespace App.Rebar
             if (!background)
             {
                 _droppedRows.Clear();
-                _untold.Reset();
+                _untold.Clear();
             }
 
             SetRows(Gather());
@@ -567,7 +572,7 @@ namespace App.Rebar
             _stale = false;
             StatusText = ComposeStatus(notes);
             RefreshStatus();
-            WindowHelper.Refresh(OwnerWindow);
+            ModelWatch.Reloaded(OwnerWindow);
         }
 
         private string ComposeStatus(List<string> notes)
@@ -598,14 +603,14 @@ namespace App.Rebar
         private void SetRows(IEnumerable<Element> elements)
         {
             var byId = new Dictionary<long, SelectionItem>();
-            foreach (var row in Rows) byId[Id.Long(row.Id)] = row;
+            foreach (var row in Rows) byId[ElementIds.Number(row.Id)] = row;
 
             var keep = new List<SelectionItem>();
             var ids = new HashSet<long>();
             foreach (var element in elements)
             {
                 if (element == null) continue;
-                long id = Id.Long(element.Id);
+                long id = ElementIds.Number(element.Id);
                 if (!ids.Add(id)) continue;
 
                 SelectionItem row;
@@ -623,7 +628,7 @@ namespace App.Rebar
             var kept = new HashSet<SelectionItem>(keep);
             foreach (var row in Rows.Where(r => !kept.Contains(r))) row.Toggled -= RefreshStatus;
 
-            CollectionSync.Reconcile(Rows, keep);
+            RowSync.Apply(Rows, keep);
         }
 
         /// <summary>
@@ -635,7 +640,7 @@ namespace App.Rebar
         private void SetRowsLive(IEnumerable<Element> elements)
         {
             var byId = new Dictionary<long, SelectionItem>();
-            foreach (var row in Rows) byId[Id.Long(row.Id)] = row;
+            foreach (var row in Rows) byId[ElementIds.Number(row.Id)] = row;
 
             var stopwatch = Stopwatch.StartNew();
             foreach (var element in elements)
@@ -649,7 +654,7 @@ namespace App.Rebar
                 }
 
                 SelectionItem row;
-                if (byId.TryGetValue(Id.Long(element.Id), out row)) row.SetSource(element, DescribeItem(element));
+                if (byId.TryGetValue(ElementIds.Number(element.Id), out row)) row.SetSource(element, DescribeItem(element));
                 else Rows.Add(CreateRow(element));
             }
         }
@@ -668,7 +673,7 @@ namespace App.Rebar
             return row;
         }
 
-        public ModelWatch WatchMode => ModelWatch.Scheme;
+        public WatchMode WatchMode => WatchMode.OnReturn;
 
         public bool WatchOwnEdits => false;
 
@@ -677,7 +682,7 @@ namespace App.Rebar
         /// change, or any staged row change. It runs the same staging as ModelChanged but discards
         /// the result.
         /// </summary>
-        public bool ShouldRecompute(UpdateDelta delta)
+        public bool Matters(ModelChange delta)
         {
             if (delta == null || _doc == null) return false;
             if (delta.Whole || TouchesCatalog(delta)) return true;
@@ -693,7 +698,7 @@ namespace App.Rebar
         /// rows are withdrawn, restored or re-described. The status is rewritten only if something
         /// changed, so unrelated edits leave the current message alone.
         /// </summary>
-        public void ModelChanged(UpdateDelta delta)
+        public void ModelChanged(ModelChange delta)
         {
             if (delta == null || _doc == null) return;
 
@@ -725,13 +730,13 @@ namespace App.Rebar
         /// True when any cached catalog id changed, or any element of a rebar catalog class
         /// changed. The second check catches new types that the id list does not yet contain.
         /// </summary>
-        private bool TouchesCatalog(UpdateDelta delta)
+        private bool TouchesCatalog(ModelChange delta)
         {
             IEnumerable<ElementId> ids = _barTypes.Concat(_hookTypes).Concat(_areaTypes)
                 .Select(t => t.Id)
                 .Concat(_shapeIds);
-            return delta.TouchesAny(ids)
-                || delta.TouchesTypes(new[] { typeof(RebarBarType), typeof(RebarHookType), typeof(AreaReinforcementType), typeof(RebarShape) });
+            return ids.Any(delta.Affects)
+                || delta.Touches(new[] { typeof(RebarBarType), typeof(RebarHookType), typeof(AreaReinforcementType), typeof(RebarShape) });
         }
 
         /// <summary>
@@ -741,25 +746,25 @@ namespace App.Rebar
         /// because an invalid category in HostCategories would throw; in that case only the
         /// row-based staging is used.
         /// </summary>
-        private void StageChanges(UpdateDelta delta, HashSet<long> gone, Dictionary<long, ElementId> candidates)
+        private void StageChanges(ModelChange delta, HashSet<long> gone, Dictionary<long, ElementId> candidates)
         {
-            foreach (ElementId id in delta.DeletedAmong(Rows.Select(r => r.Id)))
+            foreach (ElementId id in delta.DeletedOf(Rows.Select(r => r.Id)))
             {
-                gone.Add(Id.Long(id));
+                gone.Add(ElementIds.Number(id));
             }
 
             var listed = new HashSet<long>();
             foreach (var row in Rows)
             {
-                long key = Id.Long(row.Id);
+                long key = ElementIds.Number(row.Id);
                 listed.Add(key);
-                if (delta.WasModified(row.Id)) candidates[key] = row.Id;
+                if (delta.IsModified(row.Id)) candidates[key] = row.Id;
             }
 
             foreach (var row in _droppedRows.Rows)
             {
-                if (delta.WasModified(row.Id) || delta.WasAdded(row.Id))
-                    candidates[Id.Long(row.Id)] = row.Id;
+                if (delta.IsModified(row.Id) || delta.IsAdded(row.Id))
+                    candidates[ElementIds.Number(row.Id)] = row.Id;
             }
 
             if (_source != ValueSource.Model) return;
@@ -776,7 +781,7 @@ namespace App.Rebar
 
             foreach (ElementId id in delta.Added.Concat(delta.Modified))
             {
-                long key = Id.Long(id);
+                long key = ElementIds.Number(id);
                 // Ids already staged or listed are skipped so the filter runs only once per new
                 // element.
                 if (listed.Contains(key) || candidates.ContainsKey(key)) continue;
@@ -798,25 +803,25 @@ namespace App.Rebar
             if (_source == ValueSource.Model)
             {
                 List<Element> elements = Gather();
-                var present = new HashSet<long>(elements.Select(el => Id.Long(el.Id)));
+                var present = new HashSet<long>(elements.Select(el => ElementIds.Number(el.Id)));
                 foreach (var row in Rows)
                 {
-                    long key = Id.Long(row.Id);
+                    long key = ElementIds.Number(row.Id);
                     if (!present.Contains(key)) gone.Add(key);
                 }
-                foreach (var element in elements) candidates[Id.Long(element.Id)] = element.Id;
+                foreach (var element in elements) candidates[ElementIds.Number(element.Id)] = element.Id;
                 return;
             }
 
             foreach (var row in Rows)
             {
-                long key = Id.Long(row.Id);
+                long key = ElementIds.Number(row.Id);
                 if (Find(row.Id) == null) gone.Add(key);
                 else candidates[key] = row.Id;
             }
             foreach (var row in _droppedRows.Rows)
             {
-                if (Find(row.Id) != null) candidates[Id.Long(row.Id)] = row.Id;
+                if (Find(row.Id) != null) candidates[ElementIds.Number(row.Id)] = row.Id;
             }
         }
 
@@ -836,7 +841,7 @@ namespace App.Rebar
             }
             else
             {
-                var listed = new HashSet<long>(Rows.Select(r => Id.Long(r.Id)));
+                var listed = new HashSet<long>(Rows.Select(r => ElementIds.Number(r.Id)));
                 foreach (var pair in candidates)
                 {
                     Element element = Find(pair.Value);
@@ -853,13 +858,13 @@ namespace App.Rebar
                 }
             }
 
-            List<SelectionItem> withdrawn = _droppedRows.Withdraw(Rows, row => gone.Contains(Id.Long(row.Id)));
-            var present = new HashSet<long>(Rows.Select(r => Id.Long(r.Id)));
+            List<SelectionItem> withdrawn = _droppedRows.Drop(Rows, row => gone.Contains(ElementIds.Number(row.Id)));
+            var present = new HashSet<long>(Rows.Select(r => ElementIds.Number(r.Id)));
             // "present" is taken after Withdraw so a row deleted and re-added within the same
             // batch can come back.
             List<SelectionItem> restored = _droppedRows.Restore(Rows, row =>
             {
-                long key = Id.Long(row.Id);
+                long key = ElementIds.Number(row.Id);
                 return fresh.ContainsKey(key) && !present.Contains(key);
             });
 
@@ -867,8 +872,8 @@ namespace App.Rebar
             // second time.
             SetRowsLive(fresh.Values);
 
-            _untold.Notice(string.Empty, withdrawn.Select(r => Id.Long(r.Id)));
-            _untold.Notice(restored.Select(r => Id.Long(r.Id)));
+            _untold.Gone(string.Empty, withdrawn.Select(r => ElementIds.Number(r.Id)));
+            _untold.Back(restored.Select(r => ElementIds.Number(r.Id)));
 
             string lose = MessageFormatter.FormatCountWithUnit(withdrawn.Count);
             if (lose != null) notes.Add(lose);
@@ -940,9 +945,9 @@ namespace App.Rebar
             _syncing = true;
             try
             {
-                StringListSync.Apply(BarTypes, bars.Select(t => t.Name).ToList());
-                StringListSync.Apply(HookTypes, hookNames);
-                StringListSync.Apply(AreaTypes, areas.Select(t => t.Name).ToList());
+                RowSync.Apply(BarTypes, bars.Select(t => t.Name).ToList());
+                RowSync.Apply(HookTypes, hookNames);
+                RowSync.Apply(AreaTypes, areas.Select(t => t.Name).ToList());
             }
             finally
             {
@@ -950,7 +955,7 @@ namespace App.Rebar
             }
 
             // Fields are written directly, bypassing the setters, so a programmatic resolve does
-            // not call ChoiceMemory.Note as if the user had picked it. The Notify calls after this
+            // not call ChoiceKeeper.Forget as if the user had picked it. The Notify calls after this
             // let the view re-read the values.
             _mainBarType = main;
             _stirrupBarType = stirrup;
@@ -966,12 +971,12 @@ namespace App.Rebar
 
         /// <summary>
         /// Maps the previously selected name to the matching item in the refreshed catalog, by id,
-        /// through ChoiceMemory. Matched or Replaced returns the current name for the chosen id.
-        /// Missing returns the fallback (first item, or empty when optional or the catalog is
+        /// through ChoiceKeeper. Kept or Returned returns the current name for the chosen id.
+        /// Replaced (the choice is gone) returns the fallback (first item, or empty when optional or the catalog is
         /// empty) and records a note. Any other outcome keeps the selected name, or the fallback
         /// when nothing was selected.
         /// </summary>
-        private string ResolveChoice(ChoiceMemory<long> memory, string what, string selected, List<CatalogItem> previous,
+        private string ResolveChoice(ChoiceKeeper<long> memory, string what, string selected, List<CatalogItem> previous,
             List<CatalogItem> current, bool optional, List<string> notes, bool background)
         {
             string fallback = optional ? string.Empty : current.Count > 0 ? current[0].Name : string.Empty;
@@ -980,23 +985,23 @@ namespace App.Rebar
             CatalogItem known = string.IsNullOrEmpty(selected) ? null : previous.FirstOrDefault(t => t.Name == selected);
 
             long chosen;
-            ChoiceOutcome outcome = memory.Resolve(known != null, known != null ? Id.Long(known.Id) : 0L,
-                current.Select(t => Id.Long(t.Id)), out chosen);
+            ChoiceStep outcome = memory.Next(known != null, known != null ? ElementIds.Number(known.Id) : 0L,
+                current.Select(t => ElementIds.Number(t.Id)), out chosen);
 
             switch (outcome)
             {
-                case ChoiceOutcome.Matched:
-                case ChoiceOutcome.Replaced:
-                    // First() assumes memory.Resolve only reports Matched or Replaced with an id
+                case ChoiceStep.Kept:
+                case ChoiceStep.Returned:
+                    // First() assumes memory.Next only reports Kept or Returned with an id
                     // taken from "current".
-                    CatalogItem match = current.First(t => Id.Long(t.Id) == chosen);
-                    if (outcome == ChoiceOutcome.Replaced && notes != null)
+                    CatalogItem match = current.First(t => ElementIds.Number(t.Id) == chosen);
+                    if (outcome == ChoiceStep.Returned && notes != null)
                     {
                         notes.Add(what + StringTable.Text109() + match.Name + StringTable.Text110());
-                        _untold.NoteAdjusted(what);
+                        _untold.Settled(what);
                     }
                     return match.Name;
-                case ChoiceOutcome.Missing:
+                case ChoiceStep.Replaced:
                     if (notes != null)
                     {
                         string note = what + StringTable.Text109() + selected + StringTable.Text111()
@@ -1006,8 +1011,8 @@ namespace App.Rebar
                         notes.Add(note);
                         // A background reload passes the full note text so it can be reported
                         // later; a foreground one only flags the field.
-                        if (background) _untold.NoteAdjusted(what, note);
-                        else _untold.NoteAdjusted(what);
+                        if (background) _untold.Replaced(what, note);
+                        else _untold.Settled(what);
                     }
                     return fallback;
                 default:
@@ -1022,6 +1027,14 @@ namespace App.Rebar
             if (item == null) return null;
             return item.Id;
         }
+
+        /// <summary>
+        /// Categories listed in Model mode: columns and beams for linear rebar; floors (foundation
+        /// slabs included), walls and foundations for area reinforcement.
+        /// </summary>
+        private List<BuiltInCategory> HostCategories => IsLinear
+            ? new List<BuiltInCategory> { BuiltInCategory.OST_StructuralColumns, BuiltInCategory.OST_StructuralFraming }
+            : new List<BuiltInCategory> { BuiltInCategory.OST_Floors, BuiltInCategory.OST_Walls, BuiltInCategory.OST_StructuralFoundation };
 
         /// <summary>
         /// Selection mode reads the current Revit selection. Model mode collects all non-type
@@ -1065,7 +1078,7 @@ namespace App.Rebar
         /// </summary>
         private PlacementCheck DescribeItem(Element element)
         {
-            var item = new PlacementCheck { Display = RebarSectionPlacer.DescribeElement(element) };
+            var item = new PlacementCheck { Display = LinearRebarBuilder.Describe(element) };
 
             if (IsArea)
             {
@@ -1167,7 +1180,7 @@ namespace App.Rebar
             if (rows.Count == 0) return;
 
             var set = new HashSet<SelectionItem>(rows);
-            _droppedRows.Withdraw(Rows, row => set.Contains(row));
+            _droppedRows.Drop(Rows, row => set.Contains(row));
             StatusText = ComposeStatus(new List<string> { MessageFormatter.FormatCountWithUnit(rows.Count) });
             RefreshStatus();
         }
@@ -1201,8 +1214,8 @@ namespace App.Rebar
             // Nothing to place: the withdrawal status stays and no dialog is shown.
             if (liveElements.Count == 0) return;
 
-            SectionRebarSettings pattern = null;
-            MeshRebarSettings areaShape = null;
+            LinearRebarSettings pattern = null;
+            AreaRebarSettings areaShape = null;
             string options = IsLinear ? CollectSection(out pattern) : CollectArea(out areaShape);
             if (options.Length > 0)
             {
@@ -1235,12 +1248,12 @@ namespace App.Rebar
                 if (warning != null && !TelretiaDialog.Confirm(OwnerWindow, warning, StringTable.Text126())) return;
             }
 
-            RebarRunReport result = IsLinear
-                ? RebarSectionPlacer.Place(_doc, liveElements, pattern)
-                : ReinforcementGeometry.PlaceArea(_doc, liveElements, areaShape, _areaTypeName);
+            RebarResult result = IsLinear
+                ? LinearRebarBuilder.Build(_doc, liveElements, pattern)
+                : AreaRebarBuilder.Build(_doc, liveElements, areaShape, _areaTypeName);
 
             Reload(true);
-            StatusText = _untold.Compose(new[]
+            StatusText = _untold.Tell(new[]
             {
                 result.Summary + (goneRows.Count > 0 ? StringTable.Text128() + goneRows.Count.ToString() : string.Empty)
             });
@@ -1258,7 +1271,7 @@ namespace App.Rebar
         /// <summary>
         /// Parse the panel into linear rebar options. Error text is empty when all of it was valid.
         /// </summary>
-        private string CollectSection(out SectionRebarSettings pattern)
+        private string CollectSection(out LinearRebarSettings pattern)
         {
             var problems = new List<string>();
             double coverMm, legExtensionMm;
@@ -1282,7 +1295,7 @@ namespace App.Rebar
                 problems.Add(RebarValidation.ValidateRange(StringTable.Text137(), _edgeZone, 0, 10000, out zoneMm));
             }
 
-            pattern = new SectionRebarSettings
+            pattern = new LinearRebarSettings
             {
                 CoverMm = coverMm,
                 MainBarType = _mainBarType,
@@ -1306,7 +1319,7 @@ namespace App.Rebar
         /// <summary>
         /// Parse the panel into area reinforcement options. Error text is empty when all of it was valid.
         /// </summary>
-        private string CollectArea(out MeshRebarSettings shape)
+        private string CollectArea(out AreaRebarSettings shape)
         {
             var problems = new List<string>();
             double coverMm;
@@ -1317,7 +1330,7 @@ namespace App.Rebar
             double minorMm;
             problems.Add(RebarValidation.ValidateRange(StringTable.Text139(), _minorSpacing, 50, 1000, out minorMm));
 
-            shape = new MeshRebarSettings
+            shape = new AreaRebarSettings
             {
                 CoverMm = coverMm,
                 BarType = _mainBarType,

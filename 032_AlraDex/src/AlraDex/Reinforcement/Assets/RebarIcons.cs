@@ -1,3 +1,4 @@
+using App.Rebar;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -11,7 +12,7 @@ namespace AlraDex.Reinforcement.Assets
     /// </summary>
     public static class RebarIcons
     {
-        public static BitmapSource Create(RebarTarget target, int size)
+        public static BitmapSource Create(InterpolationMode target, int size)
         {
             var outline = (Color)ColorConverter.ConvertFromString("#16202B");
             var bar = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#0696D7"));
@@ -32,7 +33,7 @@ namespace AlraDex.Reinforcement.Assets
                 double scale = size / 32.0;
                 dc.PushTransform(new ScaleTransform(scale, scale));
 
-                if (target == RebarTarget.Linear)
+                if (target == InterpolationMode.Linear)
                 {
                     // Column section: a concrete square, the stirrup inset by 4 units, and six
                     // bars at the corners and mid-sides.

@@ -1,3 +1,4 @@
+using App.Rebar;
 using Autodesk.Revit.DB;
 
 namespace AlraDex.Reinforcement.Models
@@ -27,6 +28,6 @@ namespace AlraDex.Reinforcement.Models
         /// <summary>
         /// Defaults to Replace, the first enum value.
         /// </summary>
-        public RebarExisting Existing { get; set; }
+        public ConflictPolicy Existing { get; set; }
     }
 }

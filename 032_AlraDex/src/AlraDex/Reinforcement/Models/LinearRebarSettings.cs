@@ -1,3 +1,4 @@
+using App.Rebar;
 using Autodesk.Revit.DB;
 
 namespace AlraDex.Reinforcement.Models
@@ -36,7 +37,7 @@ namespace AlraDex.Reinforcement.Models
         /// <summary>
         /// Defaults to Replace, the first enum value.
         /// </summary>
-        public RebarExisting Existing { get; set; }
+        public ConflictPolicy Existing { get; set; }
 
         /// <summary>Удлинение продольных стержней, мм.</summary>
         public double MainExtensionMm { get; set; }

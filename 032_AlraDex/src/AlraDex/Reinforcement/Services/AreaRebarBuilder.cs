@@ -1,3 +1,4 @@
+using App.Rebar;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -109,7 +110,7 @@ namespace AlraDex.Reinforcement.Services
                     {
                         // Skip counts the host and leaves its existing reinforcement untouched.
                         // Any other mode deletes the existing reinforcement first.
-                        if (settings.Existing == RebarExisting.Skip) { result.Skipped++; continue; }
+                        if (settings.Existing == ConflictPolicy.Skip) { result.Skipped++; continue; }
                         try
                         {
                             // Old reinforcement is deleted before the cover is set. If a later

@@ -1,3 +1,4 @@
+using App.Rebar;
 using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
@@ -63,7 +64,7 @@ namespace AlraDex.Reinforcement.Services
                     {
                         // With Skip, a host that already has reinforcement is counted as skipped
                         // and never reaches section analysis.
-                        if (settings.Existing == RebarExisting.Skip) { result.Skipped++; continue; }
+                        if (settings.Existing == ConflictPolicy.Skip) { result.Skipped++; continue; }
                         // Old reinforcement is deleted before the section is analysed, so a host
                         // whose section later fails to read stays without reinforcement until
                         // commit.

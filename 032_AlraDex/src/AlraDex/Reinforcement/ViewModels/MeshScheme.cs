@@ -137,7 +137,7 @@ namespace AlraDex.Reinforcement.ViewModels
             // The same zero-or-less rule as CoverPx: it shows "from element", otherwise the typed
             // value is drawn as a warning that it will be written to the element.
             bool fromElement = coverMm <= 0;
-            CoverRole = fromElement ? SchemeRole.Body : SchemeRole.Warning;
+            CoverRole = fromElement ? SchemeRole.Body : SchemeRole.Danger;
             CoverLabel = fromElement ? "слой из элемента" : "слой " + Mm(coverMm) + " мм";
             CoverNote = fromElement ? string.Empty : "уйдёт в элемент";
 

@@ -26,7 +26,7 @@ namespace AlraDex.Reinforcement.Views
 
             // A failed icon render leaves the default window icon and never stops the window
             // opening.
-            try { Icon = RebarIconRenderer.RenderIcon(target, 32); }
+            try { Icon = AlraDex.Reinforcement.Assets.RebarIcons.Create(target, 32); }
             catch { /* keep the default icon */ }
         }
 
