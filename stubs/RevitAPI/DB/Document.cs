@@ -77,6 +77,11 @@ namespace Autodesk.Revit.DB
             return new List<ElementId> { id };
         }
 
+        public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
+        {
+            return elementIds.SelectMany(id => Delete(id)).ToList();
+        }
+
         public ModelPath GetWorksharingCentralModelPath()
         {
             if (!IsWorkshared)

@@ -77,6 +77,21 @@ namespace Autodesk.Revit.DB
         {
             _deleted = true;
         }
+
+        public string UniqueId => Document == null ? string.Empty : Document.Title + "-" + Id.Value;
+
+        public Location Location { get; set; }
+
+        /// <summary>Host-side set-up: the geometry get_Geometry returns.</summary>
+        public GeometryElement Geometry { get; set; }
+
+        public GeometryElement get_Geometry(Options options) => Geometry;
+
+        private readonly System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
+
+        public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out ExtensibleStorage.Entity entity) ? entity : new ExtensibleStorage.Entity();
+
+        public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
     }
 
     /// <summary>An element that is a type (family type, view family type ...).</summary>

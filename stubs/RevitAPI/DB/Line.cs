@@ -6,6 +6,13 @@ namespace Autodesk.Revit.DB
         public abstract XYZ GetEndPoint(int index);
 
         public abstract double Length { get; }
+
+        /// <summary>The point at the parameter (0..1 when normalized) and, as BasisX, the chord's direction and length.</summary>
+        public Transform ComputeDerivatives(double parameter, bool normalized)
+        {
+            XYZ start = GetEndPoint(0), chord = GetEndPoint(1) - start;
+            return new Transform(Transform.Identity) { Origin = start + chord * (normalized ? parameter : parameter / Length), BasisX = chord };
+        }
     }
 
     /// <summary>A straight segment between two points.</summary>

@@ -147,6 +147,14 @@ namespace App.Rebar
             return first.Value;
         }
 
+        /// <summary>
+        /// The type with this id when the project has it and it is of this class; otherwise null.
+        /// </summary>
+        private T FindById<T>(ElementId id) where T : ElementType
+        {
+            return id == null || id == ElementId.InvalidElementId ? null : _doc.GetElement(id) as T;
+        }
+
         public bool HasBars { get { return _bars.Count > 0; } }
         public bool HasAreaTypes { get { return _areaTypes.Count > 0; } }
         /// <summary>

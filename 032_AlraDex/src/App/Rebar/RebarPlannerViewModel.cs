@@ -1083,7 +1083,7 @@ namespace App.Rebar
             if (IsArea)
             {
                 string problemArea;
-                if (!ReinforcementGeometry.ValidateRebarHost(element, out problemArea))
+                if (!AreaRebarBuilder.Suits(element, out problemArea))
                 {
                     item.Problem = problemArea;
                     return item;
@@ -1100,7 +1100,7 @@ namespace App.Rebar
             }
 
             string problem;
-            BarSection profile = FamilyShapeReader.GetShapeInfo(element, out problem);
+            Section profile = SectionAnalyzer.Analyze(element, out problem);
             if (profile == null)
             {
                 item.Problem = problem;

@@ -101,6 +101,12 @@ namespace AlraDex.Reinforcement.Services
             return first.Value;
         }
 
+        /// <summary>Тип по id, если он есть в проекте и того же класса; иначе null.</summary>
+        private T ById<T>(ElementId id) where T : ElementType
+        {
+            return id == null || id == ElementId.InvalidElementId ? null : _doc.GetElement(id) as T;
+        }
+
         public bool HasBars { get { return _bars.Count > 0; } }
         public bool HasAreaTypes { get { return _areaTypes.Count > 0; } }
 

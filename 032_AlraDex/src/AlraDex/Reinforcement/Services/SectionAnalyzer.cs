@@ -200,6 +200,24 @@ namespace AlraDex.Reinforcement.Services
         }
 
         /// <summary>
+        /// Защитный слой в футах: заданный в окне, а при нуле или меньше — общий защитный слой
+        /// самого элемента (0, если у элемента его нет).
+        /// </summary>
+        public static double Cover(Element host, double coverMm)
+        {
+            if (coverMm > 0) return coverMm * MmToFeet;
+            try
+            {
+                var type = Autodesk.Revit.DB.Structure.RebarHostData.GetRebarHostData(host)?.GetCommonCoverType();
+                return type != null ? type.CoverDistance : 0;
+            }
+            catch
+            {
+                return 0;
+            }
+        }
+
+        /// <summary>
         /// Наибольший по объёму солид из геометрии элемента.
         /// </summary>
         private static Solid LargestSolid(Element element)

@@ -1,0 +1,16 @@
+// Stand-in for Revit's API: a plain in-memory model, not Revit.
+// Host-side set-up: `new FamilyInstance { Transform = ..., StructuralType = ... }`; the transform places
+// the family's own axes in the model.
+using Autodesk.Revit.DB.Structure;
+
+namespace Autodesk.Revit.DB
+{
+    public class FamilyInstance : Element
+    {
+        public Transform Transform { get; set; } = Transform.Identity;
+
+        public StructuralType StructuralType { get; set; }
+
+        public Transform GetTransform() => Transform;
+    }
+}
