@@ -162,8 +162,8 @@ namespace AlraDex.Tests
             Assert.Null(SectionAnalyzer.Analyze(Member(doc, Transform.Identity, 400, 400, 3000, 0.6), out why));
             Assert.Equal("сечение не прямоугольное и не круглое, такое армирование не поддерживается", why);
 
-            Assert.Equal(new[] { "16", "8" }, RebarCatalog.BarTypeList(doc).Select(t => t.Name));
-            Assert.Equal(new[] { "Сетка" }, RebarCatalog.AreaTypeList(doc).Select(t => t.Name));
+            Assert.Equal(new[] { "16", "8" }, AlraDex.Reinforcement.Services.RebarCatalog.BarTypeList(doc).Select(t => t.Name));
+            Assert.Equal(new[] { "Сетка" }, AlraDex.Reinforcement.Services.RebarCatalog.AreaTypeList(doc).Select(t => t.Name));
             Assert.Equal(new[] { "Хомут 135" }, App.Rebar.RebarCatalog.HookTypeItemsByStyle(doc, RebarStyle.StirrupTie).Select(t => t.Name));
         }
 

@@ -61,6 +61,8 @@ namespace Autodesk.Revit.DB
             return length < 1e-9 ? Zero : Divide(length);
         }
 
+        public bool IsZeroLength() => GetLength() < 1e-9;
+
         public double DotProduct(XYZ other) => X * other.X + Y * other.Y + Z * other.Z;
 
         public XYZ CrossProduct(XYZ other) => new XYZ(Y * other.Z - Z * other.Y, Z * other.X - X * other.Z, X * other.Y - Y * other.X);
