@@ -5,12 +5,18 @@ using App.Rebar;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
+using Autodesk.Revit.UI;
+using AlraDex.Core;
 using AlraDex.Reinforcement.Models;
 using AlraDex.Reinforcement.Services;
+using AlraDex.Reinforcement.ViewModels;
 using Xunit;
 
 namespace AlraDex.Tests
 {
+    // Builders edit the model, which the core allows only in a Revit turn: the work queue gives one, as
+    // the window's commands do. The queue is shared, so these run apart from the core's queue tests.
+    [Collection("profile")]
     public class ReinforcementTests
     {
         private const double Ft = 1 / 304.8;
@@ -25,6 +31,19 @@ namespace AlraDex.Tests
             doc.Add(new RebarHookType { Name = "Хомут 135", Style = RebarStyle.StirrupTie });
             doc.Add(new AreaReinforcementType { Name = "Сетка" });
             return doc;
+        }
+
+        private static RebarResult Turn(Document doc, Func<RebarResult> build)
+        {
+            RebarResult result = null;
+            RevitQueue.Start();
+            try
+            {
+                RevitQueue.Post(app => result = build(), "армирование");
+                ExternalEvent.RunPending(new UIApplication(doc));
+            }
+            finally { RevitQueue.Stop(); }
+            return result;
         }
 
         private static Transform Place(double degrees, XYZ origin)
@@ -66,7 +85,7 @@ namespace AlraDex.Tests
             var column = Member(doc, Place(30, new XYZ(10, 5, 0)), 400, 400, 3000);
             var beam = Member(doc, Transform.Identity, 3000, 300, 500, 1, StructuralType.Beam);
 
-            RebarResult result = LinearRebarBuilder.Build(doc, new List<Element> { column, beam }, Linear());
+            RebarResult result = Turn(doc, () => LinearRebarBuilder.Build(doc, new List<Element> { column, beam }, Linear()));
 
             Assert.Empty(result.Failures);
             Assert.Equal((2, 16, 54), (result.Hosts, result.MainBars, result.Stirrups));
@@ -95,7 +114,7 @@ namespace AlraDex.Tests
             var thin = Member(doc, Transform.Identity, 60, 60, 3000);
             var wall = doc.Add(new Wall { Name = "Стена" });
 
-            RebarResult result = LinearRebarBuilder.Build(doc, new List<Element> { round, thin, wall }, Linear());
+            RebarResult result = Turn(doc, () => LinearRebarBuilder.Build(doc, new List<Element> { round, thin, wall }, Linear()));
 
             Assert.Equal((2, 6), (result.Hosts, result.MainBars));
             var inverse = round.Transform.Inverse;
@@ -113,13 +132,13 @@ namespace AlraDex.Tests
             var doc = Model();
             var column = Member(doc, Transform.Identity, 400, 400, 3000);
             var hosts = new List<Element> { column };
-            LinearRebarBuilder.Build(doc, hosts, Linear());
+            Turn(doc, () => LinearRebarBuilder.Build(doc, hosts, Linear()));
 
-            RebarResult skipped = LinearRebarBuilder.Build(doc, hosts, Linear(ConflictPolicy.Skip));
+            RebarResult skipped = Turn(doc, () => LinearRebarBuilder.Build(doc, hosts, Linear(ConflictPolicy.Skip)));
             Assert.Equal((1, 0, 11), (skipped.Skipped, skipped.MainBars, LinearRebarBuilder.ExistingRebar(doc, column).Count));
             Assert.StartsWith("Ничего не создано. Пропущено уже армированных: 1", skipped.Summary);
 
-            RebarResult replaced = LinearRebarBuilder.Build(doc, hosts, Linear());
+            RebarResult replaced = Turn(doc, () => LinearRebarBuilder.Build(doc, hosts, Linear()));
             Assert.Equal((11, 8, 11), (replaced.Removed, replaced.MainBars, LinearRebarBuilder.ExistingRebar(doc, column).Count));
         }
 
@@ -133,7 +152,7 @@ namespace AlraDex.Tests
             var stair = doc.Add(new Stairs { Name = "Марш" });
             var settings = new AreaRebarSettings { CoverMm = 30, BarType = "16" };
 
-            RebarResult result = AreaRebarBuilder.Build(doc, new List<Element> { wall, flat, inclined, stair }, settings, "Нет такого");
+            RebarResult result = Turn(doc, () => AreaRebarBuilder.Build(doc, new List<Element> { wall, flat, inclined, stair }, settings, "Нет такого"));
 
             Assert.Equal(3, result.Meshes);
             Assert.Equal("Типа армирования по площади «Нет такого» в проекте нет, взят «Сетка»", result.Note);
@@ -178,6 +197,9 @@ namespace AlraDex.Tests
             Assert.Equal((1, 16), (SpacingCalculator.BuildRuns(1500, 200, 100, 800).Count, SpacingCalculator.CountBars(SpacingCalculator.BuildRuns(1500, 200, 100, 800))));
             Assert.Equal(6, SpacingCalculator.CountBars(SpacingCalculator.BuildRuns(1000, 200, 0, 1000)));
             Assert.Empty(SpacingCalculator.BuildRuns(-1, 200, 100, 1000));
+            // The mesh diagram: steps and cover scaled to pixels within their limits.
+            Assert.Equal((16.0, 6.0, 40.0), (MeshScheme.StepPx(200), MeshScheme.StepPx(0), MeshScheme.StepPx(1000)));
+            Assert.Equal((7.5, 14.0), (MeshScheme.CoverPx(0), MeshScheme.CoverPx(100)));
         }
 
         [Fact]
