@@ -26,6 +26,9 @@ namespace Autodesk.Revit.DB
         /// <summary>The id of the element's type; host-side set-up sets it.</summary>
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
 
+        /// <summary>The element's workset; host-side set-up sets it.</summary>
+        public WorksetId WorksetId { get; set; } = WorksetId.InvalidWorksetId;
+
         /// <summary>Host-side set-up: the model-space box get_BoundingBox returns.</summary>
         public BoundingBoxXYZ BoundingBox { get; set; }
 
@@ -77,6 +80,21 @@ namespace Autodesk.Revit.DB
         {
             _deleted = true;
         }
+
+        public string UniqueId => Document == null ? string.Empty : Document.Title + "-" + Id.Value;
+
+        public Location Location { get; set; }
+
+        /// <summary>Host-side set-up: the geometry get_Geometry returns.</summary>
+        public GeometryElement Geometry { get; set; }
+
+        public GeometryElement get_Geometry(Options options) => Geometry;
+
+        private readonly System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
+
+        public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out ExtensibleStorage.Entity entity) ? entity : new ExtensibleStorage.Entity();
+
+        public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
     }
 
     /// <summary>An element that is a type (family type, view family type ...).</summary>
