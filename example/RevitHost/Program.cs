@@ -60,7 +60,7 @@ namespace RevitHost
         private static void Print(RibbonItem item, string indent)
         {
             string command = item is PushButton push ? " -> " + push.ClassName : string.Empty;
-            Console.WriteLine(indent + item.GetType().Name + " " + item.Name + " \"" + item.ItemText + "\"" + command);
+            Console.WriteLine(indent + item.GetType().Name + " " + item.Name + " \"" + (item.ItemText ?? string.Empty).Replace("-\n", "").Replace("\n", " ") + "\"" + command);
             if (item is PulldownButton pulldown)
             {
                 foreach (RibbonItem inner in pulldown.GetItems())
