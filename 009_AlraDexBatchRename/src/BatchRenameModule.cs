@@ -16,7 +16,7 @@ namespace AlraDex.BatchRename
 
         public void Register(UIControlledApplication app, string tabName)
         {
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Правка", RibbonSection.Utilities);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Правка", RibbonSection.Common);
 
             // PushButtonData needs the path of the assembly that holds the command class, so the
             // button runs this module's own command.
@@ -39,11 +39,18 @@ namespace AlraDex.BatchRename
                 // stopping the module's registration.
                 try
                 {
-                    button.LargeImage = Assets.BatchRenameIcon.Create(32);
-                    button.Image = Assets.BatchRenameIcon.Create(16);
+                    SetIcons(button);
                 }
                 catch { }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        static void SetIcons(PushButton button)
+        {
+            button.LargeImage = Assets.BatchRenameIcon.Create(32);
+            button.Image = Assets.BatchRenameIcon.Create(16);
         }
     }
 }
