@@ -13,7 +13,7 @@ namespace AlraDex.Updater
     /// Старт AlraDex.Updater.exe. Расширение запускает его как «--check --pid &lt;pid Revit&gt;»: один цикл,
     /// установка — когда этот Revit закроется. «--check» без pid — только проверка (код выхода 10: есть
     /// обновление; итог — строкой в updater.log). Без аргументов — наблюдение: цикл раз в CheckMinutes,
-    /// установка, когда Revit закрыт. «--settings» — окно настроек.
+    /// установка, когда Revit закрыт.
     /// Цикл: настройки, манифест (подпись, граница выпусков), самообновление, сравнение по годам Revit,
     /// скачивание в pending, ожидание закрытия Revit, установка, итоговое окно, отправка статистики.
     /// </summary>
@@ -28,12 +28,6 @@ namespace AlraDex.Updater
         {
             Log.Init();
             DateTime signaledAt = DateTime.Now;
-            if (args.Contains("--settings"))
-            {
-                Ui.EnsureReady();
-                new SettingsWindow().ShowDialog();
-                return 0;
-            }
             bool check = args.Contains("--check");
             int? pid = RevitExit.ParsePid(args);
             Log.Info("старт: " + string.Join(" ", args));
