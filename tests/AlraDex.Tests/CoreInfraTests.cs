@@ -16,9 +16,49 @@ namespace AlraDex.Tests
     [Collection("profile")]
     public class CoreInfraTests
     {
-        // The section switcher's Select and Finish and the hidden-button list's Collect, Save and
-        // Reload set ribbon icons, so they need WPF at run time; what they rest on is tested here:
-        // the panels and the sections the modules give them, and the buttons as they are placed.
+        [Fact]
+        public void StartBuildsTheTabWithTheModulesButtonsNamingTheirCommands()
+        {
+            using (new TestProfile())
+            {
+                var app = new UIControlledApplication();
+                var start = new AlraDexApplication();
+                try
+                {
+                    // What needs WPF fails here and is recorded; the other modules go on.
+                    Assert.Equal(Result.Succeeded, start.OnStartup(app));
+                    List<PushButton> buttons = app.GetRibbonPanels(AlraDexApplication.TabName)
+                        .SelectMany(p => p.GetItems()).OfType<PushButton>().ToList();
+                    Assert.NotEmpty(buttons);
+                    Assert.All(buttons, b => Assert.NotNull(typeof(AlraDexApplication).Assembly.GetType(b.ClassName)));
+                }
+                finally { start.OnShutdown(app); }
+            }
+        }
+
+        [Fact]
+        public void HiddenButtonsAreSavedAndReadBackWithoutTheLockedOnes()
+        {
+            using (var profile = new TestProfile())
+            {
+                // Save and Reload end by laying the ribbon out again, which needs WPF (missing here);
+                // the list is written and read before that.
+                Exception error = Record.Exception(() => RibbonVisibility.Save(new[] { "B", "AlraDexSection", "A" }));
+                Assert.True(error == null || error is FileNotFoundException, error?.Message);
+                Assert.Equal(new[] { "A", "B" }, File.ReadAllLines(profile.PathOf("ribbon-hidden.txt")));
+
+                File.WriteAllLines(profile.PathOf("ribbon-hidden.txt"), new[] { " C ", "", "Account" });
+                error = Record.Exception(() => RibbonVisibility.Reload());
+                Assert.True(error == null || error is FileNotFoundException, error?.Message);
+                Assert.True(RibbonVisibility.IsHidden("C"));
+                Assert.False(RibbonVisibility.IsHidden("A"));
+                Assert.True(RibbonVisibility.IsVisibleNow("Account"));
+            }
+        }
+
+        // The section switcher's Select and Finish set ribbon icons before they write or read
+        // ribbon.txt, so they need WPF at run time; what they rest on is tested here: the panels
+        // and the sections the modules give them, and the buttons as they are placed.
         [Fact]
         public void ModulePanelsCarryTheirSectionAndQueuedButtonsAreStacked()
         {
