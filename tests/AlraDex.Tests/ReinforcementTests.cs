@@ -7,6 +7,7 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using AlraDex.Core;
+using AlraDex.Core.Ribbon;
 using AlraDex.Reinforcement.Models;
 using AlraDex.Reinforcement.Services;
 using AlraDex.Reinforcement.ViewModels;
@@ -77,6 +78,21 @@ namespace AlraDex.Tests
 
         private static Floor Slab(Document doc, XYZ normal, params XYZ[] outline) =>
             doc.Add(new Floor { Geometry = new GeometryElement(new[] { new Solid(1, null, new PlanarFace(normal, outline)) }) });
+
+        [Fact]
+        public void TheModulePutsBothButtonsOnTheKrPanelNamingTheirCommands()
+        {
+            var app = new UIControlledApplication();
+            app.CreateRibbonTab("AlraDex");
+
+            new AlraDex.Reinforcement.ReinforcementModule().Register(app, "AlraDex");
+
+            RibbonPanel panel = app.GetRibbonPanels("AlraDex").Single(p => p.Title == "Армирование");
+            Assert.Equal(RibbonSection.Kr, RibbonLayout.SectionOf(panel));
+            Assert.Equal(new[] { "RebarLinear", "RebarArea" }, panel.GetItems().Select(i => i.Name));
+            Assert.All(panel.GetItems().Cast<PushButton>(), b => Assert.True(typeof(IExternalCommand).IsAssignableFrom(
+                typeof(AlraDex.Reinforcement.ReinforcementModule).Assembly.GetType(b.ClassName, true))));
+        }
 
         [Fact]
         public void LinearRebarIsPlacedInTheMembersOwnAxesWithDenseEndZones()
@@ -181,8 +197,8 @@ namespace AlraDex.Tests
             Assert.Null(SectionAnalyzer.Analyze(Member(doc, Transform.Identity, 400, 400, 3000, 0.6), out why));
             Assert.Equal("сечение не прямоугольное и не круглое, такое армирование не поддерживается", why);
 
-            Assert.Equal(new[] { "16", "8" }, AlraDex.Reinforcement.Services.RebarCatalog.BarTypeList(doc).Select(t => t.Name));
-            Assert.Equal(new[] { "Сетка" }, AlraDex.Reinforcement.Services.RebarCatalog.AreaTypeList(doc).Select(t => t.Name));
+            Assert.Equal(new[] { "16", "8" }, App.Rebar.RebarCatalog.BarTypeItems(doc).Select(t => t.Name));
+            Assert.Equal(new[] { "Сетка" }, App.Rebar.RebarCatalog.AreaTypeItems(doc).Select(t => t.Name));
             Assert.Equal(new[] { "Хомут 135" }, App.Rebar.RebarCatalog.HookTypeItemsByStyle(doc, RebarStyle.StirrupTie).Select(t => t.Name));
         }
 

@@ -67,11 +67,18 @@ namespace AlraDex.Reinforcement
                 {
                     // The large 32 px image shows when the button is drawn full size, the 16 px
                     // image in the compact state.
-                    btn.LargeImage = RebarIcons.Create(target, 32);
-                    btn.Image = RebarIcons.Create(target, 16);
+                    SetIcons(btn, target);
                 }
                 catch { }
             }
+        }
+
+        // Apart from Add, so that an imaging library that cannot be loaded fails inside the try
+        // above rather than when Add itself is compiled.
+        private static void SetIcons(PushButton btn, InterpolationMode target)
+        {
+            btn.LargeImage = RebarIcons.Create(target, 32);
+            btn.Image = RebarIcons.Create(target, 16);
         }
     }
 }

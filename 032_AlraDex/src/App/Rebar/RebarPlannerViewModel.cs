@@ -860,7 +860,7 @@ namespace App.Rebar
 
             List<SelectionItem> withdrawn = _droppedRows.Drop(Rows, row => gone.Contains(ElementIds.Number(row.Id)));
             var present = new HashSet<long>(Rows.Select(r => ElementIds.Number(r.Id)));
-            // "present" is taken after Withdraw so a row deleted and re-added within the same
+            // "present" is taken after Drop so a row deleted and re-added within the same
             // batch can come back.
             List<SelectionItem> restored = _droppedRows.Restore(Rows, row =>
             {
