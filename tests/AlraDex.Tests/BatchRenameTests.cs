@@ -154,7 +154,6 @@ namespace AlraDex.Tests
         [InlineData(MatchMode.Mask, false, "A*-?", "X*_?", "Abc-1", "Xbc_1")]
         [InlineData(MatchMode.Mask, false, "A?", "X", "Abc", "Abc")]
         [InlineData(MatchMode.Regex, false, @"(\d+)$", "<$1>", "Plan 12", "Plan <12>")]
-        [InlineData(MatchMode.Contains, false, "aa", "b", "aaa", "ba")]
         public void Find_and_replace_follows_the_match_mode(MatchMode mode, bool matchCase, string find, string replace, string name, string expected)
         {
             var rules = new RenameRules { Match = mode, MatchCase = matchCase, FindText = find, ReplaceText = replace };

@@ -85,7 +85,7 @@ namespace AlraDex.BatchRename.ViewModels
             {
                 TrimStart = TrimStart, TrimEnd = TrimEnd,
                 FindText = FindText, ReplaceText = ReplaceText,
-                MatchCase = MatchCase, UseRegex = UseRegex, Case = Case,
+                MatchCase = MatchCase, Match = BuildRules().Match, UseRegex = UseRegex, Case = Case,
                 Prefix = Prefix, Suffix = Suffix, Numbering = Numbering,
                 NumberStart = NumberStart, NumberStep = NumberStep,
                 NumberDigits = NumberDigits, NumberAt = NumberAt,
@@ -122,7 +122,8 @@ namespace AlraDex.BatchRename.ViewModels
             // fields start with.
             FindText = s.FindText ?? string.Empty;
             ReplaceText = s.ReplaceText ?? string.Empty;
-            MatchCase = s.MatchCase; UseRegex = s.UseRegex; Case = s.Case;
+            _settings.SetMatch(s.EffectiveMatch);
+            MatchCase = s.MatchCase; UseRegex = _settings.UseRegex; Case = s.Case;
             Prefix = s.Prefix ?? string.Empty;
             Suffix = s.Suffix ?? string.Empty;
             Numbering = s.Numbering;
@@ -490,6 +491,7 @@ namespace AlraDex.BatchRename.ViewModels
             FindText = _settings.FindText ?? string.Empty;
             ReplaceText = _settings.ReplaceText ?? string.Empty;
             MatchCase = _settings.MatchCase;
+            _settings.SetMatch(_settings.EffectiveMatch);
             UseRegex = _settings.UseRegex;
             Case = _settings.Case;
             Prefix = _settings.Prefix ?? string.Empty;
@@ -513,7 +515,7 @@ namespace AlraDex.BatchRename.ViewModels
             _settings.FindText = FindText;
             _settings.ReplaceText = ReplaceText;
             _settings.MatchCase = MatchCase;
-            _settings.UseRegex = UseRegex;
+            _settings.SetMatch(BuildRules().Match);
             _settings.Case = Case;
             _settings.Prefix = Prefix;
             _settings.Suffix = Suffix;
@@ -539,6 +541,7 @@ namespace AlraDex.BatchRename.ViewModels
             FindText = string.Empty;
             ReplaceText = string.Empty;
             MatchCase = false;
+            _settings.SetMatch(MatchMode.Contains);
             UseRegex = false;
             Case = CaseStyle.None;
             Prefix = string.Empty;
@@ -905,6 +908,9 @@ namespace AlraDex.BatchRename.ViewModels
                 FindText = FindText,
                 ReplaceText = ReplaceText,
                 MatchCase = MatchCase,
+                // The window sets only the regex flag; the other match modes come from the
+                // settings or a preset, and clearing the flag goes back to them.
+                Match = _settings.Match,
                 UseRegex = UseRegex,
                 Case = Case,
                 Prefix = Prefix,
