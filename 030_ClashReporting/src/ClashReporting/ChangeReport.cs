@@ -57,7 +57,7 @@ namespace ClashReporting
                 : null;
 
             // Either part may be null; both parts are passed to TextLines.Join.
-            return TextLines.Join(new[] { goneText, backText });
+            return Batching.TextJoiner.JoinLines(new[] { goneText, backText });
         }
 
         public static string JoinNames(bool other, List<string> links)

@@ -16,13 +16,15 @@ using Autodesk.Revit.UI;
 using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
 using AlraDex.ClashManager.Models;
+using AlraDex.ClashManager.Services;
+using AlraDex.Core.Elements;
 using AlraDex.ClashManager.Views;
 using Strings;
 using Task = System.Threading.Tasks.Task;
 
 namespace ClashReporting
 {
-    public partial class ClashManagerViewModel : INotifyPropertyChanged, IWatchesModel, IWatchSource, IFollowsRevit
+    public partial class ClashManagerViewModel : INotifyPropertyChanged, IWatchesModel, IWatchRelevance, IFollowsRevit
     {
         private const string DialogTitle = "AlraDex: Менеджер коллизий";
         private readonly UIDocument _uidoc;
@@ -1141,7 +1143,7 @@ namespace ClashReporting
                 StartReportWork(() =>
                 {
                     int available;
-                    ClashReport report = ReportDatabase.BuildReport(db, project, snapshot, tests, limit, out available);
+                    ClashReport report = ZalviNexDatabase.LoadResults(db, project, snapshot, tests, limit, out available);
                     return new ReportLoadOutcome
                     {
                         Report = report,
@@ -1430,7 +1432,7 @@ namespace ClashReporting
             {
                 try
                 {
-                    List<ProjectSnapshot> projects = ReportDatabase.LoadProjects(db);
+                    List<ProjectSnapshot> projects = ZalviNexDatabase.Projects(db);
                     dispatcher.Invoke(() => ApplyProjects(projects));
                 }
                 catch (Exception ex)
@@ -1487,7 +1489,7 @@ namespace ClashReporting
                 TelretiaLoading = false;
                 return;
             }
-            LoadTelretiaAsync(db => ReportDatabase.LoadCaptures(db, project.ProjectId, 100), StringTable.GetString212(), ApplySnapshots);
+            LoadTelretiaAsync(db => ZalviNexDatabase.Snapshots(db, project.ProjectId, 100), StringTable.GetString212(), ApplySnapshots);
         }
 
         private void ApplySnapshots(List<CaptureSnapshot> snapshots)
@@ -1513,7 +1515,7 @@ namespace ClashReporting
                 TelretiaLoading = false;
                 return;
             }
-            LoadTelretiaAsync(db => ReportDatabase.LoadTests(db, snapshot.Id), StringTable.GetString213(), ApplyTelretiaTests);
+            LoadTelretiaAsync(db => ZalviNexDatabase.Tests(db, snapshot.Id), StringTable.GetString213(), ApplyTelretiaTests);
         }
 
         private void ApplyTelretiaTests(List<TestSummary> tests)
@@ -1834,10 +1836,10 @@ namespace ClashReporting
             List<ClashResult> clashes = rows.Select(r => r.Item).ToList();
             HashSet<ClashElement> gone = GetGoneElements(rows);
             string title = BuildGoneTitle(clashes, rows);
-            ElementResolver resolver = CreateResolver();
-            OperationResult2 result = inView
-                ? ClashReporter.CreateClashView(_uidoc, clashes, resolver, Settings, BuildGoneConfirmation(clashes, gone, title), gone)
-                : ClashReporter.CreateClashReport(_uidoc, clashes, resolver, gone, title, null);
+            ElementLocator resolver = CreateResolver();
+            ClashActionResult result = inView
+                ? ClashViewService.OpenClippedView(_uidoc, clashes, resolver, Settings, BuildGoneConfirmation(clashes, gone, title), gone)
+                : ClashViewService.ShowInModel(_uidoc, clashes, resolver, gone, title, null);
             StatusText = result.Message;
             if (!result.Ok && !string.IsNullOrEmpty(result.Message))
             {
@@ -1860,10 +1862,10 @@ namespace ClashReporting
             HashSet<ClashElement> gone = GetGoneElements(new[] { row });
             List<ClashResult> clashes = new List<ClashResult> { row.Item };
             string title = BuildGoneTitle(clashes, new[] { row });
-            ElementResolver resolver = CreateResolver();
-            OperationResult2 result = inView
-                ? ClashReporter.CreateSingleClashView(_uidoc, row.Item, resolver, Settings, BuildGoneConfirmation(clashes, gone, title), gone)
-                : ClashReporter.CreateSingleClashReport(_uidoc, row.Item, resolver, gone, title, row.GoneText);
+            ElementLocator resolver = CreateResolver();
+            ClashActionResult result = inView
+                ? ClashViewService.OpenClippedView(_uidoc, row.Item, resolver, Settings, BuildGoneConfirmation(clashes, gone, title), gone)
+                : ClashViewService.ShowInModel(_uidoc, row.Item, resolver, gone, title, row.GoneText);
             StatusText = result.Message;
             if (!result.Ok && !string.IsNullOrEmpty(result.Message))
             {
@@ -1877,9 +1879,9 @@ namespace ClashReporting
             ShowToast(inView ? StringTable.GetString229() : StringTable.GetString228());
         }
 
-        private ElementResolver CreateResolver()
+        private ElementLocator CreateResolver()
         {
-            return new ElementResolver(_uidoc != null ? _uidoc.Document : null);
+            return new ElementLocator(_uidoc != null ? _uidoc.Document : null);
         }
 
         private bool ConfirmGoneElements()
@@ -1893,7 +1895,7 @@ namespace ClashReporting
         /// </summary>
         private Func<bool> BuildGoneConfirmation(IList<ClashResult> clashes, ICollection<ClashElement> gone, string goneText)
         {
-            if (!ClashReporter.AllParticipantsExcluded(clashes, gone))
+            if (!ClashViewService.AllGone(clashes, gone))
             {
                 return ConfirmGoneElements;
             }
@@ -1931,7 +1933,7 @@ namespace ClashReporting
                     }
                 }
             }
-            return ClashReporter.BuildTitle(clashes, ChangeReport.JoinNames(deleted, links), closed);
+            return ClashViewService.GoneMessage(clashes, ChangeReport.JoinNames(deleted, links), closed);
         }
 
         private static HashSet<ClashElement> GetGoneElements(IEnumerable<IssueItem> rows)
@@ -1954,6 +1956,11 @@ namespace ClashReporting
             return gone;
         }
 
+        public WatchMode WatchMode
+        {
+            get { return WatchMode.Immediately; }
+        }
+
         public bool WatchOwnEdits
         {
             get { return false; }
@@ -1963,7 +1970,7 @@ namespace ClashReporting
         /// A whole-model change or a null change always counts. Before the first check (_book not
         /// Checked) nothing counts, since there is no element map to compare against.
         /// </summary>
-        public bool IsAffectedByChange(ModelChange change)
+        public bool Matters(ModelChange change)
         {
             if (change == null || change.Whole)
             {
@@ -1973,13 +1980,13 @@ namespace ClashReporting
             {
                 return false;
             }
-            if (change.HasDeleted && change.Deleted.Any(id => _book.ContainsHost(ElementIdConvert.ToValue(id))))
+            if (change.HasDeleted && change.Deleted.Any(id => _book.ContainsHost(ElementIds.Number(id))))
             {
                 return true;
             }
             // Added or modified ids matter only while some host elements are marked gone, since
             // one may have come back.
-            if (_book.HostGone > 0 && change.Added.Concat(change.Modified).Any(id => _book.IsHostGone(ElementIdConvert.ToValue(id))))
+            if (_book.HostGone > 0 && change.Added.Concat(change.Modified).Any(id => _book.IsHostGone(ElementIds.Number(id))))
             {
                 return true;
             }
@@ -1989,7 +1996,7 @@ namespace ClashReporting
         private bool TouchesLinks(ModelChange change)
         {
             return _book.HasLinkCandidates
-                && (change.Whole || change.Links || change.Touches(_linkInstances) || change.Touches(new[] { BuiltInCategory.OST_RvtLinks }));
+                && (change.Whole || change.Links || _linkInstances.Any(change.Affects) || change.Touches(new[] { BuiltInCategory.OST_RvtLinks }));
         }
 
         /// <summary>
@@ -2021,8 +2028,8 @@ namespace ClashReporting
             else
             {
                 _book.RefreshHosts(
-                    change.HasDeleted ? change.Deleted.Select(id => ElementIdConvert.ToValue(id)) : null,
-                    change.Added.Concat(change.Modified).Select(id => ElementIdConvert.ToValue(id)),
+                    change.HasDeleted ? change.Deleted.Select(id => ElementIds.Number(id)) : null,
+                    change.Added.Concat(change.Modified).Select(id => ElementIds.Number(id)),
                     id => IsValidElement(doc, id),
                     changes);
             }
@@ -2152,7 +2159,7 @@ namespace ClashReporting
             _worksets = GetClosedWorksets(doc);
             ChangeSet changes = _book.Match(
                 Items,
-                ElementResolver.NormalizeName,
+                ElementLocator.BaseName,
                 GetDocumentNames(doc),
                 links.Keys,
                 id => IsValidElement(doc, id),
@@ -2179,7 +2186,7 @@ namespace ClashReporting
             List<string> names = new List<string>(change.LinkPaths.Count);
             foreach (string path in change.LinkPaths)
             {
-                string name = ElementResolver.NormalizeName(path);
+                string name = ElementLocator.BaseName(path);
                 if (name.Length == 0)
                 {
                     return null;
@@ -2276,7 +2283,7 @@ namespace ClashReporting
 
         private static void AddName(HashSet<string> names, string value)
         {
-            string name = ElementResolver.NormalizeName(value);
+            string name = ElementLocator.BaseName(value);
             if (name.Length > 0)
             {
                 names.Add(name);
@@ -2320,7 +2327,7 @@ namespace ClashReporting
                         catch
                         {
                         }
-                        string name = ElementResolver.NormalizeName(title);
+                        string name = ElementLocator.BaseName(title);
                         // Links are keyed by normalized title; the first instance of a title wins,
                         // so several instances of one link share one entry.
                         if (name.Length != 0 && !links.ContainsKey(name))
@@ -2394,7 +2401,7 @@ namespace ClashReporting
         /// </summary>
         private static bool IsValidElement(Document doc, long id)
         {
-            return IsValidElement(doc, ElementIdConvert.ToId(id));
+            return IsValidElement(doc, ElementIds.From(id));
         }
 
         private static bool IsValidElement(Document doc, ElementId id)

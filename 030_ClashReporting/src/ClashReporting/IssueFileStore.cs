@@ -42,6 +42,46 @@ namespace ClashReporting
             return ResolveFileName(report, folder, out ignored);
         }
 
+        /// <summary>
+        /// The state file's path: in the shared folder when it can be used (otherwise
+        /// <paramref name="problem"/> says why), next to an XML report, or in the profile.
+        /// </summary>
+        public static string ResolveFileName(ClashReport report, string folder, out string problem)
+        {
+            problem = null;
+            if (!string.IsNullOrWhiteSpace(folder))
+            {
+                try
+                {
+                    Directory.CreateDirectory(folder);
+                }
+                catch (Exception ex)
+                {
+                    problem = DescribeFailure(folder, ex);
+                    folder = null;
+                }
+            }
+            return AlraDex.ClashManager.Services.ClashStateStore.PathFor(report, folder);
+        }
+
+        public static OperationResult SaveIssues(string path, string source, ICollection<ReviewItem> items, TimeSpan wait)
+        {
+            using (IDisposable fileLock = AcquireFileLock(path, wait))
+            {
+                if (fileLock == null)
+                {
+                    return OperationResult.Failure(DescribeFailure(path, new IOException(AddSuffix(path))));
+                }
+                string error = WriteAtomically(path, SerializeDocument(source, items));
+                return error == null ? new OperationResult { Written = items.Count } : OperationResult.Failure(error);
+            }
+        }
+
+        private static string DescribeFailure(string path, Exception error)
+        {
+            return AlraDex.Core.RevitErrors.ExplainFile(path, error);
+        }
+
         public static string AddSuffix(string path)
         {
             return path + StringTable.GetString295();

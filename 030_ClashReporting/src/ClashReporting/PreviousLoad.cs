@@ -24,7 +24,7 @@ namespace ClashReporting {
         return result;
       }
       foreach (IssueItem row in rows) {
-        if (row == null || row.State != ClashState.Open || !row.HasGone) {
+        if (row == null || row.State != ClashState.Active || !row.HasGone) {
           continue;
         }
         bool wasClosed = false;

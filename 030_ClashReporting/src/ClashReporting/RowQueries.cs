@@ -224,7 +224,7 @@ namespace ClashReporting {
     /// Test grouping has two levels (test name, then group label); every other grouping has one.
     /// </summary>
     public static int GetLevelCount(ReportColumn grouping) {
-      return grouping == ReportColumn.Test ? 2 : 1;
+      return grouping == ReportColumn.TestAndGroup ? 2 : 1;
     }
 
     public static string GetGroupKey(IssueItem row, ReportColumn grouping, int level) {
@@ -247,7 +247,7 @@ namespace ClashReporting {
     public static Dictionary<string, int> BuildGroupRanks(IList<IssueItem> rows, ReportColumn grouping, int level) {
       Dictionary<string, int> result = new Dictionary<string, int>(StringComparer.Ordinal);
       // Test groups keep the order in which their first row appears in the load.
-      if (grouping == ReportColumn.Test) {
+      if (grouping == ReportColumn.TestAndGroup) {
         foreach (IssueItem row in rows.OrderBy(r => r.Order)) {
           string name = GetGroupKey(row, grouping, level);
           if (!result.ContainsKey(name)) {

@@ -41,7 +41,7 @@ namespace ClashReporting
         public ReferenceKind Place { get; internal set; }
 
         /// <summary>The <see cref="ClashElement"/> for this occurrence's side of the clash.</summary>
-        public ClashElement Participant => First ? Row.Item.A : Row.Item.B;
+        public ClashElement Participant => First ? Row.Item.FirstParticipant : Row.Item.SecondParticipant;
 
         /// <summary>This occurrence's side's current presence state.</summary>
         public LinkStatus Presence => Row.GetPresence(First);
@@ -172,7 +172,7 @@ namespace ClashReporting
 
                 foreach (var first in Both)
                 {
-                    var participant = first ? row.Item.A : row.Item.B;
+                    var participant = first ? row.Item.FirstParticipant : row.Item.SecondParticipant;
                     // A side with no element id cannot be looked up; it is marked Unknown and kept
                     // out of every pool, so later refreshes never see it.
                     if (participant == null || participant.ElementId == null)

@@ -25,6 +25,9 @@ namespace Autodesk.Revit.DB
 
         public bool IsWorkshared { get; set; }
 
+        /// <summary>Host-side set-up: the worksets of a workshared document.</summary>
+        public List<Workset> Worksets { get; } = new List<Workset>();
+
         /// <summary>Host-side set-up: the central model's path of a workshared document.</summary>
         public string CentralPath { get; set; }
 

@@ -24,7 +24,7 @@ namespace AlraDex.ClashManager
         /// </summary>
         public void Register(UIControlledApplication app, string tabName)
         {
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Проверка", RibbonSection.Inspection);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Проверка", RibbonSection.Bim);
 
             // The button must point at this assembly's file, because Revit loads the command class
             // by full type name from that path.

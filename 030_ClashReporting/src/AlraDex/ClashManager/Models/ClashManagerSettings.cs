@@ -6,6 +6,8 @@ using System.Xml.Serialization;
 using Strings;
 
 using ClashReporting;
+using AlraDex.Core;
+using App.Security;
 
 namespace AlraDex.ClashManager.Models
 {
@@ -36,8 +38,8 @@ namespace AlraDex.ClashManager.Models
 		[XmlIgnore]
 		public string TelretiaPassword
 		{
-			get { return B.I.a(TelretiaPasswordProtected); }
-			set { TelretiaPasswordProtected = B.I.A(value ?? string.Empty); }
+			get { return DpapiProtector.Unprotect(TelretiaPasswordProtected); }
+			set { TelretiaPasswordProtected = DpapiProtector.Protect(value ?? string.Empty); }
 		}
 
 		public global::ClashReporting.DbSettings ToDbSettings()
@@ -152,6 +154,9 @@ namespace AlraDex.ClashManager.Models
 			{
 			}
 		}
+
+		/// <summary>The settings file in the user's profile folder.</summary>
+		public static string SettingsPath => ProfileFolder.PathOf("clash-manager-settings.xml");
 
 		private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(ClashManagerSettings));
     }

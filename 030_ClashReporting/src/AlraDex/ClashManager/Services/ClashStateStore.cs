@@ -6,6 +6,11 @@ using System.Text;
 using System.Text.Json;
 using AlraDex.ClashManager.Models;
 using AlraDex.Core;
+using ClashItem = ClashReporting.ClashResult;
+using ClashReport = ClashReporting.ClashReport;
+using ClashSource = ClashReporting.ExportFormat;
+using ClashStateRecord = ClashReporting.ReviewItem;
+using ClashStateFile = ClashReporting.ReviewDocument;
 
 namespace AlraDex.ClashManager.Services
 {
@@ -49,7 +54,7 @@ namespace AlraDex.ClashManager.Services
             }
             // Only Navisworks reports fall back to the report's own folder; Telretia reports go
             // straight to the user profile.
-            if (report.Source == ClashSource.Navisworks && !string.IsNullOrWhiteSpace(report.SourcePath))
+            if (report.Source == ClashSource.Xml && !string.IsNullOrWhiteSpace(report.SourcePath))
             {
                 try
                 {

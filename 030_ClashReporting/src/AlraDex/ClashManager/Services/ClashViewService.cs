@@ -6,6 +6,8 @@ using Autodesk.Revit.UI;
 using AlraDex.ClashManager.Models;
 using AlraDex.Core;
 using AlraDex.Core.Elements;
+using ClashItem = ClashReporting.ClashResult;
+using ClashParticipant = ClashReporting.ClashElement;
 
 namespace AlraDex.ClashManager.Services
 {
@@ -133,7 +135,7 @@ namespace AlraDex.ClashManager.Services
             foreach (bool first in new[] { true, false })
             {
                 // A is checked before B, so only the first unshown participant is reported.
-                ClashParticipant p = first ? item.A : item.B;
+                ClashParticipant p = first ? item.FirstParticipant : item.SecondParticipant;
                 if (p == null || !p.ElementId.HasValue) continue;
 
                 if (gone != null && gone.Contains(p))
@@ -311,7 +313,7 @@ namespace AlraDex.ClashManager.Services
             }
             // A and B are dereferenced without null checks here, so every item is assumed to carry
             // both participants.
-            bool anyIds = items.Any(i => i != null && (i.A.ElementId.HasValue || i.B.ElementId.HasValue));
+            bool anyIds = items.Any(i => i != null && (i.FirstParticipant.ElementId.HasValue || i.SecondParticipant.ElementId.HasValue));
             string what = items.Count > 1 ? "Элементы коллизий" : "Элементы коллизии";
 
             if (!anyIds)
@@ -320,7 +322,7 @@ namespace AlraDex.ClashManager.Services
             }
 
             return what + " не нашлись ни в этой модели, ни в её связях. " +
-                   "Скорее всего открыт не тот файл: коллизия из «" + (item.A.SourceFile ?? item.B.SourceFile ?? "другой модели") + "».";
+                   "Скорее всего открыт не тот файл: коллизия из «" + (item.FirstParticipant.SourceFile ?? item.SecondParticipant.SourceFile ?? "другой модели") + "».";
         }
     }
 }

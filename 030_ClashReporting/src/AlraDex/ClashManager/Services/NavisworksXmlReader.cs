@@ -5,6 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using AlraDex.ClashManager.Models;
+using ClashItem = ClashReporting.ClashResult;
+using ClashParticipant = ClashReporting.ClashElement;
+using ClashReport = ClashReporting.ClashReport;
+using ClashSource = ClashReporting.ExportFormat;
+using ClashTest = ClashReporting.ClashTest;
 
 namespace AlraDex.ClashManager.Services
 {
@@ -91,7 +96,7 @@ namespace AlraDex.ClashManager.Services
                         // Must run per result because clash groups nest between the result and its
                         // test.
                         item.GroupName = GroupPath(result, test);
-                        if (item.A.ElementId.HasValue || item.B.ElementId.HasValue)
+                        if (item.FirstParticipant.ElementId.HasValue || item.SecondParticipant.ElementId.HasValue)
                         {
                             anyId = true;
                         }
@@ -187,11 +192,11 @@ namespace AlraDex.ClashManager.Services
                 List<XElement> nodes = objects.Elements("clashobject").ToList();
                 if (nodes.Count > 0)
                 {
-                    ReadObject(nodes[0], item.A, unresolved);
+                    ReadObject(nodes[0], item.FirstParticipant, unresolved);
                 }
                 if (nodes.Count > 1)
                 {
-                    ReadObject(nodes[1], item.B, unresolved);
+                    ReadObject(nodes[1], item.SecondParticipant, unresolved);
                 }
             }
 

@@ -5,6 +5,15 @@ using System.Globalization;
 using System.Linq;
 using MySqlConnector;
 using AlraDex.ClashManager.Models;
+using ClashItem = ClashReporting.ClashResult;
+using ClashParticipant = ClashReporting.ClashElement;
+using ClashReport = ClashReporting.ClashReport;
+using ClashSource = ClashReporting.ExportFormat;
+using TelretiaDbSettings = ClashReporting.DbSettings;
+using TelretiaProjectRow = ClashReporting.ProjectSnapshot;
+using TelretiaSnapshotRow = ClashReporting.CaptureSnapshot;
+using TelretiaTestRow = ClashReporting.TestSummary;
+using ClashTest = ClashReporting.ClashTest;
 
 namespace AlraDex.ClashManager.Services
 {
@@ -314,7 +323,7 @@ namespace AlraDex.ClashManager.Services
                             continue;
                         }
                         // object_role 2 is participant B; any other value is assigned to A.
-                        ClashParticipant target = Convert.ToInt32(reader.GetValue(1)) == 2 ? item.B : item.A;
+                        ClashParticipant target = Convert.ToInt32(reader.GetValue(1)) == 2 ? item.SecondParticipant : item.FirstParticipant;
                         target.ElementId = Lng(reader, 2);
                         target.Layer = Str(reader, 3);
                         target.SourceFile = Str(reader, 4);

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AlraDex.ClashManager.Models;
+using ClashParticipant = ClashReporting.ClashElement;
+using Presence = ClashReporting.LinkStatus;
 
 namespace AlraDex.ClashManager.ViewModels
 {
@@ -32,7 +34,7 @@ namespace AlraDex.ClashManager.ViewModels
         public ParticipantPlace Place { get; internal set; }
 
         /// <summary>Сторона как она записана: для первого файла - A, для второго - B.</summary>
-        public ClashParticipant Participant { get { return First ? Row.Item.A : Row.Item.B; } }
+        public ClashParticipant Participant { get { return First ? Row.Item.FirstParticipant : Row.Item.SecondParticipant; } }
 
         public Presence Presence { get { return Row.PresenceOf(First); } }
     }
@@ -125,7 +127,7 @@ namespace AlraDex.ClashManager.ViewModels
                 if (row == null) continue;
                 foreach (bool first in Both)
                 {
-                    ClashParticipant side = first ? row.Item.A : row.Item.B;
+                    ClashParticipant side = first ? row.Item.FirstParticipant : row.Item.SecondParticipant;
                     if (side == null || !side.ElementId.HasValue) { row.SetPresence(first, Presence.Unknown, null); continue; }
                     long number = side.ElementId.Value;
                     string key;

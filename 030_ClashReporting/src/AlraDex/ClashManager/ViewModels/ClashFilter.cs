@@ -3,6 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 
 using AlraDex.ClashManager.Models;
+using ClashItem = ClashReporting.ClashResult;
+using ClashState = ClashReporting.ClashState;
+using ClashGrouping = ClashReporting.ReportColumn;
+using ClashSort = ClashReporting.SortField;
+using ClashFilterSet = ClashReporting.ClashFilter;
+using ClashFilterContext = ClashReporting.ClashKeySet;
 
 namespace AlraDex.ClashManager.ViewModels
 {
@@ -53,7 +59,7 @@ namespace AlraDex.ClashManager.ViewModels
             if (!string.IsNullOrEmpty(f.State) && row.State != ClashItemViewModel.ParseState(f.State))
                 return false;
             // Either side on the chosen floor is enough, since a clash can span two floors.
-            if (!string.IsNullOrEmpty(f.Floor) && !(Same(item.A.Layer, f.Floor) || Same(item.B.Layer, f.Floor)))
+            if (!string.IsNullOrEmpty(f.Floor) && !(Same(item.FirstParticipant.Layer, f.Floor) || Same(item.SecondParticipant.Layer, f.Floor)))
                 return false;
             if (!string.IsNullOrEmpty(f.Pair) && !string.Equals(PairOf(item), f.Pair, StringComparison.OrdinalIgnoreCase))
                 return false;
@@ -88,7 +94,7 @@ namespace AlraDex.ClashManager.ViewModels
             {
                 // A clash qualifies when either side comes from this model, so A and B are both
                 // checked.
-                if (!SameFile(item.A.SourceFile, ctx.ThisModel) && !SameFile(item.B.SourceFile, ctx.ThisModel))
+                if (!SameFile(item.FirstParticipant.SourceFile, ctx.ThisModel) && !SameFile(item.SecondParticipant.SourceFile, ctx.ThisModel))
                     return false;
             }
 
@@ -172,8 +178,8 @@ namespace AlraDex.ClashManager.ViewModels
         public static string PairOf(ClashItem item)
         {
             if (item == null) return NoFile + " × " + NoFile;
-            string a = FileName(item.A.SourceFile);
-            string b = FileName(item.B.SourceFile);
+            string a = FileName(item.FirstParticipant.SourceFile);
+            string b = FileName(item.SecondParticipant.SourceFile);
             // Names are ordered so "B × A" and "A × B" yield one pair, e.g. "AR × KR" whichever
             // side is A.
             if (string.Compare(a, b, StringComparison.CurrentCultureIgnoreCase) > 0)
@@ -189,9 +195,9 @@ namespace AlraDex.ClashManager.ViewModels
         public static string FloorOf(ClashItem item)
         {
             if (item == null) return NoFloor;
-            string value = Norm(item.A.Layer);
+            string value = Norm(item.FirstParticipant.Layer);
             if (value.Length > 0) return value;
-            value = Norm(item.B.Layer);
+            value = Norm(item.SecondParticipant.Layer);
             return value.Length > 0 ? value : NoFloor;
         }
 
@@ -228,7 +234,7 @@ namespace AlraDex.ClashManager.ViewModels
         public static int Levels(ClashGrouping grouping)
         {
             // Only grouping None is the two-level test tree; every other grouping has one level.
-            return grouping != ClashGrouping.None ? 1 : 2;
+            return grouping != ClashGrouping.TestAndGroup ? 1 : 2;
         }
 
         /// <summary>
@@ -260,7 +266,7 @@ namespace AlraDex.ClashManager.ViewModels
         {
             var ranks = new Dictionary<string, int>(StringComparer.Ordinal);
 
-            if (grouping == ClashGrouping.None)
+            if (grouping == ClashGrouping.TestAndGroup)
             {
                 // Секции дерева «По проверкам» идут в том порядке, что в источнике.
                 foreach (var row in rows.OrderBy(r => r.Order))
@@ -375,7 +381,7 @@ namespace AlraDex.ClashManager.ViewModels
             {
                 // Both sides contribute floors, matching Passes, which accepts a floor on either
                 // side.
-                foreach (string v in new[] { row.Item.A.Layer, row.Item.B.Layer })
+                foreach (string v in new[] { row.Item.FirstParticipant.Layer, row.Item.SecondParticipant.Layer })
                 {
                     string layer = Norm(v);
                     if (layer.Length > 0 && seen.Add(layer)) list.Add(layer);

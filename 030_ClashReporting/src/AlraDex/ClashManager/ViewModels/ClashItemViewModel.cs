@@ -4,6 +4,10 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using AlraDex.ClashManager.Models;
+using ClashItem = ClashReporting.ClashResult;
+using ClashState = ClashReporting.ClashState;
+using ClashStateRecord = ClashReporting.ReviewItem;
+using Presence = ClashReporting.LinkStatus;
 
 namespace AlraDex.ClashManager.ViewModels
 {
@@ -54,7 +58,7 @@ namespace AlraDex.ClashManager.ViewModels
             get
             {
                 // Side A's layer wins, and side B's is used only when A has none.
-                var level = _item.A.Layer ?? _item.B.Layer;
+                var level = _item.FirstParticipant.Layer ?? _item.SecondParticipant.Layer;
                 var grid = _item.GridLocation;
                 if (!string.IsNullOrEmpty(grid) && !string.IsNullOrEmpty(level))
                     return level + " · " + grid;
@@ -64,13 +68,13 @@ namespace AlraDex.ClashManager.ViewModels
             }
         }
 
-        public string AText => _item.A.Display;
-        public string BText => _item.B.Display;
+        public string AText => _item.FirstParticipant.Display;
+        public string BText => _item.SecondParticipant.Display;
         /// <summary>
         /// Locating needs an element id on either side or a clash point; a clash with none of these
         /// cannot be shown.
         /// </summary>
-        public bool CanLocate => _item.A.ElementId.HasValue || _item.B.ElementId.HasValue || _item.HasPoint;
+        public bool CanLocate => _item.FirstParticipant.ElementId.HasValue || _item.SecondParticipant.ElementId.HasValue || _item.HasPoint;
 
         // Присутствие элементов. «Нет данных» (Unknown) не пишем в таблицу: пустое место
         // надёжнее, чем курсивная заглушка, которая каждый раз выглядит как ошибка.
@@ -283,14 +287,14 @@ namespace AlraDex.ClashManager.ViewModels
                         _item.Name,
                         _item.TestName,
                         _item.GridLocation,
-                        _item.A.Name,
-                        _item.A.SourceFile,
-                        _item.A.Layer,
-                        _item.B.Name,
-                        _item.B.SourceFile,
-                        _item.B.Layer,
-                        _item.A.ElementId?.ToString(CultureInfo.InvariantCulture),
-                        _item.B.ElementId?.ToString(CultureInfo.InvariantCulture));
+                        _item.FirstParticipant.Name,
+                        _item.FirstParticipant.SourceFile,
+                        _item.FirstParticipant.Layer,
+                        _item.SecondParticipant.Name,
+                        _item.SecondParticipant.SourceFile,
+                        _item.SecondParticipant.Layer,
+                        _item.FirstParticipant.ElementId?.ToString(CultureInfo.InvariantCulture),
+                        _item.SecondParticipant.ElementId?.ToString(CultureInfo.InvariantCulture));
                 // Комментарии меняются постоянно — им свой блоб, иначе пересборка на каждую букву.
                 return _blob + " " + _comment + " " + _assignee;
             }

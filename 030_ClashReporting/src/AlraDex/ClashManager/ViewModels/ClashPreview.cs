@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using AlraDex.ClashManager.Models;
+using ClashState = ClashReporting.ClashState;
 
 namespace AlraDex.ClashManager.ViewModels;
 

@@ -11,6 +11,7 @@ using AlraDex.ClashManager.Models;
 using AlraDex.ClashManager.Services;
 using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
+using Presence = ClashReporting.LinkStatus;
 
 namespace AlraDex.ClashManager.ViewModels
 {

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using AlraDex.ClashManager.Models;
+using TelretiaTestRow = ClashReporting.TestSummary;
 
 namespace AlraDex.ClashManager.ViewModels
 {

@@ -3,6 +3,7 @@ using System.Windows.Media;
 using AlraDex.ClashManager.Models;
 using AlraDex.ClashManager.ViewModels;
 using AlraDex.Core.Views;
+using ClashState = ClashReporting.ClashState;
 
 namespace AlraDex.ClashManager.Views;
 

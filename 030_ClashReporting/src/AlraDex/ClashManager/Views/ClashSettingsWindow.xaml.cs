@@ -8,6 +8,7 @@ using AlraDex.ClashManager.Models;
 using AlraDex.Core.Themes;
 using AlraDex.Core.Views;
 using ClashReporting;
+using AlraDex.ClashManager.Services;
 using Background;
 using TelretiaDialog = AlraDex.Core.Views.TelretiaDialog;
 using Strings;
@@ -269,7 +270,7 @@ namespace AlraDex.ClashManager.Views
 
 			BackgroundWork.Run(
 				this,
-				() => ReportDatabase.Ping(db),
+				() => ZalviNexDatabase.TestConnection(db),
 				error =>
 				{
 					if (button != null) button.IsEnabled = true;
