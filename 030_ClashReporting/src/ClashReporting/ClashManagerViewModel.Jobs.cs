@@ -36,7 +36,7 @@ namespace ClashReporting
             ShowMessage(RevitErrors.Explain(error));
         }
 
-        /// <summary>Keys new since the last load of the same source and tests (null before a first load).</summary>
+        /// <summary>Keys new since the last load of the same state file and tests (null before a first load).</summary>
         private void UpdateNewKeys()
         {
             _newKeys = null;
@@ -44,8 +44,8 @@ namespace ClashReporting
             {
                 string folder = ProfileFolder.PathOf("clash-seen");
                 Directory.CreateDirectory(folder);
-                string path = SnapshotStore.BuildCachePath(folder, _report.SourcePath ?? _report.Title, _seenScope);
-                _newKeys = SnapshotStore.SyncSnapshot(path, Items.Select(i => i.Key).ToList());
+                string path = ClashSeenBook.PathFor(folder, _statePath + _seenScope);
+                _newKeys = ClashSeenBook.Advance(path, Items.Select(i => i.Key).ToList());
             }
             catch (Exception ex)
             {
