@@ -25,9 +25,6 @@ namespace Autodesk.Revit.DB
 
         public bool IsWorkshared { get; set; }
 
-        /// <summary>Host-side set-up: the worksets of a workshared document.</summary>
-        public List<Workset> Worksets { get; } = new List<Workset>();
-
         /// <summary>Host-side set-up: the central model's path of a workshared document.</summary>
         public string CentralPath { get; set; }
 
@@ -40,6 +37,10 @@ namespace Autodesk.Revit.DB
         public Application Application { get; set; }
 
         public Settings Settings { get; } = new Settings();
+
+        private readonly WorksetTable _worksets = new WorksetTable();
+
+        public WorksetTable GetWorksetTable() => _worksets;
 
         /// <summary>The transaction now open on this document, if any.</summary>
         public Transaction OpenTransaction { get; internal set; }
@@ -78,6 +79,11 @@ namespace Autodesk.Revit.DB
             _elements.Remove(id);
             element.MarkDeleted();
             return new List<ElementId> { id };
+        }
+
+        public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
+        {
+            return elementIds.SelectMany(id => Delete(id)).ToList();
         }
 
         public ModelPath GetWorksharingCentralModelPath()

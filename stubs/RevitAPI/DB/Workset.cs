@@ -1,68 +1,74 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
-// Host-side set-up: `doc.Worksets.Add(new Workset(id, name, isOpen))` gives a workshared document its worksets.
+// Host-side set-up: `doc.GetWorksetTable().Add(new Workset(new WorksetId(n), name) { IsOpen = false })` and
+// `element.WorksetId`; an element with no workset keeps WorksetId.InvalidWorksetId.
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
+    /// <summary>A workset's number in its document.</summary>
+    public class WorksetId : IEquatable<WorksetId>
+    {
+        public static readonly WorksetId InvalidWorksetId = new WorksetId(-1);
+
+        public WorksetId(int value)
+        {
+            IntegerValue = value;
+        }
+
+        public int IntegerValue { get; }
+
+        public bool Equals(WorksetId other) => other is object && other.IntegerValue == IntegerValue;
+
+        public override bool Equals(object obj) => Equals(obj as WorksetId);
+
+        public override int GetHashCode() => IntegerValue;
+
+        public static bool operator ==(WorksetId a, WorksetId b) => a is null ? b is null : a.Equals(b);
+
+        public static bool operator !=(WorksetId a, WorksetId b) => !(a == b);
+
+        public int Compare(WorksetId other) => IntegerValue.CompareTo(other is null ? int.MinValue : other.IntegerValue);
+    }
+
     public enum WorksetKind
     {
         OtherWorkset,
         UserWorkset
     }
 
-    public class WorksetId
-    {
-        public WorksetId(int id)
-        {
-            IntegerValue = id;
-        }
-
-        public int IntegerValue { get; }
-
-        public int Compare(WorksetId other)
-        {
-            return IntegerValue.CompareTo(other == null ? int.MinValue : other.IntegerValue);
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is WorksetId other && other.IntegerValue == IntegerValue;
-        }
-
-        public override int GetHashCode()
-        {
-            return IntegerValue;
-        }
-
-        public static bool operator ==(WorksetId left, WorksetId right)
-        {
-            return ReferenceEquals(left, right) || (!ReferenceEquals(left, null) && left.Equals(right));
-        }
-
-        public static bool operator !=(WorksetId left, WorksetId right)
-        {
-            return !(left == right);
-        }
-    }
-
     public class Workset
     {
-        public Workset(int id, string name, bool isOpen)
+        public Workset(WorksetId id, string name)
         {
-            Id = new WorksetId(id);
+            Id = id;
             Name = name;
-            IsOpen = isOpen;
         }
 
         public WorksetId Id { get; }
 
         public string Name { get; }
 
-        public bool IsOpen { get; set; }
+        public bool IsOpen { get; set; } = true;
+
+        public bool IsValidObject => true;
 
         public WorksetKind Kind { get; set; } = WorksetKind.UserWorkset;
+    }
+
+    /// <summary>A document's worksets by id.</summary>
+    public class WorksetTable
+    {
+        private readonly Dictionary<WorksetId, Workset> _worksets = new Dictionary<WorksetId, Workset>();
+
+        /// <summary>Host-side set-up: adds the workset.</summary>
+        public void Add(Workset workset) => _worksets[workset.Id] = workset;
+
+        public Workset GetWorkset(WorksetId id) => id != null && _worksets.TryGetValue(id, out Workset workset) ? workset : null;
+
+        internal IEnumerable<Workset> All => _worksets.Values;
     }
 
     /// <summary>The document's worksets, filtered by kind.</summary>
@@ -72,7 +78,7 @@ namespace Autodesk.Revit.DB
 
         public FilteredWorksetCollector(Document document)
         {
-            _worksets = document.Worksets;
+            _worksets = document.GetWorksetTable().All;
         }
 
         public FilteredWorksetCollector OfKind(WorksetKind kind)
@@ -81,14 +87,8 @@ namespace Autodesk.Revit.DB
             return this;
         }
 
-        public IEnumerator<Workset> GetEnumerator()
-        {
-            return _worksets.ToList().GetEnumerator();
-        }
+        public IEnumerator<Workset> GetEnumerator() => _worksets.ToList().GetEnumerator();
 
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
