@@ -35,45 +35,28 @@ namespace AlraDex.Tests
             return clash;
         }
 
-        // Job 1: the window's reader (ReportReader): ids and files of both participants, the limit, a broken file.
+        // Job 1: Russian and English names, the batch's units over the root's, groups, the limit, a broken file.
         [Fact]
-        public void XmlReport_is_read_with_ids_files_and_limit()
+        public void XmlReport_is_read_with_ids_files_units_and_limit()
         {
-            string result = "<clashresult name=\"C{0}\" guid=\"g{0}\" status=\"new\" distance=\"-25\"><clashpoint><pos3f x=\"1\" y=\"2\" z=\"3\"/></clashpoint>"
-                + "<clashobjects><clashobject><Layer>L1</Layer><ClashProperty><name>elementId</name><value>10{0}</value></ClashProperty>"
-                + "<selectionpath><pathnode>C:/m/Host.rvt</pathnode><pathnode>Pipe</pathnode></selectionpath></clashobject>"
-                + "<clashobject><ClashProperty><name>IFC guid id</name><value>7</value></ClashProperty><ClashProperty><name>Id</name><value>20{0}</value></ClashProperty>"
-                + "<ClashProperty><name>SourceFile</name><value>C:/m/Arch.rvt</value></ClashProperty></clashobject></clashobjects></clashresult>";
-            string path = Temp("r.xml", "<exchange><clashtest name=\"Pipes\" testType=\"hard\">"
-                + string.Concat(Enumerable.Range(1, 3).Select(i => string.Format(result, i))) + "</clashtest></exchange>");
+            string path = Temp("r.xml", "<exchange units=\"ft\"><batchtest units=\"m\"><clashtest name=\"Т\"><clashgroup name=\"Этаж 1\">"
+                + "<clashresult name=\"К1\" distance=\"-0.05\"><clashpoint><pos3f x=\"1\" y=\"0\" z=\"0\"/></clashpoint><clashobjects>"
+                + "<clashobject><layer>L1</layer><smarttags><smarttag><name>ID объекта</name><value>55</value></smarttag>"
+                + "<smarttag><name>Файл источника</name><value>D:/x/ОВ.rvt</value></smarttag></smarttags></clashobject>"
+                + "<clashobject><objectattribute><name>Element ID</name><value>66</value></objectattribute>"
+                + "<pathlink><node>C:/m/Arch.rvt</node><node>Wall</node></pathlink></clashobject></clashobjects></clashresult>"
+                + "</clashgroup><clashresult name=\"К2\"/><clashresult name=\"К3\"/></clashtest></batchtest></exchange>");
 
-            ClashReport report = ReportReader.ParseReport(path, 2, out int total);
+            ClashReport report = NavisworksXmlReader.Read(path, 2, out int total);
 
-            Assert.Equal(3, total);
-            ClashResult first = Assert.Single(report.Tests).Items[0];
-            Assert.Equal(2, report.TotalCount);
-            Assert.Equal(("Pipes", 101L, "Host.rvt", "Pipe", "L1"), (first.TestName, first.FirstParticipant.ElementId.Value, first.FirstParticipant.SourceFile, first.FirstParticipant.Name, first.FirstParticipant.Layer));
-            Assert.Equal((201L, "Arch.rvt"), (first.SecondParticipant.ElementId.Value, first.SecondParticipant.SourceFile));
-            Assert.Equal(-25, first.DistanceMm.Value, 6);
-            Assert.True(first.HasPoint);
-            File.WriteAllText(path, "<exchange><clashtest name=\"Pipes\">");
-            Assert.Throws<XmlException>(() => ReportReader.ParseReport(path, 0, out _));
-            Assert.Throws<FileNotFoundException>(() => ReportReader.LoadReport(path + ".gone"));
-        }
-
-        // The main version's reader: Russian names, batch units over the root's, groups.
-        [Fact]
-        public void NavisworksXml_reads_russian_names_and_batch_units()
-        {
-            string path = Temp("n.xml", "<exchange units=\"ft\"><batchtest units=\"m\"><clashtest name=\"Т\"><clashgroup name=\"Этаж 1\">"
-                + "<clashresult name=\"К1\" distance=\"-0.05\"><clashobjects><clashobject><smarttags><smarttag><name>ID объекта</name><value>55</value></smarttag>"
-                + "<smarttag><name>Файл источника</name><value>D:/x/ОВ.rvt</value></smarttag></smarttags></clashobject></clashobjects></clashresult>"
-                + "</clashgroup></clashtest></batchtest></exchange>");
-
-            ClashResult item = NavisworksXmlReader.Read(path).AllItems.Single();
-
-            Assert.Equal((55L, "ОВ.rvt", "Этаж 1"), (item.FirstParticipant.ElementId.Value, item.FirstParticipant.SourceFile, item.GroupName));
-            Assert.Equal(-50, item.DistanceMm.Value, 6);
+            Assert.Equal((3, 2), (total, report.TotalCount));
+            ClashResult item = report.AllItems.First();
+            Assert.Equal((55L, "ОВ.rvt", "L1", "Этаж 1"), (item.FirstParticipant.ElementId.Value, item.FirstParticipant.SourceFile, item.FirstParticipant.Layer, item.GroupName));
+            Assert.Equal((66L, "Arch.rvt", "Wall"), (item.SecondParticipant.ElementId.Value, item.SecondParticipant.SourceFile, item.SecondParticipant.Name));
+            Assert.Equal((-50.0, 3.2808), (Math.Round(item.DistanceMm.Value, 6), Math.Round(item.PointX, 4)));
+            File.WriteAllText(path, "<exchange><batchtest>");
+            Assert.Throws<XmlException>(() => NavisworksXmlReader.Read(path, 0, out _));
+            Assert.Throws<FileNotFoundException>(() => NavisworksXmlReader.Read(path + ".gone"));
         }
 
         // Job 2: the clash database read through the connection from config.json; a refused connection.

@@ -1164,7 +1164,7 @@ namespace ClashReporting
             StartReportWork(() =>
             {
                 int available;
-                ClashReport report = ReportReader.ParseReport(path, xmlLimit, out available);
+                ClashReport report = NavisworksXmlReader.Read(path, xmlLimit, out available);
                 return new ReportLoadOutcome { Report = report, Available = available, Limit = xmlLimit };
             });
         }

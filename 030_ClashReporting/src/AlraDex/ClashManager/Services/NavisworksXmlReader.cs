@@ -37,6 +37,26 @@ namespace AlraDex.ClashManager.Services
         /// </summary>
         static readonly string[] ModelExtensions = { ".rvt", ".nwc", ".nwd", ".ifc", ".dwg", ".dgn" };
 
+        /// <summary>
+        /// Reads the report and keeps its first <paramref name="limit"/> results (0 keeps them all);
+        /// <paramref name="total"/> counts every result in the file.
+        /// </summary>
+        public static ClashReport Read(string path, int limit, out int total)
+        {
+            ClashReport report = Read(path);
+            total = report.TotalCount;
+            int left = limit > 0 ? limit : int.MaxValue;
+            foreach (ClashTest test in report.Tests)
+            {
+                if (test.Items.Count > left)
+                {
+                    test.Items.RemoveRange(left, test.Items.Count - left);
+                }
+                left -= test.Items.Count;
+            }
+            return report;
+        }
+
         public static ClashReport Read(string path)
         {
             if (string.IsNullOrWhiteSpace(path))
