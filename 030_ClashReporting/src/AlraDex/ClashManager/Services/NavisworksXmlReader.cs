@@ -5,6 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using AlraDex.ClashManager.Models;
+using ClashItem = ClashReporting.ClashResult;
+using ClashParticipant = ClashReporting.ClashElement;
+using ClashReport = ClashReporting.ClashReport;
+using ClashSource = ClashReporting.ExportFormat;
+using ClashTest = ClashReporting.ClashTest;
 
 namespace AlraDex.ClashManager.Services
 {
@@ -31,6 +36,26 @@ namespace AlraDex.ClashManager.Services
         /// property was found.
         /// </summary>
         static readonly string[] ModelExtensions = { ".rvt", ".nwc", ".nwd", ".ifc", ".dwg", ".dgn" };
+
+        /// <summary>
+        /// Reads the report and keeps its first <paramref name="limit"/> results (0 keeps them all);
+        /// <paramref name="total"/> counts every result in the file.
+        /// </summary>
+        public static ClashReport Read(string path, int limit, out int total)
+        {
+            ClashReport report = Read(path);
+            total = report.TotalCount;
+            int left = limit > 0 ? limit : int.MaxValue;
+            foreach (ClashTest test in report.Tests)
+            {
+                if (test.Items.Count > left)
+                {
+                    test.Items.RemoveRange(left, test.Items.Count - left);
+                }
+                left -= test.Items.Count;
+            }
+            return report;
+        }
 
         public static ClashReport Read(string path)
         {
@@ -91,7 +116,7 @@ namespace AlraDex.ClashManager.Services
                         // Must run per result because clash groups nest between the result and its
                         // test.
                         item.GroupName = GroupPath(result, test);
-                        if (item.A.ElementId.HasValue || item.B.ElementId.HasValue)
+                        if (item.FirstParticipant.ElementId.HasValue || item.SecondParticipant.ElementId.HasValue)
                         {
                             anyId = true;
                         }
@@ -187,11 +212,11 @@ namespace AlraDex.ClashManager.Services
                 List<XElement> nodes = objects.Elements("clashobject").ToList();
                 if (nodes.Count > 0)
                 {
-                    ReadObject(nodes[0], item.A, unresolved);
+                    ReadObject(nodes[0], item.FirstParticipant, unresolved);
                 }
                 if (nodes.Count > 1)
                 {
-                    ReadObject(nodes[1], item.B, unresolved);
+                    ReadObject(nodes[1], item.SecondParticipant, unresolved);
                 }
             }
 
