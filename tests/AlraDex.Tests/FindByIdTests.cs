@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using AlraDex.Core;
 using AlraDex.Core.Elements;
+using AlraDex.FindById;
 using AlraDex.FindById.Models;
 using AlraDex.FindById.ViewModels;
 using App.Navigation;
@@ -44,6 +45,18 @@ namespace AlraDex.Tests
             {
                 return new BoundingBoxXYZ { Min = new XYZ(from, from, from), Max = new XYZ(to, to, to) };
             }
+        }
+
+        [Fact]
+        public void ModulePutsAButtonOnTheRibbonThatNamesItsCommand()
+        {
+            var app = new UIControlledApplication();
+            app.CreateRibbonTab("AlraDex");
+
+            new FindByIdModule().Register(app, "AlraDex");
+
+            var button = (PushButton)app.GetRibbonPanels("AlraDex").Single(p => p.Title == "Правка").GetItems().Single();
+            Assert.True(typeof(IExternalCommand).IsAssignableFrom(typeof(FindByIdModule).Assembly.GetType(button.ClassName, true)));
         }
 
         [Fact]

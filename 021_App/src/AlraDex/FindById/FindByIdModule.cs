@@ -34,13 +34,20 @@ namespace AlraDex.FindById
                 // images.
                 try
                 {
-                    // Большая иконка нужна для Large-кнопки (иначе WPF масштабирует 16 px и размывает),
-                    // маленькая — для pulldown/stack-режима.
-                    btn.LargeImage = App.Navigation.IconFactory.CreateIcon(32);
-                    btn.Image = App.Navigation.IconFactory.CreateIcon(16);
+                    SetIcons(btn);
                 }
                 catch { }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        private static void SetIcons(PushButton btn)
+        {
+            // Большая иконка нужна для Large-кнопки (иначе WPF масштабирует 16 px и размывает),
+            // маленькая — для pulldown/stack-режима.
+            btn.LargeImage = App.Navigation.IconFactory.CreateIcon(32);
+            btn.Image = App.Navigation.IconFactory.CreateIcon(16);
         }
     }
 }
