@@ -2,7 +2,9 @@
 // Host-side set-up: `doc.GetWorksetTable().Add(new Workset(new WorksetId(n), name) { IsOpen = false })` and
 // `element.WorksetId`; an element with no workset keeps WorksetId.InvalidWorksetId.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -27,6 +29,14 @@ namespace Autodesk.Revit.DB
         public static bool operator ==(WorksetId a, WorksetId b) => a is null ? b is null : a.Equals(b);
 
         public static bool operator !=(WorksetId a, WorksetId b) => !(a == b);
+
+        public int Compare(WorksetId other) => IntegerValue.CompareTo(other is null ? int.MinValue : other.IntegerValue);
+    }
+
+    public enum WorksetKind
+    {
+        OtherWorkset,
+        UserWorkset
     }
 
     public class Workset
@@ -44,6 +54,8 @@ namespace Autodesk.Revit.DB
         public bool IsOpen { get; set; } = true;
 
         public bool IsValidObject => true;
+
+        public WorksetKind Kind { get; set; } = WorksetKind.UserWorkset;
     }
 
     /// <summary>A document's worksets by id.</summary>
@@ -55,5 +67,28 @@ namespace Autodesk.Revit.DB
         public void Add(Workset workset) => _worksets[workset.Id] = workset;
 
         public Workset GetWorkset(WorksetId id) => id != null && _worksets.TryGetValue(id, out Workset workset) ? workset : null;
+
+        internal IEnumerable<Workset> All => _worksets.Values;
+    }
+
+    /// <summary>The document's worksets, filtered by kind.</summary>
+    public class FilteredWorksetCollector : IEnumerable<Workset>
+    {
+        private IEnumerable<Workset> _worksets;
+
+        public FilteredWorksetCollector(Document document)
+        {
+            _worksets = document.GetWorksetTable().All;
+        }
+
+        public FilteredWorksetCollector OfKind(WorksetKind kind)
+        {
+            _worksets = _worksets.Where(w => w.Kind == kind);
+            return this;
+        }
+
+        public IEnumerator<Workset> GetEnumerator() => _worksets.ToList().GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
