@@ -15,6 +15,15 @@ using Xunit;
 
 namespace AlraDex.Tests
 {
+    /// <summary>A test on the MariaDB that CI starts (ALRADEX_TEST_DB); without that variable it is reported as skipped.</summary>
+    public sealed class DatabaseFactAttribute : FactAttribute
+    {
+        public DatabaseFactAttribute()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ALRADEX_TEST_DB"))) Skip = "ALRADEX_TEST_DB is not set: no database to test against";
+        }
+    }
+
     [Collection("profile")]
     public class ClashManagerTests
     {
@@ -33,6 +42,18 @@ namespace AlraDex.Tests
             clash.FirstParticipant = new ClashElement { ElementId = a, SourceFile = aFile, Layer = layer };
             clash.SecondParticipant = new ClashElement { ElementId = b, SourceFile = bFile };
             return clash;
+        }
+
+        [Fact]
+        public void The_module_is_found_at_start_and_its_button_names_its_command()
+        {
+            var app = new UIControlledApplication();
+            app.CreateRibbonTab("AlraDex");
+
+            AlraDexApplication.Modules().OfType<AlraDex.ClashManager.ClashManagerModule>().Single().Register(app, "AlraDex");
+
+            var button = (PushButton)app.GetRibbonPanels("AlraDex").Single(p => p.Title == "Проверка").GetItems().Single();
+            Assert.True(typeof(IExternalCommand).IsAssignableFrom(typeof(AlraDexApplication).Assembly.GetType(button.ClassName, true)));
         }
 
         // Job 1: Russian and English names, the batch's units over the root's, groups, the limit, a broken file.
@@ -60,12 +81,20 @@ namespace AlraDex.Tests
         }
 
         // Job 2: the clash database read through the connection from config.json; a refused connection.
-        [Fact]
+        private static void Insert(MySqlConnection connection, string table, params object[][] rows)
+        {
+            foreach (object[] row in rows)
+            {
+                var command = new MySqlCommand("INSERT INTO " + table + " VALUES (" + string.Join(", ", row.Select((_, i) => "@p" + i)) + ")", connection);
+                for (int i = 0; i < row.Length; i++) command.Parameters.AddWithValue("@p" + i, row[i]);
+                command.ExecuteNonQuery();
+            }
+        }
+
+        [DatabaseFact]
         public void Database_snapshot_is_read_with_tests_results_and_objects()
         {
-            string server = Environment.GetEnvironmentVariable("ALRADEX_TEST_DB");
-            if (string.IsNullOrEmpty(server)) return;
-            var builder = new MySqlConnectionStringBuilder(server);
+            var builder = new MySqlConnectionStringBuilder(Environment.GetEnvironmentVariable("ALRADEX_TEST_DB"));
             string name = "alradex_clash_" + Guid.NewGuid().ToString("N").Substring(0, 8);
             string config = Temp("config.json", "{\"clashDatabase\":{\"Host\":\"" + builder.Server + "\",\"Port\":" + builder.Port
                 + ",\"User\":\"" + builder.UserID + "\",\"password\":\"" + builder.Password + "\",\"Name\":\"" + name + "\"}}");
@@ -80,11 +109,12 @@ namespace AlraDex.Tests
                         + "CREATE TABLE clash_snapshots (id INT PRIMARY KEY, project_id INT, project_name VARCHAR(100), captured_at DATETIME, nwf_filename VARCHAR(100), units VARCHAR(10), total_count INT, active_count INT, resolved_count INT);"
                         + "CREATE TABLE clash_tests (id INT PRIMARY KEY, snapshot_id INT, name VARCHAR(100), test_type VARCHAR(20), status VARCHAR(20));"
                         + "CREATE TABLE clash_results (id BIGINT PRIMARY KEY, test_id INT, name VARCHAR(100), guid VARCHAR(40), status VARCHAR(20), distance DOUBLE, description TEXT, point_x DOUBLE, point_y DOUBLE, point_z DOUBLE, grid_location VARCHAR(40), created_at_native DATETIME);"
-                        + "CREATE TABLE clash_objects (result_id BIGINT, object_role INT, revit_element_id BIGINT, layer VARCHAR(40), source_file VARCHAR(100));"
-                        + "INSERT INTO clash_snapshots VALUES (1, 7, 'Tower', '2026-01-01 10:00:00', 'a.nwf', 'm', 2, 2, 0), (2, 7, 'Tower', '2026-02-01 10:00:00', 'b.nwf', 'm', 3, 3, 0);"
-                        + "INSERT INTO clash_tests VALUES (1, 2, 'Ducts', 'hard', 'ok'), (2, 2, 'Pipes', 'hard', 'ok');"
-                        + "INSERT INTO clash_results VALUES (10, 1, 'C1', 'g1', 'new', -0.04, NULL, 1, 2, 3, 'A-1', NULL), (11, 1, 'C2', 'g2', 'new', -0.01, NULL, NULL, NULL, NULL, NULL, NULL), (12, 2, 'C3', 'g3', 'new', -0.02, NULL, NULL, NULL, NULL, NULL, NULL);"
-                        + "INSERT INTO clash_objects VALUES (10, 1, 501, 'L1', 'Host.rvt'), (10, 2, 602, 'L1', 'Arch.rvt');", connection).ExecuteNonQuery();
+                        + "CREATE TABLE clash_objects (result_id BIGINT, object_role INT, revit_element_id BIGINT, layer VARCHAR(40), source_file VARCHAR(100));", connection).ExecuteNonQuery();
+                    Insert(connection, "clash_snapshots", new object[] { 1, 7, "Tower", new DateTime(2026, 1, 1, 10, 0, 0), "a.nwf", "m", 2, 2, 0 }, new object[] { 2, 7, "Tower", new DateTime(2026, 2, 1, 10, 0, 0), "b.nwf", "m", 3, 3, 0 });
+                    Insert(connection, "clash_tests", new object[] { 1, 2, "Ducts", "hard", "ok" }, new object[] { 2, 2, "Pipes", "hard", "ok" });
+                    Insert(connection, "clash_results", new object[] { 10, 1, "C1", "g1", "new", -0.04, null, 1, 2, 3, "A-1", null },
+                        new object[] { 11, 1, "C2", "g2", "new", -0.01, null, null, null, null, null, null }, new object[] { 12, 2, "C3", "g3", "new", -0.02, null, null, null, null, null, null });
+                    Insert(connection, "clash_objects", new object[] { 10, 1, 501, "L1", "Host.rvt" }, new object[] { 10, 2, 602, "L1", "Arch.rvt" });
 
                     Assert.Null(ZalviNexDatabase.TestConnection(db));
                     ProjectSnapshot project = Assert.Single(ZalviNexDatabase.Projects(db));
@@ -107,7 +137,7 @@ namespace AlraDex.Tests
             }
             db.Port = 1;
             Assert.NotNull(ZalviNexDatabase.TestConnection(db));
-            Assert.ThrowsAny<Exception>(() => ZalviNexDatabase.Projects(db));
+            Assert.Throws<MySqlException>(() => ZalviNexDatabase.Projects(db));
         }
 
         // Job 3: review state saved beside the report and read back; a held file refuses the next writer.

@@ -56,7 +56,7 @@ namespace ClashReporting
                 ? StringTable.GetString277() + DescribeRestored(changes.Back) + StringTable.GetString267() + CountElements(changes.Back).ToString() + StringTable.GetString260()
                 : null;
 
-            // Either part may be null; both parts are passed to TextLines.Join.
+            // Either part may be null; both parts are passed to TextJoiner.JoinLines.
             return Batching.TextJoiner.JoinLines(new[] { goneText, backText });
         }
 

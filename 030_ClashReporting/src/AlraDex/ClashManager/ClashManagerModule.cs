@@ -51,11 +51,18 @@ namespace AlraDex.ClashManager
                 // instead of aborting the whole module registration.
                 try
                 {
-                    btn.LargeImage = ClashManagerIcon.Create(32);
-                    btn.Image = ClashManagerIcon.Create(16);
+                    SetIcons(btn);
                 }
                 catch { }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        static void SetIcons(PushButton btn)
+        {
+            btn.LargeImage = ClashManagerIcon.Create(32);
+            btn.Image = ClashManagerIcon.Create(16);
         }
     }
 }

@@ -233,7 +233,7 @@ namespace AlraDex.ClashManager.ViewModels
         /// <summary>Число уровней секций: у дерева «По проверкам» их два, у прочих — один.</summary>
         public static int Levels(ClashGrouping grouping)
         {
-            // Only grouping None is the two-level test tree; every other grouping has one level.
+            // Only grouping TestAndGroup is the two-level test tree; every other grouping has one level.
             return grouping != ClashGrouping.TestAndGroup ? 1 : 2;
         }
 
