@@ -12,6 +12,7 @@ using Autodesk.Revit.UI;
 using ClashReporting;
 using MySqlConnector;
 using Xunit;
+using AlraDex.Core.Db;
 
 namespace AlraDex.Tests
 {

@@ -85,12 +85,11 @@ namespace AlraDex.Tests
             }
         }
 
-        /// <summary>Runs where CI has started MariaDB (ALRADEX_TEST_DB); elsewhere there is nothing to check.</summary>
-        [Fact]
+        /// <summary>Runs where CI has started MariaDB (ALRADEX_TEST_DB); elsewhere it shows as skipped.</summary>
+        [DatabaseFact]
         public void DbSchema_creates_what_is_missing_and_then_nothing()
         {
             string server = Environment.GetEnvironmentVariable("ALRADEX_TEST_DB");
-            if (string.IsNullOrEmpty(server)) return;
             var builder = new MySqlConnectionStringBuilder(server);
             var settings = new DbSettings { Host = builder.Server, Port = (int)builder.Port, User = builder.UserID,
                 Password = builder.Password, Database = "alradex_test_" + Guid.NewGuid().ToString("N").Substring(0, 8) };

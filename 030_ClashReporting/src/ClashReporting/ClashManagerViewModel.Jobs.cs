@@ -9,6 +9,7 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using AlraDex.Core;
 using AlraDex.ClashManager.Services;
+using AlraDex.Core.Db;
 
 namespace ClashReporting
 {

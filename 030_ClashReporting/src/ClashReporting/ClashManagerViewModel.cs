@@ -21,6 +21,7 @@ using AlraDex.Core.Elements;
 using AlraDex.ClashManager.Views;
 using Strings;
 using Task = System.Threading.Tasks.Task;
+using AlraDex.Core.Db;
 
 namespace ClashReporting
 {

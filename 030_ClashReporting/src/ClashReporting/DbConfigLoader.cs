@@ -4,6 +4,7 @@ using System.IO;
 using System.Text.Json;
 
 using Strings;
+using AlraDex.Core.Db;
 
 namespace ClashReporting
 {

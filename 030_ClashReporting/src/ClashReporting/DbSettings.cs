@@ -1,13 +1,14 @@
 using Strings;
 
-namespace ClashReporting
+namespace AlraDex.Core.Db
 {
     // Připojení k databázi ukládané spolu s nastavením uživatele.
-    public class DbSettings
+    public partial class DbSettings
     {
         public string Host = StringTable.GetString519();
         public int Port = 3307;
         public string User = StringTable.GetString520();
+        [System.Xml.Serialization.XmlIgnore]
         public string Password = string.Empty;
         public string Database = StringTable.GetString516();
 

@@ -11,6 +11,7 @@ using System.Xml;
 using System.Xml.Linq;
 using MySqlConnector;
 using Strings;
+using AlraDex.Core.Db;
 
 namespace ClashReporting
 {

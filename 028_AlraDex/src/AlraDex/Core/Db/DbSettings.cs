@@ -8,28 +8,18 @@ namespace AlraDex.Core.Db
     /// <summary>
     /// A MySQL/MariaDB connection kept in the profile folder as &lt;name&gt;-db.xml; in the file the
     /// password is DPAPI-protected (PasswordProtected), like the account's session.
+    /// Its connection fields (Host, Port, User, Password, Database, IsFilled) stand in
+    /// 030_ClashReporting/src/ClashReporting/DbSettings.cs, where this class was found under another name.
     /// </summary>
     [Serializable]
-    public class DbSettings
+    public partial class DbSettings
     {
-        public string Host { get; set; } = string.Empty;
-        public int Port { get; set; } = 3306;
-        public string Database { get; set; } = string.Empty;
-        public string User { get; set; } = string.Empty;
-
-        [XmlIgnore]
-        public string Password { get; set; } = string.Empty;
-
         /// <summary>The form the password takes in the file.</summary>
         public string PasswordProtected
         {
             get { return DpapiProtector.Protect(Password); }
             set { Password = DpapiProtector.Unprotect(value); }
         }
-
-        /// <summary>The password is not required, so an empty password still counts as filled.</summary>
-        [XmlIgnore]
-        public bool IsFilled => !string.IsNullOrWhiteSpace(Host) && Port > 0 && !string.IsNullOrWhiteSpace(User) && !string.IsNullOrWhiteSpace(Database);
 
         /// <summary>A missing or unreadable file gives empty settings (not filled).</summary>
         public static DbSettings Load(string name)

@@ -42,9 +42,9 @@ namespace AlraDex.ClashManager.Models
 			set { TelretiaPasswordProtected = DpapiProtector.Protect(value ?? string.Empty); }
 		}
 
-		public global::ClashReporting.DbSettings ToDbSettings()
+		public AlraDex.Core.Db.DbSettings ToDbSettings()
 		{
-			return new global::ClashReporting.DbSettings
+			return new AlraDex.Core.Db.DbSettings
 			{
 				Host = TelretiaHost,
 				Port = TelretiaPort,
@@ -58,7 +58,7 @@ namespace AlraDex.ClashManager.Models
         /// A null db leaves every value unchanged. The password is set last, through the protecting
         /// setter.
         /// </summary>
-        public void FromDbSettings(global::ClashReporting.DbSettings db)
+        public void FromDbSettings(AlraDex.Core.Db.DbSettings db)
         {
             if (db == null)
             {
