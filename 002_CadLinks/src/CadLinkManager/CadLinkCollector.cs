@@ -4,17 +4,18 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using AlraDex.CadManager.Models;
 using Strings;
 
-namespace CadLinkManager
+namespace AlraDex.CadManager.Services
 {
     /// <summary>
     /// ImportInstance + CADLinkType queries.
     /// </summary>
-    public static class CadLinkCollector
+    public static partial class CadLinkService
     {
         /// <summary>Every CAD import placed in the document.</summary>
-        public static List<CadLinkInfo> CollectCadLinks(Document document)
+        public static List<CadLinkInfo> Collect(Document document)
         {
             // Always returns a list, empty for a null document, never null.
             List<CadLinkInfo> result = new List<CadLinkInfo>();
@@ -37,7 +38,7 @@ namespace CadLinkManager
         }
 
         /// <summary>Wraps the given instance ids; ids that turn out not to be imports are skipped.</summary>
-        public static List<CadLinkInfo> CollectCadLinksByIds(Document document, IEnumerable<ElementId> ids)
+        public static List<CadLinkInfo> Of(Document document, IEnumerable<ElementId> ids)
         {
             List<CadLinkInfo> result = new List<CadLinkInfo>();
             if (document == null || ids == null)

@@ -1,6 +1,6 @@
 using Autodesk.Revit.DB;
 
-namespace CadLinkManager
+namespace AlraDex.CadManager.Models
 {
     /// <summary>
     /// One imported CAD instance.

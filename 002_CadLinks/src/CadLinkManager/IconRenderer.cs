@@ -2,14 +2,14 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Strings;
 
-namespace CadLinkManager
+namespace AlraDex.CadManager.Assets
 {
     /// <summary>
     /// Vector add-in icon drawn at the requested pixel size.
     /// </summary>
-    public static class IconRenderer
+    public static class CadManagerIcon
     {
-        public static BitmapSource RenderIcon(int size)
+        public static BitmapSource Create(int size)
         {
             // The three colours come from the string table: outline, accent and a third stroke
             // colour, in that order.

@@ -95,6 +95,16 @@ namespace Autodesk.Revit.DB
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out ExtensibleStorage.Entity entity) ? entity : new ExtensibleStorage.Entity();
 
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
+
+        /// <summary>The view that owns a view-specific element; host-side set-up sets it.</summary>
+        public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
+
+        /// <summary>Host-side set-up: the external file this element comes from, null when none.</summary>
+        public ExternalFileReference ExternalFile { get; set; }
+
+        public bool IsExternalFileReference() => ExternalFile != null;
+
+        public ExternalFileReference GetExternalFileReference() => ExternalFile;
     }
 
     /// <summary>An element that is a type (family type, view family type ...).</summary>

@@ -13,7 +13,7 @@ namespace AlraDex.CadManager
 
         public void Register(UIControlledApplication app, string tabName)
         {
-            RibbonPanel panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Связи", RibbonSection.Service);
+            RibbonPanel panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Связи", RibbonSection.Bim);
 
             string assemblyPath = Assembly.GetExecutingAssembly().Location;
             // The last argument is the full type name of the command class inside this same
@@ -32,13 +32,20 @@ namespace AlraDex.CadManager
                 // button instead of aborting ribbon registration.
                 try
                 {
-                    btn.LargeImage = Assets.CadManagerIcon.Create(32);
-                    btn.Image = Assets.CadManagerIcon.Create(16);
+                    SetIcons(btn);
                 }
                 catch
                 {
                 }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        private static void SetIcons(PushButton btn)
+        {
+            btn.LargeImage = Assets.CadManagerIcon.Create(32);
+            btn.Image = Assets.CadManagerIcon.Create(16);
         }
     }
 }

@@ -208,7 +208,7 @@ namespace AlraDex.CadManager.ViewModels
         // Модель меняют и свои же операции (Обновить/Удалить): они мутируют список
         // и сами обновляют подписи, отсюда только то, что пришло снаружи.
 
-        public WatchMode WatchMode { get { return WatchMode.Specific; } }
+        public WatchMode WatchMode { get { return WatchMode.Immediately; } }
         public bool WatchOwnEdits { get { return false; } }
 
         private readonly GoneNotice<long> _gone = new GoneNotice<long>();
