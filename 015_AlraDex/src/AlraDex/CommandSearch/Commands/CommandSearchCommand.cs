@@ -4,7 +4,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using AlraDex.Core.Ribbon;
-using AlraDex.Core.Services;
+using AlraDex.Core;
 using AlraDex.Core.Views;
 using AlraDex.CommandSearch.Views;
 
@@ -38,7 +38,7 @@ namespace AlraDex.CommandSearch.Commands
             catch (Exception ex)
             {
                 // Any exception becomes the failure message instead of escaping into Revit.
-                message = ExceptionFormatter.Format(ex);
+                message = RevitErrors.Explain(ex);
                 return Result.Failed;
             }
         }
@@ -59,7 +59,7 @@ namespace AlraDex.CommandSearch.Commands
         {
             // When nothing was chosen there is nothing to run and no error to report.
             if (chosen == null) return;
-            SafeInvoker.Run(app =>
+            RevitQueue.Post(app =>
             {
                 string error = CommandLauncher.Launch(app, chosen, commandData);
                 // A null result means the launch succeeded; any other value is error text for the

@@ -16,11 +16,12 @@ namespace AlraDex.CommandSearch.Views
         /// </summary>
         public CommandEntry Chosen { get; private set; }
 
-        public CommandSearchWindow(IEnumerable<CommandEntry> entries)
+        /// <summary>Opens on the entries, filtered by the query when one is given.</summary>
+        public CommandSearchWindow(IEnumerable<CommandEntry> entries, string query = null)
         {
             Core.Themes.ThemeManager.EnsureInitialized();
             InitializeComponent();
-            _vm = new SearchViewModel(entries);
+            _vm = new SearchViewModel(entries) { Query = query ?? string.Empty };
             DataContext = _vm;
             Loaded += (s, e) => SearchBox.Focus();
             // A failed icon is ignored; the window still works without it.
