@@ -161,11 +161,7 @@ namespace AlraDex.Core.Ribbon
                 // only for an open document.
                 try { entry.Availability = button.AvailabilityClassName; }
                 catch { }
-                try
-                {
-                    entry.Image = button.Image;
-                    entry.LargeImage = button.LargeImage;
-                }
+                try { TakeImages(entry, button); }
                 catch { }
                 SectionInfo info = SectionInfo.Get(section);
                 // The search text is lowercased with the invariant culture. The section part is
@@ -175,6 +171,14 @@ namespace AlraDex.Core.Ribbon
                 Items.Add(entry);
             }
             catch { }
+        }
+
+        // Apart from Take, so that an imaging library that cannot be loaded fails inside Take's try
+        // and the entry stays in the catalog without its images.
+        private static void TakeImages(CommandEntry entry, PushButton button)
+        {
+            entry.Image = button.Image;
+            entry.LargeImage = button.LargeImage;
         }
 
         /// <summary>
