@@ -64,6 +64,9 @@ namespace Autodesk.Revit.DB
             return element;
         }
 
+        /// <summary>The phases, in the order they were added.</summary>
+        public PhaseArray Phases => new PhaseArray(_elements.Values.OfType<Phase>().OrderBy(p => p.Id.Value));
+
         public Element GetElement(ElementId id)
         {
             return id != null && _elements.TryGetValue(id, out Element element) ? element : null;
@@ -76,6 +79,11 @@ namespace Autodesk.Revit.DB
                 return new List<ElementId>();
             }
 
+            if (!element.CanBeDeleted)
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The element " + id + " cannot be deleted.");
+            }
+
             _elements.Remove(id);
             element.MarkDeleted();
             return new List<ElementId> { id };
@@ -83,6 +91,12 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
         {
+            // As in Revit, a set with an element that cannot be deleted is refused whole.
+            if (elementIds.Any(id => GetElement(id) is Element e && !e.CanBeDeleted))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("One of the elements cannot be deleted.");
+            }
+
             return elementIds.SelectMany(id => Delete(id)).ToList();
         }
 

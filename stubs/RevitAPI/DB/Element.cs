@@ -76,6 +76,9 @@ namespace Autodesk.Revit.DB
             return parameter;
         }
 
+        /// <summary>Host-side set-up: false makes Document.Delete refuse the element, as Revit refuses some.</summary>
+        public bool CanBeDeleted { get; set; } = true;
+
         internal void MarkDeleted()
         {
             _deleted = true;

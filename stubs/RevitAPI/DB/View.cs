@@ -74,6 +74,23 @@ namespace Autodesk.Revit.DB
             TemporaryIsolated = elementIds.ToList();
         }
 
+        /// <summary>False for views that cannot be printed; host-side set-up may set it.</summary>
+        public bool CanBePrinted { get; set; } = true;
+
+        /// <summary>Host-side set-up: the primary view of a dependent view.</summary>
+        public ElementId PrimaryViewId { get; set; } = ElementId.InvalidElementId;
+
+        public ElementId GetPrimaryViewId() => PrimaryViewId;
+
+        public ICollection<ElementId> GetDependentViewIds() =>
+            Document == null ? new List<ElementId>() : Document.Elements.OfType<View>().Where(v => v.PrimaryViewId == Id).Select(v => v.Id).ToList();
+
+        private readonly List<ElementId> _filters = new List<ElementId>();
+
+        public ICollection<ElementId> GetFilters() => _filters.ToList();
+
+        public void AddFilter(ElementId filterElementId) => _filters.Add(filterElementId);
+
         public void DisableTemporaryViewMode(TemporaryViewMode mode)
         {
             if (mode == TemporaryViewMode.TemporaryHideIsolate)

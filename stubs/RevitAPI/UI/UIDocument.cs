@@ -11,6 +11,7 @@ namespace Autodesk.Revit.UI
     public class UIDocument
     {
         private View _activeView;
+        private readonly List<View> _open = new List<View>();
 
         public UIDocument(Document document, UIApplication application)
         {
@@ -36,6 +37,10 @@ namespace Autodesk.Revit.UI
                 }
 
                 _activeView = value;
+                if (!_open.Contains(value))
+                {
+                    _open.Add(value);
+                }
             }
         }
 
@@ -58,6 +63,9 @@ namespace Autodesk.Revit.UI
         public void ShowElements(ElementId elementId) => ShowElements(new List<ElementId> { elementId });
 
         public void RequestViewChange(View view) => RequestedView = view;
+
+        /// <summary>The views open in Revit: each view that was made active.</summary>
+        public IList<UIView> GetOpenUIViews() => _open.Select(v => new UIView(v.Id)).ToList();
 
         public void RefreshActiveView()
         {

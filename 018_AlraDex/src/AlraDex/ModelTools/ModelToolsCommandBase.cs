@@ -3,6 +3,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
 using App.Ribbon;
 using AlraDex.ModelTools.Views;
+using AlraDex.Core.Views;
 
 namespace AlraDex.ModelTools
 {
@@ -26,13 +27,8 @@ namespace AlraDex.ModelTools
             {
 
                 var uidoc = commandData.Application.ActiveUIDocument;
-                ModelToolsWindow op = new(uidoc, Tool);
-
-                System.Windows.Application application = new();
-                // Run blocks until the window closes, so Succeeded is returned only after the user
-                // finishes.
-                application.Run(op);
-                application.Shutdown();
+                // Modeless, as the other tools: a second click brings the open window forward.
+                TelretiaWindow.Show(GetType(), commandData.Application, () => new ModelToolsWindow(uidoc, Tool), null);
 
                 return Result.Succeeded;
             }

@@ -1,8 +1,9 @@
 using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Ribbon;
-using AlraDex.ModelTools.Assets;
 using AlraDex.ModelTools.ViewModels;
+using ModelTool = App.Ribbon.WorkStage;
+using App.Ribbon;
 
 namespace AlraDex.ModelTools;
 
@@ -19,7 +20,7 @@ public class ModelToolsModule : IRibbonModule
     {
         // The panel is looked up or created, so other modules registering the same panel name
         // share it instead of adding a duplicate.
-        var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Координация", RibbonSection.Inspect);
+        var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Координация", RibbonSection.Bim);
         var asmPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
 
         Add(panel, asmPath, ModelTool.Cleanup, "Очистка\nмодели", "CleanupCommand",
@@ -61,10 +62,17 @@ public class ModelToolsModule : IRibbonModule
             // registered.
             try
             {
-                button.LargeImage = ModelToolsIcons.Create(tool, 32);
-                button.Image = ModelToolsIcons.Create(tool, 16);
+                SetIcons(button, tool);
             }
             catch { /* иконка это украшение, без неё кнопка всё равно работает */ }
         }
+    }
+
+    // Apart from Add, so that an imaging library that cannot be loaded fails inside the try above
+    // rather than when Add itself is compiled.
+    private static void SetIcons(PushButton button, ModelTool tool)
+    {
+        button.LargeImage = ToolIconFactory.GetIcon(tool, 32);
+        button.Image = ToolIconFactory.GetIcon(tool, 16);
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using AlraDex.Core;
+using CleanupKind = App.Ribbon.BrowserSection;
 
 namespace AlraDex.ModelTools.Services
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
+using CleanupKind = App.Ribbon.BrowserSection;
 
 namespace AlraDex.ModelTools.Services;
 

@@ -4,6 +4,7 @@ using Autodesk.Revit.DB;
 using AlraDex.Core;
 using AlraDex.Core.Views;
 using AlraDex.ModelTools.Services;
+using CleanupKind = App.Ribbon.BrowserSection;
 
 namespace AlraDex.ModelTools.ViewModels
 {

@@ -12,6 +12,7 @@ using AlraDex.Core.Elements;
 using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
 using AlraDex.ModelTools.Services;
+using ModelTool = App.Ribbon.WorkStage;
 
 namespace AlraDex.ModelTools.ViewModels;
 
@@ -205,7 +206,7 @@ public class ModelToolsViewModel : INotifyPropertyChanged, IWatchesModel, IWatch
 		CommandManager.InvalidateRequerySuggested();
 	}
 
-	public WatchMode WatchMode { get { return IsCleanup ? WatchMode.Approach : WatchMode.Off; } }
+	public WatchMode WatchMode { get { return IsCleanup ? WatchMode.OnReturn : WatchMode.Immediately; } }
 
 	/// <summary>
 	/// False, so this window's own deletions and phase edits do not trigger a rescan through
@@ -287,21 +288,21 @@ public class ModelToolsViewModel : INotifyPropertyChanged, IWatchesModel, IWatch
 
 		Option<ElementId> last = options.Count > 0 ? options[options.Count - 1] : null;
 		string notice = null;
-		// Continue keeps the choice, Other restores a previously chosen phase that came back, Last
+		// Kept keeps the choice, Returned restores a previously chosen phase that came back, Replaced
 		// falls back to the last phase and reports it; any other step selects the last phase
 		// silently.
 		switch (_phaseChoice.Next(hadChoice != null, hadChoice != null ? ElementIds.Number(hadChoice) : 0, options.Select(p => ElementIds.Number(p.Value)), out key))
 		{
-			case ChoiceStep.Continue:
+			case ChoiceStep.Kept:
 				_phaseId = hadChoice;
 				break;
-			case ChoiceStep.Other:
+			case ChoiceStep.Returned:
 				Option<ElementId> back = options.First(p => ElementIds.Number(p.Value) == key);
 				_phaseId = back.Value;
 				_phaseNotice.Settled(ReturnNotes.Phase);
 				notice = ReturnNotes.PhaseBack(back.Display);
 				break;
-			case ChoiceStep.Last:
+			case ChoiceStep.Replaced:
 				_phaseId = last != null ? last.Value : null;
 				notice = ReturnNotes.PhaseGone(last != null ? last.Display : null);
 				_phaseNotice.Replaced(ReturnNotes.Phase, notice);

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Media;
 using AlraDex.Core.Themes;
 using AlraDex.Core.Views;
+using ModelToolsAction = App.Ribbon.BrowserSection;
 
 namespace AlraDex.ModelTools.Views
 {
@@ -112,22 +113,22 @@ namespace AlraDex.ModelTools.Views
             // A zero or negative count greys the tile, draws only the kept item and skips the
             // candidate and its cross.
             bool empty = tile.Count <= 0;
-            dc.DrawRoundedRectangle(hovered ? ink.Hover : null, ink.Pen(SchemeRole.Edge), r, 4.0, 4.0);
-            SchemeDraw.Text(dc, ink, tile.Count.ToString(), new Point(r.Right - 10.0, r.Top + 8.0), ink.Of(empty ? SchemeRole.Muted : tile.Checked ? SchemeRole.Repair : SchemeRole.Ink), 10.0);
+            dc.DrawRoundedRectangle(hovered ? ink.Hover : null, ink.Pen(SchemeRole.Muted), r, 4.0, 4.0);
+            SchemeDraw.Text(dc, ink, tile.Count.ToString(), new Point(r.Right - 10.0, r.Top + 8.0), ink.Of(empty ? SchemeRole.Muted : tile.Checked ? SchemeRole.Danger : SchemeRole.Body), 10.0);
             double cut = r.Top + 41.5;   // the dashed rule between kept item and candidate
-            dc.DrawLine(ink.Pen(SchemeRole.Edge, 1.0, 2.0, 2.0), new Point(r.Left + 6.0, cut), new Point(r.Right - 6.0, cut));
+            dc.DrawLine(ink.Pen(SchemeRole.Muted, 1.0, 2.0, 2.0), new Point(r.Left + 6.0, cut), new Point(r.Right - 6.0, cut));
 
             var kept = Kept(tile.Kind);
             var candidate = Candidate(tile.Kind);
-            var body = new Body(ink, empty ? SchemeRole.Muted : SchemeRole.Ink, 1.0, empty);
+            var body = new Body(ink, empty ? SchemeRole.Muted : SchemeRole.Body, 1.0, empty);
             Kept(dc, ink, body, tile.Kind, kept);
             if (empty) return;
 
-            var ghost = tile.Checked ? new Body(ink, SchemeRole.Repair, 1.5, true) : new Body(ink, SchemeRole.Ink, 1.0, true);
+            var ghost = tile.Checked ? new Body(ink, SchemeRole.Danger, 1.5, true) : new Body(ink, SchemeRole.Body, 1.0, true);
             Candidate(dc, ink, ghost, tile.Kind, candidate);
             // The cross sits 4 units inside the candidate area's bottom-right corner, so with an
             // arm of 3.5 it stays inside that area.
-            if (tile.Checked) Warn(dc, ink.Pen(SchemeRole.Repair, 1.5), new Point(candidate.Right - 4.0, candidate.Bottom - 4.0));
+            if (tile.Checked) Warn(dc, ink.Pen(SchemeRole.Danger, 1.5), new Point(candidate.Right - 4.0, candidate.Bottom - 4.0));
         }
 
         /// <summary>What the bucket keeps, drawn with <paramref name="body"/>.</summary>
@@ -135,7 +136,7 @@ namespace AlraDex.ModelTools.Views
         {
             // An unfilled body (the muted, empty-tile case) ties the parts with its own thin pen;
             // a filled body uses the plain ink pen.
-            var tie = (body.Fill == null ? body.Thin : ink.Pen(SchemeRole.Ink));
+            var tie = (body.Fill == null ? body.Thin : ink.Pen(SchemeRole.Body));
             switch (kind)
             {
                 case ModelToolsAction.Cad:
@@ -143,7 +144,7 @@ namespace AlraDex.ModelTools.Views
                     return;
                 case ModelToolsAction.Views:
                     var sheet = new Rect(a.X + 14.0, a.Y, 34.0, 23.0);
-                    if (body.Fill == null) dc.DrawRectangle(null, body.Pen, sheet); else SchemeDraw.Sheet(dc, ink, sheet, SchemeRole.Drawing, true);
+                    if (body.Fill == null) dc.DrawRectangle(null, body.Pen, sheet); else SchemeDraw.Sheet(dc, ink, sheet, SchemeRole.Hint, true);
                     ViewFrame(dc, body, new Rect(sheet.X + 5.0, sheet.Y + 3.0, 14.0, 11.0));
                     return;
                 case ModelToolsAction.Filters:
@@ -295,9 +296,9 @@ namespace AlraDex.ModelTools.Views
             {
                 // Only a plain, non-solid ink body gets the outline pen; any other role or a solid
                 // body uses the role's own pen. Solid bodies are always left unfilled.
-                Pen = role == SchemeRole.Ink && !solid ? ink.Outline(width) : ink.Pen(role, width);
+                Pen = role == SchemeRole.Body && !solid ? ink.Outline(width) : ink.Pen(role, width);
                 Fill = solid ? null : ink.Fill;
-                Thin = ink.Pen(role == SchemeRole.Ink && !solid ? SchemeRole.Edge : role);
+                Thin = ink.Pen(role == SchemeRole.Body && !solid ? SchemeRole.Muted : role);
             }
         }
     }
