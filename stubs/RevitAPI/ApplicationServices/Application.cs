@@ -16,6 +16,19 @@ namespace Autodesk.Revit.ApplicationServices
 
         public string Username { get; set; } = Environment.UserName;
 
+        private readonly System.Collections.Generic.List<Document> _documents = new System.Collections.Generic.List<Document>();
+
+        /// <summary>The open documents: each one opened with UIApplication.Open and not closed since.</summary>
+        public DocumentSet Documents => new DocumentSet(_documents.FindAll(d => d.IsValidObject));
+
+        internal void Opened(Document document)
+        {
+            if (!_documents.Contains(document))
+            {
+                _documents.Add(document);
+            }
+        }
+
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
 
         public event EventHandler<DocumentClosingEventArgs> DocumentClosing;

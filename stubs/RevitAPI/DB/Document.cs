@@ -32,6 +32,8 @@ namespace Autodesk.Revit.DB
 
         public bool IsFamilyDocument { get; set; }
 
+        public bool IsReadOnly { get; set; }
+
         public bool IsValidObject { get; private set; } = true;
 
         public Application Application { get; set; }

@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
     /// <summary>An object of a document.</summary>
     public class Element
     {
-        private readonly List<Parameter> _parameters = new List<Parameter>();
+        private List<Parameter> _parameters = new List<Parameter>();
         private bool _deleted;
 
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
@@ -90,11 +90,22 @@ namespace Autodesk.Revit.DB
 
         public GeometryElement get_Geometry(Options options) => Geometry;
 
-        private readonly System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
+        private System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
 
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out ExtensibleStorage.Entity entity) ? entity : new ExtensibleStorage.Entity();
 
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
+
+        /// <summary>A copy with the same values and its own parameters, not yet in any document (ElementTransformUtils).</summary>
+        internal Element CopyForDocument()
+        {
+            var copy = (Element)MemberwiseClone();
+            copy._parameters = _parameters.Select(p => p.CopyFor(copy)).ToList();
+            copy._entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>(_entities);
+            copy.Id = ElementId.InvalidElementId;
+            copy.Document = null;
+            return copy;
+        }
     }
 
     /// <summary>An element that is a type (family type, view family type ...).</summary>

@@ -77,6 +77,8 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
+        internal Parameter CopyFor(Element element) => new Parameter(element, Definition, _value) { BuiltIn = BuiltIn, IsReadOnly = IsReadOnly };
+
         internal void Store(object value)
         {
             if (value is long l)

@@ -14,5 +14,6 @@ namespace Autodesk.Revit.DB
         Internal,
         ProjectBrowser,
         SystemBrowser,
+        DraftingView,
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
 // Host-side set-up: `new UIApplication(application)` or `new UIApplication(document)`;
-// `Open(document)` makes a document the active one. `RaiseIdling`, `RaiseDialogBoxShowing` and
+// `Open(document)` makes a document the active one (and one of `Application.Documents`). `RaiseIdling`, `RaiseDialogBoxShowing` and
 // `RaiseViewActivated` fire the UI events; `PostedCommand` holds the last command posted.
 using System;
 using Autodesk.Revit.ApplicationServices;
@@ -55,6 +55,7 @@ namespace Autodesk.Revit.UI
             if (document != null)
             {
                 document.Application = document.Application ?? Application;
+                Application.Opened(document);
             }
 
             ActiveUIDocument = document == null ? null : new UIDocument(document, this);

@@ -1,7 +1,7 @@
 using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Ribbon;
-using AlraDex.CopyBetween.Assets;
+using CopyBetween.Core;
 
 namespace AlraDex.CopyBetween
 {
@@ -12,7 +12,7 @@ namespace AlraDex.CopyBetween
 
         public void Register(UIControlledApplication app, string tabName)
         {
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Координация", RibbonSection.Documentation);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Координация", RibbonSection.Bim);
 
             // The button's assembly path is the loaded assembly's own location, so the command
             // class named below must live in this same assembly.
@@ -35,12 +35,19 @@ namespace AlraDex.CopyBetween
                 // Icon failures are swallowed so the button still registers without images.
                 try
                 {
-                    // Large image is 32 px and the small one 16 px, matching the two ribbon sizes.
-                    btn.LargeImage = CopyBetweenIcon.Create(32);
-                    btn.Image = CopyBetweenIcon.Create(16);
+                    SetIcons(btn);
                 }
                 catch { /* иконка не критична */ }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        static void SetIcons(PushButton btn)
+        {
+            // Large image is 32 px and the small one 16 px, matching the two ribbon sizes.
+            btn.LargeImage = PagesIconFactory.CreateIcon(32);
+            btn.Image = PagesIconFactory.CreateIcon(16);
         }
     }
 }

@@ -10,6 +10,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
+using CopyKindId = CopyBetween.Core.ElementCategory;
+using DuplicateTypesPolicy = CopyBetween.Core.ConflictAction;
 
 namespace AlraDex.CopyBetween.ViewModels
 {
@@ -342,7 +344,7 @@ namespace AlraDex.CopyBetween.ViewModels
         // Наблюдать надо за ДВУМЯ моделями, не за одной: объекты берутся из
         // источника, а занятость имён — из приёмников.
 
-        public Core.Watch.WatchMode WatchMode { get { return Core.Watch.WatchMode.Full; } }
+        public Core.Watch.WatchMode WatchMode { get { return Core.Watch.WatchMode.Immediately; } }
         public bool WatchOwnEdits { get { return false; } }
 
         public void ModelChanged(Core.Watch.ModelChange change)

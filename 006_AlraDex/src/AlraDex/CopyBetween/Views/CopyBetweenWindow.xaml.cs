@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using CopyBetween.Core;
 using AlraDex.Core.Themes;
+using AlraDex.CopyBetween.ViewModels;
 using Autodesk.Revit.UI;
 
 namespace AlraDex.CopyBetween.Views

@@ -111,10 +111,10 @@ namespace AlraDex.CopyBetween.Views
         /// New, and any outcome not listed, is drawn with the wire role.
         /// </summary>
         public static SchemeRole RoleOf(CopyOutcome outcome) =>
-            outcome == CopyOutcome.Skipped ? SchemeRole.Faint
-          : outcome == CopyOutcome.Renamed ? SchemeRole.Tag
-          : outcome == CopyOutcome.Reused ? SchemeRole.Ok
-          : SchemeRole.Wire;
+            outcome == CopyOutcome.Skipped ? SchemeRole.Hint
+          : outcome == CopyOutcome.Renamed ? SchemeRole.Other
+          : outcome == CopyOutcome.Reused ? SchemeRole.Kept
+          : SchemeRole.New;
 
         private static void DrawIcon(DrawingContext dc, SchemeInk ink, ElementCategory kind,
             Point at, double k, SchemeRole role, bool backed, bool skipped)
@@ -137,15 +137,15 @@ namespace AlraDex.CopyBetween.Views
                 else switch (part.Key)
                 {
                     case StrokeStyle.Dash: pen = ink.Pen(role, w, 1.3, 1.4); break;
-                    case StrokeStyle.Axis: pen = ink.Pen(SchemeRole.Note, w, 4, 1.4, 1, 1.4); break;
-                    case StrokeStyle.Faint: pen = ink.Pen(SchemeRole.Faint, w, SourceScale, 1.3); break;
+                    case StrokeStyle.Axis: pen = ink.Pen(SchemeRole.Muted, w, 4, 1.4, 1, 1.4); break;
+                    case StrokeStyle.Faint: pen = ink.Pen(SchemeRole.Hint, w, SourceScale, 1.3); break;
                     default: pen = ink.Pen(role, w); break;
                 }
                 dc.DrawGeometry(null, pen, part.Value);
             }
             // The slash is drawn after the parts and inside the transform, so it crosses the same
             // 22 by 18 backing area.
-            if (skipped) dc.DrawLine(ink.Pen(SchemeRole.Note, 1.4 / k), new Point(-1, 17), new Point(21, -1));
+            if (skipped) dc.DrawLine(ink.Pen(SchemeRole.Muted, 1.4 / k), new Point(-1, 17), new Point(21, -1));
             dc.Pop();
         }
 
@@ -158,7 +158,7 @@ namespace AlraDex.CopyBetween.Views
 
             // --- source, permanent: the wire is conditional, the source is not
             SchemeDraw.Text(dc, ink, UiStrings.DialogSchemeFromLabel,
-                new Point(Source.Left + Source.Width / 2, Source.Top - 8), ink.Of(SchemeRole.Faint), 9);
+                new Point(Source.Left + Source.Width / 2, Source.Top - 8), ink.Of(SchemeRole.Hint), 9);
             SchemeDraw.Box(dc, ink, Source, SchemeMark.None, false);
             {
                 string source = string.IsNullOrEmpty(flow.Source) ? UiStrings.LabelCategoryNotSet : flow.Source;
@@ -168,31 +168,31 @@ namespace AlraDex.CopyBetween.Views
                 var icon = new Size(24, 19.2);
                 DrawIcon(dc, ink, flow.Kind, new Point(Source.Left + (Source.Width - icon.Width) / 2,
                     Source.Top + (lines.Length > 1 ? 35 : 28)), lines.Length > 1 ? 1 : SourceScale,
-                    SchemeRole.Note, false, false);
+                    SchemeRole.Muted, false, false);
             }
 
             // --- wire, carrying or ghost-dashed
-            var wirePen = carrying ? ink.Pen(SchemeRole.Wire, 1.5) : ink.Pen(SchemeRole.Note, 1.5, SchemeDraw.GhostDash);
+            var wirePen = carrying ? ink.Pen(SchemeRole.New, 1.5) : ink.Pen(SchemeRole.Muted, 1.5, SchemeDraw.GhostDash);
             dc.DrawLine(wirePen, new Point(Source.Right, TrunkY), new Point(Fork, TrunkY));
 
             var slots = flow.Slots;
             if (slots.Count == 0)
             {
                 // nothing picked yet: a ghost lead from the fork to the prompt box
-                dc.DrawLine(ink.Pen(SchemeRole.Note, 1.5, SchemeDraw.GhostDash),
+                dc.DrawLine(ink.Pen(SchemeRole.Muted, 1.5, SchemeDraw.GhostDash),
                     new Point(Fork, TrunkY), new Point(Prompt.Left, TrunkY));
                 SchemeDraw.Text(dc, ink, StringTable.GetString10(),
-                    new Point(Prompt.Left + Prompt.Width / 2, Prompt.Top - 8), ink.Of(SchemeRole.Faint), 9);
-                dc.DrawRectangle(ink.Card, ink.Pen(SchemeRole.Faint, 1, SchemeDraw.GhostDash), Prompt);
+                    new Point(Prompt.Left + Prompt.Width / 2, Prompt.Top - 8), ink.Of(SchemeRole.Hint), 9);
+                dc.DrawRectangle(ink.Card, ink.Pen(SchemeRole.Hint, 1, SchemeDraw.GhostDash), Prompt);
                 // Both lines are indexed directly, so flow.Prompt must hold at least two entries.
                 string[] lines = flow.Prompt;
-                SchemeDraw.Text(dc, ink, lines[0], new Point(Prompt.Left + Prompt.Width / 2, Prompt.Top + 16), ink.Of(SchemeRole.Faint), 9.5);
-                SchemeDraw.Text(dc, ink, lines[1], new Point(Prompt.Left + Prompt.Width / 2, Prompt.Top + 31), ink.Of(SchemeRole.Faint), 9.5);
+                SchemeDraw.Text(dc, ink, lines[0], new Point(Prompt.Left + Prompt.Width / 2, Prompt.Top + 16), ink.Of(SchemeRole.Hint), 9.5);
+                SchemeDraw.Text(dc, ink, lines[1], new Point(Prompt.Left + Prompt.Width / 2, Prompt.Top + 31), ink.Of(SchemeRole.Hint), 9.5);
             }
             else
             {
                 SchemeDraw.Text(dc, ink, StringTable.GetString10(),
-                    new Point(194, TargetTop(0, slots.Count) - 8), ink.Of(SchemeRole.Faint), 9);
+                    new Point(194, TargetTop(0, slots.Count) - 8), ink.Of(SchemeRole.Hint), 9);
                 for (int i = 0; i < slots.Count; i++)
                 {
                     var box = Target(i, slots.Count);
@@ -207,7 +207,7 @@ namespace AlraDex.CopyBetween.Views
         // below it while nothing is carried.
         private static void DrawBadge(DrawingContext dc, SchemeInk ink, CopyFlow flow, bool carrying)
         {
-            var role = carrying ? SchemeRole.Wire : SchemeRole.Faint;
+            var role = carrying ? SchemeRole.New : SchemeRole.Hint;
             var icon = new Size(15, 12);
             // Counts above 999 show an overflow label instead of the number, so the badge width
             // stays bounded. The width is also capped at Badge.Width.
@@ -223,8 +223,8 @@ namespace AlraDex.CopyBetween.Views
             if (!carrying)
             {
                 SchemeDraw.Text(dc, ink, StringTable.GetString12(),
-                    new Point(Badge.Left + Badge.Width / 2, Badge.Bottom + 9), ink.Of(SchemeRole.Faint), 9);
-                SchemeDraw.Text(dc, ink, UiStrings.CopyStageFewerParallel, new Point(Badge.Left + Badge.Width / 2, Badge.Bottom + 20), ink.Of(SchemeRole.Faint), 9);
+                    new Point(Badge.Left + Badge.Width / 2, Badge.Bottom + 9), ink.Of(SchemeRole.Hint), 9);
+                SchemeDraw.Text(dc, ink, UiStrings.CopyStageFewerParallel, new Point(Badge.Left + Badge.Width / 2, Badge.Bottom + 20), ink.Of(SchemeRole.Hint), 9);
             }
         }
 
@@ -239,12 +239,12 @@ namespace AlraDex.CopyBetween.Views
             {
                 // The vertical link from the trunk is only needed when the box centre is off the
                 // trunk. For a single target, the centre is exactly TrunkY.
-                if (y != TrunkY) dc.DrawLine(ink.Pen(SchemeRole.Wire, 1.5), new Point(Fork, TrunkY), a);
-                SchemeDraw.Arrow(dc, ink, a, b, SchemeRole.Wire);
+                if (y != TrunkY) dc.DrawLine(ink.Pen(SchemeRole.New, 1.5), new Point(Fork, TrunkY), a);
+                SchemeDraw.Arrow(dc, ink, a, b, SchemeRole.New);
             }
             else
             {
-                var gp = ink.Pen(SchemeRole.Note, 1.5, SchemeDraw.GhostDash);
+                var gp = ink.Pen(SchemeRole.Muted, 1.5, SchemeDraw.GhostDash);
                 if (y != TrunkY) dc.DrawLine(gp, new Point(Fork, TrunkY), a);
                 dc.DrawLine(gp, a, b);
             }
@@ -281,13 +281,13 @@ namespace AlraDex.CopyBetween.Views
                 switch (outcome)
                 {
                     case CopyOutcome.Skipped:
-                        DrawIcon(dc, ink, flow.Kind, at, RowScale, SchemeRole.Faint, true, true);
+                        DrawIcon(dc, ink, flow.Kind, at, RowScale, SchemeRole.Hint, true, true);
                         break;
                     // The renamed glyph is 4 wider and 3 taller than the others, so its offset
                     // copy fits. Glyph reports that size so the row layout allows for it.
                     case CopyOutcome.Renamed: // the renamed copy stacked on the original
-                        DrawIcon(dc, ink, flow.Kind, at, RowScale, SchemeRole.Note, true, false);
-                        DrawIcon(dc, ink, flow.Kind, new Point(at.X + 4, at.Y + 3), RowScale, SchemeRole.Tag, true, false);
+                        DrawIcon(dc, ink, flow.Kind, at, RowScale, SchemeRole.Muted, true, false);
+                        DrawIcon(dc, ink, flow.Kind, new Point(at.X + 4, at.Y + 3), RowScale, SchemeRole.Other, true, false);
                         break;
                     default:
                         DrawIcon(dc, ink, flow.Kind, at, RowScale, role, true, false);

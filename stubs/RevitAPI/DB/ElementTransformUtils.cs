@@ -1,0 +1,111 @@
+// Stand-in for Revit's API: a plain in-memory model, not Revit.
+// CopyElements between documents adds a copy of each element to the destination (same values, new
+// id). A type or material whose name the destination already has is a duplicate type name: the
+// options' handler answers, the destination's element is used in its place or the copy is aborted.
+// A copied view or sheet whose name or number is taken gets the first free one with " 1", " 2" ...
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum DuplicateTypeAction
+    {
+        UseDestinationTypes,
+        Abort,
+    }
+
+    public class DuplicateTypeNamesHandlerArgs
+    {
+        internal DuplicateTypeNamesHandlerArgs(ICollection<ElementId> typeIds)
+        {
+            TypeIds = typeIds;
+        }
+
+        internal ICollection<ElementId> TypeIds { get; }
+
+        public ICollection<ElementId> GetTypeIds() => TypeIds;
+    }
+
+    public interface IDuplicateTypeNamesHandler
+    {
+        DuplicateTypeAction OnDuplicateTypeNamesFound(DuplicateTypeNamesHandlerArgs args);
+    }
+
+    public class CopyPasteOptions
+    {
+        internal IDuplicateTypeNamesHandler Handler { get; private set; }
+
+        public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) => Handler = handler;
+    }
+
+    public static class ElementTransformUtils
+    {
+        public static ICollection<ElementId> CopyElements(Document sourceDocument, ICollection<ElementId> elementsToCopy,
+            Document destinationDocument, Transform transform, CopyPasteOptions options)
+        {
+            if (sourceDocument == null || destinationDocument == null || elementsToCopy == null)
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentNullException("document or elements");
+            }
+
+            if (!destinationDocument.IsModifiable)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The destination document is not in a transaction.");
+            }
+
+            List<Element> elements = elementsToCopy.Select(id => sourceDocument.GetElement(id)
+                ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element " + id + " is not in the source document.")).ToList();
+            var existing = new Dictionary<Element, Element>();
+            foreach (Element element in elements.Where(e => e is ElementType || e is Material))
+            {
+                Element same = destinationDocument.Elements.FirstOrDefault(d => d.GetType() == element.GetType() && d.Name == element.Name);
+                if (same != null)
+                {
+                    existing[element] = same;
+                }
+            }
+
+            if (existing.Count > 0 && options?.Handler != null
+                && options.Handler.OnDuplicateTypeNamesFound(new DuplicateTypeNamesHandlerArgs(existing.Values.Select(e => e.Id).ToList())) == DuplicateTypeAction.Abort)
+            {
+                throw new Autodesk.Revit.Exceptions.OperationCanceledException("The copy was aborted: the destination has types of the same names.");
+            }
+
+            var copied = new List<ElementId>();
+            foreach (Element element in elements)
+            {
+                if (existing.TryGetValue(element, out Element same))
+                {
+                    copied.Add(same.Id);
+                    continue;
+                }
+
+                Element copy = destinationDocument.Add(element.CopyForDocument());
+                if (copy is View view)
+                {
+                    view.Name = Free(view.Name, n => destinationDocument.Elements.OfType<View>().Any(v => v != view && v.Name == n));
+                }
+
+                if (copy is ViewSheet sheet)
+                {
+                    sheet.SheetNumber = Free(sheet.SheetNumber, n => destinationDocument.Elements.OfType<ViewSheet>().Any(s => s != sheet && s.SheetNumber == n));
+                }
+
+                copied.Add(copy.Id);
+            }
+
+            return copied;
+        }
+
+        private static string Free(string value, System.Func<string, bool> taken)
+        {
+            string free = value;
+            for (int i = 1; taken(free); i++)
+            {
+                free = value + " " + i;
+            }
+
+            return free;
+        }
+    }
+}
