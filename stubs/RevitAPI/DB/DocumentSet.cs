@@ -14,8 +14,6 @@ namespace Autodesk.Revit.DB
             _items = items;
         }
 
-        public int Size => _items.Count;
-
         public IEnumerator<Document> GetEnumerator() => _items.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

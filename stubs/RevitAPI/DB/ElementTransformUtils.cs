@@ -16,14 +16,9 @@ namespace Autodesk.Revit.DB
 
     public class DuplicateTypeNamesHandlerArgs
     {
-        internal DuplicateTypeNamesHandlerArgs(ICollection<ElementId> typeIds)
+        internal DuplicateTypeNamesHandlerArgs()
         {
-            TypeIds = typeIds;
         }
-
-        internal ICollection<ElementId> TypeIds { get; }
-
-        public ICollection<ElementId> GetTypeIds() => TypeIds;
     }
 
     public interface IDuplicateTypeNamesHandler
@@ -66,7 +61,7 @@ namespace Autodesk.Revit.DB
             }
 
             if (existing.Count > 0 && options?.Handler != null
-                && options.Handler.OnDuplicateTypeNamesFound(new DuplicateTypeNamesHandlerArgs(existing.Values.Select(e => e.Id).ToList())) == DuplicateTypeAction.Abort)
+                && options.Handler.OnDuplicateTypeNamesFound(new DuplicateTypeNamesHandlerArgs()) == DuplicateTypeAction.Abort)
             {
                 throw new Autodesk.Revit.Exceptions.OperationCanceledException("The copy was aborted: the destination has types of the same names.");
             }
