@@ -1,6 +1,7 @@
 extern alias updater;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -279,6 +280,66 @@ namespace AlraDex.Tests
             InstallReport report = new InstallReport { PluginVersion = "1.3.0", PluginFrom = "1.1.0", ReleaseVersion = "1.3.0", Changes = changes };
             Assert.Equal(new[] { "1.3.0", "1.2.0" }, InstalledCard.Compose(report, string.Empty).Changes.ConvertAll(c => c.Version));
             Assert.Empty(InstalledCard.Compose(report, "1.3.0").Changes);
+        }
+
+        [Fact]
+        public void Main_CheckPidAndWatch_RunWholeCycles_PastTheNoticeThatCannotShow_TrialConfirmsOrRelaunchesOwnFile()
+        {
+            // The program itself, copied with its runtime files so that a self-update may replace it.
+            string bin = Directory.CreateDirectory(Path.Combine(_root, "bin")).FullName, exe = Path.Combine(bin, "AlraDex.Updater");
+            foreach (string f in Directory.GetFiles(AppContext.BaseDirectory, "AlraDex.Updater*")) File.Copy(f, Path.Combine(bin, Path.GetFileName(f)));
+            Environment.SetEnvironmentVariable("ALRADEX_UPDATER_DIR", Path.Combine(_root, "updater"));
+            string feed = Directory.CreateDirectory(Path.Combine(_root, "feed")).FullName;
+            File.WriteAllText(Path.Combine(feed, "manifest.json"), ManifestJson("1.2.0", string.Empty));
+            Directory.CreateDirectory(Path.GetDirectoryName(Telemetry.QueueFile));
+            using (Loopback server = new Loopback(new Dictionary<string, byte[]>()))
+            {
+                UpdaterConfig cfg = Config(feed);
+                cfg.Telemetry = server.Url + "events";
+                Assert.True(cfg.Save());
+                Func<string, Process> run = args =>
+                {
+                    File.WriteAllText(Telemetry.QueueFile, "{\"e\":1}\n");
+                    return Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false });
+                };
+
+                // --check, and --check --pid as the add-in starts it, with a self-update notice that has no WPF to show it.
+                SelfUpdateNotice.Write("1.1.0", "1.0.0");
+                foreach (string args in new[] { "--check", "--check --pid " + Environment.ProcessId })
+                    using (Process p = run(args))
+                    {
+                        Assert.True(p.WaitForExit(30000));
+                        Assert.Equal(0, p.ExitCode);
+                    }
+                string log = File.ReadAllText(Path.Combine(UpdaterConfig.Dir, "updater.log"));
+                Assert.Contains("манифест отвергнут", log);
+                Assert.Contains("окно ответа: Could not load", log);
+                Assert.Equal(2, server.Posts.Count);
+
+                // Watch mode with a new updater on trial: the cycle confirms it and the loop sleeps until the next one.
+                File.Copy(exe, exe + ".old");
+                string sha = Installer.Sha256(exe);
+                SelfUpdater.BeginTrial(sha);
+                using (Process p = run(string.Empty))
+                    try
+                    {
+                        for (int i = 0; i < 300 && File.Exists(exe + ".old"); i++) Thread.Sleep(100);
+                        Assert.False(File.Exists(exe + ".old"));
+                        Assert.Equal(string.Empty, SelfUpdater.ReadTrial().Sha);
+                        Assert.Equal(3, server.Posts.Count);
+                        Assert.False(p.HasExited);
+                    }
+                    finally { p.Kill(); }
+
+                // A sample on trial past its starts is rolled back, and the program's own file is started again.
+                File.WriteAllText(exe + ".old", "#!/bin/sh\necho relaunched > \"$0.ran\"\n");
+                File.SetUnixFileMode(exe + ".old", UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                SelfUpdater.WriteTrial(new SelfUpdater.Trial { Sha = sha, Starts = SelfUpdater.MaxTrialStarts });
+                using (Process p = run(string.Empty)) Assert.True(p.WaitForExit(30000));
+                for (int i = 0; i < 100 && !File.Exists(exe + ".ran"); i++) Thread.Sleep(100);
+                Assert.True(File.Exists(exe + ".ran"));
+                Assert.True(SelfUpdater.RecentlyFailed(sha, DateTime.UtcNow));
+            }
         }
 
         // A loopback HTTP server on a free port: serves the given files by path, answers POST with 200 and

@@ -247,9 +247,8 @@ namespace AlraDex.Updater
             if (AvailableUpdateNotice.AlreadyShown(r.Version)) return;
             try
             {
-                Ui.EnsureReady();
-                TelretiaDialog.TrayAnswer("Скачана версия AlraDex " + r.Version + ". Она установится, когда Revit будет закрыт.",
-                    Title, null, "Понятно", "доступна " + r.Version, r.Changes);
+                TrayAnswer("Скачана версия AlraDex " + r.Version + ". Она установится, когда Revit будет закрыт.",
+                    null, "Понятно", "доступна " + r.Version, r.Changes);
                 AvailableUpdateNotice.MarkShown(r.Version);
             }
             catch (Exception ex) { Log.Warn("окно ответа: " + ex.Message); }
@@ -269,13 +268,20 @@ namespace AlraDex.Updater
             InstalledCard.Result card = InstalledCard.Compose(report, ReleaseNotesNotice.ShownFor());
             try
             {
-                Ui.EnsureReady();
-                bool notes = TelretiaDialog.TrayAnswer(card.Message, Title, report.NotesUrl.Length > 0 ? "Что нового" : null,
+                bool notes = TrayAnswer(card.Message, report.NotesUrl.Length > 0 ? "Что нового" : null,
                     "Закрыть", "установка " + report.ReleaseVersion, card.Changes);
                 ReleaseNotesNotice.MarkShown(card.NotesShownFor);
                 if (notes) Process.Start(new ProcessStartInfo(report.NotesUrl) { UseShellExecute = true })?.Dispose();
             }
             catch (Exception ex) { Log.Warn("окно ответа: " + ex.Message); }
+        }
+
+        // Окно — отдельно от Offer и Announce: где WPF не загружается, сбой случается в их try, а не при
+        // компиляции их самих, и цикл идёт дальше.
+        private static bool TrayAnswer(string message, string actionText, string closeText, string what, List<ReleaseChanges> changes)
+        {
+            Ui.EnsureReady();
+            return TelretiaDialog.TrayAnswer(message, Title, actionText, closeText, what, changes);
         }
     }
 }

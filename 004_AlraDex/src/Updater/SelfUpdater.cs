@@ -32,14 +32,15 @@ namespace AlraDex.Updater
         // Самообновление заменило exe, и апдейтер нужно перезапустить (RelaunchAndConfirm).
         public static bool RestartRequested { get; private set; }
 
-        // Живой файл апдейтера, берётся из Assembly.GetEntryAssembly().Location.
+        // Живой файл апдейтера: файл запущенной программы (Environment.ProcessPath), а не её сборка,
+        // которая на .NET 8 лежит рядом отдельным .dll.
         public static string CurrentExe
         {
-            // Null when there is no entry assembly or the lookup throws; every caller treats null
+            // Null when the path is unknown or the lookup throws; every caller treats null
             // or empty as "nothing to update or relaunch".
             get
             {
-                try { return System.Reflection.Assembly.GetEntryAssembly()?.Location; }
+                try { return Environment.ProcessPath; }
                 catch { return null; }
             }
         }

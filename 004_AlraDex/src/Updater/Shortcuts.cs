@@ -15,7 +15,7 @@ namespace AlraDex.Updater
         {
             try
             {
-                var exe = Assembly.GetExecutingAssembly().Location;
+                var exe = SelfUpdater.CurrentExe;
                 // Only a copy running from the install folder restores the shortcut, so a copy run
                 // elsewhere never points it at itself.
                 if (!string.Equals(exe, Path.Combine(UpdaterConfig.Dir, "AlraDex.Updater.exe"),
