@@ -99,13 +99,13 @@ namespace AlraDex.Tests
         {
             var doc = Model();
             var column = Member(doc, Place(30, new XYZ(10, 5, 0)), 400, 400, 3000);
-            var beam = Member(doc, Transform.Identity, 3000, 300, 500, 1, StructuralType.Beam);
+            var beam = Member(doc, Transform.Identity, 3050, 300, 500, 1, StructuralType.Beam);
 
             RebarResult result = Turn(doc, () => LinearRebarBuilder.Build(doc, new List<Element> { column, beam }, Linear()));
 
             Assert.Empty(result.Failures);
-            Assert.Equal((2, 16, 54), (result.Hosts, result.MainBars, result.Stirrups));
-            Assert.Equal("Элементов: 2. Создано: продольных 16, хомутов 54", result.Summary);
+            Assert.Equal((2, 16, 52), (result.Hosts, result.MainBars, result.Stirrups));
+            Assert.Equal("Элементов: 2. Создано: продольных 16, хомутов 52", result.Summary);
             // Column bars: on the stirrup's inner line, 200 - 25 - 8 - 8 = 159 mm from the axis, in the column's own axes.
             var inverse = column.Transform.Inverse;
             foreach (var bar in Bars(doc, RebarStyle.Standard).Where(b => b.GetHostId() == column.Id))
@@ -115,11 +115,21 @@ namespace AlraDex.Tests
                 Assert.Equal((0.0, 3000.0), (Math.Round(start.Z / Ft, 6), Math.Round(end.Z / Ft, 6)));
             }
 
-            // Beam bars run along the beam; stirrups: 11 at 100 mm in each 1000 mm end zone, 5 at 200 mm between.
+            // Beam bars run along the beam; stirrups: 11 at 100 mm in each 1000 mm end zone, 4 at 200 mm strictly between.
             Assert.All(Bars(doc, RebarStyle.Standard).Where(b => b.GetHostId() == beam.Id), b => Assert.True(((Line)b.Curves[0]).Direction.IsAlmostEqualTo(XYZ.BasisX)));
             var sets = Bars(doc, RebarStyle.StirrupTie).Where(b => b.GetHostId() == column.Id).ToList();
-            Assert.Equal(new[] { (11, 100.0), (5, 200.0), (11, 100.0) }, sets.Select(s => (s.Quantity, Math.Round(s.MaxSpacing / Ft, 6))));
+            Assert.Equal(new[] { (11, 100.0), (4, 200.0), (11, 100.0) }, sets.Select(s => (s.Quantity, Math.Round(s.MaxSpacing / Ft, 6))));
             Assert.Equal("Хомут 135", doc.GetElement(sets[0].Terminations.HookTypeIdAtStart).Name);
+            // Each stirrup stands once, where the zones meet the middle set: the column's middle (950 mm) leaves 150 mm
+            // before the far zone, the beam's (1000 mm) divides evenly by 200.
+            foreach (var (host, along, middle) in new[] { (column, (Func<XYZ, double>)(p => inverse.OfPoint(p).Z), new[] { 200.0, 200, 200, 200, 150 }),
+                (beam, p => p.X, new[] { 200.0, 200, 200, 200, 200 }) })
+            {
+                var places = Bars(doc, RebarStyle.StirrupTie).Where(b => b.GetHostId() == host.Id).SelectMany(b => Enumerable.Range(0, b.Quantity)
+                    .Select(k => (along(b.Curves[0].GetEndPoint(0)) + k * b.MaxSpacing) / Ft)).OrderBy(p => p).ToList();
+                Assert.Equal(Enumerable.Repeat(100.0, 10).Concat(middle).Concat(Enumerable.Repeat(100.0, 10)),
+                    places.Skip(1).Select((p, i) => Math.Round(p - places[i], 6)));
+            }
         }
 
         [Fact]

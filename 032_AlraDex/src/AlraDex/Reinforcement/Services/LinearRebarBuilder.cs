@@ -262,8 +262,11 @@ namespace AlraDex.Reinforcement.Services
             if (tight > 0 && edge > 0 && span > 2 * edge)
             {
                 built += Set(doc, host, section, type, hook, halfWidth, halfHeight, from, edge, tight, failures);
-                built += Set(doc, host, section, type, hook, halfWidth, halfHeight, from + edge,
-                    span - 2 * edge, spacing, failures);
+                // The middle set stands strictly between the zones' outer stirrups (the first zone's last, the
+                // last zone's first at to - edge), which already stand there.
+                var last = from + Math.Floor(edge / tight) * tight;
+                built += Set(doc, host, section, type, hook, halfWidth, halfHeight, last + spacing,
+                    to - edge - last - spacing - 1e-6, spacing, failures);
                 built += Set(doc, host, section, type, hook, halfWidth, halfHeight, to - edge, edge, tight, failures);
             }
             else
