@@ -66,6 +66,9 @@ namespace AlraDex.ClashManager.Views
 			try { Icon = IconRenderer.RenderIcon(32); } catch { }
 		}
 
+		/// <summary>The key of the one-line group style in the XAML: the table's string that the constructor looks it up by.</summary>
+		public static string OneLineGroupKey => StringTable.GetString7();
+
 		private void ClashList_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
 			if (_selecting) return;
