@@ -76,6 +76,11 @@ namespace Autodesk.Revit.DB
                 return new List<ElementId>();
             }
 
+            if (Undeletable.Contains(id))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The element cannot be deleted.");
+            }
+
             _elements.Remove(id);
             element.MarkDeleted();
             return new List<ElementId> { id };
@@ -138,6 +143,18 @@ namespace Autodesk.Revit.DB
             var failures = new FailuresAccessor(this, transaction, new List<FailureMessageAccessor>(_failures));
             _failures.Clear();
             return failures;
+        }
+
+        /// <summary>Host-side set-up: the elements that Revit refuses to delete.</summary>
+        public ISet<ElementId> Undeletable { get; } = new HashSet<ElementId>();
+
+        /// <summary>Materials and types that no element, category or type refers to (every category when none is given).</summary>
+        public ISet<ElementId> GetUnusedElements(ISet<ElementId> categories)
+        {
+            var used = new HashSet<ElementId>(_elements.Values.SelectMany(e => e.GetMaterialIds(false).Concat(e.GetMaterialIds(true)).Append(e.TypeId)));
+            used.UnionWith(Settings.Categories.SelectMany(c => new[] { c }.Concat(c.SubCategories)).Where(c => c.Material != null).Select(c => c.Material.Id));
+            return new HashSet<ElementId>(_elements.Values.Where(e => (e is Material || e is ElementType) && !used.Contains(e.Id)
+                && (categories.Count == 0 || (e.Category != null && categories.Contains(e.Category.Id)))).Select(e => e.Id));
         }
 
         /// <summary>Host-side: the document is closed; its object is no longer valid.</summary>

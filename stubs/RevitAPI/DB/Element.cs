@@ -95,6 +95,33 @@ namespace Autodesk.Revit.DB
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out ExtensibleStorage.Entity entity) ? entity : new ExtensibleStorage.Entity();
 
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
+
+        /// <summary>Host-side set-up: the materials painted on the element's faces.</summary>
+        public List<ElementId> PaintedMaterialIds { get; } = new List<ElementId>();
+
+        /// <summary>
+        /// The painted materials; otherwise the materials its parameters name, its layers, and those of its type.
+        /// </summary>
+        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials)
+        {
+            if (returnPaintMaterials)
+            {
+                return PaintedMaterialIds.Distinct().ToList();
+            }
+
+            var ids = new HashSet<ElementId>(_parameters.Select(p => p.AsElementId()).Where(id => Document?.GetElement(id) is Material));
+            if (this is HostObjAttributes host && host.GetCompoundStructure() != null)
+            {
+                ids.UnionWith(host.GetCompoundStructure().GetLayers().Select(l => l.MaterialId).Where(id => id != ElementId.InvalidElementId));
+            }
+
+            if (Document?.GetElement(TypeId) is ElementType type && type != this)
+            {
+                ids.UnionWith(type.GetMaterialIds(false));
+            }
+
+            return ids.ToList();
+        }
     }
 
     /// <summary>An element that is a type (family type, view family type ...).</summary>

@@ -25,6 +25,9 @@ namespace Autodesk.Revit.DB
 
         public EdgeArrayArray EdgeLoops { get; }
 
+        /// <summary>Host-side set-up: the face's material.</summary>
+        public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
+
         public double Area
         {
             get

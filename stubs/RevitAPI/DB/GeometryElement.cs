@@ -36,10 +36,16 @@ namespace Autodesk.Revit.DB
         }
 
         public GeometryElement GetInstanceGeometry() => _placed;
+
+        public GeometryElement GetSymbolGeometry() => _placed;
     }
 
     public class Options
     {
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
+
+        public bool ComputeReferences { get; set; }
+
+        public bool IncludeNonVisibleObjects { get; set; }
     }
 }

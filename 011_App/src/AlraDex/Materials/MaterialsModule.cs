@@ -23,7 +23,7 @@ namespace AlraDex.Materials
         {
             // The panel is shared with other modules of the tab, so it is fetched or created by
             // name rather than always added.
-            RibbonPanel panel = app.GetOrCreatePanel(tabName, "Правка", RibbonSection.Editing);
+            RibbonPanel panel = app.GetOrCreatePanel(tabName, "Правка", RibbonSection.Bim);
             // Revit resolves the command class from this assembly path, so the button must point
             // at the file that holds MaterialsCommand.
             string asm = Assembly.GetExecutingAssembly().Location;
@@ -50,14 +50,21 @@ namespace AlraDex.Materials
                 // registering.
                 try
                 {
-                    button.LargeImage = MaterialsIcon.Create(32);
-                    button.Image = MaterialsIcon.Create(16);
+                    SetIcons(button);
                 }
                 catch
                 {
                     // Иконка косметична.
                 }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        private static void SetIcons(PushButton button)
+        {
+            button.LargeImage = MaterialsIcon.Create(32);
+            button.Image = MaterialsIcon.Create(16);
         }
     }
 }

@@ -6,7 +6,7 @@ namespace App.Reporting {
     /// A null sequence is treated as empty; order and duplicates are kept.
     /// </summary>
     public static string MergeSequences(System.Collections.Generic.IEnumerable<string> first, System.Collections.Generic.IEnumerable<string> second) {
-      return ListFormatter.Join((first ?? System.Linq.Enumerable.Empty<string>()).Concat(second ?? System.Linq.Enumerable.Empty<string>()).ToArray());
+      return AlraDex.Core.Watch.Glue.Sentences((first ?? System.Linq.Enumerable.Empty<string>()).Concat(second ?? System.Linq.Enumerable.Empty<string>()).ToArray());
     }
   }
 }

@@ -6,7 +6,7 @@ namespace App.Reporting {
       // A null or empty list counts as singular; only two or more names select the plural text.
       bool plural = names != null && names.Count > 1;
       // Names are joined with a limit of 5, and a null result falls back to a table string.
-      string shownNames = ListFormatter.JoinLimited(names, 5, null) ?? StringTables.StringTable.GetString50();
+      string shownNames = AlraDex.Core.Watch.Glue.Names(names, 5, null) ?? StringTables.StringTable.GetString50();
       System.Collections.Generic.List<string> lines;
       int total;
       System.Collections.Generic.List<string> header = new System.Collections.Generic.List<string>();

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using AlraDex.Core.Watch;
 using StringTables;
+using ReportState = Cleanup.PurgeStatus;
 
 namespace App.Reporting
 {
@@ -113,7 +115,7 @@ namespace App.Reporting
             var lines = new List<string>
             {
                 StringTable.GetString114() + names.Count.ToString(CultureInfo.CurrentCulture) + StringTable.GetString115(),
-                ListFormatter.Format(names, NamesShown, null) + ")"
+                Glue.Names(names, NamesShown, null) + ")"
             };
             // Null when nothing is held back, so no empty summary line is added.
             string summary = BuildSummary(items);

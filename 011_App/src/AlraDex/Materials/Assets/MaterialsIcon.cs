@@ -4,16 +4,16 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using AlraDex.Core.Ribbon;
 
-namespace App.Reporting
+namespace AlraDex.Materials.Assets
 {
-    public static class ElementIconFactory
+    public static class MaterialsIcon
     {
-        public static BitmapSource CreateIcon(int size)
+        public static BitmapSource Create(int size)
         {
             // The fallback is passed as a delegate, so it is only drawn if RibbonIcons.Get invokes
             // it.
             return RibbonIcons.Get(
-                typeof(ElementIconFactory).Assembly,
+                typeof(MaterialsIcon).Assembly,
                 "AlraDex.Materials.icons.b_materials.png",
                 size,
                 () => BuildFallback(size));

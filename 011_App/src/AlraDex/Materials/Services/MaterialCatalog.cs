@@ -2,29 +2,32 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using AlraDex.Core.Elements;
+using App.Reporting;
 using BusyChecks;
 using StringTables;
+using ReportState = Cleanup.PurgeStatus;
 
-namespace App.Reporting
+namespace AlraDex.Materials.Services
 {
    /// <summary>Catalogs materials of a model, counts usages of each material and analyzes
    /// material assignment on given elements.</summary>
-   public static class MaterialScanner
+   public static partial class MaterialCatalog
    {
       public const int TypeRecountLimit = 20;
 
       /// <summary>Lists materials of the opened model, ordered by name. Uses are taken from
       /// an optional usage index.</summary>
-      public static List<MaterialInfo> CollectMaterials(Document doc, ElementUsageIndex usage)
+      public static List<MaterialRow> Rows(Document doc, MaterialUsage usage)
       {
-         var o = new List<MaterialInfo>();
+         var o = new List<MaterialRow>();
          if (doc == null)
          {
             return o;
          }
          foreach (Element e in new FilteredElementCollector(doc).OfClass(typeof(Material)))
          {
-            var m = CreateMaterialInfo(e as Material, usage);
+            var m = CreateMaterialRow(e as Material, usage);
             if (m != null)
             {
                o.Add(m);
@@ -36,12 +39,12 @@ namespace App.Reporting
 
       /// <summary>Lists materials from a preloaded catalogue. Uses are taken from an
       /// optional usage index.</summary>
-      public static List<MaterialInfo> ToMaterialInfos(IEnumerable<Material> materials, ElementUsageIndex usage)
+      public static List<MaterialRow> RowsOf(IEnumerable<Material> materials, MaterialUsage usage)
       {
-         var o = new List<MaterialInfo>();
+         var o = new List<MaterialRow>();
          foreach (Material m in materials ?? Enumerable.Empty<Material>())
          {
-            var info = CreateMaterialInfo(m, usage);
+            var info = CreateMaterialRow(m, usage);
             if (info != null)
             {
                o.Add(info);
@@ -50,7 +53,7 @@ namespace App.Reporting
          return o;
       }
 
-      static MaterialInfo CreateMaterialInfo(Material m, ElementUsageIndex usage)
+      static MaterialRow CreateMaterialRow(Material m, MaterialUsage usage)
       {
          if (m == null)
          {
@@ -64,12 +67,12 @@ namespace App.Reporting
             {
                return null;
             }
-            return new MaterialInfo
+            return new MaterialRow
             {
                Id = m.Id,
                Name = m.Name,
                Class = GetMaterialClass(m),
-               Uses = usage != null ? usage.GetUseCount(GetIdValue(m.Id)) : 0
+               Uses = usage != null ? usage.Count(GetIdValue(m.Id)) : 0
             };
          }
          catch
@@ -81,9 +84,9 @@ namespace App.Reporting
       /// <summary>Counts usages of each material in the model by one pass over all countable
       /// elements - instances first, then types - and then adds the material of each category
       /// and subcategory.</summary>
-      public static ElementUsageIndex BuildUsageMap(Document doc)
+      public static MaterialUsage Usage(Document doc)
       {
-         var usage = new ElementUsageIndex();
+         var usage = new MaterialUsage();
          if (doc == null)
          {
             return usage;
@@ -104,7 +107,7 @@ namespace App.Reporting
 
       /// <summary>Folds a countable element into the usage index. If its materials can be
       /// read they are stored; otherwise the element is marked unread.</summary>
-      static void AddElementUsage(ElementUsageIndex usage, Element e)
+      static void AddElementUsage(MaterialUsage usage, Element e)
       {
          long[] ids;
          // False only when the non-paint materials cannot be read. An element that reads fine but
@@ -183,7 +186,7 @@ namespace App.Reporting
 
       /// <summary>Updates the usage index after changes: clears the given unread ids, then
       /// recounts each changed id - as an element if it is countable, otherwise as a category.</summary>
-      public static void MergeUsageChanges(Document doc, ElementUsageIndex usage, IEnumerable<ElementId> fromIds, IEnumerable<ElementId> unreadIds)
+      public static void Recount(Document doc, MaterialUsage usage, IEnumerable<ElementId> fromIds, IEnumerable<ElementId> unreadIds)
       {
          if (doc == null || usage == null)
          {
@@ -222,7 +225,7 @@ namespace App.Reporting
 
       /// <summary>Collects the instances of the given element types, grouped by category.
       /// Returns null if the search failed.</summary>
-      public static List<ElementId> CollectTypeInstanceIds(Document doc, IEnumerable<ElementType> types)
+      public static List<ElementId> InstancesOf(Document doc, IEnumerable<ElementType> types)
       {
          var ids = new List<ElementId>();
          if (doc == null || types == null)
@@ -393,7 +396,7 @@ namespace App.Reporting
       }
 
       /// <summary>Collects non-type elements that use a material, painted or not.</summary>
-      public static List<ElementId> FindElementsUsingMaterial(Document doc, ElementId materialId)
+      public static List<ElementId> Users(Document doc, ElementId materialId)
       {
          var o = new List<ElementId>();
          if (doc == null || materialId == null)
@@ -467,7 +470,7 @@ namespace App.Reporting
                // locked elements, Busy is 25 and BusyLines holds 10.
                if (plan.BusyLines.Count < 10)
                {
-                  plan.BusyLines.Add(DescribeElement(e) + StringTable.GetString86() + ElementIdFormatter.Format(e.Id) + StringTable.GetString45() + owner);
+                  plan.BusyLines.Add(DescribeElement(e) + StringTable.GetString86() + ElementIds.Text(e.Id) + StringTable.GetString45() + owner);
                }
             }
          }
@@ -500,13 +503,13 @@ namespace App.Reporting
             var cat = Category.GetCategory(doc, catId);
             if (cat == null)
             {
-               return StringTable.GetString97() + ElementIdFormatter.Format(catId);
+               return StringTable.GetString97() + ElementIds.Text(catId);
             }
             return cat.Parent != null ? cat.Parent.Name + StringTable.GetString45() + cat.Name : cat.Name;
          }
          catch
          {
-            return StringTable.GetString97() + ElementIdFormatter.Format(catId);
+            return StringTable.GetString97() + ElementIds.Text(catId);
          }
       }
 
@@ -586,30 +589,30 @@ namespace App.Reporting
       /// <summary>Builds the usage report of the given materials: uses from the usage index,
       /// use inside unused family types, whether Revit regards the material as unused, and
       /// whether it is busy. revitUnused tells whether Revit's unused search succeeded.</summary>
-      public static List<KeyValuePair<ElementInfo, ReportState>> BuildUsageReport(Document doc, ElementUsageIndex usage, IEnumerable<MaterialInfo> materials, out bool revitUnused)
+      public static List<KeyValuePair<ElementInfo, ReportState>> BuildUsageReport(Document doc, MaterialUsage usage, IEnumerable<MaterialRow> materials, out bool revitUnused)
       {
          revitUnused = false;
          // Materials without an id are dropped before anything else. With an empty list, or with
          // no document or index, the report is empty and revitUnused stays false.
-         var materialsList = (materials ?? Enumerable.Empty<MaterialInfo>()).Where(delegate(MaterialInfo m) { return m != null && m.Id != null; }).ToList();
+         var materialsList = (materials ?? Enumerable.Empty<MaterialRow>()).Where(delegate(MaterialRow m) { return m != null && m.Id != null; }).ToList();
          if (doc == null || usage == null || materialsList.Count == 0)
          {
             return new List<KeyValuePair<ElementInfo, ReportState>>();
          }
-         var materialIds = new HashSet<long>(materialsList.Select(delegate(MaterialInfo m) { return GetIdValue(m.Id); }));
+         var materialIds = new HashSet<long>(materialsList.Select(delegate(MaterialRow m) { return GetIdValue(m.Id); }));
          var unused = GetRevitUnusedIds(doc);
          // RevitUnused is left null per material when Revit's search failed, so "unknown" is not
          // shown as "used".
          revitUnused = unused != null;
          var inFamilies = FindMaterialsInFamilies(doc, materialIds);
          var busy = new BusyChecker(doc);
-         return UnusedElementReport.ClassifyAll(materialsList.Select(delegate(MaterialInfo m)
+         return UnusedElementReport.ClassifyAll(materialsList.Select(delegate(MaterialRow m)
          {
             var info = new ElementInfo
             {
                Id = GetIdValue(m.Id),
                Name = m.Name,
-               Uses = usage.GetUseCount(GetIdValue(m.Id)),
+               Uses = usage.Count(GetIdValue(m.Id)),
                InFamily = inFamilies.Contains(GetIdValue(m.Id)),
                RevitUnused = unused != null ? (bool?) unused.Contains(GetIdValue(m.Id)) : null,
                Busy = busy.GetBusyReason(m.Id)
@@ -774,11 +777,11 @@ namespace App.Reporting
          {
             var m = doc.GetElement(id) as Material;
             // Materials are described by name; anything else is described by its id.
-            return m != null ? StringTable.GetString103() + m.Name + StringTable.GetString104() : StringTable.GetString102() + ElementIdFormatter.Format(id);
+            return m != null ? StringTable.GetString103() + m.Name + StringTable.GetString104() : StringTable.GetString102() + ElementIds.Text(id);
          }
          catch
          {
-            return StringTable.GetString102() + ElementIdFormatter.Format(id);
+            return StringTable.GetString102() + ElementIds.Text(id);
          }
       }
 

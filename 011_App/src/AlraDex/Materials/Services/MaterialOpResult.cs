@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 
-namespace App.Reporting {
+namespace AlraDex.Materials.Services {
   /// <summary>
   /// Counters start at zero, Created starts null, and the lists are filled in place.
   /// </summary>
-  public class UpdateResult {
+  public class MaterialOpResult {
     public int Done { get; set; }
     public int Skipped { get; set; }
     public int NotChanged { get; set; }

@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace App.Reporting
+namespace AlraDex.Materials.Services
 {
     // Which materials each element references, and how often each material is used.
     //
     // `Unread` counts the elements that could not be read.
-    public class ElementUsageIndex
+    public class MaterialUsage
     {
         private readonly Dictionary<long, long[]> _byElement = new Dictionary<long, long[]>();
         private readonly Dictionary<long, int> _counts = new Dictionary<long, int>();
@@ -17,7 +17,7 @@ namespace App.Reporting
         /// An unknown id, or one whose count dropped to zero, returns 0 because Bump removes
         /// entries that reach zero.
         /// </summary>
-        public int GetUseCount(long materialId)
+        public int Count(long materialId)
         {
             int n;
             return _counts.TryGetValue(materialId, out n) ? n : 0;
@@ -33,7 +33,7 @@ namespace App.Reporting
         }
 
         // Whether this element has been recorded or marked unread.
-        public bool IsTracked(long elementId)
+        public bool Knows(long elementId)
         {
             return _byElement.ContainsKey(elementId) || _unread.Contains(elementId);
         }

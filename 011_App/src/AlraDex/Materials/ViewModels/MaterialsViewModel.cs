@@ -236,7 +236,7 @@ namespace AlraDex.Materials.ViewModels
 
         public WatchMode WatchMode
         {
-            get { return WatchMode.OnActivate; }
+            get { return WatchMode.OnReturn; }
         }
 
         /// <summary>Свои правки модуль сводит в список сам.</summary>
@@ -339,7 +339,7 @@ namespace AlraDex.Materials.ViewModels
             MergeResult<MaterialRow> merged = RowSync.Merge(_all, fresh,
                 scope,
                 r => r.Id.Number(), r => r.Id.Number(), r => r,
-                (row, update) => row.Update(update));
+                (row, update) => row.Update(update), null);
 
             // Counts are reassigned to every row, not only merged ones, since Recount may have
             // changed any material.
@@ -387,7 +387,7 @@ namespace AlraDex.Materials.ViewModels
             // awaited.
             switch (keeper.Next(current != null, current == null ? 0 : current.Id.Number(), _all.Select(m => m.Id.Number()), out key))
             {
-                case ChoiceStep.Held:
+                case ChoiceStep.Kept:
                     // The row is looked up again in the new _all because merging may have replaced
                     // the object.
                     return _all.First(m => m.Id.Number() == key);
@@ -395,7 +395,7 @@ namespace AlraDex.Materials.ViewModels
                     MaterialRow revived = _all.First(m => m.Id.Number() == key);
                     back.Add(string.Format(returned, revived.Name));
                     return revived;
-                case ChoiceStep.Waiting:
+                case ChoiceStep.Replaced:
                     // lost is null for quiet syncs after own edits, so no "deleted" message is
                     // shown then.
                     if (lost != null && gone != null)

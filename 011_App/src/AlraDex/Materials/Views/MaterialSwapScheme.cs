@@ -164,10 +164,10 @@ namespace AlraDex.Materials.Views
             switch (Scene)
             {
                 case SwapScene.Where:
-                    SchemeDraw.Section(dc, ink, Single, SchemeRole.Emphasis, 4);
+                    SchemeDraw.Section(dc, ink, Single, SchemeRole.Was, 4);
                     break;
                 case SwapScene.Swap:
-                    SchemeDraw.Section(dc, ink, Before, SchemeRole.Emphasis, 4);
+                    SchemeDraw.Section(dc, ink, Before, SchemeRole.Was, 4);
                     // The arrow sits at 22% of the left section's height, 26 + 108 * 0.22 = 49.76.
                     // It runs from 5 past the left section to 5 short of the right one, bridging
                     // the 32-wide gap between them.
@@ -175,10 +175,10 @@ namespace AlraDex.Materials.Views
                     SchemeDraw.Arrow(dc, ink,
                         new Point(Before.Right + 5, y),
                         new Point(After.Left - 5, y),
-                        SchemeRole.Target);
+                        SchemeRole.New);
                     // The replacement section is drawn in the target role with a finer hatch step
                     // than the original section's 4.
-                    SchemeDraw.Section(dc, ink, After, SchemeRole.Target, TargetStep);
+                    SchemeDraw.Section(dc, ink, After, SchemeRole.New, TargetStep);
                     break;
                 case SwapScene.Idle:
                 case SwapScene.OnlyUnused:
@@ -187,7 +187,7 @@ namespace AlraDex.Materials.Views
                     break;
                 default:
                     // Covers the Empty scene: nothing is picked, so a plain section is shown.
-                    SchemeDraw.Section(dc, ink, Single, SchemeRole.Screed, 4);
+                    SchemeDraw.Section(dc, ink, Single, SchemeRole.Muted, 4);
                     break;
             }
         }
@@ -203,7 +203,7 @@ namespace AlraDex.Materials.Views
         {
             // The layout returned here gives the leaders their endpoints. When it is null, the
             // swatches are drawn without leaders.
-            SchemeSectionLayout scene0 = SchemeDraw.Section(dc, ink, Beside, SchemeRole.Screed, 4);
+            SchemeSectionLayout scene0 = SchemeDraw.Section(dc, ink, Beside, SchemeRole.Muted, 4);
             // Idle raises the count to at least one so there is always a swatch to ring; every
             // scene caps it at the number of hatch steps. With UnusedCount 5 this draws 3; a
             // negative count draws none outside Idle.
@@ -215,7 +215,7 @@ namespace AlraDex.Materials.Views
             double top = Samples.Top + (Samples.Height - (rows * Swatch + (rows - 1) * SwatchGap)) / 2;
 
             bool swatch0Sand = scene == SwapScene.OnlyUnused;
-            SchemeRole toggle = scene == SwapScene.OnlyUnused ? SchemeRole.Confirm : SchemeRole.Screed;
+            SchemeRole toggle = scene == SwapScene.OnlyUnused ? SchemeRole.Kept : SchemeRole.Muted;
 
             // The first two rows always belong to the section's own materials, so unused swatches
             // start at row 2.
@@ -223,13 +223,13 @@ namespace AlraDex.Materials.Views
             Rect swatch2 = SwatchAt(1, ref top);
             if (swatch0Sand)
             {
-                SchemeDraw.Box(dc, ink, swatch1, SchemeMark.Emphasis, false);
-                SchemeDraw.Box(dc, ink, swatch2, SchemeMark.Emphasis, false);
+                SchemeDraw.Box(dc, ink, swatch1, SchemeMark.Selected, false);
+                SchemeDraw.Box(dc, ink, swatch2, SchemeMark.Selected, false);
             }
             else
             {
                 SchemeDraw.Box(dc, ink, swatch1, SchemeMark.None, false);
-                SchemeDraw.Hatch(dc, ink, swatch2, SchemeRole.Screed, 4);
+                SchemeDraw.Hatch(dc, ink, swatch2, SchemeRole.Muted, 4);
             }
             if (scene0 != null)
             {
@@ -250,21 +250,21 @@ namespace AlraDex.Materials.Views
                 Rect swatch = SwatchAt(2 + i, ref top);
                 if (scene == SwapScene.Purge)
                 {
-                    SchemeDraw.Box(dc, ink, swatch, SchemeMark.Alert, false);
+                    SchemeDraw.Box(dc, ink, swatch, SchemeMark.Removed, false);
                 }
                 else
                 {
                     // Each unused swatch takes its own hatch step, so the drawn swatches stay
                     // distinguishable. Indexing is in range because n never exceeds
                     // UnusedSteps.Length.
-                    SchemeDraw.Hatch(dc, ink, swatch, SchemeRole.Screed, UnusedSteps[i]);
+                    SchemeDraw.Hatch(dc, ink, swatch, SchemeRole.Muted, UnusedSteps[i]);
                     if (scene == SwapScene.Idle && i == 0)
                     {
                         Rect ring = swatch;
                         // The ring is inflated 3 on each side so it clears the swatch edge drawn
                         // under it.
                         ring.Inflate(3, 3);
-                        dc.DrawRectangle(null, ink.Pen(SchemeRole.Emphasis, 2), ring);
+                        dc.DrawRectangle(null, ink.Pen(SchemeRole.Was, 2), ring);
                     }
                 }
             }
