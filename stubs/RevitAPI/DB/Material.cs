@@ -13,9 +13,9 @@ namespace Autodesk.Revit.DB
             get => _name;
             set
             {
-                if (string.IsNullOrWhiteSpace(value) || (Document != null && Document.Elements.OfType<Material>().Any(m => m != this && m.Name == value)))
+                if (Document != null && Document.Elements.OfType<Material>().Any(m => m != this && m.Name == value))
                 {
-                    throw new Autodesk.Revit.Exceptions.ArgumentException("The name " + value + " is empty or already in use.");
+                    throw new Autodesk.Revit.Exceptions.ArgumentException("The name " + value + " is already in use.");
                 }
 
                 _name = value;
