@@ -156,6 +156,15 @@ namespace Autodesk.Revit.DB
             return failures;
         }
 
+        /// <summary>Materials and types that no element, category or type refers to (every category when none is given).</summary>
+        public ISet<ElementId> GetUnusedElements(ISet<ElementId> categories)
+        {
+            var used = new HashSet<ElementId>(_elements.Values.SelectMany(e => e.GetMaterialIds(false).Concat(e.GetMaterialIds(true)).Append(e.TypeId)));
+            used.UnionWith(Settings.Categories.SelectMany(c => new[] { c }.Concat(c.SubCategories)).Where(c => c.Material != null).Select(c => c.Material.Id));
+            return new HashSet<ElementId>(_elements.Values.Where(e => (e is Material || e is ElementType) && !used.Contains(e.Id)
+                && (categories.Count == 0 || (e.Category != null && categories.Contains(e.Category.Id)))).Select(e => e.Id));
+        }
+
         /// <summary>Host-side: the document is closed; its object is no longer valid.</summary>
         public void Close()
         {
