@@ -3,28 +3,29 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using App.Strings;
 using AlraDex.Core.Ribbon;
+using App.Layout;
 
 namespace Layout;
 
 /// <summary>Ribbon icons for the layout tools.</summary>
 public static class CommandIcons
 {
-  public static BitmapSource GetToolIcon(LayoutAction tool, int size)
+  public static BitmapSource GetToolIcon(TileOperation tool, int size)
   {
     // The drawing is passed as a callback, so it runs only when RibbonIcons invokes it.
     return RibbonIcons.Get(typeof(CommandIcons).Assembly, FileNameFor(tool), size, () => DrawTemplate(tool, size));
   }
 
-  private static string FileNameFor(LayoutAction tool) =>
+  private static string FileNameFor(TileOperation tool) =>
     tool switch
     {
-      LayoutAction.Split => StringTable.GetString143(),
-      LayoutAction.Rotate => StringTable.GetString144(),
+      TileOperation.Split => StringTable.GetString143(),
+      TileOperation.Rotate => StringTable.GetString144(),
       _ => StringTable.GetString145()
     };
 
   /// <summary>The ribbon icon for the tool, at the button's own pixel size.</summary>
-  private static BitmapSource DrawTemplate(LayoutAction tool, int size)
+  private static BitmapSource DrawTemplate(TileOperation tool, int size)
   {
     Color stroke = (Color)ColorConverter.ConvertFromString(StringTable.GetString146());
     var fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(StringTable.GetString147()));
@@ -46,12 +47,12 @@ public static class CommandIcons
       dc.PushTransform(new ScaleTransform(scale, scale));
       switch (tool)
       {
-        case LayoutAction.Split:
+        case TileOperation.Split:
           dc.DrawRectangle(lightFill, pen, new Rect(2, 12, 11, 8));
           dc.DrawRectangle(lightFill, pen, new Rect(19, 12, 11, 8));
           dc.DrawLine(arrow, new Point(16, 7), new Point(16, 25));
           break;
-        case LayoutAction.Rotate:
+        case TileOperation.Rotate:
           dc.DrawEllipse(lightFill, pen, new Point(16, 17), 6, 6);
           DrawRotationArrow(dc, fill, new Point(16, 17), 10.5);
           dc.DrawLine(arrow, new Point(24, 8), new Point(27, 12));

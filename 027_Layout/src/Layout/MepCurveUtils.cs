@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AlraDex.Core;
+using App.Layout;
 using App.Strings;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
@@ -101,6 +103,163 @@ public static class MepCurveUtils
     // Both arguments are in internal feet. The centre height is the mean of the end heights, so
     // ends at 10 ft and 12 ft give 11 ft.
     return GeometryRules.DifferenceMm((line.GetEndPoint(0).Z + line.GetEndPoint(1).Z) / 2, GetBasePointElevation(curve!.Document));
+  }
+
+  #endregion
+
+  #region Operations
+
+  /// <summary>
+  ///   Puts the axes of the level curves at the elevation, in millimetres above the project base point.
+  ///   Sloped and vertical curves have no one elevation and are skipped.
+  /// </summary>
+  public static OperationResult Align(Document document, List<MEPCurve> curves, double elevationMm)
+  {
+    var resolver = new WorksharingOwnerResolver();
+    double target = GeometryRules.AddMmToFeet(elevationMm, GetBasePointElevation(document));
+    return Run(document, "AlraDex: выровнять по отметке", result => Each(result, curves, curve =>
+    {
+      Line? line = LineOf(curve);
+      if (line == null)
+      {
+        result.CountSkip("не прямые");
+        return;
+      }
+
+      XYZ start = line.GetEndPoint(0), end = line.GetEndPoint(1);
+      SlopeKind slope = GeometryRules.ClassifySlope(start.Z, end.Z, Length(start, end));
+      if (slope != SlopeKind.Level)
+      {
+        result.CountSkip(slope == SlopeKind.Sloped ? "наклонные" : "вертикальные");
+        return;
+      }
+
+      // Moving a curve drags its fittings and, through them, the next curves, so two rings are checked.
+      string? busy = CheckConnections(resolver, curve, true);
+      if (busy != null)
+      {
+        result.RecordBusy(busy);
+        return;
+      }
+
+      double shift = target - (start.Z + end.Z) / 2;
+      if (GeometryRules.IsWithinTolerance(shift))
+      {
+        result.CountSkip("уже на отметке");
+        return;
+      }
+
+      ElementTransformUtils.MoveElement(document, curve.Id, new XYZ(0, 0, shift));
+      result.Done++;
+    }));
+  }
+
+  /// <summary>
+  ///   Cuts pipes and ducts into pieces of the length in millimetres from their start, with unions at the
+  ///   cuts; other curves are skipped.
+  /// </summary>
+  public static OperationResult Split(Document document, List<MEPCurve> curves, double pieceMm)
+  {
+    var resolver = new WorksharingOwnerResolver();
+    var problemTypeIds = new HashSet<ElementId>();
+    double maxLength = pieceMm * MmToFeet;
+    return Run(document, "AlraDex: разделить по длине", result => Each(result, curves, curve =>
+    {
+      if (!IsPipeOrDuct(curve))
+      {
+        result.CountSkip("лотки и короба");
+        return;
+      }
+
+      Line? line = LineOf(curve);
+      if (line == null)
+      {
+        result.CountSkip("не прямые");
+        return;
+      }
+
+      if (line.Length <= maxLength * 1.001)
+      {
+        result.CountSkip("не длиннее куска");
+        return;
+      }
+
+      string? busy = CheckConnections(resolver, curve, false);
+      if (busy != null)
+      {
+        result.RecordBusy(busy);
+        return;
+      }
+
+      int cuts = SplitCurve(document, curve, maxLength, problemTypeIds, out bool hitLimit, out int failedUnions);
+      if (cuts == 0)
+      {
+        result.RecordSkip(DescribeElement(curve) + ": Revit не разрезал");
+        return;
+      }
+
+      result.Done++;
+      result.Cuts += cuts;
+      result.Unjoined += failedUnions;
+      if (hitLimit)
+        result.Partial++;
+    }));
+  }
+
+  /// <summary>Turns each element about its own axis by the angle in degrees.</summary>
+  public static OperationResult Rotate(Document document, List<Element> elements, double angleDeg)
+  {
+    var resolver = new WorksharingOwnerResolver();
+    return Run(document, "AlraDex: повернуть по оси", result => Each(result, elements, element =>
+    {
+      Line? axis = DirectionOf(element);
+      if (axis == null)
+      {
+        result.CountSkip("нет оси");
+        return;
+      }
+
+      string? busy = CheckConnections(resolver, element, false);
+      if (busy != null)
+      {
+        result.RecordBusy(busy);
+        return;
+      }
+
+      ElementTransformUtils.RotateElement(document, element.Id, axis, angleDeg * Math.PI / 180);
+      result.Done++;
+    }));
+  }
+
+  /// <summary>One transaction for the whole run; a commit that Revit refuses leaves that failure alone.</summary>
+  private static OperationResult Run(Document document, string name, Action<OperationResult> edit)
+  {
+    var result = new OperationResult();
+    string detail;
+    using (Transaction transaction = ApiContext.Begin(document, name))
+    {
+      edit(result);
+      if (ApiContext.Commit(transaction, out detail))
+        return result;
+    }
+
+    var refused = new OperationResult();
+    refused.AddFailure(ApiContext.RolledBack("Revit отменил правку целиком, модель не изменена.", detail));
+    return refused;
+  }
+
+  /// <summary>An element whose edit throws is skipped with the reason; the others go on.</summary>
+  private static void Each<T>(OperationResult result, IEnumerable<T> elements, Action<T> edit) where T : Element
+  {
+    foreach (T element in elements)
+      try
+      {
+        edit(element);
+      }
+      catch (Exception ex)
+      {
+        result.RecordSkip(DescribeElement(element) + ": " + RevitErrors.Explain(ex));
+      }
   }
 
   #endregion

@@ -8,7 +8,7 @@ using Autodesk.Revit.ApplicationServices;
 namespace Autodesk.Revit.DB
 {
     /// <summary>A model: its elements by id.</summary>
-    public class Document
+    public partial class Document
     {
         private readonly Dictionary<ElementId, Element> _elements = new Dictionary<ElementId, Element>();
         private readonly List<FailureMessageAccessor> _failures = new List<FailureMessageAccessor>();

@@ -11,6 +11,8 @@ namespace Autodesk.Revit.DB
 
         public StructuralType StructuralType { get; set; }
 
+        public MEPModel MEPModel { get; set; }
+
         public Transform GetTransform() => Transform;
     }
 }

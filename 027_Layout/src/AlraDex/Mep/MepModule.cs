@@ -2,8 +2,8 @@ using System.Reflection;
 using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Ribbon;
-using AlraDex.Mep.Assets;
-using AlraDex.Mep.ViewModels;
+using Layout;
+using MepTool = App.Layout.TileOperation;
 
 namespace AlraDex.Mep
 {
@@ -16,7 +16,7 @@ namespace AlraDex.Mep
         {
             // Panel title matches the module name and sits in the Modify section; the helper
             // reuses a panel of that name if one already exists.
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Сети", RibbonSection.Modify);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Сети", RibbonSection.Ios);
             // Every button points at a command class inside this same assembly, so the path of the
             // running assembly serves all three.
             var assemblyPath = Assembly.GetExecutingAssembly().Location;
@@ -54,11 +54,18 @@ namespace AlraDex.Mep
                 // image rather than aborting module registration.
                 try
                 {
-                    created.LargeImage = MepIcons.Create(tool, 32);
-                    created.Image = MepIcons.Create(tool, 16);
+                    SetIcons(created, tool);
                 }
                 catch { }
             }
+        }
+
+        // Apart from Add, so that an imaging library that cannot be loaded fails inside the try above
+        // rather than when Add itself is compiled.
+        private static void SetIcons(PushButton created, MepTool tool)
+        {
+            created.LargeImage = CommandIcons.GetToolIcon(tool, 32);
+            created.Image = CommandIcons.GetToolIcon(tool, 16);
         }
     }
 }

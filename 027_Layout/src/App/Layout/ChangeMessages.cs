@@ -1,4 +1,5 @@
 using App.Strings;
+using AlraDex.Core.Watch;
 
 namespace App.Layout
 {
@@ -36,11 +37,11 @@ namespace App.Layout
         /// Change log used by the window; it words the kept deletions with the same message as live
         /// deletions.
         /// </summary>
-        public static ChangeLog<long> CreateChangeLog()
+        public static GoneNotice<long> CreateChangeLog()
         {
-            return new ChangeLog<long>(
+            return new GoneNotice<long>(
                 BuildCountMessage,
-                TextJoiner.Join,
+                Glue.Sentences,
                 null);
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using App.Strings;
+using Vector3 = Layout.Vector3D;
 
 namespace App.Layout
 {
@@ -116,7 +117,7 @@ namespace App.Layout
         /// </summary>
         public static bool IsForward(Vector3 direction)
         {
-            Vector3 unit = direction.Normalize();
+            Vector3 unit = direction.Normalized();
 
             if (Math.Abs(unit.X) > 0.001)
             {
@@ -133,11 +134,11 @@ namespace App.Layout
 
         public static Vector3 Orient(Vector3 direction)
         {
-            Vector3 unit = direction.Normalize();
+            Vector3 unit = direction.Normalized();
 
             return IsForward(unit)
                 ? unit
-                : unit.Negate();
+                : unit.Negated();
         }
 
         /// <summary>
@@ -151,8 +152,8 @@ namespace App.Layout
             Vector3 secondPoint,
             Vector3 secondDirection)
         {
-            Vector3 first = firstDirection.Normalize();
-            Vector3 second = secondDirection.Normalize();
+            Vector3 first = firstDirection.Normalized();
+            Vector3 second = secondDirection.Normalized();
 
             if (first.Length < 0.5 || second.Length < 0.5)
             {
@@ -170,7 +171,7 @@ namespace App.Layout
                 return false;
             }
 
-            return Math.Abs(Vector3.Dot(offset.Normalize(), first)) > 0.999;
+            return Math.Abs(Vector3.Dot(offset.Normalized(), first)) > 0.999;
         }
 
         /// <summary>

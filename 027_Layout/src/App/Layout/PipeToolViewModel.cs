@@ -11,6 +11,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
+using AlraDex.Mep.ViewModels;
+using PipeGeometry = Layout.MepCurveUtils;
 
 namespace App.Layout
 {
@@ -24,13 +26,13 @@ namespace App.Layout
         private readonly UIDocument _uidoc;
         private readonly Document _doc;
         private readonly TileOperation _tool;
-        private readonly LayoutScheme.TrackedSet<MEPCurve> _curves = new LayoutScheme.TrackedSet<MEPCurve>();
-        private readonly LayoutScheme.TrackedSet<Element> _elements = new LayoutScheme.TrackedSet<Element>();
+        private readonly HeldElements<MEPCurve> _curves = new HeldElements<MEPCurve>();
+        private readonly HeldElements<Element> _elements = new HeldElements<Element>();
         /// <summary>
         /// Remembers ids of picked items deleted from the model since the last load, so later
         /// status lines still report them; cleared on every reload.
         /// </summary>
-        private readonly ChangeLog<long> _untold = ChangeMessages.CreateChangeLog();
+        private readonly GoneNotice<long> _untold = ChangeMessages.CreateChangeLog();
         private int _rejected;
         private double? _longestSplitMm;
         private double _elevationMm;
@@ -62,7 +64,7 @@ namespace App.Layout
             PickCommand = new RelayCommand(OnPick, null);
             RunCommand = new RelayCommand(OnRun, _ => Count > 0);
             TakeCommand = new RelayCommand(OnTake, _ => _curves.Count > 0);
-            Scheme = new SchemeModel(tool){ ElevationMm = _elevationMm, PieceMm = _pieceMm, AngleDeg = _angleDeg };
+            Scheme = new MepScheme(tool){ ElevationMm = _elevationMm, PieceMm = _pieceMm, AngleDeg = _angleDeg };
             // Edits made in the scheme go back through the text setters, so parsing, validation
             // and the scheme sync run the same way as for typed input.
             Scheme.Edited += value => {
@@ -71,15 +73,15 @@ namespace App.Layout
                         Piece = value.ToString(StringTable.GetString65(), CultureInfo.CurrentCulture);
                         return;
                     case TileOperation.Rotate :
-                        Angle = SchemeModel.FormatNumber(value);
+                        Angle = MepScheme.Format(value);
                         return;
                     default :
-                        Elevation = SchemeModel.FormatNumber(value);
+                        Elevation = MepScheme.Format(value);
                         return;
                 }
             };
         }
-        public SchemeModel Scheme {
+        public MepScheme Scheme {
             get;
         }
         public ICommand PickCommand {
@@ -197,11 +199,11 @@ namespace App.Layout
         private static double? MaxSegment(IEnumerable<MEPCurve> curves) {
             double? result = null;
             foreach (MEPCurve curve in curves) {
-                if (!PipeGeometry.CanCut(curve)) {
+                if (!PipeGeometry.IsPipeOrDuct(curve)) {
                     continue;
                 }
 
-                double? length = PipeGeometry.LengthMm(curve);
+                double? length = PipeGeometry.GetLengthMm(curve);
                 if (!length.HasValue) {
                     continue;
                 }
@@ -224,11 +226,11 @@ namespace App.Layout
         private void LoadSelection() {
             _untold.Clear();
             if (IsRotate) {
-                _elements.Replace(PipeGeometry.SelectedElements(_uidoc, out _rejected));
-                _curves.Replace(null);
+                _elements.Set(PipeGeometry.GetSelectedElements(_uidoc, out _rejected));
+                _curves.Set(null);
             } else {
-                _curves.Replace(PipeGeometry.SelectedCurves(_uidoc));
-                _elements.Replace(null);
+                _curves.Set(PipeGeometry.GetSelectedMepCurves(_uidoc));
+                _elements.Set(null);
             }
 
             if (IsSplit) {
@@ -252,7 +254,7 @@ namespace App.Layout
                 // total.
                 int oversized = 0;
                 foreach (MEPCurve curve in _curves.Items) {
-                    if (!PipeGeometry.CanCut(curve)) {
+                    if (!PipeGeometry.IsPipeOrDuct(curve)) {
                         oversized++;
                     }
                 }
@@ -280,7 +282,7 @@ namespace App.Layout
             // counts change.
             CommandManager.InvalidateRequerySuggested();
         }
-        public WatchModeKind WatchMode => WatchModeKind.Deferred;
+        public WatchMode WatchMode => WatchMode.OnReturn;
         public bool WatchOwnEdits => false;
         /// <summary>
         /// Deferred watch that ignores the tool's own edits, so only outside changes to picked
@@ -291,7 +293,7 @@ namespace App.Layout
             if (modelChange == null) {
                 return;
             }
-            ChangeResult change = IsRotate ? _elements.Track(modelChange) : _curves.Track(modelChange);
+            HeldChange change = IsRotate ? _elements.Sync(modelChange) : _curves.Sync(modelChange);
             if (!change.Any) {
                 return;
             }
@@ -301,10 +303,10 @@ namespace App.Layout
             }
 
             UpdateScope();
-            // Deleted ids are kept and restored ones dropped, so a later Compose still mentions
+            // Deleted ids are kept and restored ones dropped, so a later Tell still mentions
             // items that are still gone.
-            _untold.Add(string.Empty, change.Deleted);
-            _untold.Remove(change.Restored);
+            _untold.Gone(string.Empty, change.Deleted);
+            _untold.Back(change.Restored);
             var parts = new List<string>();
             string gone = ChangeMessages.ElevationCountMessage(change.Deleted.Count);
             if (gone != null) {
@@ -325,7 +327,7 @@ namespace App.Layout
         /// when something was removed.
         /// </summary>
         private int PruneDeleted() {
-            int count = IsRotate ? _elements.Prune() : _curves.Prune();
+            int count = IsRotate ? _elements.DropDead() : _curves.DropDead();
             if (count == 0) {
                 return 0;
             }
@@ -363,21 +365,21 @@ namespace App.Layout
             int drawn = PruneDeleted();
             if (_curves.Count == 0) {
                 if (drawn > 0) {
-                    StatusText = _untold.Compose(StringTable.GetString90() + drawn + StringTable.GetString91());
+                    StatusText = _untold.Tell(StringTable.GetString90() + drawn + StringTable.GetString91());
                 }
 
                 return;
             }
 
             string took = ChangeMessages.ElevationCountMessage(drawn);
-            double? level = PipeGeometry.ElevationMm(_curves.Items[0]);
+            double? level = PipeGeometry.GetMidElevationMm(_curves.Items[0]);
             if (!level.HasValue) {
-                StatusText = _untold.Compose(took, StringTable.GetString92());
+                StatusText = _untold.Tell(took, StringTable.GetString92());
                 return;
             }
 
             Elevation = level.Value.ToString(StringTable.GetString64(), CultureInfo.CurrentCulture);
-            StatusText = _untold.Compose(took, StringTable.GetString93());
+            StatusText = _untold.Tell(took, StringTable.GetString93());
         }
         private void Run() {
             // Deleted items are pruned first so the operation never gets stale elements; each
@@ -385,7 +387,7 @@ namespace App.Layout
             int pruned = PruneDeleted();
             if (Count == 0) {
                 if (pruned > 0) {
-                    StatusText = _untold.Compose(StringTable.GetString90() + pruned + StringTable.GetString91());
+                    StatusText = _untold.Tell(StringTable.GetString90() + pruned + StringTable.GetString91());
                 }
 
                 return;
@@ -400,7 +402,7 @@ namespace App.Layout
             // A whole turn, e.g. 360 or -720, changes nothing, so it is stopped before a
             // transaction.
             if (IsRotate && Math.Abs(_angleDeg % 360.0) < 1e-9) {
-                StatusText = _untold.Compose(StringTable.GetString94());
+                StatusText = _untold.Tell(StringTable.GetString94());
                 return;
             }
 
@@ -421,7 +423,7 @@ namespace App.Layout
                 result.CountSkip(StringTable.GetString95());
             }
 
-            StatusText = _untold.Compose(result.Summary);
+            StatusText = _untold.Tell(result.Summary);
             // Reloads the selection after the edit, since splitting and rotating change which
             // elements exist or where they sit.
             LoadSelection();

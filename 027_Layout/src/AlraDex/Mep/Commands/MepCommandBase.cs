@@ -1,6 +1,11 @@
+using System;
 using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Layout;
+using AlraDex.Core;
+using AlraDex.Core.Views;
+using AlraDex.Mep.Views;
+using App.Layout;
 
 namespace AlraDex.Mep.Commands;
 
@@ -9,7 +14,23 @@ public abstract partial class MepCommandBase : IExternalCommand
   /// <summary>
   /// Each concrete command only chooses which layout action the shared base runs.
   /// </summary>
-  protected abstract LayoutAction Tool { get; }
+  protected abstract TileOperation Tool { get; }
+
+  /// <summary>Opens the tool's window on the active document.</summary>
+  public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+  {
+    UIApplication app = commandData.Application;
+    try
+    {
+      TelretiaWindow.Show(GetType(), app, () => new MepToolsWindow(app.ActiveUIDocument, Tool), null);
+      return Result.Succeeded;
+    }
+    catch (Exception ex)
+    {
+      message = RevitErrors.Explain(ex);
+      return Result.Failed;
+    }
+  }
 }
 
 /// <summary>
@@ -20,19 +41,19 @@ public abstract partial class MepCommandBase : IExternalCommand
 [Regeneration(RegenerationOption.Manual)]
 public class MepAlignCommand : MepCommandBase
 {
-  protected override LayoutAction Tool => LayoutAction.Align;
+  protected override TileOperation Tool => TileOperation.Align;
 }
 
 [Transaction(TransactionMode.Manual)]
 [Regeneration(RegenerationOption.Manual)]
 public class MepSplitCommand : MepCommandBase
 {
-  protected override LayoutAction Tool => LayoutAction.Split;
+  protected override TileOperation Tool => TileOperation.Split;
 }
 
 [Transaction(TransactionMode.Manual)]
 [Regeneration(RegenerationOption.Manual)]
 public class MepRotateCommand : MepCommandBase
 {
-  protected override LayoutAction Tool => LayoutAction.Rotate;
+  protected override TileOperation Tool => TileOperation.Rotate;
 }

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media;
+using MepTool = App.Layout.TileOperation;
 
 namespace AlraDex.Mep.ViewModels
 {

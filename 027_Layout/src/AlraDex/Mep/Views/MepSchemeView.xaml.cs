@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using App.Layout;
+using AlraDex.Mep.ViewModels;
 
 namespace AlraDex.Mep.Views
 {
@@ -13,9 +13,9 @@ namespace AlraDex.Mep.Views
         public MepSchemeView() { InitializeComponent(); }
 
         /// <summary>
-        /// Null whenever the DataContext is not a SchemeModel; every handler then does nothing.
+        /// Null whenever the DataContext is not a MepScheme; every handler then does nothing.
         /// </summary>
-        private SchemeModel Model => DataContext as SchemeModel;
+        private MepScheme Model => DataContext as MepScheme;
 
         // Grab the drag-handle strips begin/extend/end the elevation slider.
         private void ElevationHit_MouseDown(object sender, MouseButtonEventArgs e)
@@ -94,7 +94,7 @@ namespace AlraDex.Mep.Views
             var p = e.GetPosition(SchemeCanvas);
             // The dial needs both coordinates because the pointer's position in the plane drives
             // the rotation.
-            m.BeginRotateDrag(p.X, p.Y);
+            m.BeginRotate(p.X, p.Y);
             Capture(sender, e);
         }
 
@@ -102,7 +102,7 @@ namespace AlraDex.Mep.Views
         {
             var m = Model;
             if (m == null || !m.Rotating) return;
-            if (e.LeftButton != MouseButtonState.Pressed) { m.EndRotateDrag(); Release(sender); return; }
+            if (e.LeftButton != MouseButtonState.Pressed) { m.EndRotate(); Release(sender); return; }
             var p = e.GetPosition(SchemeCanvas);
             m.DragRotate(p.X, p.Y);
         }
@@ -111,13 +111,13 @@ namespace AlraDex.Mep.Views
         {
             var m = Model;
             if (m == null || !m.Rotating) return;
-            m.EndRotateDrag();
+            m.EndRotate();
             Release(sender);
             e.Handled = true;
         }
 
         private void RotateHit_LostCapture(object sender, MouseEventArgs e)
-        { Model?.EndRotateDrag(); }
+        { Model?.EndRotate(); }
 
         // ---- capture helpers ----
 

@@ -36,7 +36,7 @@ namespace AlraDex.Mep.Views
             _vm.Refresh();
             try
             {
-                Icon = ToolIcons.A(tool, 32);
+                Icon = global::Layout.CommandIcons.GetToolIcon(tool, 32);
             }
             catch { /* icon is cosmetic */ }
         }

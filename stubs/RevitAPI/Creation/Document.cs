@@ -1,0 +1,36 @@
+// Stand-in for Revit's API: a plain in-memory model, not Revit.
+// `doc.Create` (DB/DocumentCreate.cs) hands this out; a union is a fitting instance joined to both connectors.
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
+
+namespace Autodesk.Revit.Creation
+{
+    public class Document
+    {
+        private readonly Autodesk.Revit.DB.Document _document;
+
+        internal Document(Autodesk.Revit.DB.Document document)
+        {
+            _document = document;
+        }
+
+        public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2)
+        {
+            if (!_document.IsModifiable)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
+            }
+
+            Category category = connector1.Owner is Pipe
+                ? new Category(BuiltInCategory.OST_PipeFitting, "Соединительные детали трубопроводов")
+                : new Category(BuiltInCategory.OST_DuctFitting, "Соединительные детали воздуховодов");
+            var union = new FamilyInstance { Name = "Муфта", Category = category, Location = new LocationPoint(connector1.Origin) };
+            XYZ facing = connector1.CoordinateSystem.BasisZ;
+            union.MEPModel = new MEPModel(new Connector(union, connector1.Origin, facing.Negate()), new Connector(union, connector2.Origin, facing));
+            _document.Add(union);
+            union.MEPModel.ConnectorManager.Connectors.Items[0].ConnectTo(connector1);
+            union.MEPModel.ConnectorManager.Connectors.Items[1].ConnectTo(connector2);
+            return union;
+        }
+    }
+}
