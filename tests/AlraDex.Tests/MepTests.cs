@@ -146,6 +146,39 @@ namespace AlraDex.Tests
         }
 
         [Fact]
+        public void Align_skips_vertical_curves_and_those_already_at_the_elevation()
+        {
+            var doc = new Document("ВК");
+            var riser = Curve<Pipe>(doc, P(0, 0, 0), P(0, 0, 3000));
+            var placed = Curve<Pipe>(doc, P(0, 1000, 2500.05), P(3000, 1000, 2500.05));
+
+            OperationResult result = Turn(doc, () => MepCurveUtils.Align(doc, new List<MEPCurve> { riser, placed }, 2500));
+
+            Assert.Equal(0, result.Done);
+            Assert.Equal(new[] { "вертикальные", "уже на отметке" }, result.SkipReasons.Keys);
+        }
+
+        // The axis runs through two opposed end connectors; a tee has none such and turns about the vertical.
+        [Fact]
+        public void A_coupling_turns_about_its_connector_axis_and_a_tee_about_the_vertical()
+        {
+            var doc = new Document("ВК");
+            var coupling = Fitting(doc, P(0, 0, 0), P(300, 0, 0));
+            var tee = doc.Add(new FamilyInstance { Category = new Category(BuiltInCategory.OST_PipeFitting, "Тройники"), Location = new LocationPoint(P(0, 1000, 0)) });
+            tee.MEPModel = new MEPModel(new Connector(tee, P(-100, 1000, 0), -XYZ.BasisX), new Connector(tee, P(100, 1000, 0), XYZ.BasisX),
+                new Connector(tee, P(0, 1100, 0), XYZ.BasisY));
+            Assert.Equal((false, true), (MepCurveUtils.IsPointElement(coupling), MepCurveUtils.IsPointElement(tee)));
+
+            OperationResult result = Turn(doc, () => MepCurveUtils.Rotate(doc, new List<Element> { coupling, tee }, 90));
+
+            Assert.Equal(2, result.Done);
+            Assert.True(coupling.GetTransform().BasisZ.IsAlmostEqualTo(-XYZ.BasisY, 1e-9));
+            Assert.True(End(coupling, 1).Origin.IsAlmostEqualTo(P(300, 0, 0), 1e-9));
+            Assert.True(tee.GetTransform().BasisZ.IsAlmostEqualTo(XYZ.BasisZ, 1e-9));
+            Assert.True(End(tee, 2).Origin.IsAlmostEqualTo(P(-100, 1000, 0), 1e-9));
+        }
+
+        [Fact]
         public void Split_skips_trays_and_curves_no_longer_than_a_piece()
         {
             var doc = new Document("ЭО");

@@ -14,7 +14,7 @@ namespace AlraDex.Mep
 
         public void Register(UIControlledApplication app, string tabName)
         {
-            // Panel title matches the module name and sits in the Modify section; the helper
+            // Panel title matches the module name and sits in the section of pipe and duct routes; the helper
             // reuses a panel of that name if one already exists.
             var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Сети", RibbonSection.Ios);
             // Every button points at a command class inside this same assembly, so the path of the
