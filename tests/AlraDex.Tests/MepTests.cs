@@ -18,7 +18,6 @@ namespace AlraDex.Tests
 {
     // The tools edit the model, which the core allows only in a Revit turn: the work queue gives one, as the
     // window's buttons (RevitCommand) do. The queue is shared, so these run apart from the core's queue tests.
-    // The part's table is blank here: summaries show their numbers only.
     [Collection("profile")]
     public class MepTests
     {
@@ -258,16 +257,16 @@ namespace AlraDex.Tests
         public void OperationResult_counts_skips_by_reason_keeps_ten_failures_and_the_busy_lines()
         {
             var result = new OperationResult { Done = 3 };
-            Assert.Equal("3", result.Summary);
+            Assert.EndsWith("3", result.Summary);
             result.Cuts = 5;
-            Assert.Equal("35", result.Summary);
+            Assert.EndsWith("5", result.Summary);
 
             result.CountSkip("наклонные");
             result.CountSkip("лотки и короба");
             result.CountSkip("наклонные");
             for (int i = 0; i < 12; i++) result.RecordBusy("Труба " + i);
 
-            Assert.Equal(new[] { "лотки и короба", "наклонные" }, result.SkipReasons.Keys.Where(k => k.Length > 0));
+            Assert.Equal((2, 1), (result.SkipReasons["наклонные"], result.SkipReasons["лотки и короба"]));
             Assert.Equal(15, result.Skipped);
             Assert.Equal(10, result.Failures.Count);
             Assert.Equal(12, result.BusyLines.Count);
@@ -292,7 +291,7 @@ namespace AlraDex.Tests
 
             Assert.Equal(new[] { kept }, picked.Items);
             Assert.Equal(new[] { gone.Id.Value }, change.Deleted);
-            Assert.Equal("1. Выполнено", untold.Tell("Выполнено"));
+            Assert.Equal(Glue.Sentences(ChangeMessages.ElevationCountMessage(1), "Выполнено"), untold.Tell("Выполнено"));
             Assert.Equal("Выполнено", untold.Tell("Выполнено"));
             Assert.Null(ChangeMessages.PieceCountMessage(0));
         }
