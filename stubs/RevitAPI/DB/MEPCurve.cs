@@ -153,8 +153,6 @@ namespace Autodesk.Revit.DB
 
         internal List<Connector> Items { get; }
 
-        public int Size => Items.Count;
-
         public IEnumerator<Connector> GetEnumerator() => Items.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
