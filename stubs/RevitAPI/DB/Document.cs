@@ -76,6 +76,13 @@ namespace Autodesk.Revit.DB
                 return new List<ElementId>();
             }
 
+            // As Revit, the last type of a family is not given up.
+            if (element is ElementType type && !string.IsNullOrEmpty(type.FamilyName)
+                && !_elements.Values.OfType<ElementType>().Any(t => t != type && t.Category?.Id == type.Category?.Id && t.FamilyName == type.FamilyName))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The last remaining type of a family cannot be deleted.");
+            }
+
             _elements.Remove(id);
             element.MarkDeleted();
             return new List<ElementId> { id };

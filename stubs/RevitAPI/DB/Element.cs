@@ -95,11 +95,36 @@ namespace Autodesk.Revit.DB
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out ExtensibleStorage.Entity entity) ? entity : new ExtensibleStorage.Entity();
 
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
+
+        /// <summary>Gives the element another type of its category; the element keeps its id.</summary>
+        public ElementId ChangeTypeId(ElementId typeId)
+        {
+            if (!(Document?.GetElement(typeId) is ElementType type) || type.Category?.Id != Category?.Id)
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not valid for this operation.");
+            }
+
+            TypeId = typeId;
+            return Id;
+        }
     }
 
     /// <summary>An element that is a type (family type, view family type ...).</summary>
     public class ElementType : Element
     {
         public string FamilyName { get; set; } = string.Empty;
+
+        /// <summary>A copy of the type under a new name, added to its document; it shares the original's parameters.</summary>
+        public ElementType Duplicate(string name)
+        {
+            if (string.IsNullOrEmpty(name) || Document.Elements.OfType<ElementType>().Any(t => t.Category?.Id == Category?.Id && t.FamilyName == FamilyName && t.Name == name))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The name is already in use or empty.");
+            }
+
+            var copy = (ElementType)MemberwiseClone();
+            copy.Name = name;
+            return Document.Add(copy);
+        }
     }
 }

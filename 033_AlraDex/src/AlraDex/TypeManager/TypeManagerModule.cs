@@ -20,7 +20,7 @@ namespace AlraDex.TypeManager
         /// </summary>
         public void Register(UIControlledApplication app, string tabName)
         {
-            RibbonPanel panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Правка", RibbonSection.Edit);
+            RibbonPanel panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Правка", RibbonSection.Bim);
 
             // The button's command class is loaded from this assembly, so the path must point at
             // the DLL that contains TypeManagerCommand.
@@ -48,11 +48,18 @@ namespace AlraDex.TypeManager
                 // Icon failures are swallowed so the button still appears without images.
                 try
                 {
-                    btn.LargeImage = TypeManagerIcon.Create(32);
-                    btn.Image = TypeManagerIcon.Create(16);
+                    SetIcons(btn);
                 }
                 catch { }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        private static void SetIcons(PushButton btn)
+        {
+            btn.LargeImage = TypeManagerIcon.Create(32);
+            btn.Image = TypeManagerIcon.Create(16);
         }
     }
 }

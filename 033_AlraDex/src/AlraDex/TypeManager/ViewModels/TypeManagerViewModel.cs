@@ -12,6 +12,9 @@ using AlraDex.Core.Elements;
 using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
 using AlraDex.TypeManager.Services;
+using TypeCatalog = App.Sync.FamilyPurger;
+using TypeOpResult = App.Sync.PurgeSummary;
+using TypeRow = App.Sync.FamilyItem;
 
 namespace AlraDex.TypeManager.ViewModels
 {
@@ -200,7 +203,7 @@ namespace AlraDex.TypeManager.ViewModels
         private ChoiceStep SyncCategories()
         {
             HashSet<long> typeIds = new HashSet<long>();
-            List<CategoryRow> fresh = TypeCatalog.Categories(_doc, typeIds);
+            List<CategoryRow> fresh = TypeCatalog.CollectCategories(_doc, typeIds);
             // Every type id in the document is kept, not only those of the current category.
             // Matters and ModelChanged use it to notice types that appear or disappear anywhere.
             _typeIds = typeIds;
@@ -245,12 +248,12 @@ namespace AlraDex.TypeManager.ViewModels
 
             List<ElementType> holders = Category == null
                 ? new List<ElementType>()
-                : TypeCatalog.TypesOf(_doc, Category.Id);
-            _index = TypeCatalog.Index(_doc, holders);
+                : TypeCatalog.FindTypesOfCategory(_doc, Category.Id);
+            _index = TypeCatalog.CountInstancesByType(_doc, holders);
             // This records which category the rows and index were built for. Incremental updates
             // are skipped when it no longer matches Category.
             _rowsCategory = CategoryKey(Category);
-            return MergeTypes(holders.Select(t => TypeCatalog.RowOf(t, _index)).ToList(), null, tell);
+            return MergeTypes(holders.Select(t => TypeCatalog.BuildFamilyItem(t, _index)).ToList(), null, tell);
         }
 
         private void Reread()
@@ -288,11 +291,11 @@ namespace AlraDex.TypeManager.ViewModels
                 _all, fresh, scope,
                 r => ElementIds.Number(r.Id), r => ElementIds.Number(r.Id),
                 r => r,
-                (row, update) => row.Update(update));
+                (row, update) => row.CopyFrom(update), null);
             // Counts always come from the instance index, not from the fresh rows, so rows that
             // were merged but not rebuilt stay correct too.
             foreach (TypeRow row in result.Rows) row.Instances = _index.Count(ElementIds.Number(row.Id));
-            _all = TypeCatalog.Sorted(result.Rows);
+            _all = TypeCatalog.SortFamilyItems(result.Rows);
 
             List<string> lost = new List<string>();
             List<string> back = new List<string>();
@@ -331,7 +334,7 @@ namespace AlraDex.TypeManager.ViewModels
                     TypeRow back_ = _all.First(t => ElementIds.Number(t.Id) == key);
                     back.Add(string.Format(returned, back_.Display));
                     return back_;
-                case ChoiceStep.Dismissed:
+                case ChoiceStep.Replaced:
                     // A null list or a null message means the loss is recorded but not shown.
                     if (lost != null && gone != null) lost.Add(string.Format(gone, current.Display));
                     return null;
@@ -363,7 +366,7 @@ namespace AlraDex.TypeManager.ViewModels
             CommandManager.InvalidateRequerySuggested();
         }
 
-        public WatchMode WatchMode { get { return WatchMode.Incremental; } }
+        public WatchMode WatchMode { get { return WatchMode.Immediately; } }
         /// <summary>
         /// The add-in's own edits are not reported back here. Each command refreshes the rows
         /// itself through SyncTypes or AfterOwnTypes.
@@ -394,7 +397,7 @@ namespace AlraDex.TypeManager.ViewModels
 
             ElementId category = Category.Id;
             foreach (ElementId id in change.ChangedOf(new ElementCategoryFilter(category)))
-                if (_index.Changes(ElementIds.Number(id), TypeCatalog.TypeOf(_doc, id))) return true;
+                if (_index.Changes(ElementIds.Number(id), TypeCatalog.GetTypeIdValue(_doc, id))) return true;
             return false;
         }
 
@@ -426,27 +429,27 @@ namespace AlraDex.TypeManager.ViewModels
             }
             if (Category == null) return;
 
-            List<ElementType> inCategory = changed.Where(t => TypeCatalog.InCategory(t, Category.Id)).ToList();
+            List<ElementType> inCategory = changed.Where(t => TypeCatalog.IsOfCategory(t, Category.Id)).ToList();
             foreach (ElementType t in inCategory) _index.AddType(ElementIds.Number(t.Id));
             List<ElementId> goneTypes = change.DeletedOf(_all.Select(t => t.Id)).ToList();
             foreach (ElementId id in goneTypes) _index.RemoveType(ElementIds.Number(id));
-            TypeCatalog.Recount(_doc, _index, change.Added.Concat(change.Modified), change.Deleted);
+            TypeCatalog.ApplyInstanceChanges(_doc, _index, change.Added.Concat(change.Modified), change.Deleted);
 
             // The scope holds the types of this category that changed or were deleted, plus
             // changed types that left the category, so only their rows can be removed.
             HashSet<long> scope = new HashSet<long>(inCategory.Select(t => ElementIds.Number(t.Id)));
             scope.UnionWith(goneTypes.Select(ElementIds.Number));
-            scope.UnionWith(changed.Where(t => !TypeCatalog.InCategory(t, Category.Id)).Select(t => ElementIds.Number(t.Id)));
-            MergeTypes(inCategory.Select(t => TypeCatalog.RowOf(t, _index)).ToList(), scope, true);
+            scope.UnionWith(changed.Where(t => !TypeCatalog.IsOfCategory(t, Category.Id)).Select(t => ElementIds.Number(t.Id)));
+            MergeTypes(inCategory.Select(t => TypeCatalog.BuildFamilyItem(t, _index)).ToList(), scope, true);
         }
 
         // The visit's own type edits carry no document change, so the rows are fixed here.
         private void SyncTypes()
         {
             if (Category == null) return;
-            List<ElementType> holders = TypeCatalog.TypesOf(_doc, Category.Id);
+            List<ElementType> holders = TypeCatalog.FindTypesOfCategory(_doc, Category.Id);
             foreach (ElementType t in holders) _index.AddType(ElementIds.Number(t.Id));
-            MergeTypes(holders.Select(t => TypeCatalog.RowOf(t, _index)).ToList(), null, false);
+            MergeTypes(holders.Select(t => TypeCatalog.BuildFamilyItem(t, _index)).ToList(), null, false);
         }
 
         private void AfterOwnTypes()
@@ -484,13 +487,13 @@ namespace AlraDex.TypeManager.ViewModels
             TypeOpResult result = TypeCatalog.Replace(_doc, Selected.Id, Target.Id);
             Report(result, "Переведено экземпляров");
             // Only the moved instances are counted again; a full recount is not needed.
-            TypeCatalog.Recount(_doc, _index, result.Affected, null);
+            TypeCatalog.ApplyInstanceChanges(_doc, _index, result.Affected, null);
             SyncTypes();
         }
 
         private void Show()
         {
-            List<ElementId> ids = TypeCatalog.Instances(_doc, Selected.Id);
+            List<ElementId> ids = TypeCatalog.FindInstanceIds(_doc, Selected.Id);
             if (ids.Count == 0) return;
             try
             {

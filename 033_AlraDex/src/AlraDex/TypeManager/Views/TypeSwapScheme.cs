@@ -63,7 +63,7 @@ namespace AlraDex.TypeManager.Views
             // the rows, inset 6 on each side.
             var y = Before.Top + Before.Height / 2;
             SchemeDraw.Arrow(dc, ink, new Point(Before.Right + 6, y), new Point(After.Left - 6, y),
-                CanReplace ? SchemeRole.Attach : SchemeRole.Guide);
+                CanReplace ? SchemeRole.New : SchemeRole.Hint);
 
             // Only an exact count of 0 outlines a card. -1 means unknown, not unused.
             DrawCards(dc, ink, selectedUnused: live && Instances == 0);
@@ -75,20 +75,20 @@ namespace AlraDex.TypeManager.Views
             // Centres a bar of height V in the frame. The fragments stand 6 above its top.
             var top = frame.Top + frame.Height / 2 - V / 2;
             SchemeDraw.Box(dc, ink, new Rect(frame.Left, top, frame.Width, V),
-                shown ? SchemeMark.None : SchemeMark.Mute, dashed: false);
+                shown ? SchemeMark.None : SchemeMark.Ghost, planned: false);
 
             for (var i = 0; i < Fragments; i++)
             {
                 // The pitch is 23 and the width 16, so the fourth fragment ends at 6 + 3·23 + 16 =
                 // 91, inside the 96-wide frame.
                 var rect = new Rect(frame.Left + 6 + i * 23, top - 6, 16, CardWidth);
-                if (!shown) { SchemeDraw.Box(dc, ink, rect, SchemeMark.Mute, false); continue; }
+                if (!shown) { SchemeDraw.Box(dc, ink, rect, SchemeMark.Ghost, false); continue; }
 
                 // The last fragment is always plain, whatever placeOf returns.
                 var place = i < Fragments - 1 ? placeOf(i) : Mark.None;
-                if (place == Mark.Already) SchemeDraw.Hatch(dc, ink, rect, SchemeRole.Gone, pitch: 3.5);
+                if (place == Mark.Already) SchemeDraw.Hatch(dc, ink, rect, SchemeRole.Was, step: 3.5);
                 else SchemeDraw.Box(dc, ink, rect,
-                    place == Mark.Replaced ? SchemeMark.Added : SchemeMark.None, false);
+                    place == Mark.Replaced ? SchemeMark.New : SchemeMark.None, false);
             }
         }
 
@@ -107,11 +107,11 @@ namespace AlraDex.TypeManager.Views
                 // 4.
                 var occupied = i >= Cards - unused;
                 var rect = new Rect(CardsLeft + i * (CardWidth + CardGap), CardsTop, CardWidth, CardHeight);
-                SchemeDraw.Box(dc, ink, rect, occupied ? SchemeMark.Unused : SchemeMark.None, dashed: false);
+                SchemeDraw.Box(dc, ink, rect, occupied ? SchemeMark.Removed : SchemeMark.None, planned: false);
 
                 if (!occupied)
                 {
-                    dc.DrawRectangle(null, ink.Pen(SchemeRole.Faint, 1),
+                    dc.DrawRectangle(null, ink.Pen(SchemeRole.Hint, 1),
                         new Rect(rect.Left + 7, rect.Top + 5, 8, 10));
                     // Dots needs one entry per card, so its length must match Cards.
                     var dots = Dots[i];
@@ -119,10 +119,10 @@ namespace AlraDex.TypeManager.Views
                     // Centres the dot row in the card. For example, 3 dots give x0 = centre − 4.5.
                     var x0 = rect.Left + rect.Width / 2 - (dots - 1) * pitch / 2;
                     for (var d = 0; d < dots; d++)
-                        dc.DrawEllipse(ink.Of(SchemeRole.Faint), null, new Point(x0 + d * pitch, rect.Bottom - 5), 1.4, 1.4);
+                        dc.DrawEllipse(ink.Of(SchemeRole.Hint), null, new Point(x0 + d * pitch, rect.Bottom - 5), 1.4, 1.4);
                 }
                 else if (selectedUnused && i == Cards - unused)
-                    dc.DrawRectangle(null, ink.Pen(SchemeRole.Gone, 1.5), Rect.Inflate(rect, 3, 3));
+                    dc.DrawRectangle(null, ink.Pen(SchemeRole.Was, 1.5), Rect.Inflate(rect, 3, 3));
             }
 
             // Past five unused types, the panel overflows; three dots stand for
@@ -133,7 +133,7 @@ namespace AlraDex.TypeManager.Views
                 // + 22 = 190.
                 const double left = 198, top = 118, pitch = 5;
                 for (var d = 0; d < 3; d++)
-                    dc.DrawEllipse(ink.Of(SchemeRole.Inert), null, new Point(left + d * pitch, top), 1.4, 1.4);
+                    dc.DrawEllipse(ink.Of(SchemeRole.Muted), null, new Point(left + d * pitch, top), 1.4, 1.4);
             }
         }
 
