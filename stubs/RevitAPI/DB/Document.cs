@@ -80,7 +80,7 @@ namespace Autodesk.Revit.DB
             if (element is ElementType type && !string.IsNullOrEmpty(type.FamilyName)
                 && !_elements.Values.OfType<ElementType>().Any(t => t != type && t.Category?.Id == type.Category?.Id && t.FamilyName == type.FamilyName))
             {
-                throw new Autodesk.Revit.Exceptions.ArgumentException("The last remaining type of a family cannot be deleted.");
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The last remaining type of a family stays in the model.");
             }
 
             _elements.Remove(id);
