@@ -8,6 +8,7 @@ using AlraDex.Core.Elements;
 using AlraDex.Core.Watch;
 using AlraDex.TypeManager;
 using AlraDex.TypeManager.Services;
+using AlraDex.TypeManager.ViewModels;
 using App.Sync;
 using Xunit;
 using TypeCatalog = App.Sync.FamilyPurger;
@@ -251,6 +252,13 @@ namespace AlraDex.Tests
             Assert.Empty(rolledBack.Affected);
             Assert.Single(rolledBack.Failures);
             Assert.Null(model.Doc.OpenTransaction);
+        }
+
+        [Fact]
+        public void Status_notes_put_losses_before_returns_and_drop_blank_ones()
+        {
+            Assert.Equal(new[] { "удалён", "снова в модели" }, ReturnNotes.Said(new[] { "удалён", " " }, new[] { null, "снова в модели" }));
+            Assert.Empty(ReturnNotes.Said(null, null));
         }
     }
 }
