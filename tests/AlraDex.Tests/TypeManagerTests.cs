@@ -38,7 +38,8 @@ namespace AlraDex.Tests
                 D900 = Doc.Add(new FamilySymbol { Name = "900", FamilyName = "Дверь", Category = Doors });
                 D800 = Doc.Add(new FamilySymbol { Name = "800", FamilyName = "Дверь", Category = Doors });
                 D700 = Doc.Add(new FamilySymbol { Name = "700", FamilyName = "Дверь", Category = Doors });
-                Double = Doc.Add(new FamilySymbol { Name = "1600", FamilyName = "Двустворчатая", Category = Doors });
+                // Revit keeps the last type of a family.
+                Double = Doc.Add(new FamilySymbol { Name = "1600", FamilyName = "Двустворчатая", Category = Doors, CanBeDeleted = false });
                 Wall200 = Doc.Add(new ElementType { Name = "Стена 200", FamilyName = "Базовая стена", Category = Walls });
                 Doc.Add(new ElementType { Name = "Стена 300", FamilyName = "Базовая стена", Category = Walls });
                 Doc.Add(new ElementType { Name = "Без категории" });
@@ -153,7 +154,7 @@ namespace AlraDex.Tests
             Assert.Equal(1, result.Done);
             Assert.False(model.D700.IsValidObject);
             Assert.Same(model.Double, model.Doc.GetElement(model.Double.Id));
-            Assert.StartsWith("Двустворчатая : 1600: Это последний", Assert.Single(result.Failures));
+            Assert.StartsWith("Двустворчатая : 1600: Revit не даёт удалить", Assert.Single(result.Failures));
         }
 
         [Fact]

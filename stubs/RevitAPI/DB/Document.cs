@@ -32,6 +32,8 @@ namespace Autodesk.Revit.DB
 
         public bool IsFamilyDocument { get; set; }
 
+        public bool IsReadOnly { get; set; }
+
         public bool IsValidObject { get; private set; } = true;
 
         public Application Application { get; set; }
@@ -64,6 +66,9 @@ namespace Autodesk.Revit.DB
             return element;
         }
 
+        /// <summary>The phases, in the order they were added.</summary>
+        public PhaseArray Phases => new PhaseArray(_elements.Values.OfType<Phase>().OrderBy(p => p.Id.Value));
+
         public Element GetElement(ElementId id)
         {
             return id != null && _elements.TryGetValue(id, out Element element) ? element : null;
@@ -76,11 +81,9 @@ namespace Autodesk.Revit.DB
                 return new List<ElementId>();
             }
 
-            // As Revit, the last type of a family is not given up.
-            if (element is ElementType type && !string.IsNullOrEmpty(type.FamilyName)
-                && !_elements.Values.OfType<ElementType>().Any(t => t != type && t.Category?.Id == type.Category?.Id && t.FamilyName == type.FamilyName))
+            if (!element.CanBeDeleted)
             {
-                throw new Autodesk.Revit.Exceptions.ArgumentException("The last remaining type of a family stays in the model.");
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The element " + id + " cannot be deleted.");
             }
 
             _elements.Remove(id);
@@ -90,6 +93,12 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
         {
+            // As in Revit, a set with an element that cannot be deleted is refused whole.
+            if (elementIds.Any(id => GetElement(id) is Element e && !e.CanBeDeleted))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("One of the elements cannot be deleted.");
+            }
+
             return elementIds.SelectMany(id => Delete(id)).ToList();
         }
 

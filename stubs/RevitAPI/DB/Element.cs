@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
     /// <summary>An object of a document.</summary>
     public class Element
     {
-        private readonly List<Parameter> _parameters = new List<Parameter>();
+        private List<Parameter> _parameters = new List<Parameter>();
         private bool _deleted;
 
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
@@ -76,6 +76,9 @@ namespace Autodesk.Revit.DB
             return parameter;
         }
 
+        /// <summary>Host-side set-up: false makes Document.Delete refuse the element, as Revit refuses some.</summary>
+        public bool CanBeDeleted { get; set; } = true;
+
         internal void MarkDeleted()
         {
             _deleted = true;
@@ -90,7 +93,7 @@ namespace Autodesk.Revit.DB
 
         public GeometryElement get_Geometry(Options options) => Geometry;
 
-        private readonly System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
+        private System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
 
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out ExtensibleStorage.Entity entity) ? entity : new ExtensibleStorage.Entity();
 
@@ -107,6 +110,27 @@ namespace Autodesk.Revit.DB
             TypeId = typeId;
             return Id;
         }
+
+        /// <summary>The view that owns a view-specific element; host-side set-up sets it.</summary>
+        public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
+
+        /// <summary>Host-side set-up: the external file this element comes from, null when none.</summary>
+        public ExternalFileReference ExternalFile { get; set; }
+
+        public bool IsExternalFileReference() => ExternalFile != null;
+
+        public ExternalFileReference GetExternalFileReference() => ExternalFile;
+
+        /// <summary>A copy with the same values and its own parameters, not yet in any document (ElementTransformUtils).</summary>
+        internal Element CopyForDocument()
+        {
+            var copy = (Element)MemberwiseClone();
+            copy._parameters = _parameters.Select(p => p.CopyFor(copy)).ToList();
+            copy._entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>(_entities);
+            copy.Id = ElementId.InvalidElementId;
+            copy.Document = null;
+            return copy;
+        }
     }
 
     /// <summary>An element that is a type (family type, view family type ...).</summary>
@@ -114,7 +138,7 @@ namespace Autodesk.Revit.DB
     {
         public string FamilyName { get; set; } = string.Empty;
 
-        /// <summary>A copy of the type under a new name, added to its document; it shares the original's parameters.</summary>
+        /// <summary>A copy of the type under a new name, added to its document.</summary>
         public ElementType Duplicate(string name)
         {
             if (string.IsNullOrEmpty(name) || Document.Elements.OfType<ElementType>().Any(t => t.Category?.Id == Category?.Id && t.FamilyName == FamilyName && t.Name == name))
@@ -122,7 +146,7 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The name is already in use or empty.");
             }
 
-            var copy = (ElementType)MemberwiseClone();
+            var copy = (ElementType)CopyForDocument();
             copy.Name = name;
             return Document.Add(copy);
         }
