@@ -99,6 +99,18 @@ namespace Autodesk.Revit.DB
 
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
 
+        /// <summary>Gives the element another type of its category; the element keeps its id.</summary>
+        public ElementId ChangeTypeId(ElementId typeId)
+        {
+            if (!(Document?.GetElement(typeId) is ElementType type) || type.Category?.Id != Category?.Id)
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not valid for this operation.");
+            }
+
+            TypeId = typeId;
+            return Id;
+        }
+
         /// <summary>The view that owns a view-specific element; host-side set-up sets it.</summary>
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
 
@@ -152,5 +164,18 @@ namespace Autodesk.Revit.DB
     public class ElementType : Element
     {
         public string FamilyName { get; set; } = string.Empty;
+
+        /// <summary>A copy of the type under a new name, added to its document.</summary>
+        public ElementType Duplicate(string name)
+        {
+            if (string.IsNullOrEmpty(name) || Document.Elements.OfType<ElementType>().Any(t => t.Category?.Id == Category?.Id && t.FamilyName == FamilyName && t.Name == name))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The name is already in use or empty.");
+            }
+
+            var copy = (ElementType)CopyForDocument();
+            copy.Name = name;
+            return Document.Add(copy);
+        }
     }
 }
