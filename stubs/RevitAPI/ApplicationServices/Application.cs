@@ -16,6 +16,14 @@ namespace Autodesk.Revit.ApplicationServices
 
         public string Username { get; set; } = Environment.UserName;
 
+        public Autodesk.Revit.Creation.Application Create { get; } = new Autodesk.Revit.Creation.Application();
+
+        /// <summary>The shared-parameter file of the session.</summary>
+        public string SharedParametersFilename { get; set; } = string.Empty;
+
+        /// <summary>Reads the session's shared-parameter file; null when it is missing or not of its form.</summary>
+        public DefinitionFile OpenSharedParameterFile() => DefinitionFile.Read(SharedParametersFilename);
+
         private readonly System.Collections.Generic.List<Document> _documents = new System.Collections.Generic.List<Document>();
 
         /// <summary>The open documents: each one opened with UIApplication.Open and not closed since.</summary>

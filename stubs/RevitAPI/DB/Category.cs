@@ -33,6 +33,9 @@ namespace Autodesk.Revit.DB
 
         public bool IsTagCategory { get; set; }
 
+        /// <summary>Host-side set-up: false for a category that takes no project parameters.</summary>
+        public bool AllowsBoundParameters { get; set; } = true;
+
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
 
         public Category Parent { get; set; }

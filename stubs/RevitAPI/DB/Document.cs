@@ -40,6 +40,11 @@ namespace Autodesk.Revit.DB
 
         public Settings Settings { get; } = new Settings();
 
+        private BindingMap _bindings;
+
+        /// <summary>The project's parameters and the categories each is bound to.</summary>
+        public BindingMap ParameterBindings => _bindings ?? (_bindings = new BindingMap(this));
+
         private readonly WorksetTable _worksets = new WorksetTable();
 
         public WorksetTable GetWorksetTable() => _worksets;

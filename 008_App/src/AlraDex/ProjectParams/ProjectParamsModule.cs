@@ -19,7 +19,7 @@ namespace AlraDex.ProjectParams
 
         public void Register(UIControlledApplication app, string tabName)
         {
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Правка", RibbonSection.Edit);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Правка", RibbonSection.Bim);
 
             var asmPath = Assembly.GetExecutingAssembly().Location;
             var data = new PushButtonData(
@@ -42,11 +42,18 @@ namespace AlraDex.ProjectParams
                 // rather than aborting registration.
                 try
                 {
-                    btn.LargeImage = Assets.ProjectParamsIcon.Create(32);
-                    btn.Image = Assets.ProjectParamsIcon.Create(16);
+                    SetIcons(btn);
                 }
                 catch { }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        static void SetIcons(PushButton btn)
+        {
+            btn.LargeImage = Assets.ProjectParamsIcon.Create(32);
+            btn.Image = Assets.ProjectParamsIcon.Create(16);
         }
     }
 }

@@ -2,14 +2,14 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-namespace Project.Naming
+namespace AlraDex.ProjectParams.Assets
 {
-  public static class IconRenderer
+  public static class ProjectParamsIcon
   {
     /*
      * A sheet with three rows and an arrow pointing right.
      */
-    public static BitmapSource RenderIcon(int size)
+    public static BitmapSource Create(int size)
     {
       Color outline = (Color)ColorConverter.ConvertFromString(Localization.StringTable.GetString131());
       SolidColorBrush accent = new SolidColorBrush((Color)ColorConverter.ConvertFromString(Localization.StringTable.GetString132()));

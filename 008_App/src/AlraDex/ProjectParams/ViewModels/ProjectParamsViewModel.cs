@@ -87,7 +87,7 @@ namespace AlraDex.ProjectParams.ViewModels
 
             // Capture and Apply are the preset body writer and reader; their line formats must
             // stay in step.
-            Presets = new PresetBarViewModel("projectparams", Capture, Apply, preserveLastUsed: true);
+            Presets = new PresetBarViewModel("projectparams", Capture, Apply, applyInRevit: true);
 
             _toastTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
             // The timer stops itself on first tick, so the toast hides once per ShowToast rather
@@ -189,7 +189,7 @@ namespace AlraDex.ProjectParams.ViewModels
             return "Параметров в файле: " + Params.Count + ", из них уже в проекте: " + Params.Count(p => p.Param.InProject);
         }
 
-        public WatchMode WatchMode { get { return WatchMode.PassiveOnly; } }
+        public WatchMode WatchMode { get { return WatchMode.OnReturn; } }
         public bool WatchOwnEdits { get { return false; } }
 
         public bool Matters(ModelChange change)

@@ -1,0 +1,120 @@
+// Stand-in for Revit's API: a plain in-memory model, not Revit.
+// A shared-parameter file as Application.OpenSharedParameterFile reads it: tab-separated lines,
+// "#" comments, "*" header lines, then META, GROUP (id, name) and PARAM (guid, name, data type,
+// data category, group id, ...) lines. The data type is kept as given, as the definition's type id.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>An opened shared-parameter file: its groups.</summary>
+    public class DefinitionFile
+    {
+        private DefinitionFile(string filename)
+        {
+            Filename = filename;
+        }
+
+        public string Filename { get; }
+
+        public DefinitionGroups Groups { get; } = new DefinitionGroups();
+
+        /// <summary>The file's groups and parameters; null when it is missing or a line is not of its form.</summary>
+        internal static DefinitionFile Read(string path)
+        {
+            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
+            {
+                return null;
+            }
+
+            var file = new DefinitionFile(path);
+            var byId = new Dictionary<string, DefinitionGroup>();
+            foreach (string line in File.ReadAllLines(path))
+            {
+                string[] cells = line.Split('\t');
+                if (line.Trim().Length == 0 || line.StartsWith("#") || line.StartsWith("*") || cells[0] == "META")
+                {
+                    continue;
+                }
+
+                if (cells[0] == "GROUP" && cells.Length >= 3)
+                {
+                    byId[cells[1]] = file.Groups.Create(cells[2]);
+                }
+                else if (cells[0] == "PARAM" && cells.Length >= 6 && Guid.TryParse(cells[1], out Guid guid) && byId.TryGetValue(cells[5], out DefinitionGroup group))
+                {
+                    group.Definitions.Add(new ExternalDefinition(cells[2], guid, group) { DataType = new ForgeTypeId(cells[3]) });
+                }
+                else
+                {
+                    return null;
+                }
+            }
+
+            return file;
+        }
+    }
+
+    public class DefinitionGroups : IEnumerable<DefinitionGroup>
+    {
+        private readonly List<DefinitionGroup> _items = new List<DefinitionGroup>();
+
+        public int Size => _items.Count;
+
+        public DefinitionGroup get_Item(string name) => _items.FirstOrDefault(g => g.Name == name);
+
+        public DefinitionGroup Create(string name)
+        {
+            var group = new DefinitionGroup(name);
+            _items.Add(group);
+            return group;
+        }
+
+        public IEnumerator<DefinitionGroup> GetEnumerator() => _items.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class DefinitionGroup
+    {
+        internal DefinitionGroup(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
+
+        public Definitions Definitions { get; } = new Definitions();
+    }
+
+    public class Definitions : IEnumerable<Definition>
+    {
+        private readonly List<Definition> _items = new List<Definition>();
+
+        public int Size => _items.Count;
+
+        internal void Add(Definition definition) => _items.Add(definition);
+
+        public IEnumerator<Definition> GetEnumerator() => _items.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>A parameter of a shared-parameter file.</summary>
+    public class ExternalDefinition : Definition
+    {
+        internal ExternalDefinition(string name, Guid guid, DefinitionGroup ownerGroup)
+            : base(name)
+        {
+            GUID = guid;
+            OwnerGroup = ownerGroup;
+        }
+
+        public Guid GUID { get; }
+
+        public DefinitionGroup OwnerGroup { get; }
+    }
+}
