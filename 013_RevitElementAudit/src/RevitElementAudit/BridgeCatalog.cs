@@ -4,12 +4,12 @@ using System.Linq;
 using App.Strings;
 using Autodesk.Revit.DB;
 
-namespace RevitElementAudit
+namespace AlraDex.Worksets.Services
 {
     /// <summary>
     /// One bucket per category, holding the ids of elements whose workset parameter can be changed.
     /// </summary>
-    public class CategoryGroup
+    public class CategoryBucket
     {
         public string Name;
         public ElementId CategoryId;
@@ -20,15 +20,15 @@ namespace RevitElementAudit
         public List<ElementId> Elements = new List<ElementId>();
     }
 
-    public static class CategoryGrouper
+    public static class CategoryScanner
     {
         /// <summary>
         /// Read-only workset parameters are counted in readOnly and left out of the groups.
         /// viewSpecific is a separate count of view-owned elements, and 0 if that query throws.
         /// </summary>
-        public static List<CategoryGroup> GroupByCategory(Document doc, out int viewSpecific, out int readOnly)
+        public static List<CategoryBucket> Scan(Document doc, out int viewSpecific, out int readOnly)
         {
-            Dictionary<int, CategoryGroup> buckets = new Dictionary<int, CategoryGroup>();
+            Dictionary<int, CategoryBucket> buckets = new Dictionary<int, CategoryBucket>();
             viewSpecific = 0;
             readOnly = 0;
 
@@ -73,10 +73,10 @@ namespace RevitElementAudit
                 // The numeric category id is the bucket key, so two categories with the same
                 // display name still stay apart.
                 int key = CategoryKey(category);
-                CategoryGroup group;
+                CategoryBucket group;
                 if (!buckets.TryGetValue(key, out group))
                 {
-                    group = new CategoryGroup { Name = CategoryName(category), CategoryId = category.Id };
+                    group = new CategoryBucket { Name = CategoryName(category), CategoryId = category.Id };
                     buckets[key] = group;
                 }
                 group.Elements.Add(e.Id);

@@ -7,6 +7,8 @@ public enum ConflictChoice {
     Delete = 0,
     Take = 1,
     Refuse = 2,
+    Proceed = 3,
+    Ask = 4,
 }
 
 }

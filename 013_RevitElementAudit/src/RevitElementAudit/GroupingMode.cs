@@ -1,9 +1,9 @@
-namespace RevitElementAudit {
+namespace AlraDex.Worksets.Services {
 
 /// <summary>
 /// Tables are grouped either by the current selection or by categories.
 /// </summary>
-public enum GroupingMode {
+public enum MoveSource {
     Selection,
     Categories
 }

@@ -1,12 +1,12 @@
 using System.ComponentModel;
 
-namespace RevitElementAudit {
+namespace AlraDex.Worksets.Services {
 
 /// <summary>
 /// Only VisibleInNewViews can be set here; every other member is read-only, and changes are
 /// signalled through PropertyChanged.
 /// </summary>
-public interface IShareableItem : INotifyPropertyChanged {
+public interface IWorksetRow : INotifyPropertyChanged {
     string Name { get;}
     bool IsOpen { get; }
     bool IsActive { get; }

@@ -1,16 +1,16 @@
 using Autodesk.Revit.DB;
 
-namespace RevitElementAudit
+namespace AlraDex.Worksets.ViewModels
 {
     /// <summary>
     /// Pairs a value with the text a list control shows; ToString returns only that text.
     /// </summary>
-    public class LabeledValue<T>
+    public class Option<T>
     {
         public T Value { get; set; }
         public string Display { get; set; }
 
-        public LabeledValue(T value, string display)
+        public Option(T value, string display)
         {
             Value = value;
             Display = display;

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 
-namespace RevitElementAudit
+namespace AlraDex.Worksets.Services
 {
-    public class SyncSummary
+    public class WorksetOpResult
     {
         public int Done;
         public int Already;

@@ -2,6 +2,7 @@ namespace RevitElementAudit
 {
 	using System.ComponentModel;
 	using App.Strings;
+	using AlraDex.Worksets.Services;
 
 	/// <summary>View model for one group of worksets. Display only apart from <see cref="IsChecked"/>.</summary>
 	public class WorksetBucketItem : INotifyPropertyChanged
@@ -17,12 +18,12 @@ namespace RevitElementAudit
 		/// Bucket is not checked here. A null group makes Name, Count and CountText throw when they
 		/// are read.
 		/// </summary>
-		public WorksetBucketItem(CategoryGroup Bucket)
+		public WorksetBucketItem(CategoryBucket Bucket)
 		{
 			this.Bucket = Bucket;
 		}
 
-		public CategoryGroup Bucket { get; }
+		public CategoryBucket Bucket { get; }
 
 		/// <summary>
 		/// Name and count are read from the group each time and never announced, so later changes

@@ -4,12 +4,13 @@ namespace RevitElementAudit
 	using System.ComponentModel;
 	using System.Runtime.CompilerServices;
 	using App.Strings;
+	using AlraDex.Worksets.Services;
 	using Autodesk.Revit.DB;
 
 	/// <summary>View model for one workset row. Name and visibility are editable, <see cref="IsChecked"/>
 	/// marks the row as selected, the rest is display state. A new name is staged in <see
 	/// cref="EditName"/>.</summary>
-	public class WorksetItem : IShareableItem, INotifyPropertyChanged
+	public class WorksetItem : IWorksetRow, INotifyPropertyChanged
 	{
 		private string _name;
 		private bool _isOpen;

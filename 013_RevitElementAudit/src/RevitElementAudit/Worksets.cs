@@ -2,9 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using App.Strings;
+using RevitElementAudit;
 using Autodesk.Revit.DB;
 
-namespace RevitElementAudit
+namespace AlraDex.Worksets.Services
 {
     public class WorksetInfo
     {
@@ -24,9 +25,9 @@ namespace RevitElementAudit
         public bool Counted = true;
     }
 
-    public static class WorksetCatalog
+    public static partial class WorksetService
     {
-        public static bool IsWorkshareEnabled(Document doc)
+        public static bool IsWorkshared(Document doc)
         {
             try
             {
@@ -39,11 +40,11 @@ namespace RevitElementAudit
             }
         }
 
-        public static List<WorksetInfo> GetWorksets(Document doc, bool countElements = true)
+        public static List<WorksetInfo> Collect(Document doc, bool countElements = true)
         {
             List<WorksetInfo> set = new List<WorksetInfo>();
             // Non-workshared documents return an empty list, not null.
-            if (!IsWorkshareEnabled(doc))
+            if (!IsWorkshared(doc))
             {
                 return set;
             }
@@ -124,7 +125,7 @@ namespace RevitElementAudit
         }
 
         // A count that cannot be taken is -1, which is different from 0.
-        public static int CountElements(Document doc, WorksetId id)
+        public static int Count(Document doc, WorksetId id)
         {
             try
             {

@@ -44,6 +44,8 @@ namespace Autodesk.Revit.DB
 
         public WorksetTable GetWorksetTable() => _worksets;
 
+        public WorksetId GetWorksetId(ElementId id) => GetElement(id)?.WorksetId ?? WorksetId.InvalidWorksetId;
+
         /// <summary>The transaction now open on this document, if any.</summary>
         public Transaction OpenTransaction { get; internal set; }
 

@@ -34,6 +34,9 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector WhereElementIsElementType() => WherePasses(new ElementIsElementTypeFilter(false));
 
+        /// <summary>Elements that no view owns.</summary>
+        public FilteredElementCollector WhereElementIsViewIndependent() => WherePasses(new ElementOwnerViewFilter(ElementId.InvalidElementId));
+
         public FilteredElementCollector WherePasses(ElementFilter filter)
         {
             _elements = _elements.Where(filter.PassesFilter).ToList();

@@ -74,6 +74,12 @@ namespace Autodesk.Revit.DB
             }
 
             Store(value);
+            // The workset parameter moves its element, as in Revit.
+            if (BuiltIn == BuiltInParameter.ELEM_PARTITION_PARAM)
+            {
+                Element.WorksetId = new WorksetId(AsInteger());
+            }
+
             return true;
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
 // Host-side set-up: `doc.GetWorksetTable().Add(new Workset(new WorksetId(n), name) { IsOpen = false })` and
-// `element.WorksetId`; an element with no workset keeps WorksetId.InvalidWorksetId.
+// `element.WorksetId`; an element with no workset keeps WorksetId.InvalidWorksetId. `workset.Owner` and
+// `workset.IsEditable` say who has taken it (nobody and not editable unless set up).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -39,7 +40,7 @@ namespace Autodesk.Revit.DB
         UserWorkset
     }
 
-    public class Workset
+    public partial class Workset
     {
         public Workset(WorksetId id, string name)
         {
@@ -49,7 +50,13 @@ namespace Autodesk.Revit.DB
 
         public WorksetId Id { get; }
 
-        public string Name { get; }
+        public string Name { get; internal set; }
+
+        /// <summary>Who has taken the workset; empty when nobody has.</summary>
+        public string Owner { get; set; } = string.Empty;
+
+        /// <summary>Whether the current user has taken the workset and may change it.</summary>
+        public bool IsEditable { get; set; }
 
         public bool IsOpen { get; set; } = true;
 
@@ -59,7 +66,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A document's worksets by id.</summary>
-    public class WorksetTable
+    public partial class WorksetTable
     {
         private readonly Dictionary<WorksetId, Workset> _worksets = new Dictionary<WorksetId, Workset>();
 
@@ -86,6 +93,8 @@ namespace Autodesk.Revit.DB
             _worksets = _worksets.Where(w => w.Kind == kind);
             return this;
         }
+
+        public IList<Workset> ToWorksets() => _worksets.ToList();
 
         public IEnumerator<Workset> GetEnumerator() => _worksets.ToList().GetEnumerator();
 

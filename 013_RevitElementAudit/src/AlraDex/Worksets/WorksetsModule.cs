@@ -23,7 +23,7 @@ namespace AlraDex.Worksets
         {
             // The panel is shared by name, so several modules can place buttons on the same
             // "Координация" panel.
-            RibbonPanel panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Координация", RibbonSection.Departmental);
+            RibbonPanel panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Координация", RibbonSection.Bim);
             string asmPath = Assembly.GetExecutingAssembly().Location;
             
             // The class name string must match the command type exactly, or Revit fails to find
@@ -48,10 +48,17 @@ namespace AlraDex.Worksets
             // registering.
             try
             {
-                btn.LargeImage = AlraDex.Worksets.Assets.WorksetsIcon.Create(32);
-                btn.Image = AlraDex.Worksets.Assets.WorksetsIcon.Create(16);
+                SetIcons(btn);
             }
             catch { }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        private static void SetIcons(PushButton btn)
+        {
+            btn.LargeImage = AlraDex.Worksets.Assets.WorksetsIcon.Create(32);
+            btn.Image = AlraDex.Worksets.Assets.WorksetsIcon.Create(16);
         }
     }
 }

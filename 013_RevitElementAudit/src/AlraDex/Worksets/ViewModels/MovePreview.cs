@@ -91,7 +91,7 @@ namespace AlraDex.Worksets.ViewModels
         public SchemeMark Columns { get; set; }
         
         /// <summary>Дополнительный элемент.</summary>
-        public SchemeMark Added { get; set; } = SchemeMark.Named;
+        public SchemeMark Added { get; set; } = SchemeMark.Kept;
         
         /// <summary>Показан ли дополнительный элемент.</summary>
         public bool AddedShown { get; set; }
@@ -126,8 +126,8 @@ namespace AlraDex.Worksets.ViewModels
                 // elements, whatever categories they belong to.
                 if (changing)
                 {
-                    after.Parts = SchemeMark.ToTarget;
-                    after.Column1 = SchemeMark.ToTarget;
+                    after.Parts = SchemeMark.New;
+                    after.Column1 = SchemeMark.New;
                 }
                 return new MoveLook
                 {
@@ -145,18 +145,18 @@ namespace AlraDex.Worksets.ViewModels
                 if ((kinds & MoveKinds.Walls) != 0)
                 {
                     // The walls kind marks the outer walls and all three partitions together.
-                    before.Parts = before.Part3 = before.Walls = SchemeMark.Named;
-                    if (changing) after.Parts = after.Part3 = after.Walls = SchemeMark.ToTarget;
+                    before.Parts = before.Part3 = before.Walls = SchemeMark.Kept;
+                    if (changing) after.Parts = after.Part3 = after.Walls = SchemeMark.New;
                 }
                 if ((kinds & MoveKinds.Columns) != 0)
                 {
-                    before.Columns = before.Column1 = SchemeMark.Named;
-                    if (changing) after.Columns = after.Column1 = SchemeMark.ToTarget;
+                    before.Columns = before.Column1 = SchemeMark.Kept;
+                    if (changing) after.Columns = after.Column1 = SchemeMark.New;
                 }
                 if ((kinds & MoveKinds.Other) != 0)
                 {
-                    before.Other = SchemeMark.Named;
-                    if (changing) after.Other = SchemeMark.ToTarget;
+                    before.Other = SchemeMark.Kept;
+                    if (changing) after.Other = SchemeMark.New;
                 }
             }
             return new MoveLook

@@ -242,10 +242,10 @@ namespace AlraDex.Worksets.ViewModels
             bool intoVisible)
         {
             // During deletion the workset's own elements are marked as moving to the target.
-            SchemeMark own = deleting ? SchemeMark.ToTarget : SchemeMark.Named;
+            SchemeMark own = deleting ? SchemeMark.New : SchemeMark.Kept;
             // Columns show elements of other worksets; on the active workset they count as its
             // own.
-            SchemeMark columns = isActive ? SchemeMark.Plain : SchemeMark.ToTarget;
+            SchemeMark columns = isActive ? SchemeMark.Body : SchemeMark.New;
             bool shown = deleting ? intoVisible : visible;
             return new WorksetLook
             {
@@ -255,7 +255,7 @@ namespace AlraDex.Worksets.ViewModels
                     Part3 = isOpen ? own : SchemeMark.Removed,
                     Column1 = columns,
                     Columns = columns,
-                    Added = isActive ? SchemeMark.Named : SchemeMark.ToTarget,
+                    Added = isActive ? SchemeMark.Kept : SchemeMark.New,
                     AddedShown = !(deleting && isActive)
                 },
                 Upper = new PlanLook

@@ -92,7 +92,15 @@ namespace AlraDex.Worksets.ViewModels
             _visibleInNewViews = info.VisibleInNewViews;
             _elementCount = info.ElementCount;
             _owner = info.Owner;
+            IsEditable = info.IsEditable;
+            HeldByOther = info.HeldByOther;
         }
+
+        /// <summary>Набор можно править: он взят текущим пользователем.</summary>
+        public bool IsEditable { get; private set; }
+
+        /// <summary>Набор занят другим пользователем.</summary>
+        public bool HeldByOther { get; private set; }
 
         /// <summary>Подтягивает состояние набора, не трогая имени, которое вводится в списке.</summary>
         public void Update(WorksetInfo info, bool keepVisibility)
@@ -105,6 +113,8 @@ namespace AlraDex.Worksets.ViewModels
             IsOpen = info.IsOpen;
             IsActive = info.IsActive;
             Owner = info.Owner;
+            IsEditable = info.IsEditable;
+            HeldByOther = info.HeldByOther;
             // When the info carries no count, the last known count is kept rather than reset.
             if (info.Counted) ElementCount = info.ElementCount;
             // keepVisibility protects a checkbox change not yet applied from being overwritten by

@@ -103,7 +103,7 @@ namespace AlraDex.Worksets.ViewModels
 
         public WatchMode WatchMode
         {
-            get { return WatchMode.ModelAndRevit; }
+            get { return WatchMode.Immediately; }
         }
 
         /// <summary>
@@ -290,17 +290,17 @@ namespace AlraDex.Worksets.ViewModels
                 Items.Select(i => i.Id.IntegerValue), out keep);
             switch (step)
             {
-                case ChoiceStep.Restored:
-                case ChoiceStep.Back:
+                case ChoiceStep.Kept:
+                case ChoiceStep.Returned:
                     // First rather than FirstOrDefault: keep is only taken from the ids passed in,
                     // which are all in Items.
                     _moveTarget = Items.First(i => i.Id.IntegerValue == keep);
-                    if (step == ChoiceStep.Back)
+                    if (step == ChoiceStep.Returned)
                     {
                         message = WorksetNotes.TargetBack(_moveTarget.Name);
                     }
                     break;
-                case ChoiceStep.Gone:
+                case ChoiceStep.Replaced:
                     _moveTarget = Items.FirstOrDefault(i => i.IsActive) ?? Items.FirstOrDefault();
                     // named is not null here: the Gone step can follow only when a target was
                     // remembered.
