@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
         NotOwned,
     }
 
-    public static class WorksharingUtils
+    public static partial class WorksharingUtils
     {
         private static readonly ConditionalWeakTable<Document, Dictionary<ElementId, string>> Taken =
             new ConditionalWeakTable<Document, Dictionary<ElementId, string>>();
