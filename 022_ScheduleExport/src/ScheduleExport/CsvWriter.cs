@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using AlraDex.ScheduleExport.Services;
 
 namespace ScheduleExport
 {
@@ -27,10 +28,10 @@ namespace ScheduleExport
             string listSeparator = CsvFormatter.GetListSeparator(culture);
             string decimalSeparator = CsvFormatter.GetDecimalSeparator(culture);
             StringBuilder text = new StringBuilder();
-            foreach (List<TableCell> row in table.Rows)
+            foreach (List<ScheduleCell> row in table.Rows)
             {
                 List<string> values = new List<string>();
-                foreach (TableCell cell in row)
+                foreach (ScheduleCell cell in row)
                 {
                     // Cells covered by a merge stay as empty fields so columns keep their
                     // positions.

@@ -14,6 +14,9 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using AlraDex.Core.Watch;
 using AlraDex.Core.Views;
+using AlraDex.Core.Elements;
+using AlraDex.ScheduleExport.Services;
+using AlraDex.ScheduleExport.ViewModels;
 using AlraDex.ScheduleExport.Models;
 using AlraDex.ScheduleExport.Views;
 
@@ -34,8 +37,8 @@ namespace ScheduleExport
         private string _toastMessage;
         private bool _toastVisible;
         private DispatcherTimer _toastTimer;
-        private readonly ItemRegistry<long, ScheduleItem> _removed = new ItemRegistry<long, ScheduleItem>();
-        private readonly ItemTracker<long> _told = ListFormatter.CreateTracker();
+        private readonly RowReserve<long, ScheduleItemViewModel> _removed = new RowReserve<long, ScheduleItemViewModel>();
+        private readonly GoneNotice<long> _told = ReturnNotes.Notice();
 
         public ScheduleExportViewModel(UIDocument uidoc)
         {
@@ -45,9 +48,9 @@ namespace ScheduleExport
             Settings = ScheduleSettingsStore.Load();
             Config = Settings.Current ?? new ExportConfig();
 
-            Items = new ObservableCollection<ScheduleItem>();
-            foreach (ViewSchedule v in ScheduleReader.GetSchedules(_doc))
-                Items.Add(SubscribeItem(new ScheduleItem(v, ScheduleReader.GetScheduleType(v))));
+            Items = new ObservableCollection<ScheduleItemViewModel>();
+            foreach (ViewSchedule v in ScheduleReader.Collect(_doc))
+                Items.Add(SubscribeItem(new ScheduleItemViewModel(v, ScheduleReader.KindLabel(v))));
             ItemsView = CollectionViewSource.GetDefaultView(Items);
             ItemsView.Filter = FilterItem;
             // Live filtering on Name re-applies the search when a schedule is renamed in the
@@ -74,8 +77,8 @@ namespace ScheduleExport
             DeleteConfigCommand = new UiCommand(_ => DeleteConfig(), _ => !string.IsNullOrWhiteSpace(SelectedConfig));
             BrowseFolderCommand = new UiCommand(_ => BrowseFolder());
             CloseCommand = new UiCommand(_ => OwnerWindow?.Close());
-            ExportCommand = new ActionCommand(_ => Export(), _ => CheckedCount > 0);
-            ExportCurrentCommand = new ActionCommand(_ => ExportCurrent(), _ => _currentIsSchedule);
+            ExportCommand = new RelayCommand(_ => Export(), _ => CheckedCount > 0);
+            ExportCurrentCommand = new RelayCommand(_ => ExportCurrent(), _ => _currentIsSchedule);
 
             // Подставляем сохранённый выбор набора/конфига.
             if (!string.IsNullOrWhiteSpace(Settings.LastConfigName) && Settings.Configs.Any(c => string.Equals(c.Name, Settings.LastConfigName, StringComparison.OrdinalIgnoreCase)))
@@ -99,7 +102,7 @@ namespace ScheduleExport
         public ScheduleExportSettings Settings { get; }
 
         /// <summary>Все спеки документа.</summary>
-        public ObservableCollection<ScheduleItem> Items { get; }
+        public ObservableCollection<ScheduleItemViewModel> Items { get; }
 
         /// <summary>Отфильтрованный список (DataGrid биндится сюда).</summary>
         public ICollectionView ItemsView { get; }
@@ -305,7 +308,7 @@ namespace ScheduleExport
 
         private bool FilterItem(object o)
         {
-            if (!(o is ScheduleItem item)) return false;
+            if (!(o is ScheduleItemViewModel item)) return false;
             if (string.IsNullOrWhiteSpace(_searchText)) return true;
             // The whole search string is trimmed, and matching is a substring search,
             // case-insensitive in the current culture.
@@ -340,7 +343,7 @@ namespace ScheduleExport
             return GetActiveSchedule() != null;
         }
 
-        public void RevitChanged(ViewContext c)
+        public void RevitChanged(RevitChange c)
         {
             if (c == null) return;
             Sync(c.ActiveView is ViewSchedule);
@@ -361,14 +364,14 @@ namespace ScheduleExport
             CommandManager.InvalidateRequerySuggested();
         }
 
-        public WatchKind WatchMode => WatchKind.CurrentOnly;
+        public WatchMode WatchMode => WatchMode.OnReturn;
 
         public bool WatchOwnEdits => false;
 
         /// <summary>
         /// Синхронизироваться с моделью: новая спека сразу в списке, пропавшая — убирается.
         /// </summary>
-        public void ModelChanged(ModelChangeInfo c)
+        public void ModelChanged(ModelChange c)
         {
             if (c == null || _doc == null) return;
             // Полный пересчёт списка — только когда могли появиться/пропасть спеки.
@@ -376,23 +379,23 @@ namespace ScheduleExport
             {
                 // A null touched set and a null deleted list mean a full reconcile against every
                 // schedule in the document.
-                SyncItems(ScheduleReader.GetSchedules(_doc), null, null);
+                SyncItems(ScheduleReader.Collect(_doc), null, null);
             }
             else
             {
                 // On a partial change, ids of listed schedules (possibly deleted or renamed) and
                 // ids of any ViewSchedule touched (possibly new) are merged. Reconcile then limits
                 // its work to that touched set.
-                List<ElementId> scheduleIds = c.IdsOf(Items.Select(i => i.Id));
-                List<ElementId> criteriaIds = c.IdsOf(typeof(ViewSchedule));
+                List<ElementId> scheduleIds = c.DeletedOf(Items.Select(i => i.Id));
+                List<ElementId> criteriaIds = c.ChangedOf(typeof(ViewSchedule));
                 if (scheduleIds.Count > 0 || criteriaIds.Count > 0)
                 {
-                    var touched = new HashSet<long>(criteriaIds.Select(ElementIdConverter.ToLong));
-                    touched.UnionWith(scheduleIds.Select(ElementIdConverter.ToLong));
+                    var touched = new HashSet<long>(criteriaIds.Select(ElementIds.Number));
+                    touched.UnionWith(scheduleIds.Select(ElementIds.Number));
                     // Only touched schedules that still resolve and pass IsUserSchedule are passed
                     // in. A touched key with no matching schedule is treated as gone.
                     SyncItems(
-                        ResolveSchedules(criteriaIds).Where(ScheduleReader.IsUserSchedule),
+                        ResolveSchedules(criteriaIds).Where(ScheduleReader.IsListed),
                         touched, scheduleIds);
                 }
             }
@@ -422,31 +425,31 @@ namespace ScheduleExport
         /// <summary>Перепись набора спек: новые подхватить, пропавшие убрать, ключевые поля обновить.</summary>
         private void SyncItems(IEnumerable<ViewSchedule> schedules, ICollection<long> touched, IEnumerable<ElementId> deleted)
         {
-            RevitElements<ScheduleItem> r = ItemSynchronizer.Reconcile(
+            MergeResult<ScheduleItemViewModel> r = RowSync.Merge(
                 Items, schedules, touched,
                 i => i.Key,
-                v => ElementIdConverter.ToLong(v.Id),
-                v => new ScheduleItem(v, ScheduleReader.GetScheduleType(v)),
-                (it, v) => it.Refresh(v, ScheduleReader.GetScheduleType(v)),
+                v => ElementIds.Number(v.Id),
+                v => new ScheduleItemViewModel(v, ScheduleReader.KindLabel(v)),
+                (it, v) => it.Update(v, ScheduleReader.KindLabel(v)),
                 _removed);
             // Removed rows are unsubscribed, and created or restored rows are subscribed. Without
             // this, restored items would stop updating the counters.
-            foreach (ScheduleItem it in r.Removed) it.PropertyChanged -= ItemPropertyChanged;
-            foreach (ScheduleItem it in r.Created.Concat(r.Restored)) SubscribeItem(it);
+            foreach (ScheduleItemViewModel it in r.Removed) it.PropertyChanged -= ItemPropertyChanged;
+            foreach (ScheduleItemViewModel it in r.Created.Concat(r.Restored)) SubscribeItem(it);
             // новая спека встаёт по алфавиту
-            ItemSynchronizer.Reorder(Items, r.Rows.OrderBy(i => i.Name ?? string.Empty, StringComparer.CurrentCultureIgnoreCase).ToList());
+            RowSync.Apply(Items, r.Rows.OrderBy(i => i.Name ?? string.Empty, StringComparer.CurrentCultureIgnoreCase).ToList());
             RaiseItemsChanged();
             // отмеченные спеки, удалённые из модели, — в плашку
-            var deletedIds = deleted == null ? null : new HashSet<long>(deleted.Select(ElementIdConverter.ToLong));
+            var deletedIds = deleted == null ? null : new HashSet<long>(deleted.Select(ElementIds.Number));
             // When deletedIds is null (full resync), every checked item that dropped out of the
             // list is reported. Otherwise only the ids the change marked as deleted are reported.
             // This keeps items that left the list for another reason out of the "deleted" toast.
-            List<ScheduleItem> removedChecked = r.Removed.Where(i => i.IsChecked && (deletedIds == null || deletedIds.Contains(i.Key))).ToList();
-            foreach (ScheduleItem i in removedChecked) _told.Remember(i.Key, i.Name, null);
+            List<ScheduleItemViewModel> removedChecked = r.Removed.Where(i => i.IsChecked && (deletedIds == null || deletedIds.Contains(i.Key))).ToList();
+            foreach (ScheduleItemViewModel i in removedChecked) _told.Gone(i.Key, i.Name, null);
             // Items that come back under a remembered key are taken out of the tracker and listed
             // as revived, so one toast can say both what vanished and what returned.
-            List<string> revived = _told.Reclaim(r.Restored.Concat(r.Created).Select(i => new KeyValuePair<long, string>(i.Key, i.Name)));
-            string msg = ListFormatter.Format(removedChecked.Select(i => i.Name).ToList(), revived);
+            List<string> revived = _told.Back(r.Restored.Concat(r.Created).Select(i => new KeyValuePair<long, string>(i.Key, i.Name)));
+            string msg = ReturnNotes.Toast(removedChecked.Select(i => i.Name).ToList(), revived);
             if (msg != null)
             {
                 ShowToast(msg, 5);
@@ -454,9 +457,9 @@ namespace ScheduleExport
         }
 
         /// <summary>Спеки, которых больше нет в документе, убрать из списка.</summary>
-        private void RemoveItems(IList<ScheduleItem> items)
+        private void RemoveItems(IList<ScheduleItemViewModel> items)
         {
-            foreach (ScheduleItem it in items)
+            foreach (ScheduleItemViewModel it in items)
             {
                 // The item is unsubscribed first, so removing it cannot raise counters for every
                 // row.
@@ -464,8 +467,8 @@ namespace ScheduleExport
                 // The removed item is kept by key so it can be restored if the schedule comes
                 // back, for example after an undo. Its name is also remembered for the "deleted"
                 // notice.
-                _removed.Add(it.Key, it);
-                _told.Remember(it.Key, it.Name, null);
+                _removed.Keep(it.Key, it);
+                _told.Gone(it.Key, it.Name, null);
                 Items.Remove(it);
             }
             RaiseItemsChanged();
@@ -479,7 +482,7 @@ namespace ScheduleExport
             CommandManager.InvalidateRequerySuggested();
         }
 
-        private ScheduleItem SubscribeItem(ScheduleItem item)
+        private ScheduleItemViewModel SubscribeItem(ScheduleItemViewModel item)
         {
             item.PropertyChanged += ItemPropertyChanged;
             return item;
@@ -488,7 +491,7 @@ namespace ScheduleExport
         private static void EnableLiveFiltering(ICollectionView view)
         {
             if (!(view is ICollectionViewLiveShaping live) || !live.CanChangeLiveFiltering) return;
-            live.LiveFilteringProperties.Add(nameof(ScheduleItem.Name));
+            live.LiveFilteringProperties.Add(nameof(ScheduleItemViewModel.Name));
             live.IsLiveFiltering = true;
         }
 
@@ -496,7 +499,7 @@ namespace ScheduleExport
         {
             // During bulk check changes the per-item handler is silenced. The caller raises
             // counters once at the end, instead of N times for N items.
-            if (_suppressItemEvents || e.PropertyName != nameof(ScheduleItem.IsChecked)) return;
+            if (_suppressItemEvents || e.PropertyName != nameof(ScheduleItemViewModel.IsChecked)) return;
             RaiseCounters();
             CommandManager.InvalidateRequerySuggested();
         }
@@ -510,7 +513,7 @@ namespace ScheduleExport
             // The visible rows are copied with ToList before any are changed, so the loop never
             // enumerates the view while checkbox changes propagate. Only rows passing the current
             // filter are affected.
-            foreach (ScheduleItem item in ItemsView.Cast<ScheduleItem>().ToList())
+            foreach (ScheduleItemViewModel item in ItemsView.Cast<ScheduleItemViewModel>().ToList())
                 item.IsChecked = value;
             // The flag must be cleared before RaiseCounters, otherwise later single clicks would
             // stay ignored.
@@ -544,7 +547,7 @@ namespace ScheduleExport
             // list behaves as an empty set, which unchecks everything.
             var names = new HashSet<string>(set.ScheduleNames ?? new List<string>(), StringComparer.CurrentCultureIgnoreCase);
             _suppressItemEvents = true;
-            foreach (ScheduleItem i in Items)
+            foreach (ScheduleItemViewModel i in Items)
                 i.IsChecked = names.Contains(i.Name);
             _suppressItemEvents = false;
             RaiseCounters();
@@ -592,9 +595,9 @@ namespace ScheduleExport
             Raise(nameof(SelectedSet));
             // Checked schedules that vanished from the model are mentioned when a set is saved.
             // The toast is then held for 5 seconds instead of 2.5.
-            string carryNote = ListFormatter.Format(_told.GetNames());
+            string carryNote = ReturnNotes.Deleted(_told.TakeUntold());
             string saved = "Набор «" + name + "» сохранён (" + names.Count + " спек)";
-            ShowToast(MessageJoiner.Join(new[] { carryNote, saved }), carryNote != null ? 5 : 2.5);
+            ShowToast(Glue.Sentences(carryNote, saved), carryNote != null ? 5 : 2.5);
         }
 
         private void RenameSetFlow()
@@ -769,10 +772,10 @@ namespace ScheduleExport
             // Each checked item is resolved against the document at export time. Items that no
             // longer resolve are pulled from the list before export, and the rest are exported in
             // list order.
-            List<ScheduleItem> checkedItems = Items.Where(i => i.IsChecked).ToList();
+            List<ScheduleItemViewModel> checkedItems = Items.Where(i => i.IsChecked).ToList();
             var sources = new List<ScheduleEntry>();
-            var missing = new List<ScheduleItem>();
-            foreach (ScheduleItem it in checkedItems)
+            var missing = new List<ScheduleItemViewModel>();
+            foreach (ScheduleItemViewModel it in checkedItems)
             {
                 ViewSchedule sched = it.Resolve(_doc);
                 if (sched != null)
@@ -782,19 +785,19 @@ namespace ScheduleExport
             }
             // Отмеченные, которых больше нет в модели, убираем из списка.
             if (missing.Count > 0) RemoveItems(missing);
-            List<string> lost = _told.GetNames();
+            List<string> lost = _told.TakeUntold();
             // Nothing was checked at all. Any remembered lost names are still reported, joined
             // with "; ".
             if (checkedItems.Count == 0)
             {
-                string gone = ListFormatter.Format(lost);
+                string gone = ReturnNotes.Skipped(lost);
                 TelretiaDialog.Message(OwnerWindow,
                     (gone != null ? gone + "; " : string.Empty) + "ничего не отмечено — включите спеки и нажмите «Выгрузить».", Title);
                 return;
             }
             // This prefix is either empty or ends ready for the following text. It carries the
             // note about lost schedules into the export messages.
-            string carryNote = ListFormatter.FormatPrefix(lost);
+            string carryNote = ReturnNotes.Skipped(lost) is string skipped ? skipped + " " : string.Empty;
             // Everything checked was missing from the model, so there is nothing to export.
             if (sources.Count == 0)
             {

@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using AlraDex.ScheduleExport.Services;
 
 namespace ScheduleExport
 {
@@ -430,7 +431,7 @@ namespace ScheduleExport
             private readonly List<StyleKey> _keys = new List<StyleKey>();
             private readonly Dictionary<StyleKey, int> _ids = new Dictionary<StyleKey, int>();
 
-            public int GetStyleIndex(TableCell cell, bool keepFormatting, string valueText)
+            public int GetStyleIndex(ScheduleCell cell, bool keepFormatting, string valueText)
             {
                 // With formatting off, only a number format needs its own style; everything else
                 // shares index 0.

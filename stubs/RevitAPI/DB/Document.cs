@@ -47,6 +47,9 @@ namespace Autodesk.Revit.DB
 
         public bool IsModifiable => OpenTransaction != null;
 
+        /// <summary>The view the user is on; UIDocument.ActiveView sets it.</summary>
+        public View ActiveView { get; internal set; }
+
         internal IEnumerable<Element> Elements => _elements.Values;
 
         /// <summary>Host-side set-up: adds the element, gives it an id and returns it.</summary>

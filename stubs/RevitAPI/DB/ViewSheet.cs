@@ -31,9 +31,23 @@ namespace Autodesk.Revit.DB
 
     public class ViewSchedule : View
     {
+        private readonly TableData _table = new TableData();
+
         public ViewSchedule()
         {
             ViewType = ViewType.Schedule;
         }
+
+        /// <summary>Host-side set-up sets these three and the Definition.</summary>
+        public bool IsTitleblockRevisionSchedule { get; set; }
+
+        public bool IsInternalKeynoteSchedule { get; set; }
+
+        public ScheduleDefinition Definition { get; set; } = new ScheduleDefinition();
+
+        public TableData GetTableData() => _table;
+
+        public string GetCellText(SectionType sectionType, int row, int column) =>
+            _table.GetSectionData(sectionType).GetCellText(row, column);
     }
 }

@@ -36,6 +36,7 @@ namespace Autodesk.Revit.UI
                 }
 
                 _activeView = value;
+                Document.ActiveView = value;
             }
         }
 

@@ -1,7 +1,6 @@
 using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Ribbon;
-using AlraDex.ScheduleExport.Assets;
 
 namespace AlraDex.ScheduleExport
 {
@@ -16,7 +15,7 @@ namespace AlraDex.ScheduleExport
 
         public void Register(UIControlledApplication app, string tabName)
         {
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Экспорт", RibbonSection.Export);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Экспорт", RibbonSection.Common);
 
             // The button loads its command class from this assembly's file, so this path must
             // point to the built DLL that contains the command type named below.
@@ -40,11 +39,18 @@ namespace AlraDex.ScheduleExport
                 // Icon failures are swallowed so that the button stays registered without images.
                 try
                 {
-                    button.LargeImage = ScheduleExportIcon.Create(32);
-                    button.Image = ScheduleExportIcon.Create(16);
+                    SetIcons(button);
                 }
                 catch { /* иконка не критична */ }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        private static void SetIcons(PushButton button)
+        {
+            button.LargeImage = global::ScheduleExport.IconFactory.CreateIcon(32);
+            button.Image = global::ScheduleExport.IconFactory.CreateIcon(16);
         }
     }
 }

@@ -5,7 +5,8 @@ using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.DB;
 using AlraDex.Core;
-using AlraDex.Core.Compat;
+using AlraDex.Core.Elements;
+using AlraDex.Core.Watch;
 using AlraDex.Core.Views;
 using AlraDex.ScheduleExport;
 
@@ -20,7 +21,7 @@ namespace ScheduleExport.Support
     {
         private const int Shown = 3;
 
-        public static SmartCache<long> CreateLookup() => new SmartCache<long>(null, Cache.Combine, null);
+        public static GoneNotice<long> CreateLookup() => new GoneNotice<long>(null, Glue.Spaced, null);
 
         /// <summary>
         /// Returns null for a null or empty list. One name gets the single-name suffix; several are
@@ -49,7 +50,7 @@ namespace ScheduleExport.Support
 
         public static string? FormatNamePair(IList<string>? names, IList<string>? bookNames)
         {
-            return Cache.Combine(FormatNames(names), FormatNamesAlt(bookNames));
+            return Glue.Spaced(FormatNames(names), FormatNamesAlt(bookNames));
         }
 
         private static string Names(IList<string> names)
@@ -70,7 +71,7 @@ namespace ScheduleExport.Support
         public ScheduleItem(ViewSchedule schedule, string kind)
         {
             Id = schedule.Id;
-            Key = ElementIdKey.Of(schedule.Id);
+            Key = ElementIds.Number(schedule.Id);
             Load(schedule, kind);
         }
 

@@ -16,7 +16,7 @@ namespace AlraDex.ScheduleExport.Views
             NameBox.Text = initial ?? string.Empty;
             // Selecting the whole initial text after load lets typing replace it at once.
             Loaded += (s, e) => { NameBox.Focus(); NameBox.SelectAll(); };
-            try { Icon = global::ScheduleExport.Support.RevitImageUtils.CreateImageSourceFromRevitIcons(32); } catch { }
+            try { Icon = global::ScheduleExport.IconFactory.CreateIcon(32); } catch { }
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e)

@@ -6,22 +6,22 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using AlraDex.Core.Themes;
 using AlraDex.Core.Views;
-using static global::ScheduleExport.Support.ScheduleExportViewModel;
+using static global::ScheduleExport.ScheduleExportViewModel;
 using Drawing = System.Drawing;
 
 namespace AlraDex.ScheduleExport.Views
 {
     public partial class ScheduleExportWindow : Window
     {
-        public ScheduleExportWindow(global::ScheduleExport.Support.ScheduleExportViewModel vm)
+        public ScheduleExportWindow(global::ScheduleExport.ScheduleExportViewModel vm)
         {
             ThemeManager.EnsureInitialized();
             InitializeComponent();
             DataContext = vm;
             vm.OwnerWindow = this;
-            try { Icon = global::ScheduleExport.Support.RevitImageUtils.CreateImageSourceFromRevitIcons(32); } catch { }
+            try { Icon = global::ScheduleExport.IconFactory.CreateIcon(32); } catch { }
             // UI state is saved on every close, however the window is dismissed.
-            Closing += (s, e) => vm.SaveUiState();
+            Closing += (s, e) => vm.SaveSettings();
         }
 
         protected override void OnSourceInitialized(EventArgs e)

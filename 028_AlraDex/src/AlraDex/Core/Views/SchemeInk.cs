@@ -129,6 +129,10 @@ namespace AlraDex.Core.Views
                 case SchemeRole.ClashFirst: return Key("DangerBrush");
                 case SchemeRole.ClashSecond: return Key("GreenBrush");
                 case SchemeRole.ClashOverlap: return Key("OrangeBrush");
+                case SchemeRole.Accent: return Key("AccentBrush");
+                case SchemeRole.Brand: return Key("AccentBrush");
+                case SchemeRole.Soft: return Key("HintBrush");
+                case SchemeRole.Text: return Key("TextBrush");
                 default: return Key("LineStrongBrush");
             }
         }

@@ -30,7 +30,11 @@ namespace AlraDex.Core.Views {
         ClashFirst,
         ClashSecond,
         ClashOverlap,
-        None
+        None,
+        Accent,
+        Brand,
+        Soft,
+        Text
     }
 
     /// <summary>
