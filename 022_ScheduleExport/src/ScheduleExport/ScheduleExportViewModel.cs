@@ -383,8 +383,8 @@ namespace ScheduleExport
             }
             else
             {
-                // On a partial change, ids of listed schedules (possibly deleted or renamed) and
-                // ids of any ViewSchedule touched (possibly new) are merged. Reconcile then limits
+                // On a partial change, ids of listed schedules that were deleted and ids of any
+                // ViewSchedule added or changed (new or renamed) are merged. The merge then limits
                 // its work to that touched set.
                 List<ElementId> scheduleIds = c.DeletedOf(Items.Select(i => i.Id));
                 List<ElementId> criteriaIds = c.ChangedOf(typeof(ViewSchedule));
