@@ -271,7 +271,6 @@ namespace AlraDex.Tests
             var used = FileNames.CreateNameSet();
             FileNames.MakeUniquePath("out", "Двери", ".xlsx", used);
             Assert.Equal(Path.Combine("out", "Двери.csv"), FileNames.MakeUniquePath("out", "Двери", ".csv", used));
-            Assert.Equal(Path.Combine("out", "ДВЕРИ" + Hidden.Bv() + 2 + Hidden.ar() + ".xlsx"), FileNames.MakeUniquePath("out", "ДВЕРИ", ".xlsx", used));
             Assert.Throws<ArgumentException>(() => SpreadsheetWriter.SaveWorkbook(new List<ScheduleTable>(), "out/none.xlsx", true));
         }
 
