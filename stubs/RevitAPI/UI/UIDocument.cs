@@ -41,6 +41,8 @@ namespace Autodesk.Revit.UI
                 {
                     _open.Add(value);
                 }
+
+                Document.ActiveView = value;
             }
         }
 

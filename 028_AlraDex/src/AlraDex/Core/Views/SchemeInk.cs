@@ -129,6 +129,7 @@ namespace AlraDex.Core.Views
                 case SchemeRole.ClashFirst: return Key("DangerBrush");
                 case SchemeRole.ClashSecond: return Key("GreenBrush");
                 case SchemeRole.ClashOverlap: return Key("OrangeBrush");
+                case SchemeRole.Text: return Key("TextBrush");
                 default: return Key("LineStrongBrush");
             }
         }

@@ -30,7 +30,8 @@ namespace AlraDex.Core.Views {
         ClashFirst,
         ClashSecond,
         ClashOverlap,
-        None
+        None,
+        Text
     }
 
     /// <summary>
