@@ -79,5 +79,7 @@ namespace Autodesk.Revit.DB
         WALL_TOP_IS_ATTACHED = -1000072,
         WALL_TOP_OFFSET = -1000073,
         WALL_USER_HEIGHT_PARAM = -1000074,
+        FAMILY_LEVEL_PARAM = -1000075,
+        SCHEDULE_LEVEL_PARAM = -1000076,
     }
 }

@@ -33,6 +33,9 @@ namespace Autodesk.Revit.DB
 
         public bool IsTagCategory { get; set; }
 
+        /// <summary>Whether its elements have material quantities (walls, floors, columns ...); host-side set-up sets it.</summary>
+        public bool HasMaterialQuantities { get; set; }
+
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
 
         public Category Parent { get; set; }

@@ -58,6 +58,11 @@ namespace Autodesk.Revit.DB
             element.Id = new ElementId(_nextId++);
             element.Document = this;
             _elements[element.Id] = element;
+            Undo(() =>
+            {
+                _elements.Remove(element.Id);
+                element.MarkDeleted();
+            });
             if (element.Category != null && !Settings.Categories.Contains(element.Category))
             {
                 Settings.Categories.Add(element.Category);
@@ -88,8 +93,59 @@ namespace Autodesk.Revit.DB
 
             _elements.Remove(id);
             element.MarkDeleted();
-            return new List<ElementId> { id };
+            Undo(() =>
+            {
+                _elements[id] = element;
+                element.Restore();
+            });
+
+            // What goes with the element (its tags, dimensions, inserts, sketch) is deleted with it.
+            var deleted = new List<ElementId> { id };
+            foreach (Element dependent in _elements.Values.Where(e => e.DependsOn == id).ToList())
+            {
+                deleted.AddRange(Delete(dependent.Id));
+            }
+
+            return deleted;
         }
+
+        // What the open transactions did, innermost last, as the steps that undo it.
+        private readonly List<List<System.Action>> _undo = new List<List<System.Action>>();
+
+        internal void Undo(System.Action step)
+        {
+            if (_undo.Count > 0)
+            {
+                _undo[_undo.Count - 1].Add(step);
+            }
+        }
+
+        internal void BeginUndo() => _undo.Add(new List<System.Action>());
+
+        /// <summary>Ends the innermost transaction: kept, its steps join the enclosing one; else they run, last first.</summary>
+        internal void EndUndo(bool keep)
+        {
+            if (_undo.Count == 0)
+            {
+                return;
+            }
+
+            List<System.Action> steps = _undo[_undo.Count - 1];
+            _undo.RemoveAt(_undo.Count - 1);
+            if (keep)
+            {
+                Undo(() => steps.AsEnumerable().Reverse().ToList().ForEach(step => step()));
+                return;
+            }
+
+            for (int i = steps.Count - 1; i >= 0; i--)
+            {
+                steps[i]();
+            }
+        }
+
+        /// <summary>The project parameters and the categories they are bound to.</summary>
+        public BindingMap ParameterBindings { get; } = new BindingMap();
 
         public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
         {

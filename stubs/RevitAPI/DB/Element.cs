@@ -84,6 +84,28 @@ namespace Autodesk.Revit.DB
             _deleted = true;
         }
 
+        /// <summary>Back in its document: a rolled-back deletion.</summary>
+        internal void Restore()
+        {
+            _deleted = false;
+        }
+
+        /// <summary>The group the element is a member of; host-side set-up sets it.</summary>
+        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
+
+        /// <summary>The level the element is on; host-side set-up sets it.</summary>
+        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
+
+        /// <summary>
+        /// Host-side set-up: the element this one goes with (a tag, a dimension, an insert, a sketch):
+        /// deleting that one deletes this one too.
+        /// </summary>
+        public ElementId DependsOn { get; set; } = ElementId.InvalidElementId;
+
+        public IList<ElementId> GetDependentElements(ElementFilter filter) =>
+            Document == null ? new List<ElementId>()
+                : Document.Elements.Where(e => e.DependsOn == Id && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
+
         public string UniqueId => Document == null ? string.Empty : Document.Title + "-" + Id.Value;
 
         public Location Location { get; set; }

@@ -92,6 +92,19 @@ namespace Autodesk.Revit.DB
             return copied;
         }
 
+        /// <summary>Copies the element within its document (a copy with the same values, moved by nothing here).</summary>
+        public static ICollection<ElementId> CopyElement(Document document, ElementId elementToCopy, XYZ translation)
+        {
+            if (!document.IsModifiable)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
+            }
+
+            Element element = document.GetElement(elementToCopy)
+                ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element " + elementToCopy + " is not in the document.");
+            return new List<ElementId> { document.Add(element.CopyForDocument()).Id };
+        }
+
         private static string Free(string value, System.Func<string, bool> taken)
         {
             string free = value;

@@ -12,5 +12,10 @@ namespace Autodesk.Revit.DB
         public StructuralType StructuralType { get; set; }
 
         public Transform GetTransform() => Transform;
+
+        public bool IsSlantedColumn { get; set; }
+
+        /// <summary>The instance this nested one belongs to; host-side set-up sets it.</summary>
+        public Element SuperComponent { get; set; }
     }
 }

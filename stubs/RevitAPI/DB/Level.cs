@@ -3,6 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class Level : Element
     {
+        public double Elevation { get; set; }
     }
 
     public class Grid : Element

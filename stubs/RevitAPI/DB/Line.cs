@@ -1,8 +1,13 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
 namespace Autodesk.Revit.DB
 {
-    public abstract class Curve
+    public abstract class Curve : GeometryObject
     {
+        /// <summary>Every curve here runs between its two end points.</summary>
+        public bool IsBound => true;
+
+        public XYZ Evaluate(double parameter, bool normalized) => ComputeDerivatives(parameter, normalized).Origin;
+
         public abstract XYZ GetEndPoint(int index);
 
         public abstract double Length { get; }

@@ -73,6 +73,8 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is read-only.");
             }
 
+            object old = _value;
+            Element?.Document?.Undo(() => Store(old));
             Store(value);
             return true;
         }

@@ -1,5 +1,6 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
-// Status tracking only: RollBack marks the status and undoes nothing. On Commit, the failures that
+// RollBack undoes what the transaction did to the document's elements (added, deleted, parameter
+// values set) and a sub-transaction's or transaction's kept steps join the enclosing one. On Commit, the failures that
 // the host posted with `Document.PostFailure` go to the transaction's failures preprocessor and
 // then to the application's FailuresProcessing handlers; an error still left rolls the commit back.
 using System;
@@ -48,13 +49,16 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has already been started.");
             }
 
-            return _status = TransactionStatus.Started;
+            _status = TransactionStatus.Started;
+            Document.BeginUndo();
+            return _status;
         }
 
         public TransactionStatus Commit()
         {
             Open();
             _status = Finish();
+            Document.EndUndo(_status == TransactionStatus.Committed);
             Ended();
             return _status;
         }
@@ -63,6 +67,7 @@ namespace Autodesk.Revit.DB
         {
             Open();
             _status = TransactionStatus.RolledBack;
+            Document.EndUndo(false);
             Ended();
             return _status;
         }

@@ -2,8 +2,9 @@ using System.Reflection;
 using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Ribbon;
-using AlraDex.LevelTools.Assets;
 using AlraDex.LevelTools.ViewModels;
+using App.Cells;
+using LevelTool = App.Cells.CellFillMode;
 
 namespace AlraDex.LevelTools
 {
@@ -17,7 +18,7 @@ namespace AlraDex.LevelTools
 
         public void Register(UIControlledApplication app, string tabName)
         {
-            var panel = app.GetOrCreatePanel(tabName, "Правка", RibbonSection.Buttons);
+            var panel = app.GetOrCreatePanel(tabName, "Правка", RibbonSection.Bim);
             // Buttons point at command classes by full name inside this same assembly, so the path
             // is taken from the executing assembly.
             string asmPath = Assembly.GetExecutingAssembly().Location;
@@ -52,11 +53,18 @@ namespace AlraDex.LevelTools
                 {
                     // Icons are optional: a failure drawing them is swallowed so the button still
                     // registers without images.
-                    button.LargeImage = LevelToolIcons.Create(tool, 32);
-                    button.Image = LevelToolIcons.Create(tool, 16);
+                    SetIcons(button, tool);
                 }
                 catch { }
             }
+        }
+
+        // Apart from Add, so that an imaging library that cannot be loaded fails inside the try above
+        // rather than when Add itself is compiled.
+        private static void SetIcons(PushButton button, LevelTool tool)
+        {
+            button.LargeImage = IconDrawer.CreateIcon(tool, 32);
+            button.Image = IconDrawer.CreateIcon(tool, 16);
         }
     }
 }

@@ -3,8 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using a;
-using B;
+using AlraDex.Core;
+using AlraDex.Core.Elements;
+using BusyChecks;
 using Localization;
 
 namespace App.Cells
@@ -240,7 +241,7 @@ namespace App.Cells
                 return summary;
             }
 
-            Transaction transaction = TransactionFactory.StartTransaction(document, StringTable.StoredText117());
+            Transaction transaction = ApiContext.Start(document, StringTable.StoredText117());
             if (transaction == null)
             {
                 return summary;
@@ -397,7 +398,7 @@ namespace App.Cells
                 report.Dimensions = found.Dimensions;
                 foreach (ElementId item in found.Dimensions)
                 {
-                    found.Allowed.Add(ElementIdConverter.ToLong(item));
+                    found.Allowed.Add(ElementIds.Number(item));
                 }
             }
 
@@ -432,7 +433,7 @@ namespace App.Cells
 
                 foreach (ElementId item in copied)
                 {
-                    pieceIds.Add(ElementIdConverter.ToLong(item));
+                    pieceIds.Add(ElementIds.Number(item));
                 }
 
                 pieces.Add(piece.Id);
@@ -466,16 +467,16 @@ namespace App.Cells
             // throw here leaves the copies and the deletion inside the current transaction.
             ICollection<ElementId> deleted = document.Delete(id);
             List<ElementId> unexpected = (deleted ?? new List<ElementId>())
-                .Where(item => item != id && !found.Allowed.Contains(ElementIdConverter.ToLong(item)))
+                .Where(item => item != id && !found.Allowed.Contains(ElementIds.Number(item)))
                 .ToList();
             if (unexpected.Count > 0)
             {
                 // Pieces are left out of the offender list. If a piece itself went down with the
                 // original, a different message is chosen.
                 offenders = unexpected
-                    .Where(item => !pieceIds.Contains(ElementIdConverter.ToLong(item)))
+                    .Where(item => !pieceIds.Contains(ElementIds.Number(item)))
                     .ToList();
-                throw new BlockedException(StringTable.StoredText125(), unexpected.Any(item => pieceIds.Contains(ElementIdConverter.ToLong(item)))
+                throw new BlockedException(StringTable.StoredText125(), unexpected.Any(item => pieceIds.Contains(ElementIds.Number(item)))
                     ? StringTable.StoredText133()
                     : StringTable.StoredText126());
             }
@@ -508,7 +509,7 @@ namespace App.Cells
                 }
             }
 
-            output.Allowed.Add(ElementIdConverter.ToLong(id));
+            output.Allowed.Add(ElementIds.Number(id));
             // Classification runs after the rollback, so GetElement finds the deleted elements
             // again. The order matters: own dependents first, then dimensions, then tags that can
             // be captured. Everything left is harmful.
@@ -522,7 +523,7 @@ namespace App.Cells
                 Element element = document.GetElement(item);
                 if (IsOwnDependent(element, id))
                 {
-                    output.Allowed.Add(ElementIdConverter.ToLong(item));
+                    output.Allowed.Add(ElementIds.Number(item));
                     continue;
                 }
 
@@ -560,7 +561,7 @@ namespace App.Cells
                 }
 
                 TagInfo info = new TagInfo();
-                info.Number = ElementIdConverter.ToLong(tag.Id);
+                info.Number = ElementIds.Number(tag.Id);
                 info.ViewId = tag.OwnerViewId;
                 info.TypeId = tag.GetTypeId();
                 info.Orientation = tag.TagOrientation;
@@ -915,7 +916,7 @@ namespace App.Cells
             {
                 string text = element.Category != null ? element.Category.Name : StringTable.StoredText138();
 
-                return text + StringTable.StoredText139() + (element.Name ?? string.Empty) + StringTable.StoredText140() + ElementIdConverter.Format(element.Id);
+                return text + StringTable.StoredText139() + (element.Name ?? string.Empty) + StringTable.StoredText140() + ElementIds.Text(element.Id);
             }
             catch
             {
@@ -965,7 +966,7 @@ namespace App.Cells
                 if (Dimensions.Count > 0)
                 {
                     report.Notes.Add(prefix + StringTable.StoredText148() + Dimensions.Count + StringTable.StoredText149()
-                        + string.Join(StringTable.StoredText87(), Dimensions.Select(ElementIdConverter.Format)) + StringTable.StoredText60());
+                        + string.Join(StringTable.StoredText87(), Dimensions.Select(ElementIds.Text)) + StringTable.StoredText60());
                 }
 
                 foreach (string tagProblem in TagProblems)
@@ -1003,7 +1004,7 @@ namespace App.Cells
         private sealed class DeleteScanResult
         {
             /// <summary>
-            /// Holds ids as long values from ElementIdConverter, so deleted ids are compared by
+            /// Holds ids as long values from ElementIds, so deleted ids are compared by
             /// value.
             /// </summary>
             public readonly HashSet<long> Allowed = new HashSet<long>();

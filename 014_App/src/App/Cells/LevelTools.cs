@@ -13,9 +13,9 @@ public static class ProjectParameters
     /// Lists instance-bound project parameters of a supported kind plus the labels of two built-in
     /// parameters, sorted by current culture. A null document gives an empty list without the
     /// built-ins. A failure while reading bindings keeps the names found so far and still adds the
-    /// built-ins.
+    /// built-ins. <paramref name="only"/> keeps the parameters of that kind alone.
     /// </summary>
-    public static List<string> GetBoundParameterNames(Document document)
+    public static List<string> GetBoundParameterNames(Document document, ValueKind? only = null)
     {
         // Names equal under the current culture appear once, so a project parameter named like a
         // built-in label is listed only once.
@@ -31,7 +31,8 @@ public static class ProjectParameters
             {
                 Definition definition = iterator.Key;
                 // Type bindings and definitions without a supported kind are left out.
-                if ((object)definition != null && !string.IsNullOrEmpty(definition.Name) && iterator.Current is InstanceBinding && GetValueKind(definition).HasValue)
+                if ((object)definition != null && !string.IsNullOrEmpty(definition.Name) && iterator.Current is InstanceBinding && GetValueKind(definition).HasValue
+                    && (only == null || GetValueKind(definition) == only))
                 {
                     names.Add(definition.Name);
                 }
@@ -312,7 +313,7 @@ public static class ProjectParameters
     /// Prefers the bounding box centre. Elements without a box use their location point, then the
     /// halfway point of their location curve. FindRoomName uses only X and Y.
     /// </summary>
-    private static global::Autodesk.Revit.DB.XYZ GetElementPoint(Element element)
+    internal static global::Autodesk.Revit.DB.XYZ GetElementPoint(Element element)
     {
         try
         {

@@ -1,9 +1,8 @@
-using System.Windows;
-using System.Windows.Interop;
 using App.Cells;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using AlraDex.Core.Views;
 using AlraDex.LevelTools.Core;
 using AlraDex.LevelTools.Views;
 
@@ -32,10 +31,9 @@ public abstract class LevelToolCommandBase : IExternalCommand
             return Result.Failed;
         }
 
-        var window = new LevelToolsWindow(uidoc, Tool);
-        // Owning the dialog by Revit's main window keeps it above Revit and modal to it.
-        new WindowInteropHelper(window).Owner = commandData.Application.MainWindowHandle;
-        window.ShowDialog();
+        // Modeless, as the other tools, owned by Revit's main window and watched while open: a second
+        // click brings the open window forward.
+        TelretiaWindow.Show(GetType(), commandData.Application, () => new LevelToolsWindow(uidoc, Tool), null);
         return Result.Succeeded;
     }
 }

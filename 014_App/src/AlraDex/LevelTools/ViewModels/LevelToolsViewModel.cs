@@ -13,6 +13,8 @@ using AlraDex.Core.Elements;
 using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
 using AlraDex.LevelTools.Services;
+using App.Cells;
+using LevelTool = App.Cells.CellFillMode;
 
 using Element = Autodesk.Revit.DB.Element;
 
@@ -51,7 +53,7 @@ namespace AlraDex.LevelTools.ViewModels
         {
             // Split keeps watching the model continuously; Fill defers its reaction to model
             // changes.
-            get => _tool == LevelTool.Split ? WatchMode.Standing : WatchMode.Deferred;
+            get => _tool == LevelTool.Split ? WatchMode.Immediately : WatchMode.OnReturn;
         }
 
         public bool WatchOwnEdits => false;
@@ -463,7 +465,7 @@ namespace AlraDex.LevelTools.ViewModels
             _gone.Clear();
             if (FollowsSelection)
             {
-                _held.Set(LevelSplitService.Selected(_uidoc));
+                _held.Set(DependencyAnalyzer.GetSelectedElements(_uidoc));
                 _selectionSeen = SelectionNumbers();
                 _all = new List<Element>();
                 _allNumbers.Clear();
@@ -528,9 +530,9 @@ namespace AlraDex.LevelTools.ViewModels
             if (IsSplit)
             {
                 ReadOnlyCollection<Element> chosen = _held.Items;
-                // A null from Unsuitable means the element can be split; any text is the reason it
+                // A null from GetBlockingReason means the element can be split; any text is the reason it
                 // cannot.
-                int suitable = chosen.Count(e => LevelSplitService.Unsuitable(e) == null);
+                int suitable = chosen.Count(e => DependencyAnalyzer.GetBlockingReason(e) == null);
                 ScopeText = chosen.Count == 0
                     ? "Ничего не выделено. Нажмите «Выбрать в модели» и укажите стены или колонны."
                     : "Выделено: " + chosen.Count + ", подходит: " + suitable;
@@ -606,7 +608,7 @@ namespace AlraDex.LevelTools.ViewModels
 
             if (IsSplit)
             {
-                List<Element> suitable = targets.Where(e => LevelSplitService.Unsuitable(e) == null).ToList();
+                List<Element> suitable = targets.Where(e => DependencyAnalyzer.GetBlockingReason(e) == null).ToList();
                 if (suitable.Count == 0)
                 {
                     TelretiaDialog.Message(OwnerWindow, _gone.Tell("Среди выделенного нет ни одной подходящей стены или колонны."), Title_);
@@ -618,7 +620,7 @@ namespace AlraDex.LevelTools.ViewModels
                 {
                     return;
                 }
-                SplitResult result = LevelSplitService.Split(_doc, suitable);
+                PieceReport result = DependencyAnalyzer.Split(_doc, suitable);
                 StatusText = result.Summary;
                 Show(result.Failures, result.Summary);
 
