@@ -96,5 +96,6 @@ namespace Autodesk.Revit.DB
         OST_VolumeOfInterest = -2000089,
         OST_Walls = -2000090,
         OST_Windows = -2000091,
+        OST_WallTags = -2000092,
     }
 }

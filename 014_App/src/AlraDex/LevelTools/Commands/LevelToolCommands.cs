@@ -31,10 +31,17 @@ public abstract class LevelToolCommandBase : IExternalCommand
             return Result.Failed;
         }
 
-        // Modeless, as the other tools, owned by Revit's main window and watched while open: a second
-        // click brings the open window forward.
-        TelretiaWindow.Show(GetType(), commandData.Application, () => new LevelToolsWindow(uidoc, Tool), null);
+        Open(commandData.Application, uidoc);
         return Result.Succeeded;
+    }
+
+    /// <summary>
+    /// Modeless, as the other tools, owned by Revit's main window and watched while open: a second
+    /// click brings the open window forward.
+    /// </summary>
+    private void Open(UIApplication app, UIDocument uidoc)
+    {
+        TelretiaWindow.Show(GetType(), app, () => new LevelToolsWindow(uidoc, Tool), null);
     }
 }
 
