@@ -138,7 +138,9 @@ namespace AlraDex.Tests
             wall.SetParameter("Марка", "С-1");
             var plan = doc.Add(new ViewPlan { Name = "План 2", GenLevel = l2 });
             plan.GetViewRange().SetOffset(PlanViewPlane.TopClipPlane, 4);
-            doc.Add(new IndependentTag { Category = Tags, DependsOn = wall.Id, OwnerViewId = plan.Id, TagHeadPosition = new XYZ(1, 1, 10) });
+            var original = doc.Add(new IndependentTag { Category = Tags, DependsOn = wall.Id, OwnerViewId = plan.Id, TagHeadPosition = new XYZ(1, 1, 10),
+                HasLeader = true, LeaderEndCondition = LeaderEndCondition.Free });
+            original.SetLeaderEnd(new Reference(wall), new XYZ(3, 2, 10));
 
             PieceReport report = InRevit(doc, () => DependencyAnalyzer.Split(doc, new List<Element> { wall }));
 
@@ -152,6 +154,7 @@ namespace AlraDex.Tests
             Assert.All(pieces, p => Assert.Equal((new ElementId(55), new WorksetId(3), "С-1"), (p.TypeId, p.WorksetId, p.LookupParameter("Марка").AsString())));
             var tag = new FilteredElementCollector(doc).OfClass(typeof(IndependentTag)).Cast<IndependentTag>().Single();
             Assert.Equal(pieces[1].Id, tag.DependsOn);
+            Assert.Equal((LeaderEndCondition.Free, 3.0), (tag.LeaderEndCondition, tag.GetLeaderEnd(tag.GetTaggedReferences()[0]).X));
         }
 
         private static Element Boxed(Document doc, Category category, double x, double y, double z, string name = "Элемент")

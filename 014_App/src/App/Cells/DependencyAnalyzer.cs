@@ -5,6 +5,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Elements;
+using B;
 using BusyChecks;
 using Localization;
 
