@@ -37,8 +37,13 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public abstract class DefinitionBindingMap
+    {
+        public abstract DefinitionBindingMapIterator ForwardIterator();
+    }
+
     /// <summary>A document's bindings, by definition.</summary>
-    public class BindingMap
+    public class BindingMap : DefinitionBindingMap
     {
         private readonly Document _document;
         private readonly List<KeyValuePair<Definition, Binding>> _items = new List<KeyValuePair<Definition, Binding>>();
@@ -79,7 +84,7 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_items.ToList());
+        public override DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_items.ToList());
 
         private static bool Accepts(Binding item) =>
             item is ElementBinding e && e.Categories != null && !e.Categories.IsEmpty && e.Categories.All(c => c.AllowsBoundParameters);

@@ -1,9 +1,8 @@
-using System.Windows;
-using System.Windows.Interop;
 using App.Cells;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using AlraDex.Core.Views;
 using AlraDex.LevelTools.Core;
 using AlraDex.LevelTools.Views;
 
@@ -32,11 +31,17 @@ public abstract class LevelToolCommandBase : IExternalCommand
             return Result.Failed;
         }
 
-        var window = new LevelToolsWindow(uidoc, Tool);
-        // Owning the dialog by Revit's main window keeps it above Revit and modal to it.
-        new WindowInteropHelper(window).Owner = commandData.Application.MainWindowHandle;
-        window.ShowDialog();
+        Open(commandData.Application, uidoc);
         return Result.Succeeded;
+    }
+
+    /// <summary>
+    /// Modeless, as the other tools, owned by Revit's main window and watched while open: a second
+    /// click brings the open window forward.
+    /// </summary>
+    private void Open(UIApplication app, UIDocument uidoc)
+    {
+        TelretiaWindow.Show(GetType(), app, () => new LevelToolsWindow(uidoc, Tool), null);
     }
 }
 
