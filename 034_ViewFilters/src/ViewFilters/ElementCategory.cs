@@ -1,10 +1,10 @@
-namespace ViewFilters
+namespace AlraDex.ViewFilters.Services
 {
     /// <summary>
-    /// An unset ElementCategory field defaults to Wall, the zero member, so reordering changes that
+    /// An unset SampleShape field defaults to Wall, the zero member, so reordering changes that
     /// default.
     /// </summary>
-    public enum ElementCategory
+    public enum SampleShape
     {
         Wall,
         Linear,

@@ -1,10 +1,10 @@
-namespace ViewFilters
+namespace AlraDex.ViewFilters.Services
 {
     /// <summary>
-    /// Reordering shifts the underlying integers; None stays first so default(FillStyle) means no
+    /// Reordering shifts the underlying integers; None stays first so default(SampleFill) means no
     /// fill.
     /// </summary>
-    public enum FillStyle
+    public enum SampleFill
     {
         None,
         Solid,

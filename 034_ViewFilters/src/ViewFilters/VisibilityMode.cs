@@ -1,9 +1,9 @@
-namespace ViewFilters
+namespace AlraDex.ViewFilters.ViewModels
 {
     /// <summary>
-    /// Filters is the zero member, so any unassigned VisibilityMode field resolves to Filters.
+    /// Filters is the zero member, so any unassigned FilterTool field resolves to Filters.
     /// </summary>
-    public enum VisibilityMode
+    public enum FilterTool
     {
         Filters,
         Overrides,

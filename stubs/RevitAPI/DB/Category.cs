@@ -36,6 +36,13 @@ namespace Autodesk.Revit.DB
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
 
         public Category Parent { get; set; }
+
+        /// <summary>Host-side set-up: the category's material.</summary>
+        public Material Material { get; set; }
+
+        /// <summary>A category or subcategory of the document by its id; null when there is none.</summary>
+        public static Category GetCategory(Document document, ElementId categoryId) =>
+            document.Settings.Categories.SelectMany(c => new[] { c }.Concat(c.SubCategories)).FirstOrDefault(c => c.Id == categoryId);
     }
 
     /// <summary>A list of categories.</summary>

@@ -20,7 +20,7 @@ public class ViewFiltersModule : IRibbonModule
 
 	public void Register(UIControlledApplication app, string tabName)
 	{
-		RibbonPanel panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Виды", RibbonSection.Views);
+		RibbonPanel panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Виды", RibbonSection.Common);
 		// Revit loads each command from this assembly path by full class name, so the command
 		// strings below must match the real type names exactly.
 		string text = Assembly.GetExecutingAssembly().Location;
@@ -28,7 +28,7 @@ public class ViewFiltersModule : IRibbonModule
 		Add(panel, text, "GraphicOverrides", "Переопре-\nделения", "AlraDex.ViewFilters.Commands.OverridesCommand", ViewModels.FilterTool.Overrides, "Личные переопределения графики на активном виде: найти и снять", "Переопределение, назначенное отдельному элементу (правый клик → «Переопределить в виде» → «Элемент»), нигде не перечислено: ни в свойствах вида, ни в диспетчере. Полупрозрачная стена или красная труба на чужом виде находится только перебором. Команда собирает все такие элементы активного вида и пишет, что именно у каждого переопределено: цвет линий, вес, штриховка, полутон, прозрачность. Отмеченное можно показать в модели или сбросить разом.");
 		// The hidden-elements button goes on the check panel, not the views panel used by the
 		// other two.
-		Add(RibbonHelper.GetOrCreatePanel(app, tabName, "Проверка", RibbonSection.Check), text, "HiddenElements", "Скрытые\nэлементы", "AlraDex.ViewFilters.Commands.HiddenElementsCommand", ViewModels.FilterTool.Hidden, "Что скрыто на активном виде поштучно", "Показывает элементы, скрытые на активном виде по одному: через «Скрыть при просмотре → Элементы». У такого скрытия нет ни списка, ни галочки в свойствах вида, и штатно найти его можно только режимом «Показать скрытые элементы». Скрытые категории, фильтры, рабочие наборы, подрезка видом и временное скрытие сюда не попадают: у них свои списки и свои окна. Отмеченное показывается в модели или возвращается на вид.");
+		Add(RibbonHelper.GetOrCreatePanel(app, tabName, "Проверка", RibbonSection.Bim), text, "HiddenElements", "Скрытые\nэлементы", "AlraDex.ViewFilters.Commands.HiddenElementsCommand", ViewModels.FilterTool.Hidden, "Что скрыто на активном виде поштучно", "Показывает элементы, скрытые на активном виде по одному: через «Скрыть при просмотре → Элементы». У такого скрытия нет ни списка, ни галочки в свойствах вида, и штатно найти его можно только режимом «Показать скрытые элементы». Скрытые категории, фильтры, рабочие наборы, подрезка видом и временное скрытие сюда не попадают: у них свои списки и свои окна. Отмеченное показывается в модели или возвращается на вид.");
 	}
 
 	/// <summary>
@@ -49,12 +49,19 @@ public class ViewFiltersModule : IRibbonModule
 			// image.
 			try
 			{
-				pushButton.LargeImage = ViewFilterIcons.Create(tool, 32);
-				pushButton.Image = ViewFilterIcons.Create(tool, 16);
+				SetIcons(pushButton, tool);
 			}
 			catch
 			{
 			}
 		}
+	}
+
+	// Apart from Add, so that an imaging library that cannot be loaded fails inside the try above
+	// rather than when Add itself is compiled.
+	private static void SetIcons(PushButton pushButton, FilterTool tool)
+	{
+		pushButton.LargeImage = ViewFilterIcons.Create(tool, 32);
+		pushButton.Image = ViewFilterIcons.Create(tool, 16);
 	}
 }

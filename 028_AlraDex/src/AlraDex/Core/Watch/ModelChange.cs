@@ -470,6 +470,15 @@ namespace AlraDex.Core.Watch
             return ids;
         }
 
+        /// <summary>
+        /// The added and modified elements of the given type that still load. Empty where the
+        /// change was for the whole document.
+        /// </summary>
+        public List<T> Changed<T>() where T : Element
+        {
+            return Changed().OfType<T>().ToList();
+        }
+
         // The change by number, free of Revit objects — see ChangeSet.
         internal ChangeSet Set
         {

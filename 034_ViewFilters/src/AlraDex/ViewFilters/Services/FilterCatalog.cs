@@ -292,8 +292,8 @@ namespace AlraDex.ViewFilters.Services
                 // Для стены сначала берётся разрез, для остального проекция; если
                 // там ничего не переопределено, берётся другая сторона.
                 bool cut = shape == SampleShape.Wall;
-                // The second side is read only if the first had no line, weight or pattern
-                // override.
+                // The second side is read only if the first had no line, weight, line pattern or
+                // fill pattern override.
                 if (!Side(doc, look, overrides, cut)) Side(doc, look, overrides, !cut);
                 return look;
             }
@@ -307,6 +307,7 @@ namespace AlraDex.ViewFilters.Services
         {
             Color line = cut ? overrides.CutLineColor : overrides.ProjectionLineColor;
             int weight = cut ? overrides.CutLineWeight : overrides.ProjectionLineWeight;
+            bool dashed = Valid(cut ? overrides.CutLinePatternId : overrides.ProjectionLinePatternId);
             ElementId pattern = cut ? overrides.CutForegroundPatternId : overrides.SurfaceForegroundPatternId;
             bool visible = cut ? overrides.IsCutForegroundPatternVisible : overrides.IsSurfaceForegroundPatternVisible;
             Color pattern_color = cut ? overrides.CutForegroundPatternColor : overrides.SurfaceForegroundPatternColor;
@@ -321,14 +322,15 @@ namespace AlraDex.ViewFilters.Services
             // InvalidPenNumber means the weight is not overridden.
             bool has_weight = weight != OverrideGraphicSettings.InvalidPenNumber;
             bool has_pattern = Valid(pattern) && visible;
-            if (!has_line && !has_weight && !has_pattern) return false;
+            if (!has_line && !has_weight && !dashed && !has_pattern) return false;
             look.Line = has_line ? FilterLook.Paint(line.Red, line.Green, line.Blue) : null;
             // Толщина линии в модели задаётся номером пера, а не цветом.
             look.Thick = has_weight;
+            look.Dashed = dashed;
             // Сплошной узор рисуется заливкой, любой другой штриховкой.
             if (has_pattern)
             {
-                look.Fill = Solid(doc, pattern) ? SampleFill.Fill : SampleFill.Pattern;
+                look.Fill = Solid(doc, pattern) ? SampleFill.Solid : SampleFill.Pattern;
                 look.FillBrush = pattern_color != null && pattern_color.IsValid ? FilterLook.Paint(pattern_color.Red, pattern_color.Green, pattern_color.Blue) : null;
             }
             return true;

@@ -15,6 +15,8 @@ namespace AlraDex.ViewFilters.Services
         /// <summary>Переопределена толщина линии: она задаётся номером пера, не
         /// цветом.</summary>
         public bool Thick { get; set; }
+        /// <summary>Переопределён образец линии: линия рисуется штрихом.</summary>
+        public bool Dashed { get; set; }
         public SampleFill Fill { get; set; }
         public Brush FillBrush { get; set; }
         public bool Halftone { get; set; }
@@ -25,7 +27,7 @@ namespace AlraDex.ViewFilters.Services
 
         /// <summary>Фильтр что-то переопределяет: линию, заливку, полутон или
         /// прозрачность.</summary>
-        public bool Changes { get { return Line != null || Thick || Fill != SampleFill.None || Halftone || Transparency > 0; } }
+        public bool Changes { get { return Line != null || Thick || Dashed || Fill != SampleFill.None || Halftone || Transparency > 0; } }
         /// <summary>
         /// Hides only when the filter is switched on at the source; a disabled filter hides
         /// nothing.

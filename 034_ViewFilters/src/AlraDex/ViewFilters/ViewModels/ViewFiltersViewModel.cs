@@ -193,10 +193,10 @@ namespace AlraDex.ViewFilters.ViewModels
         }
 
         /// <summary>
-        /// The hidden-elements list depends on the active view, so it is watched per view; the
-        /// other tools watch the whole project.
+        /// The hidden-elements list depends on the active view, so it is brought up to date when
+        /// the user returns to it; the other tools follow the whole project at once.
         /// </summary>
-        public WatchMode WatchMode => _tool == FilterTool.Hidden ? WatchMode.View : WatchMode.Project;
+        public WatchMode WatchMode => _tool == FilterTool.Hidden ? WatchMode.OnReturn : WatchMode.Immediately;
         public bool WatchOwnEdits => false;
 
         public bool Matters(ModelChange change)

@@ -2,7 +2,10 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
 using AlraDex.Core.Views;
-using AlraDex.ViewFilters.Models;
+using FilterShape = AlraDex.ViewFilters.Services.SampleShape;
+using Filling = AlraDex.ViewFilters.Services.SampleFill;
+using FilterAction = AlraDex.ViewFilters.Services.SampleHover;
+using Look = AlraDex.ViewFilters.Services.FilterLook;
 using AlraDex.ViewFilters.Resources;
 
 namespace AlraDex.ViewFilters.Views
@@ -92,11 +95,11 @@ namespace AlraDex.ViewFilters.Views
             FilterAction hover = look != null ? Hover : FilterAction.None;
             FilterShape shape = look?.Shape ?? FilterShape.Linear;
             Point left = new Point(LeftX, MiddleY), right = new Point(RightX, MiddleY);
-            Funnel(dc, ink, look == null ? SchemeRole.Second : SchemeRole.Command);
+            Funnel(dc, ink, look == null ? SchemeRole.Muted : SchemeRole.New);
             SchemeDraw.Arrow(dc, ink, new Point(106, MiddleY),
                 new Point(134, MiddleY),
-                look == null ? SchemeRole.Second : SchemeRole.Command);
-            Brush caption = ink.Of(SchemeRole.Second);
+                look == null ? SchemeRole.Muted : SchemeRole.New);
+            Brush caption = ink.Of(SchemeRole.Muted);
             SchemeDraw.Text(dc, ink, Localizer.Before, new Point(LeftX, CaptionY), caption, 10);
             SchemeDraw.Text(dc, ink, Localizer.After, new Point(RightX, CaptionY), caption, 10);
 
@@ -114,17 +117,17 @@ namespace AlraDex.ViewFilters.Views
             // Apply highlights the after half; otherwise a plain look is marked with a dashed
             // frame since it changes nothing.
             if (hover == FilterAction.Apply)
-                dc.DrawRoundedRectangle(null, ink.Pen(SchemeRole.Emphasis, 1.5), Frame(true), 4, 4);
+                dc.DrawRoundedRectangle(null, ink.Pen(SchemeRole.New, 1.5), Frame(true), 4, 4);
             else if (look.Plain)
-                dc.DrawRoundedRectangle(null, ink.Pen(SchemeRole.Quaternary, 1, SchemeDraw.GhostDash), Frame(true), 4, 4);
+                dc.DrawRoundedRectangle(null, ink.Pen(SchemeRole.Hint, 1, SchemeDraw.GhostDash), Frame(true), 4, 4);
             // Remove frames the before half and crosses out the after half, inset by 4 so the
             // cross stays inside the frame.
             if (hover == FilterAction.Remove)
             {
-                dc.DrawRoundedRectangle(null, ink.Pen(SchemeRole.Delete, 1.5), Frame(false), 4, 4);
+                dc.DrawRoundedRectangle(null, ink.Pen(SchemeRole.Danger, 1.5), Frame(false), 4, 4);
                 Rect area = Area(true);
                 area.Inflate(-4, -4);
-                Pen cross = ink.Pen(SchemeRole.DeleteMark, 2);
+                Pen cross = ink.Pen(SchemeRole.Danger, 2);
                 dc.DrawLine(cross, area.TopLeft, area.BottomRight);
                 dc.DrawLine(cross, area.BottomLeft, area.TopRight);
             }
@@ -134,10 +137,10 @@ namespace AlraDex.ViewFilters.Views
         {
             dc.DrawGeometry(ink.Fill, ink.Outline(1.5), Figure(shape, c));
             if (shape == FilterShape.Linear)
-                CenterLine(dc, ink.Pen(SchemeRole.Command, 1, SchemeDraw.AxisDash), c);
+                CenterLine(dc, ink.Pen(SchemeRole.New, 1, SchemeDraw.AxisDash), c);
         }
         private static void Ghost(DrawingContext dc, SchemeInk ink, FilterShape shape, Point c) =>
-            dc.DrawGeometry(null, ink.Pen(SchemeRole.Second, 1, SchemeDraw.GhostDash), Figure(shape, c));
+            dc.DrawGeometry(null, ink.Pen(SchemeRole.Muted, 1, SchemeDraw.GhostDash), Figure(shape, c));
         private static void Hidden(DrawingContext dc, SchemeInk ink, FilterShape shape, Point c)
         {
             Ghost(dc, ink, shape, c);
@@ -175,7 +178,7 @@ namespace AlraDex.ViewFilters.Views
             dc.DrawGeometry(null, outline, figure);
             if (look.Shape == FilterShape.Linear)
             {
-                Pen axis = new Pen(look.Line ?? ink.Of(SchemeRole.Command), 1) { DashStyle = new DashStyle(SchemeDraw.AxisDash, 0) };
+                Pen axis = new Pen(look.Line ?? ink.Of(SchemeRole.New), 1) { DashStyle = new DashStyle(SchemeDraw.AxisDash, 0) };
                 axis.Freeze();
                 CenterLine(dc, axis, c);
             }
@@ -212,7 +215,7 @@ namespace AlraDex.ViewFilters.Views
                 double y = b.Top + row * 4;
                 if (y >= b.Bottom) break;
                 for (double x = b.Left + (row % 2) * 4; x < b.Right; x += 8)
-                    dc.DrawRectangle(ink.Of(SchemeRole.Ink), null, new Rect(x, y, 4, 4));
+                    dc.DrawRectangle(ink.Of(SchemeRole.Body), null, new Rect(x, y, 4, 4));
             }
             dc.Pop();
         }
@@ -252,9 +255,9 @@ namespace AlraDex.ViewFilters.Views
                 g.QuadraticBezierTo(new Point(c.X, c.Y + 13), new Point(c.X - 11, c.Y), true, false);
             }
             eye.Freeze();
-            Pen pen = ink.Pen(SchemeRole.Command, 1.5);
+            Pen pen = ink.Pen(SchemeRole.New, 1.5);
             dc.DrawGeometry(ink.Card, pen, eye);
-            dc.DrawEllipse(ink.Of(SchemeRole.Command), null, c, 2.6, 2.6);
+            dc.DrawEllipse(ink.Of(SchemeRole.New), null, c, 2.6, 2.6);
             // The strike runs one unit inside the eye's tips.
             dc.DrawLine(pen, new Point(c.X - 11 + 1, c.Y + 9), new Point(c.X + 11 - 1, c.Y - 9));
         }
