@@ -38,14 +38,9 @@ namespace Autodesk.Revit.DB
         public ViewDetailLevel DetailLevel { get; private set; } = ViewDetailLevel.Undefined;
 
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
-        public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
         public OverrideGraphicSettings SetProjectionLineWeight(int weight) { ProjectionLineWeight = weight; return this; }
         public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) { ProjectionLinePatternId = id; return this; }
-        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) { SurfaceForegroundPatternId = id; return this; }
-        public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
-        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { CutForegroundPatternId = id; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternVisible(bool visible) { IsCutForegroundPatternVisible = visible; return this; }
-        public OverrideGraphicSettings SetCutBackgroundPatternId(ElementId id) { CutBackgroundPatternId = id; return this; }
         public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
         public OverrideGraphicSettings SetSurfaceTransparency(int transparency) { Transparency = transparency; return this; }
         public OverrideGraphicSettings SetDetailLevel(ViewDetailLevel level) { DetailLevel = level; return this; }

@@ -30,7 +30,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Refused, as in Revit, for a view that takes no graphic overrides, an id that is no filter, a filter already there.</summary>
         public void AddFilter(ElementId filterElementId)
         {
-            if (!AreGraphicsOverridesAllowed())
+            if (!TakesOverrides())
             {
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view type does not support Visibility/Graphics Overrides.");
             }
@@ -57,7 +57,7 @@ namespace Autodesk.Revit.DB
 
         public void SetIsFilterEnabled(ElementId filterElementId, bool enable) => Use(Applied(filterElementId)).Enabled = enable;
 
-        public bool AreGraphicsOverridesAllowed() =>
+        private bool TakesOverrides() =>
             ViewType != ViewType.DrawingSheet && ViewType != ViewType.Schedule && ViewType != ViewType.ProjectBrowser && ViewType != ViewType.SystemBrowser;
 
         public IList<ElementId> GetTemplateParameterIds() => TemplateParameterIds.ToList();
