@@ -8,7 +8,7 @@ using Autodesk.Revit.ApplicationServices;
 namespace Autodesk.Revit.DB
 {
     /// <summary>A model: its elements by id.</summary>
-    public class Document
+    public partial class Document
     {
         private readonly Dictionary<ElementId, Element> _elements = new Dictionary<ElementId, Element>();
         private readonly List<FailureMessageAccessor> _failures = new List<FailureMessageAccessor>();
@@ -32,15 +32,24 @@ namespace Autodesk.Revit.DB
 
         public bool IsFamilyDocument { get; set; }
 
+        public bool IsReadOnly { get; set; }
+
         public bool IsValidObject { get; private set; } = true;
 
         public Application Application { get; set; }
 
         public Settings Settings { get; } = new Settings();
 
+        private BindingMap _bindings;
+
+        /// <summary>The project's parameters and the categories each is bound to.</summary>
+        public BindingMap ParameterBindings => _bindings ?? (_bindings = new BindingMap(this));
+
         private readonly WorksetTable _worksets = new WorksetTable();
 
         public WorksetTable GetWorksetTable() => _worksets;
+
+        public WorksetId GetWorksetId(ElementId id) => GetElement(id)?.WorksetId ?? WorksetId.InvalidWorksetId;
 
         /// <summary>The transaction now open on this document, if any.</summary>
         public Transaction OpenTransaction { get; internal set; }
@@ -64,6 +73,9 @@ namespace Autodesk.Revit.DB
             return element;
         }
 
+        /// <summary>The phases, in the order they were added.</summary>
+        public PhaseArray Phases => new PhaseArray(_elements.Values.OfType<Phase>().OrderBy(p => p.Id.Value));
+
         public Element GetElement(ElementId id)
         {
             return id != null && _elements.TryGetValue(id, out Element element) ? element : null;
@@ -76,6 +88,11 @@ namespace Autodesk.Revit.DB
                 return new List<ElementId>();
             }
 
+            if (!element.CanBeDeleted)
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The element " + id + " cannot be deleted.");
+            }
+
             _elements.Remove(id);
             element.MarkDeleted();
             return new List<ElementId> { id };
@@ -83,6 +100,12 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
         {
+            // As in Revit, a set with an element that cannot be deleted is refused whole.
+            if (elementIds.Any(id => GetElement(id) is Element e && !e.CanBeDeleted))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("One of the elements cannot be deleted.");
+            }
+
             return elementIds.SelectMany(id => Delete(id)).ToList();
         }
 
@@ -138,6 +161,15 @@ namespace Autodesk.Revit.DB
             var failures = new FailuresAccessor(this, transaction, new List<FailureMessageAccessor>(_failures));
             _failures.Clear();
             return failures;
+        }
+
+        /// <summary>Materials and types that no element, category or type refers to (every category when none is given).</summary>
+        public ISet<ElementId> GetUnusedElements(ISet<ElementId> categories)
+        {
+            var used = new HashSet<ElementId>(_elements.Values.SelectMany(e => e.GetMaterialIds(false).Concat(e.GetMaterialIds(true)).Append(e.TypeId)));
+            used.UnionWith(Settings.Categories.SelectMany(c => new[] { c }.Concat(c.SubCategories)).Where(c => c.Material != null).Select(c => c.Material.Id));
+            return new HashSet<ElementId>(_elements.Values.Where(e => (e is Material || e is ElementType) && !used.Contains(e.Id)
+                && (categories.Count == 0 || (e.Category != null && categories.Contains(e.Category.Id)))).Select(e => e.Id));
         }
 
         /// <summary>Host-side: the document is closed; its object is no longer valid.</summary>

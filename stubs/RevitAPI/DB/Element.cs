@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
     /// <summary>An object of a document.</summary>
     public class Element
     {
-        private readonly List<Parameter> _parameters = new List<Parameter>();
+        private List<Parameter> _parameters = new List<Parameter>();
         private bool _deleted;
 
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
@@ -76,6 +76,9 @@ namespace Autodesk.Revit.DB
             return parameter;
         }
 
+        /// <summary>Host-side set-up: false makes Document.Delete refuse the element, as Revit refuses some.</summary>
+        public bool CanBeDeleted { get; set; } = true;
+
         internal void MarkDeleted()
         {
             _deleted = true;
@@ -90,11 +93,23 @@ namespace Autodesk.Revit.DB
 
         public GeometryElement get_Geometry(Options options) => Geometry;
 
-        private readonly System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
+        private System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
 
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out ExtensibleStorage.Entity entity) ? entity : new ExtensibleStorage.Entity();
 
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
+
+        /// <summary>Gives the element another type of its category; the element keeps its id.</summary>
+        public ElementId ChangeTypeId(ElementId typeId)
+        {
+            if (!(Document?.GetElement(typeId) is ElementType type) || type.Category?.Id != Category?.Id)
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not valid for this operation.");
+            }
+
+            TypeId = typeId;
+            return Id;
+        }
 
         /// <summary>The view that owns a view-specific element; host-side set-up sets it.</summary>
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
@@ -105,11 +120,62 @@ namespace Autodesk.Revit.DB
         public bool IsExternalFileReference() => ExternalFile != null;
 
         public ExternalFileReference GetExternalFileReference() => ExternalFile;
+
+        /// <summary>A copy with the same values and its own parameters, not yet in any document (ElementTransformUtils).</summary>
+        internal Element CopyForDocument()
+        {
+            var copy = (Element)MemberwiseClone();
+            copy._parameters = _parameters.Select(p => p.CopyFor(copy)).ToList();
+            copy._entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>(_entities);
+            copy.Id = ElementId.InvalidElementId;
+            copy.Document = null;
+            return copy;
+        }
+
+        /// <summary>Host-side set-up: the materials painted on the element's faces.</summary>
+        public List<ElementId> PaintedMaterialIds { get; } = new List<ElementId>();
+
+        /// <summary>
+        /// The painted materials; otherwise the materials its parameters name, its layers, and those of its type.
+        /// </summary>
+        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials)
+        {
+            if (returnPaintMaterials)
+            {
+                return PaintedMaterialIds.Distinct().ToList();
+            }
+
+            var ids = new HashSet<ElementId>(_parameters.Select(p => p.AsElementId()).Where(id => Document?.GetElement(id) is Material));
+            if (this is HostObjAttributes host && host.GetCompoundStructure() != null)
+            {
+                ids.UnionWith(host.GetCompoundStructure().GetLayers().Select(l => l.MaterialId).Where(id => id != ElementId.InvalidElementId));
+            }
+
+            if (Document?.GetElement(TypeId) is ElementType type && type != this)
+            {
+                ids.UnionWith(type.GetMaterialIds(false));
+            }
+
+            return ids.ToList();
+        }
     }
 
     /// <summary>An element that is a type (family type, view family type ...).</summary>
     public class ElementType : Element
     {
         public string FamilyName { get; set; } = string.Empty;
+
+        /// <summary>A copy of the type under a new name, added to its document.</summary>
+        public ElementType Duplicate(string name)
+        {
+            if (string.IsNullOrEmpty(name) || Document.Elements.OfType<ElementType>().Any(t => t.Category?.Id == Category?.Id && t.FamilyName == FamilyName && t.Name == name))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The name is already in use or empty.");
+            }
+
+            var copy = (ElementType)CopyForDocument();
+            copy.Name = name;
+            return Document.Add(copy);
+        }
     }
 }

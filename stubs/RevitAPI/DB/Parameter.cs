@@ -74,8 +74,16 @@ namespace Autodesk.Revit.DB
             }
 
             Store(value);
+            // The workset parameter moves its element, as in Revit.
+            if (BuiltIn == BuiltInParameter.ELEM_PARTITION_PARAM)
+            {
+                Element.WorksetId = new WorksetId(AsInteger());
+            }
+
             return true;
         }
+
+        internal Parameter CopyFor(Element element) => new Parameter(element, Definition, _value) { BuiltIn = BuiltIn, IsReadOnly = IsReadOnly };
 
         internal void Store(object value)
         {
