@@ -85,12 +85,6 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetDependentViewIds() =>
             Document == null ? new List<ElementId>() : Document.Elements.OfType<View>().Where(v => v.PrimaryViewId == Id).Select(v => v.Id).ToList();
 
-        private readonly List<ElementId> _filters = new List<ElementId>();
-
-        public ICollection<ElementId> GetFilters() => _filters.ToList();
-
-        public void AddFilter(ElementId filterElementId) => _filters.Add(filterElementId);
-
         public void DisableTemporaryViewMode(TemporaryViewMode mode)
         {
             if (mode == TemporaryViewMode.TemporaryHideIsolate)
