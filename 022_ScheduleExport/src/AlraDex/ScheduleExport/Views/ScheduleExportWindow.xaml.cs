@@ -6,22 +6,22 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using AlraDex.Core.Themes;
 using AlraDex.Core.Views;
-using static global::ScheduleExport.Support.ScheduleExportViewModel;
+using static global::ScheduleExport.ScheduleExportViewModel;
 using Drawing = System.Drawing;
 
 namespace AlraDex.ScheduleExport.Views
 {
     public partial class ScheduleExportWindow : Window
     {
-        public ScheduleExportWindow(global::ScheduleExport.Support.ScheduleExportViewModel vm)
+        public ScheduleExportWindow(global::ScheduleExport.ScheduleExportViewModel vm)
         {
             ThemeManager.EnsureInitialized();
             InitializeComponent();
             DataContext = vm;
             vm.OwnerWindow = this;
-            try { Icon = global::ScheduleExport.Support.RevitImageUtils.CreateImageSourceFromRevitIcons(32); } catch { }
+            try { Icon = global::ScheduleExport.IconFactory.CreateIcon(32); } catch { }
             // UI state is saved on every close, however the window is dismissed.
-            Closing += (s, e) => vm.SaveUiState();
+            Closing += (s, e) => vm.SaveSettings();
         }
 
         protected override void OnSourceInitialized(EventArgs e)
@@ -134,7 +134,7 @@ namespace AlraDex.ScheduleExport.Views
             var mode = Normalize(Mode);
             var rows = Math.Min(Shown, names.Count);
             var more = names.Count - rows;
-            var dim = ink.Of(SchemeRole.Soft);
+            var dim = ink.Of(SchemeRole.Hint);
 
             Left(dc, ink, AlraDex.ScheduleExport.I18n.Revit, new Rect(4, 4, 70, 14), dim);
             Left(dc, ink, Heading(mode), new Rect(Target(0).X, 4, Target(0).Width, 14), dim);
@@ -160,9 +160,9 @@ namespace AlraDex.ScheduleExport.Views
             if (mode == ModeExcelBook)
             {
                 var frame = BookFrame(rows, more > 0);
-                SchemeDraw.Arrow(dc, ink, From, new Point(frame.X - 2, From.Y), SchemeRole.Accent);
-                dc.DrawRoundedRectangle(ink.Card, ink.Pen(SchemeRole.Brand, 1.5), frame, 4, 4);
-                SchemeDraw.File(dc, ink, new Rect(frame.X + 5, frame.Y + 4, 11, 14), SchemeRole.Brand);
+                SchemeDraw.Arrow(dc, ink, From, new Point(frame.X - 2, From.Y), SchemeRole.New);
+                dc.DrawRoundedRectangle(ink.Card, ink.Pen(SchemeRole.New, 1.5), frame, 4, 4);
+                SchemeDraw.File(dc, ink, new Rect(frame.X + 5, frame.Y + 4, 11, 14), SchemeRole.New);
                 var book = string.IsNullOrWhiteSpace(BookName) ? AlraDex.ScheduleExport.I18n.NewBook : BookName.Trim();
                 FileName(dc, ink, string.Empty, book, ".xlsx", new Rect(frame.X + 20, frame.Y + 4, frame.Width - 24, 14));
                 dc.DrawLine(ink.Pen(SchemeRole.Text, 1), new Point(frame.X + 4, frame.Y + 21), new Point(frame.Right - 4, frame.Y + 21));
@@ -179,8 +179,8 @@ namespace AlraDex.ScheduleExport.Views
                     Left(dc, ink, names[i], new Rect(row.X + 20, row.Y, row.Width - 22, row.Height), ink.Text);
                     continue;
                 }
-                SchemeDraw.Arrow(dc, ink, From, new Point(row.X - 2, row.Y + row.Height / 2), SchemeRole.Accent);
-                SchemeDraw.File(dc, ink, new Rect(row.X + 1, row.Y + 1, 14, 18), SchemeRole.Brand);
+                SchemeDraw.Arrow(dc, ink, From, new Point(row.X - 2, row.Y + row.Height / 2), SchemeRole.New);
+                SchemeDraw.File(dc, ink, new Rect(row.X + 1, row.Y + 1, 14, 18), SchemeRole.New);
                 // The prefix appears only on separate files; the book name is drawn without it.
                 FileName(dc, ink, Prefix ?? string.Empty, names[i], mode == ModeExcelSheets ? ".xlsx" : ".csv", new Rect(row.X + 19, row.Y, row.Width - 19, row.Height));
             }
@@ -196,7 +196,7 @@ namespace AlraDex.ScheduleExport.Views
         {
             var pen = ink.Outline(1);
             dc.DrawRectangle(null, pen, r);
-            dc.DrawRectangle(ink.Of(SchemeRole.Accent), null, new Rect(r.X, r.Y, r.Width, 3));
+            dc.DrawRectangle(ink.Of(SchemeRole.New), null, new Rect(r.X, r.Y, r.Width, 3));
             dc.DrawLine(pen, new Point(r.X, r.Y + 7.5), new Point(r.Right, r.Y + 7.5));
             dc.DrawLine(pen, new Point(r.X + r.Width / 2, r.Y + 3), new Point(r.X + r.Width / 2, r.Bottom));
         }
@@ -215,7 +215,7 @@ namespace AlraDex.ScheduleExport.Views
                 c.LineTo(new Point(r.X + 3, r.Bottom), true, true);
             }
             g.Freeze();
-            dc.DrawGeometry(active ? ink.Of(SchemeRole.Brand) : ink.Card, ink.Pen(SchemeRole.Brand, 1), g);
+            dc.DrawGeometry(active ? ink.Of(SchemeRole.New) : ink.Card, ink.Pen(SchemeRole.New, 1), g);
         }
 
         /// <summary>
@@ -230,9 +230,9 @@ namespace AlraDex.ScheduleExport.Views
             left -= TextWidth(ink, shownPrefix) + TextWidth(ink, extension);
             var shownName = Fit(ink, name, Math.Max(12, left));
             var x = box.X;
-            x = Run(dc, ink, shownPrefix, x, box, ink.Of(SchemeRole.Brand));
+            x = Run(dc, ink, shownPrefix, x, box, ink.Of(SchemeRole.New));
             x = Run(dc, ink, shownName, x, box, ink.Text);
-            Run(dc, ink, extension, x, box, ink.Of(SchemeRole.Soft));
+            Run(dc, ink, extension, x, box, ink.Of(SchemeRole.Hint));
         }
 
         private static double Run(DrawingContext dc, SchemeInk ink, string text, double x, Rect box, Brush brush)
@@ -298,20 +298,20 @@ namespace AlraDex.ScheduleExport.Views
             var csv = Csv;
             // Formatting has no effect on CSV output.
             var look = Formatting && !csv;
-            var brush = ink.Of(SchemeRole.Accent);
+            var brush = ink.Of(SchemeRole.New);
             // A 68 px bar centred in the title row, 3 px high at the row's middle.
             var caption = new Rect(TitleRow.X + TitleRow.Width / 2 - 34, TitleRow.Y + 11 - 1.5, 68, 3);
             if (Title)
             {
-                if (!csv) dc.DrawRectangle(null, ink.Pen(SchemeRole.Brand, 1.5), Inner(TitleRow));
+                if (!csv) dc.DrawRectangle(null, ink.Pen(SchemeRole.New, 1.5), Inner(TitleRow));
                 // CSV has no title cell, so the title is an unframed bar at the left.
                 dc.DrawRectangle(ink.Text, null, csv ? new Rect(TitleRow.X + 4, caption.Y, 68, 3) : caption);
             }
             else
             {
                 // With the title off, dashed outlines show where it would be.
-                dc.DrawRectangle(null, ink.Pen(SchemeRole.Soft, 1, SchemeDraw.GhostDash), Inner(TitleRow));
-                dc.DrawRectangle(null, ink.Pen(SchemeRole.Soft, 0.8, SchemeDraw.GhostDash), caption);
+                dc.DrawRectangle(null, ink.Pen(SchemeRole.Hint, 1, SchemeDraw.GhostDash), Inner(TitleRow));
+                dc.DrawRectangle(null, ink.Pen(SchemeRole.Hint, 0.8, SchemeDraw.GhostDash), caption);
             }
 
             for (var row = 0; row < 5; row++)
@@ -350,7 +350,7 @@ namespace AlraDex.ScheduleExport.Views
                     // column bounds.
                     if (csv && col < Columns.Length - 1)
                     {
-                        var sep = ink.Pen(SchemeRole.Accent, 1);
+                        var sep = ink.Pen(SchemeRole.New, 1);
                         dc.DrawLine(sep, new Point(x + span - 2, cy - 4), new Point(x + span - 2, cy + 4));
                         if (merged)
                         {
@@ -363,7 +363,7 @@ namespace AlraDex.ScheduleExport.Views
                         var cell = new Rect(x, y, span, RowHeight);
                         // Without formatting, the grid uses a thin soft pen instead of
                         // text-coloured borders.
-                        var pen = look ? ink.Pen(SchemeRole.Text, 1) : ink.Pen(SchemeRole.Soft, 0.7, 1, 2);
+                        var pen = look ? ink.Pen(SchemeRole.Text, 1) : ink.Pen(SchemeRole.Hint, 0.7, 1, 2);
                         dc.DrawRectangle(null, pen, cell);
                     }
                     x += merged ? span : w;
