@@ -38,7 +38,7 @@ namespace Autodesk.Revit.DB
         Drafting,
     }
 
-    public class View : Element
+    public partial class View : Element
     {
         private string _name = string.Empty;
 
@@ -84,12 +84,6 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> GetDependentViewIds() =>
             Document == null ? new List<ElementId>() : Document.Elements.OfType<View>().Where(v => v.PrimaryViewId == Id).Select(v => v.Id).ToList();
-
-        private readonly List<ElementId> _filters = new List<ElementId>();
-
-        public ICollection<ElementId> GetFilters() => _filters.ToList();
-
-        public void AddFilter(ElementId filterElementId) => _filters.Add(filterElementId);
 
         public void DisableTemporaryViewMode(TemporaryViewMode mode)
         {
