@@ -1,7 +1,11 @@
-using System; using System.Collections.Generic; using System.Linq; using System.Threading; using App.Localization; using DbSettings = AlraDex.Core.Db.DbSettings; using Models = AlraDex.ModelHistory.Models;
+using System; using System.Collections.Generic; using System.Linq; using System.Threading; using App.Localization; using DbSettings = AlraDex.Core.Db.DbSettings;
 
 namespace ChangeTracking
 {
+    using Models = AlraDex.ModelHistory.Models;
+    using Outbox = Helpers.HistoryUploadQueue;
+    using HistoryWriter = AlraDex.ModelHistory.Services.HistoryQueueFile;
+
     public partial class HistoryRecorder
     {
         /// <summary>
@@ -131,11 +135,11 @@ namespace ChangeTracking
             }
             // Whatever the send did not take goes to HistoryWriter so RestorePending can queue it
             // next session.
-            List<HistoryEntry> leftover = _outbox.Take();
+            List<HistoryEntry> leftover = _outbox.DrainAll();
             Models.HistorySettings s = _settings ?? Models.HistorySettings.Load();
             if (leftover.Count > 0 && s.Connection.IsFilled)
             {
-                HistoryWriter.Write(leftover);
+                HistoryWriter.Append(leftover);
             }
         }
 
@@ -145,10 +149,10 @@ namespace ChangeTracking
         /// </summary>
         private void RestorePending(Models.HistorySettings settings)
         {
-            if (!settings.Connection.IsFilled || !HistoryWriter.HasPending()) { return; }
-            List<HistoryEntry> pending = HistoryWriter.TakePending();
+            if (!settings.Connection.IsFilled || !HistoryWriter.Exists()) { return; }
+            List<HistoryEntry> pending = HistoryWriter.Take();
             if (pending.Count == 0) { return; }
-            _outbox.Restore(pending);
+            _outbox.EnqueueFront(pending);
             WriteSoon();
         }
 
@@ -201,7 +205,7 @@ namespace ChangeTracking
                         Action = ChangeKind.Modified, ElementId = 0, Category = StringTable.Text168(),
                         ElementName = StringTable.Text169() + n, Operation = operation
                     });
-                    _outbox.Add(entries);
+                    _outbox.Enqueue(entries);
                     return;
                 }
 
@@ -233,7 +237,7 @@ namespace ChangeTracking
                 }
 
                 if (entries.Count == 0) { return; }
-                _outbox.Add(entries);
+                _outbox.Enqueue(entries);
             }
             catch
             {
@@ -422,9 +426,9 @@ namespace ChangeTracking
                     return;
                 }
                 Retention.PurgeResult result = ConnectionProbe.Purge(settings.Connection, settings.RetentionDays);
-                if (result.Denied) { LabeledValue.Log(StringTable.Text170()); }
-                else if (result.Error != null) { LabeledValue.Log(StringTable.Text171() + result.Error); }
-                else if (result.Deleted > 0 || !result.Finished) { LabeledValue.Log(StringTable.Text172() + result.Deleted + (result.Finished ? StringTable.Text046() : StringTable.Text173())); }
+                if (result.Denied) { AlraDex.Core.Diagnostics.Line(StringTable.Text170()); }
+                else if (result.Error != null) { AlraDex.Core.Diagnostics.Line(StringTable.Text171() + result.Error); }
+                else if (result.Deleted > 0 || !result.Finished) { AlraDex.Core.Diagnostics.Line(StringTable.Text172() + result.Deleted + (result.Finished ? StringTable.Text046() : StringTable.Text173())); }
                 // A finished or denied run stores the current time, making the next purge due a
                 // day later. A partial or failed run stores a time 23 hours back, making it due
                 // again in one hour.

@@ -29,6 +29,9 @@ namespace Autodesk.Revit.DB
         /// <summary>The element's workset; host-side set-up sets it.</summary>
         public WorksetId WorksetId { get; set; } = WorksetId.InvalidWorksetId;
 
+        /// <summary>The element's level; host-side set-up sets it.</summary>
+        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
+
         /// <summary>Host-side set-up: the model-space box get_BoundingBox returns.</summary>
         public BoundingBoxXYZ BoundingBox { get; set; }
 

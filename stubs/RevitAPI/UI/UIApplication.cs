@@ -24,7 +24,11 @@ namespace Autodesk.Revit.UI
 
         public Application Application { get; }
 
-        public UIDocument ActiveUIDocument { get; private set; }
+        public UIDocument ActiveUIDocument
+        {
+            get => UIEvents.Of(Application).Active;
+            private set => UIEvents.Of(Application).Active = value;
+        }
 
         public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
 

@@ -19,6 +19,9 @@ namespace Autodesk.Revit.UI
 
         public EventHandler<ViewActivatedEventArgs> ViewActivated;
 
+        /// <summary>The active document's UIDocument, the same for every UIApplication over the application.</summary>
+        public UIDocument Active;
+
         public static UIEvents Of(Application application) => All.GetValue(application, a => new UIEvents());
     }
 }

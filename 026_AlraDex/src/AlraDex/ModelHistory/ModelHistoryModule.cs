@@ -2,8 +2,8 @@ using System.Reflection;
 using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Ribbon;
-using AlraDex.ModelHistory.Assets;
-using AlraDex.ModelHistory.Services;
+using ChangeTracking;
+using Helpers;
 
 namespace AlraDex.ModelHistory
 {
@@ -23,18 +23,18 @@ namespace AlraDex.ModelHistory
         {
             // Recording starts with the Revit session, not when the report opens, so changes are
             // captured even if the report is never shown.
-            HistoryRecorder.Instance.Start(app);
+            HistoryRecorder.Instance.Attach(app);
         }
 
         /// <summary>Закрывает регистратор при выходе из Revit.</summary>
         public void StopSession()
         {
-            HistoryRecorder.Instance.Shutdown();
+            HistoryRecorder.Instance.Flush();
         }
 
         public void Register(UIControlledApplication app, string tabName)
         {
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Проверка", RibbonSection.Helpful);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Проверка", RibbonSection.Bim);
             // The button loads the command from this same assembly, so its file path is passed
             // along with the class name.
             var asm = Assembly.GetExecutingAssembly().Location;
@@ -54,13 +54,20 @@ namespace AlraDex.ModelHistory
                 // without an image.
                 try
                 {
-                    button.LargeImage = HistoryIcon.Create(32);
-                    button.Image = HistoryIcon.Create(16);
+                    SetIcons(button);
                 }
                 catch
                 {
                 }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        private static void SetIcons(PushButton button)
+        {
+            button.LargeImage = HistoryIcon.CreateIcon(32);
+            button.Image = HistoryIcon.CreateIcon(16);
         }
     }
 }

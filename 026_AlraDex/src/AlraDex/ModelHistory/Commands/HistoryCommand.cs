@@ -2,6 +2,7 @@ using System;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using AlraDex.Core.Views;
 using AlraDex.ModelHistory.Views;
 
 namespace AlraDex.ModelHistory.Commands
@@ -16,12 +17,10 @@ namespace AlraDex.ModelHistory.Commands
             {
                 var uidoc = data.Application.ActiveUIDocument;
                 if (uidoc == null) return Result.Failed;
-                // The window is created by a factory lambda, so it is only built when Helpers.m.A
-                // calls it.
-                Helpers.m.A(
-                    uidoc,
-                    () => new HistoryWindow(uidoc),
-                    "Model history");
+                // The window is created by a factory lambda, so it is only built when
+                // TelretiaWindow.Show calls it.
+                TelretiaWindow.Show(typeof(HistoryCommand), data.Application,
+                    () => new HistoryWindow(uidoc), null);
                 return Result.Succeeded;
             }
             catch (Exception ex)

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MySqlConnector;
+using ChangeTracking;
+using HistoryAction = ChangeTracking.ChangeKind;
 using AlraDex.Core.Db;
 using AlraDex.ModelHistory.Models;
 

@@ -1,4 +1,5 @@
 using System;
+using HistoryAction = ChangeTracking.ChangeKind;
 using AlraDex.ModelHistory.Models;
 
 namespace AlraDex.ModelHistory.Services

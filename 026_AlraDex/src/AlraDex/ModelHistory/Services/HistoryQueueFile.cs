@@ -4,6 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
+using ChangeTracking;
+using HistoryAction = ChangeTracking.ChangeKind;
 using AlraDex.Core;
 using AlraDex.ModelHistory.Models;
 

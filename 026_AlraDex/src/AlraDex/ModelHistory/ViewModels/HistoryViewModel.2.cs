@@ -13,6 +13,8 @@ using System.Windows.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Microsoft.Win32;
+using ChangeTracking;
+using HistoryAction = ChangeTracking.ChangeKind;
 using AlraDex.Core;
 using AlraDex.Core.Db;
 using AlraDex.Core.Views;
@@ -104,7 +106,7 @@ namespace AlraDex.ModelHistory.ViewModels
             _toastTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
             _toastTimer.Tick += (s, e) => { _toastTimer.Stop(); ToastVisible = false; };
 
-            ModelName = HistoryRecorder.ModelNameOf(_doc);
+            ModelName = HistoryRecorder.GetModelName(_doc);
             _dispatcher = Dispatcher.CurrentDispatcher;
         }
 
@@ -428,7 +430,7 @@ namespace AlraDex.ModelHistory.ViewModels
                 if (schemaChecked) _schemaOk = true;
 
                 // Строки обновляются по месту по id записи.
-                RowSync.Apply(Rows, RowSync.Merge(Rows, entries, r => r.Entry.Id, e => e.Id, e => new HistoryRow(e)));
+                RowSync.Apply(Rows, RowSync.Merge(Rows, entries, r => r.Entry.Id, e => e.Id, e => new HistoryRow(e), null));
                 MergeFilters(users, categories);
                 EmptyChanged(false, Rows.Count == 0);
                 StatusText = entries.Count == 0
@@ -496,7 +498,7 @@ namespace AlraDex.ModelHistory.ViewModels
         // ----- IWatchesModel/IWatchRelevance/IFollowsRevit -------------------------------
 
         /// <summary>Лента читает данные из базы, в модель окно не пишет.</summary>
-        public WatchMode WatchMode { get { return WatchMode.Data; } }
+        public WatchMode WatchMode { get { return WatchMode.OnReturn; } }
 
         public bool WatchOwnEdits { get { return false; } }
 
@@ -729,7 +731,7 @@ namespace AlraDex.ModelHistory.ViewModels
             // Рекордер перезапускается на потоке Revit.
             RevitQueue.Post(app =>
             {
-                HistoryRecorder.Instance.Restart();
+                HistoryRecorder.Instance.Reset();
                 OnChanged("RecorderState");
             }, "перезапуск записи истории модели");
 

@@ -7,6 +7,8 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
+using ChangeTracking;
+using HistoryAction = ChangeTracking.ChangeKind;
 using AlraDex.Core.Views;
 using AlraDex.ModelHistory.Models;
 using AlraDex.ModelHistory.Services;

@@ -121,7 +121,7 @@ public partial class HistorySettingsWindow
 
                 var missing = ConnectionProbe.Probe(connection);
                 return missing.Ok
-                    ? StringTable.Text208() + missing.Lines()
+                    ? StringTable.Text208() + missing.Summary()
                     : StringTable.Text207() + missing.Error;
             },
             result =>

@@ -1,6 +1,7 @@
 using System.Windows;
 using Autodesk.Revit.UI;
 using Helpers;
+using AlraDex.ModelHistory.ViewModels;
 using AlraDex.Core.Themes;
 
 namespace AlraDex.ModelHistory.Views
@@ -25,8 +26,8 @@ namespace AlraDex.ModelHistory.Views
 
             // Attach and Detach are paired with the window's lifetime, so handlers hooked by
             // Attach are released when it closes.
-            Loaded += delegate { _vm.Attach(); };
-            Closed += delegate { _vm.Detach(); };
+            Loaded += delegate { _vm.Opened(); };
+            Closed += delegate { _vm.Closed(); };
 
             try
             {
