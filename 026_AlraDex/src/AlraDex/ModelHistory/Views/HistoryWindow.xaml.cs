@@ -21,11 +21,11 @@ namespace AlraDex.ModelHistory.Views
 
             _vm = new HistoryViewModel(uidoc);
             DataContext = _vm;
-            // Set before Loaded so Attach can already use the owner window.
+            // Set before Loaded so Opened can already use the owner window.
             _vm.OwnerWindow = this;
 
-            // Attach and Detach are paired with the window's lifetime, so handlers hooked by
-            // Attach are released when it closes.
+            // Opened and Closed are paired with the window's lifetime, so handlers hooked by
+            // Opened are released when it closes.
             Loaded += delegate { _vm.Opened(); };
             Closed += delegate { _vm.Closed(); };
 
