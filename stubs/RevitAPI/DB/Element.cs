@@ -42,6 +42,14 @@ namespace Autodesk.Revit.DB
 
         public Parameter get_Parameter(BuiltInParameter parameter) => _parameters.FirstOrDefault(p => p.BuiltIn == parameter);
 
+        /// <summary>The parameter of that definition: a project parameter is matched by its name.</summary>
+        public Parameter get_Parameter(Definition definition) => _parameters.FirstOrDefault(p => p.Definition.Name == definition.Name);
+
+        public bool IsHidden(View view) => view.Hides(Id);
+
+        /// <summary>Views and types are not shown in a view, so they cannot be hidden in it.</summary>
+        public bool CanBeHidden(View view) => !(this is View) && !(this is ElementType);
+
         /// <summary>Host-side set-up: adds the named parameter (or sets it) and returns it.</summary>
         public Parameter SetParameter(string name, object value)
         {

@@ -24,6 +24,15 @@ namespace Autodesk.Revit.DB
             _elements = elementIds.Select(document.GetElement).Where(e => e != null).ToList();
         }
 
+        /// <summary>The elements the view shows: not views, not hidden in it, not drawn in another view.</summary>
+        public FilteredElementCollector(Document document, ElementId viewId)
+            : this(document)
+        {
+            var view = document.GetElement(viewId) as View ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a view.");
+            _elements = _elements.Where(e => e.CanBeHidden(view) && !e.IsHidden(view)
+                && (e.OwnerViewId == ElementId.InvalidElementId || e.OwnerViewId == viewId)).ToList();
+        }
+
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
 
         public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));

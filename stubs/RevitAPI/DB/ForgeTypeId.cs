@@ -110,6 +110,9 @@ namespace Autodesk.Revit.DB
 
     public static class LabelUtils
     {
+        /// <summary>The parameter's name as Revit shows it; here its enum name.</summary>
+        public static string GetLabelFor(BuiltInParameter parameter) => parameter.ToString();
+
         /// <summary>The spec's name: the part of its id between the colon and the version.</summary>
         public static string GetLabelForSpec(ForgeTypeId specTypeId)
         {

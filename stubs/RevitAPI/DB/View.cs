@@ -91,6 +91,23 @@ namespace Autodesk.Revit.DB
 
         public void AddFilter(ElementId filterElementId) => _filters.Add(filterElementId);
 
+        private readonly HashSet<ElementId> _hidden = new HashSet<ElementId>();
+
+        /// <summary>Hides the elements in this view for good (not a temporary mode).</summary>
+        public void HideElements(ICollection<ElementId> elementIds)
+        {
+            if (elementIds.Any(id => Document?.GetElement(id)?.CanBeHidden(this) != true))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("An element cannot be hidden in this view.");
+            }
+
+            _hidden.UnionWith(elementIds);
+        }
+
+        public void UnhideElements(ICollection<ElementId> elementIds) => _hidden.ExceptWith(elementIds);
+
+        internal bool Hides(ElementId id) => _hidden.Contains(id);
+
         public void DisableTemporaryViewMode(TemporaryViewMode mode)
         {
             if (mode == TemporaryViewMode.TemporaryHideIsolate)

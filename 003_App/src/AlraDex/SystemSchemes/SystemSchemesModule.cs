@@ -14,7 +14,7 @@ namespace AlraDex.SystemSchemes
 
         public void Register(UIControlledApplication app, string tabName)
         {
-            RibbonPanel panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Сети", RibbonSection.Networks);
+            RibbonPanel panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Сети", RibbonSection.Ios);
 
             var data = new PushButtonData(
                 "SystemSchemes",
@@ -32,14 +32,21 @@ namespace AlraDex.SystemSchemes
                 // finishes and the button stays on the panel.
                 try
                 {
-                    button.LargeImage = SystemSchemesIcon.Create(32);
-                    button.Image = SystemSchemesIcon.Create(16);
+                    SetIcons(button);
                 }
                 catch
                 {
                     // Без иконки кнопка всё равно работает.
                 }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        private static void SetIcons(PushButton button)
+        {
+            button.LargeImage = SystemSchemesIcon.Create(32);
+            button.Image = SystemSchemesIcon.Create(16);
         }
     }
 }

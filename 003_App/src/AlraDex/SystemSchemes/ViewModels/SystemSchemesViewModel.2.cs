@@ -524,7 +524,7 @@ namespace AlraDex.SystemSchemes.ViewModels
 
         public WatchMode WatchMode
         {
-            get { return WatchMode.WatchWindow; }
+            get { return WatchMode.OnReturn; }
         }
 
         public bool WatchOwnEdits
@@ -664,16 +664,16 @@ namespace AlraDex.SystemSchemes.ViewModels
             // old parameter is still present, has come back or is gone.
             switch (_parameterChoice.Next(prev != null, prev != null ? ElementIds.Number(prev.Id) : 0L, _parameters.Select(p => ElementIds.Number(p.Id)), out previous))
             {
-                case ChoiceStep.Followed:
+                case ChoiceStep.Kept:
                     // On Followed or Recovered the id is known to be in the new list, so First
                     // does not throw here.
                     _parameter = _parameters.First(p => ElementIds.Number(p.Id) == previous);
                     break;
-                case ChoiceStep.Recovered:
+                case ChoiceStep.Returned:
                     _parameter = _parameters.First(p => ElementIds.Number(p.Id) == previous);
                     note = "Параметр «" + _parameter.Name + "» снова в проекте и выбран.";
                     break;
-                case ChoiceStep.Lost:
+                case ChoiceStep.Replaced:
                     // On Lost, _parameter already holds the fallback chosen by LoadParameters,
                     // which may be null when the project has no parameters.
                     note = "Параметр «" + prev.Name + "» удалён из проекта" + (_parameter != null ? ", выбран «" + _parameter.Name + "»." : ".");

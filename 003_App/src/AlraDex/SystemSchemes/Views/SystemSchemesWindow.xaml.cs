@@ -1,9 +1,10 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
-using App.Isometric;
 using Autodesk.Revit.UI;
 using AlraDex.Core.Themes;
+using AlraDex.SystemSchemes.Assets;
+using AlraDex.SystemSchemes.ViewModels;
 
 namespace AlraDex.SystemSchemes.Views
 {
@@ -17,11 +18,11 @@ namespace AlraDex.SystemSchemes.Views
             ThemeManager.EnsureInitialized();
             InitializeComponent();
 
-            SchemesViewModel vm = new SchemesViewModel(uidoc);
+            SystemSchemesViewModel vm = new SystemSchemesViewModel(uidoc);
             DataContext = vm;
             vm.OwnerWindow = this;
             // A failed icon load is ignored, and the window opens without an icon.
-            try { Icon = IconLoader.A(32); } catch { }
+            try { Icon = SystemSchemesIcon.Create(32); } catch { }
 
             // The frame's grip sets the margin by dragging it along the canvas.
             FrameGrip.MouseLeftButtonDown += Grip_Down;
@@ -36,10 +37,10 @@ namespace AlraDex.SystemSchemes.Views
         private void Grip_Down(object sender, MouseButtonEventArgs e)
         {
             // SchemeMargin is used as millimetres; with no view model it counts as 0.
-            double gap = (DataContext as SchemesViewModel)?.SchemeMargin ?? 0.0;
+            double gap = (DataContext as SystemSchemesViewModel)?.SchemeMargin ?? 0.0;
             // The grab keeps the mouse's offset from the frame's end, so the frame does not jump
             // to the cursor.
-            _grab = e.GetPosition(SchemeCanvas).X - IsoProjection.OriginScreenX(IsoProjection.GapForMm(gap));
+            _grab = e.GetPosition(SchemeCanvas).X - SystemSchemeLayout.FaceX(SystemSchemeLayout.Gap(gap));
             _dragging = true;
             // Capture keeps the moves and the release arriving once the pointer leaves the grip.
             FrameGrip.CaptureMouse();
@@ -61,7 +62,7 @@ namespace AlraDex.SystemSchemes.Views
                 return;
             }
 
-            (DataContext as SchemesViewModel)?.SetMargin(e.GetPosition(SchemeCanvas).X - _grab);
+            (DataContext as SystemSchemesViewModel)?.DragMargin(e.GetPosition(SchemeCanvas).X - _grab);
         }
 
         private void Grip_Up(object sender, MouseButtonEventArgs e)
