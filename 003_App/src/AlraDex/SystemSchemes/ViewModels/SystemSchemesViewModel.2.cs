@@ -665,7 +665,7 @@ namespace AlraDex.SystemSchemes.ViewModels
             switch (_parameterChoice.Next(prev != null, prev != null ? ElementIds.Number(prev.Id) : 0L, _parameters.Select(p => ElementIds.Number(p.Id)), out previous))
             {
                 case ChoiceStep.Kept:
-                    // On Followed or Recovered the id is known to be in the new list, so First
+                    // On Kept or Returned the id is known to be in the new list, so First
                     // does not throw here.
                     _parameter = _parameters.First(p => ElementIds.Number(p.Id) == previous);
                     break;
@@ -674,7 +674,7 @@ namespace AlraDex.SystemSchemes.ViewModels
                     note = "Параметр «" + _parameter.Name + "» снова в проекте и выбран.";
                     break;
                 case ChoiceStep.Replaced:
-                    // On Lost, _parameter already holds the fallback chosen by LoadParameters,
+                    // On Replaced, _parameter already holds the fallback chosen by LoadParameters,
                     // which may be null when the project has no parameters.
                     note = "Параметр «" + prev.Name + "» удалён из проекта" + (_parameter != null ? ", выбран «" + _parameter.Name + "»." : ".");
                     break;
