@@ -299,7 +299,7 @@ namespace AlraDex.Tests
             Assert.False(vm.HasSections);
 
             Bind(doc, "Этаж", SpecTypeId.String.Text);
-            Element parameter = doc.Add(new ParameterElement { Name = "Этаж" });
+            Element parameter = doc.Add(new ParameterElement(new Definition("Этаж")));
             Element box = ScopeBox(doc, "Секция 1", 0, 10);
             vm.ModelChanged(Change(doc, ChangeOps.Done, new[] { parameter.Id.Value, box.Id.Value }, null));
 

@@ -45,6 +45,14 @@ namespace Autodesk.Revit.DB
 
         public Parameter get_Parameter(BuiltInParameter parameter) => _parameters.FirstOrDefault(p => p.BuiltIn == parameter);
 
+        /// <summary>The parameter of that definition: a project parameter is matched by its name.</summary>
+        public Parameter get_Parameter(Definition definition) => _parameters.FirstOrDefault(p => p.Definition.Name == definition.Name);
+
+        public bool IsHidden(View view) => view.Hides(Id);
+
+        /// <summary>Views and types are not shown in a view, so they cannot be hidden in it.</summary>
+        public bool CanBeHidden(View view) => !(this is View) && !(this is ElementType);
+
         /// <summary>Host-side set-up: adds the named parameter (or sets it) and returns it.</summary>
         public Parameter SetParameter(string name, object value)
         {
@@ -95,9 +103,6 @@ namespace Autodesk.Revit.DB
 
         /// <summary>The group the element is a member of; host-side set-up sets it.</summary>
         public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
-
-        /// <summary>The level the element is on; host-side set-up sets it.</summary>
-        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
 
         /// <summary>
         /// Host-side set-up: the element this one goes with (a tag, a dimension, an insert, a sketch):

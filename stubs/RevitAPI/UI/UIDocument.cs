@@ -42,8 +42,6 @@ namespace Autodesk.Revit.UI
                 {
                     _open.Add(value);
                 }
-
-                Document.ActiveView = value;
             }
         }
 

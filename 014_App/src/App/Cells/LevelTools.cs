@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 
 namespace App.Cells;
+using Localization = global::Localization;
 
 public static class ProjectParameters
 {
