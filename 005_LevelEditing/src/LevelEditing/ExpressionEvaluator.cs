@@ -42,10 +42,14 @@ namespace LevelEditing
             if (text.Length > 480) { error = TooLong; return false; }
 
             string expression = text.Trim();
-            if (expression.StartsWith(RB.Label("unit.minus"), StringComparison.Ordinal)) { expression = expression.Substring(1); }
+            // A blank label (its text not at hand) marks nothing: no leading character is dropped and
+            // no unit is removed.
+            string lead = RB.Label("unit.minus"), unit = RB.Label("unit.mm");
+            if (lead.Length > 0 && expression.StartsWith(lead, StringComparison.Ordinal)) { expression = expression.Substring(1); }
             // Commas are read as decimal points, so "1,5" parses as 1.5. The unit label is removed
             // wherever it occurs, not just at the end.
-            expression = expression.Replace(',', '.').Replace(RB.Label("unit.mm"), string.Empty);
+            expression = expression.Replace(',', '.');
+            if (unit.Length > 0) { expression = expression.Replace(unit, string.Empty); }
             // Input that was only a sign or a unit label fails with no error text.
             if (expression.Length == 0) { return false; }
             // MaxLength applies to the cleaned text.

@@ -38,7 +38,7 @@ namespace Autodesk.Revit.DB
         Drafting,
     }
 
-    public class View : Element
+    public partial class View : Element
     {
         private string _name = string.Empty;
 

@@ -15,5 +15,6 @@ namespace Autodesk.Revit.DB
         ProjectBrowser,
         SystemBrowser,
         DraftingView,
+        CeilingPlan,
     }
 }

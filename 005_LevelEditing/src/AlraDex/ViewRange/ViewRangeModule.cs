@@ -16,7 +16,7 @@ public class ViewRangeModule : IRibbonModule
 
     public void Register(UIControlledApplication app, string tabName)
     {
-        var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Виды", RibbonSection.Views);
+        var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Виды", RibbonSection.Common);
         var assemblyPath = Assembly.GetExecutingAssembly().Location;
 
         // The class name must match the command type exactly, or Revit cannot start the command
@@ -44,12 +44,19 @@ public class ViewRangeModule : IRibbonModule
             // images.
             try
             {
-                button.LargeImage = ViewRangeIcon.Create(32);
-                button.Image = ViewRangeIcon.Create(16);
+                SetIcons(button);
             }
             catch
             {
             }
         }
+    }
+
+    // Apart from Register, so that an imaging library that cannot be loaded fails inside the try
+    // above rather than when Register itself is compiled.
+    private static void SetIcons(PushButton button)
+    {
+        button.LargeImage = ViewRangeIcon.Create(32);
+        button.Image = ViewRangeIcon.Create(16);
     }
 }

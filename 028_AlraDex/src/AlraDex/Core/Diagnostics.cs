@@ -4,7 +4,7 @@ using System.Text;
 
 namespace AlraDex.Core
 {
-  public static class Diagnostics
+  public static partial class Diagnostics
   {
     /// <summary>
     /// 128 KiB; above this the file is trimmed before the next append.

@@ -3,6 +3,8 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using AlraDex.Core.Localization;
+using AlraDex.Core.Views;
+using AlraDex.ViewRange.Services;
 using AlraDex.ViewRange.Views;
 
 namespace AlraDex.ViewRange.Commands
@@ -29,7 +31,7 @@ namespace AlraDex.ViewRange.Commands
             AlraDex.Core.Diagnostics.AbortInstrumentation.LogAndClear();
             Func<ViewRangeWindow> createWindow = () => new ViewRangeWindow(uidoc);
             // AfterClose is passed as the callback that takes the window.
-            AlraDex.Core.Windows.RevitOwnedDialog.Show(createWindow(), null, w => w.AfterClose());
+            TelretiaWindow.Show(typeof(ViewRangeCommand), d.Application, createWindow, w => w.AfterClose());
             return Result.Succeeded;
         }
     }

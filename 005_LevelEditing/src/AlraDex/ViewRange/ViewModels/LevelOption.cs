@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using Autodesk.Revit.DB;
-using AlraDex.ViewRange.Services;
+using LevelEditing;
+using LevelKind = LevelEditing.NeighborScope;
 
 namespace AlraDex.ViewRange.ViewModels;
 
@@ -23,7 +24,7 @@ public class LevelOption : INotifyPropertyChanged
         // zero elevation.
         if (level == null || Kind != LevelKind.Explicit) return;
         Display = level.Name;
-        AbsElevationMm = ViewRangeService.ToMm(level.Elevation);
+        AbsElevationMm = PlanViewHelpers.FromInternalUnits(level.Elevation);
     }
 
     /// <summary>У связанного уровня имя не в нашем списке, оно из связи.</summary>
@@ -57,7 +58,7 @@ public class LevelOption : INotifyPropertyChanged
         Id = level.Id,
         Kind = LevelKind.Explicit,
         Display = level.Name,
-        AbsElevationMm = ViewRangeService.ToMm(level.Elevation),
+        AbsElevationMm = PlanViewHelpers.FromInternalUnits(level.Elevation),
     };
 
     /// <summary>

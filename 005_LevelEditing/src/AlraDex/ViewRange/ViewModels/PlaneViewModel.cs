@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using AlraDex.ViewRange.Models;
-using AlraDex.ViewRange.Services;
+using OffsetExpression = LevelEditing.ExpressionEvaluator;
+using PlaneInfo = LevelEditing.PlanViewOption;
+using PlaneKind = LevelEditing.SectionPart;
 
 namespace AlraDex.ViewRange.ViewModels;
 

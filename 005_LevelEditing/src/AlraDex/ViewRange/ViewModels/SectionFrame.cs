@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SectionMepKind = LevelEditing.FeedSource;
 
 namespace AlraDex.ViewRange.ViewModels;
 
@@ -117,6 +118,9 @@ public sealed class SectionFrame
     public double? Depth { get; }
     public bool Ceiling { get; }
 
+    /// <summary>На плане потолка видимость по диапазону не рисуется.</summary>
+    public bool ShowsSeen => !Ceiling;
+
     /// <summary>Этажи по уровням перекрытий; верхний остаётся, только если это этаж вида.</summary>
     public IReadOnlyList<SectionStorey> Storeys { get; }
 
@@ -204,7 +208,7 @@ public sealed class SectionFrame
     public static Core.Views.SchemeSeen SeenOf(double bottomMm, double topMm, double? top, double? cut, double? bottom, double? depth)
     {
         // With no cut plane, nothing is cut and the section shows whole.
-        if (!cut.HasValue) return Core.Views.SchemeSeen.WholeSide;
+        if (!cut.HasValue) return Core.Views.SchemeSeen.Hidden;
 
         // Секущая проходит через сечение.
         if (cut.Value > bottomMm && cut.Value < topMm) return Core.Views.SchemeSeen.Cut;
@@ -214,14 +218,14 @@ public sealed class SectionFrame
         {
             // A section reaching above the cut counts as seen from below, unless it lies wholly at
             // or above the top boundary.
-            return top.HasValue && bottomMm >= top.Value ? Core.Views.SchemeSeen.WholeSide : Core.Views.SchemeSeen.Backside;
+            return top.HasValue && bottomMm >= top.Value ? Core.Views.SchemeSeen.Hidden : Core.Views.SchemeSeen.Projection;
         }
 
         // Ниже секущей, но не ниже нижней границы.
-        if (!bottom.HasValue || bottomMm >= bottom.Value) return Core.Views.SchemeSeen.Backside;
+        if (!bottom.HasValue || bottomMm >= bottom.Value) return Core.Views.SchemeSeen.Projection;
 
         // Ниже нижней границы: решает глубина проецирования.
-        return topMm >= (depth ?? double.NegativeInfinity) ? Core.Views.SchemeSeen.Frontside : Core.Views.SchemeSeen.WholeSide;
+        return topMm >= (depth ?? double.NegativeInfinity) ? Core.Views.SchemeSeen.Beyond : Core.Views.SchemeSeen.Hidden;
     }
 
     private IReadOnlyList<SectionMep> BuildMeps()

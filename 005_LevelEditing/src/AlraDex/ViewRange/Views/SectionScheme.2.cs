@@ -5,7 +5,10 @@ using System.Windows;
 using System.Windows.Media;
 using AlraDex.Core.Themes;
 using AlraDex.Core.Views;
-using Modes;
+using LevelEditing;
+using RangeFrame = AlraDex.ViewRange.ViewModels.SectionFrame;
+using Storey = AlraDex.ViewRange.ViewModels.SectionStorey;
+using MepKind = LevelEditing.FeedSource;
 using StringTables;
 
 namespace AlraDex.ViewRange.Views
@@ -134,13 +137,13 @@ namespace AlraDex.ViewRange.Views
             double right = RoomRight;
             // A light band covers the part of the range below the view level (zero).
             if (frame.Bottom.HasValue && frame.Bottom.Value < 0)
-                Band(dc, ink.Of(SchemeRole.AreaLight), frame,
+                Band(dc, ink.Of(SchemeRole.Hint), frame,
                     frame.Bottom.Value, 0, left, right);
             double? ceiling = frame.ViewStorey?.CeilingMm;
             // A dark band covers the range above the view storey's ceiling. It is skipped if there
             // is no storey or ceiling.
             if (frame.Top.HasValue && ceiling.HasValue && frame.Top.Value > ceiling.Value)
-                Band(dc, ink.Of(SchemeRole.AreaDark), frame,
+                Band(dc, ink.Of(SchemeRole.Muted), frame,
                     ceiling.Value, frame.Top.Value, left, right);
             if (frame.Bottom.HasValue && frame.Depth.HasValue
                 && frame.Depth.Value < frame.Bottom.Value)
@@ -150,7 +153,7 @@ namespace AlraDex.ViewRange.Views
                 if (below.Height >= 1)
                 {
                     dc.PushClip(new RectangleGeometry(below));
-                    var under = ink.Pen(SchemeRole.Ink, 0.75);
+                    var under = ink.Pen(SchemeRole.Body, 0.75);
                     // Lines run at 45° and start one height left of the box, so the left corner is
                     // hatched too. Spacing is 8 px and the clip trims the overhang.
                     for (double x = below.Left - below.Height; x < below.Right; x += 8)
@@ -198,7 +201,7 @@ namespace AlraDex.ViewRange.Views
                 wall = new CombinedGeometry(GeometryCombineMode.Exclude,
                     wall, new RectangleGeometry(open));
             }
-            SchemeDraw.Hatch(dc, ink, wall, SchemeRole.Masonry, 4);
+            SchemeDraw.Hatch(dc, ink, wall, SchemeRole.Muted, 4);
         }
 
         void DrawSlabs(DrawingContext dc, SchemeInk ink, RangeFrame frame)
@@ -212,9 +215,9 @@ namespace AlraDex.ViewRange.Views
                 if (r.Bottom < -2 || r.Top > ActualHeight + 2) continue;
                 // At least 1.5 px tall so a thin slab stays visible.
                 if (r.Height < 1.5) r.Height = 1.5;
-                SchemeDraw.Hatch(dc, ink, r, SchemeRole.Masonry, 4);
+                SchemeDraw.Hatch(dc, ink, r, SchemeRole.Muted, 4);
                 // The break line extends 3 px beyond the slab at each end.
-                Break(dc, ink.Pen(SchemeRole.PlanExtra, 1), left - 3, r.Top - 3, r.Bottom + 3);
+                Break(dc, ink.Pen(SchemeRole.New, 1), left - 3, r.Top - 3, r.Bottom + 3);
             }
         }
 
@@ -237,11 +240,11 @@ namespace AlraDex.ViewRange.Views
 
         static void DrawStorey(DrawingContext dc, SchemeInk ink, RangeFrame frame, Storey storey)
         {
-            var sym = storey.IsView ? SchemeRole.PlanExtra : SchemeRole.Ink;
+            var sym = storey.IsView ? SchemeRole.New : SchemeRole.Body;
             if (storey.HasWindow)
             {
                 double yTop = frame.Y(storey.HeadMm), yBottom = frame.Y(storey.SillMm);
-                var winRole = storey.WindowCut ? SchemeRole.CutOn : sym;
+                var winRole = storey.WindowCut ? SchemeRole.Was : sym;
                 var wp = ink.Pen(winRole, storey.WindowCut ? 1.5 : 1);
                 double wx = (WallLeft + WallRight) / 2;
                 dc.DrawRectangle(null, wp, new Rect(new Point(wx - 2, yTop), new Point(wx + 2, yBottom)));
@@ -255,7 +258,7 @@ namespace AlraDex.ViewRange.Views
                 var doorRect = new Rect(new Point(DoorLeft, doorTop),
                     new Point(DoorRight, doorBottom));
                 SchemeDraw.Door(dc, ink, doorRect, true,
-                    storey.DoorCut ? SchemeSeen.Seen : SchemeSeen.Hidden);
+                    storey.DoorCut ? SchemeSeen.Cut : SchemeSeen.Hidden);
             }
         }
 
@@ -295,7 +298,7 @@ namespace AlraDex.ViewRange.Views
             {
                 // Обрез встал так, что плоскость сечения режет стену —
                 // отсечка из диагоналей, как на плане, только на разрезе.
-                var pen = ink.Pen(SchemeRole.CutOn, 1.5);
+                var pen = ink.Pen(SchemeRole.Was, 1.5);
                 // Diagonals 4 px wide and 6 px tall, repeated every 4 px across the wall.
                 for (double x = WallLeft + 1; x < WallRight - 2; x += 4)
                     dc.DrawLine(pen, new Point(x, y + 3), new Point(x + 4, y - 3));
@@ -311,7 +314,7 @@ namespace AlraDex.ViewRange.Views
             {
                 double y = frame.Y(lv.Mm);
                 if (y < -1 || y > frame.Height + 1) continue;
-                var role = lv.IsView ? SchemeRole.Plan : SchemeRole.Ink;
+                var role = lv.IsView ? SchemeRole.New : SchemeRole.Body;
                 // A level within NameGap (14 px) of an already named one keeps its line but loses
                 // its name.
                 string name = drawn.Any(v => Math.Abs(v - y) < NameGap) ? null : Fit(ink, lv.Name);
@@ -325,7 +328,7 @@ namespace AlraDex.ViewRange.Views
         /// </summary>
         static string Fit(SchemeInk ink, string name)
         {
-            foreach (var candidate in RangeFrame.ShortNames(name))
+            foreach (var candidate in RangeFrame.NameForms(name))
             {
                 if (SchemeDraw.Measure(ink, candidate, 10).Width <= NameWidth)
                     return candidate;
@@ -348,6 +351,6 @@ namespace AlraDex.ViewRange.Views
             return StringTable.GetString13();
         }
 
-        static string Signed(double mm) { return LengthFormatter.Signed(mm); }
+        static string Signed(double mm) { return NumberFormat.FormatWithSign(mm); }
     }
 }

@@ -1,13 +1,14 @@
 using System.Windows;
 using System.Windows.Input;
-using Modes;
+using AlraDex.ViewRange.Assets;
+using AlraDex.ViewRange.ViewModels;
 
 namespace AlraDex.ViewRange.Views
 {
 	public partial class ViewRangeWindow : System.Windows.Window ,AlraDex.Core.Watch.IFollowsRevit
 	{
 		ViewRangeViewModel _vm;
-		OffsetPlane _dragging;
+		PlaneViewModel _dragging;
 		double _dragLastY;
 
 		public ViewRangeWindow(Autodesk.Revit.UI.UIDocument uidoc)
@@ -22,7 +23,7 @@ namespace AlraDex.ViewRange.Views
 			this.LostMouseCapture += delegate { if (System.Windows.Input.Mouse.LeftButton != System.Windows.Input.MouseButtonState.Pressed) _vm.Pressing = false; };
 			this.MouseEnter += delegate(object s, System.Windows.Input.MouseEventArgs e) { if (e.LeftButton != System.Windows.Input.MouseButtonState.Pressed) _vm.Pressing = false; };
 			// If the icon fails to load, the window opens without one.
-			try { this.Icon = IconLoader.Load(32); } catch { }
+			try { this.Icon = ViewRangeIcon.Create(32); } catch { }
 		}
 
 		/// <summary>
@@ -53,9 +54,9 @@ namespace AlraDex.ViewRange.Views
 		void Plane_MouseDown(object sender, MouseButtonEventArgs e)
 		{
 			// Disabled planes never start a drag.
-			if ((sender as FrameworkElement)?.DataContext is OffsetPlane n
+			if ((sender as FrameworkElement)?.DataContext is PlaneViewModel n
 				&& n.OffsetEnabled == false) return;
-			if ((sender as FrameworkElement)?.DataContext is OffsetPlane p2)
+			if ((sender as FrameworkElement)?.DataContext is PlaneViewModel p2)
 			{
 				_dragging = p2;
 				p2.IsHot = true;
@@ -77,7 +78,7 @@ namespace AlraDex.ViewRange.Views
 			_dragLastY = y;
 			// Screen y grows downward, so dragging up raises the plane. For example, 10 px up at
 			// 50 mm per pixel gives +500 mm.
-			_dragging.MoveBy(-dy * _vm.MmPerPixel);
+			_dragging.Nudge(-dy * _vm.MmPerPixel);
 		}
 
 		void Plane_MouseUp(object sender, MouseButtonEventArgs e)
@@ -91,15 +92,15 @@ namespace AlraDex.ViewRange.Views
 			e.Handled = true;
 		}
 
-		void Plane_MouseEnter(object sender, MouseEventArgs e) { if ((sender as FrameworkElement)?.DataContext is OffsetPlane r) r.IsHot = true; }
+		void Plane_MouseEnter(object sender, MouseEventArgs e) { if ((sender as FrameworkElement)?.DataContext is PlaneViewModel r) r.IsHot = true; }
 		/// <summary>
 		/// The plane being dragged stays highlighted when the pointer leaves it.
 		/// </summary>
-		void Plane_MouseLeave(object sender, MouseEventArgs e) { if ((sender as FrameworkElement)?.DataContext is OffsetPlane d && d != _dragging) d.IsHot = false; }
+		void Plane_MouseLeave(object sender, MouseEventArgs e) { if ((sender as FrameworkElement)?.DataContext is PlaneViewModel d && d != _dragging) d.IsHot = false; }
 
 		void Offset_LostFocus(object sender, RoutedEventArgs e)
 		{
-			if ((sender as System.Windows.Controls.TextBox)?.DataContext is OffsetPlane nd) nd.Commit();
+			if ((sender as System.Windows.Controls.TextBox)?.DataContext is PlaneViewModel nd) nd.NormalizeText();
 		}
 
 		protected override void OnSourceInitialized(System.EventArgs e)

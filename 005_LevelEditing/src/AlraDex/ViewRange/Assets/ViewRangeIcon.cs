@@ -4,17 +4,17 @@ using System.Windows.Media.Imaging;
 using AlraDex.Core.Localization;
 using AlraDex.Core.Ribbon;
 
-namespace LevelEditing
+namespace AlraDex.ViewRange.Assets
 {
     /// <summary>Ribbon icon: two slabs, two posts between them and a cut band across, drawn per size
     /// through RibbonIcons. Every brush, pen and geometry is frozen.</summary>
-    public static class RibbonIconFactory
+    public static class ViewRangeIcon
     {
-        public static BitmapSource CreateIcon(int size)
+        public static BitmapSource Create(int size)
         {
             // DrawIcon is passed as a delegate, so drawing happens only when RibbonIcons.Get
             // invokes it.
-            return RibbonIcons.Get(typeof(RibbonIconFactory).Assembly, RB.Label("icon.ribbon.file"), size, () => DrawIcon(size));
+            return RibbonIcons.Get(typeof(ViewRangeIcon).Assembly, RB.Label("icon.ribbon.file"), size, () => DrawIcon(size));
         }
 
         private static BitmapSource DrawIcon(int size)
