@@ -48,7 +48,8 @@ namespace LevelEditing
             if (lead.Length > 0 && expression.StartsWith(lead, StringComparison.Ordinal)) { expression = expression.Substring(1); }
             // Commas are read as decimal points, so "1,5" parses as 1.5. The unit label is removed
             // wherever it occurs, not just at the end.
-            expression = expression.Replace(',', '.');
+            // Spaces between numbers and signs, as in "2600 - 1500", are dropped.
+            expression = expression.Replace(',', '.').Replace(" ", string.Empty);
             if (unit.Length > 0) { expression = expression.Replace(unit, string.Empty); }
             // Input that was only a sign or a unit label fails with no error text.
             if (expression.Length == 0) { return false; }

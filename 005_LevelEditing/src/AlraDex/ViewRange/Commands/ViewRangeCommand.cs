@@ -29,10 +29,17 @@ namespace AlraDex.ViewRange.Commands
                 return Result.Cancelled;
             }
             AlraDex.Core.Diagnostics.AbortInstrumentation.LogAndClear();
+            Open(d, uidoc);
+            return Result.Succeeded;
+        }
+
+        // Apart from Execute, so that a window library that cannot be loaded fails here and not
+        // before the refusal above.
+        private static void Open(ExternalCommandData d, UIDocument uidoc)
+        {
             Func<ViewRangeWindow> createWindow = () => new ViewRangeWindow(uidoc);
             // AfterClose is passed as the callback that takes the window.
             TelretiaWindow.Show(typeof(ViewRangeCommand), d.Application, createWindow, w => w.AfterClose());
-            return Result.Succeeded;
         }
     }
 }
