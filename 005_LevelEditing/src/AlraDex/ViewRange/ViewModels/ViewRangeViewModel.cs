@@ -141,20 +141,17 @@ namespace AlraDex.ViewRange.ViewModels
             }, ViewRangeService.PreviewName);
         }
 
+        // Runs in Revit's turn, as the window's commands do.
         private void Accept()
         {
-            var settings = Settings();
-            RevitQueue.Post(OwnerWindow, app =>
+            string error;
+            if (!ViewRangeService.Keep(_uidoc.Document, _read.Target.Plan, _read.Planes, Settings(), out error))
             {
-                string error;
-                if (!ViewRangeService.Keep(_uidoc.Document, _read.Target.Plan, _read.Planes, settings, out error))
-                {
-                    Status = error;
-                    return;
-                }
-                _accepted = true;
-                OwnerWindow?.Close();
-            }, ViewRangeService.KeepName);
+                Status = error;
+                return;
+            }
+            _accepted = true;
+            OwnerWindow?.Close();
         }
 
         /// <summary>The window is closing: a range left in preview goes back to the original.</summary>
