@@ -76,13 +76,11 @@ namespace AlraDex.Tests
             finally { RevitQueue.Stop(); }
         }
 
-        private static (LevelKind kind, double mm)[] Planes(RangeRead read)
-            => read.Planes.Select(p => ((LevelKind)p.Level.Kind, System.Math.Round(p.OffsetMm))).ToArray();
+        private static (NeighborScope kind, double mm)[] Planes(RangeRead read)
+            => read.Planes.Select(p => (p.Level.Kind, System.Math.Round(p.OffsetMm))).ToArray();
 
         private static List<PlaneSetting> Changed(RangeRead read, SectionPart kind, LevelOption level, double mm)
             => read.Planes.Select(p => p.Info.Kind == kind ? new PlaneSetting { Info = p.Info, Level = level, OffsetMm = mm } : p).ToList();
-
-        private enum LevelKind { Current, Above, Below, Unlimited, Explicit, Unknown }
 
         [Fact]
         public void ModulePutsAButtonOnTheRibbonThatNamesItsCommand()
@@ -103,13 +101,13 @@ namespace AlraDex.Tests
 
             RangeRead own = ViewRangeService.Read(model.Doc, model.Plan2);
             Assert.False(own.Target.ByTemplate);
-            Assert.Equal(new[] { (LevelKind.Above, 0d), (LevelKind.Current, 1200d), (LevelKind.Current, 0d), (LevelKind.Below, 0d) }, Planes(own));
+            Assert.Equal(new[] { (NeighborScope.Above, 0d), (NeighborScope.Current, 1200d), (NeighborScope.Current, 0d), (NeighborScope.Below, 0d) }, Planes(own));
 
             RangeRead templated = ViewRangeService.Read(model.Doc, model.Plan1);
             Assert.True(templated.Target.ByTemplate);
             Assert.Same(model.Template, templated.Target.Plan);
             Assert.Equal("Шаблон", templated.Target.TemplateName);
-            Assert.Equal(new[] { (LevelKind.Unlimited, 0d), (LevelKind.Current, 1500d), (LevelKind.Current, -100d), (LevelKind.Explicit, 0d) }, Planes(templated));
+            Assert.Equal(new[] { (NeighborScope.Unlimited, 0d), (NeighborScope.Current, 1500d), (NeighborScope.Current, -100d), (NeighborScope.Explicit, 0d) }, Planes(templated));
             Assert.Equal("Подвал", templated.Planes[3].Level.Display);
         }
 
