@@ -1,6 +1,10 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
-// Host-side set-up: `new ViewPlan { GenLevel = level }`; its view range is set with GetViewRange().SetOffset/SetLevelId.
+// Host-side set-up: `doc.Add(new ViewPlan { Name, ViewType, GenLevel })` (a floor plan by default), its range set
+// with `plan.SetViewRange(range)` before it is added (in a document that needs a transaction); a template that controls the range
+// is a ViewPlan with `IsTemplate = true` whose `TemplateParameterIds` hold the range parameter (-1005162) and whose
+// non-controlled ones (`SetNonControlledTemplateParameterIds`) don't.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -12,30 +16,66 @@ namespace Autodesk.Revit.DB
         ViewDepthPlane,
     }
 
-    /// <summary>A plan view on a level.</summary>
-    public class ViewPlan : View
+    public enum PlanViewRangeError
     {
-        private readonly PlanViewRange _range = new PlanViewRange();
-
-        public Level GenLevel { get; set; }
-
-        public PlanViewRange GetViewRange() => _range;
+        LevelsTooClose,
+        TopPlaneIsUnlimited,
+        NoLevelsInModel,
+        MissingRequiredParameters,
     }
 
-    /// <summary>Each plane of a plan's range: a level (Current: the view's own) and an offset from it.</summary>
+    /// <summary>The four planes of a plan's range: each a level id (or a placeholder id) and an offset in feet.</summary>
     public class PlanViewRange
     {
+        public static readonly ElementId Current = new ElementId(-2L);
+        public static readonly ElementId LevelAbove = new ElementId(-3L);
+        public static readonly ElementId LevelBelow = new ElementId(-4L);
+        public static readonly ElementId Unlimited = new ElementId(-5L);
+
         private readonly Dictionary<PlanViewPlane, ElementId> _levels = new Dictionary<PlanViewPlane, ElementId>();
         private readonly Dictionary<PlanViewPlane, double> _offsets = new Dictionary<PlanViewPlane, double>();
 
-        public static ElementId Current { get; } = new ElementId(-2);
-
         public ElementId GetLevelId(PlanViewPlane plane) => _levels.TryGetValue(plane, out ElementId id) ? id : Current;
 
-        public void SetLevelId(PlanViewPlane plane, ElementId id) => _levels[plane] = id;
+        public void SetLevelId(PlanViewPlane plane, ElementId levelId) => _levels[plane] = levelId;
 
         public double GetOffset(PlanViewPlane plane) => _offsets.TryGetValue(plane, out double offset) ? offset : 0;
 
         public void SetOffset(PlanViewPlane plane, double offset) => _offsets[plane] = offset;
+
+        internal PlanViewRange Copy()
+        {
+            var copy = new PlanViewRange();
+            foreach (var pair in _levels) copy._levels[pair.Key] = pair.Value;
+            foreach (var pair in _offsets) copy._offsets[pair.Key] = pair.Value;
+            return copy;
+        }
+    }
+
+    public class ViewPlan : View
+    {
+        private PlanViewRange _range = new PlanViewRange();
+
+        public ViewPlan()
+        {
+            ViewType = ViewType.FloorPlan;
+        }
+
+        /// <summary>The plan's own level; host-side set-up sets it.</summary>
+        public Level GenLevel { get; set; }
+
+        /// <summary>A copy: changing it changes the view only through SetViewRange.</summary>
+        public PlanViewRange GetViewRange() => _range.Copy();
+
+        /// <summary>Needs an open transaction once the view is in a document.</summary>
+        public void SetViewRange(PlanViewRange range)
+        {
+            if (Document != null && !Document.IsModifiable)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
+            }
+
+            _range = range.Copy();
+        }
     }
 }
