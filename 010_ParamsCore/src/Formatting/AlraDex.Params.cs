@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using App.Strings;
+using ParamOption = ParamsCore.ParamRow;
 
 namespace Formatting
 {
@@ -46,15 +47,15 @@ namespace Formatting
             get {return _isChecked;}
             // Notification and Toggled fire only on a real change, so setting the same value twice
             // raises nothing.
-            set {if (_isChecked != value) {_isChecked = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(ResourceStrings.GetCachedString10())); Toggled?.Invoke();}}
+            set {if (_isChecked != value) {_isChecked = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(App.Strings.ResourceStrings.GetCachedString10())); Toggled?.Invoke();}}
         }
 
         public void AddOption(ParamOption option)
         {
             // The first option is stored; later ones are passed to it through AddOption, so
             // Display always comes from the first one.
-            if (Option == null) {Option = option;} else {Option.AddOption(option);}
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(ResourceStrings.GetCachedString11()));
+            if (Option == null) {Option = option;} else {Option.CopyFrom(option);}
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(App.Strings.ResourceStrings.GetCachedString11()));
         }
 
         public event Action Toggled;

@@ -183,9 +183,9 @@ public sealed class ChangeSettings
     }
     // An empty Param becomes null, so callers have only one "no parameter" case to check.
     if (settings.Param != null && settings.Param.Length == 0) settings.Param = null;
-    // An explicit Mode wins. Otherwise UseRegex true maps to Regex and false maps to Replace.
+    // An explicit Mode wins. Otherwise UseRegex true maps to Regex and false maps to Text.
     if (!settings.Mode.HasValue && settings.UseRegex.HasValue)
-      settings.Mode = settings.UseRegex.Value ? MatchMode.Regex : MatchMode.Replace;
+      settings.Mode = settings.UseRegex.Value ? MatchMode.Regex : MatchMode.Text;
     return settings;
   }
 

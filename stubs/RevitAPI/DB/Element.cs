@@ -40,6 +40,14 @@ namespace Autodesk.Revit.DB
 
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
 
+        /// <summary>The element's parameters in the order they were added.</summary>
+        public IList<Parameter> GetOrderedParameters() => _parameters.ToList();
+
+        public IList<Parameter> GetParameters(string name) => _parameters.Where(p => p.Definition.Name == name).ToList();
+
+        /// <summary>The level the element is tied to; host-side set-up sets it.</summary>
+        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
+
         public Parameter get_Parameter(BuiltInParameter parameter) => _parameters.FirstOrDefault(p => p.BuiltIn == parameter);
 
         /// <summary>Host-side set-up: adds the named parameter (or sets it) and returns it.</summary>

@@ -24,6 +24,14 @@ namespace Autodesk.Revit.DB
             _elements = elementIds.Select(document.GetElement).Where(e => e != null).ToList();
         }
 
+        /// <summary>The elements that the view shows.</summary>
+        public FilteredElementCollector(Document document, ElementId viewId)
+            : this(document)
+        {
+            var view = document.GetElement(viewId) as View ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a view.");
+            _elements = _elements.Where(view.Shows).ToList();
+        }
+
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
 
         public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));

@@ -3,6 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class Level : Element
     {
+        /// <summary>The level's height in the project; host-side set-up sets it.</summary>
+        public double ProjectElevation { get; set; }
     }
 
     public class Grid : Element

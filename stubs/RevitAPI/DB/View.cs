@@ -85,6 +85,15 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetDependentViewIds() =>
             Document == null ? new List<ElementId>() : Document.Elements.OfType<View>().Where(v => v.PrimaryViewId == Id).Select(v => v.Id).ToList();
 
+        private readonly List<ElementId> _hidden = new List<ElementId>();
+
+        /// <summary>The elements no longer shown in the view (its collector leaves them out).</summary>
+        public void HideElements(ICollection<ElementId> elementIds) => _hidden.AddRange(elementIds);
+
+        /// <summary>What the view shows: model elements not hidden in it, and its own view-specific ones.</summary>
+        internal bool Shows(Element element) => element.OwnerViewId == Id
+            || (element.OwnerViewId == ElementId.InvalidElementId && !(element is View) && !_hidden.Contains(element.Id));
+
         private readonly List<ElementId> _filters = new List<ElementId>();
 
         public ICollection<ElementId> GetFilters() => _filters.ToList();

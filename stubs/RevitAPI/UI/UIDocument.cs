@@ -37,6 +37,7 @@ namespace Autodesk.Revit.UI
                 }
 
                 _activeView = value;
+                Document.ActiveView = value;
                 if (!_open.Contains(value))
                 {
                     _open.Add(value);

@@ -1,8 +1,8 @@
 using AlraDex.Core;
 using AlraDex.Core.Ribbon;
-using AlraDex.Params.Assets;
 using AlraDex.Params.Commands;
-using AlraDex.Params.Models;
+using ParamsCore;
+using ParamTool = ParamsCore.FillMode;
 
 namespace AlraDex.Params
 {
@@ -19,7 +19,7 @@ namespace AlraDex.Params
         /// <summary>One button per parameter tool</summary>
         public void Register(Autodesk.Revit.UI.UIControlledApplication app, string tabName)
         {
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Правка", Core.Ribbon.RibbonSection.Modification);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Правка", Core.Ribbon.RibbonSection.Common);
             var asm = System.Reflection.Assembly.GetExecutingAssembly().Location;
 
             foreach (var tool in ToolInfo.All)
@@ -42,12 +42,19 @@ namespace AlraDex.Params
                     {
                         // Icon failures are swallowed so a bad image never stops the button from
                         // registering.
-                        button.LargeImage = ParamsIcons.Create(tool.Tool, 32);
-                        button.Image = ParamsIcons.Create(tool.Tool, 16);
+                        SetIcons(button, tool.Tool);
                     }
                     catch { }
                 }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        private static void SetIcons(Autodesk.Revit.UI.PushButton button, ParamTool tool)
+        {
+            button.LargeImage = ToolIconFactory.CreateIcon(tool, 32);
+            button.Image = ToolIconFactory.CreateIcon(tool, 16);
         }
 
         private static string CommandName(ParamTool tool)

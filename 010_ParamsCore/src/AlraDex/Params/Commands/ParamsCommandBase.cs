@@ -1,7 +1,8 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ParamsCore;
-using AlraDex.Core.Host;
+using AlraDex.Core;
+using AlraDex.Core.Views;
 using AlraDex.Params.Views;
 
 namespace AlraDex.Params.Commands;
@@ -22,8 +23,16 @@ public abstract class ParamsCommandBase : IExternalCommand
             return Result.Failed;
         }
 
-        // The tool's enum name serves as the activity name, and the window is built only inside
-        // the callback.
-        return HostActivity.Run(Tool.ToString(), uiDoc, () => new ParamsWindow(uiDoc, Tool), out message);
+        // The window is built only inside the callback.
+        try
+        {
+            TelretiaWindow.Show(GetType(), uiApp, () => new ParamsWindow(uiDoc, Tool), null);
+            return Result.Succeeded;
+        }
+        catch (System.Exception ex)
+        {
+            message = RevitErrors.Explain(ex);
+            return Result.Failed;
+        }
     }
 }

@@ -8,6 +8,11 @@ using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Elements;
 using AlraDex.Params.Models;
+using ApplyResult = ParamsCore.ChangeCounts;
+using NumberOrder = ParamsCore.ArrangeOrder;
+using ParamOption = ParamsCore.ParamRow;
+using ParamSource = ParamsCore.SelectionSource;
+using PreviewRow = ParamsCore.ChangeRow;
 
 namespace AlraDex.Params.Services
 {

@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using AlraDex.Params.Models;
+using ParamOption = ParamsCore.ParamRow;
 
 namespace AlraDex.Params.ViewModels
 {
@@ -38,7 +38,7 @@ namespace AlraDex.Params.ViewModels
         {
             // The first update adopts the given object; later ones change the existing option in
             // place, keeping that reference.
-            if (Option == null) Option = fresh; else Option.Update(fresh);
+            if (Option == null) Option = fresh; else Option.CopyFrom(fresh);
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Display"));
         }
 

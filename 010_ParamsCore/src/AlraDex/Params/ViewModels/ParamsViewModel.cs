@@ -17,6 +17,13 @@ using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
 using AlraDex.Params.Models;
 using AlraDex.Params.Services;
+using ParamsCore;
+using ApplyResult = ParamsCore.ChangeCounts;
+using NumberOrder = ParamsCore.ArrangeOrder;
+using ParamOption = ParamsCore.ParamRow;
+using ParamSource = ParamsCore.SelectionSource;
+using ParamTool = ParamsCore.FillMode;
+using PreviewRow = ParamsCore.ChangeRow;
 
 namespace AlraDex.Params.ViewModels
 {
@@ -223,7 +230,7 @@ namespace AlraDex.Params.ViewModels
             RevitQueue.Post(OwnerWindow, app => Reload(), "элементы и параметры");
 
         /// <summary>подсказки и названия вкладок — в Models/ToolInfo</summary>
-        public ToolInfo Info => ToolInfo.Get(_tool);
+        public ToolInfo Info => ToolInfo.FindByTool(_tool);
 
         public string Title => Info.Title;
 
@@ -430,7 +437,7 @@ namespace AlraDex.Params.ViewModels
             string key;
             var prev = _selectedParam != null ? _selectedParam.Name : null;
             var result = RowSync.Merge(ValueParams, fresh, o => o.Name, o => o.Name, o => o,
-                (row, o) => row.Update(o));
+                (row, o) => row.CopyFrom(o));
             // пока список пересобирается, сброс выделения списком не считается выбором
             _syncing = true;
             try { RowSync.Apply(ValueParams, result); }
@@ -438,20 +445,20 @@ namespace AlraDex.Params.ViewModels
             // Outside a model change the remembered choice is dropped, so a reload picks afresh.
             if (!afterModelChange)
                 _paramChoice.Forget();
-            // The keeper decides whether the previous parameter is still present (Stay), has come
-            // back (Restore), or has disappeared (Forced).
+            // The keeper decides whether the previous parameter is still present (Kept), has come
+            // back (Returned), or has disappeared (Replaced).
             switch (_paramChoice.Next(prev != null, prev, ValueParams.Select(o => o.Name), out key))
             {
-                case ChoiceStep.Stay:
-                    // This assumes the keeper returns Stay or Restore only with a key that is
+                case ChoiceStep.Kept:
+                    // This assumes the keeper returns Kept or Returned only with a key that is
                     // present in ValueParams, because First throws when nothing matches.
                     _selectedParam = ValueParams.First(o => o.Name == key);
                     break;
-                case ChoiceStep.Restore:
+                case ChoiceStep.Returned:
                     _selectedParam = ValueParams.First(o => o.Name == key);
                     _paramNote = "Параметр «" + key + "» снова есть у элементов состава и выбран.";
                     break;
-                case ChoiceStep.Forced:
+                case ChoiceStep.Replaced:
                     // After a model change a vanished parameter is not silently swapped for
                     // another. The choice is cleared and the user is asked to pick again, because
                     // writing into a different parameter would go unnoticed.
@@ -536,7 +543,7 @@ namespace AlraDex.Params.ViewModels
 
         private void AddSelection()
         {
-            var picked = ModelPicker.Pick(OwnerWindow, _uidoc);
+            var picked = ModelPicker.Pick(OwnerWindow, _uidoc, null, null);
             if (!string.IsNullOrEmpty(picked.Error))
             {
                 TelretiaDialog.Message(OwnerWindow, "Не удалось начать выбор." + Environment.NewLine
@@ -574,7 +581,7 @@ namespace AlraDex.Params.ViewModels
 
         #region IWatchesModel
 
-        public WatchMode WatchMode => WatchMode.Standing;
+        public WatchMode WatchMode => WatchMode.Immediately;
 
         /// <summary>свои правки программы не перечитываются</summary>
         public bool WatchOwnEdits => false;
@@ -992,7 +999,7 @@ namespace AlraDex.Params.ViewModels
             // Preview rows are keyed by element id number, so rows for the same element are
             // updated in place.
             var result = RowSync.Merge(Preview, fresh, r => ElementIds.Number(r.Id),
-                r => ElementIds.Number(r.Id), r => r, (row, r) => row.Update(r));
+                r => ElementIds.Number(r.Id), r => r, (row, r) => row.CopyFrom(r));
             RowSync.Apply(Preview, result);
         }
 

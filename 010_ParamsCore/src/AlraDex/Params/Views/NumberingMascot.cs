@@ -14,7 +14,7 @@ namespace AlraDex.Params.Views
             // DownOnly lets the art shrink in small space but never grow past its natural size.
             StretchDirection = StretchDirection.DownOnly;
             IsHitTestVisible = false;
-            Child = new MascotArt {Scene = ResourceStrings.GetCachedString8()};
+            Child = new MascotArt {Scene = App.Strings.ResourceStrings.GetCachedString8()};
         }
 
         public bool TooTight { get; private set; }

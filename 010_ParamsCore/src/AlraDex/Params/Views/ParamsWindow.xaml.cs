@@ -1,5 +1,6 @@
 using System.Windows;
-using Formatting;
+using ParamsCore;
+using AlraDex.Params.ViewModels;
 using Autodesk.Revit.UI;
 using AlraDex.Core.Themes;
 
@@ -9,7 +10,7 @@ namespace AlraDex.Params.Views
     {
         private readonly ParamsViewModel _vm;
 
-        public ParamsWindow(UIDocument uidoc, DataOperation tool)
+        public ParamsWindow(UIDocument uidoc, FillMode tool)
         {
             ThemeManager.EnsureInitialized();
             InitializeComponent();
@@ -18,11 +19,11 @@ namespace AlraDex.Params.Views
             _vm.OwnerWindow = this;
             // Owner windows are set before Initialize so any dialog it opens can be parented.
             _vm.Presets.OwnerWindow = this;
-            _vm.Initialize();
-            Closed += (s, e) => _vm.Shutdown();
+            _vm.Reload();
+            Closed += (s, e) => _vm.OnWindowClosed();
             // A failed icon render leaves the default icon; it must not stop the window from
             // opening.
-            try {Icon = IconRenderer.RenderIcon(tool, 32);} catch {}
+            try {Icon = ToolIconFactory.CreateIcon(tool, 32);} catch {}
         }
 
         protected override void OnSourceInitialized(System.EventArgs e)
