@@ -2,7 +2,7 @@
 // that the built code calls (the icon's colours) is here and returns an empty string.
 namespace Localization
 {
-    internal static class StringTable
+    internal static partial class StringTable
     {
         public static string GetString131() { return string.Empty; }
         public static string GetString132() { return string.Empty; }

@@ -1,8 +1,8 @@
 using System;
 
-namespace Annotations
+namespace AlraDex.ModelCheck.Models
 {
-    public enum MarkStyle
+    public enum CheckKind
     {
         Warnings,
         Duplicates,
@@ -14,7 +14,7 @@ namespace Annotations
     /// Distinct bits let shapes combine, e.g. Point | Box = 5.
     /// </summary>
     [Flags]
-    public enum AnnotationShapes
+    public enum DuplicateShape
     {
         None = 0,
         Point = 1 << 0,

@@ -119,6 +119,12 @@ namespace Autodesk.Revit.DB
 
         public bool IsExternalFileReference() => ExternalFile != null;
 
+        /// <summary>The level the element is on; host-side set-up sets it.</summary>
+        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
+
+        /// <summary>The design option the element belongs to, null in the main model; host-side set-up sets it.</summary>
+        public DesignOption DesignOption { get; set; }
+
         public ExternalFileReference GetExternalFileReference() => ExternalFile;
 
         /// <summary>A copy with the same values and its own parameters, not yet in any document (ElementTransformUtils).</summary>

@@ -14,5 +14,8 @@ namespace Autodesk.Revit.DB
         public MEPModel MEPModel { get; set; }
 
         public Transform GetTransform() => Transform;
+
+        /// <summary>True when the transform turns the family's axes left-handed (a mirror image).</summary>
+        public bool Mirrored => Transform.BasisX.CrossProduct(Transform.BasisY).DotProduct(Transform.BasisZ) < 0;
     }
 }

@@ -15,8 +15,8 @@ namespace AlraDex.ModelCheck
         {
             // Both panels share one title and differ only by section, so mirrored-element checks
             // sit apart from the other diagnostics.
-            var diag = RibbonHelper.GetOrCreatePanel(app, tabName, "Проверка", AlraDex.Core.Ribbon.RibbonSection.DiagnosticsModel);
-            var extras = RibbonHelper.GetOrCreatePanel(app, tabName, "Проверка", AlraDex.Core.Ribbon.RibbonSection.DiagnosticsExtras);
+            var diag = RibbonHelper.GetOrCreatePanel(app, tabName, "Проверка", AlraDex.Core.Ribbon.RibbonSection.Bim);
+            var extras = RibbonHelper.GetOrCreatePanel(app, tabName, "Проверка", AlraDex.Core.Ribbon.RibbonSection.Ar);
             // Revit loads each command class from this assembly path, so the buttons must point at
             // the running add-in's own file.
             string path = Assembly.GetExecutingAssembly().Location;
@@ -37,12 +37,19 @@ namespace AlraDex.ModelCheck
                     // instead of aborting registration.
                     try
                     {
-                        button.LargeImage = Assets.ModelCheckIcons.Create(check.Kind, 32);
-                        button.Image = Assets.ModelCheckIcons.Create(check.Kind, 16);
+                        SetIcons(button, check.Kind);
                     }
                     catch { }
                 }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        private static void SetIcons(PushButton button, CheckKind kind)
+        {
+            button.LargeImage = Assets.ModelCheckIcons.Create(kind, 32);
+            button.Image = Assets.ModelCheckIcons.Create(kind, 16);
         }
 
         /// <summary>

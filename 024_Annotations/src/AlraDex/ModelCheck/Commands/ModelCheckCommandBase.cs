@@ -1,6 +1,7 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
-using Annotations;
+using AlraDex.Core.Views;
+using AlraDex.ModelCheck.Models;
 using AlraDex.ModelCheck.Views;
 
 namespace AlraDex.ModelCheck.Commands
@@ -11,7 +12,7 @@ namespace AlraDex.ModelCheck.Commands
 	/// </summary>
 	public abstract class ModelCheckCommandBase : IExternalCommand
 	{
-		protected abstract MarkStyle Kind { get; }
+		protected abstract CheckKind Kind { get; }
 
 		public Result Execute(ExternalCommandData commandData, ref string message, Autodesk.Revit.DB.ElementSet elements)
 		{
@@ -38,11 +39,11 @@ namespace AlraDex.ModelCheck.Commands
 	[Regeneration(RegenerationOption.Manual)]
 	public class WarningsCommand : ModelCheckCommandBase
 	{
-		protected override MarkStyle Kind
+		protected override CheckKind Kind
 		{
 			get
 			{
-				return MarkStyle.Warnings;
+				return CheckKind.Warnings;
 			}
 		}
 	}
@@ -51,11 +52,11 @@ namespace AlraDex.ModelCheck.Commands
 	[Regeneration(RegenerationOption.Manual)]
 	public class DuplicatesCommand : ModelCheckCommandBase
 	{
-		protected override MarkStyle Kind
+		protected override CheckKind Kind
 		{
 			get
 			{
-				return MarkStyle.Duplicates;
+				return CheckKind.Duplicates;
 			}
 		}
 	}
@@ -64,11 +65,11 @@ namespace AlraDex.ModelCheck.Commands
 	[Regeneration(RegenerationOption.Manual)]
 	public class MirroredCommand : ModelCheckCommandBase
 	{
-		protected override MarkStyle Kind
+		protected override CheckKind Kind
 		{
 			get
 			{
-				return MarkStyle.Mirrored;
+				return CheckKind.Mirrored;
 			}
 		}
 	}
@@ -77,11 +78,11 @@ namespace AlraDex.ModelCheck.Commands
 	[Regeneration(RegenerationOption.Manual)]
 	public class NoMarkCommand : ModelCheckCommandBase
 	{
-		protected override MarkStyle Kind
+		protected override CheckKind Kind
 		{
 			get
 			{
-				return MarkStyle.NoMark;
+				return CheckKind.NoMark;
 			}
 		}
 	}

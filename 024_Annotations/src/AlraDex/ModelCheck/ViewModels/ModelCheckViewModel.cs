@@ -675,7 +675,7 @@ namespace AlraDex.ModelCheck.ViewModels
 
         // ---- watching the model ----------------------------------------------
 
-        public WatchMode WatchMode => WatchMode.Affecting;
+        public WatchMode WatchMode => WatchMode.Immediately;
         /// <summary>
         /// Edits this window makes itself, such as deleting duplicates, do not mark the list stale.
         /// Run rebuilds it after them anyway.
