@@ -72,9 +72,8 @@ namespace AlraDex.ModelCheck.Services {
             foreach (var id in ids.Take(2)) {
                 var element = doc.GetElement(id);
                 if (element == null) continue;
-                var category = element.Category != null ? element.Category.Name : null;
-                var name = NameOf(element);
-                named.Add(string.IsNullOrEmpty(category) ? name : category + ": " + name);
+                // NameOf already leads with the category.
+                named.Add(NameOf(element));
             }
             // If none of the first two ids resolve to an element, only the total count is shown.
             if (named.Count == 0) return "элементов: " + ids.Count;
