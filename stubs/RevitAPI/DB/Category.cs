@@ -36,6 +36,9 @@ namespace Autodesk.Revit.DB
         /// <summary>Host-side set-up: false for a category that takes no project parameters.</summary>
         public bool AllowsBoundParameters { get; set; } = true;
 
+        /// <summary>Whether its elements have material quantities (walls, floors, columns ...); host-side set-up sets it.</summary>
+        public bool HasMaterialQuantities { get; set; }
+
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
 
         public Category Parent { get; set; }
