@@ -136,8 +136,11 @@ namespace AlraDex.Tests
             wall.TypeId = new ElementId(55);
             wall.WorksetId = new WorksetId(3);
             wall.SetParameter("Марка", "С-1");
-            var plan = doc.Add(new ViewPlan { Name = "План 2", GenLevel = l2 });
-            plan.GetViewRange().SetOffset(PlanViewPlane.TopClipPlane, 4);
+            var plan = new ViewPlan { Name = "План 2", GenLevel = l2 };
+            PlanViewRange range = plan.GetViewRange();
+            range.SetOffset(PlanViewPlane.TopClipPlane, 4);
+            plan.SetViewRange(range);
+            doc.Add(plan);
             var original = doc.Add(new IndependentTag { Category = Tags, DependsOn = wall.Id, OwnerViewId = plan.Id, TagHeadPosition = new XYZ(1, 1, 10),
                 HasLeader = true, LeaderEndCondition = LeaderEndCondition.Free });
             original.SetLeaderEnd(new Reference(wall), new XYZ(3, 2, 10));
