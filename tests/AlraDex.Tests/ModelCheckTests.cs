@@ -17,6 +17,7 @@ using Xunit;
 namespace AlraDex.Tests
 {
     /// <summary>Part 024, «Проверки модели»: its jobs on the Revit stand-in, then the rules they rest on.</summary>
+    [Collection("profile")]
     public class ModelCheckTests
     {
         /// <summary>A model with one level, a wall type and a door type; elements are placed by the tests (feet).</summary>

@@ -15,6 +15,7 @@ using Xunit;
 namespace AlraDex.Tests
 {
     /// <summary>Part 010, «Параметры»: its jobs through ParamService on the Revit stand-in, then the rules they rest on.</summary>
+    [Collection("profile")]
     public class ParamsTests
     {
         private static readonly ForgeTypeId Length = new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
