@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Text;
+using AlraDex.Graphics.Services;
 using Strings;
 
 namespace Colorizing
@@ -9,23 +10,23 @@ namespace Colorizing
     public static class FilterEvaluator
     {
         /// <summary>The word of the operator.</summary>
-        public static string OperatorName(CompareOperator predicate)
+        public static string OperatorName(FilterOperator predicate)
         {
             switch (predicate)
             {
-                case CompareOperator.Equals:
+                case FilterOperator.Equals:
                     return StringTable.StringEntry165();
-                case CompareOperator.Contains:
+                case FilterOperator.Contains:
                     return StringTable.StringEntry166();
-                case CompareOperator.StartsWith:
+                case FilterOperator.StartsWith:
                     return StringTable.StringEntry167();
-                case CompareOperator.NotEmpty:
+                case FilterOperator.NotEmpty:
                     return StringTable.StringEntry168();
-                case CompareOperator.Empty:
+                case FilterOperator.Empty:
                     return StringTable.StringEntry169();
-                case CompareOperator.Greater:
+                case FilterOperator.Greater:
                     return StringTable.StringEntry170();
-                case CompareOperator.Less:
+                case FilterOperator.Less:
                     return StringTable.StringEntry171();
                 default:
                     return predicate.ToString();
@@ -33,27 +34,27 @@ namespace Colorizing
         }
 
         /// <summary>True if the operator takes a reference.</summary>
-        public static bool NeedsValue(CompareOperator predicate)
+        public static bool NeedsValue(FilterOperator predicate)
         {
-            return predicate != CompareOperator.NotEmpty && predicate != CompareOperator.Empty;
+            return predicate != FilterOperator.NotEmpty && predicate != FilterOperator.Empty;
         }
 
         /// <summary>The reason the reference cannot be used, null if it can.</summary>
-        public static string ValidationError(CompareOperator predicate, string reference, char? separator = null)
+        public static string ValidationError(FilterOperator predicate, string reference, char? separator = null)
         {
             // Equals accepts any reference, including an empty one, which matches elements with no
             // value.
-            if (!NeedsValue(predicate) || predicate == CompareOperator.Equals)
+            if (!NeedsValue(predicate) || predicate == FilterOperator.Equals)
             {
                 return null;
             }
             if (string.IsNullOrWhiteSpace(reference))
             {
                 return StringTable.StringEntry172() + OperatorName(predicate) + StringTable.StringEntry173()
-                    + (predicate == CompareOperator.Greater || predicate == CompareOperator.Less ? StringTable.StringEntry175() : StringTable.StringEntry174())
+                    + (predicate == FilterOperator.Greater || predicate == FilterOperator.Less ? StringTable.StringEntry175() : StringTable.StringEntry174())
                     + StringTable.StringEntry176();
             }
-            if (predicate == CompareOperator.Greater || predicate == CompareOperator.Less)
+            if (predicate == FilterOperator.Greater || predicate == FilterOperator.Less)
             {
                 double number;
                 if (!TryParseNumber(reference, separator, out number))
@@ -65,26 +66,26 @@ namespace Colorizing
         }
 
         /// <summary>True if the text matches. Empty check ignores text, number checks need a number.</summary>
-        public static bool Matches(string text, CompareOperator predicate, string reference, char? separator = null)
+        public static bool Matches(string text, FilterOperator predicate, string reference, char? separator = null)
         {
             text = text ?? string.Empty;
             reference = reference ?? string.Empty;
             switch (predicate)
             {
-                case CompareOperator.Equals:
+                case FilterOperator.Equals:
                     return string.Equals(text.Trim(), reference.Trim(), StringComparison.CurrentCultureIgnoreCase);
-                case CompareOperator.Contains:
+                case FilterOperator.Contains:
                     // An empty reference never matches, although every string contains the empty
                     // string.
                     return reference.Length > 0 && text.IndexOf(reference, StringComparison.CurrentCultureIgnoreCase) >= 0;
-                case CompareOperator.StartsWith:
+                case FilterOperator.StartsWith:
                     return reference.Length > 0 && text.StartsWith(reference, StringComparison.CurrentCultureIgnoreCase);
-                case CompareOperator.NotEmpty:
+                case FilterOperator.NotEmpty:
                     return !string.IsNullOrWhiteSpace(text);
-                case CompareOperator.Empty:
+                case FilterOperator.Empty:
                     return string.IsNullOrWhiteSpace(text);
-                case CompareOperator.Greater:
-                case CompareOperator.Less:
+                case FilterOperator.Greater:
+                case FilterOperator.Less:
                     {
                         double value, other;
                         // A value or a reference that is not a number makes the element fail both
@@ -93,7 +94,7 @@ namespace Colorizing
                         {
                             return false;
                         }
-                        return predicate == CompareOperator.Greater ? value > other : value < other;
+                        return predicate == FilterOperator.Greater ? value > other : value < other;
                     }
                 default:
                     return false;

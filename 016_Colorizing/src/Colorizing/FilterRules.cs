@@ -1,3 +1,4 @@
+using AlraDex.Graphics.Services;
 using Strings;
 
 namespace Colorizing
@@ -19,21 +20,21 @@ namespace Colorizing
         /// <summary>
         /// Gets the mark shown on the tile at the given index for the operator.
         /// </summary>
-        public static string PickMark(CompareOperator op, int index)
+        public static string PickMark(FilterOperator op, int index)
         {
             // Each operator family reads its own mark table, so a tile shows values that fit the
             // comparison being made.
             switch (op)
             {
-                case CompareOperator.Contains:
-                case CompareOperator.StartsWith:
+                case FilterOperator.Contains:
+                case FilterOperator.StartsWith:
                     // Marks and the other tables hold Count entries, so index must be in 0 to 9.
                     return Marks[index];
-                case CompareOperator.NotEmpty:
-                case CompareOperator.Empty:
+                case FilterOperator.NotEmpty:
+                case FilterOperator.Empty:
                     return Filled[index];
-                case CompareOperator.Greater:
-                case CompareOperator.Less:
+                case FilterOperator.Greater:
+                case FilterOperator.Less:
                     return Numbers[index];
                 default:
                     return Letters[index];
@@ -43,11 +44,11 @@ namespace Colorizing
         /// <summary>
         /// Gets the value the operator compares against.
         /// </summary>
-        public static string GetOperatorLabel(CompareOperator op)
+        public static string GetOperatorLabel(FilterOperator op)
         {
             // Only Greater and Less compare against a second value; every other operator uses the
             // first one.
-            if (op != CompareOperator.Greater && op != CompareOperator.Less)
+            if (op != FilterOperator.Greater && op != FilterOperator.Less)
             {
                 return StringTable.StringEntry17();
             }
@@ -57,21 +58,21 @@ namespace Colorizing
         /// <summary>
         /// Gets the text shown for the operator.
         /// </summary>
-        public static string GetOperatorName(CompareOperator op)
+        public static string GetOperatorName(FilterOperator op)
         {
             switch (op)
             {
-                case CompareOperator.Contains:
+                case FilterOperator.Contains:
                     return StringTable.StringEntry19();
-                case CompareOperator.StartsWith:
+                case FilterOperator.StartsWith:
                     return StringTable.StringEntry20();
-                case CompareOperator.NotEmpty:
+                case FilterOperator.NotEmpty:
                     return StringTable.StringEntry21();
-                case CompareOperator.Empty:
+                case FilterOperator.Empty:
                     return StringTable.StringEntry22();
-                case CompareOperator.Greater:
+                case FilterOperator.Greater:
                     return StringTable.StringEntry23();
-                case CompareOperator.Less:
+                case FilterOperator.Less:
                     return StringTable.StringEntry24();
                 default:
                     return StringTable.StringEntry25();
@@ -81,7 +82,7 @@ namespace Colorizing
         /// <summary>
         /// Whether the mark of the tile at the given index matches the operator.
         /// </summary>
-        public static bool IsMatch(CompareOperator op, int index)
+        public static bool IsMatch(FilterOperator op, int index)
         {
             // The comparison value is passed only when the evaluator says the operator needs one,
             // otherwise null.
@@ -101,7 +102,7 @@ namespace Colorizing
         /// <summary>
         /// Whether the tile at the given index is in scope and matches the operator.
         /// </summary>
-        public static bool IsHighlighted(CompareOperator op, bool wholeModel, int index)
+        public static bool IsHighlighted(FilterOperator op, bool wholeModel, int index)
         {
             // Outside the whole-model scope a tile can match yet stay unhighlighted when it lies
             // outside the view.

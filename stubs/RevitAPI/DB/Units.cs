@@ -13,8 +13,19 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>The display unit of each spec.</summary>
+    public enum DigitGroupingSymbol
+    {
+        Dot,
+        Comma,
+        Space,
+        Tick,
+    }
+
     public class Units
     {
+        /// <summary>The symbol between groups of thousands; host-side set-up may change it.</summary>
+        public DigitGroupingSymbol DigitGroupingSymbol { get; set; } = DigitGroupingSymbol.Comma;
+
         private readonly Dictionary<ForgeTypeId, FormatOptions> _options = new Dictionary<ForgeTypeId, FormatOptions>();
 
         public void SetFormatOptions(ForgeTypeId specTypeId, FormatOptions options) => _options[specTypeId] = options;

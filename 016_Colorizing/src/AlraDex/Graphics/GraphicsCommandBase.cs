@@ -1,5 +1,6 @@
 using AlraDex.Graphics.Views;
 using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Colorizing;
 
@@ -14,6 +15,22 @@ namespace AlraDex.Graphics
         /// Gets the tool.
         /// </summary>
         /// <value>The tool.</value>
-        protected abstract PaintTool Tool { get; }
+        protected abstract GraphicsTool Tool { get; }
+
+        /// <summary>
+        /// Opens the graphics window on the tool, as <see cref="HatchCommand"/> opens its own.
+        /// </summary>
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            var uidoc = commandData.Application.ActiveUIDocument;
+            if (uidoc == null)
+            {
+                message = "There is no active document.";
+                return Result.Cancelled;
+            }
+
+            GraphicsWindow.RunModeless(uidoc, () => new GraphicsWindow(uidoc, Tool));
+            return Result.Succeeded;
+        }
     }
 }

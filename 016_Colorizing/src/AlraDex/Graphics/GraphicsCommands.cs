@@ -18,10 +18,10 @@ namespace AlraDex.Graphics
         /// Gets the tool.
         /// </summary>
         /// <value>The tool.</value>
-        protected override PaintTool Tool
+        protected override GraphicsTool Tool
         {
             // The base class opens the window for this tool.
-            get { return PaintTool.Colorize; }
+            get { return GraphicsTool.Colorize; }
         }
 
         #endregion
@@ -39,10 +39,10 @@ namespace AlraDex.Graphics
         /// Gets the tool.
         /// </summary>
         /// <value>The tool.</value>
-        protected override PaintTool Tool
+        protected override GraphicsTool Tool
         {
             // The base class opens the window for this tool.
-            get { return PaintTool.Select; }
+            get { return GraphicsTool.Select; }
         }
 
         #endregion

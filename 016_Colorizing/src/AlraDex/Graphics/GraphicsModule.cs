@@ -23,7 +23,7 @@ namespace AlraDex.Graphics
         {
             // All three buttons go on the shared "Виды" panel, which is looked up or created in
             // the document section of the tab.
-            RibbonPanel viewsPanel = RibbonHelper.GetOrCreatePanel(app, tabName, "Виды", RibbonSection.Document);
+            RibbonPanel viewsPanel = RibbonHelper.GetOrCreatePanel(app, tabName, "Виды", RibbonSection.Common);
             // Every button points its command class at this same assembly file.
             string asmPath = Assembly.GetExecutingAssembly().Location;
 
@@ -64,11 +64,18 @@ namespace AlraDex.Graphics
                 // ribbon registration still completes.
                 try
                 {
-                    button.LargeImage = GraphicsIcons.Create(tool, 32);
-                    button.Image = GraphicsIcons.Create(tool, 16);
+                    SetIcons(button, tool);
                 }
                 catch { }
             }
+        }
+
+        // Apart from Add, so that an imaging library that cannot be loaded fails inside the try
+        // above rather than when Add itself is compiled.
+        private static void SetIcons(PushButton button, GraphicsTool tool)
+        {
+            button.LargeImage = GraphicsIcons.Create(tool, 32);
+            button.Image = GraphicsIcons.Create(tool, 16);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Windows;
 using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using AlraDex.Graphics.Views;
 

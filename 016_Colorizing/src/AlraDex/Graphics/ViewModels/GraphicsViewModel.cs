@@ -17,6 +17,7 @@ using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
 using AlraDex.Graphics.Services;
 using AlraDex.Graphics.Views;
+using Colorizing;
 
 namespace AlraDex.Graphics.ViewModels
 {
@@ -462,7 +463,7 @@ namespace AlraDex.Graphics.ViewModels
             string came;
             ChoiceStep step = _parameterChoice.Next(!string.IsNullOrEmpty(was), was, Parameters, out came);
             string spoken = null;
-            if (step == ChoiceStep.Back)
+            if (step == ChoiceStep.Returned)
             {
                 _parameterName = came;
                 if (watch)
@@ -471,11 +472,11 @@ namespace AlraDex.Graphics.ViewModels
                     _untold.Settled(ParameterWhat);
                 }
             }
-            else if (step == ChoiceStep.Keep)
+            else if (step == ChoiceStep.Kept)
             {
                 _parameterName = came;
             }
-            else if (step == ChoiceStep.Switch)
+            else if (step == ChoiceStep.Replaced)
             {
                 _parameterName = Parameters.FirstOrDefault();
                 if (watch)
@@ -578,7 +579,7 @@ namespace AlraDex.Graphics.ViewModels
 
         public WatchMode WatchMode
         {
-            get { return WatchMode.Soon; }
+            get { return WatchMode.Immediately; }
         }
 
         /// <summary>
@@ -1197,6 +1198,12 @@ namespace AlraDex.Graphics.ViewModels
         private void SelectByFilter()
         {
             View view = _doc.ActiveView;
+            string bad = FilterEvaluator.ValidationError(_operator, _value, GraphicsService.GetDigitSeparator(_doc));
+            if (bad != null)
+            {
+                StatusText = bad;
+                return;
+            }
             List<ElementId> ids = GraphicsService.Select(_doc, view, _categoryId, _parameterName, _operator, _value, _wholeModel);
             // Drives SelectEmptyText: after a search with no matches, the empty hint says so.
             NothingFound = ids.Count == 0;

@@ -18,15 +18,15 @@ namespace AlraDex.Graphics.Views
     public sealed class ColorizeScheme : SchemeElement
     {
         public static readonly DependencyProperty ShapeProperty =
-            Register(nameof(Shape), Shape.Other, typeof(ColorizeScheme));
+            Register(nameof(Shape), CategoryShape.Other, typeof(ColorizeScheme));
         public static readonly DependencyProperty GroupsProperty =
-            Register<IList<Group>>(nameof(Groups), null, typeof(ColorizeScheme));
+            Register<IList<SchemeGroup>>(nameof(Groups), null, typeof(ColorizeScheme));
         public static readonly DependencyProperty ForecastProperty =
             Register(nameof(Forecast), false, typeof(ColorizeScheme));
         public static readonly DependencyProperty HoverProperty =
             Register(nameof(Hover), -1, typeof(ColorizeScheme));
         public static readonly DependencyProperty ResetProperty =
-            Register(nameof(Reset), Reset.None, typeof(ColorizeScheme));
+            Register(nameof(Reset), ResetPreview.None, typeof(ColorizeScheme));
         public static readonly DependencyProperty StaleProperty =
             Register(nameof(Stale), false, typeof(ColorizeScheme));
 
@@ -37,16 +37,16 @@ namespace AlraDex.Graphics.Views
         public static readonly Rect Manual = new Rect(155, 134, 13, 13);
 
         /// <summary>The class drawn on these.</summary>
-        public Shape Shape
+        public CategoryShape Shape
         {
-            get => (Shape)GetValue(ShapeProperty);
+            get => (CategoryShape)GetValue(ShapeProperty);
             set => SetValue(ShapeProperty, value);
         }
 
         /// <summary>The model's groups.</summary>
-        public IList<Group> Groups
+        public IList<SchemeGroup> Groups
         {
-            get => (IList<Group>)GetValue(GroupsProperty);
+            get => (IList<SchemeGroup>)GetValue(GroupsProperty);
             set => SetValue(GroupsProperty, value);
         }
 
@@ -66,9 +66,9 @@ namespace AlraDex.Graphics.Views
         }
 
         /// <summary>What the reset disc shows; None hides it.</summary>
-        public Reset Reset
+        public ResetPreview Reset
         {
-            get => (Reset)GetValue(ResetProperty);
+            get => (ResetPreview)GetValue(ResetProperty);
             set => SetValue(ResetProperty, value);
         }
 
@@ -85,11 +85,11 @@ namespace AlraDex.Graphics.Views
         /// (a strip of walls, a grid of floors, a hatch of lines, a scatter of
         /// families, a spread of the rest).
         /// </summary>
-        public static Rect Figure(Shape shape, int slot)
+        public static Rect Figure(CategoryShape shape, int slot)
         {
             switch (shape)
             {
-                case Shape.Walls:
+                case CategoryShape.Walls:
                     switch (slot)
                     {
                         case 0: return new Rect(22, 30, 72, 6);
@@ -99,17 +99,17 @@ namespace AlraDex.Graphics.Views
                         case 4: return new Rect(154, 36, 6, 88);
                         default: return new Rect(22, 124, 138, 6);
                     }
-                case Shape.Slabs:
+                case CategoryShape.Slabs:
                     // Three columns of 52 and rows of 50: slot 4 lands at column 1, row 1, at (66,
                     // 74).
                     return new Rect(14 + (slot % 3) * 52, 24 + (slot / 3) * 50, 46, 44);
-                case Shape.Lines:
+                case CategoryShape.Lines:
                     if (slot == 0) return new Rect(18, 77, 146, 6);
                     // Slot 0 is the horizontal line; odd slots hang above it and even slots below,
                     // stepping 30 to the right.
                     double x = 34 + (slot - 1) * 30;
                     return slot % 2 == 1 ? new Rect(x, 34, 5, 43) : new Rect(x, 83, 5, 43);
-                case Shape.Families:
+                case CategoryShape.Families:
                     switch (slot)
                     {
                         case 0: return new Rect(40, 23, 14, 14);
@@ -154,29 +154,29 @@ namespace AlraDex.Graphics.Views
 
         protected override void Draw(DrawingContext dc, SchemeInk ink)
         {
-            IList<Group> groups = Groups ?? new List<Group>();
+            IList<SchemeGroup> groups = Groups ?? new List<SchemeGroup>();
             // The strip holds at most four groups; any beyond the fourth are neither drawn nor
             // used to pick figure colours.
             int shown = Math.Min(4, groups.Count);
 
             // The groups in the strip, and the group that owns each figure slot;
             // a slot without one is drawn plain.
-            int[] owner = ColorBy.Owners(groups.Take(shown).Select(group => group.Count).ToList());
+            int[] owner = ColorizeSlots.Assign(groups.Take(shown).Select(group => group.Count).ToList());
             bool forecast = Forecast;
             // Hover is forced to -1 while loading or with no groups, so no figure dims and no
             // swatch is marked for an index that isn't there.
             int hover = shown > 0 && !forecast ? Hover : -1;
-            Reset reset = Reset;
+            ResetPreview reset = Reset;
             // Clearing dashes the colour like loading does, but only when not loading, so the two
             // states never stack.
-            bool clearing = reset != Reset.None && !forecast;
+            bool clearing = reset != ResetPreview.None && !forecast;
 
             // The model first, so the colour rides over it everywhere.
-            if (Stale) dc.DrawRoundedRectangle(null, ink.Pen(SchemeRole.Ghost, 1.5, SchemeDraw.GhostDash), Frame, 4, 4);
-            else dc.DrawRoundedRectangle(null, ink.Pen(SchemeRole.Line, 1), Frame, 4, 4);
+            if (Stale) dc.DrawRoundedRectangle(null, ink.Pen(SchemeRole.Hint, 1.5, SchemeDraw.GhostDash), Frame, 4, 4);
+            else dc.DrawRoundedRectangle(null, ink.Pen(SchemeRole.Body, 1), Frame, 4, 4);
 
             // The cabinet is drawn before the figures so the family markers sit over it.
-            if (Shape == Shape.Families)
+            if (Shape == CategoryShape.Families)
             {
                 // An empty cabinet: case and centre rail.
                 var pen = new Pen(ink.Fill, 4);
@@ -206,18 +206,18 @@ namespace AlraDex.Graphics.Views
                     else Paint(dc, fill, Solid(fill, 1.5), box);
                     // The accent outline is grown by a pixel so it sits outside the figure's own
                     // stroke.
-                    if (group == hover) Paint(dc, null, ink.Pen(SchemeRole.Accent, 2), Grow(box, 1));
+                    if (group == hover) Paint(dc, null, ink.Pen(SchemeRole.New, 2), Grow(box, 1));
                 }
                 if (quiet) dc.Pop();
             }
 
             // The reset disc is drawn after the figures so it stays on top in its corner; a View
             // reset is dashed and unfilled in tint, any other kind is tinted solid.
-            if (reset != Reset.None)
+            if (reset != ResetPreview.None)
             {
                 var centre = new Point(Manual.X + Manual.Width / 2, Manual.Y + Manual.Height / 2);
                 double radius = Manual.Width / 2;
-                if (reset == Reset.View)
+                if (reset == ResetPreview.View)
                     dc.DrawEllipse(ink.Fill, ink.Pen(SchemeRole.Hint, 1.5, SchemeDraw.GhostDash), centre, radius, radius);
                 else dc.DrawEllipse(ink.Tint(SchemeRole.Hint, 0.35), ink.Pen(SchemeRole.Hint, 1.5), centre, radius, radius);
             }
@@ -227,13 +227,13 @@ namespace AlraDex.Graphics.Views
 
         // The groups as swatches with bars laid against them; a stack left
         // beside the model, never over it.
-        private static void DrawStrip(DrawingContext dc, SchemeInk ink, IList<Group> groups, int shown, bool forecast, bool clearing, int hover)
+        private static void DrawStrip(DrawingContext dc, SchemeInk ink, IList<SchemeGroup> groups, int shown, bool forecast, bool clearing, int hover)
         {
             // With no groups, three dashed placeholder rows stand in for the strip, laid out as if
             // three groups were listed.
             if (shown == 0)
             {
-                Pen faint = ink.Pen(SchemeRole.Measure, 1, SchemeDraw.GhostDash);
+                Pen faint = ink.Pen(SchemeRole.Muted, 1, SchemeDraw.GhostDash);
                 for (int row = 0; row < 3; row++)
                 {
                     Rect swatch = Swatch(row, 3);
@@ -269,7 +269,7 @@ namespace AlraDex.Graphics.Views
                     dc.DrawRectangle(fill, null, bar);
                 }
 
-                if (row == hover) dc.DrawRectangle(null, ink.Pen(SchemeRole.Accent, 2), Grow(swatch, 1));
+                if (row == hover) dc.DrawRectangle(null, ink.Pen(SchemeRole.New, 2), Grow(swatch, 1));
                 if (quiet) dc.Pop();
             }
         }
@@ -280,7 +280,7 @@ namespace AlraDex.Graphics.Views
         {
             // Walls get rounded corners, and every other shape draws plain rectangles, for both
             // figures and hover outlines.
-            if (Shape == Shape.Walls) dc.DrawRoundedRectangle(fill, pen, r, 5, 5);
+            if (Shape == CategoryShape.Walls) dc.DrawRoundedRectangle(fill, pen, r, 5, 5);
             else dc.DrawRectangle(fill, pen, r);
         }
 

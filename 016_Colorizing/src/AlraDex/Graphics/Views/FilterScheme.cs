@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Media;
+using AlraDex.Graphics.Services;
 using Colorizing;
 using AlraDex.Core.Views;
 using Strings;
@@ -27,7 +28,7 @@ namespace AlraDex.Graphics.Views
         /// <summary>
         /// Depends on the operator property
         /// </summary>
-        public static readonly DependencyProperty OperatorProperty = Register(StringTable.StringEntry49(), CompareOperator.Equals, typeof(FilterScheme));
+        public static readonly DependencyProperty OperatorProperty = Register(StringTable.StringEntry49(), FilterOperator.Equals, typeof(FilterScheme));
         /// <summary>
         /// Depends on the whole model property
         /// </summary>
@@ -36,9 +37,9 @@ namespace AlraDex.Graphics.Views
         /// <summary>
         /// Operator the highlighted tiles match.
         /// </summary>
-        public CompareOperator Operator
+        public FilterOperator Operator
         {
-            get => (CompareOperator)GetValue(OperatorProperty);
+            get => (FilterOperator)GetValue(OperatorProperty);
             set => SetValue(OperatorProperty, value);
         }
 

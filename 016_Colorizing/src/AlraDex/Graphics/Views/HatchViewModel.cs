@@ -183,7 +183,7 @@ namespace AlraDex.Graphics.Views
 
         public WatchMode WatchMode
         {
-            get { return WatchMode.Elements; }
+            get { return WatchMode.Immediately; }
         }
 
         /// <summary>Собственные правки окна в <see cref="ModelChanged"/> не приходят.</summary>
@@ -282,8 +282,8 @@ namespace AlraDex.Graphics.Views
             HatchService.HatchType chosen;
             switch (step)
             {
-                case ChoiceStep.Keep:
-                case ChoiceStep.Restored:
+                case ChoiceStep.Kept:
+                case ChoiceStep.Returned:
                     chosen = now.FirstOrDefault(t => ElementIds.Number(t.Id) == chosenKey);
                     break;
                 default:
@@ -298,13 +298,13 @@ namespace AlraDex.Graphics.Views
             ShowPattern();
             Requery();
 
-            if (step == ChoiceStep.Restored && chosen != null)
+            if (step == ChoiceStep.Returned && chosen != null)
             {
                 _untold.Settled(TypeWhat);
                 return "Тип «" + chosen.Name + "» снова в модели и снова выбран.";
             }
             // A message is written only when the type was lost and it had a name.
-            if (step != ChoiceStep.Lost || string.IsNullOrEmpty(wasName))
+            if (step != ChoiceStep.Replaced || string.IsNullOrEmpty(wasName))
                 return null;
             string note = "Тип «" + wasName + "» удалён в модели" + (chosen != null ? ", выбран «" + chosen.Name + "»." : ".");
             // Only a loss seen through model watching is kept as a pending notice. A manual reload

@@ -1,9 +1,9 @@
-namespace Colorizing
+namespace AlraDex.Graphics.Services
 {
     /// <summary>
     /// Values follow declaration order, so reordering members changes any stored or cast numbers.
     /// </summary>
-    public enum CompareOperator
+    public enum FilterOperator
     {
         Equals,
         Contains,

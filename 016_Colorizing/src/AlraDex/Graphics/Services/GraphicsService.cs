@@ -3,12 +3,15 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.DB;
+using AlraDex.Core;
+using AlraDex.Core.Watch;
+using Colorizing;
 using Strings;
 
-namespace Colorizing
+namespace AlraDex.Graphics.Services
 {
     /// <summary>The texts that sum up the counts of the steps.</summary>
-    public static class SummaryText
+    public static class GraphicsNotes
     {
         public const string ColorizeBack = "Раскраска снова на виде, легенда снова верна.";
 
@@ -17,7 +20,7 @@ namespace Colorizing
         public const string RoomUnplaced = "снято";
 
         /// <summary>The text for the positive counts, null if there are none.</summary>
-        public static string SummarizeCounts(IEnumerable<KeyValuePair<string, int>> operations)
+        public static string LegendBack(IEnumerable<KeyValuePair<string, int>> operations)
         {
             // Only counts above zero take part, so zero or negative entries never show up in the
             // text.
@@ -44,13 +47,19 @@ namespace Colorizing
             return StringTable.StringEntry135() + command + StringTable.StringEntry184();
         }
 
-        public static MessageQueue<long> CreateSummarizer()
+        /// <summary>The note that the coloured view, deleted before, is in the model again.</summary>
+        public static string ViewBack(string view)
         {
-            return new MessageQueue<long>(null, MessageJoiner.A, null);
+            return "Вид " + DecorateName(view) + " снова в модели.";
+        }
+
+        public static GoneNotice<long> ParameterNotice()
+        {
+            return new GoneNotice<long>(null, Glue.Sentences, null);
         }
 
         /// <summary>The text for a count of one operation, null if the count is not positive.</summary>
-        public static string FormatNamedCount(string operation, int count)
+        public static string RoomsGone(string operation, int count)
         {
             if (count <= 0)
             {
@@ -66,7 +75,7 @@ namespace Colorizing
         }
 
         /// <summary>The text for a count, null if the count is not positive.</summary>
-        public static string FormatCount(int count)
+        public static string RoomsBack(int count)
         {
             if (count <= 0)
             {
@@ -75,9 +84,9 @@ namespace Colorizing
             return (count == 1 ? StringTable.StringEntry192() : StringTable.StringEntry191()) + StringTable.StringEntry193() + count.ToString() + StringTable.StringEntry68();
         }
 
-        public static MessageQueue<long> CreateCountSummarizer()
+        public static GoneNotice<long> HatchNotice()
         {
-            return new MessageQueue<long>(FormatNamedCount, MessageJoiner.A, null);
+            return new GoneNotice<long>(RoomsGone, Glue.Sentences, null);
         }
     }
 
@@ -115,7 +124,7 @@ namespace Colorizing
     }
 
     /// <summary>The result of counting the values of a parameter.</summary>
-    public class ColorizeReport
+    public class GraphicsResult
     {
         /// <summary>The elements that hold a parameter value.</summary>
         public int Elements;
@@ -131,12 +140,12 @@ namespace Colorizing
     }
 
     /// <summary>Finds, groups and paints the elements of a category by a parameter value.</summary>
-    public static class ElementColorizer
+    public static class GraphicsService
     {
         public const string ColorizeName = "AlraDex: раскраска по параметру";
 
         /// <summary>The elements of a category, in the whole project or in the view.</summary>
-        public static List<Element> CollectElements(Document document, View view, ElementId categoryId, bool whole)
+        public static List<Element> Collect(Document document, View view, ElementId categoryId, bool whole)
         {
             var elements = new List<Element>();
             // A null or invalid category gives an empty list instead of an error.
@@ -334,7 +343,7 @@ namespace Colorizing
             {
                 return StringTable.StringEntry203() + ViewName(view) + StringTable.StringEntry204();
             }
-            var reason = new ProtectingView(document).Of(view.Id);
+            var reason = new BusyChecks.BusyChecker(document).GetBusyReason(view.Id);
             if (reason != null)
             {
                 return StringTable.StringEntry135() + ViewName(view) + StringTable.StringEntry205() + reason + StringTable.StringEntry68();
@@ -380,6 +389,90 @@ namespace Colorizing
                 list[index].B = color[2];
             }
             return list;
+        }
+
+        /// <summary>The groups the category's elements would make, from the elements read on the view or, if none are given, from the view.</summary>
+        public static List<ColorGroup> Forecast(Document document, View view, ElementId categoryId, string name, IList<Element> onView)
+        {
+            return GroupByParameter(onView ?? Collect(document, view, categoryId, false), name);
+        }
+
+        /// <summary>Paints the category's elements on the view, a solid fill in the colour of their value, in one edit named <see cref="ColorizeName"/>.</summary>
+        public static GraphicsResult Colorize(Document document, View view, ElementId categoryId, string name)
+        {
+            var result = new GraphicsResult { Error = ViewIsRefusing(document, view) };
+            if (result.Error != null)
+            {
+                return result;
+            }
+            var groups = GroupByParameter(Collect(document, view, categoryId, false), name);
+            var solid = SolidFill(document);
+            result.Error = Edit(document, ColorizeName, () =>
+            {
+                foreach (var group in groups)
+                {
+                    var color = new Color(group.R, group.G, group.B);
+                    foreach (var id in group.Ids)
+                    {
+                        var settings = view.GetElementOverrides(id);
+                        Override(settings, solid, color);
+                        view.SetElementOverrides(id, settings);
+                        result.Elements++;
+                    }
+                }
+            });
+            if (result.Error == null)
+            {
+                result.Groups = groups;
+            }
+            return result;
+        }
+
+        /// <summary>Takes the colours off the category's elements on the view; their other overrides stay.</summary>
+        public static GraphicsResult Reset(Document document, View view, ElementId categoryId)
+        {
+            return Clear(document, view, Collect(document, view, categoryId, false), Painted, settings =>
+            {
+                Clear(settings);
+                return settings;
+            });
+        }
+
+        /// <summary>Removes every override of every element on the view, whoever set it.</summary>
+        public static GraphicsResult ResetAll(Document document, View view)
+        {
+            var elements = document == null || view == null ? new List<Element>() : new FilteredElementCollector(document, view.Id).ToList();
+            return Clear(document, view, elements, Tampered, settings => new OverrideGraphicSettings());
+        }
+
+        private static GraphicsResult Clear(Document document, View view, IEnumerable<Element> elements, Func<OverrideGraphicSettings, bool> overridden, Func<OverrideGraphicSettings, OverrideGraphicSettings> cleared)
+        {
+            var result = new GraphicsResult { Error = ViewIsRefusing(document, view) };
+            if (result.Error != null)
+            {
+                return result;
+            }
+            var ids = elements.Select(element => element.Id).Where(id => overridden(view.GetElementOverrides(id))).ToList();
+            result.Error = Edit(document, "AlraDex: сброс раскраски", () =>
+            {
+                foreach (var id in ids)
+                {
+                    view.SetElementOverrides(id, cleared(view.GetElementOverrides(id)));
+                    result.Elements++;
+                }
+            });
+            return result;
+        }
+
+        /// <summary>Runs the edit in one transaction: null when it is committed, else why Revit rolled it back.</summary>
+        private static string Edit(Document document, string name, Action work)
+        {
+            using (var transaction = ApiContext.Begin(document, name))
+            {
+                work();
+                string error;
+                return ApiContext.Commit(transaction, out error) ? null : ApiContext.RolledBack("Revit отменил правку, вид не изменён.", error);
+            }
         }
 
         /// <summary>True if the settings override anything at all.</summary>
@@ -472,12 +565,12 @@ namespace Colorizing
         }
 
         /// <summary>The elements of a category whose value matches the condition.</summary>
-        public static List<ElementId> FindMatchingIds(Document document, View view, ElementId categoryId, string name, CompareOperator condition, string reference, bool whole)
+        public static List<ElementId> Select(Document document, View view, ElementId categoryId, string name, FilterOperator condition, string reference, bool whole)
         {
             var ids = new List<ElementId>();
             // The project's digit grouping symbol is read once and used for every element.
             var separator = GetDigitSeparator(document);
-            foreach (var element in CollectElements(document, view, categoryId, whole))
+            foreach (var element in Collect(document, view, categoryId, whole))
             {
                 // Only the element's value is parsed with the project separator; the reference is
                 // parsed without one.

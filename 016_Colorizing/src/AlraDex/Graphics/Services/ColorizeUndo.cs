@@ -1,14 +1,15 @@
 using System.Collections.Generic;
 using System.Linq;
+using AlraDex.Core.Watch;
 
-namespace Colorizing
+namespace AlraDex.Graphics.Services
 {
     /// <summary>Counts how deep the steps of one named command go.</summary>
-    public sealed class StepTracker
+    public sealed class ColorizeUndo
     {
         private readonly string _name;
 
-        public StepTracker(string name)
+        public ColorizeUndo(string name)
         {
             // A null name becomes empty, and Count then matches nothing, so the tracker never
             // reports a change.
@@ -31,7 +32,7 @@ namespace Colorizing
         /// <summary>
         /// Walks the steps, counts those that carry the tracked name and says how the state changed.
         /// </summary>
-        public ChangeState Evaluate(IEnumerable<(StepKind Kind, IEnumerable<string> Names)> steps, int startMark, bool tooMany)
+        public ColorizeTurn Apply(IEnumerable<(ChangeOps Kind, IEnumerable<string> Names)> steps, int startMark, bool tooMany)
         {
             var foreign = false;
             var index = 0;
@@ -50,12 +51,12 @@ namespace Colorizing
                     foreign = true;
                     switch (step.Kind)
                     {
-                        case StepKind.Forget:
+                        case ChangeOps.Done:
                             break;
-                        case StepKind.Go:
+                        case ChangeOps.Undone:
                             Depth += count;
                             break;
-                        case StepKind.Come:
+                        case ChangeOps.Redone:
                             // Coming back out of more steps than were entered means the count no
                             // longer holds, so Lost is set and Depth is left unchanged.
                             if (count > Depth)
@@ -88,25 +89,25 @@ namespace Colorizing
             }
             if (!foreign)
             {
-                return ChangeState.None;
+                return ColorizeTurn.None;
             }
             if (Lost)
             {
-                return ChangeState.Doubt;
+                return ColorizeTurn.Doubt;
             }
             if (Depth > 0)
             {
-                return ChangeState.Undone;
+                return ColorizeTurn.Undone;
             }
             if (backMark < 0)
             {
-                return ChangeState.None;
+                return ColorizeTurn.None;
             }
             // Back only when the return to zero is the very last step; later steps mean the state
             // was changed afterwards.
             return backMark == System.Math.Max(startMark, index) - 1
-                ? ChangeState.Back
-                : ChangeState.BackChanged;
+                ? ColorizeTurn.Back
+                : ColorizeTurn.BackChanged;
         }
 
         private int Count(IEnumerable<string> names)

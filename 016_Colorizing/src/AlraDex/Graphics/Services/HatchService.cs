@@ -4,11 +4,14 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
+using AlraDex.Core;
+using AlraDex.Core.Watch;
+using Colorizing;
 using Strings;
 
-namespace Colorizing;
+namespace AlraDex.Graphics.Services;
 
-public static class FillRegionService
+public static class HatchService
 {
     public class ImportSummary
     {
@@ -61,7 +64,7 @@ public static class FillRegionService
         }
     }
 
-    public class FillRegionEntry
+    public class HatchType
     {
         public ElementId? Id
         {
@@ -75,12 +78,12 @@ public static class FillRegionService
             set;
         }
 
-        public HatchStyle Look { get; set; } = HatchStyle.Default;
+        public HatchLook Look { get; set; } = HatchLook.Default;
     }
 
-    public static List<FillRegionEntry> CollectFillRegionEntries(Document document)
+    public static List<HatchType> Types(Document document)
     {
-        List<FillRegionEntry> list = new List<FillRegionEntry>();
+        List<HatchType> list = new List<HatchType>();
         if (document == null)
         {
             return list;
@@ -97,11 +100,11 @@ public static class FillRegionService
                 string? name = item.Name;
                 if (!string.IsNullOrEmpty(name) && hashSet.Add(name))
                 {
-                    list.Add(new FillRegionEntry
+                    list.Add(new HatchType
                     {
                         Id = item.Id,
                         Name = name,
-                        Look = GetHatchStyle(document, item)
+                        Look = HatchLook.Of(GetHatchStyle(document, item))
                     });
                 }
             }
@@ -149,14 +152,14 @@ public static class FillRegionService
             return new HatchLayer(true, null);
         }
 
-        List<HatchPattern> list = new List<HatchPattern>();
+        List<Colorizing.HatchPattern> list = new List<Colorizing.HatchPattern>();
         foreach (FillGrid item in fillPattern.GetFillGrids() ?? new List<FillGrid>())
         {
             if (item != null)
             {
                 UV origin = item.Origin;
                 // A missing grid origin is treated as 0,0.
-                list.Add(new HatchPattern(item.Angle, origin?.U ?? 0.0, origin?.V ?? 0.0, item.Offset, item.Shift, item.GetSegments()));
+                list.Add(new Colorizing.HatchPattern(item.Angle, origin?.U ?? 0.0, origin?.V ?? 0.0, item.Offset, item.Shift, item.GetSegments()));
             }
         }
 
@@ -198,7 +201,7 @@ public static class FillRegionService
         }
     }
 
-    public static List<Room> GetSelectedRooms(UIDocument uiDocument)
+    public static List<Room> Rooms(UIDocument uiDocument)
     {
         List<Room> list = new List<Room>();
         if (uiDocument == null || uiDocument.Document == null)
@@ -222,6 +225,78 @@ public static class FillRegionService
         }
 
         return list;
+    }
+
+    /// <summary>
+    /// A filled region of the type along the finish boundary of each room, on the plan. Rooms of another
+    /// level and outlines the plan already holds in that type are skipped; so is a room whose boundary
+    /// cannot be read. All regions are made in one edit.
+    /// </summary>
+    public static ImportSummary ByRooms(Document document, View view, IEnumerable<Room> rooms, ElementId typeId, string typeName)
+    {
+        ImportSummary summary = new ImportSummary();
+        ElementId type = ResolveFilledRegionType(document, typeId, typeName, out string? fallbackName);
+        if (!(view is ViewPlan plan) || type == ElementId.InvalidElementId)
+        {
+            summary.Error = view is ViewPlan ? "В проекте нет ни одного типа заполненной области." : "Штриховка ставится на план: откройте план этажа.";
+            summary.Failures.Add(summary.Error);
+            return summary;
+        }
+
+        ElementId? levelId = plan.GenLevel?.Id;
+        summary.ViewLevel = plan.GenLevel?.Name;
+        List<IList<IList<(double, double)>>> outlines = CollectExistingOutlines(document, view, type);
+        using (Transaction transaction = ApiContext.Begin(document, "AlraDex: штриховка помещений"))
+        {
+            foreach (Room room in rooms)
+            {
+                if (levelId != null && !IsOnLevel(room, levelId))
+                {
+                    summary.OtherLevel++;
+                    continue;
+                }
+
+                List<CurveLoop> loops = GetRoomLoops(room, view);
+                if (loops.Count == 0)
+                {
+                    summary.Skipped++;
+                    continue;
+                }
+
+                IList<IList<(double, double)>>? outline = ToOutline(loops);
+                if (outline != null && outlines.Any(existing => LoopComparer.LoopSetsMatch(outline, existing)))
+                {
+                    summary.Already++;
+                    continue;
+                }
+
+                try
+                {
+                    FilledRegion.Create(document, type, view.Id, loops);
+                    summary.Created++;
+                    if (outline != null)
+                    {
+                        outlines.Add(outline);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    summary.Failures.Add(GetRoomLabel(room) + ": " + RevitErrors.Explain(ex));
+                }
+            }
+
+            if (!ApiContext.Commit(transaction, out string error))
+            {
+                summary.Created = 0;
+                summary.Failures.Add(ApiContext.RolledBack("Revit отменил правку, штриховки не созданы.", error));
+            }
+        }
+
+        summary.Note = Glue.Sentences(
+            fallbackName == null ? null : "Типа «" + typeName + "» нет в модели, взят «" + fallbackName + "»",
+            summary.OtherLevel == 0 ? null : "Не с уровня «" + summary.ViewLevel + "» плана, пропущено: " + summary.OtherLevel,
+            summary.Already == 0 ? null : "Уже заштриховано этим типом, пропущено: " + summary.Already);
+        return summary;
     }
 
     private static bool IsOnLevel(Room room, ElementId levelId)

@@ -3,35 +3,35 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using AlraDex.Core.Ribbon;
 
-namespace Editing
+namespace AlraDex.Graphics.Assets
 {
     /// <summary>Paint-tool icons (path-drawn, size-parameterised).</summary>
-    public static class ToolIcons
+    public static class GraphicsIcons
     {
-        public static BitmapSource CreateIcon(PaintTool tool, int size)
+        public static BitmapSource Create(GraphicsTool tool, int size)
         {
             var custom = CustomFileName(tool);
             // A null name skips the lookup. Otherwise drawing is passed as a delegate, so it runs
             // only if Get invokes it.
             if (custom != null)
-                return RibbonIcons.Get(typeof(ToolIcons).Assembly, custom, size,
+                return RibbonIcons.Get(typeof(GraphicsIcons).Assembly, custom, size,
                     () => Draw(tool, size));
             return Draw(tool, size);
         }
 
         /// <summary>File name of a custom icon for a tool, or null to draw it.</summary>
-        private static string CustomFileName(PaintTool tool)
+        private static string CustomFileName(GraphicsTool tool)
         {
             switch (tool)
             {
-                case PaintTool.Colorize: return "colorize.png";
-                case PaintTool.Select: return "select.png";
-                case PaintTool.Hatch: return "hatch.png";
+                case GraphicsTool.Colorize: return "colorize.png";
+                case GraphicsTool.Select: return "select.png";
+                case GraphicsTool.Hatch: return "hatch.png";
             }
             return null;
         }
 
-        private static BitmapSource Draw(PaintTool tool, int size)
+        private static BitmapSource Draw(GraphicsTool tool, int size)
         {
             var color = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#3D3D3D");
             var fill = new SolidColorBrush(Colors.White); fill.Freeze();
@@ -47,9 +47,9 @@ namespace Editing
                 // example, size 16 gives a scale of 0.5, and the 1.6 pen is drawn 0.8 px wide.
                 var scale = size / 32.0;
                 dc.PushTransform(new ScaleTransform(scale, scale));
-                if (tool == PaintTool.Select)
+                if (tool == GraphicsTool.Select)
                     DrawSelect(dc, fill, accent, pen);
-                else if (tool == PaintTool.Hatch)
+                else if (tool == GraphicsTool.Hatch)
                     DrawHatch(dc, fill, accent, pen);
                 else
                     DrawColorize(dc, fill, pen);

@@ -1,0 +1,43 @@
+// Stand-in for Revit's API: a plain in-memory model, not Revit.
+// Host-side set-up: `doc.Add(new FilledRegionType { Name, ForegroundPatternId })`.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public class FilledRegionType : ElementType
+    {
+        public ElementId ForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+
+        public ElementId BackgroundPatternId { get; set; } = ElementId.InvalidElementId;
+    }
+
+    /// <summary>A region of a view filled with a filled region type: drawn in that view only.</summary>
+    public class FilledRegion : Element
+    {
+        private List<CurveLoop> _boundaries;
+
+        /// <summary>Needs an open transaction, a filled region type and closed loops.</summary>
+        public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
+        {
+            if (!document.IsModifiable)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
+            }
+
+            if (!(document.GetElement(typeId) is FilledRegionType) || !(document.GetElement(viewId) is View))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The type or the view is not valid.");
+            }
+
+            if (boundaries == null || boundaries.Count == 0 || boundaries.Any(loop => loop.IsOpen()))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The boundaries are not closed loops.");
+            }
+
+            return document.Add(new FilledRegion { TypeId = typeId, OwnerViewId = viewId, _boundaries = boundaries.ToList() });
+        }
+
+        public IList<CurveLoop> GetBoundaries() => _boundaries.ToList();
+    }
+}
