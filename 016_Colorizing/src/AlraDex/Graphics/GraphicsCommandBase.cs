@@ -29,8 +29,15 @@ namespace AlraDex.Graphics
                 return Result.Cancelled;
             }
 
-            GraphicsWindow.RunModeless(uidoc, () => new GraphicsWindow(uidoc, Tool));
+            Open(uidoc);
             return Result.Succeeded;
+        }
+
+        // Apart from Execute, so that a window library that cannot be loaded fails here, after the
+        // document check.
+        private void Open(UIDocument uidoc)
+        {
+            GraphicsWindow.RunModeless(uidoc, () => new GraphicsWindow(uidoc, Tool));
         }
     }
 }
