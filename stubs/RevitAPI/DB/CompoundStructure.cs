@@ -23,7 +23,7 @@ namespace Autodesk.Revit.DB
 
         private CompoundStructure(IEnumerable<CompoundStructureLayer> layers)
         {
-            _layers = layers.Select(l => new CompoundStructureLayer { Width = l.Width, MaterialId = l.MaterialId }).ToList();
+            _layers = layers.Select(l => new CompoundStructureLayer { Width = l.Width, MaterialId = l.MaterialId, Function = l.Function }).ToList();
         }
 
         public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers) => new CompoundStructure(layers);
@@ -35,7 +35,7 @@ namespace Autodesk.Revit.DB
         internal CompoundStructure Copy() => new CompoundStructure(_layers);
     }
 
-    public class CompoundStructureLayer
+    public partial class CompoundStructureLayer
     {
         public double Width { get; set; }
 

@@ -7,7 +7,7 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>An object of a document.</summary>
-    public class Element
+    public partial class Element
     {
         private List<Parameter> _parameters = new List<Parameter>();
         private bool _deleted;
@@ -126,7 +126,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Host-side set-up: the geometry get_Geometry returns.</summary>
         public GeometryElement Geometry { get; set; }
 
-        public GeometryElement get_Geometry(Options options) => Geometry;
+        public GeometryElement get_Geometry(Options options) => Owned(Geometry);
 
         private System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
 

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public abstract class Face : GeometryObject
+    public abstract partial class Face : GeometryObject
     {
         protected Face(IList<XYZ> outline)
         {

@@ -5,7 +5,7 @@ using Autodesk.Revit.DB.Structure;
 
 namespace Autodesk.Revit.DB
 {
-    public class FamilyInstance : Element
+    public partial class FamilyInstance : Element
     {
         public Transform Transform { get; set; } = Transform.Identity;
 

@@ -40,7 +40,7 @@ namespace Autodesk.Revit.DB
         public GeometryElement GetSymbolGeometry() => _placed;
     }
 
-    public class Options
+    public partial class Options
     {
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
 

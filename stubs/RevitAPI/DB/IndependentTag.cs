@@ -69,7 +69,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A dimension; host-side set-up makes it go with an element it measures (`DependsOn`).</summary>
-    public class Dimension : Element
+    public partial class Dimension : Element
     {
     }
 

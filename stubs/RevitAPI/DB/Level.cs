@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
         public double ProjectElevation { get; set; }
     }
 
-    public class Grid : Element
+    public partial class Grid : Element
     {
     }
 }

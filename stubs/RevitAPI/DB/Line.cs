@@ -1,7 +1,7 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
 namespace Autodesk.Revit.DB
 {
-    public abstract class Curve : GeometryObject
+    public abstract partial class Curve : GeometryObject
     {
         /// <summary>Every curve here runs between its two end points.</summary>
         public bool IsBound => true;

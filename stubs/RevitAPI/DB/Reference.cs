@@ -2,7 +2,7 @@
 namespace Autodesk.Revit.DB
 {
     /// <summary>Points at an element, or at an element of a linked model through its link instance.</summary>
-    public class Reference
+    public partial class Reference
     {
         public Reference(Element element)
             : this(element, element.Id)

@@ -5,6 +5,7 @@ using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Ribbon;
 using AlraDex.Dimensions.Assets;
+using DimensionTool = App.GridDimensioning.ToolKind;
 
 namespace AlraDex.Dimensions
 {
@@ -37,7 +38,7 @@ namespace AlraDex.Dimensions
         /// </summary>
         public void Register(UIControlledApplication app, string tabName)
         {
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Размеры", RibbonSection.Wide);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Размеры", RibbonSection.Common);
             // The buttons load their commands from this assembly's file path, so the command class
             // names below must exist in this assembly.
             var asm   = System.Reflection.Assembly.GetExecutingAssembly().Location;

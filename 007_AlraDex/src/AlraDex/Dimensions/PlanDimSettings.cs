@@ -11,22 +11,22 @@ namespace AlraDex.Dimensions
         /// <summary>
         /// The separate kinds: floors, columns, piles and areas.
         /// </summary>
-        public FloorSettings Floors { get; set; } = new FloorSettings();
+        public FloorsTab Floors { get; set; } = new FloorsTab();
         /// <summary>
         /// Every group is created up front so that a file lacking a section still loads with that
         /// section's defaults.
         /// </summary>
-        public ColumnSettings Columns { get; set; } = new ColumnSettings();
-        public PileSettings Piles { get; set; } = new PileSettings();
-        public AreaSettings Areas { get; set; } = new AreaSettings();
+        public ColumnsTab Columns { get; set; } = new ColumnsTab();
+        public PilesTab Piles { get; set; } = new PilesTab();
+        public AreasTab Areas { get; set; } = new AreasTab();
 
         /// <summary>
         /// Separate from Floors: it carries its own offset, wall thickness limit and exclusion
         /// texts.
         /// </summary>
-        public FloorPlanSettings FloorPlan { get; set; } = new FloorPlanSettings();
+        public FloorPlanTab FloorPlan { get; set; } = new FloorPlanTab();
 
-        public class FloorPlanSettings
+        public class FloorPlanTab
         {
             /// <summary>
             /// Dimension the grids.
@@ -59,13 +59,13 @@ namespace AlraDex.Dimensions
         /// <summary>
         /// The walls: cross and longitudinal chains, each switched separately.
         /// </summary>
-        public WallSettings Walls { get; set; } = new WallSettings();
+        public WallsTab Walls { get; set; } = new WallsTab();
 
         /// <summary>
         /// HorizontalBelow and VerticalLeft pick the side each chain goes on; the defaults put them
         /// below and left.
         /// </summary>
-        public class FloorSettings
+        public class FloorsTab
         {
             public bool Openings { get; set; } = true;
             public bool ToGrids { get; set; } = true;
@@ -77,7 +77,7 @@ namespace AlraDex.Dimensions
             public bool VerticalLeft { get; set; } = true;
         }
 
-        public class ColumnSettings
+        public class ColumnsTab
         {
             /// <summary>Dimension the columns to the grids.</summary>
             public bool ToGrids { get; set; } = true;
@@ -89,7 +89,7 @@ namespace AlraDex.Dimensions
             public bool VerticalLeft { get; set; } = true;
         }
 
-        public class PileSettings
+        public class PilesTab
         {
             /// <summary>
             /// Piles closer than this are one group, in millimetres.
@@ -106,7 +106,7 @@ namespace AlraDex.Dimensions
             public bool VerticalLeft { get; set; } = true;
         }
 
-        public class AreaSettings
+        public class AreasTab
         {
             public bool ToGrids { get; set; } = true;
             public double OffsetMm { get; set; } = 8.0;
@@ -114,7 +114,7 @@ namespace AlraDex.Dimensions
             public bool VerticalLeft { get; set; } = true;
         }
 
-        public class WallSettings
+        public class WallsTab
         {
             /// <summary>
             /// Each direction has its own switch and its own to-grid switch, so one direction can

@@ -5,6 +5,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Resources;
+using AlraDex.Dimensions.Services;
 
 namespace App.GridDimensioning
 {
@@ -115,17 +116,17 @@ namespace App.GridDimensioning
         private static void RemoveDuplicates(
             Autodesk.Revit.DB.Document document,
             IList<Autodesk.Revit.DB.Dimension> dimensions,
-            DimensionKeys.IKeyRegistry registry,
+            DimensionDuplicates.Set registry,
             out int removed)
         {
             removed = 0;
             if (dimensions.Count == 0) return;
-            DimensionKeys.A(document);
+            DimensionDuplicates.Settle(document);
 
             foreach (var dim in dimensions)
             {
-                var key = DimensionKeys.A(dim);
-                if (registry.A(key))
+                var key = DimensionDuplicates.Actual(dim);
+                if (registry.Contains(key))
                 {
                     try
                     {
@@ -138,7 +139,7 @@ namespace App.GridDimensioning
                     }
                     continue;
                 }
-                registry.a(key);
+                registry.Add(key);
             }
         }
 
@@ -154,7 +155,7 @@ namespace App.GridDimensioning
             bool includeInserts,
             double distance,
             DimensionType dimensionType,
-            DimensionKeys.IKeyRegistry registry,
+            DimensionDuplicates.Set registry,
             bool includeNeighbours,
             WallIndex wallIndex,
             out Autodesk.Revit.DB.Dimension dimension)
@@ -209,8 +210,8 @@ namespace App.GridDimensioning
             var a1 = l.GetEndPoint(1) + dir * (baseReach + distance);
             if (a0.DistanceTo(a1) < 1e-6) return DimensionOutcome.Nothing;
 
-            var key = DimensionKeys.A(refs, a0, a1);
-            if (registry.A(key)) return DimensionOutcome.Duplicate;
+            var key = DimensionDuplicates.Of(refs, a0, a1);
+            if (registry.Contains(key)) return DimensionOutcome.Duplicate;
 
             dimension = dimensionType != null
                 ? document.Create.NewDimension(view, Line.CreateBound(a0, a1), refs, dimensionType)

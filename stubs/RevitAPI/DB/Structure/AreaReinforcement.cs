@@ -2,7 +2,7 @@
 // A created area reinforcement is an element of the document holding its host, major direction and types.
 namespace Autodesk.Revit.DB.Structure
 {
-    public class AreaReinforcement : Element
+    public partial class AreaReinforcement : Element
     {
         private ElementId _hostId;
 

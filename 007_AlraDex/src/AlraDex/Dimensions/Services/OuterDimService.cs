@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using AlraDex.Core;
+using App.GridDimensioning;
 
 namespace AlraDex.Dimensions.Services
 {
@@ -26,7 +27,7 @@ namespace AlraDex.Dimensions.Services
             }
 
             var prepared = (walls ?? new List<Wall>())
-                .Where(w => w != null && WallDimensionService.Unsuitable(w) == null)
+                .Where(w => w != null && WallDimensioner2.DescribeWallIssue(w) == null)
                 .Where(w => Thickness(w) >= minThicknessMm * MmToFeet)
                 .ToList();
             if (prepared.Count == 0)
@@ -287,7 +288,7 @@ namespace AlraDex.Dimensions.Services
             foreach (Wall wall in walls)
             {
                 Collect(doc, stations,
-                    WallDimensionService.Perpendicular(WallDimensionService.Geometry(wall, view), along), along);
+                    WallDimensioner2.GetFaceReferences(WallDimensioner2.GetViewGeometry(wall, view), along), along);
             }
             return stations;
         }
@@ -297,7 +298,7 @@ namespace AlraDex.Dimensions.Services
             var stations = new List<ChainBuilder.Station>();
             foreach (Wall wall in walls)
             {
-                Collect(doc, stations, WallDimensionService.InsertFaces(doc, view, wall, along), along);
+                Collect(doc, stations, WallDimensioner2.GetInsertReferences(doc, view, wall, along), along);
             }
             return stations;
         }
@@ -312,7 +313,7 @@ namespace AlraDex.Dimensions.Services
                 {
                     continue;
                 }
-                Collect(doc, stations, WallDimensionService.AbuttingFaces(doc, view, wall, line, along), along);
+                Collect(doc, stations, WallDimensioner2.GetNearbyWallReferences(doc, view, wall, line, along, null), along);
             }
             return stations;
         }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AlraDex.Core;
-using AlraDex.Dimensions.Models;
+using App.GridDimensioning;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 
@@ -40,8 +40,8 @@ namespace AlraDex.Dimensions.Services
 
             if (kept.Count > 0)
             {
-                WallDimensionService.Result walls2 = WallDimensionService.Build(doc, view, kept,
-                    DimensionSide.Exterior, tab.DimOpenings,
+                WallDimensioner2.DimensionSummary walls2 = WallDimensioner2.CreateDimensions(doc, view, kept,
+                    WallSide.Exterior, tab.DimOpenings,
                     tab.OffsetMm, type, false);
                 total.Chains += walls2.Chains;
                 total.Duplicates += walls2.Duplicates;
@@ -162,7 +162,7 @@ namespace AlraDex.Dimensions.Services
                 foreach (Wall wall in walls ?? new List<Wall>())
                 {
                     // неподходящая стена идёт в отчёт как пропуск
-                    if (WallDimensionService.Unsuitable(wall) != null) { result.Skipped++; continue; }
+                    if (WallDimensioner2.DescribeWallIssue(wall) != null) { result.Skipped++; continue; }
 
                     Line line = (wall.Location as LocationCurve).Curve as Line;
                     XYZ along = line.Direction.Normalize();
@@ -170,7 +170,7 @@ namespace AlraDex.Dimensions.Services
                     // chains are only laid out for axis-aligned walls.
                     if (!Orthogonal(view, along)) { result.Skipped++; continue; }
 
-                    XYZ normal = WallDimensionService.OutwardNormal(wall, along);
+                    XYZ normal = WallDimensioner2.GetWallNormal(wall, along);
                     if (normal == null) { result.Skipped++; continue; }
 
                     // The midpoint of the location line anchors both the cross chain and the along
@@ -222,7 +222,7 @@ namespace AlraDex.Dimensions.Services
             // it.
             List<ChainBuilder.Station> stations = Faces(context.Doc, context.View, wall, along);
             if (tab.Openings)
-                foreach (Reference face in WallDimensionService.InsertFaces(context.Doc, context.View, wall, along))
+                foreach (Reference face in WallDimensioner2.GetInsertReferences(context.Doc, context.View, wall, along))
                     AddFace(context.Doc, stations, face, along);
 
             if (tab.LongitudinalToGrid)
@@ -621,7 +621,7 @@ namespace AlraDex.Dimensions.Services
                     ChainBuilder.Outcome outcome = build();
                     // Only a Done result is committed and counted as a chain. Nothing, or any
                     // other result that is not a duplicate, counts as skipped.
-                    if (outcome == ChainBuilder.Outcome.Done) { subtx.Commit(); result.Chains++; return; }
+                    if (outcome == ChainBuilder.Outcome.Built) { subtx.Commit(); result.Chains++; return; }
 
                     subtx.RollBack();
                     if (outcome == ChainBuilder.Outcome.Duplicate) result.Duplicates++;
@@ -672,7 +672,7 @@ namespace AlraDex.Dimensions.Services
             List<ChainBuilder.Station> stations = new List<ChainBuilder.Station>();
             // Only faces that resolve to a PlanarFace become stations. The position is the face
             // origin projected on the chain direction.
-            foreach (Reference face in WallDimensionService.Perpendicular(WallDimensionService.Geometry(element, view), direction))
+            foreach (Reference face in WallDimensioner2.GetFaceReferences(WallDimensioner2.GetViewGeometry(element, view), direction))
                 AddFace(doc, stations, face, direction);
             return stations;
         }

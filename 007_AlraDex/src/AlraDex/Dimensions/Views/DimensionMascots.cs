@@ -15,7 +15,7 @@ namespace AlraDex.Dimensions.Views
         {
             // Axis coordinates are in the 240 by 160 stage space. The axes are 30 units apart and
             // run from y 146 up to y 30, so the mark sits at the top end.
-            return Stage(new MascotArt { Pose = MascotPose.Point, Prop = MascotProp.Sheet },
+            return Stage(new MascotArt { Pose = MascotPose.Paw, Prop = MascotProp.Sheet },
                          new SchemeAxis { X1 = 160, Y1 = 146, X2 = 160, Y2 = 30, Mark = "1" },
                          new SchemeAxis { X1 = 190, Y1 = 146, X2 = 190, Y2 = 30, Mark = "2" },
                          new SchemeAxis { X1 = 220, Y1 = 146, X2 = 220, Y2 = 30, Mark = "3" });
@@ -26,7 +26,7 @@ namespace AlraDex.Dimensions.Views
         {
             return new MascotArt
             {
-                Pose = MascotPose.Point,
+                Pose = MascotPose.Paw,
                 Prop = MascotProp.Sheet,
                 Backdrop = MascotProp.Sheet,
                 BackdropMark = SchemeMark.None
@@ -36,7 +36,7 @@ namespace AlraDex.Dimensions.Views
         /// <summary>Разбить: три листка веером.</summary>
         public static UIElement Split()
         {
-            return new MascotArt { Pose = MascotPose.Book, Prop = MascotProp.Sheet, PropCount = 3 };
+            return new MascotArt { Pose = MascotPose.Sit, Prop = MascotProp.Sheet, PropCount = 3 };
         }
 
         /// <summary>Сдвинуть: толчок со стрелкой на полке размера.</summary>
@@ -44,14 +44,14 @@ namespace AlraDex.Dimensions.Views
         {
             // The arrow is horizontal at y 134, 24 units long, and points right from x 172 to x
             // 196.
-            return Stage(new MascotArt { Pose = MascotPose.Push, Prop = MascotProp.Sheet },
+            return Stage(new MascotArt { Pose = MascotPose.Pull, Prop = MascotProp.Sheet },
                          new SchemeArrow { X1 = 172, Y1 = 134, X2 = 196, Y2 = 134 });
         }
 
         /// <summary>Отметки верха: карандаш у арки.</summary>
         public static UIElement Tops()
         {
-            return new MascotArt { Pose = MascotPose.Touch, Prop = MascotProp.Pencil, Backdrop = MascotProp.Arch };
+            return new MascotArt { Pose = MascotPose.Paw, Prop = MascotProp.Tape, Backdrop = MascotProp.Building };
         }
 
         /// <summary>Отметки проёмов: два карандаша у арки.</summary>
@@ -59,11 +59,11 @@ namespace AlraDex.Dimensions.Views
         {
             return new MascotArt
             {
-                Pose = MascotPose.Lean,
-                Prop = MascotProp.Pencil,
+                Pose = MascotPose.Stand,
+                Prop = MascotProp.Tape,
                 PropCount = 2,
-                Hold = MascotHold.Double,
-                Backdrop = MascotProp.Arch
+                Hold = MascotHold.Front,
+                Backdrop = MascotProp.Building
             };
         }
 

@@ -130,12 +130,12 @@ namespace AlraDex.Dimensions.Views
             // Grids, with bubbles at both ends.
             foreach (double x in Verticals)
             {
-                SchemeDraw.Axis(dc, ink, new Point(x, 156.0), new Point(x, 18.0), null, SchemeBubble.Both, SchemeRole.Grid);
+                SchemeDraw.Axis(dc, ink, new Point(x, 156.0), new Point(x, 18.0), null, SchemeBubble.Both, SchemeRole.Muted);
             }
 
             foreach (double y in Horizontals)
             {
-                SchemeDraw.Axis(dc, ink, new Point(236.0, y), new Point(18.0, y), null, SchemeBubble.Both, SchemeRole.Grid);
+                SchemeDraw.Axis(dc, ink, new Point(236.0, y), new Point(18.0, y), null, SchemeBubble.Both, SchemeRole.Muted);
             }
 
             // The grid dimensions.
@@ -143,10 +143,10 @@ namespace AlraDex.Dimensions.Views
             for (int i = 0; i < Verticals.Length; i++) across[i] = new Point(Verticals[i], Top);
             // The top chain uses a negative offset and the left one a positive offset so that both
             // land outside the grids.
-            SchemeDraw.Dimension(dc, ink, across, -gap, null, SchemeRole.Dimension);
+            SchemeDraw.Dimension(dc, ink, across, -gap, null, SchemeRole.New);
             var along = new Point[Horizontals.Length];
             for (int i = 0; i < Horizontals.Length; i++) along[i] = new Point(Left, Horizontals[i]);
-            SchemeDraw.Dimension(dc, ink, along, gap, null, SchemeRole.Dimension);
+            SchemeDraw.Dimension(dc, ink, along, gap, null, SchemeRole.New);
 
             // Below the GOST minimum the shelves are marked and a note is shown.
             if (DimensionSettings.OffsetBelowGost(Mm))
@@ -156,10 +156,10 @@ namespace AlraDex.Dimensions.Views
                     // Rect is a struct, so the loop variable is a copy and the enlarged box leaves
                     // the shelves above unchanged.
                     shelf.Inflate(3, 3);
-                    SchemeDraw.Box(dc, ink, shelf, SchemeMark.Warning, false);
+                    SchemeDraw.Box(dc, ink, shelf, SchemeMark.Removed, false);
                 }
 
-                SchemeDraw.Tag(dc, ink, new Point(48, 56), StringTable.GetString361(), SchemeRole.Warning);
+                SchemeDraw.Tag(dc, ink, new Point(48, 56), StringTable.GetString361(), SchemeRole.Danger);
             }
         }
     }
@@ -193,12 +193,12 @@ namespace AlraDex.Dimensions.Views
         }
         protected override void Draw(DrawingContext dc, SchemeInk ink)
         {
-            SchemeDraw.Box(dc, ink, Wall, SchemeMark.Hidden, false);
+            SchemeDraw.Box(dc, ink, Wall, SchemeMark.Ghost, false);
 
             // The old position.
             var outer = new Point[] { Wall.TopLeft, Wall.TopRight };
             var ySum = NewY;
-            SchemeDraw.Dimension(dc, ink, outer,  -(Wall.Top - Was), null, SchemeRole.Warning);
+            SchemeDraw.Dimension(dc, ink, outer,  -(Wall.Top - Was), null, SchemeRole.Danger);
 
             // With no visible move only the old position is drawn.
             if (System.Math.Abs(ySum - Was) < 0.5)
@@ -207,11 +207,11 @@ namespace AlraDex.Dimensions.Views
             }
 
             // The new position.
-            SchemeDraw.Dimension(dc, ink, outer, -(Wall.Top - ySum), null, SchemeRole.Dimension);
+            SchemeDraw.Dimension(dc, ink, outer, -(Wall.Top - ySum), null, SchemeRole.New);
 
             // The step arrow; below the GOST minimum it is drawn as a warning.
             var past = DimensionSettings.StepBelowGost(Mm);
-            var arrowPen = ink.Pen(past ? SchemeRole.Warning : SchemeRole.Grid, 1.5);
+            var arrowPen = ink.Pen(past ? SchemeRole.Danger : SchemeRole.Muted, 1.5);
             // The arrow is shortened by 2 px at both ends and points the way the line moved.
             var along = ySum < Was ? -1 : 1;
             Arrow(dc, arrowPen, new Point(120.0, Was + along * 2.0), new Point(120.0, ySum - along * 2.0));
@@ -255,9 +255,9 @@ namespace AlraDex.Dimensions.Views
         protected override void Draw(DrawingContext dc, SchemeInk ink)
         {
             // The slab, a piece of wall and a window in it.
-            SchemeDraw.Hatch(dc, ink, Slab, SchemeRole.Element, 6.0);
-            SchemeDraw.Box(dc, ink, WallPiece, SchemeMark.Hidden, false);
-            dc.DrawRectangle(ink.Card, ink.Pen(SchemeRole.Outline), Window);
+            SchemeDraw.Hatch(dc, ink, Slab, SchemeRole.Muted, 6.0);
+            SchemeDraw.Box(dc, ink, WallPiece, SchemeMark.Ghost, false);
+            dc.DrawRectangle(ink.Card, ink.Pen(SchemeRole.Body), Window);
 
             // Spot labels on the slab and on the window's corners.
             var leader = Leader;
@@ -268,7 +268,7 @@ namespace AlraDex.Dimensions.Views
 
         private static void Spot(DrawingContext dc, SchemeInk ink, Point at, double leader)
         {
-            var pen = ink.Pen(SchemeRole.Dimension);
+            var pen = ink.Pen(SchemeRole.New);
 
             // The arrow: a downward closed arrow at the element.
             var arrow = new StreamGeometry();
@@ -280,7 +280,7 @@ namespace AlraDex.Dimensions.Views
             }
             // Frozen before drawing because the geometry is never changed afterwards.
             arrow.Freeze();
-            dc.DrawGeometry(ink.Of(SchemeRole.Dimension), null, arrow);
+            dc.DrawGeometry(ink.Of(SchemeRole.New), null, arrow);
 
             // The label's shelf: directly beside the tip, or at the end of the
             // leader.

@@ -25,7 +25,7 @@ namespace AlraDex.Dimensions.Views
         {
             AlraDex.Core.Themes.ThemeManager.EnsureInitialized();
             InitializeComponent();
-            _types = GridDimensioner.GetDimensionTypes(doc).Select(t => t.Name)
+            _types = Services.GridDimensionService.LinearTypes(doc).Select(t => t.Name)
                 .Where(n => !string.IsNullOrEmpty(n)).ToList();
             TypeBox.ItemsSource = _types;
             Load();

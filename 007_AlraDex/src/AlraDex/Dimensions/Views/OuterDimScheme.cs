@@ -160,7 +160,7 @@ namespace AlraDex.Dimensions.Views {
           var points = Points(side, _chains[i]);
           if (points.Count >= 2)
             SchemeDraw.Dimension(dc, ink, points, side == 0 || side == 3 ? -offset : offset,
-              null, SchemeRole.Dimension);
+              null, SchemeRole.New);
         }
       }
     }
@@ -186,7 +186,7 @@ namespace AlraDex.Dimensions.Views {
 
     // The house: its wall ring, the room, the party wall and one interior partition.
     private void DrawPlan(DrawingContext dc, SchemeInk ink) {
-      var wall = ink.Pen(SchemeRole.Ink, 1.5);
+      var wall = ink.Pen(SchemeRole.Body, 1.5);
       var thin = ink.Pen(SchemeRole.Thin, 1);
       var core = new Rect(House.Left + Wall, House.Top + Wall,
                           House.Width - Wall * 2, House.Height - Wall * 2);
@@ -234,14 +234,14 @@ namespace AlraDex.Dimensions.Views {
         double sideBottom = _sides[1] ? House.Bottom + extra : House.Bottom + 8;
         // Drawn from bottom to top, so Bubble is given bottom as start and top as end.
         SchemeDraw.Axis(dc, ink, new Point(AxesX[i], sideBottom), new Point(AxesX[i], sideTop),
-          (i + 1).ToString(), Bubble(_sides[1], _sides[0]), SchemeRole.Grid);
+          (i + 1).ToString(), Bubble(_sides[1], _sides[0]), SchemeRole.Muted);
       }
       var numbers = new[] { StringTable.GetString118(), StringTable.GetString119() };
       for (int i = 0; i < AxesY.Length; i++) {
         double start = _sides[2] ? House.Left - extra : House.Left - 8;
         double end = _sides[3] ? House.Right + extra : House.Right + 8;
         SchemeDraw.Axis(dc, ink, new Point(start, AxesY[i]), new Point(end, AxesY[i]),
-          numbers[i], Bubble(_sides[2], _sides[3]), SchemeRole.Grid);
+          numbers[i], Bubble(_sides[2], _sides[3]), SchemeRole.Muted);
       }
     }
 
@@ -254,7 +254,7 @@ namespace AlraDex.Dimensions.Views {
 
     // A side left off: a ghost line one gap out from its edge of the house.
     private static void DrawOff(DrawingContext dc, SchemeInk ink, int side, double gap) {
-      var pen = ink.Pen(SchemeRole.Ghost, 1, SchemeDraw.GhostDash);
+      var pen = ink.Pen(SchemeRole.Hint, 1, SchemeDraw.GhostDash);
       switch (side) {
       case 0: dc.DrawLine(pen, new Point(House.Left, House.Top - gap), new Point(House.Right, House.Top - gap)); break;
       case 1: dc.DrawLine(pen, new Point(House.Left, House.Bottom + gap), new Point(House.Right, House.Bottom + gap)); break;

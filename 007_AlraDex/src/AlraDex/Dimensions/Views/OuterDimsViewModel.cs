@@ -4,6 +4,7 @@ using AlraDex.Core.Elements;
 using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
 using AlraDex.Dimensions.Services;
+using App.GridDimensioning;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -160,7 +161,7 @@ namespace AlraDex.Dimensions.Views
 
         private void Reload()
         {
-            _walls.Set(WallDimensionService.Selected(_uidoc));
+            _walls.Set(WallDimensioner2.GetSelectedWalls(_uidoc));
             _told.ForgetRows();
             Describe();
         }
@@ -177,7 +178,7 @@ namespace AlraDex.Dimensions.Views
             CommandManager.InvalidateRequerySuggested();
         }
 
-        public WatchMode WatchMode { get { return WatchMode.View; } }
+        public WatchMode WatchMode { get { return WatchMode.OnReturn; } }
 
         public bool WatchOwnEdits { get { return false; } }
 
@@ -239,9 +240,9 @@ namespace AlraDex.Dimensions.Views
             // _selectedType is set directly rather than through the property, which would clear
             // the remembered choice and mark it as settled.
             _selectedType = TypeOption.Settle(Types, before, _typeChoice, out var lost, out step);
-            if (step == ChoiceStep.NowGone)
+            if (step == ChoiceStep.Replaced)
                 _told.Replaced("тип размера", lost);
-            else if (step == ChoiceStep.Replace)
+            else if (step == ChoiceStep.Returned)
                 _told.Settled("тип размера");
 
             OnChanged(nameof(SelectedType));
@@ -305,7 +306,7 @@ namespace AlraDex.Dimensions.Views
             {
                 ChoiceStep step;
                 string lost = SyncTypes(doc, out step);
-                if (step == ChoiceStep.Replace)
+                if (step == ChoiceStep.Returned)
                 {
                     forgottenChoice = lost;
                 }

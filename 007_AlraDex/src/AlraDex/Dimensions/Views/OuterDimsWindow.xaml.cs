@@ -10,10 +10,8 @@ namespace AlraDex.Dimensions.Views {
       // Theme resources must exist before InitializeComponent loads XAML that may reference them.
       ThemeManager.EnsureInitialized();
       InitializeComponent();
-      var vm = new DimensionsViewModel(uidoc) { OwnerWindow = this };
+      var vm = new OuterDimsViewModel(uidoc) { OwnerWindow = this };
       DataContext = vm;
-      // Lets the view model release what it holds when the window closes.
-      Closed += (s, e) => vm.Cleanup();
       // The window works without an icon, so a rendering failure is swallowed.
       try { Icon = ToolIcons.Render(ToolKind.Outer, 32); } catch { }
     }

@@ -507,7 +507,7 @@ namespace AlraDex.Dimensions.Views
             return removed;
         }
 
-        public WatchMode WatchMode { get { return WatchMode.None; } }
+        public WatchMode WatchMode { get { return WatchMode.OnReturn; } }
 
         public bool WatchOwnEdits { get { return false; } }
 
@@ -586,8 +586,8 @@ namespace AlraDex.Dimensions.Views
             _selectedType = TypeOption.Settle(Types, was, _typeChoice, out told, out step);
             // Allowed means another type stood in and that is announced. Back means the original
             // is available again and the earlier notice is settled.
-            if (step == ChoiceStep.Allowed) _typeTold.Replaced("тип размера", told);
-            else if (step == ChoiceStep.Back) _typeTold.Settled("тип размера");
+            if (step == ChoiceStep.Replaced) _typeTold.Replaced("тип размера", told);
+            else if (step == ChoiceStep.Returned) _typeTold.Settled("тип размера");
 
             // _selectedType was assigned directly, bypassing the setter, so the binding and the
             // sketch have to be told by hand.
@@ -639,7 +639,7 @@ namespace AlraDex.Dimensions.Views
                 && !DimensionTools.Alive(SelectedType.Type))
             {
                 string told = SyncTypes(doc, out ChoiceStep step);
-                if (step == ChoiceStep.Back) dimensionType = told;
+                if (step == ChoiceStep.Returned) dimensionType = told;
             }
 
             // used is appended to the service summary and reports which type was actually applied.

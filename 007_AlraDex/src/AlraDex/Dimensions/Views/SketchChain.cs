@@ -39,7 +39,7 @@ namespace AlraDex.Dimensions.Views
             // Null stations are dropped and the rest are sorted by X. The polyline starts and ends
             // on the chain line at y and passes through every station between.
             var x = stations.Where(p => p.HasValue).Select(p => p.Value).OrderBy(p => p.X).ToList();
-            var chain = new SketchChain { Role = on ? SchemeRole.Highlighted : SchemeRole.Chain,
+            var chain = new SketchChain { Role = on ? SchemeRole.New : SchemeRole.Muted,
                 Offset = below ? 0.01 : -0.01 };
             // Stations are compared after rounding X to one decimal, so two stations that differ
             // by less than about 0.05 count as one. A chain needs two distinct values to be drawn,
@@ -66,7 +66,7 @@ namespace AlraDex.Dimensions.Views
             params Point?[] stations)
         {
             var y = stations.Where(p => p.HasValue).Select(p => p.Value).OrderBy(p => p.X).ToList();
-            var chain = new SketchChain { Role = on ? SchemeRole.Highlighted : SchemeRole.Chain,
+            var chain = new SketchChain { Role = on ? SchemeRole.New : SchemeRole.Muted,
                 Offset = left ? 0.01 : -0.01 };
             if (y.Select(p => Math.Round(p.X, 1)).Distinct().Count() < 2) return chain.Hide();
 
@@ -88,7 +88,7 @@ namespace AlraDex.Dimensions.Views
         /// <summary>Линия-выноска (тонкая), чтобы ручка уезжала вместе со скобой.</summary>
         public static SketchChain Trace(double at, double from, double to, bool vertical, bool shown)
         {
-            var line = new SketchChain { Role = SchemeRole.Chain };
+            var line = new SketchChain { Role = SchemeRole.Muted };
             // A hidden leader still gets its ends and zone, so it keeps following its bracket.
             if (!shown) line.Hide();
             if (vertical)

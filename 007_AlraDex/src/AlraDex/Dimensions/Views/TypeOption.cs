@@ -115,12 +115,12 @@ namespace AlraDex.Dimensions.Views
             var same = list.FirstOrDefault(o => o.Id != null && ElementIds.Number(o.Id) == key);
             switch (step)
             {
-                case ChoiceStep.Restored:
+                case ChoiceStep.Kept:
                     return same ?? def;
 
                 // If the keeper points at a type that is not in the list, the default entry is
                 // chosen and the step is reported as Kept, so no note is produced.
-                case ChoiceStep.Changed:
+                case ChoiceStep.Returned:
                     if (same == null)
                     {
                         step = ChoiceStep.Kept;
@@ -129,7 +129,7 @@ namespace AlraDex.Dimensions.Views
                     note = "Тип размера «" + same.Title + "» снова в проекте и снова выбран.";
                     return same;
 
-                case ChoiceStep.Dropped:
+                case ChoiceStep.Replaced:
                     // Dropped is assumed to come only after a real choice, since chosen.Title is
                     // read here.
                     note = "Тип размера «" + chosen.Title + "» удалён из проекта, выбран «" + def.Title + "».";

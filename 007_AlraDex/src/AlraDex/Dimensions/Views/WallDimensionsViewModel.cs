@@ -8,6 +8,7 @@ using AlraDex.Core.Elements;
 using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
 using AlraDex.Dimensions.Services;
+using App.GridDimensioning;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using WpfPoint = System.Windows.Point;
@@ -40,7 +41,7 @@ namespace AlraDex.Dimensions.Views
 
         private bool _measureOpenings = true;
         private string _offset;
-        private DimensionSide _side;
+        private WallSide _side;
         private string _statusText = string.Empty;
 
         private const string DialogTitle = "AlraDex: Размеры по стене";
@@ -80,14 +81,14 @@ namespace AlraDex.Dimensions.Views
 
         public bool IsExterior
         {
-            get { return _side == DimensionSide.Exterior; }
+            get { return _side == WallSide.Exterior; }
             set
             {
                 // Radio-button pair: only the true side is stored; the false write from the other
                 // button is ignored so it cannot clear the choice.
                 if (value)
                 {
-                    _side = DimensionSide.Exterior;
+                    _side = WallSide.Exterior;
                     // Both flags are raised because one stored side drives two bound properties.
                     Both();
                 }
@@ -96,12 +97,12 @@ namespace AlraDex.Dimensions.Views
 
         public bool IsInterior
         {
-            get { return _side == DimensionSide.Interior; }
+            get { return _side == WallSide.Interior; }
             set
             {
                 if (value)
                 {
-                    _side = DimensionSide.Interior;
+                    _side = WallSide.Interior;
                     Both();
                 }
             }
@@ -244,7 +245,7 @@ namespace AlraDex.Dimensions.Views
         private void Reload()
         {
             // Reload drops the earlier "gone" notes, because a fresh selection makes them stale.
-            _walls.Set(WallDimensionService.Selected(_uidoc));
+            _walls.Set(WallDimensioner2.GetSelectedWalls(_uidoc));
             _told.ForgetRows();
             Describe();
         }
@@ -255,7 +256,7 @@ namespace AlraDex.Dimensions.Views
         {
             // Model edits made by this window are not watched; only others' changes are synced
             // here.
-            get { return WatchMode.Dirty; }
+            get { return WatchMode.OnReturn; }
         }
 
         public bool WatchOwnEdits
@@ -306,7 +307,7 @@ namespace AlraDex.Dimensions.Views
                 int suitable = 0;
                 foreach (Wall wall in _walls.Items)
                 {
-                    string reason = WallDimensionService.Unsuitable(wall);
+                    string reason = WallDimensioner2.DescribeWallIssue(wall);
                     // A null reason marks a wall that can be dimensioned.
                     if (reason == null)
                     {
@@ -397,7 +398,7 @@ namespace AlraDex.Dimensions.Views
             // parse.
             double offset = Number(_offset, settings.GridOffsetMm);
 
-            WallDimensionService.Result result = WallDimensionService.Build(
+            WallDimensioner2.DimensionSummary result = WallDimensioner2.CreateDimensions(
                 doc,
                 _uidoc.ActiveView,
                 _walls.Items,
