@@ -140,11 +140,18 @@ namespace AlraDex.Dimensions
             // exception leaves the button without an image.
             try
             {
-                data.Image       = DimensionIcons.Create(tool, 16);
-                data.LargeImage  = DimensionIcons.Create(tool, 32);
+                SetIcons(data, tool);
             }
             catch { /* значок необязателен */ }
             return data;
+        }
+
+        // Apart from Data, so that an imaging library that cannot be loaded fails inside the try
+        // above rather than when Data itself is compiled.
+        private static void SetIcons(PushButtonData data, DimensionTool tool)
+        {
+            data.Image       = DimensionIcons.Create(tool, 16);
+            data.LargeImage  = DimensionIcons.Create(tool, 32);
         }
     }
 }

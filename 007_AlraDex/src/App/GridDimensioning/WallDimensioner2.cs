@@ -171,7 +171,7 @@ namespace App.GridDimensioning
             var normal = GetWallNormal(wall, direction);
             if (normal == null) return DimensionOutcome.Nothing;
 
-            var dir = side == WallSide.Interior ? normal : -normal;
+            var dir = side == WallSide.Exterior ? normal : -normal;
             var refs = new ReferenceArray();
             var seen = new HashSet<string>(StringComparer.Ordinal);
 
