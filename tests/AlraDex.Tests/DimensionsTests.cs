@@ -230,6 +230,37 @@ namespace AlraDex.Tests
         }
 
         [Fact]
+        public void Walls_tab_measures_across_and_along_each_wall_to_the_nearest_grids_and_floors_tab_over_the_openings_and_grids()
+        {
+            var model = new Model();
+            Grid across = model.Grid("А", -10, 3, 30, 3), along = model.Grid("1", -2, -10, -2, 30);
+            Wall wall = model.Wall(new XYZ(0, 0, 0), new XYZ(20, 0, 0), 1, -XYZ.BasisY);
+            model.Instance(BuiltInCategory.OST_Doors, new XYZ(5, -0.5, 0), new XYZ(8, 0.5, 7), wall);
+            var settings = new PlanDimSettings();
+
+            PlanDimService.Result walls = model.InRevit(() => PlanDimService.Walls(model.Doc, model.Plan, new[] { wall }, settings.Walls, null));
+
+            Assert.Equal(2, walls.Chains);
+            Dimension crossChain = model.Dimensions().Single(d => d.References.Size == 3);
+            Assert.Contains(crossChain.References, r => r.ElementId == across.Id);
+            Dimension alongChain = model.Dimensions().Single(d => d.References.Size == 5);
+            Assert.Contains(alongChain.References, r => r.ElementId == along.Id);
+            // Below the wall, as the tab's default asks, by half its width and 8 mm of sheet.
+            Assert.Equal(-(0.5 + 800 * Mm), alongChain.Curve.GetEndPoint(0).Y, 6);
+
+            GeometryElement box = Box(new XYZ(30, 0, 0), new XYZ(50, 10, 0.5));
+            var hole = new Solid(0, null, new PlanarFace(XYZ.BasisX, new[] { new XYZ(38, 4, 0), new XYZ(38, 6, 0), new XYZ(38, 6, 0.5) }),
+                new PlanarFace(-XYZ.BasisX, new[] { new XYZ(42, 4, 0), new XYZ(42, 6, 0), new XYZ(42, 6, 0.5) }));
+            var floor = model.Doc.Add(new Floor { Geometry = new GeometryElement(box.Concat(new[] { hole })) });
+            model.Grid("2", 35, -10, 35, 30);
+
+            PlanDimService.Result floors = model.InRevit(() => PlanDimService.Floors(model.Doc, model.Plan, new[] { floor }, settings.Floors, null));
+
+            Assert.Equal(2, floors.Chains);
+            Assert.Contains(model.Dimensions(), d => d.References.Count(r => r.ElementId == floor.Id) == 4 && d.References.Size == 5);
+        }
+
+        [Fact]
         public void Floor_plan_tab_leaves_out_thin_walls_and_excluded_types_and_adds_the_grid_chains()
         {
             var model = new Model();
