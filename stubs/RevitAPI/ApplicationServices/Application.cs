@@ -16,6 +16,11 @@ namespace Autodesk.Revit.ApplicationServices
 
         public string Username { get; set; } = Environment.UserName;
 
+        /// <summary>Host-side set-up: the Revit Server hosts named in the session's settings.</summary>
+        public System.Collections.Generic.List<string> RevitServerNetworkHosts { get; } = new System.Collections.Generic.List<string>();
+
+        public System.Collections.Generic.IList<string> GetRevitServerNetworkHosts() => RevitServerNetworkHosts;
+
         public Autodesk.Revit.Creation.Application Create { get; } = new Autodesk.Revit.Creation.Application();
 
         /// <summary>The shared-parameter file of the session.</summary>

@@ -29,7 +29,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>The outcome of loading a link.</summary>
-    public class LinkLoadResult
+    public partial class LinkLoadResult
     {
         internal LinkLoadResult(LinkLoadResultType result)
         {

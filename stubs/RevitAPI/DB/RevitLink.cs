@@ -4,7 +4,7 @@
 // unloaded link.
 namespace Autodesk.Revit.DB
 {
-    public class RevitLinkInstance : Element
+    public partial class RevitLinkInstance : Element
     {
         private readonly Document _linkDocument;
         private readonly Transform _transform;
@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
         public Transform GetTransform() => new Transform(_transform);
     }
 
-    public class RevitLinkType : ElementType
+    public partial class RevitLinkType : ElementType
     {
         public bool IsNestedLink { get; set; }
 

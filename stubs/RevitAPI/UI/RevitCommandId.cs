@@ -24,6 +24,9 @@ namespace Autodesk.Revit.UI
             }
         }
 
+        /// <summary>Revit's own commands can always be posted.</summary>
+        public static RevitCommandId LookupPostableCommandId(PostableCommand command) => new RevitCommandId(command.ToString());
+
         internal static void Register(string name)
         {
             lock (Known)

@@ -13,7 +13,7 @@ namespace AlraDex.LinkManager
 
         public void Register(UIControlledApplication app, string tabName)
         {
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Связи", RibbonSection.Smart);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Связи", RibbonSection.Bim);
             var asmPath = Assembly.GetExecutingAssembly().Location;
 
             // The class name string must match the command's full type name in this assembly, or
@@ -33,9 +33,16 @@ namespace AlraDex.LinkManager
                 // without images; setting LargeImage first means a failure on the 16 px icon can
                 // leave only the large one.
                 try
-                { btn.LargeImage = LinkManagerIcon.Create(32); btn.Image = LinkManagerIcon.Create(16); }
+                { SetIcons(btn); }
                 catch { }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        private static void SetIcons(PushButton btn)
+        {
+            btn.LargeImage = LinkManagerIcon.Create(32); btn.Image = LinkManagerIcon.Create(16);
         }
     }
 }

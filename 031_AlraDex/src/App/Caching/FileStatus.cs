@@ -1,13 +1,13 @@
-namespace App.Caching
+namespace AlraDex.LinkManager.Models
 {
-    public enum FileStatus
+    public enum LinkFile
     {
         /// <summary>
         /// Zero is the default, so an unset status reads as not yet checked rather than missing.
         /// </summary>
         NotChecked = 0,
         Unknown = 1,
-        Present = 2,
+        Found = 2,
         Missing = 3,
     }
 }

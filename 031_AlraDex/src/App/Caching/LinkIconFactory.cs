@@ -1,18 +1,18 @@
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using App.Resources;
+using App.Caching;
 
-namespace App.Caching
+namespace AlraDex.LinkManager.Assets
 {
-	public static class LinkIconFactory
+	public static class LinkManagerIcon
 	{
 		
 		/// <summary>
 		/// Renders a square icon of size by size pixels at 96 DPI. The drawing is laid out on a
 		/// 32-unit grid, so a size of 16 scales everything by 0.5.
 		/// </summary>
-		public static BitmapSource CreateIcon(int size)
+		public static BitmapSource Create(int size)
 		{
 			Color color = (Color)ColorConverter.ConvertFromString(StringTable.GetString210());
 			Color color2 = (Color)ColorConverter.ConvertFromString(StringTable.GetString211());

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 
-namespace App.Caching
+namespace AlraDex.LinkManager.Models
 {
 	
-	public class LinkItem
+	public class RvtLinkInfo
 	{
 		public ElementId TypeId { get; }
 
@@ -17,9 +17,9 @@ namespace App.Caching
 
 		public string StatusLabel { get; }
 
-		public FileStatus File { get; }
+		public LinkFile File { get; }
 
-		public string ShownLabel => LinkStatusCache.GetStatusLabel(File, StatusLabel);
+		public string ShownLabel => LinkFiles.Label(File, StatusLabel);
 
 		public string TypeWorksetName { get; }
 
@@ -37,7 +37,7 @@ namespace App.Caching
 
 		public bool Attached { get; }
 
-		public LinkItem(ElementId typeId, ElementId firstInstanceId, string name, LinkedFileStatus status, string statusLabel, string typeWorksetName, string instanceWorksetName, string path, bool isLocalFile, int placementCount, string typeIdText, IReadOnlyList<ElementId> instanceIds = null, FileStatus file = FileStatus.NotChecked, bool attached = false)
+		public RvtLinkInfo(ElementId typeId, ElementId firstInstanceId, string name, LinkedFileStatus status, string statusLabel, string typeWorksetName, string instanceWorksetName, string path, bool isLocalFile, int placementCount, string typeIdText, IReadOnlyList<ElementId> instanceIds = null, LinkFile file = LinkFile.NotChecked, bool attached = false)
 		{
 			Attached = attached;
 			TypeId = typeId;
@@ -51,7 +51,7 @@ namespace App.Caching
 			IsLocalFile = isLocalFile;
 			PlacementCount = placementCount;
 			TypeIdText = typeIdText;
-			// A null list becomes an empty list, so InstanceIds is never null and IsEquivalentTo
+			// A null list becomes an empty list, so InstanceIds is never null and SameAs
 			// can read Count on both sides without a check.
 			InstanceIds = instanceIds ?? new List<ElementId>();
 			File = file;
@@ -76,20 +76,20 @@ namespace App.Caching
 		/// Returns the same instance when the status is unchanged, so reference checks can tell
 		/// that nothing changed; otherwise copies every field with only File replaced.
 		/// </summary>
-		public LinkItem WithFile(FileStatus file)
+		public RvtLinkInfo WithFile(LinkFile file)
 		{
 			if (file == File)
 			{
 				return this;
 			}
-			return new LinkItem(TypeId, FirstInstanceId, Name, Status, StatusLabel, TypeWorksetName, InstanceWorksetName, Path, IsLocalFile, PlacementCount, TypeIdText, InstanceIds, file, Attached);
+			return new RvtLinkInfo(TypeId, FirstInstanceId, Name, Status, StatusLabel, TypeWorksetName, InstanceWorksetName, Path, IsLocalFile, PlacementCount, TypeIdText, InstanceIds, file, Attached);
 		}
 
 		/// <summary>
 		/// Compares every field by value, and compares InstanceIds in order, so the same ids in a
 		/// different order count as a change. Returns false for null.
 		/// </summary>
-		public bool IsEquivalentTo(LinkItem other)
+		public bool SameAs(RvtLinkInfo other)
 		{
 			if (other == null)
 			{

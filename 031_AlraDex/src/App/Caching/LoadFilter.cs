@@ -1,6 +1,6 @@
-namespace App.Caching
+namespace AlraDex.LinkManager.ViewModels
 {
-    public enum LoadFilter
+    public enum StatusFilter
     {
         /// <summary>
         /// Zero means no filtering, so a default filter shows every link.

@@ -1,10 +1,9 @@
-namespace App.Caching
+namespace AlraDex.LinkManager.Views
 {
     /// <summary>
-    /// Where cached copies are stored; values are explicit, so keep them fixed if they are
-    /// persisted.
+    /// Where a link's new file is taken from: Revit Server or a file on disk.
     /// </summary>
-    public enum StorageLocation
+    public enum RepathSource
     {
         Server = 0,
         Local = 1,

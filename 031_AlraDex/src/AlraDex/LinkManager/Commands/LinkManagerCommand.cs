@@ -1,9 +1,12 @@
-using App.Caching;
+using System;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
+using AlraDex.Core;
+using AlraDex.Core.Views;
+using AlraDex.LinkManager.ViewModels;
 using AlraDex.LinkManager.Views;
 
 namespace AlraDex.LinkManager.Commands
@@ -12,6 +15,22 @@ namespace AlraDex.LinkManager.Commands
 	[RegenerationAttribute(RegenerationOption.Manual)]
 	public partial class LinkManagerCommand : IExternalCommand
 	{
+		public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+		{
+			try
+			{
+				// Show refuses without an open model ("Откройте модель."), before the window is made.
+				var launcher = new LinkWindowLauncher { uidoc = commandData.Application.ActiveUIDocument };
+				TelretiaWindow.Show(GetType(), commandData.Application, launcher.CreateWindow, null);
+				return Result.Succeeded;
+			}
+			catch (Exception ex)
+			{
+				message = RevitErrors.Explain(ex);
+				return Result.Failed;
+			}
+		}
+
 		/// <summary>
 		/// Holds the UI document so the window can be built later with a view model bound to it.
 		/// </summary>

@@ -311,7 +311,7 @@ namespace AlraDex.LinkManager.ViewModels
         //  Наблюдение за моделью и окном Revit
         // ============================================================
 
-        public WatchMode WatchMode => WatchMode.Immodel;
+        public WatchMode WatchMode => WatchMode.Immediately;
 
         public bool WatchOwnEdits => false;
 
@@ -327,7 +327,7 @@ namespace AlraDex.LinkManager.ViewModels
             if (change.Whole || change.Links || LinksTouched(change))
             {
                 Merge(RvtLinkService.Collect(_doc), tell: true);
-                _files.Check(forget: true);
+                _files.Check(force: true);
                 return;
             }
             // If nothing was added, modified or deleted, the event is still a chance to reread the
@@ -408,7 +408,7 @@ namespace AlraDex.LinkManager.ViewModels
             // Модель закрыта или ещё не готова: это пустой список, не ошибка.
             Merge(_doc != null ? RvtLinkService.Collect(_doc) : new List<RvtLinkInfo>(), tell: false, own: own);
             ModelWatch.Reloaded(OwnerWindow);
-            _files.Check(forget: true);
+            _files.Check(force: true);
         }
 
         private RvtLinkInfo WithFile(RvtLinkInfo info)
@@ -870,7 +870,7 @@ namespace AlraDex.LinkManager.ViewModels
         /// <summary>Одна связь: новый файл с Revit Server или с диска.</summary>
         private void RepathSingle(RvtLinkItemViewModel it)
         {
-            var source = new RepathSourceWindow("Переписать связь «" + it.Name + "».\nОткуда взять новый файл?");
+            var source = new RepathSourceWindow("Переписать связь «" + it.Name + "».\nОткуда взять новый файл?", false);
             if (OwnerWindow != null)
             {
                 source.Owner = OwnerWindow;
@@ -982,7 +982,7 @@ namespace AlraDex.LinkManager.ViewModels
         /// </summary>
         private void AddLink()
         {
-            var source = new RepathSourceWindow("Добавить связь.\nОткуда взять файл модели?", includePlacement: true);
+            var source = new RepathSourceWindow("Добавить связь.\nОткуда взять файл модели?", showPlacement: true);
             if (OwnerWindow != null)
             {
                 source.Owner = OwnerWindow;

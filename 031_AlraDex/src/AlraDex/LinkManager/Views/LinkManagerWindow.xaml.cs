@@ -3,7 +3,8 @@ using System.Windows;
 using System.Windows.Controls;
 using AlraDex.Core.Themes;
 using App.Caching;
-using App.Resources;
+using AlraDex.LinkManager.Assets;
+using AlraDex.LinkManager.ViewModels;
 using ImportPlacement = Autodesk.Revit.DB.ImportPlacement;
 
 namespace AlraDex.LinkManager.Views
@@ -19,9 +20,9 @@ namespace AlraDex.LinkManager.Views
             vm.OwnerWindow = this;
             // Runs on every close, whatever the button or path, so the view model reloads after
             // the window is gone.
-            Closed += (s, e) => vm.Reload();
+            Closed += (s, e) => vm.WindowClosed();
             // A failed icon is ignored and the window keeps its default icon.
-            try { Icon = LinkIconFactory.CreateIcon(32); } catch { }
+            try { Icon = LinkManagerIcon.Create(32); } catch { }
         }
 
         #region Dark chrome / dark title bar (shared ThemeManager pipeline)
@@ -42,7 +43,7 @@ namespace AlraDex.LinkManager.Views
     public partial class RepathSourceWindow : Window
     {
         /// <summary>The user's choice: <c>Server</c> or <c>Local</c>.</summary>
-        public StorageLocation Result { get; private set; }
+        public RepathSource Result { get; private set; }
 
         /// <param name="showPlacement">Show the "New links are placed"
         /// choice.</param>
@@ -65,7 +66,7 @@ namespace AlraDex.LinkManager.Views
                 // scheme and fallback text match it from the start.
                 PlacementCombo.SelectedIndex = 0;
             }
-            try { Icon = LinkIconFactory.CreateIcon(32); } catch { }
+            try { Icon = LinkManagerIcon.Create(32); } catch { }
         }
 
         /// <summary>The shared/origin placement the user chose.</summary>
@@ -127,13 +128,13 @@ namespace AlraDex.LinkManager.Views
 
         private void Server_Click(object sender, RoutedEventArgs e)
         {
-            Result = StorageLocation.Server;
+            Result = RepathSource.Server;
             DialogResult = true;
         }
 
         private void Local_Click(object sender, RoutedEventArgs e)
         {
-            Result = StorageLocation.Local;
+            Result = RepathSource.Local;
             DialogResult = true;
         }
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
 using App.Caching;
-using App.Resources;
 using AlraDex.Core.Themes;
 using AlraDex.Core.Views;
 
@@ -88,7 +87,7 @@ namespace AlraDex.LinkManager.Views
             // Shared.
             if (way != CacheSource.Origin)
             {   // the link's ghost at the origin — shown only when it is placed elsewhere
-                dc.DrawGeometry(null, ink.Pen(SchemeRole.Ghost, 1.5, SchemeDraw.GhostDash), Link(OriginMark, 0));
+                dc.DrawGeometry(null, ink.Pen(SchemeRole.Hint, 1.5, SchemeDraw.GhostDash), Link(OriginMark, 0));
             }
 
             // the link itself
@@ -98,16 +97,16 @@ namespace AlraDex.LinkManager.Views
             else { at = SharedAt; turn = SharedAngle; }
 
             var brick = Link(at, turn);
-            dc.DrawGeometry(ink.AccentLight, ink.Pen(SchemeRole.Accent, 2), brick);
+            dc.DrawGeometry(ink.AccentLight, ink.Pen(SchemeRole.New, 2), brick);
 
             if (way == CacheSource.Shared)
             {   // a leader from the survey point to the placed link
-                dc.DrawLine(ink.Pen(SchemeRole.Accent, 1), SurveyMark, at);
+                dc.DrawLine(ink.Pen(SchemeRole.New, 1), SurveyMark, at);
             }
 
             // the two marks, the active one highlighted
-            var pen = ink.Pen(SchemeRole.Frame, 1.2);
-            var lit = ink.Pen(SchemeRole.Accent, 1.8);
+            var pen = ink.Pen(SchemeRole.Body, 1.2);
+            var lit = ink.Pen(SchemeRole.New, 1.8);
             Circle(dc, ink, OriginMark, way == CacheSource.Origin ? lit : pen, way == CacheSource.Origin);
             Triangle(dc, ink, SurveyMark, way == CacheSource.Shared ? lit : pen, way == CacheSource.Shared);
         }
