@@ -70,9 +70,13 @@ namespace Autodesk.Revit.DB
 
         public LinkedFileStatus GetLinkedFileStatus() => FileStatus;
 
+        /// <summary>A link in a closed workset stays there.</summary>
         public void Unload(ISaveSharedCoordinatesCallback callback)
         {
-            FileStatus = LinkedFileStatus.Unloaded;
+            if (FileStatus != LinkedFileStatus.InClosedWorkset)
+            {
+                FileStatus = LinkedFileStatus.Unloaded;
+            }
         }
 
         /// <summary>Loaded again when its file is there; not found otherwise.</summary>
@@ -109,7 +113,7 @@ namespace Autodesk.Revit.DB
                 return new LinkLoadResult(LinkLoadResultType.LinkNotFound);
             }
 
-            var type = document.Add(new RevitLinkType { Name = Path.GetFileName(path.Path.Replace('/', '\\').TrimEnd('\\')), ExternalFile = new ExternalFileReference(path.Path) });
+            var type = document.Add(new RevitLinkType { Name = path.Path.Substring(path.Path.LastIndexOfAny(new[] { '/', '\\' }) + 1), ExternalFile = new ExternalFileReference(path.Path) });
             return new LinkLoadResult(LinkLoadResultType.LinkLoaded) { ElementId = type.Id };
         }
 
