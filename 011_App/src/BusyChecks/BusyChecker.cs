@@ -29,5 +29,10 @@ namespace BusyChecks
             string owner;
             return WorksharingUtils.GetCheckoutStatus(_doc, id, out owner) == CheckoutStatus.OwnedByOtherUser ? owner : null;
         }
+
+        public bool IsAvailable(ElementId id)
+        {
+            return GetBusyReason(id) == null;
+        }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
 namespace Autodesk.Revit.DB
 {
-    /// <summary>An RGB colour.</summary>
+    /// <summary>An RGB colour; an invalid one means "no colour set".</summary>
     public class Color
     {
         public Color(byte red, byte green, byte blue)
@@ -9,7 +9,14 @@ namespace Autodesk.Revit.DB
             Red = red;
             Green = green;
             Blue = blue;
+            IsValid = true;
         }
+
+        private Color()
+        {
+        }
+
+        public static Color InvalidColorValue { get; } = new Color();
 
         public byte Red { get; }
 
@@ -17,6 +24,6 @@ namespace Autodesk.Revit.DB
 
         public byte Blue { get; }
 
-        public bool IsValid => true;
+        public bool IsValid { get; }
     }
 }

@@ -29,6 +29,9 @@ namespace Autodesk.Revit.DB
         /// <summary>The element's workset; host-side set-up sets it.</summary>
         public WorksetId WorksetId { get; set; } = WorksetId.InvalidWorksetId;
 
+        /// <summary>The element's level; host-side set-up sets it.</summary>
+        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
+
         /// <summary>Host-side set-up: the model-space box get_BoundingBox returns.</summary>
         public BoundingBoxXYZ BoundingBox { get; set; }
 
@@ -40,7 +43,20 @@ namespace Autodesk.Revit.DB
 
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
 
+        /// <summary>The element's parameters in the order they were added.</summary>
+        public IList<Parameter> GetOrderedParameters() => _parameters.ToList();
+
+        public IList<Parameter> GetParameters(string name) => _parameters.Where(p => p.Definition.Name == name).ToList();
+
         public Parameter get_Parameter(BuiltInParameter parameter) => _parameters.FirstOrDefault(p => p.BuiltIn == parameter);
+
+        /// <summary>The parameter of that definition: a project parameter is matched by its name.</summary>
+        public Parameter get_Parameter(Definition definition) => _parameters.FirstOrDefault(p => p.Definition.Name == definition.Name);
+
+        public bool IsHidden(View view) => view.Hides(Id);
+
+        /// <summary>Views and types are not shown in a view, so they cannot be hidden in it.</summary>
+        public bool CanBeHidden(View view) => !(this is View) && !(this is ElementType);
 
         /// <summary>Host-side set-up: adds the named parameter (or sets it) and returns it.</summary>
         public Parameter SetParameter(string name, object value)
@@ -84,6 +100,25 @@ namespace Autodesk.Revit.DB
             _deleted = true;
         }
 
+        /// <summary>Back in its document: a rolled-back deletion.</summary>
+        internal void Restore()
+        {
+            _deleted = false;
+        }
+
+        /// <summary>The group the element is a member of; host-side set-up sets it.</summary>
+        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
+
+        /// <summary>
+        /// Host-side set-up: the element this one goes with (a tag, a dimension, an insert, a sketch):
+        /// deleting that one deletes this one too.
+        /// </summary>
+        public ElementId DependsOn { get; set; } = ElementId.InvalidElementId;
+
+        public IList<ElementId> GetDependentElements(ElementFilter filter) =>
+            Document == null ? new List<ElementId>()
+                : Document.Elements.Where(e => e.DependsOn == Id && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
+
         public string UniqueId => Document == null ? string.Empty : Document.Title + "-" + Id.Value;
 
         public Location Location { get; set; }
@@ -118,6 +153,9 @@ namespace Autodesk.Revit.DB
         public ExternalFileReference ExternalFile { get; set; }
 
         public bool IsExternalFileReference() => ExternalFile != null;
+
+        /// <summary>The design option the element belongs to, null in the main model; host-side set-up sets it.</summary>
+        public DesignOption DesignOption { get; set; }
 
         public ExternalFileReference GetExternalFileReference() => ExternalFile;
 

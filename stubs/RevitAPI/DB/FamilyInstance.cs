@@ -14,5 +14,13 @@ namespace Autodesk.Revit.DB
         public MEPModel MEPModel { get; set; }
 
         public Transform GetTransform() => Transform;
+
+        public bool IsSlantedColumn { get; set; }
+
+        /// <summary>The instance this nested one belongs to; host-side set-up sets it.</summary>
+        public Element SuperComponent { get; set; }
+
+        /// <summary>True when the transform turns the family's axes left-handed (a mirror image).</summary>
+        public bool Mirrored => Transform.BasisX.CrossProduct(Transform.BasisY).DotProduct(Transform.BasisZ) < 0;
     }
 }

@@ -37,12 +37,11 @@ namespace Autodesk.Revit.UI
                 }
 
                 _activeView = value;
+                Document.ActiveView = value;
                 if (!_open.Contains(value))
                 {
                     _open.Add(value);
                 }
-
-                Document.ActiveView = value;
             }
         }
 

@@ -1,6 +1,7 @@
 using System.Windows;
 using Autodesk.Revit.UI;
 using Helpers;
+using AlraDex.ModelHistory.ViewModels;
 using AlraDex.Core.Themes;
 
 namespace AlraDex.ModelHistory.Views
@@ -20,13 +21,13 @@ namespace AlraDex.ModelHistory.Views
 
             _vm = new HistoryViewModel(uidoc);
             DataContext = _vm;
-            // Set before Loaded so Attach can already use the owner window.
+            // Set before Loaded so Opened can already use the owner window.
             _vm.OwnerWindow = this;
 
-            // Attach and Detach are paired with the window's lifetime, so handlers hooked by
-            // Attach are released when it closes.
-            Loaded += delegate { _vm.Attach(); };
-            Closed += delegate { _vm.Detach(); };
+            // Opened and Closed are paired with the window's lifetime, so handlers hooked by
+            // Opened are released when it closes.
+            Loaded += delegate { _vm.Opened(); };
+            Closed += delegate { _vm.Closed(); };
 
             try
             {
