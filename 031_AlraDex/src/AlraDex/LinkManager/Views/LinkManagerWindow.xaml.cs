@@ -18,8 +18,8 @@ namespace AlraDex.LinkManager.Views
             InitializeComponent();
             DataContext = vm;
             vm.OwnerWindow = this;
-            // Runs on every close, whatever the button or path, so the view model reloads after
-            // the window is gone.
+            // Runs on every close, whatever the button or path, so the view model stops checking
+            // link files once the window is gone.
             Closed += (s, e) => vm.WindowClosed();
             // A failed icon is ignored and the window keeps its default icon.
             try { Icon = LinkManagerIcon.Create(32); } catch { }
