@@ -324,6 +324,14 @@ namespace AlraDex.Tests
             Assert.Equal(new[] { g1.Id, g2.Id, g3.Id }, merged.References.Select(r => r.ElementId));
             Assert.Equal(0, merged.Curve.GetEndPoint(0).X, 6);
             Assert.Equal(25, merged.Curve.GetEndPoint(1).X, 6);
+
+            // A group whose old dimensions Revit refuses to delete is put back as it was.
+            Dimension kept = model.Dimension(new XYZ(0, 50, 0), new XYZ(10, 50, 0), g1, g2);
+            Dimension other = model.Dimension(new XYZ(10, 50, 0), new XYZ(25, 50, 0), g2, g3);
+            kept.CanBeDeleted = false;
+            model.Run(new MergeDimensionsCommand(), kept, other);
+            Assert.True(other.IsValidObject);
+            Assert.Equal(2, model.Dimensions().Count(d => Math.Abs(d.Curve.GetEndPoint(0).Y - 50) < 1e-9));
         }
 
         [Fact]

@@ -18,7 +18,7 @@ namespace Autodesk.Revit.Creation
 
             var dimension = new Dimension
             {
-                Category = new Category(BuiltInCategory.OST_Dimensions, "Размеры"),
+                Category = new Category(BuiltInCategory.OST_Dimensions, "Размеры", CategoryType.Annotation),
                 OwnerViewId = view.Id,
                 Location = new LocationCurve(line),
                 TypeId = dimensionType?.Id ?? ElementId.InvalidElementId,
@@ -36,7 +36,7 @@ namespace Autodesk.Revit.Creation
             Modifiable();
             var spot = new SpotDimension
             {
-                Category = new Category(BuiltInCategory.OST_SpotElevations, "Высотные отметки"),
+                Category = new Category(BuiltInCategory.OST_SpotElevations, "Высотные отметки", CategoryType.Annotation),
                 OwnerViewId = view.Id,
                 Point = origin,
             };

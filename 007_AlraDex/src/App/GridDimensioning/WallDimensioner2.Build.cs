@@ -39,8 +39,9 @@ namespace App.GridDimensioning
                 {
                     if (DescribeWallIssue(wall) != null)
                     {
-                        if ((wall?.Location as LocationCurve)?.Curve is Line || wall?.Location == null) summary.Unsupported++;
-                        else summary.Curved++;
+                        Curve curve = (wall?.Location as LocationCurve)?.Curve;
+                        if (curve != null && !(curve is Line)) summary.Curved++;
+                        else summary.Unsupported++;
                         continue;
                     }
 
