@@ -14,6 +14,42 @@ namespace Autodesk.Revit.Creation
             _document = document;
         }
 
+        /// <summary>
+        /// A family instance at the point. It carries the parameters its type declares, with the type's values,
+        /// as the family would give them; the model box is not computed (set `BoundingBox` host-side).
+        /// </summary>
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Autodesk.Revit.DB.Structure.StructuralType structuralType)
+        {
+            if (!_document.IsModifiable)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
+            }
+
+            if (!symbol.IsActive)
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The symbol is not active.");
+            }
+
+            var instance = new FamilyInstance
+            {
+                Name = symbol.Name, Category = symbol.Category, TypeId = symbol.Id, StructuralType = structuralType,
+                Location = new LocationPoint(location), Transform = Transform.CreateTranslation(location),
+            };
+            foreach (Parameter parameter in symbol.Parameters)
+            {
+                instance.SetParameter(parameter.Definition.Name, parameter.StorageType switch
+                {
+                    StorageType.String => parameter.AsString(),
+                    StorageType.Double => parameter.AsDouble(),
+                    StorageType.Integer => parameter.AsInteger(),
+                    StorageType.ElementId => parameter.AsElementId(),
+                    _ => (object)null,
+                });
+            }
+
+            return _document.Add(instance);
+        }
+
         public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2)
         {
             if (!_document.IsModifiable)

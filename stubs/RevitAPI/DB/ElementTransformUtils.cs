@@ -79,6 +79,11 @@ namespace Autodesk.Revit.DB
                 }
 
                 Element copy = destinationDocument.Add(element.CopyForDocument());
+                if (transform != null && !transform.IsIdentity)
+                {
+                    Place(destinationDocument, copy.Id, transform);
+                }
+
                 if (copy is View view)
                 {
                     view.Name = Free(view.Name, n => destinationDocument.Elements.OfType<View>().Any(v => v != view && v.Name == n));

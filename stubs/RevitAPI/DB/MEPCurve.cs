@@ -29,6 +29,14 @@ namespace Autodesk.Revit.DB
 
         public ConnectorManager ConnectorManager { get; }
 
+        /// <summary>Host-side set-up: a round curve's outside diameter, feet (0 for a rectangular one).</summary>
+        public double Diameter { get; set; }
+
+        /// <summary>Host-side set-up: a rectangular curve's width and height, feet.</summary>
+        public double Width { get; set; }
+
+        public double Height { get; set; }
+
         internal Line Line => (Location as LocationCurve)?.Curve as Line;
 
         /// <summary>

@@ -2,7 +2,6 @@ using System.Reflection;
 using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Ribbon;
-using AlraDex.Openings.Assets;
 
 namespace AlraDex.Openings
 {
@@ -22,7 +21,7 @@ namespace AlraDex.Openings
             // The panel is fetched or created by name, so other modules using "Отверстия" share it
             // rather than duplicating it.
             RibbonPanel panel = RibbonHelper.GetOrCreatePanel(app, tabName,
-                "Отверстия", RibbonSection.Drawing);
+                "Отверстия", RibbonSection.Ios);
 
             // Revit loads each command class from this assembly path, so every button must point
             // at the assembly that contains the command.
@@ -49,8 +48,7 @@ namespace AlraDex.Openings
                 // If the icon cannot be built, the button is still added, just without images.
                 try
                 { 
-                    item.LargeImage = OpeningsIcon.Create(32); 
-                    item.Image = OpeningsIcon.Create(16);
+                    SetIcons(item);
                 }
                 catch 
                 { 
@@ -100,14 +98,21 @@ namespace AlraDex.Openings
                 // the panel.
                 try
                 { 
-                    item.LargeImage = OpeningsIcon.Create(32); 
-                    item.Image = OpeningsIcon.Create(16);
+                    SetIcons(item);
                 }
                 catch 
                 { 
                     // icon unavailable, ribbon button still works
                 }
             }
+        }
+
+        // Apart from Register and Add, so that an imaging library that cannot be loaded fails
+        // inside their try rather than when they are compiled.
+        private static void SetIcons(PushButton item)
+        {
+            item.LargeImage = Imaging.ToolIcons.CreateIcon(32);
+            item.Image = Imaging.ToolIcons.CreateIcon(16);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using AlraDex.Openings.Models;
+using App.Model;
 
 namespace AlraDex.Openings.Services
 {
@@ -200,12 +201,12 @@ namespace AlraDex.Openings.Services
                                 Center = (entry + exit) / 2.0,
                                 Direction = (exit - entry).Normalize(),
                                 Depth = depth,
-                                Shape = roundTube && settings.RoundForRound ? OpeningShape.Round : OpeningShape.Rectangle,
+                                Shape = roundTube && settings.RoundForRound ? ProfileShape.Round : ProfileShape.Rectangular,
                                 MepName = Describe(mep),
                                 HostName = Describe(host) + (item.Item3 != null ? " (связь)" : string.Empty),
                                 Key = KeyOf(mep, host, s)
                             };
-                            if (candidate.Shape == OpeningShape.Round)
+                            if (candidate.Shape == ProfileShape.Round)
                             {
                                 // Example: a 100 mm pipe with a 50 mm clearance gives 100 + 2·50 =
                                 // 200 mm. The minimum size only matters when this sum falls below

@@ -220,7 +220,7 @@ namespace AlraDex.Openings.ViewModels
             List<FamilyInstance> instances = OpeningPlacer.ExistingTasks(_doc).Values
                 .Where(i => ids.Contains(i.Id)).ToList();
 
-            OpeningResult result;
+            Imaging.SyncReport result;
             try
             {
                 result = OpeningTools.Merge(_doc, instances, gapMm.Value);
@@ -284,7 +284,7 @@ namespace AlraDex.Openings.ViewModels
             _selected = new HashSet<ElementId>(ids ?? new List<ElementId>());
         }
 
-        public WatchMode WatchMode { get { return WatchMode.Model; } }
+        public WatchMode WatchMode { get { return WatchMode.Immediately; } }
 
         public bool WatchOwnEdits { get { return false; } }
 

@@ -97,13 +97,13 @@ namespace AlraDex.Openings.ViewModels
         /// Merged is only ever 0, 2 or 3, so any non-zero value includes the first two cubes.
         /// </summary>
         public SchemeMark Cube1Mark
-        { get { return Merged > 0 ? SchemeMark.Taken : SchemeMark.None; } }
+        { get { return Merged > 0 ? SchemeMark.Kept : SchemeMark.None; } }
 
         public SchemeMark Cube2Mark
-        { get { return Merged > 0 ? SchemeMark.Joined : SchemeMark.None; } }
+        { get { return Merged > 0 ? SchemeMark.Removed : SchemeMark.None; } }
 
         public SchemeMark Cube3Mark
-        { get { return Merged > 2 ? SchemeMark.Joined : SchemeMark.None; } }
+        { get { return Merged > 2 ? SchemeMark.Removed : SchemeMark.None; } }
 
         /// <summary>Ореолы видны, пока число принято.</summary>
         public bool HalosVisible { get { return !Rejected; } }

@@ -133,9 +133,9 @@ namespace AlraDex.Openings.ViewModels
         /// <summary>
         /// When the minimum governs, the size line is drawn as a stroke rather than a dimension.
         /// </summary>
-        public SchemeRole SizeDimRole { get { return PipeMin ? SchemeRole.Stroke : SchemeRole.Dimension; } }
+        public SchemeRole SizeDimRole { get { return PipeMin ? SchemeRole.Body : SchemeRole.Thin; } }
 
-        public SchemeMark WallMark { get { return Anywhere ? SchemeMark.None : SchemeMark.Dropped; } }
+        public SchemeMark WallMark { get { return Anywhere ? SchemeMark.None : SchemeMark.Ghost; } }
 
         /// <summary>Настройки изменились после поиска: найденные размеры устарели.</summary>
         public bool Outdated { get; private set; }

@@ -322,7 +322,7 @@ namespace AlraDex.Openings.ViewModels
 
         private string NoFamilyText()
         {
-            if (!CanLoadFamilies) return "В проекте нет семейства-кубика, и в комплекте его тоже нет. Положите файл семейства (.rfa) в папку " + FamilyLibrary.Path_ + " и нажмите «Загрузить семейство».";
+            if (!CanLoadFamilies) return "В проекте нет семейства-кубика, и в комплекте его тоже нет. Положите файл семейства (.rfa) в папку " + Common.FamilyLoader.Path_ + " и нажмите «Загрузить семейство».";
             return "В проекте нет семейства-кубика. Нажмите «Загрузить семейство»: оно есть в комплекте.";
         }
 
@@ -356,7 +356,7 @@ namespace AlraDex.Openings.ViewModels
             // A note is written only when a type that was chosen has disappeared and the caller
             // gathers notes; with watch set the notice stays open as a replacement, otherwise it
             // is settled.
-            if (step == ChoiceStep.Gone && before != null && notes != null)
+            if (step == ChoiceStep.Replaced && before != null && notes != null)
             {
                 string note = what + " «" + before.Display + "» удалено в модели" + (found == null ? "." : ", выбрано «" + found.Display + "».");
                 notes.Add(note);
@@ -374,12 +374,12 @@ namespace AlraDex.Openings.ViewModels
             catch { return false; }
         }
 
-        public bool CanLoadFamilies { get { return FamilyLibrary.Files().Count > 0; } }
+        public bool CanLoadFamilies { get { return Common.FamilyLoader.ListFamilyFiles().Count > 0; } }
 
         private void LoadFamilies()
         {
             string detail;
-            int loaded = FamilyLibrary.Load(_doc, FamilyLibrary.Files(), out detail);
+            int loaded = Common.FamilyLoader.LoadFamilies(_doc, Common.FamilyLoader.ListFamilyFiles(), out detail);
             if (loaded == 0)
             {
                 TelretiaDialog.Message(OwnerWindow, detail ?? "Семейство не загрузилось.", DialogTitle);
@@ -599,7 +599,7 @@ namespace AlraDex.Openings.ViewModels
             if (drifted > 0) question += "\n\nПосле поиска в модели изменились трассы, конструкции или связи у строк: " + drifted + ". Их кубики встанут по прошлому поиску. Чтобы поставить по нынешней модели, откажитесь и нажмите «Найти пересечения».";
             question += "\n\nКубики ничего не режут: это заготовка для согласования.";
             if (!TelretiaDialog.Confirm(OwnerWindow, question, DialogTitle)) return;
-            OpeningResult result = OpeningPlacer.Place(_doc, candidates, rect, round, BuildSettings());
+            Imaging.SyncReport result = OpeningPlacer.Place(_doc, candidates, rect, round, BuildSettings());
             // The rebuild runs as an own edit so the rows dropped before placing stay available
             // for undo.
             Find(true);
@@ -617,7 +617,7 @@ namespace AlraDex.Openings.ViewModels
             List<FamilyInstance> orphans = OpeningPlacer.Orphans(_doc, _candidates);
             if (orphans.Count == 0) { Toast("Лишних кубиков нет"); return; }
             if (!TelretiaDialog.Confirm(OwnerWindow, "Удалить кубиков без пересечения: " + orphans.Count + "?\n\nЭто задания, для которых трассы больше нет: её убрали или увели в сторону.\nДействие можно отменить в Revit (Ctrl+Z).", DialogTitle)) return;
-            OpeningResult result = OpeningPlacer.Remove(_doc, orphans);
+            Imaging.SyncReport result = OpeningPlacer.Remove(_doc, orphans);
             Find(true);
             StatusText = _untold.Tell(_statusText);
             // The placer's removal result reports the number of deleted cubes in Created.
@@ -646,13 +646,19 @@ namespace AlraDex.Openings.ViewModels
 
         // --- живая пересборка по событиям модели ---
 
-        public WatchMode WatchMode { get { return WatchMode.RevitEvents; } }
+        public WatchMode WatchMode { get { return WatchMode.Immediately; } }
 
         /// <summary>
         /// The view model's own transactions are not watched; Place and RemoveOrphans rebuild by
         /// calling Find(true) themselves.
         /// </summary>
         public bool WatchOwnEdits { get { return false; } }
+
+        /// <summary>The window is closed: a pending toast is not hidden any more.</summary>
+        public void Cleanup()
+        {
+            _toastTimer.Stop();
+        }
 
         public bool Matters(ModelChange change)
         {

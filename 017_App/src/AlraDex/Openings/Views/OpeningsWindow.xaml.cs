@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
-using App.Relations;
+using AlraDex.Openings.ViewModels;
 using Autodesk.Revit.UI;
 using Imaging;
 using AlraDex.Core.Themes;
@@ -21,6 +21,25 @@ namespace AlraDex.Openings.Views {
             DataContext = viewModel;
             viewModel.OwnerWindow = this;
             viewModel.Presets.OwnerWindow = this;
+            MergeScroll.Visibility = Visibility.Collapsed;
+            try {
+                Icon = ToolIcons.CreateIcon(32);
+            } catch {
+            }
+        }
+
+        /// <summary>
+        /// The merge section alone («Объединить кубики»), over its own view model; the search
+        /// section is hidden.
+        /// </summary>
+        public OpeningsWindow(MergeOpeningsViewModel viewModel) {
+            ThemeManager.EnsureInitialized();
+            InitializeComponent();
+            Title = "Объединить кубики";
+            SettingsScroll.Visibility = Visibility.Collapsed;
+            DataContext = viewModel;
+            viewModel.OwnerWindow = this;
+            viewModel.Load();
             try {
                 Icon = ToolIcons.CreateIcon(32);
             } catch {
@@ -43,13 +62,13 @@ namespace AlraDex.Openings.Views {
 
         private void Clearance_MouseMove(object sender, MouseEventArgs e) {
             if (Dragging(sender, e)) {
-                (DataContext as OpeningsViewModel)?.SetClearanceFromX(e.GetPosition(SchemeCanvas).X);
+                (DataContext as OpeningsViewModel)?.DragClearance(e.GetPosition(SchemeCanvas).X);
             }
         }
 
         private void MinSize_MouseMove(object sender, MouseEventArgs e) {
             if (Dragging(sender, e)) {
-                (DataContext as OpeningsViewModel)?.SetMinSizeFromX(e.GetPosition(SchemeCanvas).X);
+                (DataContext as OpeningsViewModel)?.DragMinSize(e.GetPosition(SchemeCanvas).X);
             }
         }
 
@@ -82,7 +101,7 @@ namespace AlraDex.Openings.Views {
 
         private void MergeHalo_MouseMove(object sender, MouseEventArgs e) {
             if (Dragging(sender, e)) {
-                (DataContext as OpeningsViewModel)?.SetMergeGapFromX(e.GetPosition(MergeSchemeCanvas).X);
+                (DataContext as MergeOpeningsViewModel)?.DragHalo(e.GetPosition(MergeSchemeCanvas).X);
             }
         }
 

@@ -1,0 +1,34 @@
+using System;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using AlraDex.Core;
+using AlraDex.Core.Views;
+using AlraDex.Openings.Services;
+
+namespace AlraDex.Openings.Commands
+{
+    /// <summary>«Вырезать проёмы»: approved cubes of the structural model cut their structures.</summary>
+    [Transaction(TransactionMode.Manual)]
+    [Regeneration(RegenerationOption.Manual)]
+    public class CutOpeningsCommand : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            try
+            {
+                Imaging.SyncReport result = OpeningTools.Cut(commandData.Application.ActiveUIDocument.Document);
+                string text = result.Created == 0 && result.Skipped == 0 && result.Failures.Count == 0
+                    ? "Согласованных кубиков в модели нет: сначала перенесите их."
+                    : "Вырезано: " + result.Created + ", уже были вырезаны: " + result.Skipped;
+                TelretiaDialog.Message(null, OpeningTools.WithFailures(text, result), "AlraDex: Вырезать проёмы", ResultScenes.CutOpenings());
+                return Result.Succeeded;
+            }
+            catch (Exception ex)
+            {
+                message = RevitErrors.Explain(ex);
+                return Result.Failed;
+            }
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using AlraDex.Core;
+using AlraDex.Core.Views;
+using AlraDex.Openings.ViewModels;
+using AlraDex.Openings.Views;
+
+namespace AlraDex.Openings.Commands
+{
+    /// <summary>«Объединить кубики»: the openings window's merge section over the active model.</summary>
+    [Transaction(TransactionMode.Manual)]
+    [Regeneration(RegenerationOption.Manual)]
+    public class MergeOpeningsCommand : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            try
+            {
+                UIDocument uidoc = commandData.Application.ActiveUIDocument;
+                TelretiaWindow.Show(GetType(), commandData.Application, () => new OpeningsWindow(new MergeOpeningsViewModel(uidoc)), null);
+                return Result.Succeeded;
+            }
+            catch (Exception ex)
+            {
+                message = RevitErrors.Explain(ex);
+                return Result.Failed;
+            }
+        }
+    }
+}
