@@ -1,16 +1,106 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AlraDex.Core;
 using AlraDex.Openings;
+using AlraDex.Openings.Commands;
+using AlraDex.Openings.Models;
+using AlraDex.Openings.Services;
+using AlraDex.Openings.ViewModels;
+using App.Model;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Xunit;
 
 namespace AlraDex.Tests
 {
-    /// <summary>Part 017, «Задание на отверстия»: its jobs on the Revit stand-in, then the rules they rest on.</summary>
+    /// <summary>
+    /// Part 017, «Задание на отверстия»: its jobs through its services on the Revit stand-in (the windows' view
+    /// models need WPF, missing here), then the rules they rest on.
+    /// </summary>
+    [Collection("profile")]
     public class OpeningsTests
     {
+        private static readonly Category Walls = new Category(BuiltInCategory.OST_Walls, "Стены");
+        private static readonly Category Floors = new Category(BuiltInCategory.OST_Floors, "Перекрытия");
+        private static readonly Category Pipes = new Category(BuiltInCategory.OST_PipeCurves, "Трубы");
+        private static readonly Category Ducts = new Category(BuiltInCategory.OST_DuctCurves, "Воздуховоды");
+        private static readonly Category Generic = new Category(BuiltInCategory.OST_GenericModel, "Обобщённые модели");
+
+        private static double Mm(double mm) => mm / 304.8;
+
+        /// <summary>Runs the work in a Revit turn of the work queue, as the windows' buttons do.</summary>
+        private static T InRevit<T>(Document doc, Func<T> work)
+        {
+            T result = default(T);
+            RevitQueue.Start();
+            try
+            {
+                RevitQueue.Post(app => result = work(), "openings");
+                ExternalEvent.RunPending(new UIApplication(doc));
+            }
+            finally { RevitQueue.Stop(); }
+            return result;
+        }
+
+        private static T Structure<T>(Document doc, T element, XYZ min, XYZ max) where T : Element
+        {
+            element.Geometry = new GeometryElement(new GeometryObject[] { new Solid(1, new[] { min, max }) });
+            return doc.Add(element);
+        }
+
+        private static Wall Wall(Document doc) => Structure(doc, new Wall { Name = "Стена 300", Category = Walls }, new XYZ(10, -5, 0), new XYZ(11, 5, 10));
+
+        private static Pipe Pipe(Document doc, XYZ from, XYZ to, double diameterMm) =>
+            doc.Add(new Pipe { Name = "Труба", Category = Pipes, Location = new LocationCurve(Line.CreateBound(from, to)), Diameter = Mm(diameterMm) });
+
+        /// <summary>A cube family type with the parameters the placer writes.</summary>
+        private static FamilySymbol Symbol(Document doc, bool round)
+        {
+            var symbol = new FamilySymbol { Name = round ? "Круглый" : "Прямоугольный", Category = Generic, Family = doc.Add(new Family { Name = "Кубик" }) };
+            foreach (string text in new[] { ParameterNames.Key, ParameterNames.Status, ParameterNames.SectionFrom, ParameterNames.Author }) symbol.SetParameter(text, string.Empty);
+            foreach (string size in round ? new[] { ParameterNames.Diameter, ParameterNames.Depth } : new[] { ParameterNames.Width, ParameterNames.Height, ParameterNames.Depth }) symbol.SetParameter(size, 0.0);
+            symbol.SetParameter(ParameterNames.Cut, 0);
+            return doc.Add(symbol);
+        }
+
+        /// <summary>A placed cube as Revit would hold it: key, status, its model box.</summary>
+        private static FamilyInstance Cube(Document doc, FamilySymbol symbol, string key, XYZ min, XYZ max, string status = ParameterNames.StatusNew)
+        {
+            var cube = new FamilyInstance { Category = Generic, TypeId = symbol.Id, Location = new LocationPoint((min + max) / 2), BoundingBox = new BoundingBoxXYZ { Min = min, Max = max } };
+            cube.SetParameter(ParameterNames.Key, key);
+            cube.SetParameter(ParameterNames.Status, status);
+            foreach (string size in new[] { ParameterNames.Width, ParameterNames.Height, ParameterNames.Depth }) cube.SetParameter(size, 0.0);
+            cube.SetParameter(ParameterNames.Cut, 0);
+            symbol.Activate();
+            return doc.Add(cube);
+        }
+
+        /// <summary>The services model: a Ø100 pipe through a wall, a 300×200 duct up through a floor of a raised link.</summary>
+        private sealed class Model
+        {
+            public readonly Document Doc = new Document("ОВ");
+            public readonly Document Link = new Document("КР");
+            public readonly Wall Wall;
+            public readonly Floor Floor;
+            public readonly Pipe Pipe;
+            public readonly Duct Duct;
+            public readonly RevitLinkInstance Instance;
+
+            public Model()
+            {
+                Wall = Wall(Doc);
+                Pipe = Pipe(Doc, new XYZ(0, 0, 5), new XYZ(20, 0, 5), 100);
+                Duct = Doc.Add(new Duct { Name = "Воздуховод", Category = Ducts, Location = new LocationCurve(Line.CreateBound(new XYZ(30, 0, 0), new XYZ(30, 0, 20))), Width = Mm(300), Height = Mm(200) });
+                Floor = Structure(Link, new Floor { Name = "Плита 300", Category = Floors }, new XYZ(25, -5, 9), new XYZ(35, 5, 10));
+                Instance = Doc.Add(new RevitLinkInstance(Link, Transform.CreateTranslation(new XYZ(0, 0, 2))));
+            }
+
+            public List<OpeningCandidate> Find(OpeningSettings settings = null) => IntersectionFinder.Find(Doc, settings ?? new OpeningSettings());
+        }
+
         [Fact]
         public void ModulePutsFourButtonsOnTheRibbonEachNamingItsCommand()
         {
@@ -22,6 +112,150 @@ namespace AlraDex.Tests
             var buttons = app.GetRibbonPanels("AlraDex").Single(p => p.Title == "Отверстия").GetItems().Cast<PushButton>().ToList();
             Assert.Equal(new[] { "Openings", "OpeningsMerge", "OpeningsCopy", "OpeningsCut" }, buttons.Select(b => b.Name));
             Assert.All(buttons, b => Assert.True(typeof(IExternalCommand).IsAssignableFrom(typeof(OpeningsModule).Assembly.GetType(b.ClassName, true))));
+        }
+
+        [Fact]
+        public void FindsRouteCrossingsWithStructuresHereAndInLinksSizedWithClearance()
+        {
+            var model = new Model();
+
+            List<OpeningCandidate> found = model.Find();
+
+            Assert.Equal(2, found.Count);
+            OpeningCandidate pipe = found.Single(c => c.MepId == model.Pipe.Id);
+            Assert.Equal(ProfileShape.Round, pipe.Shape);
+            Assert.Equal(Mm(200), pipe.Diameter, 9);
+            Assert.Equal(1.0, pipe.Depth, 9);
+            Assert.True(pipe.Center.IsAlmostEqualTo(new XYZ(10.5, 0, 5)));
+            Assert.Equal(model.Pipe.UniqueId + "|" + model.Wall.UniqueId + "|0", pipe.Key);
+            Assert.False(pipe.HostInLink);
+            OpeningCandidate duct = found.Single(c => c.MepId == model.Duct.Id);
+            Assert.Equal(ProfileShape.Rectangular, duct.Shape);
+            Assert.Equal(Mm(400), duct.Width, 9);
+            Assert.Equal(Mm(300), duct.Height, 9);
+            Assert.True(duct.HostInLink);
+            Assert.Equal(model.Instance.Id, duct.LinkId);
+            Assert.True(duct.Center.IsAlmostEqualTo(new XYZ(30, 0, 11.5)));
+            Assert.Contains("(связь)", duct.HostName);
+        }
+
+        [Fact]
+        public void PlacesTasksForCrossingsThenSkipsApprovedRewritesStaleAndRemovesOrphans()
+        {
+            var model = new Model();
+            FamilySymbol rect = Symbol(model.Doc, false), round = Symbol(model.Doc, true);
+            List<OpeningCandidate> found = model.Find();
+
+            Imaging.SyncReport placed = InRevit(model.Doc, () => OpeningPlacer.Place(model.Doc, found, rect, round, new OpeningSettings { Section = "ОВ", Author = "Инженер" }));
+
+            Assert.Equal(2, placed.Created);
+            Assert.Empty(placed.Failures);
+            Dictionary<string, FamilyInstance> tasks = OpeningPlacer.ExistingTasks(model.Doc);
+            FamilyInstance pipeCube = tasks[found.Single(c => c.MepId == model.Pipe.Id).Key];
+            Assert.Equal(round.Id, pipeCube.TypeId);
+            Assert.Equal(Mm(200), pipeCube.LookupParameter(ParameterNames.Diameter).AsDouble(), 9);
+            Assert.Equal(ParameterNames.StatusNew, pipeCube.LookupParameter(ParameterNames.Status).AsString());
+            Assert.Equal("ОВ", pipeCube.LookupParameter(ParameterNames.SectionFrom).AsString());
+            FamilyInstance ductCube = tasks[found.Single(c => c.MepId == model.Duct.Id).Key];
+            // Up through a floor: the floor's thickness is the height, the duct's height the depth.
+            Assert.Equal(1.0, ductCube.LookupParameter(ParameterNames.Height).AsDouble(), 9);
+            Assert.Equal(Mm(300), ductCube.LookupParameter(ParameterNames.Depth).AsDouble(), 9);
+
+            // Searched again: both have tasks; the pipe's is approved, the duct's grows with a larger clearance.
+            pipeCube.LookupParameter(ParameterNames.Status).Set(ParameterNames.StatusApproved);
+            found = model.Find(new OpeningSettings { ClearanceMm = 100 });
+            OpeningPlacer.MarkExisting(OpeningPlacer.ExistingTasks(model.Doc), found);
+            Assert.All(found, c => Assert.True(c.HasTask && c.Stale));
+            Imaging.SyncReport again = InRevit(model.Doc, () => OpeningPlacer.Place(model.Doc, found, rect, round, new OpeningSettings()));
+            Assert.Equal((0, 1, 1), (again.Created, again.Updated, again.Skipped));
+            Assert.Equal(Mm(500), OpeningPlacer.ExistingTasks(model.Doc)[found.Single(c => c.MepId == model.Duct.Id).Key].LookupParameter(ParameterNames.Width).AsDouble(), 9);
+
+            // The duct is gone: its cube is an orphan, the approved pipe cube is not.
+            using (var t = new Transaction(model.Doc, "удалить")) { t.Start(); model.Doc.Delete(model.Duct.Id); t.Commit(); }
+            found = model.Find();
+            List<FamilyInstance> orphans = OpeningPlacer.Orphans(model.Doc, found);
+            Assert.Single(orphans);
+            Assert.Equal(1, InRevit(model.Doc, () => OpeningPlacer.Remove(model.Doc, orphans)).Created);
+            Assert.Equal(new[] { pipeCube.Id }, OpeningPlacer.ExistingTasks(model.Doc).Values.Select(c => c.Id));
+        }
+
+        [Fact]
+        public void MergesNeighbouringCubesOfOneStructureLeavingApprovedOnesAndOthers()
+        {
+            var doc = new Document("ОВ");
+            FamilySymbol rect = Symbol(doc, false);
+            FamilyInstance a = Cube(doc, rect, "p1|W1|0", new XYZ(0, 0, 0), new XYZ(1, 1, 1));
+            FamilyInstance b = Cube(doc, rect, "p2|W1|0", new XYZ(1 + Mm(50), 0, 0), new XYZ(2, 1, 1));
+            FamilyInstance far = Cube(doc, rect, "p3|W1|0", new XYZ(5, 0, 0), new XYZ(6, 1, 1));
+            FamilyInstance other = Cube(doc, rect, "p4|W2|0", new XYZ(0, 0, 0), new XYZ(1, 1, 1));
+            FamilyInstance approved = Cube(doc, rect, "p5|W1|0", new XYZ(-1, 0, 0), new XYZ(-Mm(10), 1, 1), ParameterNames.StatusApproved);
+            List<FamilyInstance> cubes = OpeningPlacer.ExistingTasks(doc).Values.ToList();
+
+            // The preview's count, as the merge window makes it.
+            Assert.Single(MergePlan.Groups(cubes.Select(OpeningTools.MergeBoxOf), Mm(100)));
+            Imaging.SyncReport merged = InRevit(doc, () => OpeningTools.Merge(doc, cubes, 100));
+
+            Assert.Equal(1, merged.Created);
+            Assert.Null(doc.GetElement(a.Id));
+            Assert.Null(doc.GetElement(b.Id));
+            Dictionary<string, FamilyInstance> tasks = OpeningPlacer.ExistingTasks(doc);
+            FamilyInstance one = tasks["p1|W1|0"];
+            Assert.Same(one, tasks["p2|W1|0"]);
+            Assert.Equal(2.0, one.LookupParameter(ParameterNames.Depth).AsDouble(), 9);
+            Assert.True(((LocationPoint)one.Location).Point.IsAlmostEqualTo(new XYZ(1, 0.5, 0.5)));
+            Assert.Equal(new[] { far.Id, other.Id, approved.Id, one.Id }, tasks.Values.Distinct().Select(c => c.Id).OrderBy(id => id.Value));
+        }
+
+        /// <summary>The structural model with a wall, linking the services model moved 100 ft along X with two cubes in the wall.</summary>
+        private static (Document structural, Wall wall, FamilyInstance approved) Structural()
+        {
+            var services = new Document("ОВ");
+            var structural = new Document("КР");
+            Wall wall = Wall(structural);
+            FamilySymbol rect = Symbol(services, false);
+            FamilyInstance approved = Cube(services, rect, "труба|" + wall.UniqueId + "|0", new XYZ(10, 0, 4), new XYZ(11, 1, 5), ParameterNames.StatusApproved);
+            Cube(services, rect, "другая|" + wall.UniqueId + "|0", new XYZ(10, 2, 4), new XYZ(11, 3, 5));
+            structural.Add(new RevitLinkInstance(services, Transform.CreateTranslation(new XYZ(100, 0, 0))));
+            return (structural, wall, approved);
+        }
+
+        private static Result Run(IExternalCommand command, Document doc, out string message)
+        {
+            var uiapp = new UIApplication(doc);
+            uiapp.Open(doc);
+            message = null;
+            return command.Execute(new ExternalCommandData(uiapp), ref message, new ElementSet());
+        }
+
+        [Fact]
+        public void CopiesApprovedCubesIntoTheStructuralModelOnceThenCutsThem()
+        {
+            var (structural, wall, approved) = Structural();
+
+            // The commands do their work, then WPF (missing here) stops their report.
+            Assert.Equal(Result.Failed, Run(new CopyApprovedCommand(), structural, out string message));
+
+            FamilyInstance copy = OpeningPlacer.ExistingTasks(structural).Values.Single();
+            Assert.Equal(approved.LookupParameter(ParameterNames.Key).AsString(), copy.LookupParameter(ParameterNames.Key).AsString());
+            Assert.True(((LocationPoint)copy.Location).Point.IsAlmostEqualTo(new XYZ(110.5, 0.5, 4.5)));
+            Imaging.SyncReport copied = InRevit(structural, () => OpeningTools.CopyApproved(structural));
+            Assert.Equal((0, 1), (copied.Created, copied.Skipped));
+
+            Run(new CutOpeningsCommand(), structural, out message);
+
+            Assert.Contains(wall.Id, InstanceVoidCutUtils.GetElementsBeingCut(copy));
+            Assert.Equal(ParameterNames.StatusCut, copy.LookupParameter(ParameterNames.Status).AsString());
+            Assert.Equal(1, copy.LookupParameter(ParameterNames.Cut).AsInteger());
+            Imaging.SyncReport again = InRevit(structural, () => OpeningTools.Cut(structural));
+            Assert.Equal((0, 1), (again.Created, again.Skipped));
+        }
+
+        [Fact]
+        public void TheWindowsNeedWpfWhichStopsTheirCommandsHere()
+        {
+            var doc = new Document("ОВ");
+            Assert.Throws<System.IO.FileNotFoundException>(() => Run(new OpeningsCommand(), doc, out _));
+            Assert.Throws<System.IO.FileNotFoundException>(() => Run(new MergeOpeningsCommand(), doc, out _));
         }
     }
 }

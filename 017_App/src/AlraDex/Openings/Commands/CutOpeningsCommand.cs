@@ -21,7 +21,7 @@ namespace AlraDex.Openings.Commands
                 string text = result.Created == 0 && result.Skipped == 0 && result.Failures.Count == 0
                     ? "Согласованных кубиков в модели нет: сначала перенесите их."
                     : "Вырезано: " + result.Created + ", уже были вырезаны: " + result.Skipped;
-                TelretiaDialog.Message(null, OpeningTools.WithFailures(text, result), "AlraDex: Вырезать проёмы", ResultScenes.CutOpenings());
+                Show(OpeningTools.WithFailures(text, result));
                 return Result.Succeeded;
             }
             catch (Exception ex)
@@ -29,6 +29,12 @@ namespace AlraDex.Openings.Commands
                 message = RevitErrors.Explain(ex);
                 return Result.Failed;
             }
+        }
+
+        // Apart from Execute, so that the model is changed even where the dialog's library can't load.
+        private static void Show(string text)
+        {
+            TelretiaDialog.Message(null, text, "AlraDex: Вырезать проёмы", ResultScenes.CutOpenings());
         }
     }
 }
