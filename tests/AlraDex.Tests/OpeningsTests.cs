@@ -257,5 +257,172 @@ namespace AlraDex.Tests
             Assert.Throws<System.IO.FileNotFoundException>(() => Run(new OpeningsCommand(), doc, out _));
             Assert.Throws<System.IO.FileNotFoundException>(() => Run(new MergeOpeningsCommand(), doc, out _));
         }
+
+        // ---- the rules the jobs rest on ----
+
+        [Fact]
+        public void RouteSizesComeFromTheCurveThenItsParametersThenItsBoxNeverBelowTheMinimum()
+        {
+            var doc = new Document("ОВ");
+            Wall(doc);
+            Pipe(doc, new XYZ(0, 1, 5), new XYZ(20, 1, 5), 10);
+            Element byParameters = doc.Add(new Element { Name = "Лоток", Category = new Category(BuiltInCategory.OST_CableTray, "Кабельные лотки"), Location = new LocationCurve(Line.CreateBound(new XYZ(0, 2, 5), new XYZ(20, 2, 5))) });
+            byParameters.SetParameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM, Mm(200));
+            byParameters.SetParameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM, Mm(100));
+            byParameters.SetParameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM, Mm(999));
+            doc.Add(new Element { Name = "Короб", Category = new Category(BuiltInCategory.OST_Conduit, "Короба"), Location = new LocationCurve(Line.CreateBound(new XYZ(0, 3, 5), new XYZ(20, 3, 5))),
+                BoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 3, 5), Max = new XYZ(Mm(300), 3, 5 + Mm(150)) } });
+
+            List<OpeningCandidate> found = IntersectionFinder.Find(doc, new OpeningSettings { ClearanceMm = 20, MinSizeMm = 100, RoundForRound = false });
+
+            // A 10 mm pipe with 2×20 mm is 50 mm, raised to the 100 mm minimum; round routes give squares here.
+            OpeningCandidate pipe = found.Single(c => c.Center.Y == 1);
+            Assert.Equal(ProfileShape.Rectangular, pipe.Shape);
+            Assert.Equal(Mm(100), pipe.Width, 9);
+            Assert.Equal(Mm(100), pipe.Height, 9);
+            OpeningCandidate tray = found.Single(c => c.Center.Y == 2);
+            Assert.Equal(Mm(240), tray.Width, 9);
+            Assert.Equal(Mm(140), tray.Height, 9);
+            OpeningCandidate conduit = found.Single(c => c.Center.Y == 3);
+            Assert.Equal(Mm(340), conduit.Width, 9);
+            Assert.Equal(Mm(190), conduit.Height, 9);
+        }
+
+        [Fact]
+        public void SearchReachFollowsTheSettingsSkipsUnloadedLinksAndReadsNestedSolids()
+        {
+            var model = new Model();
+            model.Doc.Add(new RevitLinkInstance(null));
+            Element column = new Element { Name = "Колонна", Category = new Category(BuiltInCategory.OST_StructuralColumns, "Несущие колонны") };
+            column.Geometry = new GeometryElement(new GeometryObject[] { new GeometryInstance(new GeometryElement(new GeometryObject[] { new Solid(1, new[] { new XYZ(4, -1, 0), new XYZ(5, 1, 10) }) })) });
+            model.Doc.Add(column);
+
+            Assert.Equal(new[] { model.Wall.Id, column.Id }, model.Find(new OpeningSettings { SearchInLinks = false }).Select(c => c.HostId).OrderBy(id => id.Value));
+            Assert.Equal(new[] { model.Floor.Id }, model.Find(new OpeningSettings { SearchInHost = false }).Select(c => c.HostId));
+            Assert.Empty(model.Find(new OpeningSettings { SearchInHost = false, SearchInLinks = false }));
+        }
+
+        [Fact]
+        public void CubesAreStaleBeyondOneMillimetreOrFiveAndMergedOnesNeverAreNorOrphansWhileOneKeyLives()
+        {
+            var doc = new Document("ОВ");
+            FamilySymbol rect = Symbol(doc, false);
+            FamilyInstance cube = Cube(doc, rect, "k1", new XYZ(0, 0, 0), new XYZ(1, 1, 1));
+            cube.SetParameter(ParameterNames.Width, 1.0);
+            cube.SetParameter(ParameterNames.Height, 1.0);
+            cube.SetParameter(ParameterNames.Depth, 1.0);
+            Cube(doc, rect, "k2;k3", new XYZ(5, 0, 0), new XYZ(6, 1, 1));
+            Func<double, XYZ, OpeningCandidate> candidate = (width, center) => new OpeningCandidate { Key = "k1", Width = width, Height = 1, Depth = 1, Center = center, Direction = XYZ.BasisX };
+            var within = candidate(1 + Mm(0.9), new XYZ(0.5, 0.5, 0.5 + Mm(4.9)));
+            var wider = candidate(1 + Mm(1.1), new XYZ(0.5, 0.5, 0.5));
+            var moved = candidate(1, new XYZ(0.5, 0.5, 0.5 + Mm(5.1)));
+            var merged = new OpeningCandidate { Key = "k3", Width = 9, Center = XYZ.Zero, Direction = XYZ.BasisX };
+            Dictionary<string, FamilyInstance> tasks = OpeningPlacer.ExistingTasks(doc);
+
+            OpeningPlacer.MarkExisting(tasks, new[] { within, wider, moved, merged });
+
+            Assert.Equal(new[] { false, true, true, false }, new[] { within, wider, moved, merged }.Select(c => c.Stale));
+            Assert.True(merged.HasTask && merged.Merged);
+            Assert.Equal(new[] { cube.Id }, OpeningPlacer.Orphans(tasks, new[] { merged }).Select(c => c.Id));
+        }
+
+        [Fact]
+        public void OneFamilyServesBothShapesAndARefusedCommitLeavesNothingCounted()
+        {
+            var model = new Model();
+            FamilySymbol rect = Symbol(model.Doc, false), round = Symbol(model.Doc, true);
+            List<OpeningCandidate> found = model.Find();
+
+            InRevit(model.Doc, () => OpeningPlacer.Place(model.Doc, found, rect, null, new OpeningSettings()));
+            FamilyInstance square = OpeningPlacer.ExistingTasks(model.Doc)[found.Single(c => c.MepId == model.Pipe.Id).Key];
+            Assert.Equal(rect.Id, square.TypeId);
+            Assert.Equal(Mm(200), square.LookupParameter(ParameterNames.Width).AsDouble(), 9);
+            Assert.Equal(Mm(200), square.LookupParameter(ParameterNames.Height).AsDouble(), 9);
+
+            var other = new Model();
+            FamilySymbol onlyRound = Symbol(other.Doc, true);
+            found = other.Find();
+            InRevit(other.Doc, () => OpeningPlacer.Place(other.Doc, found, null, onlyRound, new OpeningSettings()));
+            Assert.Equal(Mm(400), OpeningPlacer.ExistingTasks(other.Doc)[found.Single(c => c.MepId == other.Duct.Id).Key].LookupParameter(ParameterNames.Diameter).AsDouble(), 9);
+
+            var refused = new Model();
+            FamilySymbol symbol = Symbol(refused.Doc, false);
+            refused.Doc.PostFailure("Экземпляры пересекаются", FailureSeverity.Error, false);
+            Imaging.SyncReport result = InRevit(refused.Doc, () => OpeningPlacer.Place(refused.Doc, refused.Find(), symbol, null, new OpeningSettings()));
+            Assert.Equal(0, result.Created);
+            Assert.Single(result.Failures);
+            Assert.Empty(OpeningPlacer.ExistingTasks(refused.Doc));
+        }
+
+        [Fact]
+        public void MergeGroupsChainWithinOneStructureAndNeedsARectangularCube()
+        {
+            Func<double, string, MergeBox> box = (x, host) => new MergeBox { MinX = x, MaxX = x + 1, MaxY = 1, MaxZ = 1, Host = host };
+            // 0–1 and 2–3 are apart by 1 ft, but 1.1–2.1 bridges them; a box with no host or approved never joins.
+            var boxes = new[] { box(0, "W"), box(2, "W"), box(1.1, "W"), box(1.05, null), box(0.5, "V"), box(3.05, "W") };
+            boxes[5].Approved = true;
+            for (int i = 0; i < boxes.Length; i++) boxes[i].Index = i;
+            Assert.Equal(new[] { 0, 2, 1 }, MergePlan.Groups(boxes, Mm(50)).Single());
+            Assert.Empty(MergePlan.Groups(boxes.Take(2), 0));
+
+            var doc = new Document("ОВ");
+            FamilySymbol round = Symbol(doc, true);
+            var cubes = new List<FamilyInstance> { Cube(doc, round, "a|W|0", XYZ.Zero, new XYZ(1, 1, 1)), Cube(doc, round, "b|W|0", new XYZ(1, 0, 0), new XYZ(2, 1, 1)), Cube(doc, round, "c", new XYZ(1, 0, 0), new XYZ(2, 1, 1)) };
+            Assert.Null(OpeningTools.MergeBoxOf(cubes[2], 2).Host);
+            Imaging.SyncReport result = InRevit(doc, () => OpeningTools.Merge(doc, cubes, 0));
+            Assert.Equal(0, result.Created);
+            Assert.Contains("прямоугольного", result.Failures.Single());
+            Assert.All(cubes, c => Assert.NotNull(doc.GetElement(c.Id)));
+        }
+
+        [Fact]
+        public void CuttingNeedsTheStructureHereAndOneThatACubeCanCut()
+        {
+            var doc = new Document("КР");
+            FamilySymbol rect = Symbol(doc, false);
+            Element beam = doc.Add(new Element { Name = "Балка", Category = Generic });
+            Cube(doc, rect, "a|КР-999|0", XYZ.Zero, new XYZ(1, 1, 1), ParameterNames.StatusApproved);
+            Cube(doc, rect, "b|" + beam.UniqueId + "|0", XYZ.Zero, new XYZ(1, 1, 1), ParameterNames.StatusApproved);
+            Cube(doc, rect, "c|" + beam.UniqueId + "|0", XYZ.Zero, new XYZ(1, 1, 1));
+
+            Imaging.SyncReport result = InRevit(doc, () => OpeningTools.Cut(doc));
+
+            Assert.Equal((0, 0), (result.Created, result.Skipped));
+            Assert.Equal(2, result.Failures.Count);
+            Assert.Contains("«Балка» не режется", result.Failures[1]);
+        }
+
+        [Fact]
+        public void MergeGapIsReadWithEitherDecimalMarkAndTheHandleSnapsToFiveMillimetres()
+        {
+            Assert.Equal(12.5, MergeScheme.ParseGap(" 12,5 "));
+            Assert.Null(MergeScheme.ParseGap("-1"));
+            Assert.Null(MergeScheme.ParseGap("NaN"));
+            Assert.Null(MergeScheme.ParseGap("10001"));
+            Assert.Equal(60, MergeScheme.GapAt(55));
+            Assert.Equal(240, MergeScheme.GapAt(500));
+            Assert.Equal(0, MergeScheme.GapAt(0));
+        }
+
+        [Fact]
+        public void RowsKeepTheUsersTickUntilTheirStateChangesAndSayWhenTheModelDiffers()
+        {
+            var fresh = new OpeningCandidate { Key = "k", MepName = "Труба", HostName = "Стена" };
+            var row = new CandidateRow(fresh);
+            Assert.True(row.IsChecked);
+            row.IsChecked = false;
+
+            row.Update(new OpeningCandidate { Key = "k" });
+            Assert.False(row.IsChecked);
+            row.Update(new OpeningCandidate { Key = "k", HasTask = true });
+            Assert.False(row.IsChecked);
+            Assert.Equal("задание уже есть", row.StateText);
+            row.Update(new OpeningCandidate { Key = "k", HasTask = true, Stale = true });
+            Assert.True(row.IsChecked);
+
+            row.MarkChanged();
+            Assert.Equal("Changed", row.StateKey);
+            Assert.Contains("найдите пересечения заново", row.Detail);
+        }
     }
 }
