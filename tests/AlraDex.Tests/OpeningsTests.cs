@@ -199,11 +199,10 @@ namespace AlraDex.Tests
             Assert.Null(doc.GetElement(a.Id));
             Assert.Null(doc.GetElement(b.Id));
             Dictionary<string, FamilyInstance> tasks = OpeningPlacer.ExistingTasks(doc);
-            FamilyInstance one = tasks["p1|W1|0"];
-            Assert.Same(one, tasks["p2|W1|0"]);
+            FamilyInstance one = tasks["p1|W1|0;p2|W1|0"];
             Assert.Equal(2.0, one.LookupParameter(ParameterNames.Depth).AsDouble(), 9);
             Assert.True(((LocationPoint)one.Location).Point.IsAlmostEqualTo(new XYZ(1, 0.5, 0.5)));
-            Assert.Equal(new[] { far.Id, other.Id, approved.Id, one.Id }, tasks.Values.Distinct().Select(c => c.Id).OrderBy(id => id.Value));
+            Assert.Equal(new[] { far.Id, other.Id, approved.Id, one.Id }, tasks.Values.Select(c => c.Id).OrderBy(id => id.Value));
         }
 
         /// <summary>The structural model with a wall, linking the services model moved 100 ft along X with two cubes in the wall.</summary>
@@ -311,7 +310,7 @@ namespace AlraDex.Tests
             cube.SetParameter(ParameterNames.Width, 1.0);
             cube.SetParameter(ParameterNames.Height, 1.0);
             cube.SetParameter(ParameterNames.Depth, 1.0);
-            Cube(doc, rect, "k2;k3", new XYZ(5, 0, 0), new XYZ(6, 1, 1));
+            FamilyInstance joined = Cube(doc, rect, "k2;k3", new XYZ(5, 0, 0), new XYZ(6, 1, 1));
             Func<double, XYZ, OpeningCandidate> candidate = (width, center) => new OpeningCandidate { Key = "k1", Width = width, Height = 1, Depth = 1, Center = center, Direction = XYZ.BasisX };
             var within = candidate(1 + Mm(0.9), new XYZ(0.5, 0.5, 0.5 + Mm(4.9)));
             var wider = candidate(1 + Mm(1.1), new XYZ(0.5, 0.5, 0.5));
@@ -324,6 +323,9 @@ namespace AlraDex.Tests
             Assert.Equal(new[] { false, true, true, false }, new[] { within, wider, moved, merged }.Select(c => c.Stale));
             Assert.True(merged.HasTask && merged.Merged);
             Assert.Equal(new[] { cube.Id }, OpeningPlacer.Orphans(tasks, new[] { merged }).Select(c => c.Id));
+            // Placing again leaves a merged cube as it is.
+            Assert.Equal(1, InRevit(doc, () => OpeningPlacer.Place(doc, new[] { merged }, rect, null, new OpeningSettings())).Unchanged);
+            Assert.NotNull(doc.GetElement(joined.Id));
         }
 
         [Fact]

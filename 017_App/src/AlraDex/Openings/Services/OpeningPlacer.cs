@@ -25,7 +25,7 @@ namespace AlraDex.Openings.Services
         private const double SizeTolerance = 1.0 / 304.8;
         private const double PlaceTolerance = 5.0 / 304.8;
 
-        /// <summary>Cubes by key; a merged cube is listed under each of its keys.</summary>
+        /// <summary>Cubes by the text of their key, each once (a merged cube's text holds several keys).</summary>
         public static Dictionary<string, FamilyInstance> ExistingTasks(Document doc)
         {
             var tasks = new Dictionary<string, FamilyInstance>(StringComparer.Ordinal);
@@ -33,9 +33,20 @@ namespace AlraDex.Openings.Services
             foreach (FamilyInstance instance in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_GenericModel)
                          .WhereElementIsNotElementType().OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>())
             {
-                foreach (string key in KeysOf(instance)) tasks[key] = instance;
+                if (KeysOf(instance).Count > 0) tasks[Text(instance, ParameterNames.Key)] = instance;
             }
             return tasks;
+        }
+
+        /// <summary>The cubes under each single key: a merged cube is listed under each of its keys.</summary>
+        internal static Dictionary<string, FamilyInstance> ByKey(Dictionary<string, FamilyInstance> tasks)
+        {
+            var index = new Dictionary<string, FamilyInstance>(StringComparer.Ordinal);
+            foreach (FamilyInstance task in tasks.Values)
+            {
+                foreach (string key in KeysOf(task)) index[key] = task;
+            }
+            return index;
         }
 
         /// <summary>
@@ -44,6 +55,7 @@ namespace AlraDex.Openings.Services
         /// </summary>
         public static void MarkExisting(Dictionary<string, FamilyInstance> tasks, IList<OpeningCandidate> candidates)
         {
+            tasks = ByKey(tasks);
             foreach (OpeningCandidate candidate in candidates)
             {
                 FamilyInstance task;
@@ -60,22 +72,22 @@ namespace AlraDex.Openings.Services
             return Orphans(ExistingTasks(doc), candidates);
         }
 
-        /// <summary>Unapproved cubes none of whose keys belongs to a candidate, each once.</summary>
+        /// <summary>Unapproved cubes none of whose keys belongs to a candidate.</summary>
         public static List<FamilyInstance> Orphans(Dictionary<string, FamilyInstance> tasks, IList<OpeningCandidate> candidates)
         {
             var keys = new HashSet<string>(candidates.Where(c => c.Key != null).Select(c => c.Key), StringComparer.Ordinal);
-            return tasks.Values.Distinct().Where(task => !IsApproved(task) && !KeysOf(task).Any(keys.Contains)).ToList();
+            return tasks.Values.Where(task => !IsApproved(task) && !KeysOf(task).Any(keys.Contains)).ToList();
         }
 
         /// <summary>
         /// Creates a cube for each candidate without one and rewrites unapproved ones that are
-        /// stale; approved cubes are skipped. Round candidates take the round family, the others
+        /// stale; approved cubes are skipped, merged ones left as they are. Round candidates take the round family, the others
         /// the rectangular one; with one of them null the other serves all.
         /// </summary>
         public static SyncReport Place(Document doc, IList<OpeningCandidate> candidates, FamilySymbol rectangular, FamilySymbol round, OpeningSettings settings)
         {
             var result = new SyncReport();
-            Dictionary<string, FamilyInstance> tasks = ExistingTasks(doc);
+            Dictionary<string, FamilyInstance> tasks = ByKey(ExistingTasks(doc));
             using (Transaction t = ApiContext.Begin(doc, "Задание на отверстия"))
             {
                 foreach (OpeningCandidate candidate in candidates)
@@ -86,7 +98,7 @@ namespace AlraDex.Openings.Services
                         if (candidate.Key != null && tasks.TryGetValue(candidate.Key, out task))
                         {
                             if (IsApproved(task)) { result.Skipped++; continue; }
-                            if (!OutOfPlace(task, candidate)) { result.Unchanged++; continue; }
+                            if (KeysOf(task).Count > 1 || !OutOfPlace(task, candidate)) { result.Unchanged++; continue; }
                             doc.Delete(task.Id);
                             result.Updated++;
                         }

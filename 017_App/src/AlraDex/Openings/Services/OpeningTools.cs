@@ -83,7 +83,7 @@ namespace AlraDex.Openings.Services
         public static SyncReport CopyApproved(Document doc)
         {
             var result = new SyncReport();
-            Dictionary<string, FamilyInstance> here = OpeningPlacer.ExistingTasks(doc);
+            Dictionary<string, FamilyInstance> here = OpeningPlacer.ByKey(OpeningPlacer.ExistingTasks(doc));
             var options = new CopyPasteOptions();
             options.SetDuplicateTypeNamesHandler(new DestinationTypes());
             using (Transaction t = ApiContext.Begin(doc, "Перенести согласованные кубики"))
@@ -92,7 +92,7 @@ namespace AlraDex.Openings.Services
                 {
                     Document linked = link.GetLinkDocument();
                     if (linked == null) continue;
-                    foreach (FamilyInstance cube in OpeningPlacer.ExistingTasks(linked).Values.Distinct().Where(OpeningPlacer.IsApproved))
+                    foreach (FamilyInstance cube in OpeningPlacer.ExistingTasks(linked).Values.Where(OpeningPlacer.IsApproved))
                     {
                         List<string> keys = OpeningPlacer.KeysOf(cube);
                         if (keys.Any(here.ContainsKey)) { result.Skipped++; continue; }
@@ -122,7 +122,7 @@ namespace AlraDex.Openings.Services
             var result = new SyncReport();
             using (Transaction t = ApiContext.Begin(doc, "Вырезать проёмы"))
             {
-                foreach (FamilyInstance cube in OpeningPlacer.ExistingTasks(doc).Values.Distinct())
+                foreach (FamilyInstance cube in OpeningPlacer.ExistingTasks(doc).Values)
                 {
                     string status = OpeningPlacer.Text(cube, ParameterNames.Status);
                     if (status == ParameterNames.StatusCut) { result.Skipped++; continue; }
