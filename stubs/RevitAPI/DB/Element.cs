@@ -43,6 +43,11 @@ namespace Autodesk.Revit.DB
 
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
 
+        /// <summary>The element's parameters in the order they were added.</summary>
+        public IList<Parameter> GetOrderedParameters() => _parameters.ToList();
+
+        public IList<Parameter> GetParameters(string name) => _parameters.Where(p => p.Definition.Name == name).ToList();
+
         public Parameter get_Parameter(BuiltInParameter parameter) => _parameters.FirstOrDefault(p => p.BuiltIn == parameter);
 
         /// <summary>The parameter of that definition: a project parameter is matched by its name.</summary>
@@ -148,6 +153,9 @@ namespace Autodesk.Revit.DB
         public ExternalFileReference ExternalFile { get; set; }
 
         public bool IsExternalFileReference() => ExternalFile != null;
+
+        /// <summary>The design option the element belongs to, null in the main model; host-side set-up sets it.</summary>
+        public DesignOption DesignOption { get; set; }
 
         public ExternalFileReference GetExternalFileReference() => ExternalFile;
 

@@ -5,6 +5,9 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>Height above the project's origin, in feet; host-side set-up sets it.</summary>
         public double Elevation { get; set; }
+
+        /// <summary>The level's height in the project; host-side set-up sets it.</summary>
+        public double ProjectElevation { get; set; }
     }
 
     public class Grid : Element
