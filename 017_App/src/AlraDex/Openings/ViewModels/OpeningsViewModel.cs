@@ -654,7 +654,7 @@ namespace AlraDex.Openings.ViewModels
         /// </summary>
         public bool WatchOwnEdits { get { return false; } }
 
-        /// <summary>The window is closed: a pending toast is not hidden any more.</summary>
+        /// <summary>The window is closed: its toast timer stops.</summary>
         public void Cleanup()
         {
             _toastTimer.Stop();
