@@ -1,4 +1,3 @@
-using AlraDex.Graphics.Services;
 using Strings;
 
 namespace Colorizing
@@ -20,21 +19,21 @@ namespace Colorizing
         /// <summary>
         /// Gets the mark shown on the tile at the given index for the operator.
         /// </summary>
-        public static string PickMark(FilterOperator op, int index)
+        public static string PickMark(CompareOperator op, int index)
         {
             // Each operator family reads its own mark table, so a tile shows values that fit the
             // comparison being made.
             switch (op)
             {
-                case FilterOperator.Contains:
-                case FilterOperator.StartsWith:
+                case CompareOperator.Contains:
+                case CompareOperator.StartsWith:
                     // Marks and the other tables hold Count entries, so index must be in 0 to 9.
                     return Marks[index];
-                case FilterOperator.NotEmpty:
-                case FilterOperator.Empty:
+                case CompareOperator.NotEmpty:
+                case CompareOperator.Empty:
                     return Filled[index];
-                case FilterOperator.Greater:
-                case FilterOperator.Less:
+                case CompareOperator.Greater:
+                case CompareOperator.Less:
                     return Numbers[index];
                 default:
                     return Letters[index];
@@ -44,11 +43,11 @@ namespace Colorizing
         /// <summary>
         /// Gets the value the operator compares against.
         /// </summary>
-        public static string GetOperatorLabel(FilterOperator op)
+        public static string GetOperatorLabel(CompareOperator op)
         {
             // Only Greater and Less compare against a second value; every other operator uses the
             // first one.
-            if (op != FilterOperator.Greater && op != FilterOperator.Less)
+            if (op != CompareOperator.Greater && op != CompareOperator.Less)
             {
                 return StringTable.StringEntry17();
             }
@@ -58,21 +57,21 @@ namespace Colorizing
         /// <summary>
         /// Gets the text shown for the operator.
         /// </summary>
-        public static string GetOperatorName(FilterOperator op)
+        public static string GetOperatorName(CompareOperator op)
         {
             switch (op)
             {
-                case FilterOperator.Contains:
+                case CompareOperator.Contains:
                     return StringTable.StringEntry19();
-                case FilterOperator.StartsWith:
+                case CompareOperator.StartsWith:
                     return StringTable.StringEntry20();
-                case FilterOperator.NotEmpty:
+                case CompareOperator.NotEmpty:
                     return StringTable.StringEntry21();
-                case FilterOperator.Empty:
+                case CompareOperator.Empty:
                     return StringTable.StringEntry22();
-                case FilterOperator.Greater:
+                case CompareOperator.Greater:
                     return StringTable.StringEntry23();
-                case FilterOperator.Less:
+                case CompareOperator.Less:
                     return StringTable.StringEntry24();
                 default:
                     return StringTable.StringEntry25();
@@ -82,7 +81,7 @@ namespace Colorizing
         /// <summary>
         /// Whether the mark of the tile at the given index matches the operator.
         /// </summary>
-        public static bool IsMatch(FilterOperator op, int index)
+        public static bool IsMatch(CompareOperator op, int index)
         {
             // The comparison value is passed only when the evaluator says the operator needs one,
             // otherwise null.
@@ -102,7 +101,7 @@ namespace Colorizing
         /// <summary>
         /// Whether the tile at the given index is in scope and matches the operator.
         /// </summary>
-        public static bool IsHighlighted(FilterOperator op, bool wholeModel, int index)
+        public static bool IsHighlighted(CompareOperator op, bool wholeModel, int index)
         {
             // Outside the whole-model scope a tile can match yet stay unhighlighted when it lies
             // outside the view.

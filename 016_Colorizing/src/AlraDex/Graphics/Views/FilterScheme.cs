@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Media;
-using AlraDex.Graphics.Services;
 using Colorizing;
 using AlraDex.Core.Views;
 using Strings;
@@ -28,7 +27,7 @@ namespace AlraDex.Graphics.Views
         /// <summary>
         /// Depends on the operator property
         /// </summary>
-        public static readonly DependencyProperty OperatorProperty = Register(StringTable.StringEntry49(), FilterOperator.Equals, typeof(FilterScheme));
+        public static readonly DependencyProperty OperatorProperty = Register(StringTable.StringEntry49(), CompareOperator.Equals, typeof(FilterScheme));
         /// <summary>
         /// Depends on the whole model property
         /// </summary>
@@ -37,9 +36,9 @@ namespace AlraDex.Graphics.Views
         /// <summary>
         /// Operator the highlighted tiles match.
         /// </summary>
-        public FilterOperator Operator
+        public CompareOperator Operator
         {
-            get => (FilterOperator)GetValue(OperatorProperty);
+            get => (CompareOperator)GetValue(OperatorProperty);
             set => SetValue(OperatorProperty, value);
         }
 
