@@ -9,11 +9,13 @@ namespace Autodesk.Revit.DB
         private readonly XYZ _start;
         private readonly XYZ _end;
         private readonly double _sweep;
+        private readonly XYZ _through;
 
         private Arc(XYZ start, XYZ end, XYZ through)
         {
             _start = start;
             _end = end;
+            _through = through;
             XYZ a = start - through, b = end - through, ab = a.CrossProduct(b);
             if (ab.GetLength() < 1e-9)
             {
@@ -40,6 +42,11 @@ namespace Autodesk.Revit.DB
         public override double Length => Radius * _sweep;
 
         public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc) => new Arc(end0, end1, pointOnArc);
+
+        public override Curve CreateTransformed(Transform transform) => new Arc(transform.OfPoint(_start), transform.OfPoint(_end), transform.OfPoint(_through));
+
+        /// <summary>The two ends and the point the arc was made through.</summary>
+        public override System.Collections.Generic.IList<XYZ> Tessellate() => new System.Collections.Generic.List<XYZ> { _start, _through, _end };
 
         public override XYZ GetEndPoint(int index) => index == 0 ? _start : index == 1 ? _end : throw new Autodesk.Revit.Exceptions.ArgumentException("Index must be 0 or 1.");
     }

@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
     {
     }
 
-    public class Wall : HostObject
+    public partial class Wall : HostObject
     {
         /// <summary>A curtain wall's grid; null for other walls. Host-side set-up sets it.</summary>
         public CurtainGrid CurtainGrid { get; set; }
@@ -32,7 +32,7 @@ namespace Autodesk.Revit.DB
         Stacked,
     }
 
-    public class WallType : ElementType
+    public partial class WallType : ElementType
     {
         public WallKind Kind { get; set; } = WallKind.Basic;
     }
@@ -42,7 +42,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A floor, foundation slabs included.</summary>
-    public class Floor : HostObject
+    public partial class Floor : HostObject
     {
     }
 

@@ -1,4 +1,6 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
+using System.Collections.Generic;
+
 namespace Autodesk.Revit.DB
 {
     public abstract class Curve : GeometryObject
@@ -18,6 +20,11 @@ namespace Autodesk.Revit.DB
             XYZ start = GetEndPoint(0), chord = GetEndPoint(1) - start;
             return new Transform(Transform.Identity) { Origin = start + chord * (normalized ? parameter : parameter / Length), BasisX = chord };
         }
+
+        public abstract Curve CreateTransformed(Transform transform);
+
+        /// <summary>The points along the curve: a line's two ends.</summary>
+        public virtual IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
     }
 
     /// <summary>A straight segment between two points.</summary>
@@ -47,6 +54,8 @@ namespace Autodesk.Revit.DB
 
             return new Line(start, end);
         }
+
+        public override Curve CreateTransformed(Transform transform) => new Line(transform.OfPoint(_start), transform.OfPoint(_end));
 
         public override XYZ GetEndPoint(int index) => index == 0 ? _start : index == 1 ? _end : throw new Autodesk.Revit.Exceptions.ArgumentException("Index must be 0 or 1.");
     }

@@ -6,14 +6,36 @@ namespace Autodesk.Revit.DB
     /// <summary>A parameter of the project, which elements carry by its definition.</summary>
     public class ParameterElement : Element
     {
-        private readonly Definition _definition;
+        private readonly InternalDefinition _definition;
 
         public ParameterElement(Definition definition)
         {
-            _definition = definition;
+            // Revit hands back the parameter's own (internal) definition.
+            _definition = definition as InternalDefinition ?? new InternalDefinition(definition.Name) { DataType = definition.DataType };
             Name = definition.Name;
         }
 
-        public Definition GetDefinition() => _definition;
+        public InternalDefinition GetDefinition() => _definition;
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>The definition a parameter of the document holds.</summary>
+    public class InternalDefinition : Definition
+    {
+        public InternalDefinition(string name)
+            : base(name)
+        {
+        }
+    }
+
+    /// <summary>A global parameter: a parameter element that no category is bound to.</summary>
+    public class GlobalParameter : ParameterElement
+    {
+        public GlobalParameter(Definition definition)
+            : base(definition)
+        {
+        }
     }
 }

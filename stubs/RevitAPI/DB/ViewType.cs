@@ -16,5 +16,7 @@ namespace Autodesk.Revit.DB
         SystemBrowser,
         DraftingView,
         CeilingPlan,
+        Section,
+        Elevation,
     }
 }

@@ -3,7 +3,7 @@
 namespace Autodesk.Revit.DB
 {
     /// <summary>A view placed on a sheet.</summary>
-    public class Viewport : Element
+    public partial class Viewport : Element
     {
         public ElementId SheetId { get; set; } = ElementId.InvalidElementId;
 

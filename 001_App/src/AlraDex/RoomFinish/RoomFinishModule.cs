@@ -3,7 +3,8 @@ using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Ribbon;
 
-using AlraDex.RoomFinish.Assets;
+using Planning;
+using RoomTool = Planning.FinishAction;
 
 namespace AlraDex.RoomFinish
 {
@@ -22,7 +23,7 @@ namespace AlraDex.RoomFinish
         {
             // Name doubles as the panel title, so the panel and the module share one label; an
             // existing panel with that name is reused.
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, Name, RibbonSection.Third);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, Name, RibbonSection.Ar);
             // Every button points at this assembly, so the command classes must live in the same
             // DLL as the module.
             var asmPath = Assembly.GetExecutingAssembly().Location;
@@ -85,11 +86,18 @@ namespace AlraDex.RoomFinish
                 {
                     // The 32-pixel image is used when the button is shown large on the panel, the
                     // 16-pixel one when it is shown small.
-                    btn.LargeImage = RoomIcons.Create(tool, 32);
-                    btn.Image = RoomIcons.Create(tool, 16);
+                    SetIcons(btn, tool);
                 }
                 catch { }
             }
+        }
+
+        // Apart from Add, so that an imaging library that cannot be loaded fails inside the try
+        // above rather than when Add itself is compiled.
+        private static void SetIcons(PushButton btn, RoomTool tool)
+        {
+            btn.LargeImage = ToolIcons.CreateIcon(tool, 32);
+            btn.Image = ToolIcons.CreateIcon(tool, 16);
         }
     }
 }

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using RoomSource = Planning.SourceScope;
+using ExistingPolicy = Planning.ConflictAction;
 
 namespace AlraDex.RoomFinish.Models
 {

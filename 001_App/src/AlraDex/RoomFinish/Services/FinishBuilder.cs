@@ -5,6 +5,9 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using AlraDex.Core;
 using AlraDex.RoomFinish.Models;
+using ExistingPolicy = Planning.ConflictAction;
+using FinishKind = Planning.FinishKind;
+using FinishResult = Planning.BuildStats;
 namespace AlraDex.RoomFinish.Services
 {
     /// <summary>Строит стены отделки, плинтус, пол и потолок по контурам помещений.</summary>
@@ -157,7 +160,7 @@ namespace AlraDex.RoomFinish.Services
                 var basePlint = types.Wall(rule.BaseType);
                 if (basePlint != null)
                     result.Bases += Walls(doc, room, loops, basePlint, level,
-                        baseOffset + PlinthPlacement.AboveRoomBaseMm(floorMade,
+                        baseOffset + Planning.OffsetMath.IfEnabled(floorMade,
                             settings.FloorOffsetMm) * MmToFeet,
                         Math.Max(rule.BaseHeightMm, 10) * MmToFeet,
                         FinishKind.Base, settings);

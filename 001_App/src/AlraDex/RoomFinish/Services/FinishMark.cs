@@ -4,6 +4,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using AlraDex.RoomFinish.Models;
+using FinishKind = Planning.FinishKind;
 
 namespace AlraDex.RoomFinish.Services
 {

@@ -4,6 +4,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using AlraDex.Core.Export;
 using AlraDex.RoomFinish.Models;
+using FinishKind = Planning.FinishKind;
+using FinishReportRow = Planning.RoomFinishInfo;
 
 namespace AlraDex.RoomFinish.Services
 {

@@ -4,6 +4,8 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using AlraDex.Core.Elements;
 using AlraDex.RoomFinish.Models;
+using RoomSource = Planning.SourceScope;
+using RoomItem = Planning.RoomItem;
 
 namespace AlraDex.RoomFinish.Services
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using AlraDex.RoomFinish.Models;
+using RoomSource = Planning.SourceScope;
 
 namespace AlraDex.RoomFinish.Services
 {

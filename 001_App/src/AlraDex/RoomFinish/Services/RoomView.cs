@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using AlraDex.RoomFinish.Models;
+using RoomSource = Planning.SourceScope;
 
 namespace AlraDex.RoomFinish.Services
 {

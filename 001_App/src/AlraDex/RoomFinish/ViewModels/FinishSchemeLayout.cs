@@ -46,7 +46,7 @@ namespace AlraDex.RoomFinish.ViewModels
         {
             // The plinth base follows the same clamped offset as the floor, so it always sits on
             // the drawn floor.
-            return LevelY - OffsetPx(PlinthPlacement.AboveRoomBaseMm(floorOn, floorMm));
+            return LevelY - OffsetPx(Planning.OffsetMath.IfEnabled(floorOn, floorMm));
         }
 
         public static double PlinthTopY(double floorMm, bool floorOn)

@@ -24,6 +24,11 @@ using AlraDex.RoomFinish.Models;
 using AlraDex.RoomFinish.Services;
 using Application = Autodesk.Revit.ApplicationServices.Application;
 using Autodesk.Revit.DB;
+using RoomSource = Planning.SourceScope;
+using ExistingPolicy = Planning.ConflictAction;
+using RoomItem = Planning.RoomItem;
+using FinishResult = Planning.BuildStats;
+using FinishReportRow = Planning.RoomFinishInfo;
 
 namespace AlraDex.RoomFinish.ViewModels
 {
@@ -749,7 +754,7 @@ namespace AlraDex.RoomFinish.ViewModels
             _levelId = kept != null ? kept.Value : (Levels.Count > 0 ? Levels[0].Value : null);
 
             var levels = new LevelsSync();
-            if (step == ChoiceStep.Lost) levels.Lost = label ?? string.Empty;
+            if (step == ChoiceStep.Replaced) levels.Lost = label ?? string.Empty;
             else if (step == ChoiceStep.Returned && kept != null) levels.Back = kept.Display ?? string.Empty;
             // Raised by hand because _levelId was written to the field directly, bypassing the
             // setter and its reload.
@@ -824,7 +829,7 @@ namespace AlraDex.RoomFinish.ViewModels
 
         // ----------------------- event watch -----------------------
 
-        public WatchMode WatchMode => WatchMode.Inline;
+        public WatchMode WatchMode => WatchMode.Immediately;
 
         public bool WatchOwnEdits => false;
 
@@ -1561,6 +1566,14 @@ namespace AlraDex.RoomFinish.ViewModels
             // one was still showing.
             _toastTimer.Stop();
             _toastTimer.Start();
+        }
+
+        /// <summary>The element of that id in the window's document; null when it is gone or of another kind.</summary>
+        private T Fetch<T>(ElementId id) where T : Element
+        {
+            if (_doc == null || id == null || !_doc.IsValidObject) return null;
+            try { return _doc.GetElement(id) as T; }
+            catch { return null; }
         }
 
         // ----------------------- INotifyPropertyChanged -----------------------

@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using Autodesk.Revit.DB.Architecture;
 using AlraDex.Core.Elements;
 using AlraDex.RoomFinish.Models;
+using RoomItem = Planning.RoomItem;
 
 namespace AlraDex.RoomFinish.ViewModels
 {

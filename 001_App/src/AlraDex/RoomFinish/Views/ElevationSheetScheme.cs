@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
-using App.WallCutting;
+using BoundaryMode = AlraDex.RoomFinish.Services.SheetPlacement;
 using AlraDex.Core.Themes;
 using AlraDex.Core.Views;
 
@@ -101,47 +101,47 @@ public sealed class ElevationSheetScheme : FrameworkElement
             // This case must stay above the plain Existing case, which would otherwise take it.
             // Missing is read only for Existing; other modes ignore it.
             case BoundaryMode.Existing when Missing:
-                dc.DrawRectangle(null, ink.Pen(SchemeRole.Ghost, 1.5, SchemeDraw.GhostDash), Paper);
+                dc.DrawRectangle(null, ink.Pen(SchemeRole.Muted, 1.5, SchemeDraw.GhostDash), Paper);
                 break;
             case BoundaryMode.Existing:
-                SchemeDraw.Sheet(dc, ink, Paper, SchemeRole.Room, true);
+                SchemeDraw.Sheet(dc, ink, Paper, SchemeRole.Body, true);
                 View(dc, ink, Slot(0, 0));
                 View(dc, ink, Slot(0, 1));
                 for (int column = 0; column < 3; column++)
                 {
-                    View(dc, ink, Slot(1, column), SchemeMark.Flagged);
+                    View(dc, ink, Slot(1, column), SchemeMark.New);
                 }
 
                 break;
             case BoundaryMode.OneNew:
-                SchemeDraw.Sheet(dc, ink, Paper, SchemeRole.Present, true);
+                SchemeDraw.Sheet(dc, ink, Paper, SchemeRole.New, true);
                 for (int column = 0; column < 4; column++)
                 {
-                    View(dc, ink, Slot(0, column), SchemeMark.Flagged);
+                    View(dc, ink, Slot(0, column), SchemeMark.New);
                 }
 
-                View(dc, ink, Slot(1, 0), SchemeMark.Flagged);
+                View(dc, ink, Slot(1, 0), SchemeMark.New);
                 break;
             case BoundaryMode.PerRoom:
-                SchemeDraw.Sheet(dc, ink, PaperFirst, SchemeRole.Present, true);
-                SchemeDraw.Sheet(dc, ink, PaperSecond, SchemeRole.Present, true);
+                SchemeDraw.Sheet(dc, ink, PaperFirst, SchemeRole.New, true);
+                SchemeDraw.Sheet(dc, ink, PaperSecond, SchemeRole.New, true);
                 for (int column = 0; column < 3; column++)
                 {
-                    View(dc, ink, SmallSlot(PaperFirst, column), SchemeMark.Flagged);
+                    View(dc, ink, SmallSlot(PaperFirst, column), SchemeMark.New);
                 }
 
                 for (int column = 0; column < 4; column++)
                 {
-                    View(dc, ink, SmallSlot(PaperSecond, column), SchemeMark.Flagged);
+                    View(dc, ink, SmallSlot(PaperSecond, column), SchemeMark.New);
                 }
 
                 break;
             // None and any other mode fall here: a loose column with no paper.
             default:
-                SchemeDraw.Box(dc, ink, NoPaper, SchemeMark.Missing, false);
+                SchemeDraw.Box(dc, ink, NoPaper, SchemeMark.Ghost, false);
                 for (int index = 0; index < 3; index++)
                 {
-                    View(dc, ink, Loose(index), SchemeMark.Flagged);
+                    View(dc, ink, Loose(index), SchemeMark.New);
                 }
 
                 break;
@@ -154,7 +154,7 @@ public sealed class ElevationSheetScheme : FrameworkElement
         SchemeDraw.Box(dc, ink, r, mark, false);
 
         // A base line near the bottom of the box.
-        SchemeRole accent = mark == SchemeMark.Flagged ? SchemeRole.Present : SchemeRole.Unit;
+        SchemeRole accent = mark == SchemeMark.New ? SchemeRole.New : SchemeRole.Thin;
         // An empty dash array gives a solid line.
         Pen pen = ink.Pen(accent, 1, System.Array.Empty<double>());
         // For a 36 by 26 box, the base line sits 5.2 above the bottom and is inset about 4.3 on

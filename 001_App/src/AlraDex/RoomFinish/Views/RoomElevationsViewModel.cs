@@ -470,7 +470,7 @@ namespace AlraDex.RoomFinish.Views
 
         // ---- Слежение за моделью ----
 
-        public WatchMode WatchMode => WatchMode.Plain;
+        public WatchMode WatchMode => WatchMode.Immediately;
 
         public bool WatchOwnEdits => false;
 
@@ -534,13 +534,13 @@ namespace AlraDex.RoomFinish.Views
             ChoiceStep step = Sync(SheetOptions, RoomElevationService.Sheets(_doc), s => s.Id, SheetLabel,
                 ref _sheetId, _sheetChoice, out string lostName);
             string? text = null;
-            if (step == ChoiceStep.Lost)
+            if (step == ChoiceStep.Replaced)
             {
                 // When the list is now empty, there is no replacement name to report.
                 text = ReturnNotes.SheetLost(lostName, SheetOptions.Count > 0 ? ChosenName(SheetOptions, _sheetId) : null);
                 _sheetTold.Replaced("лист", text);
             }
-            else if (step == ChoiceStep.Back)
+            else if (step == ChoiceStep.Returned)
             {
                 text = ReturnNotes.SheetBack(ChosenName(SheetOptions, _sheetId));
                 _sheetTold.Settled("лист");
@@ -556,12 +556,12 @@ namespace AlraDex.RoomFinish.Views
             ChoiceStep step = Sync(TitleBlockOptions, RoomElevationService.TitleBlocks(_doc), t => t.Id, TitleBlockLabel,
                 ref _titleBlockId, _titleBlockChoice, out string lostName);
             string? text = null;
-            if (step == ChoiceStep.Lost)
+            if (step == ChoiceStep.Replaced)
             {
                 text = ReturnNotes.TitleBlockLost(lostName, TitleBlockOptions.Count > 0 ? ChosenName(TitleBlockOptions, _titleBlockId) : null);
                 _titleTold.Replaced("основная надпись", text);
             }
-            else if (step == ChoiceStep.Back)
+            else if (step == ChoiceStep.Returned)
             {
                 text = ReturnNotes.TitleBlockBack(ChosenName(TitleBlockOptions, _titleBlockId));
                 _titleTold.Settled("основная надпись");
@@ -618,7 +618,7 @@ namespace AlraDex.RoomFinish.Views
             // item that still exists. The earlier pick is used when it stayed (Sustain) or came
             // back (Back). Otherwise the first item is used, and when the list is empty the value
             // is InvalidElementId.
-            Option<ElementId>? pick = step is ChoiceStep.Sustain or ChoiceStep.Back
+            Option<ElementId>? pick = step is ChoiceStep.Kept or ChoiceStep.Returned
                 ? list.FirstOrDefault(o => ElementIds.Number(o.Value) == key)
                 : null;
             chosen = pick?.Value ?? (list.Count > 0 ? list[0].Value : ElementId.InvalidElementId);

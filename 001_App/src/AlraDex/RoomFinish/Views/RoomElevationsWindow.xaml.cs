@@ -1,5 +1,4 @@
 using System;
-using App.WallCutting;
 using Autodesk.Revit.UI;
 using Planning;
 using AlraDex.Core.Themes;
@@ -20,7 +19,7 @@ public partial class RoomElevationsWindow
     {
         ThemeManager.EnsureInitialized();
         InitializeComponent();
-        SectionSheetViewModel viewModel = new(uidoc) { OwnerWindow = this };
+        RoomElevationsViewModel viewModel = new(uidoc) { OwnerWindow = this };
         DataContext = viewModel;
         try
         {
@@ -34,7 +33,7 @@ public partial class RoomElevationsWindow
 
     private void Handle_Down(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
-        if (sender is not System.Windows.FrameworkElement box || DataContext is not SectionSheetViewModel viewModel)
+        if (sender is not System.Windows.FrameworkElement box || DataContext is not RoomElevationsViewModel viewModel)
         {
             return;
         }
@@ -45,7 +44,7 @@ public partial class RoomElevationsWindow
         _dragFrom = e.GetPosition(SchemeCanvas);
         // The margin is read once at the press. Each move passes this start value and the total
         // offset from the press point, so small steps do not pile up rounding.
-        _dragMm = viewModel.GetMarginMm(_drag);
+        _dragMm = viewModel.DragStart(_drag);
         // Capture keeps move and release events coming to this handle after the pointer leaves it.
         box.CaptureMouse();
         e.Handled = true;
@@ -59,7 +58,7 @@ public partial class RoomElevationsWindow
         }
 
         System.Windows.Point point = e.GetPosition(SchemeCanvas);
-        (DataContext as SectionSheetViewModel)?.NudgeMargin(_drag, _dragMm, point.X - _dragFrom.X, point.Y - _dragFrom.Y);
+        (DataContext as RoomElevationsViewModel)?.Drag(_drag, _dragMm, point.X - _dragFrom.X, point.Y - _dragFrom.Y);
     }
 
     private void Handle_Up(object sender, System.Windows.Input.MouseButtonEventArgs e)

@@ -3,7 +3,8 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using Autodesk.Revit.UI;
-using RoomFinishes;
+using AlraDex.RoomFinish.ViewModels;
+using Planning;
 using AlraDex.Core.Themes;
 
 namespace AlraDex.RoomFinish.Views
@@ -26,7 +27,7 @@ namespace AlraDex.RoomFinish.Views
 			viewModel.Presets.OwnerWindow = this;
 			// A missing icon must not stop the window from opening, so any failure here is
 			// ignored.
-			try{ this.Icon = IconFactory.CreateIcon(WallAction.Finish, 32); } catch {}
+			try{ this.Icon = ToolIcons.CreateIcon(FinishAction.Finish, 32); } catch {}
 		}
 		private void SchemeHandle_Down(object sender, System.Windows.Input.MouseButtonEventArgs e)
 		{
@@ -42,7 +43,7 @@ namespace AlraDex.RoomFinish.Views
 			// The start position is taken relative to the scheme canvas so later moves give a
 			// plain vertical delta.
 			this._dragStartY = e.GetPosition(this.FinishScheme).Y;
-			this._dragStartMm = viewModel.OffsetPx(this._dragName);
+			this._dragStartMm = viewModel.SchemeOffsetMm(this._dragName);
 			// Capturing the mouse keeps move and up events coming to this handle even when the
 			// pointer leaves it during a drag.
 			element.CaptureMouse();
@@ -58,7 +59,7 @@ namespace AlraDex.RoomFinish.Views
 			}
 			// The offset is recomputed from the value at drag start plus the total delta, so small
 			// moves do not accumulate rounding.
-			viewModel.DragOffset(this._dragName, this._dragStartMm, e.GetPosition(this.FinishScheme).Y - this._dragStartY);
+			viewModel.DragSchemeOffset(this._dragName, this._dragStartMm, e.GetPosition(this.FinishScheme).Y - this._dragStartY);
 		}
 		private void SchemeHandle_Up(object sender, System.Windows.Input.MouseButtonEventArgs e)
 		{
