@@ -335,5 +335,87 @@ namespace AlraDex.Tests
             result = RevitTurn.Run(() => RoomElevationService.Build(model.Doc, plan, new[] { kitchen }, settings));
             Assert.Equal((0, 4, 12), (result.Sheets, result.Placed, shared.GetAllViewports().Count));
         }
+
+        [Fact]
+        public void A_rule_is_matched_by_the_rooms_key_regardless_of_case_else_the_default_and_the_key_reads_any_storage()
+        {
+            var settings = new FinishSettings { Rules = { new FinishRule { Key = "Мокрая" }, new FinishRule { Key = " " } } };
+            var model = new Model();
+            Room room = model.Room("101", "Кухня", "сухая");
+            room.SetParameter("Класс", 3);
+            room.SetParameter("Высота", 2.5);
+
+            Assert.Same(settings.Rules[0], FinishBuilder.Match(settings, "мокрая"));
+            Assert.Same(settings.Rules[1], FinishBuilder.Match(settings, "сухая"));
+            Assert.Same(settings.Rules[1], FinishBuilder.Match(settings, null));
+            Assert.Null(FinishBuilder.Match(new FinishSettings { Rules = { new FinishRule { Key = "Мокрая" } } }, "сухая"));
+            Assert.Equal(("сухая", "3", "2.5", "", ""), (FinishBuilder.RoomKey(room, "Отделка"), FinishBuilder.RoomKey(room, "Класс"),
+                FinishBuilder.RoomKey(room, "Высота"), FinishBuilder.RoomKey(room, "Нет такого"), FinishBuilder.RoomKey(room, " ")));
+        }
+
+        [Fact]
+        public void Finish_index_follows_deleted_added_and_modified_finish_and_names_the_rooms_touched()
+        {
+            var index = new FinishIndex<long>(n => n);
+            index.Reset(new Dictionary<string, List<long>> { ["A"] = new List<long> { 1, 2 }, ["B"] = new List<long> { 3 } });
+            var owners = new Dictionary<long, string> { [4] = "B", [2] = "B", [5] = "C" };
+            Func<long, string> ownerOf = n => owners.TryGetValue(n, out string room) ? room : throw new KeyNotFoundException();
+
+            HashSet<string> touched = index.Apply(new long[] { 3, 9 }, new long[] { 4, 2, 7 }, new long[] { 5, 1 }, ownerOf);
+
+            // 3 gone from B; 4 new in B; 2 moved from A to B; 7 has no owner (its lookup throws); 5 newly marked for C.
+            Assert.Equal(new[] { "A", "B", "C" }, touched.OrderBy(r => r));
+            Assert.Equal((1, 2, 1), (index.CountOf("A"), index.CountOf("B"), index.CountOf("C")));
+            Assert.Equal(("B", null), (index.OwnerOf(2), index.OwnerOf(3)));
+            Assert.Equal(4, index.Count);
+            Assert.Empty(index.Apply(null, new long[] { 4 }, null, null));
+        }
+
+        [Fact]
+        public void Room_scope_tells_which_parts_of_the_window_a_change_touches()
+        {
+            var scope = new RoomScope();
+            scope.Remember(new Dictionary<long, long> { [10] = 1, [11] = 2, [12] = 2, [13] = 3 });
+            var view = new RoomView
+            {
+                Source = SourceScope.Level, Chosen = 1, Rows = new HashSet<long> { 10 }, RowRooms = new HashSet<string> { "uid10" },
+                RowLevels = new HashSet<long> { 1 }, Listed = new HashSet<long> { 1, 2, 3 }, Lost = 7,
+            };
+
+            // Deleting the last room on level 3 empties it; level 2 keeps room 12 while it is alive.
+            RoomHit lastOnLevel = scope.Inspect(view, new RoomEdit { Deleted = new HashSet<long> { 13 }, RoomAlive = _ => true });
+            RoomHit oneOfTwo = scope.Inspect(view, new RoomEdit { Deleted = new HashSet<long> { 11 }, RoomAlive = _ => true });
+            RoomHit bothGone = scope.Inspect(view, new RoomEdit { Deleted = new HashSet<long> { 11 }, RoomAlive = _ => false });
+            Assert.Equal((false, true), (lastOnLevel.Rows, lastOnLevel.Levels));
+            Assert.False(oneOfTwo.Any);
+            Assert.True(bothGone.Levels);
+
+            // A deleted row and its finish; a new room on the chosen level; a room on an unlisted level; edits on levels.
+            RoomHit hit = scope.Inspect(view, new RoomEdit
+            {
+                Deleted = new HashSet<long> { 10, 50 },
+                FinishOwner = n => n == 50 ? "uid10" : null,
+                Rooms = new[] { new EditedRoom(20, true, 1), new EditedRoom(21, true, 8), new EditedRoom(22, false, 1) },
+                Levels = new long[] { 1, 7 },
+                NewTypeName = true,
+            });
+            Assert.Equal((true, true, true, true, false), (hit.Rows, hit.Finish, hit.Levels, hit.Types, hit.Parameters));
+            Assert.Equal(new long[] { 1 }, hit.RowLevels);
+
+            // By selection only the rooms kept in reserve come back; by model every room belongs.
+            Assert.True(RoomScope.Belongs(SourceScope.Selection, 5, 1, 0, new[] { 5L }));
+            Assert.False(RoomScope.Belongs(SourceScope.Selection, 6, 1, 0, new[] { 5L }));
+            Assert.True(RoomScope.Belongs(SourceScope.Model, 6, 9, 0, null));
+            Assert.False(RoomScope.Belongs(SourceScope.Level, 6, 1, 0, null));
+        }
+
+        [Fact]
+        public void The_scheme_lifts_the_skirting_with_the_floor_only_when_a_floor_is_made_and_clamps_offsets()
+        {
+            Assert.Equal(FinishSchemeLayout.LevelY - 5, FinishSchemeLayout.PlinthBottomY(100, true));
+            Assert.Equal(FinishSchemeLayout.LevelY, FinishSchemeLayout.PlinthBottomY(100, false));
+            Assert.Equal(FinishSchemeLayout.LevelY - 5 - FinishSchemeLayout.PlinthHeight, FinishSchemeLayout.PlinthTopY(100, true));
+            Assert.Equal(FinishSchemeLayout.LevelY + FinishSchemeLayout.MaxOffsetPx, FinishSchemeLayout.FloorTopY(-5000));
+        }
     }
 }
