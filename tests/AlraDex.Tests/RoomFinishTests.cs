@@ -202,11 +202,14 @@ namespace AlraDex.Tests
         }
 
         [Fact]
-        public void Finish_again_replaces_or_skips_what_was_made_and_a_refused_commit_leaves_the_model_unchanged()
+        public void Finish_reports_a_room_without_level_replaces_or_skips_what_was_made_and_a_refused_commit_leaves_the_model_unchanged()
         {
             var model = new Model();
             Room hall = model.Room("102", "Коридор", "сухая");
-            RevitTurn.Run(() => FinishBuilder.Build(model.Doc, new[] { hall }, Settings(), null));
+            Room loose = model.Room("103", "Ниша", "сухая", 5000);
+            loose.LevelId = ElementId.InvalidElementId;
+            BuildStats first = RevitTurn.Run(() => FinishBuilder.Build(model.Doc, new[] { hall, loose }, Settings(), null));
+            Assert.Equal("Помещение 103 «Ниша»: нет уровня.", first.Failures.Single());
             int made = Made<Element>(model).Count(e => FinishMark.RoomOf(e) != null);
 
             BuildStats skipped = RevitTurn.Run(() => FinishBuilder.Build(model.Doc, new[] { hall }, Settings(ConflictAction.Skip), FinishMark.ByRoom(model.Doc)));
