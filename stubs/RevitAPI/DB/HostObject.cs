@@ -32,7 +32,7 @@ namespace Autodesk.Revit.DB
         Stacked,
     }
 
-    public partial class WallType : ElementType
+    public partial class WallType : HostObjAttributes
     {
         public WallKind Kind { get; set; } = WallKind.Basic;
     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public abstract class Curve : GeometryObject
+    public abstract partial class Curve : GeometryObject
     {
         /// <summary>Every curve here runs between its two end points.</summary>
         public bool IsBound => true;

@@ -8,8 +8,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class View
     {
-        public int Scale { get; set; } = 100;
-
         /// <summary>The box the view shows (a section's or an elevation's), in model space.</summary>
         public BoundingBoxXYZ CropBox { get; set; }
     }
