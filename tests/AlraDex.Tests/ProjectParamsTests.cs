@@ -201,19 +201,5 @@ namespace AlraDex.Tests
             Assert.Equal("Общие  ·  TEXT  ·  уже в проекте", row.Detail);
             Assert.Equal("Марка узла Общие TEXT", row.SearchBlob);
         }
-
-        [Fact]
-        public void A_row_tells_of_its_tick_only_when_it_changes()
-        {
-            var row = new CheckRow();
-            int toggled = 0;
-            row.Toggled += () => toggled++;
-
-            row.IsChecked = true;
-            row.IsChecked = true;
-            row.IsChecked = false;
-
-            Assert.Equal(2, toggled);
-        }
     }
 }

@@ -99,7 +99,7 @@ namespace AlraDex.LevelTools.Services
                 string failure;
                 if (!ApiContext.Commit(transaction, out failure))
                 {
-                    result.Failures.Add(ApiContext.RolledBack(failure, null));
+                    result.Failures.Add(ApiContext.RolledBack("Revit отменил запись, модель не изменена.", failure));
                     result.Written = 0;
                 }
             }
