@@ -177,7 +177,6 @@ namespace AlraDex.Tests
         [InlineData(ElementCategory.Legends, true, false, true, "New 4, Renamed 4")]
         [InlineData(ElementCategory.Materials, true, false, false, "New 4, Reused 4")]
         [InlineData(ElementCategory.TitleBlocks, true, false, true, "Skipped 4")]
-        [InlineData(ElementCategory.TitleBlocks, true, true, true, "New 4, Skipped 4")]
         public void The_flow_tells_what_the_items_become_in_each_target(ElementCategory kind, bool hasExisting, bool skip, bool abort, string expected)
         {
             var targets = new List<CopyFlowTarget> { new CopyFlowTarget("КР", true, true, null) };

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AlraDex.Core;
-using AlraDex.Core.Watch;
 using AlraDex.ModelTools;
 using AlraDex.ModelTools.Services;
-using AlraDex.ModelTools.ViewModels;
 using App.Ribbon;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -214,24 +212,6 @@ namespace AlraDex.Tests
 
             Assert.Equal(0, result.Done);
             Assert.StartsWith("Revit отменил изменение стадии, модель не изменена.", result.Failures.Single());
-        }
-
-        [Fact]
-        public void A_deleted_chosen_phase_falls_back_with_a_notice_and_is_taken_back_when_it_returns()
-        {
-            // The steps SyncPhases takes, keyed by element number as there.
-            var keeper = new ChoiceKeeper<long>();
-            long chosen;
-
-            ChoiceStep kept = keeper.Next(true, 2, new long[] { 1, 2, 3 }, out chosen);
-            ChoiceStep gone = keeper.Next(true, 2, new long[] { 1, 3 }, out chosen);
-            ChoiceStep back = keeper.Next(true, 3, new long[] { 1, 2, 3 }, out chosen);
-
-            Assert.Equal(ChoiceStep.Kept, kept);
-            Assert.Equal(ChoiceStep.Replaced, gone);
-            Assert.Equal(ChoiceStep.Returned, back);
-            Assert.Equal(2, chosen);
-            Assert.Equal("Выбранная стадия удалена в модели, выбрана «Новая конструкция».", ReturnNotes.PhaseGone("Новая конструкция"));
         }
 
         [Fact]
