@@ -46,7 +46,7 @@ namespace App
             // tracking.
             outline.Freeze();
 
-            Pen pen = active ? ink.Pen(SchemeRole.Selected, 1.6) : ink.Pen(SchemeRole.Muted, 1, SchemeDraw.GhostDash);
+            Pen pen = active ? ink.Pen(SchemeRole.New, 1.6) : ink.Pen(SchemeRole.Muted, 1, SchemeDraw.GhostDash);
             dc.DrawGeometry(active ? ink.AccentLight : null, pen, outline);
             // The two lines draw the crease of the fold, which the outline itself only cuts
             // across.
@@ -56,7 +56,7 @@ namespace App
             // The mark sits below the fold with 3 padding each side; a 20 by 26 rect gives 14 by
             // 15.
             Rect inner = new Rect(rect.X + 3, rect.Y + fold + 2, rect.Width - 6, rect.Height - fold - 5);
-            DrawFormatIcon(dc, active ? ink.Pen(SchemeRole.Selected, 1.1) : ink.Pen(SchemeRole.Muted, 1), inner, format);
+            DrawFormatIcon(dc, active ? ink.Pen(SchemeRole.New, 1.1) : ink.Pen(SchemeRole.Muted, 1), inner, format);
         }
 
         /// <summary>The format mark, centred as a square in the given rectangle.</summary>

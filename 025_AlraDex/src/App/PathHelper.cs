@@ -111,7 +111,7 @@ namespace App
         if (ex.HResult == -2147024784 || ex.HResult == -2147024857)
           return StringTable.GetString673();
       }
-      return LabeledValue.A(ex);
+      return AlraDex.Core.RevitErrors.Explain(ex);
     }
 
     private static void AddPath(string path, ref PathHelper.PathCollection paths)

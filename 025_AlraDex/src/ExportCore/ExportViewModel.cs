@@ -303,7 +303,7 @@ namespace ExportCore
 
         private void BrowseServer()
         {
-            var window = new RevitServerBrowserWindow(new ServerHostList(_uiapp.Application.GetRevitServerNetworkHosts(), _uiapp.Application.VersionNumber), LoadIcon());
+            var window = new RevitServerBrowserWindow(new RevitServerBrowserViewModel(_uiapp.Application.GetRevitServerNetworkHosts(), _uiapp.Application.VersionNumber), LoadIcon());
             if (OwnerWindow != null)
             {
                 window.Owner = OwnerWindow;
@@ -325,7 +325,7 @@ namespace ExportCore
 
         private static ImageSource LoadIcon()
         {
-            try { return IconLoader.Load(32); }
+            try { return App.IconFactory.CreateIcon(32); }
             catch { return null; }
         }
 
@@ -392,7 +392,7 @@ namespace ExportCore
             }
 
             // A missing NWC exporter only warns. The run still goes ahead.
-            if (Settings.ExportNwc && !NwcAvailability.Check())
+            if (Settings.ExportNwc && !NwcExporter.IsAvailable())
             {
                 Warn(scheduled, StringTable.TextEntry336());
             }
@@ -441,7 +441,7 @@ namespace ExportCore
             }
 
             int okCount, warnings, errors;
-            using (var runChart = Chart.Start(StringTable.TextEntry2(), StringTable.TextEntry341(), tasks.Count))
+            using (var runChart = AlraDex.Core.Telemetry.Telemetry.Act(StringTable.TextEntry2(), StringTable.TextEntry341(), tasks.Count))
             {
                 try
                 {
@@ -464,7 +464,7 @@ namespace ExportCore
                 {
                     // A failure marks the chart and rethrows, so no summary is logged or shown.
                     // IsRunning is still cleared in finally.
-                    runChart.MarkFailed(ex);
+                    runChart.Fail(ex);
                     throw;
                 }
                 finally
@@ -475,11 +475,11 @@ namespace ExportCore
                 // Any warning or error records the chart as partial, with the ok count.
                 if (errors > 0 || warnings > 0)
                 {
-                    runChart.MarkPartial(okCount);
+                    runChart.Partial(okCount);
                 }
                 else
                 {
-                    runChart.SetRowCount(okCount);
+                    runChart.Ok(okCount);
                 }
             }
 
@@ -505,11 +505,11 @@ namespace ExportCore
             okCount = 0;
             warnings = 0;
             errors = 0;
-            var report = settings.ReportEnabled ? new ModelAuditor(settings.Report) : null;
+            var report = settings.ReportEnabled ? new ReportService(settings.Report) : null;
             var batch = new ModelExporter(_uiapp);
             if (report != null)
             {
-                batch.ReportStep = (doc, step) => report.AuditModel(doc, step);
+                batch.ReportStep = (doc, step) => report.CheckModel(doc, step);
             }
 
             var names = BuildOutputNames(sourcePaths);
@@ -605,7 +605,7 @@ namespace ExportCore
                 // Scheduled runs never open the report file.
                 if (issueHtml != null && !scheduled && settings.Report is {OpenReportWhenDone: true})
                 {
-                    ModelAuditor.OpenFile(issueHtml);
+                    ReportService.OpenReport(issueHtml);
                 }
             }
         }
@@ -833,7 +833,7 @@ namespace ExportCore
             names.AddRange(_profiles.Select(u => u.Name));
             using (_profileChoice.Suppress(_selectedProfile))
             {
-                ListHelper.Sync(Profiles, names);
+                App.TextLists.SyncList(Profiles, names);
             }
         }
 
@@ -845,7 +845,7 @@ namespace ExportCore
                 return;
             }
 
-            var window = new NameInputWindow(StringTable.TextEntry365(), old);
+            var window = new AlraDex.ScheduleExport.Views.NameInputWindow(StringTable.TextEntry365(), old);
             if (OwnerWindow != null)
             {
                 window.Owner = OwnerWindow;
@@ -896,7 +896,7 @@ namespace ExportCore
             }
 
             // The schedule's profile queue follows the rename so it still finds the profile.
-            if (ListHelper.Rename(Settings.Schedule.ProfileNames, old, name))
+            if (App.TextLists.ReplaceItem(Settings.Schedule.ProfileNames, old, name))
             {
                 L(StringTable.TextEntry366() + old + StringTable.TextEntry367() + name + StringTable.TextEntry368());
             }
@@ -928,11 +928,11 @@ namespace ExportCore
             {
                 // The neighbour is taken before removal. When none is left, an empty profile with
                 // a unique name is added, so a delete never leaves the list empty.
-                next = ListHelper.NeighborOf(items.Select(u => u.Name).ToList(), name);
+                next = App.TextLists.GetAdjacentItem(items.Select(u => u.Name).ToList(), name);
                 items.RemoveAll(u => string.Equals(u.Name, name, StringComparison.OrdinalIgnoreCase));
                 if (next == null)
                 {
-                    next = ListHelper.UniqueName(items.Select(u => u.Name), StringTable.GetString843());
+                    next = App.TextLists.MakeUniqueName(items.Select(u => u.Name), StringTable.GetString843());
                     items.Add(new ExportProfile {Name = next, Settings = new ExportSettings()});
                 }
                 return true;
@@ -941,7 +941,7 @@ namespace ExportCore
                 return;
             }
 
-            if (ListHelper.Remove(Settings.Schedule.ProfileNames, name))
+            if (App.TextLists.RemoveMatching(Settings.Schedule.ProfileNames, name))
             {
                 LogVisible = true;
                 L(StringTable.TextEntry372() + name + StringTable.TextEntry373());
@@ -1468,7 +1468,7 @@ namespace ExportCore
             {
                 // Failures of an unattended run are logged rather than shown, so no dialog is left
                 // waiting.
-                L(StringTable.LoadString425() + ErrorFormatter.Format(ex));
+                L(StringTable.LoadString425() + AlraDex.Core.RevitErrors.Explain(ex));
             }
             finally
             {

@@ -29,6 +29,28 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>The open documents: each one opened with UIApplication.Open and not closed since.</summary>
         public DocumentSet Documents => new DocumentSet(_documents.FindAll(d => d.IsValidObject));
 
+        /// <summary>Host-side: the model files that OpenDocumentFile can open, by their path.</summary>
+        public System.Collections.Generic.Dictionary<string, Document> ModelFiles { get; } =
+            new System.Collections.Generic.Dictionary<string, Document>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Host-side: the Revit Server hosts this Revit is set up with.</summary>
+        public System.Collections.Generic.List<string> RevitServerNetworkHosts { get; } = new System.Collections.Generic.List<string>();
+
+        public System.Collections.Generic.IList<string> GetRevitServerNetworkHosts() => RevitServerNetworkHosts;
+
+        public Document OpenDocumentFile(ModelPath modelPath, OpenOptions openOptions)
+        {
+            string path = ModelPathUtils.ConvertModelPathToUserVisiblePath(modelPath);
+            if (!ModelFiles.TryGetValue(path, out Document document))
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The model " + path + " cannot be opened.");
+            }
+
+            document.Application = this;
+            Opened(document);
+            return document;
+        }
+
         internal void Opened(Document document)
         {
             if (!_documents.Contains(document))

@@ -10,6 +10,9 @@ namespace Autodesk.Revit.DB
 
         public bool IsShared { get; set; }
 
+        /// <summary>The point in the shared coordinates.</summary>
+        public XYZ SharedPosition { get; set; } = XYZ.Zero;
+
         public static BasePoint GetProjectBasePoint(Document document) => document.Elements.OfType<BasePoint>().FirstOrDefault(p => !p.IsShared);
     }
 }

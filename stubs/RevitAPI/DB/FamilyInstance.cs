@@ -19,5 +19,7 @@ namespace Autodesk.Revit.DB
 
         /// <summary>The instance this nested one belongs to; host-side set-up sets it.</summary>
         public Element SuperComponent { get; set; }
+
+        public FamilySymbol Symbol => Document?.GetElement(TypeId) as FamilySymbol;
     }
 }

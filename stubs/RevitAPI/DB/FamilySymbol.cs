@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB
     /// <summary>A type of a loadable family.</summary>
     public class FamilySymbol : ElementType
     {
+        public Family Family { get; set; }
     }
 }

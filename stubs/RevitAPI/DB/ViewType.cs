@@ -16,5 +16,6 @@ namespace Autodesk.Revit.DB
         SystemBrowser,
         DraftingView,
         CeilingPlan,
+        ThreeD,
     }
 }

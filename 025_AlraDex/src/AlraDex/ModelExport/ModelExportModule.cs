@@ -3,7 +3,6 @@ using System.Reflection;
 using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Ribbon;
-using AlraDex.ModelExport.Assets;
 using AlraDex.ModelExport.Commands;
 
 namespace AlraDex.ModelExport
@@ -19,7 +18,7 @@ namespace AlraDex.ModelExport
 
         public void Register(UIControlledApplication app, string tabName)
         {
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Выдача", RibbonSection.Models);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Выдача", RibbonSection.Common);
             var dllPath = Assembly.GetExecutingAssembly().Location;
 
             var button = new PushButtonData(
@@ -33,18 +32,17 @@ namespace AlraDex.ModelExport
 
             if (panel.AddItem(button) is PushButton pButton)
             {
-                pButton.AvailabilityClassName = typeof(AlwaysAvailable).FullName;
+                pButton.AvailabilityClassName = typeof(Commands.AlwaysAvailable).FullName;
                 try
                 {
-                    pButton.LargeImage = ModelExportIcon.Create(32);
-                    pButton.Image = ModelExportIcon.Create(16);
+                    SetExportIcons(pButton);
                 }
                 catch
                 {
                 }
             }
 
-            var checkPanel = RibbonHelper.GetOrCreatePanel(app, tabName, "Проверка", RibbonSection.Models);
+            var checkPanel = RibbonHelper.GetOrCreatePanel(app, tabName, "Проверка", RibbonSection.Bim);
 
             var reportButton = new PushButtonData(
                 "ModelReport",
@@ -61,13 +59,26 @@ namespace AlraDex.ModelExport
             {
                 try
                 {
-                    pReportButton.LargeImage = ModelReportIcon.Create(32);
-                    pReportButton.Image = ModelReportIcon.Create(16);
+                    SetReportIcons(pReportButton);
                 }
                 catch
                 {
                 }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above and the buttons stay on the ribbon without images.
+        private static void SetExportIcons(PushButton button)
+        {
+            button.LargeImage = App.IconFactory.CreateIcon(32);
+            button.Image = App.IconFactory.CreateIcon(16);
+        }
+
+        private static void SetReportIcons(PushButton button)
+        {
+            button.LargeImage = App.DocumentIcon.RenderIcon(32);
+            button.Image = App.DocumentIcon.RenderIcon(16);
         }
     }
 }

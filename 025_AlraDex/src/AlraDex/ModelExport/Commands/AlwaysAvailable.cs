@@ -33,13 +33,13 @@ namespace AlraDex.ModelExport.Commands
             {
                 // The export window needs no open document; the model state wraps the application.
                 AlraDex.Core.Views.TelretiaWindow.ShowWithoutDocument<AlraDex.ModelExport.Views.ModelExportWindow>(
-                    GetType(), commandData.Application, () => new Views.ModelExportWindow( new RevitModelState( commandData.Application ) ), null );
+                    GetType(), commandData.Application, () => new Views.ModelExportWindow( new ExportCore.ExportViewModel( commandData.Application ) ), null );
 
                 return Result.Succeeded;
             }
             catch ( Exception ex )
             {
-                message = LabeledValue.Describe(ex);
+                message = AlraDex.Core.RevitErrors.Explain(ex);
                 return Result.Failed;
             }
         }
@@ -74,7 +74,7 @@ namespace AlraDex.ModelExport.Commands
             }
             catch ( Exception ex )
             {
-                message = LabeledValue.Describe(ex);
+                message = AlraDex.Core.RevitErrors.Explain(ex);
                 return Result.Failed;
             }
         }

@@ -6,6 +6,7 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Electrical;
 using AlraDex.Core;
 using AlraDex.ModelExport.Models;
+using App;
 
 namespace AlraDex.ModelExport.Services
 {
@@ -33,7 +34,7 @@ namespace AlraDex.ModelExport.Services
             if (s.DeleteDwgLinks) DeleteDwgLinks(doc, log);
             if (s.DeleteUnplacedRooms) DeleteUnplacedRooms(doc, log);
             // Any requested view group or sheet option triggers view cleanup.
-            if (ViewGroups.Parse(s.DeleteViewGroups).Count > 0 || s.DeleteAllSheets || s.DeleteEmptySheets)
+            if (ViewTypes.ParseKeys(s.DeleteViewGroups).Count > 0 || s.DeleteAllSheets || s.DeleteEmptySheets)
                 CleanupViews(doc, s, keepViewNames, log);
             if (s.PurgeUnused) PurgeUnused(doc, log);
         }
@@ -163,7 +164,7 @@ namespace AlraDex.ModelExport.Services
 
         private static void CleanupViews(Document doc, CleanupSettings s, ICollection<string> keepViewNames, Action<string> log)
         {
-            var groups = ViewGroups.Parse(s.DeleteViewGroups);
+            var groups = ViewTypes.ParseKeys(s.DeleteViewGroups);
             bool allSheets = s.DeleteAllSheets;
             // Deleting all sheets already covers empty ones, so the empty-sheet check is switched
             // off then.
@@ -213,7 +214,7 @@ namespace AlraDex.ModelExport.Services
             {
                 foreach (var v in views)
                 {
-                    if (!groups.Contains(ViewGroups.Of(v.ViewType.ToString()))) continue;
+                    if (!groups.Contains(ViewTypes.KeyForViewType(v.ViewType.ToString()))) continue;
                     if (referenced.Contains(v.Id)) continue;
                     if (keep.Contains((v.Name ?? string.Empty).Trim())) continue;
                     if (activeViewId != null && v.Id == activeViewId) continue;
@@ -238,8 +239,8 @@ namespace AlraDex.ModelExport.Services
             }
 
             // спецификации удаляются отдельно
-            var viewIds = viewsGoing.Where(v => ViewGroups.Of(v.ViewType.ToString()) != "Schedules").Select(v => v.Id).ToList();
-            var scheduleIds = viewsGoing.Where(v => ViewGroups.Of(v.ViewType.ToString()) == "Schedules").Select(v => v.Id).ToList();
+            var viewIds = viewsGoing.Where(v => ViewTypes.KeyForViewType(v.ViewType.ToString()) != "Schedules").Select(v => v.Id).ToList();
+            var scheduleIds = viewsGoing.Where(v => ViewTypes.KeyForViewType(v.ViewType.ToString()) == "Schedules").Select(v => v.Id).ToList();
 
             var sheetIds = new List<ElementId>();
             if (allSheets) sheetIds.AddRange(sheets.Select(sh => sh.Id));
@@ -278,7 +279,7 @@ namespace AlraDex.ModelExport.Services
         /// </summary>
         private static bool IsGraphical(View v)
         {
-            var g = ViewGroups.Of(v.ViewType.ToString());
+            var g = ViewTypes.KeyForViewType(v.ViewType.ToString());
             return g != "Schedules" && g != "Other";
         }
 

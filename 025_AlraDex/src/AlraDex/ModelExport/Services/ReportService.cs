@@ -9,6 +9,8 @@ using System.Windows;
 using Autodesk.Revit.DB;
 using AlraDex.Core;
 using AlraDex.ModelExport.Models;
+using ReportTone = App.CheckStatus;
+using BatchPublisher = ExportCore.ModelExporter;
 
 namespace AlraDex.ModelExport.Services
 {
@@ -24,7 +26,7 @@ namespace AlraDex.ModelExport.Services
     /// the results; <see cref="SaveXlsx"/> writes the workbook at the end.
     /// </para>
     /// </summary>
-    public class ReportService
+    public partial class ReportService
     {
         private readonly ReportSettings _s;
 

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using AlraDex.Core.Xlsx;
 using static AlraDex.ModelExport.Services.ReportService;
+using ReportTone = App.CheckStatus;
 
 namespace AlraDex.ModelExport.Services
 {
@@ -82,13 +83,13 @@ namespace AlraDex.ModelExport.Services
                 ? -1 : fills.Sum(f => f.Total - f.Empty) * 100.0 / Math.Max(1, fills.Sum(f => f.Total));
 
             sheet.Rows.Add(Tiles(
-                Tile(elements.ToString("N0", CultureInfo.CurrentCulture), CellKind.KpiBlue),
+                Tile(elements.ToString("N0", CultureInfo.CurrentCulture), CellKind.Accent),
                 Tile(warnings < 0 ? "" : warnings.ToString("N0", CultureInfo.CurrentCulture),
-                     warnings < 0 ? CellKind.KpiGreen : Kpi(ReportTones.Warnings(warnings))),
+                     warnings < 0 ? CellKind.KpiGood : Kpi(ReportTones.Warnings(warnings))),
                 Tile(fillPercent < 0
                         ? (fileMb > 0 ? fileMb.ToString("N1", CultureInfo.CurrentCulture) : "")
                         : fillPercent.ToString("0.0", CultureInfo.CurrentCulture) + " %",
-                     fillPercent < 0 ? CellKind.KpiBlue : Kpi(ReportTones.Fill(fillPercent))),
+                     fillPercent < 0 ? CellKind.Accent : Kpi(ReportTones.Fill(fillPercent))),
                 Tile(problems.ToString(CultureInfo.CurrentCulture), Kpi(ReportTones.Problems(problems)))));
             sheet.Rows.Add(TileCaptions(
                 "элементов в модели",
@@ -107,9 +108,9 @@ namespace AlraDex.ModelExport.Services
                 string detail = row.Length > 3 ? row[3] : string.Empty;
                 sheet.Rows.Add(new XlsxReport.Row { Cells =
                 {
-                    Cell(check, CellKind.Text, mergeAcross: 7),
+                    Cell(check, CellKind.Normal, mergeAcross: 7),
                     Cell(status, StatusKind(status), mergeAcross: 3),
-                    Cell(detail, CellKind.Note, mergeAcross: 11)
+                    Cell(detail, CellKind.Muted, mergeAcross: 11)
                 } });
             }
             sheet.Rows.Add(new XlsxReport.Row());
@@ -149,7 +150,7 @@ namespace AlraDex.ModelExport.Services
                         + (emptyTotal > 0 ? ";  элементов с пропусками: " + emptyTotal.ToString("N0", CultureInfo.CurrentCulture)
                             + ", поимённо на листе «Элементы»" : "")
                         + (string.IsNullOrWhiteSpace(matrixNote) ? "" : "   ·   " + matrixNote),
-                    CellKind.Note, mergeAcross: 23)));
+                    CellKind.Muted, mergeAcross: 23)));
                 sheet.Rows.Add(new XlsxReport.Row { Height = 8 });
             }
 
@@ -203,10 +204,10 @@ namespace AlraDex.ModelExport.Services
             foreach (var row in rows)
                 sheet.Rows.Add(new XlsxReport.Row { Cells =
                 {
-                    Cell(row.Length > 0 ? row[0] : string.Empty, CellKind.Text),
-                    Cell(row.Length > 1 ? row[1] : string.Empty, CellKind.Text),
+                    Cell(row.Length > 0 ? row[0] : string.Empty, CellKind.Normal),
+                    Cell(row.Length > 1 ? row[1] : string.Empty, CellKind.Normal),
                     Cell(row.Length > 2 ? row[2] : string.Empty, StatusKind(row.Length > 2 ? row[2] : string.Empty)),
-                    Cell(row.Length > 3 ? row[3] : string.Empty, CellKind.Note)
+                    Cell(row.Length > 3 ? row[3] : string.Empty, CellKind.Muted)
                 } });
             return sheet;
         }
@@ -233,7 +234,7 @@ namespace AlraDex.ModelExport.Services
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             foreach (string parameter in parameters)
             {
-                var row = new XlsxReport.Row { Cells = { Cell(parameter, CellKind.Text) } };
+                var row = new XlsxReport.Row { Cells = { Cell(parameter, CellKind.Normal) } };
                 foreach (string category in categories)
                 {
                     ParamFill fill;
@@ -241,15 +242,15 @@ namespace AlraDex.ModelExport.Services
                     // category, which is different from a 0 % fill.
                     if (!lookup.TryGetValue(parameter + "\t" + category, out fill))
                     {
-                        row.Cells.Add(new XlsxReport.Cell { Text = "не требуется", Kind = CellKind.Note });
+                        row.Cells.Add(new XlsxReport.Cell { Text = "не требуется", Kind = CellKind.Muted });
                         continue;
                     }
                     row.Cells.Add(new XlsxReport.Cell
                     {
                         Number = Math.Round(fill.Percent, 1),
-                        Kind = ReportTones.Fill(fill.Percent) == ReportTone.Good ? CellKind.OkNumber
-                            : ReportTones.Fill(fill.Percent) == ReportTone.Warn ? CellKind.WarnNumber
-                            : CellKind.BadNumber
+                        Kind = ReportTones.Fill(fill.Percent) == ReportTone.Good ? CellKind.Ok
+                            : ReportTones.Fill(fill.Percent) == ReportTone.Warn ? CellKind.Warn
+                            : CellKind.Fail
                     });
                 }
                 sheet.Rows.Add(row);
@@ -288,10 +289,10 @@ namespace AlraDex.ModelExport.Services
             {
                 var row = new XlsxReport.Row { Cells =
                 {
-                    new XlsxReport.Cell { Number = element.Id, Kind = CellKind.Input },
-                    Cell(element.Category, CellKind.Text),
-                    Cell(element.TypeName, CellKind.Note),
-                    Cell(element.Level, CellKind.Note)
+                    new XlsxReport.Cell { Number = element.Id, Kind = CellKind.Label },
+                    Cell(element.Category, CellKind.Normal),
+                    Cell(element.TypeName, CellKind.Muted),
+                    Cell(element.Level, CellKind.Muted)
                 } };
                 foreach (string name in names)
                 {
@@ -299,9 +300,9 @@ namespace AlraDex.ModelExport.Services
                     // Three states per cell: a missing key leaves the cell blank (not asked for
                     // this element), a null value is shown as "нет", and an empty string counts as
                     // filled and is shown as "есть".
-                    if (!element.Values.TryGetValue(name, out value)) row.Cells.Add(new XlsxReport.Cell { Kind = CellKind.Input });
-                    else row.Cells.Add(value == null ? Cell("нет", CellKind.BadNumber)
-                        : Cell(value.Length == 0 ? "есть" : value, CellKind.OkNumber));
+                    if (!element.Values.TryGetValue(name, out value)) row.Cells.Add(new XlsxReport.Cell { Kind = CellKind.Label });
+                    else row.Cells.Add(value == null ? Cell("нет", CellKind.Fail)
+                        : Cell(value.Length == 0 ? "есть" : value, CellKind.Ok));
                 }
                 sheet.Rows.Add(row);
             }
@@ -310,7 +311,7 @@ namespace AlraDex.ModelExport.Services
             if (emptyTotal > all.Count)
                 sheet.Rows.Add(new XlsxReport.Row { Cells = { Cell("Показаны первые " + all.Count.ToString("N0", CultureInfo.CurrentCulture)
                     + " элементов с пропусками из " + emptyTotal.ToString("N0", CultureInfo.CurrentCulture)
-                    + ": исправьте эти и проверьте снова", CellKind.Note, 3) } });
+                    + ": исправьте эти и проверьте снова", CellKind.Muted, 3) } });
             return sheet;
         }
 
@@ -350,12 +351,12 @@ namespace AlraDex.ModelExport.Services
                     : "оптимизировать: тяжелее порога";
                 sheet.Rows.Add(new XlsxReport.Row { Cells =
                 {
-                    Cell(family.Name, CellKind.Text),
-                    Cell(family.Category, CellKind.Note),
-                    new XlsxReport.Cell { Number = Math.Round(family.Mb, 2), Kind = CellKind.Input },
-                    new XlsxReport.Cell { Number = family.Instances, Kind = CellKind.Input },
-                    Cell(family.Nesting, family.Nesting == "да" ? CellKind.Muted : CellKind.Note),
-                    Cell(advice, unused ? CellKind.BadNumber : CellKind.WarnNumber)
+                    Cell(family.Name, CellKind.Normal),
+                    Cell(family.Category, CellKind.Muted),
+                    new XlsxReport.Cell { Number = Math.Round(family.Mb, 2), Kind = CellKind.Label },
+                    new XlsxReport.Cell { Number = family.Instances, Kind = CellKind.Label },
+                    Cell(family.Nesting, family.Nesting == "да" ? CellKind.Muted : CellKind.Muted),
+                    Cell(advice, unused ? CellKind.Fail : CellKind.Warn)
                 } });
             }
             return sheet;
@@ -379,7 +380,7 @@ namespace AlraDex.ModelExport.Services
         static void Section(XlsxReport.Sheet sheet, string title)
         {
             sheet.Rows.Add(new XlsxReport.Row { Height = 3,
-                Cells = { new XlsxReport.Cell { Kind = CellKind.Separator, MergeAcross = 23 } } });
+                Cells = { new XlsxReport.Cell { Kind = CellKind.Rule, MergeAcross = 23 } } });
             sheet.Rows.Add(Line(Cell(title, CellKind.Header, mergeAcross: 23)));
         }
 
@@ -393,7 +394,7 @@ namespace AlraDex.ModelExport.Services
         static XlsxReport.Row TileCaptions(params string[] captions)
         {
             var row = new XlsxReport.Row();
-            foreach (string caption in captions) row.Cells.Add(Cell(caption, CellKind.Caption, mergeAcross: 5));
+            foreach (string caption in captions) row.Cells.Add(Cell(caption, CellKind.TileCaption, mergeAcross: 5));
             return row;
         }
 
@@ -406,9 +407,9 @@ namespace AlraDex.ModelExport.Services
             // A value above zero that rounds to no blocks still gets one, so a tiny but nonzero
             // share stays visible; 3 % of 12 cells is 0.36, rounded to 0, then raised to 1.
             if (blocks == 0 && percent > 0) blocks = 1;
-            var row = new XlsxReport.Row { Cells = { Cell(label, CellKind.Text, mergeAcross: 7), Cell(value, CellKind.Muted, mergeAcross: 2) } };
+            var row = new XlsxReport.Row { Cells = { Cell(label, CellKind.Normal, mergeAcross: 7), Cell(value, CellKind.Muted, mergeAcross: 2) } };
             for (int i = 0; i < BarCells; i++)
-                row.Cells.Add(new XlsxReport.Cell { Kind = i < blocks ? CellKind.Bar : CellKind.BarOff });
+                row.Cells.Add(new XlsxReport.Cell { Kind = i < blocks ? CellKind.BarFilled : CellKind.BarEmpty });
             return row;
         }
 
@@ -416,11 +417,11 @@ namespace AlraDex.ModelExport.Services
         {
             switch (ReportTones.Status(status))
             {
-                case ReportTone.Good: return CellKind.OkNumber;
-                case ReportTone.Warn: return CellKind.WarnNumber;
-                case ReportTone.Bad: return CellKind.BadNumber;
+                case ReportTone.Good: return CellKind.Ok;
+                case ReportTone.Warn: return CellKind.Warn;
+                case ReportTone.Bad: return CellKind.Fail;
                 // Statuses the tone rules do not recognise get the plain input style.
-                default: return CellKind.Input;
+                default: return CellKind.Label;
             }
         }
 
@@ -428,9 +429,9 @@ namespace AlraDex.ModelExport.Services
         {
             switch (tone)
             {
-                case ReportTone.Bad: return CellKind.KpiRed;
-                case ReportTone.Warn: return CellKind.KpiOrange;
-                default: return CellKind.KpiGreen;
+                case ReportTone.Bad: return CellKind.KpiBad;
+                case ReportTone.Warn: return CellKind.KpiWarn;
+                default: return CellKind.KpiGood;
             }
         }
 
@@ -443,7 +444,7 @@ namespace AlraDex.ModelExport.Services
             return rows == null ? 0 : rows.Count(r =>
             {
                 var kind = StatusKind(r.Length > 2 ? r[2] : string.Empty);
-                return kind == CellKind.WarnNumber || kind == CellKind.BadNumber;
+                return kind == CellKind.Warn || kind == CellKind.Fail;
             });
         }
     }

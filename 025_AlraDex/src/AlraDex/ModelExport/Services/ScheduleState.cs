@@ -52,7 +52,7 @@ namespace AlraDex.ModelExport.Services
                     return new ScheduleState();
                 }
 
-                using (FileStream fileStream = ExportCore.H.A(FilePath))
+                using (FileStream fileStream = App.FileIO.OpenReadShared(FilePath))
                 {
                     // A zero-length file reads as a fresh, unarmed state rather than as a parse
                     // error.
@@ -77,7 +77,7 @@ namespace AlraDex.ModelExport.Services
 
         public static bool Save(ScheduleState state)
         {
-            return ExportCore.H.A(FilePath, delegate (Stream stream)
+            return App.FileIO.TryWriteFileAtomic(FilePath, delegate (Stream stream)
             {
                 // Null saves the default unarmed state, which is also what Clear writes.
                 Serializer.Serialize(stream, state ?? new ScheduleState());

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using AlraDex.ModelExport.Models;
+using App;
 
 namespace AlraDex.ModelExport.ViewModels {
   /// <summary>
@@ -12,8 +13,8 @@ namespace AlraDex.ModelExport.ViewModels {
     private bool _isExpanded;
 
     public ViewGroupTree(string setting) {
-      HashSet<string> chosen = ViewGroups.Parse(setting);
-      Groups = ViewGroups.All.Select(g => new ViewGroupNode(this, g, chosen.Contains(g.Key))).ToList();
+      HashSet<string> chosen = ViewTypes.ParseKeys(setting);
+      Groups = ViewTypes.All.Select(g => new ViewGroupNode(this, g, chosen.Contains(g.Key))).ToList();
       // Start expanded only for a custom subset; "all" and "none" open collapsed.
       _isExpanded = !AllChecked.HasValue;
     }
@@ -56,7 +57,7 @@ namespace AlraDex.ModelExport.ViewModels {
     }
 
     public string ToSetting() {
-      return ViewGroups.Join(Groups.Where(g => g.IsChecked).Select(g => g.Key));
+      return ViewTypes.JoinKeys(Groups.Where(g => g.IsChecked).Select(g => g.Key));
     }
 
     /// <summary>Выбранный набор строкой.</summary>

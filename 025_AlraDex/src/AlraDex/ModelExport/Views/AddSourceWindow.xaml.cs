@@ -17,7 +17,7 @@ namespace AlraDex.ModelExport.Views
             Core.Themes.ThemeManager.EnsureInitialized();
             InitializeComponent();
             // A failed icon load is ignored so the dialog still opens, without an icon.
-            try { Icon = (ImageSource)IconLoader.LoadImage(32); } catch { }
+            try { Icon = (ImageSource)App.IconFactory.CreateIcon(32); } catch { }
         }
 
         #region Private Methods

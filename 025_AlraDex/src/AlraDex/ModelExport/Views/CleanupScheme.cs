@@ -303,14 +303,14 @@ namespace AlraDex.ModelExport.Views
     }
     static void Check(DrawingContext dc, SchemeInk ink, Point at)
     {
-      var tick = ink.Pen(SchemeRole.Ok, 2, System.Array.Empty<double>());
+      var tick = ink.Pen(SchemeRole.Kept, 2, System.Array.Empty<double>());
       dc.DrawLine(tick, new Point(at.X - 4, at.Y), new Point(at.X - 1, at.Y + 3));
       dc.DrawLine(tick, new Point(at.X - 1, at.Y + 3), new Point(at.X + 4, at.Y - 3));
     }
     internal static void Lock(DrawingContext dc, SchemeInk ink, Point at)
     {
-      var line = ink.Pen(SchemeRole.Frame, 1.2, System.Array.Empty<double>());
-      dc.DrawRectangle(ink.Of(SchemeRole.Frame), null, new Rect(at.X - 4, at.Y - 1, 8, 6));
+      var line = ink.Pen(SchemeRole.Thin, 1.2, System.Array.Empty<double>());
+      dc.DrawRectangle(ink.Of(SchemeRole.Thin), null, new Rect(at.X - 4, at.Y - 1, 8, 6));
       var loop = new StreamGeometry();
       using (var g = loop.Open())
       {
@@ -332,30 +332,30 @@ namespace AlraDex.ModelExport.Views
     {
       if (Removes(StringTable.StringAt13()))
       {
-        Link(dc, ink, ink.Pen(SchemeRole.Ghost, 1, System.Array.Empty<double>()), Inner(RvtLink, 6, 6));
-        SchemeDraw.Box(dc, ink, RvtLink, SchemeMark.Off, false);
+        Link(dc, ink, ink.Pen(SchemeRole.Hint, 1, System.Array.Empty<double>()), Inner(RvtLink, 6, 6));
+        SchemeDraw.Box(dc, ink, RvtLink, SchemeMark.Ghost, false);
         return;
       }
       if (LinkClosed)
       {
-        dc.DrawRectangle(null, ink.Pen(SchemeRole.Frame, 1.5, SchemeDraw.GhostDash), RvtLink);
-        Link(dc, ink, ink.Pen(SchemeRole.Frame, 1, System.Array.Empty<double>()), Inner(RvtLink, 6, 6));
+        dc.DrawRectangle(null, ink.Pen(SchemeRole.Thin, 1.5, SchemeDraw.GhostDash), RvtLink);
+        Link(dc, ink, ink.Pen(SchemeRole.Thin, 1, System.Array.Empty<double>()), Inner(RvtLink, 6, 6));
         Lock(dc, ink, new Point(RvtLink.Right - 9, RvtLink.Top + 9));
         return;
       }
-      SchemeDraw.Box(dc, ink, RvtLink, SchemeMark.Working, false);
-      Link(dc, ink, ink.Pen(SchemeRole.Frame, 1.2, System.Array.Empty<double>()), Inner(RvtLink, 6, 6));
+      SchemeDraw.Box(dc, ink, RvtLink, SchemeMark.Selected, false);
+      Link(dc, ink, ink.Pen(SchemeRole.Thin, 1.2, System.Array.Empty<double>()), Inner(RvtLink, 6, 6));
     }
     void DrawSheet(DrawingContext dc, SchemeInk ink)
     {
       var all = Removes(StringTable.StringAt17());
       // SchemeDraw.Sheet returns the inner frame that the drawing and schedule are laid out
       // against.
-      var frame = SchemeDraw.Sheet(dc, ink, Sheet, all ? SchemeRole.Removed : SchemeRole.Working, true);
-      var pen = all ? ink.Pen(SchemeRole.Frame, 1, SchemeDraw.GhostDash) : ink.Pen(SchemeRole.Frame, 1.2, System.Array.Empty<double>());
+      var frame = SchemeDraw.Sheet(dc, ink, Sheet, all ? SchemeRole.Danger : SchemeRole.New, true);
+      var pen = all ? ink.Pen(SchemeRole.Thin, 1, SchemeDraw.GhostDash) : ink.Pen(SchemeRole.Thin, 1.2, System.Array.Empty<double>());
       var drawing = new Rect(frame.X + 4, frame.Y + 4, frame.Width * 0.44, frame.Height - 8);
       dc.DrawRectangle(null, pen, drawing);
-      Plan(dc, ink, all ? ink.Pen(SchemeRole.Ghost, 1, System.Array.Empty<double>()) : ink.Pen(SchemeRole.Frame, 1, System.Array.Empty<double>()),
+      Plan(dc, ink, all ? ink.Pen(SchemeRole.Hint, 1, System.Array.Empty<double>()) : ink.Pen(SchemeRole.Thin, 1, System.Array.Empty<double>()),
         Inner(drawing, 4, 5));
       // The schedule fills the space right of the drawing with a 5-unit gap before it and a 4-unit
       // margin from the frame edge.
@@ -367,7 +367,7 @@ namespace AlraDex.ModelExport.Views
     void DrawEmptySheet(DrawingContext dc, SchemeInk ink)
     {
       var on = Removes(StringTable.StringAt18());
-      SchemeDraw.Sheet(dc, ink, EmptySheet, on ? SchemeRole.Removed : SchemeRole.Working, true);
+      SchemeDraw.Sheet(dc, ink, EmptySheet, on ? SchemeRole.Danger : SchemeRole.New, true);
       if (on) Cross(dc, ink, EmptySheet);
     }
 
@@ -379,7 +379,7 @@ namespace AlraDex.ModelExport.Views
 
     static void Cross(DrawingContext dc, SchemeInk ink, Rect r)
     {
-      var line = ink.Pen(SchemeRole.Removed, 1.5, System.Array.Empty<double>());
+      var line = ink.Pen(SchemeRole.Danger, 1.5, System.Array.Empty<double>());
       dc.DrawLine(line, new Point(r.Left + 3, r.Top + 3), new Point(r.Right - 3, r.Bottom - 3));
       dc.DrawLine(line, new Point(r.Left + 3, r.Bottom - 3), new Point(r.Right - 3, r.Top + 3));
     }
@@ -397,8 +397,8 @@ namespace AlraDex.ModelExport.Views
       Item(dc, ink, Types, Removes(StringTable.StringAt16()), UnusedTypes);
       DrawSheet(dc, ink);
       DrawEmptySheet(dc, ink);
-      SchemeDraw.Box(dc, ink, ExportView, SchemeMark.Reference, false);
-      Cube(dc, ink.Pen(SchemeRole.Frame, 1.2, System.Array.Empty<double>()), Inner(ExportView, 7, 9));
+      SchemeDraw.Box(dc, ink, ExportView, SchemeMark.Ghost, false);
+      Cube(dc, ink.Pen(SchemeRole.Thin, 1.2, System.Array.Empty<double>()), Inner(ExportView, 7, 9));
       Check(dc, ink, new Point(ExportView.Right - 7, ExportView.Top + 7));
 
       foreach (var row in ViewTypes.All)
@@ -420,12 +420,12 @@ namespace AlraDex.ModelExport.Views
     {
       if (removed)
       {
-        pictogram(dc, ink, ink.Pen(SchemeRole.Ghost, 1, System.Array.Empty<double>()), Inner(r, 6, 6));
-        SchemeDraw.Box(dc, ink, r, SchemeMark.Off, false);
+        pictogram(dc, ink, ink.Pen(SchemeRole.Hint, 1, System.Array.Empty<double>()), Inner(r, 6, 6));
+        SchemeDraw.Box(dc, ink, r, SchemeMark.Ghost, false);
         return;
       }
-      SchemeDraw.Box(dc, ink, r, SchemeMark.Working, false);
-      pictogram(dc, ink, ink.Pen(SchemeRole.Frame, 1.2, System.Array.Empty<double>()), Inner(r, 6, 6));
+      SchemeDraw.Box(dc, ink, r, SchemeMark.Selected, false);
+      pictogram(dc, ink, ink.Pen(SchemeRole.Thin, 1.2, System.Array.Empty<double>()), Inner(r, 6, 6));
     }
 
     // A rectangle stepped in from another along both axes.
@@ -437,6 +437,6 @@ namespace AlraDex.ModelExport.Views
     /// dims only when it gets the exact brush ink.Of returns for Ghost; an equal-coloured copy
     /// would be drawn as Frame.
     /// </summary>
-    static SchemeRole RoleOf(SchemeInk ink, Pen pen) { return ReferenceEquals(pen.Brush, ink.Of(SchemeRole.Ghost)) ? SchemeRole.Ghost : SchemeRole.Frame; }
+    static SchemeRole RoleOf(SchemeInk ink, Pen pen) { return ReferenceEquals(pen.Brush, ink.Of(SchemeRole.Hint)) ? SchemeRole.Hint : SchemeRole.Thin; }
   }
 }

@@ -7,6 +7,7 @@ using App.Strings;
 using AlraDex.Core.Themes;
 using AlraDex.Core.Views;
 using AlraDex.ModelExport.Models;
+using AlraDex.ModelExport.ViewModels;
 
 namespace AlraDex.ModelExport.Views
 {
@@ -21,7 +22,7 @@ namespace AlraDex.ModelExport.Views
         /// Ok_Click, so Cancel or closing leaves it untouched.
         /// </summary>
         readonly CleanupSettings _s;     // works on a copy -- Cancel must not leak
-        readonly ViewTree _tree;
+        readonly ViewGroupTree _tree;
 
         /// <param name="geometryExport">
         /// True for the normal Export tab. Without geometry the link mask row is not shown.
@@ -41,7 +42,7 @@ namespace AlraDex.ModelExport.Views
 
             Picture.GeometryExport = geometryExport;
 
-            _tree = new ViewTree(_s.DeleteViewGroups);
+            _tree = new ViewGroupTree(_s.DeleteViewGroups);
             ViewsTree.DataContext = _tree;
 
             try
@@ -61,7 +62,7 @@ namespace AlraDex.ModelExport.Views
         {
             // The view tree keeps its own checked state, so it has to be written into the copy
             // before the copy is pushed back.
-            _s.DeleteViewGroups = _tree.Checked();
+            _s.DeleteViewGroups = _tree.ToSetting();
             // Copy onto the caller's instance rather than replacing it, so anyone holding that
             // reference sees the new values.
             PropertyCloner.CopyProperties(_s, _orig);
@@ -79,7 +80,7 @@ namespace AlraDex.ModelExport.Views
             e.Handled = true;
 
             // The Tag is either a view group key or a setting key.
-            CheckableItem group = _tree.Groups.FirstOrDefault(g => g.Key == tag);
+            ViewGroupNode group = _tree.Groups.FirstOrDefault(g => g.Key == tag);
             // Group keys are tried first, so a group key equal to a setting key would hide that
             // setting.
             if (group != null)

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Media;
 using AlraDex.Core.Views;
+using ExportFormat = ExportCore.ModelFormat;
 
 namespace AlraDex.ModelExport.Views
 {
@@ -33,13 +34,13 @@ namespace AlraDex.ModelExport.Views
             }
             body.Freeze();
 
-            var edge = on ? ink.Pen(SchemeRole.Accent, 1.6) : ink.Pen(SchemeRole.Ghost, 1, SchemeDraw.GhostDash);
+            var edge = on ? ink.Pen(SchemeRole.New, 1.6) : ink.Pen(SchemeRole.Hint, 1, SchemeDraw.GhostDash);
             dc.DrawGeometry(on ? ink.AccentLight : null, edge, body);
             dc.DrawLine(edge, new Point(r.Right - bend, r.Top), new Point(r.Right - bend, r.Top + bend));
             dc.DrawLine(edge, new Point(r.Right - bend, r.Top + bend), new Point(r.Right, r.Top + bend));
 
             var inner = new Rect(r.X + 3, r.Y + bend + 2, r.Width - 6, r.Height - bend - 5);
-            Sign(dc, on ? ink.Pen(SchemeRole.Accent, 1.1) : ink.Pen(SchemeRole.Ghost, 1), inner, format);
+            Sign(dc, on ? ink.Pen(SchemeRole.New, 1.1) : ink.Pen(SchemeRole.Hint, 1), inner, format);
         }
 
         /// <summary>

@@ -104,12 +104,12 @@ namespace AlraDex.ModelExport.Views
             IconPainter.DrawTabbedFrame(dc, clean ? ink.Pen(SchemeRole.Muted, 1, SchemeDraw.GhostDash) : ink.Pen(SchemeRole.Text, 1.5), clean ? null : ink.Fill, Output);
             // Ticked but without a path gets a dashed accent, telling the user a path is still
             // missing.
-            Pen accent = clean ? ink.Pen(SchemeRole.Clean, 1.8) : (UseOwn == true ? ink.Pen(SchemeRole.Accent, 1.5, SchemeDraw.GhostDash) : ink.Pen(SchemeRole.Muted, 1, SchemeDraw.GhostDash));
+            Pen accent = clean ? ink.Pen(SchemeRole.Kept, 1.8) : (UseOwn == true ? ink.Pen(SchemeRole.New, 1.5, SchemeDraw.GhostDash) : ink.Pen(SchemeRole.Muted, 1, SchemeDraw.GhostDash));
             IconPainter.DrawTabbedFrame(dc, accent, clean ? ink.Fill : null, OwnFolder);
             // The label is pushed 10 right of the centre, at x 49 rather than 39.
             SchemeDraw.Text(dc, ink, StringTable.StringAt47(), new Point(Output.X + Output.Width / 2 + 10, 12), ink.Of(clean ? SchemeRole.Muted : SchemeRole.Text), 9);
-            SchemeDraw.Text(dc, ink, StringTable.StringAt48(), new Point(OwnFolder.X + OwnFolder.Width / 2, 12), ink.Of(clean ? SchemeRole.Clean : (UseOwn == true ? SchemeRole.Accent : SchemeRole.Muted)), 9);
-            Pen panel = ink.Pen(SchemeRole.Line, 1);
+            SchemeDraw.Text(dc, ink, StringTable.StringAt48(), new Point(OwnFolder.X + OwnFolder.Width / 2, 12), ink.Of(clean ? SchemeRole.Kept : (UseOwn == true ? SchemeRole.New : SchemeRole.Muted)), 9);
+            Pen panel = ink.Pen(SchemeRole.Thin, 1);
             // The connector leaves the body 10 in from its left edge, e.g. x 24 under the output
             // folder.
             double anchor = body.X + 10;
@@ -148,9 +148,9 @@ namespace AlraDex.ModelExport.Views
             // filled backup.
             if (RemoveBackup == true)
             {
-                Pen dropped = ink.Pen(SchemeRole.Drop, 1.5, SchemeDraw.GhostDash);
+                Pen dropped = ink.Pen(SchemeRole.Danger, 1.5, SchemeDraw.GhostDash);
                 IconPainter.DrawTabbedFrame(dc, dropped, null, box);
-                Pen mark = ink.Pen(SchemeRole.Drop, 1.5);
+                Pen mark = ink.Pen(SchemeRole.Danger, 1.5);
                 dc.DrawLine(mark, new Point(box.Left + 4, box.Top + 6), new Point(box.Right - 4, box.Bottom - 3));
                 dc.DrawLine(mark, new Point(box.Left + 4, box.Bottom - 3), new Point(box.Right - 4, box.Top + 6));
             }

@@ -99,9 +99,9 @@ namespace AlraDex.ModelExport.Views
 
             // Shared has no marker of its own; when it is the chosen
             // placement it gets a ring.
-            if (sharedRole == SchemeRole.Current)
+            if (sharedRole == SchemeRole.New)
             {
-                dc.DrawEllipse(null, ink.Pen(SchemeRole.Current, 1.5),
+                dc.DrawEllipse(null, ink.Pen(SchemeRole.New, 1.5),
                     SharedAt, 5, 5);
             }
 
@@ -112,7 +112,7 @@ namespace AlraDex.ModelExport.Views
                 : placement == StringTable.StringAt58() ? InternalAt
                 : SharedAt;
             // The leader ends at House.BottomLeft, which is (110, 96).
-            dc.DrawLine(ink.Pen(SchemeRole.Current, 1, SchemeDraw.GhostDash),
+            dc.DrawLine(ink.Pen(SchemeRole.New, 1, SchemeDraw.GhostDash),
                 anchor, House.BottomLeft);
 
             // The axes turn with the site grid for Shared and Site; the other
@@ -138,7 +138,7 @@ namespace AlraDex.ModelExport.Views
         {
             // The chosen placement's origin is the one that is current.
             return string.Equals(placement, name, StringComparison.OrdinalIgnoreCase)
-                ? SchemeRole.Current : SchemeRole.Secondary;
+                ? SchemeRole.New : SchemeRole.Muted;
         }
 
         /// <summary>The site grid &mdash; a square grid through the Shared
@@ -152,7 +152,7 @@ namespace AlraDex.ModelExport.Views
             dc.PushTransform(new RotateTransform(GridAngle,
                 SharedAt.X, SharedAt.Y));
 
-            Pen reference = ink.Pen(SchemeRole.Reference, 0.5);
+            Pen reference = ink.Pen(SchemeRole.Muted, 0.5);
             // The lines run from -200 to 440 and from -200 to 360, far past the 240 by 160
             // control. This keeps the corners covered once the grid is turned by 20°. d steps
             // -300, -278 … 294 and never hits 0, so the axes through Shared are drawn on their own
@@ -165,7 +165,7 @@ namespace AlraDex.ModelExport.Views
                     new Point(440, SharedAt.Y + d));
             }
             // The grid&rsquo;s two axes through the Shared point.
-            Pen axis = ink.Pen(SchemeRole.Secondary, 1.2);
+            Pen axis = ink.Pen(SchemeRole.Muted, 1.2);
             // These are the lines for d = 0, drawn heavier in the secondary role.
             dc.DrawLine(axis, new Point(SharedAt.X, -200),
                 new Point(SharedAt.X, 360));
@@ -189,7 +189,7 @@ namespace AlraDex.ModelExport.Views
             }
             // Each geometry is frozen once it is built, so it cannot be changed after it is drawn.
             arrow.Freeze();
-            dc.DrawGeometry(ink.Of(SchemeRole.Secondary), null, arrow);
+            dc.DrawGeometry(ink.Of(SchemeRole.Muted), null, arrow);
             dc.Pop();
         }
 
@@ -210,14 +210,14 @@ namespace AlraDex.ModelExport.Views
                 new Point(House.Left - 4, ProjectAt.Y),
                 new Point(House.Right + 4, ProjectAt.Y),
                 StringTable.StringAt59(), SchemeBubble.End,
-                SchemeRole.Secondary);
+                SchemeRole.Muted);
             // The vertical axis runs at the project base point's x, 4 past the top and bottom of
             // the mass.
             SchemeDraw.Axis(dc, ink,
                 new Point(ProjectAt.X, House.Bottom + 4),
                 new Point(ProjectAt.X, House.Top - 4),
                 StringTable.StringAt60(), SchemeBubble.Start,
-                SchemeRole.Secondary);
+                SchemeRole.Muted);
         }
 
         /// <summary>The survey point marker: a triangle.</summary>
@@ -275,8 +275,8 @@ namespace AlraDex.ModelExport.Views
             // past the 6-long head.
             const double Length = IfcArrow;
             Point tip = from + direction * Length;
-            dc.DrawLine(ink.Pen(SchemeRole.Current, 2), from, tip - direction * 4);
-            Head(dc, ink.Of(SchemeRole.Current), tip, direction, 6);
+            dc.DrawLine(ink.Pen(SchemeRole.New, 2), from, tip - direction * 4);
+            Head(dc, ink.Of(SchemeRole.New), tip, direction, 6);
         }
 
         /// <summary>A filled triangular arrow head with its tip at

@@ -129,11 +129,11 @@ namespace AlraDex.ModelExport.Views
 
             // When rooms are not exported, every boundary switches to the dashed ghost pen.
             Pen pen = RoomsExported
-                ? ink.Pen(SchemeRole.Current, 1.5)
-                : ink.Pen(SchemeRole.Ghost, 1.2, SchemeDraw.GhostDash);
+                ? ink.Pen(SchemeRole.New, 1.5)
+                : ink.Pen(SchemeRole.Hint, 1.2, SchemeDraw.GhostDash);
             Pen tick = RoomsExported
-                ? ink.Pen(SchemeRole.Current, 1)
-                : ink.Pen(SchemeRole.Ghost, 1);
+                ? ink.Pen(SchemeRole.New, 1)
+                : ink.Pen(SchemeRole.Hint, 1);
 
             // Boundaries sit 3 inside each room: left becomes (39, 35, 82, 90) and right becomes
             // (133, 35, 68, 90).
@@ -159,8 +159,8 @@ namespace AlraDex.ModelExport.Views
 
             // Dashed lines across the partition between the two rooms.
             Pen doorway = RoomsExported
-                ? ink.Pen(SchemeRole.Current, 1, SchemeDraw.GhostDash)
-                : ink.Pen(SchemeRole.Ghost, 1, SchemeDraw.GhostDash);
+                ? ink.Pen(SchemeRole.New, 1, SchemeDraw.GhostDash)
+                : ink.Pen(SchemeRole.Hint, 1, SchemeDraw.GhostDash);
             // For the left room, mid = (35 + 98) / 2 = 66.5 and between = (98 + 118) / 2 = 108.
             // That puts one line across the solid partition and one across the doorway.
             double mid = (left.Top + DoorTop) / 2;
@@ -188,11 +188,11 @@ namespace AlraDex.ModelExport.Views
 
             // A door swing: the leaf and a quarter arc from the hinge.
             Point hinge = new Point(PartitionX + Wall, DoorTop);
-            Pen swing = ink.Pen(SchemeRole.Secondary, 1);
+            Pen swing = ink.Pen(SchemeRole.Muted, 1);
             // The door leaf is 20 long, matching the doorway height of 118 - 98, so the quarter
             // arc runs from the leaf's end down to DoorBottom.
             Point radius = new Point(hinge.X + 20, hinge.Y);
-            dc.DrawLine(ink.Pen(SchemeRole.Secondary, 1.5), hinge, radius);
+            dc.DrawLine(ink.Pen(SchemeRole.Muted, 1.5), hinge, radius);
 
             StreamGeometry g = new StreamGeometry();
             using (StreamGeometryContext sg = g.Open())

@@ -232,6 +232,45 @@ namespace AlraDex.ModelExport.Views
         private bool Inside(int col, int row)
         { return col >= _col0 && col < _col0 + Columns && row >= _row0 && row < _row0 + Rows; }
 
+        /// <summary>
+        /// The grid with its column letters and row numbers, the project's own corner and the
+        /// found corner tinted, the cells' texts, the hovered cell outlined, then the bars.
+        /// </summary>
+        protected override void Draw(DrawingContext dc, SchemeInk ink)
+        {
+            Pen grid = ink.Pen(DimmedRole(SchemeRole.Thin), 0.5);
+            for (int i = 0; i < Columns; i++)
+            {
+                Rect cell = Cell(_col0 + i, _row0);
+                SchemeDraw.Text(dc, ink, ColumnName(_col0 + i), new Point(cell.X + CellW / 2, Top / 2), ink.Of(DimmedRole(SchemeRole.Muted)), 8);
+            }
+            for (int j = 0; j < Rows; j++)
+            {
+                Rect cell = Cell(_col0, _row0 + j);
+                SchemeDraw.Text(dc, ink, (_row0 + j).ToString(), new Point(Left / 2, cell.Y + CellH / 2), ink.Of(DimmedRole(SchemeRole.Muted)), 8);
+            }
+            for (int i = 0; i < Columns; i++)
+                for (int j = 0; j < Rows; j++)
+                {
+                    int c = _col0 + i, r = _row0 + j;
+                    Rect cell = Cell(c, r);
+                    // The project's own corner and the found corner are tinted.
+                    if (_read && c == Corner.Col && r == Corner.Row) dc.DrawRectangle(ink.Tint(DimmedRole(SchemeRole.New), 0.25), null, cell);
+                    else if (_read && c == _foundCol && r == _foundRow) dc.DrawRectangle(ink.Tint(DimmedRole(SchemeRole.Kept), 0.25), null, cell);
+                    dc.DrawRectangle(null, grid, cell);
+                    // The matrix reader keys its cells by row number and column letter.
+                    if (_cells != null && _cells.TryGetValue((r, ColumnName(c)), out string name) && !string.IsNullOrEmpty(name))
+                    {
+                        dc.PushClip(new RectangleGeometry(Shrink(cell, 1)));
+                        SchemeDraw.Text(dc, ink, name, new Point(cell.X + CellW / 2, cell.Y + CellH / 2), ink.Of(DimmedRole(SchemeRole.Text)), 8);
+                        dc.Pop();
+                    }
+                }
+            if (_hoverCol > 0 && _hoverRow > 0 && Inside(_hoverCol, _hoverRow))
+                dc.DrawRectangle(null, ink.Pen(SchemeRole.New, 1.5), Shrink(Cell(_hoverCol, _hoverRow), 0.5));
+            DrawBars(dc, ink);
+        }
+
         // The bars, and the tracks that say where the window stands.
         private void DrawBars(DrawingContext dc, SchemeInk ink)
         {
@@ -258,6 +297,6 @@ namespace AlraDex.ModelExport.Views
         private static Rect Shrink(Rect r, double by)
         { return new Rect(r.X + by, r.Y + by, Math.Max(0, r.Width - 2.0d * by), Math.Max(0, r.Height - 2.0d * by)); }
 
-        private SchemeRole DimmedRole(SchemeRole role) { return _dim ? SchemeRole.Disabled : role; }
+        private SchemeRole DimmedRole(SchemeRole role) { return _dim ? SchemeRole.Muted : role; }
     }
 }

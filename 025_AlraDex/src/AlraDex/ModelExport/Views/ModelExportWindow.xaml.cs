@@ -30,7 +30,7 @@ namespace AlraDex.ModelExport.Views
 
             DataContext = vm;
             vm.OwnerWindow = this;
-            try { Icon = IconLoader.CreateFrozen(32); } catch { }
+            try { Icon = App.IconFactory.CreateIcon(32); } catch { }
 
             // While a run is in progress, closing is refused and the run is cancelled instead.
             // Otherwise the view model may veto the close, and Shutdown runs only when the close
@@ -184,7 +184,7 @@ namespace AlraDex.ModelExport.Views
         private void ModelsMenu_Opened(object sender, RoutedEventArgs e)
         {
             var m = SelectedModels().FirstOrDefault();
-            bool hasPath = m != null && PathValidator.HasPath(m.Path);
+            bool hasPath = m != null && App.PathHelper.IsUsablePath(m.Path);
             OpenFolderItem.IsEnabled = hasPath;
             // The alternate header shows only when a model is selected but has no path. With
             // nothing selected, the item is disabled with the default header.
@@ -194,7 +194,7 @@ namespace AlraDex.ModelExport.Views
         private void MenuOpenFolder_Click(object sender, RoutedEventArgs e)
         {
             var m = SelectedModels().FirstOrDefault();
-            if (m == null || !PathValidator.HasPath(m.Path)) return;
+            if (m == null || !App.PathHelper.IsUsablePath(m.Path)) return;
             try
             {
                 // Model was exported: select the file in Explorer.

@@ -16,7 +16,7 @@ namespace AlraDex.ModelExport.Views
             NameBox.Text = initial ?? string.Empty;
             // Selecting the initial text lets typing replace it.
             Loaded += (s, e) => { NameBox.Focus(); NameBox.SelectAll(); };
-            try { Icon = IconLoader.CreateFrozen(32); } catch { }
+            try { Icon = App.IconFactory.CreateIcon(32); } catch { }
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e)

@@ -83,7 +83,7 @@ namespace AlraDex.ModelExport.Views
             // covers them, and the view box and origin go after so they stay on top. When a scope
             // view is on, the annex is ghosted to show it falls outside the box.
             Prism(dc, Annex, Depth * 0.7, scope ? null : ink.Fill,
-                scope ? ink.Pen(SchemeRole.Ghost, 1, SchemeDraw.GhostDash) : ink.Outline(1.5));
+                scope ? ink.Pen(SchemeRole.Hint, 1, SchemeDraw.GhostDash) : ink.Outline(1.5));
             DrawBuilding(dc, ink);
             DrawLinked(dc, ink);
             if (scope) DrawViewBox(dc, ink);
@@ -95,14 +95,14 @@ namespace AlraDex.ModelExport.Views
         void DrawPlate(DrawingContext dc, SchemeInk ink)
         {
             var cad = Cad == true;
-            var pen = cad ? ink.Outline(1.5) : ink.Pen(SchemeRole.Ghost, 1, SchemeDraw.GhostDash);
+            var pen = cad ? ink.Outline(1.5) : ink.Pen(SchemeRole.Hint, 1, SchemeDraw.GhostDash);
             var a = new Point(46, 148);
             var b = new Point(170, 148);
             var shift = Depth * 2.2;
             // The plate is a parallelogram that extends back by 2.2 times the building depth,
             // about (30.8, -17.6).
             dc.DrawGeometry(cad ? ink.Fill : null, pen, Quad(a, b, b + shift, a + shift));
-            var line = cad ? ink.Pen(SchemeRole.LinkA, 1) : ink.Pen(SchemeRole.Ghost, 1);
+            var line = cad ? ink.Pen(SchemeRole.Other, 1) : ink.Pen(SchemeRole.Hint, 1);
             // Each zigzag runs 5 units per step, alternating up and down by 3. Six steps span 30
             // units.
             Zigzag(dc, line, new Point(52, 144), 6);
@@ -145,8 +145,8 @@ namespace AlraDex.ModelExport.Views
                     dc.DrawLine(framing, new Point(Building.Right, y), new Point(Building.Right, y) + Depth);
                 }
             }
-            var axis = links ? ink.Pen(SchemeRole.Accent, 1.5) : ink.Pen(SchemeRole.LinkA, 1.2);
-            var cut = links ? ink.Of(SchemeRole.Accent) : ink.Of(SchemeRole.LinkA);
+            var axis = links ? ink.Pen(SchemeRole.New, 1.5) : ink.Pen(SchemeRole.Other, 1.2);
+            var cut = links ? ink.Of(SchemeRole.New) : ink.Of(SchemeRole.Other);
             // One marker per band is drawn either way, placed at the back edge (x 150, y shifted
             // by -8). Only its colour shows whether levels are on.
             for (int i = 0; i < 3; i++)
@@ -159,7 +159,7 @@ namespace AlraDex.ModelExport.Views
             // Parts — dividers on the side face.
             if (Parts == true)
             {
-                var div = ink.Pen(SchemeRole.LinkA, 1);
+                var div = ink.Pen(SchemeRole.Other, 1);
                 // The dividers sit at 20% and 40% of the depth along the side face, parallel to
                 // its front edge.
                 foreach (var t in new[] { 0.2, 0.4 })
@@ -170,13 +170,13 @@ namespace AlraDex.ModelExport.Views
             }
             // The room outline sits inside the ground band: x 88 to 128, y 124 to 134.
             if (Rooms == true)
-                dc.DrawRectangle(null, ink.Pen(SchemeRole.LinkC, 1.5, SchemeDraw.GhostDash),
+                dc.DrawRectangle(null, ink.Pen(SchemeRole.ClashOverlap, 1.5, SchemeDraw.GhostDash),
                     new Rect(Building.X + 8, Building.Bottom - 20 + 6, Building.Width - 16, 10));
         }
 
         void DrawViewBox(DrawingContext dc, SchemeInk ink)
         {
-            var role = string.IsNullOrWhiteSpace(ViewName) ? SchemeRole.LinkB : SchemeRole.Accent;
+            var role = string.IsNullOrWhiteSpace(ViewName) ? SchemeRole.ClashSecond : SchemeRole.New;
             var pen = ink.Pen(role, 1.3, SchemeDraw.GhostDash);
             var front = ViewBox; var d = ViewDepth;
             // Only the edges seen from the front-right are drawn. The hidden back edges of the box
@@ -189,8 +189,8 @@ namespace AlraDex.ModelExport.Views
             dc.DrawLine(pen, front.BottomRight, front.BottomRight + d);
             // The dot on the front top-left corner changes colour to show whether the whole model
             // or only a selection is exported.
-            var anchor = ExportWhole == true ? SchemeRole.LinkB : SchemeRole.Selection;
-            dc.DrawEllipse(ink.Of(anchor), ink.Pen(SchemeRole.LinkA, 1), front.TopLeft, 3.5, 3.5);
+            var anchor = ExportWhole == true ? SchemeRole.ClashSecond : SchemeRole.New;
+            dc.DrawEllipse(ink.Of(anchor), ink.Pen(SchemeRole.Other, 1), front.TopLeft, 3.5, 3.5);
         }
 
         void DrawLinked(DrawingContext dc, SchemeInk ink)
@@ -200,27 +200,27 @@ namespace AlraDex.ModelExport.Views
             // flag. The early returns make them exclusive.
             if (LinksRemoved)
             {
-                Prism(dc, Linked, d, null, ink.Pen(SchemeRole.Selection, 1.5, SchemeDraw.GhostDash));
-                var cross = ink.Pen(SchemeRole.Selection, 1.5);
+                Prism(dc, Linked, d, null, ink.Pen(SchemeRole.New, 1.5, SchemeDraw.GhostDash));
+                var cross = ink.Pen(SchemeRole.New, 1.5);
                 dc.DrawLine(cross, new Point(Linked.Left + 3, Linked.Top + 3), new Point(Linked.Right - 3, Linked.Bottom - 3));
                 dc.DrawLine(cross, new Point(Linked.Left + 3, Linked.Bottom - 3), new Point(Linked.Right - 3, Linked.Top + 3));
                 // The link icon is placed Lift units right of the box (x 204) and 16 above it. The
                 // same offset is used in all three branches.
-                SchemeDraw.Link(dc, ink, new Point(Linked.X + Lift, Linked.Y - 16), true, SchemeRole.Selection);
+                SchemeDraw.Link(dc, ink, new Point(Linked.X + Lift, Linked.Y - 16), true, SchemeRole.New);
                 return;
             }
             if (LinksClosed)
             {
-                Prism(dc, Linked, d, null, ink.Pen(SchemeRole.LinkA, 1.5, SchemeDraw.GhostDash));
-                SchemeDraw.Link(dc, ink, new Point(Linked.X + Lift, Linked.Y - 16), false, SchemeRole.LinkA);
+                Prism(dc, Linked, d, null, ink.Pen(SchemeRole.Other, 1.5, SchemeDraw.GhostDash));
+                SchemeDraw.Link(dc, ink, new Point(Linked.X + Lift, Linked.Y - 16), false, SchemeRole.Other);
                 CleanupScheme.Lock(dc, ink, new Point(Linked.X + Linked.Width / 2, Linked.Y + Linked.Height / 2 + 2));
                 return;
             }
             // A null links value draws as ghosted, the same as false.
             var filled = Links == true;
             Prism(dc, Linked, d, filled ? ink.Fill : null,
-                filled ? ink.Pen(SchemeRole.LinkC, 1.8) : ink.Pen(SchemeRole.Ghost, 1, SchemeDraw.GhostDash));
-            SchemeDraw.Link(dc, ink, new Point(Linked.X + Lift, Linked.Y - 16), false, filled ? SchemeRole.LinkC : SchemeRole.Ghost);
+                filled ? ink.Pen(SchemeRole.ClashOverlap, 1.8) : ink.Pen(SchemeRole.Hint, 1, SchemeDraw.GhostDash));
+            SchemeDraw.Link(dc, ink, new Point(Linked.X + Lift, Linked.Y - 16), false, filled ? SchemeRole.ClashOverlap : SchemeRole.Hint);
         }
 
         void DrawOrigin(DrawingContext dc, SchemeInk ink)
@@ -235,13 +235,13 @@ namespace AlraDex.ModelExport.Views
             {
                 // A dashed leader from the survey point to the building corner shows which origin
                 // is in use.
-                dc.DrawLine(ink.Pen(SchemeRole.LinkA, 1, SchemeDraw.GhostDash), new Point(Survey.X + 5, Survey.Y), Corner);
-                dc.DrawGeometry(ink.AccentLight, ink.Pen(SchemeRole.Accent, 1.6), marker);
+                dc.DrawLine(ink.Pen(SchemeRole.Other, 1, SchemeDraw.GhostDash), new Point(Survey.X + 5, Survey.Y), Corner);
+                dc.DrawGeometry(ink.AccentLight, ink.Pen(SchemeRole.New, 1.6), marker);
             }
             else
             {
-                dc.DrawGeometry(null, ink.Pen(SchemeRole.Ghost, 1, SchemeDraw.GhostDash), marker);
-                var anchor = ink.Pen(SchemeRole.Accent, 1.6);
+                dc.DrawGeometry(null, ink.Pen(SchemeRole.Hint, 1, SchemeDraw.GhostDash), marker);
+                var anchor = ink.Pen(SchemeRole.New, 1.6);
                 dc.DrawEllipse(ink.Card, anchor, Corner, 5, 5);
                 dc.DrawLine(anchor, new Point(Corner.X - 7, Corner.Y), new Point(Corner.X + 7, Corner.Y));
                 dc.DrawLine(anchor, new Point(Corner.X, Corner.Y - 7), new Point(Corner.X, Corner.Y + 7));
@@ -271,7 +271,7 @@ namespace AlraDex.ModelExport.Views
             // Freezing makes the geometry immutable, so it can be rendered without change
             // tracking.
             g.Freeze();
-            dc.DrawGeometry(ink.AccentLight, ink.Pen(SchemeRole.Accent, 1.5), g);
+            dc.DrawGeometry(ink.AccentLight, ink.Pen(SchemeRole.New, 1.5), g);
         }
 
         // Isometric prism: front face, depth, top.

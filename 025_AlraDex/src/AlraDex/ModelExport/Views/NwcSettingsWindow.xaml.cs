@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using App.Strings;
 using ExportCore;
+using App;
 using AlraDex.Core.Themes;
 using AlraDex.Core.Views;
 using AlraDex.ModelExport.Models;
@@ -62,7 +63,7 @@ namespace AlraDex.ModelExport.Views
             }
 
             // A failed icon load leaves the window without an icon instead of failing to open.
-            try { Icon = IconLoader.Load(32); } catch { }
+            try { Icon = App.IconFactory.CreateIcon(32); } catch { }
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e)

@@ -272,7 +272,7 @@ namespace AlraDex.ModelExport.Views
                 }
                 if (Server)
                 {
-                    Brush stripe = ink.Of(SchemeRole.Flow);
+                    Brush stripe = ink.Of(SchemeRole.New);
                     dc.DrawRectangle(stripe, null, new Rect(top.X + 5, top.Y + 15, top.Width - 11, 4));
                     dc.DrawRectangle(stripe, null, new Rect(top.X + 5, top.Y + 22, top.Width - 11, 4));
                 }
@@ -280,7 +280,7 @@ namespace AlraDex.ModelExport.Views
             if (Armed || Foreign)
             {
                 // Armed takes precedence over Foreign for the colour.
-                Pen pen = ink.Pen(Armed ? SchemeRole.Accent : SchemeRole.Ghost, 1.4);
+                Pen pen = ink.Pen(Armed ? SchemeRole.New : SchemeRole.Hint, 1.4);
                 var center = new Point(50, 22);
                 dc.DrawEllipse(ink.Card, pen, center, 6, 6);
                 dc.DrawLine(pen, center, new Point(center.X, center.Y - 4));
@@ -289,7 +289,7 @@ namespace AlraDex.ModelExport.Views
             // Zero or negative counts show only the hint under the empty dashed page.
             if (Checked <= 0)
             {
-                SchemeDraw.Text(dc, ink, StringTable.StringAt145(), new Point(30, 70), ink.Of(SchemeRole.Ghost), Small);
+                SchemeDraw.Text(dc, ink, StringTable.StringAt145(), new Point(30, 70), ink.Of(SchemeRole.Hint), Small);
                 return;
             }
             SchemeDraw.Text(dc, ink, CountText(Checked), new Point(30, 70), ink.Text, Label);
@@ -310,7 +310,7 @@ namespace AlraDex.ModelExport.Views
                 g.LineTo(r.BottomLeft, true, false);
             }
             outline.Freeze();
-            Pen pen = solid ? ink.Outline(1.5) : ink.Pen(SchemeRole.Ghost, 1.2, SchemeDraw.GhostDash);
+            Pen pen = solid ? ink.Outline(1.5) : ink.Pen(SchemeRole.Hint, 1.2, SchemeDraw.GhostDash);
             dc.DrawGeometry(solid ? ink.Fill : null, pen, outline);
             dc.DrawLine(pen, new Point(r.Right - 7, r.Top), new Point(r.Right - 7, r.Top + 7));
             dc.DrawLine(pen, new Point(r.Right - 7, r.Top + 7), new Point(r.Right, r.Top + 7));
@@ -319,9 +319,9 @@ namespace AlraDex.ModelExport.Views
         private void DrawCleanup(DrawingContext dc, SchemeInk ink)
         {
             // The flow arrow runs from just right of Models (56) to just left of OutFolder (122).
-            SchemeDraw.Arrow(dc, ink, new Point(58, FlowY), new Point(120, FlowY), SchemeRole.Flow);
+            SchemeDraw.Arrow(dc, ink, new Point(58, FlowY), new Point(120, FlowY), SchemeRole.New);
             bool on = Cleanup;
-            Pen pen = on ? ink.Pen(SchemeRole.Flow, 1.5) : ink.Pen(SchemeRole.Muted, 1, SchemeDraw.GhostDash);
+            Pen pen = on ? ink.Pen(SchemeRole.New, 1.5) : ink.Pen(SchemeRole.Muted, 1, SchemeDraw.GhostDash);
             var funnel = new StreamGeometry();
             using (StreamGeometryContext g = funnel.Open())
             {
@@ -345,10 +345,10 @@ namespace AlraDex.ModelExport.Views
         {
             // Without a report nothing is drawn here, not even the arrow.
             if (!ReportOn) return;
-            SchemeDraw.Arrow(dc, ink, new Point(88, 78), new Point(88, 102), SchemeRole.Flow);
+            SchemeDraw.Arrow(dc, ink, new Point(88, 78), new Point(88, 102), SchemeRole.New);
             var sheet = new Rect(79, 106, 18, 22);
-            dc.DrawRectangle(ink.AccentLight, ink.Pen(SchemeRole.Accent, 1.5), sheet);
-            Pen grid = ink.Pen(SchemeRole.Accent, 1);
+            dc.DrawRectangle(ink.AccentLight, ink.Pen(SchemeRole.New, 1.5), sheet);
+            Pen grid = ink.Pen(SchemeRole.New, 1);
             dc.DrawLine(grid, new Point(sheet.X, sheet.Y + 7), new Point(sheet.Right, sheet.Y + 7));
             dc.DrawLine(grid, new Point(sheet.X, sheet.Y + 14), new Point(sheet.Right, sheet.Y + 14));
             dc.DrawLine(grid, new Point(sheet.X + 7, sheet.Y), new Point(sheet.X + 7, sheet.Bottom));
@@ -511,21 +511,21 @@ namespace AlraDex.ModelExport.Views
                 if (i == groups.Count - 1)
                     height = Math.Max(height, 156 - top);
                 var frame = new Rect(OutFolder.X, top, OutFolder.Width, height);
-                SchemeRole role = group.Own ? SchemeRole.Own : group.Missing ? SchemeRole.Ghost : SchemeRole.Flow;
+                SchemeRole role = group.Own ? SchemeRole.Kept : group.Missing ? SchemeRole.Hint : SchemeRole.New;
                 IconPainter.DrawTabbedFrame(dc, group.Missing ? ink.Pen(role, 1.5, SchemeDraw.GhostDash) : ink.Pen(role, 1.5), null, frame);
                 double titleY = top + 11.5;
                 if (group.Missing)
-                    Left(dc, ink, StringTable.StringAt158(), Inner, titleY, ink.Of(SchemeRole.Ghost), Small, InnerRight);
+                    Left(dc, ink, StringTable.StringAt158(), Inner, titleY, ink.Of(SchemeRole.Hint), Small, InnerRight);
                 else if (group.Own)
-                    Left(dc, ink, StringTable.StringAt159() + group.Title, Inner, titleY, ink.Of(SchemeRole.Own), Small, InnerRight);
+                    Left(dc, ink, StringTable.StringAt159() + group.Title, Inner, titleY, ink.Of(SchemeRole.Kept), Small, InnerRight);
                 else
                     Left(dc, ink, group.Title, Inner, titleY, ink.Text, Label, InnerRight);
-                dc.DrawLine(ink.Pen(SchemeRole.Rule, 1), new Point(frame.Left + 4, top + Header + 1.5), new Point(frame.Right - 4, top + Header + 1.5));
+                dc.DrawLine(ink.Pen(SchemeRole.Thin, 1), new Point(frame.Left + 4, top + Header + 1.5), new Point(frame.Right - 4, top + Header + 1.5));
                 double y = top + Header + 3;
                 if (i == 0 && NoFormats)
                 {
-                    _boxes.Add(SchemeDraw.Text(dc, ink, StringTable.StringAt160(), new Point(frame.X + frame.Width / 2, y + RowStep), ink.Of(SchemeRole.Ghost), Small));
-                    _boxes.Add(SchemeDraw.Text(dc, ink, StringTable.StringAt161(), new Point(frame.X + frame.Width / 2, y + 28), ink.Of(SchemeRole.Ghost), Small));
+                    _boxes.Add(SchemeDraw.Text(dc, ink, StringTable.StringAt160(), new Point(frame.X + frame.Width / 2, y + RowStep), ink.Of(SchemeRole.Hint), Small));
+                    _boxes.Add(SchemeDraw.Text(dc, ink, StringTable.StringAt161(), new Point(frame.X + frame.Width / 2, y + 28), ink.Of(SchemeRole.Hint), Small));
                 }
                 List<PathSegment> previous = null;
                 foreach (FileEntry file in group.Files)
@@ -534,7 +534,7 @@ namespace AlraDex.ModelExport.Views
                     {
                         PathSegment segment = file.Path[level];
                         double x = Inner + level * Indent;
-                        SchemeRole segmentRole = segment.Own ? SchemeRole.Own : SchemeRole.Flow;
+                        SchemeRole segmentRole = segment.Own ? SchemeRole.Kept : SchemeRole.New;
                         var icon = new Rect(x, y + 1, 13, 9);
                         IconPainter.DrawTabbedFrame(dc, ink.Pen(segmentRole, 1.2), null, icon);
                         _boxes.Add(icon);

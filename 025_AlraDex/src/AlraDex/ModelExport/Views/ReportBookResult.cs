@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using AlraDex.ModelExport.Services;
 using static AlraDex.ModelExport.Services.ReportService;
+using ReportTone = App.CheckStatus;
+using ReportBookRow = App.ExportSection;
 
 namespace AlraDex.ModelExport.Views
 {

@@ -26,7 +26,7 @@ namespace AlraDex.ModelExport.Views
         public static readonly DependencyProperty MatrixBrokenProperty = Register<bool>(StringTable.StringAt201(), false, typeof(ReportBookScheme));
         public static readonly DependencyProperty OpenReportProperty = Register<bool>(StringTable.StringAt202(), true, typeof(ReportBookScheme));
         public static readonly DependencyProperty FileRowProperty = Register<bool>(StringTable.StringAt203(), true, typeof(ReportBookScheme));
-        public static readonly DependencyProperty ResultProperty = Register<ReportResult>(StringTable.StringAt204(), null, typeof(ReportBookScheme));
+        public static readonly DependencyProperty ResultProperty = Register<ReportBookResult>(StringTable.StringAt204(), null, typeof(ReportBookScheme));
         public static readonly DependencyProperty StaleProperty = Register<bool>(StringTable.StringAt205(), false, typeof(ReportBookScheme));
 
         public bool Coordinates
@@ -60,9 +60,9 @@ namespace AlraDex.ModelExport.Views
             set => SetValue(FileRowProperty, value);
         }
         /// <summary>The marks shown in the rows.</summary>
-        public ReportResult Result
+        public ReportBookResult Result
         {
-            get => (ReportResult)GetValue(ResultProperty);
+            get => (ReportBookResult)GetValue(ResultProperty);
             set => SetValue(ResultProperty, value);
         }
         public bool Stale
@@ -151,12 +151,12 @@ namespace AlraDex.ModelExport.Views
 
         protected override void Draw(DrawingContext dc, SchemeInk ink)
         {
-            ReportResult result = Result;
+            ReportBookResult result = Result;
             // A result marked stale is dimmed only when there is one; with no result nothing is
             // dimmed or folded.
             bool ghosted = Stale && result != null;
 
-            Pen tabLine = ink.Pen(SchemeRole.Line, 0.75);
+            Pen tabLine = ink.Pen(SchemeRole.Thin, 0.75);
             // Tabs are laid out on every draw because their widths depend on the current font
             // measurements.
             LayTabs(ink);
@@ -167,7 +167,7 @@ namespace AlraDex.ModelExport.Views
 
             dc.DrawRectangle(ink.Card, null, Page);
             dc.DrawRectangle(ink.AccentLight, null, Band);
-            Left(dc, ink, StringTable.StringAt193(), Page.X + 9, Band.Y + Band.Height / 2, ink.Of(SchemeRole.Accent));
+            Left(dc, ink, StringTable.StringAt193(), Page.X + 9, Band.Y + Band.Height / 2, ink.Of(SchemeRole.New));
             OpenSign(dc, ink);
 
             Rect file = new Rect(Page.X, HeadTop, Page.Width, RowHeight);
@@ -189,7 +189,7 @@ namespace AlraDex.ModelExport.Views
             // of 136 gets five numbers. The half pixel absorbs rounding.
             for (double y = HeadTop + RowHeight; y + RowHeight <= Page.Bottom + 0.5; y += RowHeight, number++)
                 SchemeDraw.Text(dc, ink, number.ToString(CultureInfo.InvariantCulture),
-                    new Point((Page.X + NumberRight) / 2, y + 8.5), ink.Of(SchemeRole.Neutral), 9);
+                    new Point((Page.X + NumberRight) / 2, y + 8.5), ink.Of(SchemeRole.Body), 9);
 
             foreach (ExportSection row in Rows)
                 Row(dc, ink, row, result);
@@ -210,20 +210,20 @@ namespace AlraDex.ModelExport.Views
                     ctx.LineTo(new Point(Page.Left, Page.Top + 14), true, false);
                 }
                 dog.Freeze();
-                dc.DrawGeometry(ink.Of(SchemeRole.Warning), null, dog);
+                dc.DrawGeometry(ink.Of(SchemeRole.Was), null, dog);
             }
         }
 
-        private void Row(DrawingContext dc, SchemeInk ink, ExportSection row, ReportResult result)
+        private void Row(DrawingContext dc, SchemeInk ink, ExportSection row, ReportBookResult result)
         {
             Rect cell = LabelCell(row);
             double midY = cell.Y + cell.Height / 2;
             bool on = On(row);
-            Rect label = Left(dc, ink, Label(row), cell.X + 5, midY, on ? ink.Text : ink.Of(SchemeRole.Neutral));
+            Rect label = Left(dc, ink, Label(row), cell.X + 5, midY, on ? ink.Text : ink.Of(SchemeRole.Body));
             // An off row gets a struck-through grey label and no mark.
             if (!on)
             {
-                dc.DrawLine(ink.Pen(SchemeRole.Neutral, 1), new Point(label.Left - 1, midY + 0.5), new Point(label.Right + 1, midY + 0.5));
+                dc.DrawLine(ink.Pen(SchemeRole.Body, 1), new Point(label.Left - 1, midY + 0.5), new Point(label.Right + 1, midY + 0.5));
                 return;
             }
 
@@ -232,16 +232,16 @@ namespace AlraDex.ModelExport.Views
             // A broken matrix shows its sign in place of any result mark.
             if (row == ExportSection.Matrix && MatrixBroken)
             {
-                SchemeDraw.Text(dc, ink, StringTable.StringAt195(), at, ink.Of(SchemeRole.Warning), 12);
+                SchemeDraw.Text(dc, ink, StringTable.StringAt195(), at, ink.Of(SchemeRole.Was), 12);
                 return;
             }
-            switch (result?.GetStatus(row) ?? CheckStatus.None)
+            switch (result?.Row(row) ?? CheckStatus.None)
             {
-                case CheckStatus.Good: Tick(dc, ink.Pen(SchemeRole.Success, 1.8), at); break;
-                case CheckStatus.Warn: SchemeDraw.Text(dc, ink, StringTable.StringAt196(), at, ink.Of(SchemeRole.Warning), 12); break;
+                case CheckStatus.Good: Tick(dc, ink.Pen(SchemeRole.Kept, 1.8), at); break;
+                case CheckStatus.Warn: SchemeDraw.Text(dc, ink, StringTable.StringAt196(), at, ink.Of(SchemeRole.Was), 12); break;
                 case CheckStatus.Bad: Cross(dc, ink.Pen(SchemeRole.Danger, 1.8), at); break;
                 // An unknown or missing status draws a grey tick, not a blank.
-                default: Tick(dc, ink.Pen(SchemeRole.Neutral, 1.4), at); break;
+                default: Tick(dc, ink.Pen(SchemeRole.Body, 1.4), at); break;
             }
         }
 
@@ -290,8 +290,8 @@ namespace AlraDex.ModelExport.Views
             if (i == 0)
             {
                 dc.DrawRectangle(ink.Card, ink.Outline(1), tab);
-                dc.DrawRectangle(ink.Of(SchemeRole.Accent), null, new Rect(tab.X, tab.Bottom - 2, tab.Width, 2));
-                SchemeDraw.Text(dc, ink, Tabs[i], c, ink.Of(SchemeRole.Accent), 10);
+                dc.DrawRectangle(ink.Of(SchemeRole.New), null, new Rect(tab.X, tab.Bottom - 2, tab.Width, 2));
+                SchemeDraw.Text(dc, ink, Tabs[i], c, ink.Of(SchemeRole.New), 10);
                 return;
             }
 
@@ -302,7 +302,7 @@ namespace AlraDex.ModelExport.Views
             if (!dependent || broken)
             {
                 // Dashed outline: the tab is off, or its matrix is broken.
-                SchemeRole roleG = broken ? SchemeRole.Warning : SchemeRole.Neutral;
+                SchemeRole roleG = broken ? SchemeRole.Was : SchemeRole.Body;
                 dc.DrawRectangle(null, ink.Pen(roleG, 1, SchemeDraw.GhostDash), tab);
                 SchemeDraw.Text(dc, ink, Tabs[i], c, ink.Of(roleG), 10);
                 return;
@@ -332,8 +332,8 @@ namespace AlraDex.ModelExport.Views
         private void OpenSign(DrawingContext dc, SchemeInk ink)
         {
             Pen pen = OpenReport
-                ? ink.Pen(SchemeRole.Accent, 1.3)
-                : ink.Pen(SchemeRole.Neutral, 1, SchemeDraw.GhostDash);
+                ? ink.Pen(SchemeRole.New, 1.3)
+                : ink.Pen(SchemeRole.Body, 1, SchemeDraw.GhostDash);
             Rect head = new Rect(Open.X, Open.Y + 2, 8, 8);
             dc.DrawRectangle(null, pen, head);
             Point eye = new Point(Open.Right, Open.Top);
@@ -347,7 +347,7 @@ namespace AlraDex.ModelExport.Views
             Size text = SchemeDraw.Measure(ink, StringTable.StringAt197(), 10);
             SchemeDraw.Text(dc, ink, StringTable.StringAt197(),
                 new Point(Open.X - 5 - text.Width / 2, Band.Y + Band.Height / 2),
-                ink.Of(SchemeRole.Accent), 10);
+                ink.Of(SchemeRole.New), 10);
         }
 
         private static Rect Left(DrawingContext dc, SchemeInk ink, string text, double x, double y, Brush brush)

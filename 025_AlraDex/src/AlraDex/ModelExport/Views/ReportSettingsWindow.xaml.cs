@@ -9,7 +9,11 @@ using System.Windows.Media;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using App.Strings;
-using AppCore;
+using AlraDex.Core;
+using AlraDex.Core.Presets;
+using AlraDex.Core.Watch;
+using AlraDex.ModelExport.Services;
+using AlraDex.ModelExport.ViewModels;
 using ExportCore;
 using AlraDex.ModelExport.Models;
 
@@ -39,12 +43,12 @@ namespace AlraDex.ModelExport.Views
         {
             try
             {
-                string last = OptionsStore.GetLastPreset(PresetKey);
+                string last = PresetStore.LoadLast(PresetKey);
                 if (string.IsNullOrWhiteSpace(last)) return;
 
                 // The preset name is matched ignoring case. With no match the pair is default and
                 // its Value is null, so nothing is applied.
-                string body = OptionsStore.GetPresets(PresetKey)
+                string body = PresetStore.Load(PresetKey)
                     .FirstOrDefault(kv => string.Equals(kv.Key, last, StringComparison.CurrentCultureIgnoreCase)).Value;
                 if (!string.IsNullOrEmpty(body)) ApplyPreset(body);
             }
@@ -81,7 +85,7 @@ namespace AlraDex.ModelExport.Views
             ReloadSheets();
             ShowMatrixInfo();
 
-            PresetBar.DataContext = new PresetBarModel(
+            PresetBar.DataContext = new PresetBarViewModel(
                 PresetKey, CapturePreset, ApplyPreset) { OwnerWindow = this };
 
             // Runs last, after the preset bar and the sheet list exist. ApplyPreset then refreshes
@@ -98,7 +102,7 @@ namespace AlraDex.ModelExport.Views
                 CancelButton.Visibility = Visibility.Collapsed;
             }
 
-            try { Icon = _doc != null ? DocumentIcon.Frame(32) : IconLoader.Frame(32); }
+            try { Icon = _doc != null ? App.DocumentIcon.RenderIcon(32) : App.IconFactory.CreateIcon(32); }
             catch { /* без логотипа окно и так работает */ }
         }
 
@@ -197,7 +201,7 @@ namespace AlraDex.ModelExport.Views
                     return;
                 }
 
-                var m = SheetMatrix.Read(path, _s.MatrixSheetName, _s.MatrixCategoryColumn, _s.MatrixFirstParamRow);
+                var m = ParameterMatrix.Load(path, _s.MatrixSheetName, _s.MatrixCategoryColumn, _s.MatrixFirstParamRow);
                 // The preview gets the read result before the error check, so it is updated even
                 // when the read failed.
                 ShowScheme(m);
@@ -218,7 +222,7 @@ namespace AlraDex.ModelExport.Views
             {
                 // Read failures such as a locked or broken workbook end up as text in the info
                 // line and never leave this method.
-                MatrixInfo.Text = "Этаж: " + ReportBookDiagnostics.Describe(ex);
+                MatrixInfo.Text = "Этаж: " + RevitErrors.Explain(ex);
                 ShowScheme(null);
             }
         }
@@ -335,7 +339,7 @@ namespace AlraDex.ModelExport.Views
 
         private void OpenReport_Click(object sender, RoutedEventArgs e)
         {
-            ModelAuditor.OpenFile(_reportPath);
+            ReportService.OpenReport(_reportPath);
         }
 
         private void Anchor_LostFocus(object sender, RoutedEventArgs e)
@@ -381,8 +385,62 @@ namespace AlraDex.ModelExport.Views
             catch { /* the settings stay as they were */ }
         }
 
+        // the size, column and row boxes have no binding: their text goes into the copy here;
+        // a number that does not read keeps the value before it
+        private void ApplyFields()
+        {
+            if (int.TryParse(FamSizeBox.Text, out int family)) _s.MaxFamilySizeMb = family;
+            if (int.TryParse(FileSizeBox.Text, out int file)) _s.MaxFileSizeMb = file;
+            _s.MatrixCategoryColumn = (CatColBox.Text ?? string.Empty).Trim().ToUpperInvariant();
+            if (int.TryParse(ParamRowBox.Text, out int row)) _s.MatrixFirstParamRow = row;
+        }
+
+        // the template's sheets in the combo, the placeholder first; the stored sheet is chosen
+        private void ReloadSheets()
+        {
+            _loadingSheets = true;
+            try
+            {
+                var names = new List<string> { FirstSheetItem };
+                string path = _s.MatrixTemplatePath;
+                if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
+                {
+                    try { names.AddRange(AlraDex.Core.Xlsx.XlsxReader.SheetNames(path)); }
+                    catch { /* the info line tells why the workbook does not read */ }
+                }
+                SheetCombo.ItemsSource = names;
+                SheetCombo.SelectedItem = names.Contains(_s.MatrixSheetName) ? _s.MatrixSheetName : FirstSheetItem;
+            }
+            finally { _loadingSheets = false; }
+        }
+
+        // the matrix preview: the corner typed in the boxes and the one the reading found
+        private void ShowScheme(ParameterMatrix m)
+        {
+            _matrixOk = m != null && m.Ok;
+            int typedCol = AlraDex.Core.Xlsx.XlsxReader.ColToIndex(string.IsNullOrEmpty(_s.MatrixCategoryColumn) ? "A" : _s.MatrixCategoryColumn);
+            int foundCol = _matrixOk && !string.IsNullOrEmpty(m.LabelColumn) ? AlraDex.Core.Xlsx.XlsxReader.ColToIndex(m.LabelColumn) : 0;
+            MatrixScheme.Show(m?.Cells, typedCol, _s.MatrixFirstParamRow, foundCol, _matrixOk ? m.HeaderRow : 0,
+                m != null, !_s.CheckParameterFill, _s.MatrixTemplatePath);
+            ShowMatrixView();
+            UpdateScheme();
+        }
+
+        // the check of the open model with the settings as the window holds them, on Revit's turn
+        private void Check()
+        {
+            ApplyFields();
+            RevitQueue.Post(this, app =>
+            {
+                var service = new ReportService(_s);
+                // The model is checked as it is saved: its own file stands for the saved copy.
+                service.CheckModel(_doc, new PublishItemResult { SourcePath = _doc.PathName, SavedRvtPath = _doc.PathName, Ok = true });
+                ShowResult(service);
+            }, "проверка модели");
+        }
+
         // the check result - one line per check, the report file is saved and can be opened
-        private void ShowResult(ModelAuditor service)
+        private void ShowResult(ReportService service)
         {
             var lines = new List<string>();
             int withIssues = 0;
@@ -408,7 +466,7 @@ namespace AlraDex.ModelExport.Views
             UpdateScheme();
 
             // _doc is never null here, because the check button exists only with a document.
-            string folder = PathValidator.ProjectFolder(_doc.PathName);
+            string folder = App.PathHelper.GetDirectoryOfFile(_doc.PathName);
             string saved = service.Save(folder);
             ResultCsv.Text = saved != null
                 ? StringTable.TextEntry258() + saved +
@@ -418,7 +476,7 @@ namespace AlraDex.ModelExport.Views
             OpenReportButton.Visibility = saved != null ? Visibility.Visible : Visibility.Collapsed;
             // The report opens automatically only if saving succeeded and the option is on. On
             // failure the open button is hidden and _reportPath becomes null.
-            if (saved != null && _s.OpenReportWhenDone) ModelAuditor.OpenFile(saved);
+            if (saved != null && _s.OpenReportWhenDone) ReportService.OpenReport(saved);
 
             ResultCard.Visibility = Visibility.Visible;
             // Set again so the window re-measures its height now that the result card is visible.
@@ -427,7 +485,7 @@ namespace AlraDex.ModelExport.Views
 
         // the result is not recalculated on model changes, it is only marked as stale
 
-        public WatchMode WatchMode => WatchMode.Outside;
+        public WatchMode WatchMode => WatchMode.Immediately;
 
         public bool WatchOwnEdits => false;
 

@@ -57,11 +57,11 @@ namespace AlraDex.ModelExport.Views
             // Marked handled so the click is not processed again beneath the overlay.
             e.Handled = true;
             var box = ( sender as FrameworkElement )?.Tag as string;
-            if ( box == nameof( RvtSettings.SubfolderUpload ) )
+            if ( box == nameof( RvtSettings.CreateSubfolder ) )
                 SubfolderCheck.IsChecked = !SubfolderCheck.IsChecked.GetValueOrDefault() ;
-            else if ( box == nameof( RvtSettings.OwnFolderUpload ) )
+            else if ( box == nameof( RvtSettings.UseOwnFolder ) )
                 OwnFolderCheck.IsChecked = !OwnFolderCheck.IsChecked.GetValueOrDefault() ;
-            else if ( box == nameof( RvtSettings.VersionedSave ) )
+            else if ( box == nameof( RvtSettings.RemoveBackupFolder ) )
                 BackupCheck.IsChecked = !BackupCheck.IsChecked.GetValueOrDefault() ;
         }
 

@@ -6,6 +6,7 @@ using System.Windows.Media;
 using App;
 using AlraDex.Core.Views;
 using AlraDex.ModelExport.Models;
+using ExportCore;
 
 namespace AlraDex.ModelExport.Views
 {
@@ -66,7 +67,7 @@ namespace AlraDex.ModelExport.Views
         /// <summary>
         /// One-shot never counts as repeating, even with Repeat set.
         /// </summary>
-        public bool Repeats => Rule != null && Rule.Mode != ScheduleMode.OneShot && Rule.Repeat;
+        public bool Repeats => Rule != null && Rule.Mode != ScheduleMode.Once && Rule.Repeat;
 
         //RepeatWindowMinutes, clamped to one day
         private double WindowMinutes => Rule != null ? Math.Max( 0 , Math.Min( MinutesPerDay , Rule.RepeatWindowMinutes ) ) : 0;
@@ -84,12 +85,12 @@ namespace AlraDex.ModelExport.Views
             rule.Repeat = false;
             // Starting just before yesterday keeps a window that opened yesterday and runs past
             // midnight into today. At most 16 starts are taken.
-            var starts = ScheduleMath.Occurrences( today.AddDays( -1 ).AddTicks( -1 ) , rule , 16 ).Where( c => c < end ).ToList();
-            if ( Rule.Mode != ScheduleMode.OneShot )
+            var starts = ScheduleCalculator.GetUpcomingRuns( today.AddDays( -1 ).AddTicks( -1 ) , rule , 16 ).Where( c => c < end ).ToList();
+            if ( Rule.Mode != ScheduleMode.Once )
                 return starts;
             // One-shot shows only its next occurrence, measured from now rather than from
             // yesterday.
-            var next = ScheduleMath.Next( Now == DateTime.MinValue ? DateTime.Now : Now , Rule );
+            var next = ScheduleCalculator.GetNextRun( Now == DateTime.MinValue ? DateTime.Now : Now , Rule );
             return next.HasValue && next.Value < end ? new List<DateTime> { next.Value } : new List<DateTime>();
         }
 
@@ -101,7 +102,7 @@ namespace AlraDex.ModelExport.Views
             lane = -1;
             x = 0;
             start = DateTime.MinValue;
-            if ( !Repeats || !ScheduleMath.TryParseTime( Rule.StartTime , out var time ) )
+            if ( !Repeats || !ScheduleCalculator.TryParseTime( Rule.StartTime , out var time ) )
                 return false;
             // default(DateTime) stands for "no cycle from today on".
             var cycle = CycleStarts().FirstOrDefault( s => s >= Today );
@@ -123,8 +124,8 @@ namespace AlraDex.ModelExport.Views
             var now = Now == DateTime.MinValue ? DateTime.Now : Now;
             var today = now.Date;
             var rule = Rule;
-            bool timed = rule != null && ScheduleMath.TryParseTime( rule.StartTime , out _ );
-            var selected = rule == null ? new HashSet<DayOfWeek>() : ScheduleMath.EnabledDays( rule.Days );
+            bool timed = rule != null && ScheduleCalculator.TryParseTime( rule.StartTime , out _ );
+            var selected = rule == null ? new HashSet<DayOfWeek>() : ScheduleCalculator.ParseDays( rule.Days );
             bool weekly = rule != null && rule.Mode == ScheduleMode.Weekly;
             // A weekly rule with no days checked never runs, so the grid is drawn as inactive.
             bool nothing = weekly && selected.Count == 0;
@@ -132,12 +133,12 @@ namespace AlraDex.ModelExport.Views
 
             //Hours along the top, labelled every sixth hour, then one row per day.
             for ( int h = 0 ; h <= 24 ; h += 6 )
-                SchemeDraw.Text( dc , ink , h.ToString() , new Point( XOf( h * 60 ) , 7 ) , ink.Of( SchemeRole.Metadata ) , 9 );
+                SchemeDraw.Text( dc , ink , h.ToString() , new Point( XOf( h * 60 ) , 7 ) , ink.Of( SchemeRole.Muted ) , 9 );
 
             // An inactive rule gets an accent outline on every row so the unusable state stands
             // out.
-            var grid = inactive ? ink.Pen( SchemeRole.Accent , 1.2 ) : ink.Pen( SchemeRole.Quiet , 1 );
-            var guide = ink.Pen( SchemeRole.Quiet, 0.8 );
+            var grid = inactive ? ink.Pen( SchemeRole.New , 1.2 ) : ink.Pen( SchemeRole.Hint , 1 );
+            var guide = ink.Pen( SchemeRole.Hint, 0.8 );
 
             for ( int lane = 0 ; lane < Days ; lane++ )
             {
@@ -148,18 +149,18 @@ namespace AlraDex.ModelExport.Views
 
                 //Weekly missions do not run on days that are not checked: hatch them.
                 if ( weekly && !selected.Contains( day ) )
-                    SchemeDraw.Hatch( dc , ink , rect , SchemeRole.Quiet , 4 );
+                    SchemeDraw.Hatch( dc , ink , rect , SchemeRole.Hint , 4 );
 
                 for ( int h = 6 ; h < 24 ; h += 6 )
                     dc.DrawLine( guide , new Point( XOf( h * 60 ) , rect.Top ) , new Point( XOf( h * 60 ) , rect.Bottom ) );
 
                 dc.DrawRectangle( null , grid , rect );
-                SchemeDraw.Text( dc , ink , ScheduleMath.DayNames[ ScheduleMath.DayIndex( day ) ] , new Point( 14 , rect.Y + 8.5 ) , ink.Of( lane == 0 ? SchemeRole.Primary : SchemeRole.Metadata ) , 9 );
+                SchemeDraw.Text( dc , ink , ScheduleCalculator.DayNames[ ScheduleCalculator.DayToIndex( day ) ] , new Point( 14 , rect.Y + 8.5 ) , ink.Of( lane == 0 ? SchemeRole.New : SchemeRole.Muted ) , 9 );
             }
 
             var tick = now.TimeOfDay.TotalMinutes;
             var x = XOf( tick );
-            dc.DrawLine( ink.Pen( SchemeRole.Accent , 1.2 ) , new Point( x , LaneY( 0 ) - 2 ) , new Point( x , LaneY( 0 ) + LaneHeight + 2 ) );
+            dc.DrawLine( ink.Pen( SchemeRole.New , 1.2 ) , new Point( x , LaneY( 0 ) - 2 ) , new Point( x , LaneY( 0 ) + LaneHeight + 2 ) );
             // With no valid start time or no days, only the empty grid and the now marker are
             // drawn.
             if ( inactive )
@@ -170,23 +171,23 @@ namespace AlraDex.ModelExport.Views
 
             //Cycles get a band over their window, cut at midnight. One pen and one brush
             //for all of them.
-            bool everyday = rule.Mode == ScheduleMode.OneShot && rule.Repeat;
+            bool everyday = rule.Mode == ScheduleMode.Once && rule.Repeat;
             if ( Repeats || everyday )
             {
-                var ribbon = everyday ? ink.Pen( SchemeRole.Metadata, 1, SchemeDraw.GhostDash ) : ink.Pen( SchemeRole.Positive, 1.2 );
+                var ribbon = everyday ? ink.Pen( SchemeRole.Muted, 1, SchemeDraw.GhostDash ) : ink.Pen( SchemeRole.Kept, 1.2 );
                 var wash = everyday ? null : ink.AccentLight;
                 foreach ( var start in starts )
                     Band( dc , ribbon , wash , today , start , start.AddMinutes( WindowMinutes ) );
             }
 
             //Occurrences from now to the end of the grid week; one-shot shows only the next.
-            var occurrences = ScheduleMath.Occurrences( now , rule , 2000 ).Where( c => c < end ).ToList();
-            if ( rule.Mode == ScheduleMode.OneShot )
+            var occurrences = ScheduleCalculator.GetUpcomingRuns( now , rule , 2000 ).Where( c => c < end ).ToList();
+            if ( rule.Mode == ScheduleMode.Once )
                 occurrences = occurrences.Take( 1 ).ToList();
             var cycleStart = new HashSet<DateTime>( starts );
-            var windowEnd = ink.Pen( SchemeRole.Positive, 2 );
-            var windowPast = ink.Pen( SchemeRole.Positive, 1.2 );
-            var pastPen = ink.Pen( SchemeRole.Metadata, 1.5 );
+            var windowEnd = ink.Pen( SchemeRole.Kept, 2 );
+            var windowPast = ink.Pen( SchemeRole.Kept, 1.2 );
+            var pastPen = ink.Pen( SchemeRole.Muted, 1.5 );
             // Cycle starts between midnight today and now get short grey ticks, since they are
             // already past.
             foreach ( var window in starts.Where( c => c >= today && c <= now ) )
@@ -202,7 +203,7 @@ namespace AlraDex.ModelExport.Views
             }
 
             //The next four occurrences also get a dot.
-            var dot = ink.Of( SchemeRole.Positive );
+            var dot = ink.Of( SchemeRole.Kept );
             foreach ( var occ in occurrences.Take( 4 ) )
             {
                 // Occurrences are before the end of the week and at or after now, so the lane is

@@ -132,7 +132,7 @@ namespace AlraDex.ModelExport.Views
 
             try
             {
-                Icon = IconLoader.Load(32);
+                Icon = App.IconFactory.CreateIcon(32);
             }
             catch
             {
