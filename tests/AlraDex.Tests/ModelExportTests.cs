@@ -242,7 +242,7 @@ namespace AlraDex.Tests
             var family = doc.Add(new Family { Name = "Окно" });
             var symbol = doc.Add(new FamilySymbol { Name = "900", Family = family });
             doc.Add(new FamilyInstance { TypeId = symbol.Id });
-            doc.AddWarning("Стены перекрываются");
+            doc.AddWarning(new FailureMessage("Стены перекрываются"));
             doc.SaveAs(Path.Combine(_folder, "Корпус.rvt"), new SaveAsOptions());
             var settings = new ReportSettings
             {

@@ -1,8 +1,7 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
 // Files: SaveAs and the exports write a plain text file (the model's title, then one line per
 // element it holds, or per element of the exported view), so that their size and time can be read.
-// Host-side set-up: `doc.AddWarning(text, ids)` gives the model a warning; `family.EditDocument` is
-// the document that EditFamily opens.
+// Host-side set-up: `family.EditDocument` is the document that EditFamily opens.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -11,12 +10,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class Document
     {
-        private readonly List<FailureMessage> _warnings = new List<FailureMessage>();
-
-        public void AddWarning(string description, params ElementId[] failing) => _warnings.Add(new FailureMessage(description, failing));
-
-        public IList<FailureMessage> GetWarnings() => _warnings.ToList();
-
         public ProjectInfo ProjectInformation => _elements.Values.OfType<ProjectInfo>().FirstOrDefault();
 
         public void SaveAs(string filepath, SaveAsOptions options)

@@ -7,7 +7,7 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>An object of a document.</summary>
-    public class Element
+    public partial class Element
     {
         private List<Parameter> _parameters = new List<Parameter>();
         private bool _deleted;
@@ -42,6 +42,11 @@ namespace Autodesk.Revit.DB
         public ElementId GetTypeId() => TypeId;
 
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
+
+        /// <summary>The element's parameters in the order they were added.</summary>
+        public IList<Parameter> GetOrderedParameters() => _parameters.ToList();
+
+        public IList<Parameter> GetParameters(string name) => _parameters.Where(p => p.Definition.Name == name).ToList();
 
         public Parameter get_Parameter(BuiltInParameter parameter) => _parameters.FirstOrDefault(p => p.BuiltIn == parameter);
 
@@ -121,7 +126,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Host-side set-up: the geometry get_Geometry returns.</summary>
         public GeometryElement Geometry { get; set; }
 
-        public GeometryElement get_Geometry(Options options) => Geometry;
+        public GeometryElement get_Geometry(Options options) => Owned(Geometry);
 
         private System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
 
@@ -148,6 +153,9 @@ namespace Autodesk.Revit.DB
         public ExternalFileReference ExternalFile { get; set; }
 
         public bool IsExternalFileReference() => ExternalFile != null;
+
+        /// <summary>The design option the element belongs to, null in the main model; host-side set-up sets it.</summary>
+        public DesignOption DesignOption { get; set; }
 
         public ExternalFileReference GetExternalFileReference() => ExternalFile;
 

@@ -5,7 +5,7 @@ using Autodesk.Revit.DB.Structure;
 
 namespace Autodesk.Revit.DB
 {
-    public class FamilyInstance : Element
+    public partial class FamilyInstance : Element
     {
         public Transform Transform { get; set; } = Transform.Identity;
 
@@ -21,5 +21,8 @@ namespace Autodesk.Revit.DB
         public Element SuperComponent { get; set; }
 
         public FamilySymbol Symbol => Document?.GetElement(TypeId) as FamilySymbol;
+
+        /// <summary>True when the transform turns the family's axes left-handed (a mirror image).</summary>
+        public bool Mirrored => Transform.BasisX.CrossProduct(Transform.BasisY).DotProduct(Transform.BasisZ) < 0;
     }
 }

@@ -38,29 +38,11 @@ namespace Autodesk.Revit.DB
                 ISet<ElementId> unused = rule.Guid == PurgeUnused ? document.GetUnusedElements(new HashSet<ElementId>()) : new HashSet<ElementId>();
                 if (unused.Count > 0)
                 {
-                    messages.Add(new FailureMessage("Unused elements", unused));
+                    messages.Add(new FailureMessage("Unused elements", new List<ElementId>(unused).ToArray()));
                 }
             }
 
             return messages;
         }
-    }
-
-    /// <summary>A warning of a model or a rule's finding: its text and its elements.</summary>
-    public class FailureMessage
-    {
-        private readonly ICollection<ElementId> _failing;
-
-        public FailureMessage(string description, ICollection<ElementId> failing)
-        {
-            Description = description;
-            _failing = new List<ElementId>(failing);
-        }
-
-        public string Description { get; }
-
-        public string GetDescriptionText() => Description;
-
-        public ICollection<ElementId> GetFailingElements() => _failing;
     }
 }
