@@ -12,6 +12,7 @@ using System.Windows.Threading;
 using App.Strings;
 using Autodesk.Revit.UI;
 using AlraDex.Core.RevitServer;
+using RelayCommand = AlraDex.ModelExport.ViewModels.RelayCommand;
 using AlraDex.Core.Views;
 using AlraDex.ModelExport.Services;
 using AlraDex.ModelExport.Models;

@@ -426,17 +426,15 @@ namespace AlraDex.ModelExport.Views
             UpdateScheme();
         }
 
-        // the check of the open model with the settings as the window holds them, on Revit's turn
+        // the check of the open model with the settings as the window holds them; the check
+        // button's command gives it Revit's turn
         private void Check()
         {
             ApplyFields();
-            RevitQueue.Post(this, app =>
-            {
-                var service = new ReportService(_s);
-                // The model is checked as it is saved: its own file stands for the saved copy.
-                service.CheckModel(_doc, new PublishItemResult { SourcePath = _doc.PathName, SavedRvtPath = _doc.PathName, Ok = true });
-                ShowResult(service);
-            }, "проверка модели");
+            var service = new ReportService(_s);
+            // The model is checked as it is saved: its own file stands for the saved copy.
+            service.CheckModel(_doc, new PublishItemResult { SourcePath = _doc.PathName, SavedRvtPath = _doc.PathName, Ok = true });
+            ShowResult(service);
         }
 
         // the check result - one line per check, the report file is saved and can be opened
