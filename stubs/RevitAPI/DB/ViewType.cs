@@ -17,5 +17,7 @@ namespace Autodesk.Revit.DB
         DraftingView,
         CeilingPlan,
         ThreeD,
+        Section,
+        Elevation,
     }
 }
