@@ -49,6 +49,8 @@ namespace Autodesk.Revit.DB
         /// <summary>A category or subcategory of the document by its id; null when there is none.</summary>
         public static Category GetCategory(Document document, ElementId categoryId) =>
             document.Settings.Categories.SelectMany(c => new[] { c }.Concat(c.SubCategories)).FirstOrDefault(c => c.Id == categoryId);
+
+        public static Category GetCategory(Document document, BuiltInCategory categoryId) => GetCategory(document, new ElementId(categoryId));
     }
 
     /// <summary>A list of categories.</summary>

@@ -7,6 +7,8 @@ namespace Autodesk.Revit.DB
 {
     public class FamilyInstance : Element
     {
+        public FamilySymbol Symbol => Document?.GetElement(TypeId) as FamilySymbol;
+
         public Transform Transform { get; set; } = Transform.Identity;
 
         public StructuralType StructuralType { get; set; }

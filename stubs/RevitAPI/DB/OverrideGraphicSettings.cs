@@ -38,6 +38,7 @@ namespace Autodesk.Revit.DB
         public ViewDetailLevel DetailLevel { get; private set; } = ViewDetailLevel.Undefined;
 
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
+        public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
         public OverrideGraphicSettings SetProjectionLineWeight(int weight) { ProjectionLineWeight = weight; return this; }
         public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) { ProjectionLinePatternId = id; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternVisible(bool visible) { IsCutForegroundPatternVisible = visible; return this; }

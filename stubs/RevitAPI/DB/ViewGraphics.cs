@@ -69,7 +69,17 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
             _elementOverrides.TryGetValue(elementId, out OverrideGraphicSettings settings) ? settings : new OverrideGraphicSettings();
 
-        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) => _elementOverrides[elementId] = overrideGraphicSettings;
+        /// <summary>Undone with the transaction that set it.</summary>
+        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
+        {
+            bool had = _elementOverrides.TryGetValue(elementId, out OverrideGraphicSettings before);
+            _elementOverrides[elementId] = overrideGraphicSettings;
+            Document?.Undo(() =>
+            {
+                if (had) _elementOverrides[elementId] = before;
+                else _elementOverrides.Remove(elementId);
+            });
+        }
 
         public void HideElements(ICollection<ElementId> elementIdSet) => _hidden.UnionWith(elementIdSet);
 

@@ -5,7 +5,7 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>A sheet; its number is unique in the document, as its name is.</summary>
-    public class ViewSheet : View
+    public partial class ViewSheet : View
     {
         private string _number = string.Empty;
 

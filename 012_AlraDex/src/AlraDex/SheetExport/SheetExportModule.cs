@@ -1,7 +1,7 @@
 using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Ribbon;
-using AlraDex.SheetExport.Assets;
+using Export.Core;
 using System.Reflection;
 
 namespace AlraDex.SheetExport
@@ -13,7 +13,7 @@ namespace AlraDex.SheetExport
 
         public void Register(UIControlledApplication app, string tabName)
         {
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Экспорт", RibbonSection.Left);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Экспорт", RibbonSection.Common);
             // The button's command class is loaded from this assembly's path, so the class name
             // string must match the command's full type name.
             var asm = Assembly.GetExecutingAssembly().Location;
@@ -34,11 +34,18 @@ namespace AlraDex.SheetExport
                 // registration.
                 try
                 {
-                    btn.LargeImage = BatchPrintIcon.Create(32);
-                    btn.Image = BatchPrintIcon.Create(16);
+                    SetIcons(btn);
                 }
                 catch { /* иконка не обязательна */ }
             }
+        }
+
+        // Apart from Register, so that an imaging library that cannot be loaded fails inside the
+        // try above rather than when Register itself is compiled.
+        private static void SetIcons(PushButton btn)
+        {
+            btn.LargeImage = ThumbnailFactory.CreateIcon(32);
+            btn.Image = ThumbnailFactory.CreateIcon(16);
         }
     }
 }

@@ -8,6 +8,7 @@ using System.Windows.Media;
 using AlraDex.Core.Views;
 using AlraDex.SheetExport.Models;
 using StringResources;
+using PaperSize2 = AlraDex.SheetExport.Models.PaperFormat;
 
 namespace Export.Core
 {
@@ -161,7 +162,7 @@ namespace Export.Core
             layout.SheetT = sy - layout.PaperT;
             layout.SheetW = s;
             layout.SheetH = sh;
-            layout.SheetRole = settings.NoStamp ? SchemeRole.Source : SchemeRole.Exported;
+            layout.SheetRole = settings.NoStamp ? SchemeRole.Muted : SchemeRole.New;
             layout.SheetStamp = !settings.NoStamp;
 
             // A half-pixel tolerance keeps rounding from flagging a sheet that only touches the

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using AlraDex.SheetExport.Models;
+using PaperSize2 = AlraDex.SheetExport.Models.PaperFormat;
 
 namespace Export.Core
 {

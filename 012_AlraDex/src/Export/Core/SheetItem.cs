@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using Autodesk.Revit.DB;
 using B;
 using AlraDex.SheetExport.Models;
+using AlraDex.Core.Elements;
 
 namespace Export.Core
 {
@@ -53,7 +54,7 @@ namespace Export.Core
 		{
 			Sheet = sheet;
 			Id = sheet.Id;
-			Key = ElementIdHelper.A(sheet.Id);
+			Key = ElementIds.Number(sheet.Id);
 			_sheetNumber = sheet.SheetNumber;
 			_sheetName = sheet.Name;
 		}

@@ -3,6 +3,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using B;
+using AlraDex.Core.Elements;
 
 namespace AlraDex.SheetExport.Commands
 {
@@ -22,7 +23,7 @@ namespace AlraDex.SheetExport.Commands
                 foreach (ElementId elementId in uidoc.Selection.GetElementIds())
                 {
                     if (uidoc.Document.GetElement(elementId) is ViewSheet sheet && !sheet.IsPlaceholder)
-                        list.Add(ElementIdHelper.Value(elementId));
+                        list.Add(ElementIds.Number(elementId));
                 }
             }
             catch
@@ -34,7 +35,7 @@ namespace AlraDex.SheetExport.Commands
             try
             {
                 if (list.Count == 0 && uidoc.ActiveView is ViewSheet activeSheet)
-                    list.Add(ElementIdHelper.Value(activeSheet.Id));
+                    list.Add(ElementIds.Number(activeSheet.Id));
             }
             catch
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using PageOrientation = Export.Core.PageOrientation;
 
 namespace AlraDex.SheetExport.Models
 {

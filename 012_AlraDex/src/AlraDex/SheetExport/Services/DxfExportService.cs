@@ -5,6 +5,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using AlraDex.Core;
 using AlraDex.SheetExport.Models;
+using SheetItem = Export.Core.SheetItem;
 
 namespace AlraDex.SheetExport.Services
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using AlraDex.SheetExport.Models;
+using SheetItem = Export.Core.SheetItem;
 
 namespace AlraDex.SheetExport.Services
 {

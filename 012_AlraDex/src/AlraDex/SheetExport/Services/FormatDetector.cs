@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using AlraDex.SheetExport.Models;
+using SheetItem = Export.Core.SheetItem;
+using PageOrientation = Export.Core.PageOrientation;
+using SheetLabels = Export.Core.SheetFormats;
 
 namespace AlraDex.SheetExport.Services
 {
@@ -142,17 +145,17 @@ namespace AlraDex.SheetExport.Services
             // size label use the unrounded values.
             item.WidthMm = Math.Round(w);
             item.HeightMm = Math.Round(h);
-            item.OrientationText = SheetLabels.Orientation(orient);
+            item.OrientationText = SheetLabels.OrientationLabel(orient);
 
             if (match != null)
             {
-                item.DetectedFormat = SheetLabels.Format(match, orient);
+                item.DetectedFormat = SheetLabels.PaperLabel(match, orient);
                 item.IsoFormat = match.Name;
                 item.NeedsManual = false;
             }
             else
             {
-                item.DetectedFormat = SheetLabels.Size(w, h);
+                item.DetectedFormat = SheetLabels.DimensionsLabel(w, h);
                 item.NeedsManual = true;
             }
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using AlraDex.Core;
 using AlraDex.SheetExport.Models;
+using SheetItem = Export.Core.SheetItem;
 
 namespace AlraDex.SheetExport.Services
 {

@@ -7,6 +7,7 @@ using System.Threading;
 using Autodesk.Revit.DB;
 using AlraDex.Core;
 using AlraDex.SheetExport.Models;
+using SheetItem = Export.Core.SheetItem;
 
 namespace AlraDex.SheetExport.Services
 {

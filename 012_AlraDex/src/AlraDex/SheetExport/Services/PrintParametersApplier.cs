@@ -3,6 +3,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using AlraDex.Core;
 using AlraDex.SheetExport.Models;
+using PageOrientation = Export.Core.PageOrientation;
 
 namespace AlraDex.SheetExport.Services
 {
@@ -61,7 +62,7 @@ namespace AlraDex.SheetExport.Services
                 {
                     p.ZoomType = ZoomType.FitToPage;
                 }
-                if (s.Placement == PagePlacement.Area)
+                if (s.Placement == Placement.Center)
                 {
                     // Area placement centres the sheet; otherwise it sits at the margin with no
                     // margin.

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using AlraDex.SheetExport.Models;
+using SheetItem = Export.Core.SheetItem;
 
 namespace AlraDex.SheetExport.Services
 {

@@ -1,6 +1,7 @@
 using AlraDex.SheetExport.Models;
 using System.Collections.Generic;
 using System.Linq;
+using ReportWindow = Export.Core.DialogKind;
 
 namespace AlraDex.SheetExport.ViewModels
 {

@@ -22,6 +22,8 @@ using AlraDex.SheetExport.Models;
 using AlraDex.SheetExport.Services;
 using D = System.Windows.Forms;
 using RD = Autodesk.Revit.DB;
+using SheetItem = Export.Core.SheetItem;
+using ReportWindow = Export.Core.DialogKind;
 
 namespace AlraDex.SheetExport.ViewModels {
   public class ExportViewModel : INotifyPropertyChanged, IWatchesModel {
@@ -548,7 +550,7 @@ namespace AlraDex.SheetExport.ViewModels {
     }
 
     // ---------------- следим за документом ----------------
-    public WatchMode WatchMode { get { return WatchMode.WholeDocument; } }
+    public WatchMode WatchMode { get { return WatchMode.OnReturn; } }
 
     public bool WatchOwnEdits { get { return false; } }
 
@@ -652,7 +654,7 @@ namespace AlraDex.SheetExport.ViewModels {
       foreach (var row in Sheets) sections[row] = row.Discipline;
       var sync = RowSync.Merge(Sheets, (fresh ?? Enumerable.Empty<ViewSheet>()).Where(IsListed), scope,
         row => row.Key, sheet => ElementIds.Number(sheet.Id), sheet => new SheetItem(sheet),
-        (row, sheet) => row.Rebind(sheet), _removed);
+        (row, sheet) => row.Refresh(sheet), _removed);
       foreach (var row in sync.Removed) row.PropertyChanged -= Sheet_PropertyChanged;
       foreach (var row in sync.Created.Concat(sync.Restored)) row.PropertyChanged += Sheet_PropertyChanged;
       var reborn = new HashSet<SheetItem>(sync.Created.Concat(sync.Restored));
@@ -761,16 +763,16 @@ namespace AlraDex.SheetExport.ViewModels {
       var byId = new Dictionary<long, string>();
       foreach (var setup in setups) if (setup.Key != null && setup.Value != null) byId[ElementIds.Number(setup.Key)] = setup.Value;
       string stale = null;
-      // Restore and Return put the remembered setup back by id. Lost falls back to the active
+      // Kept and Returned put the remembered setup back by id. Replaced falls back to the active
       // setup and leaves a note. Any other outcome only clears a name that no longer exists.
       switch (_dwgChoice.Next(hasRecent, recent, byId.Keys, out var next)) {
-        case ChoiceStep.Restore: Settings.DwgSetupName = byId[next]; break;
-        case ChoiceStep.Return:
+        case ChoiceStep.Kept: Settings.DwgSetupName = byId[next]; break;
+        case ChoiceStep.Returned:
           Settings.DwgSetupName = byId[next];
           stale = ReturnNotes.DwgBack(byId[next]);
           _told.Settled("настройка DWG");
           break;
-        case ChoiceStep.Lost:
+        case ChoiceStep.Replaced:
           Settings.DwgSetupName = string.Empty;
           stale = ReturnNotes.DwgGone(current);
           _told.Replaced("настройка DWG", stale);
@@ -824,7 +826,7 @@ namespace AlraDex.SheetExport.ViewModels {
 
       // Selected sheets that no longer resolve in the document are parked and reported before
       // anything else, so export never runs on a deleted sheet.
-      var goneNow = Sheets.Where(s => s.IsSelected && s.Resolve(_doc) == null).ToList();
+      var goneNow = Sheets.Where(s => s.IsSelected && s.FindIn(_doc) == null).ToList();
       if (goneNow.Count > 0) {
         foreach (var sheet in goneNow) { _told.Gone(sheet.Key, sheet.Label, null); Park(sheet); }
         ApplySheets(Sheets.Where(s => !goneNow.Contains(s)).ToList(), null);
@@ -837,7 +839,7 @@ namespace AlraDex.SheetExport.ViewModels {
       // the view is reordered only if at least one row changed.
       foreach (var row in Sheets) {
         var formerGroup = row.Discipline;
-        if (!row.Refresh()) continue;
+        if (!row.Update()) continue;
         freshDisp = true;
         if (!string.Equals(formerGroup, row.Discipline, StringComparison.Ordinal)) ret.Add(row);
       }
@@ -874,6 +876,8 @@ namespace AlraDex.SheetExport.ViewModels {
 
       Status = "Экспорт…";
       ExportSucceeded = false;
+      IsRunning = true;
+      _cancelRequested = false;
 
       try {
         if (Settings.ExportPdf) RunFormat("PDF", OutputMode.SeparateFiles, MakePdfService, now, files, errors, notes);
@@ -902,8 +906,15 @@ namespace AlraDex.SheetExport.ViewModels {
       } catch (Exception ex) {
         Status = "Ошибка: " + RevitErrors.Explain(ex);
         TelretiaDialog.Message(OwnerWindow, preface != null ? preface + "\n\n" + Status : Status, "AlraDex");
-      }
+      } finally { IsRunning = false; }
     }
+
+    /// <summary>True while an export runs; the window then asks it to stop rather than close.</summary>
+    public bool IsRunning { get; private set; }
+    private bool _cancelRequested;
+
+    /// <summary>The format being written finishes; the formats after it are left out of the run.</summary>
+    public void RequestCancel() { _cancelRequested = true; }
 
     private List<string> ExistingTargets(DateTime now) {
       var result = new List<string>();
@@ -941,6 +952,7 @@ namespace AlraDex.SheetExport.ViewModels {
       // Settings is temporarily rewritten with the resolved folder and this pass's output mode,
       // because the services read both from it. Finally restores both values even if the service
       // throws, so the next format starts from the user's own values.
+      if (_cancelRequested) { notes.Add(fmt + ": экспорт остановлен."); return; }
       var folder = Settings.OutputFolder;
       var exportMode = Settings.OutputMode;
       try {

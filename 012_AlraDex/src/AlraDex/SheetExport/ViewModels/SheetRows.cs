@@ -7,6 +7,7 @@ using System.Linq;
 using System.Windows.Data;
 using AlraDex.Core.Watch;
 using AlraDex.SheetExport.Models;
+using SheetItem = Export.Core.SheetItem;
 
 namespace AlraDex.SheetExport.ViewModels
 {
@@ -94,8 +95,8 @@ namespace AlraDex.SheetExport.ViewModels
             switch (_choice.Next(selected != null, selected == null ? 0L : selected.Key,
                                  list.Select(s => s.Key), out pick))
             {
-                case ChoiceStep.Restore:
-                case ChoiceStep.EnterConstant:
+                case ChoiceStep.Kept:
+                case ChoiceStep.Returned:
                     // First assumes the keeper only returns a key that is in the rebuilt list.
                     var current = list.First(s => s.Key == pick);
                     // Same row still selected: reselect refreshes it instead of raising a
@@ -103,7 +104,7 @@ namespace AlraDex.SheetExport.ViewModels
                     if (current != selected) { if (select != null) select(current); }
                     else if (reselect != null) reselect();
                     break;
-                case ChoiceStep.Cleared:
+                case ChoiceStep.Replaced:
                     if (select != null) select(null);
                     break;
             }

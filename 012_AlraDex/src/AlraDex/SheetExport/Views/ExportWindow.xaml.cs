@@ -6,7 +6,8 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
-using ExportIcons;
+using Export.Core;
+using AlraDex.SheetExport.ViewModels;
 using AlraDex.Core.Themes;
 
 namespace AlraDex.SheetExport.Views
@@ -25,7 +26,7 @@ namespace AlraDex.SheetExport.Views
         /// export runs, and a cancel is requested instead, so the user has to close again once the
         /// run stops.
         /// </summary>
-        public ExportWindow(SheetExportViewModel vm)
+        public ExportWindow(ExportViewModel vm)
         {
             ThemeManager.EnsureInitialized();
             InitializeComponent();
@@ -33,7 +34,7 @@ namespace AlraDex.SheetExport.Views
             vm.OwnerWindow = this;
             // A failed icon build leaves the default window icon in place and never blocks the
             // window from opening.
-            try { Icon = SheetIconFactory.CreateIcon(32); } catch { }
+            try { Icon = ThumbnailFactory.CreateIcon(32); } catch { }
             Closing += (s, e) =>
             {
                 if (!vm.IsRunning) return;
@@ -103,12 +104,12 @@ namespace AlraDex.SheetExport.Views
         private void GroupHeaderCheck_Click(object sender, RoutedEventArgs e)
         {
             if (!(sender is CheckBox cb) || !(cb.DataContext is CollectionViewGroup grp)) return;
-            var vm = DataContext as SheetExportViewModel;
+            var vm = DataContext as ExportViewModel;
             if (vm == null) return;
             var rows = grp.Items.OfType<SheetItem>().ToList();
             // An empty group counts as not all checked, so a click selects (a no-op on no rows).
             var allChecked = rows.Count > 0 && rows.All(r => r.IsSelected);
-            vm.SetSelectedSheets(rows, !allChecked);
+            vm.SetGroupSelection(rows, !allChecked);
             // Marked handled so the click does not also reach the row and toggle a single sheet.
             e.Handled = true;
         }

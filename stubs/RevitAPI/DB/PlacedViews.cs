@@ -1,0 +1,24 @@
+// Stand-in for Revit's API: a plain in-memory model, not Revit.
+// Host-side set-up: `new ViewSheet { IsPlaceholder = true }` for a placeholder sheet; views are put on a sheet
+// with `Viewport`.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class ViewSheet
+    {
+        public bool IsPlaceholder { get; set; }
+
+        /// <summary>The views placed on the sheet by its viewports.</summary>
+        public ISet<ElementId> GetAllPlacedViews() =>
+            new HashSet<ElementId>(Document.Elements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.ViewId));
+    }
+
+    public partial class View
+    {
+        /// <summary>False for schedules and browsers, which take no element overrides.</summary>
+        public bool AreGraphicsOverridesAllowed() =>
+            ViewType != ViewType.Schedule && ViewType != ViewType.ProjectBrowser && ViewType != ViewType.SystemBrowser;
+    }
+}
