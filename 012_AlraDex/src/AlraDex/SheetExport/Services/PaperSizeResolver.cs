@@ -75,13 +75,24 @@ namespace AlraDex.SheetExport.Services
                 foreach (var t in targets)
                 {
                     if (!n.StartsWith(t, StringComparison.Ordinal)) continue;
-                    // The character after the prefix must not be a letter or digit; with spaces
-                    // and underscores already removed, "A2-Landscape" matches A2 but "A21" does
-                    // not.
-                    if (n.Length == t.Length || !char.IsLetterOrDigit(n[t.Length])) return ps;
+                    // The character after the prefix in the printer's own name must not be a
+                    // letter or digit: "A2_Landscape" and "A2-Landscape" match A2, "A21" does not.
+                    if (AtBoundary(ps.Name, t.Length)) return ps;
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// Whether the name ends, or goes on with a separator, after its first count characters
+        /// that Norm keeps.
+        /// </summary>
+        private static bool AtBoundary(string name, int count)
+        {
+            int i = 0;
+            for (; i < name.Length && count > 0; i++)
+                if (name[i] != ' ' && name[i] != '_') count--;
+            return i == name.Length || !char.IsLetterOrDigit(name[i]);
         }
 
         /// <summary>Точное имя бумаги — для ручного задания.</summary>
