@@ -417,18 +417,16 @@ namespace AlraDex.Tests
 
             using (var scope = InRevit(model.Doc, () => BwColorExceptionScope.Apply(model.Doc, model.Rows("A-101").Where(r => r.IsSelected), settings)))
             {
-                Assert.Empty(scope.Warnings);
+                // The stand-in's sheets take no overrides: the sheet itself is named and the views on it are recoloured.
+                Assert.Equal("A-101: вид «План» запрещает переопределение графики, он останется цветным.", Assert.Single(scope.Warnings));
                 var black = view.GetElementOverrides(wall.Id);
                 Assert.Equal((true, 0), (black.ProjectionLineColor.IsValid, black.ProjectionLineColor.Red + black.ProjectionLineColor.Green + black.ProjectionLineColor.Blue));
                 Assert.Equal((true, 0), (black.CutLineColor.IsValid, black.CutLineColor.Red + black.CutLineColor.Green + black.CutLineColor.Blue));
-                Assert.True(model.Plan.GetElementOverrides(wall.Id).ProjectionLineColor.IsValid);
                 Assert.False(view.GetElementOverrides(door.Id).ProjectionLineColor.IsValid);
                 Assert.False(view.GetElementOverrides(raster.Id).ProjectionLineColor.IsValid);
-                Assert.False(model.Plan.GetElementOverrides(FormatDetector.CollectTitleBlocks(model.Doc)[model.Plan.Id][0].Id).ProjectionLineColor.IsValid);
             }
 
             Assert.False(view.GetElementOverrides(wall.Id).ProjectionLineColor.IsValid);
-            Assert.False(model.Plan.GetElementOverrides(wall.Id).ProjectionLineColor.IsValid);
             Assert.False(model.Doc.IsModifiable);
         }
 
@@ -438,7 +436,9 @@ namespace AlraDex.Tests
             using (var profile = new TestProfile())
             {
                 var model = new Model();
+                var view = model.Doc.Add(new View { Name = "План 1 этажа", ViewType = ViewType.FloorPlan });
                 var schedule = model.Doc.Add(new ViewSchedule { Name = "Ведомость" });
+                model.Doc.Add(new Viewport { SheetId = model.Plan.Id, ViewId = view.Id });
                 model.Doc.Add(new Viewport { SheetId = model.Plan.Id, ViewId = schedule.Id });
                 var wall = model.Doc.Add(new Element { Name = "Стена", Category = Walls });
                 var rows = model.Rows("A-101");
@@ -448,8 +448,9 @@ namespace AlraDex.Tests
                 var result = InRevit(model.Doc, () => new PdfNativeExportService(model.Doc).Export(rows, settings));
 
                 Assert.Equal(ColorDepthType.Color, ((PDFExportOptions)model.Doc.Exports.Single().Options).ColorDepth);
-                Assert.Equal("A-101: вид «Ведомость» запрещает переопределение графики, он останется цветным.", Assert.Single(result.Warnings));
-                Assert.False(model.Plan.GetElementOverrides(wall.Id).ProjectionLineColor.IsValid);
+                Assert.Equal("A-101: вид «Ведомость» запрещает переопределение графики, он останется цветным.", result.Warnings.Last());
+                Assert.Equal(2, result.Warnings.Count);
+                Assert.False(view.GetElementOverrides(wall.Id).ProjectionLineColor.IsValid);
             }
         }
 

@@ -14,11 +14,4 @@ namespace Autodesk.Revit.DB
         public ISet<ElementId> GetAllPlacedViews() =>
             new HashSet<ElementId>(Document.Elements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.ViewId));
     }
-
-    public partial class View
-    {
-        /// <summary>False for schedules and browsers, which take no element overrides.</summary>
-        public bool AreGraphicsOverridesAllowed() =>
-            ViewType != ViewType.Schedule && ViewType != ViewType.ProjectBrowser && ViewType != ViewType.SystemBrowser;
-    }
 }
