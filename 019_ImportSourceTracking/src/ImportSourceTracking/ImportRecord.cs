@@ -32,7 +32,7 @@ public class ImportRecord {
             // Write times within 1.5 seconds count as equal, so a coarse-resolution file system
             // stamp or a copy that rounds the time does not report a change; the size is compared
             // exactly first.
-            return Math.Abs((info.LastWriteTimeUtc - SourceStampUtc).TotalSeconds) > 1.5 ? ValidationStatus.Changed : ValidationStatus.Unchanged;
+            return Math.Abs((info.LastWriteTimeUtc - SourceStampUtc).TotalSeconds) > 1.5 ? ValidationStatus.Changed : ValidationStatus.Ok;
         } catch {
             return ValidationStatus.Missing;
         }

@@ -1,6 +1,8 @@
 using System.ComponentModel;
 using App.Strings;
 using AlraDex.TableImport.Models;
+using IImportOwner = AlraDex.TableImport.ViewModels.TableImportViewModel;
+using ViewEntry = AlraDex.TableImport.ViewModels.TableEntry;
 
 namespace ImportSourceTracking {
 	/// <summary>
@@ -26,12 +28,12 @@ namespace ImportSourceTracking {
 			_owner = owner;
 			Key = key;
 		}
-		internal static ImportViewItem Create(IImportOwner owner, ViewEntry binding ) {
+		internal static ImportViewItem Of(IImportOwner owner, ViewEntry binding ) {
 			var item = new ImportViewItem(owner, binding.Key);
-			item.ApplySource(binding);
+			item.Fill(binding);
 			return item;
 		}
-		internal static ImportViewItem CreateDraft(IImportOwner owner) {
+		internal static ImportViewItem Draft(IImportOwner owner) {
 			var draft = new ImportViewItem(owner, DraftKey) { _name = StringTable.LoadString265() };
 			return draft;
 		}
@@ -71,12 +73,12 @@ namespace ImportSourceTracking {
 			set {
 				if (_selected == value) return;
 				// владелец может отклонить выбор — тогда привязка возвращается к прежнему значению
-				if (_owner != null && !_owner.TryApply(this, value)) { Notify(StringTable.LoadString269()); return; }
+				if (_owner != null && !_owner.AcceptSelection(this, value)) { Notify(StringTable.LoadString269()); return; }
 				_selected = value;
 				Notify(StringTable.LoadString269());
 				// The owner is told only after the field has changed, so it sees the new selection
 				// state.
-				_owner?.OnSelectionChanged();
+				_owner?.SelectionChanged();
 			}
 		}
 		public bool IsActiveView {
@@ -100,8 +102,8 @@ namespace ImportSourceTracking {
 			_selected = value;
 			Notify(StringTable.LoadString269());
 		}
-		internal void Refresh() => Notify(StringTable.LoadString269());
-		internal void ApplySource(ViewEntry binding) {
+		internal void Announce() => Notify(StringTable.LoadString269());
+		internal void Fill(ViewEntry binding) {
 			if (binding == null) return;
 			// The link is compared by reference, so a new record object resets the status even if
 			// its contents are the same.
@@ -126,15 +128,15 @@ namespace ImportSourceTracking {
 			Notify(StringTable.LoadString278());
 			// The owner recounts its totals on every real status change; setting the same status
 			// again does nothing.
-			_owner?.NotifyCounts();
+			_owner?.StatusesChanged();
 		}
-		public static string StatusToText(ValidationStatus status) => status switch {
+		public static string StatusWord(ValidationStatus status) => status switch {
 			ValidationStatus.Ok      => StringTable.LoadString279(),
 			ValidationStatus.Changed => StringTable.LoadString280(),
 			ValidationStatus.Missing => StringTable.LoadString281(),
 			_                        => StringTable.LoadString282(),
 		};
-		public string StatusText => IsDraft ? string.Empty : StatusToText(_status);
+		public string StatusText => IsDraft ? string.Empty : StatusWord(_status);
 		public static string KindToText(ImportViewKind kind) => kind switch {
 			ImportViewKind.Legend   => StringTable.LoadString283() ,
 			ImportViewKind.Schedule => StringTable.LoadString125() ,

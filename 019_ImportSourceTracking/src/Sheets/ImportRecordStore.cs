@@ -5,6 +5,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using AlraDex.TableImport.Models;
+using ImportRecord = ImportSourceTracking.ImportRecord;
 
 namespace Sheets {
    /// <summary>

@@ -5,7 +5,7 @@ using Autodesk.Revit.DB.Plumbing;
 
 namespace Autodesk.Revit.Creation
 {
-    public class Document
+    public partial class Document
     {
         private readonly Autodesk.Revit.DB.Document _document;
 

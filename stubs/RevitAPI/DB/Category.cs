@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
         Annotation,
     }
 
-    public class Category
+    public partial class Category
     {
         public Category(BuiltInCategory builtInCategory, string name, CategoryType type = CategoryType.Model)
         {

@@ -129,6 +129,8 @@ namespace Autodesk.Revit.DB
 
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
 
+        public void DeleteEntity(ExtensibleStorage.Schema schema) => _entities.Remove(schema.GUID);
+
         /// <summary>Gives the element another type of its category; the element keeps its id.</summary>
         public ElementId ChangeTypeId(ElementId typeId)
         {

@@ -11,6 +11,9 @@ namespace Autodesk.Revit.DB
         }
 
         public bool IsSolidFill { get; }
+
+        /// <summary>Host-side set-up: drafting or model pattern.</summary>
+        public FillPatternTarget Target { get; set; }
     }
 
     /// <summary>The element holding a fill pattern.</summary>
@@ -24,5 +27,14 @@ namespace Autodesk.Revit.DB
         }
 
         public FillPattern GetFillPattern() => _pattern;
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public enum FillPatternTarget
+    {
+        Drafting,
+        Model,
     }
 }

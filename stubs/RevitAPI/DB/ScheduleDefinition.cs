@@ -3,7 +3,7 @@
 namespace Autodesk.Revit.DB
 {
     /// <summary>What kind of schedule a view is.</summary>
-    public class ScheduleDefinition
+    public partial class ScheduleDefinition
     {
         public bool IsMaterialTakeoff { get; set; }
 

@@ -41,7 +41,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>One section: its cells' texts, merges and styles, numbered from 0.</summary>
-    public class TableSectionData
+    public partial class TableSectionData
     {
         private readonly Dictionary<(int, int), string> _texts = new Dictionary<(int, int), string>();
         private readonly Dictionary<(int, int), TableCellStyle> _styles = new Dictionary<(int, int), TableCellStyle>();
@@ -107,7 +107,7 @@ namespace Autodesk.Revit.DB
         public int Right { get; set; }
     }
 
-    public class TableCellStyle
+    public partial class TableCellStyle
     {
         public bool IsFontBold { get; set; }
 

@@ -29,7 +29,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewSchedule : View
+    public partial class ViewSchedule : View
     {
         private readonly TableData _table = new TableData();
 

@@ -10,14 +10,15 @@ using AlraDex.Core;
 using AlraDex.Core.Ribbon;
 using AlraDex.Core.Themes;
 using AlraDex.Core.Xlsx;
-using AlraDex.TableImport.Assets;
+using TableImportIcon = ImportSourceTracking.ToolbarIcon;
+using SheetGridPart = ImportSourceTracking.HeaderRegion;
 
 namespace AlraDex.TableImport {
   public class TableImportModule : AlraDex.Core.IRibbonModule {
     public string Name => "Импорт из Excel";
     public int Order => 40;
     public void Register(Autodesk.Revit.UI.UIControlledApplication app, string tabName) {
-      RibbonPanel panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Экспорт", RibbonSection.Export);
+      RibbonPanel panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Экспорт", RibbonSection.Common);
       string assemblyPath = Assembly.GetExecutingAssembly().Location;
       var buttonData = new PushButtonData("TableImport", "Импорт из\nExcel", assemblyPath, "AlraDex.TableImport.Commands.TableImportCommand") {
         ToolTip = "Таблицы Excel в модели: вставка, список вставленных, обновление по изменившемуся файлу, замена источника. Чертёжный вид, легенда и спецификация"
@@ -26,11 +27,16 @@ namespace AlraDex.TableImport {
       if (button != null) {
         // Icon creation failures are ignored, so the button is still added without an image.
         try {
-          button.LargeImage = TableImportIcon.Create(32);
-          button.Image = TableImportIcon.Create(16);
+          SetIcons(button);
         } catch {
         }
       }
+    }
+    // Apart from Register, so that an imaging library that cannot be loaded fails inside the try
+    // above rather than when Register itself is compiled.
+    private static void SetIcons(PushButton button) {
+      button.LargeImage = TableImportIcon.RenderIcon(32);
+      button.Image = TableImportIcon.RenderIcon(16);
     }
     public TableImportModule() { }
   }
@@ -65,6 +71,8 @@ namespace AlraDex.TableImport.Views {
     public double RowPxMax = 40;
     public double HeaderColWidth = 34;
     public double HeaderRowHeight = 20;
+    // The picked range, drawn over the cells; 0 is none.
+    public int SelFirstRow, SelFirstCol, SelLastRow, SelLastCol;
 
     public SheetGridRenderer() {
       ThemeManager.ThemeChanged += OnThemeChanged;
@@ -272,6 +280,14 @@ namespace AlraDex.TableImport.Views {
             DrawCellText(dc, rect, style, cell, text, colorCache, typefaceCache, dpi, plain);
           }
         }
+      }
+      if (SelFirstRow > 0 && SelFirstCol > 0) {
+        Rect picked = RangeRect(System.Math.Min(SelFirstRow, SelLastRow), System.Math.Min(SelFirstCol, SelLastCol),
+          System.Math.Max(SelFirstRow, SelLastRow), System.Math.Max(SelFirstCol, SelLastCol));
+        Brush accent = Brush("AccentBrush", Brushes.DodgerBlue);
+        Brush fill = accent.Clone();
+        fill.Opacity = SelectionFillOpacity;
+        if (!picked.IsEmpty) dc.DrawRectangle(fill, new Pen(accent, 2d), picked);
       }
       // The 0.5 offset centres the 1 px outline on whole pixels, so it draws crisp instead of
       // blurred over two pixels.

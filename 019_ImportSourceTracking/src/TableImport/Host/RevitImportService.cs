@@ -4,11 +4,20 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using App.Strings;
 using ImportSourceTracking;
+using AlraDex.Core.Elements;
+using AlraDex.Core.Watch;
+using AlraDex.TableImport.Services;
+using AlraDex.TableImport.ViewModels;
+using ViewEntry = AlraDex.TableImport.ViewModels.TableEntry;
+using ViewLinkLookup = Sheets.ImportRecordStore;
+using ImportOperation = AlraDex.Core.Watch.RevitChange;
+using ImportReport = AlraDex.TableImport.ViewModels.ImportOutcome;
+using UnitConverter = AlraDex.TableImport.Services.XlsxUnits;
 using AlraDex.TableImport.Commands;
 using AlraDex.TableImport.Models;
 
 namespace TableImport.Host {
-	public sealed partial class RevitImportService : ISheetImporter, ISheetMetrics {
+	public sealed partial class RevitImportService : ITableHost, ISheetMetrics {
 		private readonly System.Windows.Window            _window;
 		private readonly Autodesk.Revit.UI.UIDocument     _uidoc;
 		private readonly Autodesk.Revit.DB.Document       _doc;
@@ -21,16 +30,16 @@ namespace TableImport.Host {
 		public RevitImportService(System.Windows.Window window, Autodesk.Revit.UI.UIDocument uidoc) {
 			_window = window; _uidoc = uidoc; _doc = uidoc?.Document;
 		}
-		public List<ViewEntry> ListSheets() {
+		public List<ViewEntry> ReadTables() {
 			var list = new List<ViewEntry>();
 			if (_doc == null) return list;
-			foreach (var kv in ViewLinkLookup.ReadAll(_doc)) {
+			foreach (var kv in ViewLinkLookup.LoadAllRecords(_doc)) {
 				var binding = ToBinding(kv.Key, kv.Value);
 				if (binding != null) list.Add(binding);
 			}
 			return list;
 		}
-		public bool IsReady() {
+		public bool HasLegend() {
 			if (_doc == null) return false;
 			try { return new FilteredElementCollector(_doc).OfClass(typeof(Autodesk.Revit.DB.View)).Cast<Autodesk.Revit.DB.View>()
 					.Any( v => v.ViewType == ViewType.Legend && !v.IsTemplate ); }
@@ -40,7 +49,7 @@ namespace TableImport.Host {
 		/// Returns the target width in millimetres, and 0 when there is no document; the sheet
 		/// height is matched only when the width is locked.
 		/// </summary>
-		public double ReadHeightFactor(out bool locked) {
+		public double ProjectWidthMm(out bool locked) {
 			locked = false;
 			if (_doc == null) return 0;
 			_titleBlockIds = TableImportCommand.TitleBlockIds(_doc);
@@ -78,17 +87,17 @@ namespace TableImport.Host {
 				// invalid height.
 				if (p == null || p.StorageType != StorageType.Double) return 0;
 				double ft = p.AsDouble();
-				return ft > 0 ? (int)Math.Round(UnitConverter.InternalToMm(ft)) : 0;
+				return ft > 0 ? (int)Math.Round(UnitConverter.FeetToMm(ft)) : 0;
 			} catch { return 0; }
 		}
 
-		public long GetRowCount() { try { return _uidoc?.ActiveView == null ? 0 : global::B.ElementIdConverter.Get(_uidoc.ActiveView.Id); } catch { return 0; } }
-		public long ResolveId( ImportOperation op) { try { return op?.ActiveView == null ? 0 : global::B.ElementIdConverter.Get(op.ActiveView.Id); } catch { return 0; } }
+		public long ActiveView() { try { return _uidoc?.ActiveView == null ? 0 : _uidoc.ActiveView.Id.Number(); } catch { return 0; } }
+		public long ActiveViewOf( ImportOperation op) { try { return op?.ActiveView == null ? 0 : op.ActiveView.Id.Number(); } catch { return 0; } }
 		private ViewEntry ToBinding(ElementId id) {
 			try {
 				var view = _doc?.GetElement( id ) as Autodesk.Revit.DB.View;
 				// Templates and deleted views give null, so they never appear in the list.
-				return view == null || !view.IsValidObject || view.IsTemplate ? null : ToBinding(view, ViewLinkLookup.Find(view));
+				return view == null || !view.IsValidObject || view.IsTemplate ? null : ToBinding(view, ViewLinkLookup.LoadRecord(view));
 			} catch { return null; }
 		}
 
@@ -96,7 +105,7 @@ namespace TableImport.Host {
 			if (view == null || marker == null) return null;
 			try {
 				if (view.IsTemplate) return null;
-				return new ViewEntry(global::B.ElementIdConverter.Get(view.Id),
+				return new ViewEntry(view.Id.Number(),
 					view.Name, KindOf( view ), marker );
 			}
 			catch { return null; }
@@ -110,7 +119,7 @@ namespace TableImport.Host {
 		private Autodesk.Revit.DB.View ResolveView(long key) {
 			try {
 				// Keys of 0 or below, including the draft's -1, never resolve to a view.
-				var view = key > 0 ? _doc?.GetElement( global::B.ElementIdConverter.Create(key) ) as Autodesk.Revit.DB.View : null;
+				var view = key > 0 ? _doc?.GetElement( new ElementId(key) ) as Autodesk.Revit.DB.View : null;
 				return view != null && view.IsValidObject ? view : null;
 			} catch { return null; }
 		}
@@ -120,13 +129,13 @@ namespace TableImport.Host {
 			return FileStamp.Read(path).Key;
 		}
 
-		public ValidationStatus ValidateSettings(ImportRecord link) {
+		public ValidationStatus Probe(ImportRecord link) {
 			return link != null ? link.CheckSource() : ValidationStatus.Missing;
 		}
 
 		// ---------- диалоги и обратная связь ----------
 
-		public string CombinePath(string title, string currentPath) {
+		public string PickBook(string title, string currentPath) {
 			using var dialog = new System.Windows.Forms.OpenFileDialog { Filter = StringTable.LoadString480() };
 			if (!string.IsNullOrEmpty( title )) dialog.Title = title;
 			try {
@@ -136,9 +145,9 @@ namespace TableImport.Host {
 			// Returns null when the user cancels.
 			return dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK ? dialog.FileName : null;
 		}
-		public bool HasSheet(string text) => global::AlraDex.Core.Views.TelretiaDialog.Confirm(_window, text, StringTable.LoadString0() );
-		public void RemoveSheet(string text) => global::AlraDex.Core.Views.TelretiaDialog.Message(_window, text, StringTable.LoadString0() );
-		public string GetAlias(string url) {
+		public bool Confirm(string text) => global::AlraDex.Core.Views.TelretiaDialog.Confirm(_window, text, StringTable.LoadString0() );
+		public void Message(string text) => global::AlraDex.Core.Views.TelretiaDialog.Message(_window, text, StringTable.LoadString0() );
+		public string OpenExternal(string url) {
 			// Returns an error text when the file is missing and null on success, so the caller
 			// shows a message only for non-null results.
 			if (string.IsNullOrEmpty(url) || !System.IO.File.Exists(url)) return StringTable.LoadString481() + url;

@@ -438,7 +438,7 @@ namespace AlraDex.TableImport.Services
             {
                 case XlsxHAlign.Left: return HorizontalAlignmentStyle.Left;
                 case XlsxHAlign.Center: return HorizontalAlignmentStyle.Center;
-                case XlsxHAlign.CenterAcross: return HorizontalAlignmentStyle.Center;
+                case XlsxHAlign.CenterContinuous: return HorizontalAlignmentStyle.Center;
                 case XlsxHAlign.Right: return HorizontalAlignmentStyle.Right;
                 // General alignment follows Excel: numbers go right, everything else goes left.
                 default: return isNumber ? HorizontalAlignmentStyle.Right : HorizontalAlignmentStyle.Left;
@@ -450,7 +450,7 @@ namespace AlraDex.TableImport.Services
             switch (a)
             {
                 case XlsxVAlign.Top: return VerticalAlignmentStyle.Top;
-                case XlsxVAlign.Middle: return VerticalAlignmentStyle.Middle;
+                case XlsxVAlign.Center: return VerticalAlignmentStyle.Middle;
                 // Bottom and Justify both map to Middle, and an unset alignment maps to Bottom.
                 case XlsxVAlign.Bottom: return VerticalAlignmentStyle.Middle;
                 case XlsxVAlign.Justify: return VerticalAlignmentStyle.Middle;

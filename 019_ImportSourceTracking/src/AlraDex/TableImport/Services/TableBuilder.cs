@@ -694,7 +694,7 @@ namespace AlraDex.TableImport.Services
                 case XlsxHAlign.Left: return HorizontalTextAlignment.Left;
                 case XlsxHAlign.Right: return HorizontalTextAlignment.Right;
                 case XlsxHAlign.Center:
-                case XlsxHAlign.CenterAcross:
+                case XlsxHAlign.CenterContinuous:
                 case XlsxHAlign.Fill:
                 case XlsxHAlign.Justify:
                 case XlsxHAlign.Distributed:
@@ -845,7 +845,7 @@ namespace AlraDex.TableImport.Services
 
                     int bucket;
                     if (!TryResolveBucket(
-                        uniformGrid ? XlsxBorderStyle.NoBorder : BorderAtVertical(sheet, visibleRows, visibleCols, r, cb, cols),
+                        uniformGrid ? XlsxBorderStyle.None : BorderAtVertical(sheet, visibleRows, visibleCols, r, cb, cols),
                         uniformGrid, s.DrawGrid, out bucket)) continue;
 
                     double xMm = scaleMm(colX[cb]);
@@ -862,7 +862,7 @@ namespace AlraDex.TableImport.Services
 
                     int bucket;
                     if (!TryResolveBucket(
-                        uniformGrid ? XlsxBorderStyle.NoBorder : BorderAtHorizontal(sheet, visibleRows, visibleCols, rb, c, rows),
+                        uniformGrid ? XlsxBorderStyle.None : BorderAtHorizontal(sheet, visibleRows, visibleCols, rb, c, rows),
                         uniformGrid, s.DrawGrid, out bucket)) continue;
 
                     double yFt = -scaleMm(rowY[rb]);
@@ -905,9 +905,9 @@ namespace AlraDex.TableImport.Services
             List<int> excelCols, int r, int colBoundary, int cols)
         {
             XlsxBorderStyle left = colBoundary > 0
-                ? sheet.StyleAt(vis[r], excelCols[colBoundary - 1]).BorderRight : XlsxBorderStyle.NoBorder;
+                ? sheet.StyleAt(vis[r], excelCols[colBoundary - 1]).BorderRight : XlsxBorderStyle.None;
             XlsxBorderStyle right = colBoundary < cols
-                ? sheet.StyleAt(vis[r], excelCols[colBoundary]).BorderLeft : XlsxBorderStyle.NoBorder;
+                ? sheet.StyleAt(vis[r], excelCols[colBoundary]).BorderLeft : XlsxBorderStyle.None;
             return StrongerBorder(left, right);
         }
 
@@ -916,9 +916,9 @@ namespace AlraDex.TableImport.Services
             List<int> excelCols, int rowBoundary, int c, int rows)
         {
             XlsxBorderStyle top = rowBoundary > 0
-                ? sheet.StyleAt(vis[rowBoundary - 1], excelCols[c]).BorderBottom : XlsxBorderStyle.NoBorder;
+                ? sheet.StyleAt(vis[rowBoundary - 1], excelCols[c]).BorderBottom : XlsxBorderStyle.None;
             XlsxBorderStyle bottom = rowBoundary < rows
-                ? sheet.StyleAt(vis[rowBoundary], excelCols[c]).BorderTop : XlsxBorderStyle.NoBorder;
+                ? sheet.StyleAt(vis[rowBoundary], excelCols[c]).BorderTop : XlsxBorderStyle.None;
             return StrongerBorder(top, bottom);
         }
 
@@ -945,7 +945,7 @@ namespace AlraDex.TableImport.Services
             // A uniform grid ignores DrawGrid and the Excel borders, and every line is thin.
             if (uniformGrid) { bucket = 1; return true; }
 
-            if (excelStyle != XlsxBorderStyle.NoBorder)
+            if (excelStyle != XlsxBorderStyle.None)
             {
                 bucket = WeightBucket(excelStyle);
                 return true;
@@ -976,7 +976,7 @@ namespace AlraDex.TableImport.Services
                 default:
                     // Every remaining non-empty style, such as thin, hair, dotted or dashed,
                     // counts as thin.
-                    return style == XlsxBorderStyle.NoBorder ? 0 : 1;
+                    return style == XlsxBorderStyle.None ? 0 : 1;
             }
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 using AlraDex.TableImport.Models;
+using TableLink = ImportSourceTracking.ImportRecord;
 
 namespace AlraDex.TableImport.ViewModels
 {

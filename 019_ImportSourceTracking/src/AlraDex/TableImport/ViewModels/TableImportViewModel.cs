@@ -13,6 +13,16 @@ using AlraDex.Core.Watch;
 using AlraDex.Core.Xlsx;
 using AlraDex.TableImport.Models;
 using AlraDex.TableImport.Services;
+using TableRowViewModel = ImportSourceTracking.ImportViewItem;
+using TableLink = ImportSourceTracking.ImportRecord;
+using TableLinkStatus = ImportSourceTracking.ValidationStatus;
+using TableMode = ImportSourceTracking.OutputKind;
+using GridMode = ImportSourceTracking.DrawingSetKind;
+using BookArea = ImportSourceTracking.ImportRangeKind;
+using BookState = ImportSourceTracking.LoadState;
+using SheetTab = ImportSourceTracking.MissingLinkKey;
+using ISheetSize = ImportSourceTracking.ISheetMetrics;
+using XlsxCellRange = AlraDex.Core.Xlsx.XlsxMerge;
 
 namespace AlraDex.TableImport.ViewModels
 {
@@ -872,7 +882,7 @@ namespace AlraDex.TableImport.ViewModels
             {
                 // Each table gets its own settings object built from its link, so edits never
                 // touch _draftForm. Without a link, only the name is known.
-                _s = row.Link == null ? new ImportSettings { ViewName = row.Name } : row.Link.ToSettings(row.Name);
+                _s = row.Link == null ? new ImportSettings { ViewName = row.Name } : row.Link.ToImportSettings(row.Name);
                 // Fit-to-sheet is never restored for an existing table; it starts from its stored
                 // factor, as the draft does in the constructor.
                 _s.FitToSheet = false;
@@ -2436,7 +2446,7 @@ namespace AlraDex.TableImport.ViewModels
             // Next reports whether the chosen target view has vanished or has come back, and gives
             // the kept key for a return.
             ChoiceStep s = _targetChoice.Next(_targetKey > 0, _targetKey, views.Select(delegate(TableRowViewModel r) { return r.Key; }), out keptKey);
-            if (s == ChoiceStep.Gone)
+            if (s == ChoiceStep.Replaced)
             {
                 string name = NameOfGone(_targetKey);
                 bool gone = _deletedNow.Contains(_targetKey);
@@ -2453,7 +2463,7 @@ namespace AlraDex.TableImport.ViewModels
                     _targetNote = ReturnNotes.Line(ReturnNotes.ViewGone(name, gone), NewViewNote);
                 }
             }
-            else if (s == ChoiceStep.Back)
+            else if (s == ChoiceStep.Returned)
             {
                 _targetKey = keptKey;
                 if (_targetSwitched)

@@ -9,14 +9,20 @@ using System.Windows.Threading;
 using Autodesk.Revit.UI;
 using AlraDex.Core.Themes;
 using AlraDex.TableImport.Models;
-using Sheets;
+using AlraDex.Core.Watch;
+using AlraDex.TableImport.ViewModels;
+using ImportSourceTracking;
+using TableImport.Host;
+using TableRowViewModel = ImportSourceTracking.ImportViewItem;
+using TableLinkStatus = ImportSourceTracking.ValidationStatus;
+using TableMode = ImportSourceTracking.OutputKind;
 using Keyboard = System.Windows.Input.Keyboard;
 
 namespace AlraDex.TableImport.Views
 {
     /// <summary>
     /// Excel-import window code-behind is pure UI glue: it forwards input and renders the result.
-    /// All rules live in <see cref="ImportViewModel"/>.
+    /// All rules live in <see cref="TableImportViewModel"/>.
     /// </summary>
     public partial class TableImportWindow : Window
     {
@@ -24,8 +30,8 @@ namespace AlraDex.TableImport.Views
         /// dismissed or replaced.</summary>
         private const int ToastSeconds = 5;
 
-        private readonly ImportViewModel _vm;
-        private readonly FileWatcher _files;
+        private readonly TableImportViewModel _vm;
+        private readonly FileWatch _files;
         private DispatcherTimer? _toastTimer;
 
         /// <summary>
@@ -39,22 +45,22 @@ namespace AlraDex.TableImport.Views
             InitializeComponent();
             // A modeless dialog opened by a ribbon button does not inherit the app window icon, so
             // it shows Revit's blue cube on the title bar and taskbar. Give it ours.
-            try { Icon = RibbonIconFactory.CreateIcon(32); } catch { }
+            try { Icon = ToolbarIcon.RenderIcon(32); } catch { }
 
-            _vm = new ImportViewModel(new RevitAccess(this, uidoc), ImportSettingsStore.Load(), true);
+            _vm = new TableImportViewModel(new RevitImportService(this, uidoc), ImportSettingsStore.Load());
             DataContext = _vm;
 
             // A change on disk only queues a refresh. The watcher is given this window's
             // dispatcher.
-            _files = new FileWatcher(_ => _vm.QueueDiskRefresh(), Dispatcher);
+            _files = new FileWatch(_ => _vm.RecheckSources(), Dispatcher);
             // Subscribe before ReloadBook so that SourceFiles and Toast changes raised by the
             // reload reach this window.
             _vm.PropertyChanged += OnModelChanged;
-            _vm.ReloadBook(startKey);
+            _vm.Load(startKey);
             // This runs after the reload, so the watcher follows the files the reload settled on.
             _files.Watch(_vm.SourceFiles);
 
-            SheetGrid.RangePicked += (_, re) => _vm.SelectRange(re.RowFrom, re.ColFrom, re.RowTo, re.ColTo);
+            SheetGrid.RangePicked += (_, re) => _vm.PickRange(re.RowFrom, re.ColFrom, re.RowTo, re.ColTo);
             SheetGrid.UsedCellsRequested += (_, _) =>
             {
                 // The grid can ask for this while the command is disabled. The request is then
@@ -74,20 +80,20 @@ namespace AlraDex.TableImport.Views
                 _toastTimer?.Stop();
                 _files.Dispose();
                 _vm.PropertyChanged -= OnModelChanged;
-                _vm.Dispose();
+                _vm.Close();
             };
         }
 
         private void OnModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // A new file set re-points the watcher. Nothing else depends on this property.
-            if (e.PropertyName == nameof(ImportViewModel.SourceFiles))
+            if (e.PropertyName == nameof(TableImportViewModel.SourceFiles))
             {
                 _files.Watch(_vm.SourceFiles);
                 return;
             }
 
-            if (e.PropertyName == nameof(ImportViewModel.Toast))
+            if (e.PropertyName == nameof(TableImportViewModel.Toast))
                 ShowToast();
         }
 
@@ -180,7 +186,7 @@ namespace AlraDex.TableImport.Views
                 return;
 
             // In a text entry Delete edits the text.
-            if (!EditorFilter.IsNotTextEntry(Keyboard.FocusedElement))
+            if (!DeleteKey.Unlinks(Keyboard.FocusedElement))
                 return;
 
             if (_vm.UnlinkCommand.CanExecute(null))
@@ -224,7 +230,7 @@ namespace AlraDex.TableImport.Views
             // A double-click on empty list space has no row and does nothing. Draft rows never
             // open a view.
             if (TablesList.ContainerFromElement(e.OriginalSource as DependencyObject) is ListBoxItem item
-                && item.DataContext is TableItem view
+                && item.DataContext is TableRowViewModel view
                 && !view.IsDraft
                 && _vm.OpenViewCommand.CanExecute(view))
             {
@@ -244,14 +250,14 @@ namespace AlraDex.TableImport.Views
         /// <summary>The Tables badge: clears the status filter, same as "Show all".</summary>
         private void TablesBadge_Click(object sender, MouseButtonEventArgs e) => _vm.StatusFilter = null;
 
-        private void ChangedBadge_Click(object sender, MouseButtonEventArgs e) => Toggle(ChangeStatus.Changed);
-        private void MissingBadge_Click(object sender, MouseButtonEventArgs e) => Toggle(ChangeStatus.Missing);
+        private void ChangedBadge_Click(object sender, MouseButtonEventArgs e) => Toggle(TableLinkStatus.Changed);
+        private void MissingBadge_Click(object sender, MouseButtonEventArgs e) => Toggle(TableLinkStatus.Missing);
 
         /// <summary>
         /// Clicking the active status clears the filter. Any other click sets it: Changed, then
         /// Changed again, gives null.
         /// </summary>
-        private void Toggle(ChangeStatus status)
+        private void Toggle(TableLinkStatus status)
             => _vm.StatusFilter = _vm.StatusFilter == status ? null : status;
 
         private void Close_Click(object sender, RoutedEventArgs e)
@@ -275,10 +281,10 @@ namespace AlraDex.TableImport.Views
 
             // A draft table is invented from the file it is given, so it cannot be blank and then pick
             // one up. Open one first; from then on the file is just a new source into the open table.
-            if (!_vm.FormEnabled || _vm.Mode != ExportStyle.Draft)
-                _vm.UseDraftRow();
+            if (!_vm.FormEnabled || _vm.Mode != TableMode.Draft)
+                _vm.NewDraft();
 
-            _vm.BrowseSource(path);
+            _vm.SetFile(path);
             e.Handled = true;
         }
 

@@ -10,7 +10,8 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using AlraDex.Core.Views;
 using AlraDex.Core.Xlsx;
-using AlraDex.TableImport.Assets;
+using TableImportIcon = ImportSourceTracking.ToolbarIcon;
+using SheetGridPart = ImportSourceTracking.HeaderRegion;
 
 namespace AlraDex.TableImport.Views
 {
@@ -93,7 +94,7 @@ namespace AlraDex.TableImport.Views
             // not raise TextChanged for an unchanged value. Unparsable text leaves no selection.
             ApplySelectionFromText();
             // A missing icon resource must not prevent the dialog from opening.
-            try { Icon = TableImportIcon.Create(32); } catch { }
+            try { Icon = TableImportIcon.RenderIcon(32); } catch { }
         }
 
         // Заголовки колонок и строк всегда видно, они двигаются вместе с сеткой

@@ -16,12 +16,16 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Elements;
-using AlraDex.Core.Model;
 using AlraDex.Core.Queue;
 using AlraDex.Core.Themes;
 using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
-using AlraDex.TableImport.Assets;
+using AlraDex.TableImport.ViewModels;
+using TableImportIcon = ImportSourceTracking.ToolbarIcon;
+using TableLink = ImportSourceTracking.ImportRecord;
+using TableLinkStatus = ImportSourceTracking.ValidationStatus;
+using TableLinkStore = Sheets.ImportRecordStore;
+using TableRowViewModel = ImportSourceTracking.ImportViewItem;
 using AlraDex.TableImport.Models;
 using AlraDex.TableImport.Services;
 using WinForms = System.Windows.Forms;
@@ -93,7 +97,7 @@ namespace AlraDex.TableImport.Views
                 Id = view.Id;
                 Key = view.Id.Number();
                 ViewName = view.Name;
-                KindLabel = TableRefresh.KindLabel(link.ViewKind);
+                KindLabel = TableRowViewModel.KindToText(link.ViewKind);
                 FilePath = string.IsNullOrWhiteSpace(link.FilePath) ? "файл не указан" : link.FilePath;
                 SheetLabel = BuildSheetLabel(link);
                 UpdatedLabel = "Обновлено: " + link.ImportedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.CurrentCulture);
@@ -109,7 +113,7 @@ namespace AlraDex.TableImport.Views
             public void SetStatus(TableLinkStatus status)
             {
                 Status = status;
-                StatusText = TableLink.TextOf(status);
+                StatusText = TableLink.StatusTextOf(status);
             }
 
             public event PropertyChangedEventHandler PropertyChanged;
@@ -171,14 +175,14 @@ namespace AlraDex.TableImport.Views
             InitializeComponent();
             _uidoc = uidoc;
             _doc = uidoc.Document;
-            try { Icon = TableImportIcon.Create(32); } catch { }
+            try { Icon = TableImportIcon.RenderIcon(32); } catch { }
             _edits.Changed += UpdateButtonsEnabled;
             // Each row is paired with the link it held when the check was queued, so the result
             // callback can tell whether the row was refilled with a different link in the
             // meantime.
             _files = new DiskCheck<KeyValuePair<Row, TableLink>, TableLinkStatus>(
                 delegate { return _all.Where(delegate (Row r) { return r.Link != null; }).Select(delegate (Row r) { return new KeyValuePair<Row, TableLink>(r, r.Link); }); },
-                delegate (KeyValuePair<Row, TableLink> pair) { return pair.Value.Status(); },
+                delegate (KeyValuePair<Row, TableLink> pair) { return pair.Value.CheckSource(); },
                 TableLinkStatus.Missing,
                 delegate (IList<KeyValuePair<Row, TableLink>> links, IList<TableLinkStatus> statuses)
                 {
@@ -201,7 +205,7 @@ namespace AlraDex.TableImport.Views
         private void Reload(ElementId selectId = null, long own = 0)
         {
             Row before = TableList.SelectedItem as Row;
-            MergeResult<Row> merged = Merge(TableLinkStore.All(_doc), null);
+            MergeResult<Row> merged = Merge(TableLinkStore.LoadAllRecords(_doc), null);
 
             ApplyFilter();
 
@@ -244,13 +248,13 @@ namespace AlraDex.TableImport.Views
         {
             long chosen;
             picked = null;
-            // True only on `ChoiceStep.Missing`. A suggested key is selected only while nothing is
+            // True only on `ChoiceStep.Replaced`. A suggested key is selected only while nothing is
             // selected.
             switch (_selection.Next(before != null, before == null ? 0 : before.Key, _all.Select(delegate (Row r) { return r.Key; }), out chosen))
             {
-                case ChoiceStep.Missing:
+                case ChoiceStep.Replaced:
                     return true;
-                case ChoiceStep.Suggested:
+                case ChoiceStep.Returned:
                     Row hit = _shown.FirstOrDefault(delegate (Row r) { return r.Key == chosen; });
                     if (hit != null && TableList.SelectedItem == null)
                     {
@@ -331,7 +335,7 @@ namespace AlraDex.TableImport.Views
 
         // --- IWatchesModel ---
 
-        public WatchMode WatchMode { get { return WatchMode.Live; } }
+        public WatchMode WatchMode { get { return WatchMode.Immediately; } }
         /// <summary>
         /// Edits made in this window call `Reload` themselves.
         /// </summary>
@@ -345,7 +349,7 @@ namespace AlraDex.TableImport.Views
             MergeResult<Row> merged;
             if (change.Whole)
             {
-                merged = Merge(TableLinkStore.All(_doc), null);
+                merged = Merge(TableLinkStore.LoadAllRecords(_doc), null);
             }
             else
             {
@@ -409,7 +413,7 @@ namespace AlraDex.TableImport.Views
                 TableLink link;
                 // Template views are skipped. A view whose link cannot be read is left out as if
                 // it had no table.
-                try { link = view.IsTemplate ? null : TableLinkStore.Read(view); }
+                try { link = view.IsTemplate ? null : TableLinkStore.LoadRecord(view); }
                 catch { continue; }
                 if (link != null) linked.Add(new KeyValuePair<View, TableLink>(view, link));
             }
@@ -726,7 +730,7 @@ namespace AlraDex.TableImport.Views
                 {
                     // Returning inside `using` disposes the transaction without commit, so Revit
                     // rolls it back.
-                    if (!TableLinkStore.Remove(row.View)) { TelretiaDialog.Message(this, "Не удалось снять связь с видом «" + row.ViewName + "».", Title_); return; }
+                    if (!TableLinkStore.DeleteRecord(row.View)) { TelretiaDialog.Message(this, "Не удалось снять связь с видом «" + row.ViewName + "».", Title_); return; }
                     string failure;
                     if (!ApiContext.Commit(tx, out failure)) { TelretiaDialog.Message(this, ApiContext.RolledBack("Revit не дал снять связь.", failure), Title_); return; }
                 }

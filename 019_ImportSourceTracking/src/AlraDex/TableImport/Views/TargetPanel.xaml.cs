@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Sheets;
+using AlraDex.TableImport.ViewModels;
 
 namespace AlraDex.TableImport.Views
 {
@@ -23,7 +23,7 @@ namespace AlraDex.TableImport.Views
             WidthHandle.LostMouseCapture += OnHandleLost;
         }
 
-        private ImportPlan? Plan => DataContext is ImportViewModel vm ? vm.Plan : null;
+        private SheetPlan Plan => DataContext is TableImportViewModel vm ? vm.Plan : null;
 
         private void OnHandleDown(object sender, MouseButtonEventArgs e)
         {
@@ -38,7 +38,7 @@ namespace AlraDex.TableImport.Views
 
             // The drag counts only if capture was actually taken.
             _dragging = WidthHandle.CaptureMouse();
-            if (_dragging) plan.SetPageDrag(true);
+            if (_dragging) plan.Hold(true);
             e.Handled = true;
         }
 
@@ -50,7 +50,7 @@ namespace AlraDex.TableImport.Views
             double dx = e.GetPosition(SchemeCanvas).X - _startX;
             // Example: start at 210 mm with 0.5 mm per point, then move 40 points right, giving
             // 230 mm. Moving left gives a negative dx.
-            Plan?.DragWidth(_startMm + dx * _mmPerPoint);
+            Plan?.DragTo(_startMm + dx * _mmPerPoint);
             e.Handled = true;
         }
 
@@ -68,7 +68,7 @@ namespace AlraDex.TableImport.Views
         {
             if (!_dragging) return;
             _dragging = false;
-            Plan?.SetPageDrag(false);
+            Plan?.Hold(false);
         }
     }
 }

@@ -1,0 +1,57 @@
+// Stand-in for Revit's API: a plain in-memory model, not Revit.
+// Host-side set-up: `doc.Add(new ViewFamilyType(ViewFamily.Drafting))`, legends as
+// `doc.Add(new View { ViewType = ViewType.Legend, Name = ... })`. A duplicated view is a copy without its content.
+namespace Autodesk.Revit.DB
+{
+    public enum ViewDuplicateOption
+    {
+        Duplicate,
+        AsDependent,
+        WithDetailing,
+    }
+
+    public partial class View
+    {
+        /// <summary>The view's scale, 1:Scale; 100 unless set.</summary>
+        public int Scale { get; set; } = 100;
+
+        public ElementId Duplicate(ViewDuplicateOption option)
+        {
+            var copy = (View)CopyForDocument();
+            Document.Add(copy);
+            copy.Name = Name + " " + copy.Id;
+            return copy.Id;
+        }
+    }
+
+    public class ViewDrafting : View
+    {
+        public static ViewDrafting Create(Document document, ElementId viewFamilyTypeId)
+        {
+            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
+            var view = document.Add(new ViewDrafting { TypeId = viewFamilyTypeId, ViewType = ViewType.DraftingView });
+            view.Name = "Чертёжный вид " + view.Id;
+            return view;
+        }
+    }
+
+    /// <summary>A line drawn on one view.</summary>
+    public class DetailCurve : Element
+    {
+        public Curve GeometryCurve { get; internal set; }
+
+        public GraphicsStyle LineStyle { get; set; }
+    }
+}
+
+namespace Autodesk.Revit.Creation
+{
+    public partial class Document
+    {
+        public Autodesk.Revit.DB.DetailCurve NewDetailCurve(Autodesk.Revit.DB.View view, Autodesk.Revit.DB.Curve geometryCurve)
+        {
+            if (!_document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
+            return _document.Add(new Autodesk.Revit.DB.DetailCurve { OwnerViewId = view.Id, GeometryCurve = geometryCurve });
+        }
+    }
+}
