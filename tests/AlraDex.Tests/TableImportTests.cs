@@ -329,5 +329,102 @@ namespace AlraDex.Tests
                 Assert.Equal(100, ImportSettingsStore.Load().ViewScale);
             }
         }
+
+        private static XlsxCell Cell(XlsxSheet sheet, int row, int col, string text, XlsxCellStyle style = null)
+        {
+            var cell = new XlsxCell { Row = row, Col = col, Text = text, Style = style ?? XlsxCellStyle.Default };
+            sheet.Cells[XlsxSheet.Key(row, col)] = cell;
+            return cell;
+        }
+
+        [Fact]
+        public void A_border_takes_the_thicker_side_and_the_grid_is_drawn_only_where_asked()
+        {
+            using (var model = new Model())
+            {
+                var sheet = new XlsxSheet { Name = "Лист", LastRow = 2, LastCol = 1 };
+                Cell(sheet, 1, 1, "а", new XlsxCellStyle { BorderBottom = XlsxBorderStyle.Thick });
+                Cell(sheet, 2, 1, "б", new XlsxCellStyle { BorderTop = XlsxBorderStyle.Thin });
+                var area = new TableArea { RowFrom = 1, RowTo = 2, ColFrom = 1, ColTo = 1 };
+                List<string> Lines(bool keepFormatting, bool drawGrid)
+                {
+                    var s = new ImportSettings { ViewName = "Т", KeepFormatting = keepFormatting, DrawGrid = drawGrid };
+                    View view = model.InRevit(() =>
+                    {
+                        using (Transaction tx = ApiContext.Begin(model.Doc, "таблица"))
+                        {
+                            View built = TableBuilder.Build(model.Doc, sheet, area, s, null).View;
+                            tx.Commit();
+                            return built;
+                        }
+                    });
+                    return model.On(view).OfType<DetailCurve>().Select(c => c.LineStyle.Name).OrderBy(n => n).ToList();
+                }
+
+                Assert.Equal(new[] { "Вес 5" }, Lines(true, false));
+                Assert.Equal(new[] { "Вес 1", "Вес 1", "Вес 1", "Вес 1", "Вес 1", "Вес 1", "Вес 5" }, Lines(true, true));
+                Assert.Equal(Enumerable.Repeat("Вес 1", 7), Lines(false, false));
+            }
+        }
+
+        [Fact]
+        public void Merges_are_placed_by_visible_position_and_one_that_shrinks_to_a_cell_is_dropped()
+        {
+            var sheet = new XlsxSheet { Name = "Лист", LastRow = 4, LastCol = 2 };
+            sheet.HiddenRows.Add(2);
+            sheet.Merges.Add(new XlsxMerge { RowFrom = 1, RowTo = 3, ColFrom = 1, ColTo = 1 });
+            sheet.Merges.Add(new XlsxMerge { RowFrom = 2, RowTo = 3, ColFrom = 2, ColTo = 2 });
+            sheet.Merges.Add(new XlsxMerge { RowFrom = 4, RowTo = 6, ColFrom = 1, ColTo = 2 });
+            var area = new TableArea { RowFrom = 1, RowTo = 4, ColFrom = 1, ColTo = 2 };
+
+            List<XlsxMerge> inside = area.MergesInside(sheet);
+
+            Assert.Equal(new[] { (0, 1, 0, 0), (2, 2, 0, 1) }, inside.Select(m => (m.RowFrom, m.RowTo, m.ColFrom, m.ColTo)));
+            Assert.Equal(new[] { 1, 3, 4 }, area.VisibleRows(sheet));
+        }
+
+        [Fact]
+        public void Fitting_to_the_sheet_shrinks_a_table_but_never_enlarges_it_nor_below_a_tenth()
+        {
+            var sheet = new XlsxSheet { Name = "Лист", LastRow = 1, LastCol = 1 };
+            var area = new TableArea { RowFrom = 1, RowTo = 1, ColFrom = 1, ColTo = 1 };
+            area.NaturalSizeMm(sheet, out double width, out double height);
+
+            Assert.Equal(0.5, area.FitFactor(sheet, width / 2), 6);
+            Assert.Equal(1, area.FitFactor(sheet, width * 3));
+            Assert.Equal(0.1, area.FitFactor(sheet, width / 100));
+        }
+
+        [Fact]
+        public void The_result_tells_the_size_and_warns_of_merges_not_made()
+        {
+            var outcome = new ImportOutcome { ViewName = "Ведомость", Rows = 3, Columns = 2, WidthMm = 120.4, HeightMm = 30, MergesMade = 1, MergesTotal = 2 };
+            var schedule = new ImportOutcome { ViewName = "Спец", Schedule = true, Rows = 1, Columns = 1, WidthMm = 50, MergesMade = 0, MergesTotal = 0 };
+
+            Assert.StartsWith("Таблица «Ведомость» вставлена: 3 × 2 ячеек, 120 × 30 мм", TableImportViewModel.ResultText(outcome, true));
+            Assert.Contains("Объединено 1 из 2", TableImportViewModel.ResultText(outcome, true));
+            Assert.True(TableImportViewModel.Warns(outcome));
+            Assert.StartsWith("Спецификация «Спец» обновлена: 1 × 1 ячеек", TableImportViewModel.ResultText(schedule, false));
+            Assert.False(TableImportViewModel.Warns(schedule));
+            Assert.True(TableImportViewModel.TryFactor(" 1,5 ", out double factor) && factor == 1.5);
+            Assert.False(TableImportViewModel.TryFactor("0", out factor));
+        }
+
+        [Fact]
+        public void A_row_s_status_goes_back_to_unknown_only_when_its_link_is_replaced()
+        {
+            var link = new ImportRecord { FilePath = "книга.xlsx" };
+            ImportViewItem row = ImportViewItem.Of(null, new TableEntry(7, "Ведомость", ImportViewKind.Legend, link));
+            ValidationStatus fresh = row.Status;
+            row.SetStatus(ValidationStatus.Changed);
+
+            row.Fill(new TableEntry(7, "Ведомость 2", ImportViewKind.Legend, link));
+            ValidationStatus kept = row.Status;
+            row.Fill(new TableEntry(7, "Ведомость 2", ImportViewKind.Legend, new ImportRecord()));
+
+            Assert.Equal((ValidationStatus.Unknown, ValidationStatus.Changed, ValidationStatus.Unknown), (fresh, kept, row.Status));
+            Assert.Equal("Ведомость 2", row.Name);
+            Assert.False(row.IsDraft);
+        }
     }
 }
