@@ -5,7 +5,7 @@ using Autodesk.Revit.DB.Structure;
 
 namespace Autodesk.Revit.DB
 {
-    public class FamilyInstance : Element
+    public partial class FamilyInstance : Element
     {
         public Transform Transform { get; set; } = Transform.Identity;
 
@@ -19,5 +19,8 @@ namespace Autodesk.Revit.DB
 
         /// <summary>The instance this nested one belongs to; host-side set-up sets it.</summary>
         public Element SuperComponent { get; set; }
+
+        /// <summary>True when the transform turns the family's axes left-handed (a mirror image).</summary>
+        public bool Mirrored => Transform.BasisX.CrossProduct(Transform.BasisY).DotProduct(Transform.BasisZ) < 0;
     }
 }

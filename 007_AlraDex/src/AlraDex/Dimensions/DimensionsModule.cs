@@ -5,6 +5,7 @@ using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Ribbon;
 using AlraDex.Dimensions.Assets;
+using DimensionTool = App.GridDimensioning.ToolKind;
 
 namespace AlraDex.Dimensions
 {
@@ -37,7 +38,7 @@ namespace AlraDex.Dimensions
         /// </summary>
         public void Register(UIControlledApplication app, string tabName)
         {
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Размеры", RibbonSection.Wide);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Размеры", RibbonSection.Common);
             // The buttons load their commands from this assembly's file path, so the command class
             // names below must exist in this assembly.
             var asm   = System.Reflection.Assembly.GetExecutingAssembly().Location;
@@ -139,11 +140,18 @@ namespace AlraDex.Dimensions
             // exception leaves the button without an image.
             try
             {
-                data.Image       = DimensionIcons.Create(tool, 16);
-                data.LargeImage  = DimensionIcons.Create(tool, 32);
+                SetIcons(data, tool);
             }
             catch { /* значок необязателен */ }
             return data;
+        }
+
+        // Apart from Data, so that an imaging library that cannot be loaded fails inside the try
+        // above rather than when Data itself is compiled.
+        private static void SetIcons(PushButtonData data, DimensionTool tool)
+        {
+            data.Image       = DimensionIcons.Create(tool, 16);
+            data.LargeImage  = DimensionIcons.Create(tool, 32);
         }
     }
 }
