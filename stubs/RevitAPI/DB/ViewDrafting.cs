@@ -12,9 +12,6 @@ namespace Autodesk.Revit.DB
 
     public partial class View
     {
-        /// <summary>The view's scale, 1:Scale; 100 unless set.</summary>
-        public int Scale { get; set; } = 100;
-
         public ElementId Duplicate(ViewDuplicateOption option)
         {
             var copy = (View)CopyForDocument();
