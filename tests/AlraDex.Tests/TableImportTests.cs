@@ -268,6 +268,30 @@ namespace AlraDex.Tests
         }
 
         [Fact]
+        public void Replacing_the_source_rebuilds_from_the_new_book_and_links_the_view_to_it()
+        {
+            using (var model = new Model())
+            {
+                TableBuildResult built = null;
+                model.InRevit(() => TableRefresh.Import(model.Doc, model.Settings(), null, out built));
+                string other = Path.ChangeExtension(model.Book, ".2.xlsx");
+                var sheet = new XlsxReport.Sheet { Name = "Ведомость" };
+                sheet.Rows.Add(new XlsxReport.Row { Cells = { new XlsxReport.Cell { Text = "Кровля" }, new XlsxReport.Cell { Text = "Полы" } } });
+                XlsxReport.Write(new List<XlsxReport.Sheet> { sheet }, other);
+                ImportRecord link = Sheets.ImportRecordStore.LoadRecord(built.View);
+                link.FilePath = other;
+                string warning = null;
+
+                string error = model.InRevit(() => TableRefresh.Refresh(model.Doc, built.View, link, out warning));
+                File.Delete(other);
+
+                Assert.Null(error);
+                Assert.Equal(new[] { "Кровля", "Полы" }, model.On(built.View).OfType<TextNote>().Select(t => t.Text).OrderBy(t => t));
+                Assert.Equal((other, "A1:B1"), (Sheets.ImportRecordStore.LoadRecord(built.View).FilePath, Sheets.ImportRecordStore.LoadRecord(built.View).Range));
+            }
+        }
+
+        [Fact]
         public void A_book_that_is_gone_or_a_range_that_does_not_parse_is_told_and_nothing_is_built()
         {
             using (var model = new Model())
