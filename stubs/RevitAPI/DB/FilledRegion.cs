@@ -1,6 +1,6 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
-// Host-side set-up: `doc.Add(new FilledRegionType { Name = "Сплошная" })`; the valid outline styles are
-// the line styles added to the document (`doc.Add(new GraphicsStyle { ... })`).
+// Host-side set-up: `doc.Add(new FilledRegionType { Name, ForegroundPatternId })`. The valid outline styles are the
+// line styles added to the document (`doc.Add(new GraphicsStyle { ... })`).
 using System.Collections.Generic;
 using System.Linq;
 
@@ -10,29 +10,40 @@ namespace Autodesk.Revit.DB
     {
         public ElementId ForegroundPatternId { get; set; } = ElementId.InvalidElementId;
 
+        public ElementId BackgroundPatternId { get; set; } = ElementId.InvalidElementId;
+
         public Color ForegroundPatternColor { get; set; }
     }
 
-    /// <summary>A closed loop of curves.</summary>
-    public class CurveLoop
-    {
-        public IList<Curve> Curves { get; private set; }
-
-        public static CurveLoop Create(IList<Curve> curves) => new CurveLoop { Curves = curves.ToList() };
-    }
-
+    /// <summary>A region of a view filled with a filled region type: drawn in that view only.</summary>
     public class FilledRegion : Element
     {
-        public IList<CurveLoop> Boundaries { get; private set; }
+        private List<CurveLoop> _boundaries;
 
-        public ElementId LineStyleId { get; private set; } = ElementId.InvalidElementId;
-
+        /// <summary>Needs an open transaction, a filled region type and closed loops.</summary>
         public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
         {
-            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            if (!(document.GetElement(typeId) is FilledRegionType)) throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not a filled region type.");
-            return document.Add(new FilledRegion { TypeId = typeId, OwnerViewId = viewId, Boundaries = boundaries.ToList() });
+            if (!document.IsModifiable)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
+            }
+
+            if (!(document.GetElement(typeId) is FilledRegionType) || !(document.GetElement(viewId) is View))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The type or the view is not valid.");
+            }
+
+            if (boundaries == null || boundaries.Count == 0 || boundaries.Any(loop => loop.IsOpen()))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The boundaries are not closed loops.");
+            }
+
+            return document.Add(new FilledRegion { TypeId = typeId, OwnerViewId = viewId, _boundaries = boundaries.ToList() });
         }
+
+        public IList<CurveLoop> GetBoundaries() => _boundaries.ToList();
+
+        public ElementId LineStyleId { get; private set; } = ElementId.InvalidElementId;
 
         public static IList<ElementId> GetValidLineStyleIdsForFilledRegion(Document document) =>
             document.Elements.OfType<GraphicsStyle>().Select(s => s.Id).ToList();

@@ -26,7 +26,5 @@ namespace Autodesk.Revit.DB
         public int? GetLineWeight(GraphicsStyleType type) => type == GraphicsStyleType.Projection ? LineWeight : null;
 
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => type == GraphicsStyleType.Projection ? Style : null;
-
-        public static Category GetCategory(Document document, BuiltInCategory category) => GetCategory(document, new ElementId(category));
     }
 }
