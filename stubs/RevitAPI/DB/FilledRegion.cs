@@ -1,5 +1,6 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
-// Host-side set-up: `doc.Add(new FilledRegionType { Name, ForegroundPatternId })`.
+// Host-side set-up: `doc.Add(new FilledRegionType { Name, ForegroundPatternId })`. The valid outline styles are the
+// line styles added to the document (`doc.Add(new GraphicsStyle { ... })`).
 using System.Collections.Generic;
 using System.Linq;
 
@@ -10,6 +11,8 @@ namespace Autodesk.Revit.DB
         public ElementId ForegroundPatternId { get; set; } = ElementId.InvalidElementId;
 
         public ElementId BackgroundPatternId { get; set; } = ElementId.InvalidElementId;
+
+        public Color ForegroundPatternColor { get; set; }
     }
 
     /// <summary>A region of a view filled with a filled region type: drawn in that view only.</summary>
@@ -39,5 +42,12 @@ namespace Autodesk.Revit.DB
         }
 
         public IList<CurveLoop> GetBoundaries() => _boundaries.ToList();
+
+        public ElementId LineStyleId { get; private set; } = ElementId.InvalidElementId;
+
+        public static IList<ElementId> GetValidLineStyleIdsForFilledRegion(Document document) =>
+            document.Elements.OfType<GraphicsStyle>().Select(s => s.Id).ToList();
+
+        public void SetLineStyleId(ElementId styleId) => LineStyleId = styleId;
     }
 }
