@@ -16,6 +16,7 @@ namespace Autodesk.Revit.DB
         SystemBrowser,
         DraftingView,
         CeilingPlan,
+        ThreeD,
         Section,
         Elevation,
     }
