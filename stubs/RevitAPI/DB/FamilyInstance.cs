@@ -22,8 +22,6 @@ namespace Autodesk.Revit.DB
         /// <summary>The instance this nested one belongs to; host-side set-up sets it.</summary>
         public Element SuperComponent { get; set; }
 
-        public FamilySymbol Symbol => Document?.GetElement(TypeId) as FamilySymbol;
-
         /// <summary>True when the transform turns the family's axes left-handed (a mirror image).</summary>
         public bool Mirrored => Transform.BasisX.CrossProduct(Transform.BasisY).DotProduct(Transform.BasisZ) < 0;
     }
