@@ -21,6 +21,14 @@ namespace Autodesk.Revit.DB
             _curves.Add(curve);
         }
 
+        /// <summary>A loop of the curves in order; each must start where the one before ends.</summary>
+        public static CurveLoop Create(IList<Curve> curves)
+        {
+            var loop = new CurveLoop();
+            foreach (Curve curve in curves) loop.Append(curve);
+            return loop;
+        }
+
         public int NumberOfCurves() => _curves.Count;
 
         public bool IsOpen() => _curves.Count == 0 || !_curves[_curves.Count - 1].GetEndPoint(1).IsAlmostEqualTo(_curves[0].GetEndPoint(0), Gap);

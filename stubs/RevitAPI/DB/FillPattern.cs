@@ -22,6 +22,9 @@ namespace Autodesk.Revit.DB
 
         public bool IsSolidFill { get; }
 
+        /// <summary>Host-side set-up: drafting or model pattern.</summary>
+        public FillPatternTarget Target { get; set; }
+
         public IList<FillGrid> GetFillGrids() => _grids.ToArray();
     }
 
@@ -52,5 +55,14 @@ namespace Autodesk.Revit.DB
         }
 
         public FillPattern GetFillPattern() => _pattern;
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public enum FillPatternTarget
+    {
+        Drafting,
+        Model,
     }
 }
