@@ -1,7 +1,7 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
 namespace Autodesk.Revit.DB
 {
-    public class Level : Element
+    public class Level : DatumPlane
     {
         /// <summary>Height above the project's origin, in feet; host-side set-up sets it.</summary>
         public double Elevation { get; set; }
@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
         public double ProjectElevation { get; set; }
     }
 
-    public partial class Grid : Element
+    public partial class Grid : DatumPlane
     {
     }
 }

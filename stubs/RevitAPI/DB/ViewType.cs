@@ -16,5 +16,11 @@ namespace Autodesk.Revit.DB
         SystemBrowser,
         DraftingView,
         CeilingPlan,
+        EngineeringPlan,
+        AreaPlan,
+        Section,
+        Elevation,
+        ThreeD,
+        Detail,
     }
 }

@@ -192,9 +192,9 @@ namespace App.FieldEditor
             Refresh();
         }
 
-        public WatchKind WatchMode
+        public AlraDex.Core.Watch.WatchMode WatchMode
         {
-            get { return WatchKind.Dynamic; }
+            get { return AlraDex.Core.Watch.WatchMode.Immediately; }
         }
 
         public bool WatchOwnEdits
@@ -207,7 +207,7 @@ namespace App.FieldEditor
         /// a deletion of a datum in the current scope, or an edit to the active view or its
         /// template.
         /// </summary>
-        public void ModelChanged(TitleBlockExport.ModelChange change)
+        public void ModelChanged(AlraDex.Core.Watch.ModelChange change)
         {
             if (change == null)
             {
@@ -216,7 +216,7 @@ namespace App.FieldEditor
 
             bool changed;
             if (change.Whole
-                || change.HasCategory(new[]
+                || change.Touches(new[]
                 {
                     Autodesk.Revit.DB.BuiltInCategory.OST_Grids,
                     Autodesk.Revit.DB.BuiltInCategory.OST_Levels
@@ -239,7 +239,7 @@ namespace App.FieldEditor
             }
         }
 
-        public void RevitChanged(TitleBlockExport.RevitChange change)
+        public void RevitChanged(AlraDex.Core.Watch.RevitChange change)
         {
             if (_uidoc == null || change == null)
             {
@@ -260,7 +260,7 @@ namespace App.FieldEditor
 
             // Refresh only when the active view or the selection key differs from what the last
             // Refresh stored.
-            if (global::B.ElementIds.ToLong(av) == global::B.ElementIds.ToLong(_viewId)
+            if (AlraDex.Core.Elements.ElementIds.Number(av) == AlraDex.Core.Elements.ElementIds.Number(_viewId)
                 && SelectionKey(change.SelectedIds()) == _selectionKey)
             {
                 return;
@@ -284,7 +284,7 @@ namespace App.FieldEditor
             long key = ids.Count;
             foreach (var id in ids)
             {
-                key = key * 31 + global::B.ElementIds.ToLong(id);
+                key = key * 31 + AlraDex.Core.Elements.ElementIds.Number(id);
             }
 
             return key;
@@ -328,12 +328,12 @@ namespace App.FieldEditor
 
             _selectionKey = _uidoc != null ? this.CurrentSelectionKey() : 0;
 
-            var planes = DatumPlaneSelector.CollectDatumPlanes(_uidoc, _useGrids, _useLevels, out var fromSelection);
+            var planes = AlraDex.ViewTools.Services.DatumExtentService.Collect(_uidoc, _useGrids, _useLevels, out var fromSelection);
             _count = planes.Count;
             // Replaced rather than cleared so IsTrackedDatum only sees the keys of the newest
             // scope.
             _datumKeys = new System.Collections.Generic.HashSet<long>(
-                System.Linq.Enumerable.Select(planes, plane => global::B.ElementIds.ToLong(plane.Id)));
+                System.Linq.Enumerable.Select(planes, plane => AlraDex.Core.Elements.ElementIds.Number(plane.Id)));
 
             ScopeText = _count == 0
                 ? TextData.StringTable.Text041()
@@ -362,13 +362,13 @@ namespace App.FieldEditor
 
             // Collected again rather than reused, because the model or selection may have changed
             // since the last Refresh. An empty result leaves the status text unchanged.
-            var planes = DatumPlaneSelector.CollectDatumPlanes(_uidoc, _useGrids, _useLevels, out var fromSelection);
+            var planes = AlraDex.ViewTools.Services.DatumExtentService.Collect(_uidoc, _useGrids, _useLevels, out var fromSelection);
             if (planes.Count == 0)
             {
                 return;
             }
 
-            DatumPlaneSelector.UpdateResult result = DatumPlaneSelector.ApplyToView(_uidoc.Document, view, planes, _isThreeD);
+            AlraDex.ViewTools.Services.DatumExtentService.Result result = AlraDex.ViewTools.Services.DatumExtentService.Apply(_uidoc.Document, view, planes, _isThreeD);
             var message = TextData.StringTable.Text044() + result.Changed;
 
             if (result.Skipped > 0)
@@ -443,7 +443,20 @@ namespace App.FieldEditor
         /// </summary>
         private bool IsTrackedDatum(Autodesk.Revit.DB.ElementId id)
         {
-            return _datumKeys.Contains(global::B.ElementIds.ToLong(id));
+            return _datumKeys.Contains(AlraDex.Core.Elements.ElementIds.Number(id));
+        }
+    }
+}
+namespace App.FieldEditor
+{
+    public partial class AxisPanelViewModel
+    {
+        // The datum kinds decide what the scope holds: the caption and the count are read again.
+        private void OnDatumKindsChanged()
+        {
+            OnPropertyChanged(nameof(NoneChosen));
+            OnPropertyChanged(nameof(SchemeCaption));
+            Refresh();
         }
     }
 }

@@ -10,7 +10,6 @@ using AlraDex.Core.Views;
 using AlraDex.ViewTools.Models;
 using AlraDex.ViewTools.Views;
 using TextData;
-using TitleBlockExport;
 
 namespace App.FieldEditor
 {
@@ -48,7 +47,7 @@ namespace App.FieldEditor
             return numbers;
         }
 
-        public static string ChangeSummary(IList<SheetRenameEntry> entries, IEnumerable<(string number, string name)> others)
+        public static string ChangeSummary(IList<AlraDex.ViewTools.Services.SheetRow> entries, IEnumerable<(string number, string name)> others)
         {
             // With no entries there is nothing to check. Otherwise only the new numbers are
             // compared with the other sheets.
@@ -340,13 +339,13 @@ namespace App.FieldEditor
         public static string SheetNameList(IList<string> names)
         {
             // The lead-in is singular for one name and plural otherwise.
-            return names == null || names.Count == 0 ? null : (names.Count == 1 ? StringTable.Text299() : StringTable.Text298()) + TextJoiner.A(names, 3, null) + StringTable.Text039();
+            return names == null || names.Count == 0 ? null : (names.Count == 1 ? StringTable.Text299() : StringTable.Text298()) + Batching.TextJoiner.JoinWithOverflow(names, 3, null) + StringTable.Text039();
         }
 
         // Пустой список — null.
         public static string ParameterNameList(IList<string> names)
         {
-            return names == null || names.Count == 0 ? null : (names.Count == 1 ? StringTable.Text301() : StringTable.Text300()) + TextJoiner.A(names, 3, null) + StringTable.Text039();
+            return names == null || names.Count == 0 ? null : (names.Count == 1 ? StringTable.Text301() : StringTable.Text300()) + Batching.TextJoiner.JoinWithOverflow(names, 3, null) + StringTable.Text039();
         }
     }
     // Флаги пользователя: строка файла — «+ключ» или «-ключ».
@@ -656,7 +655,7 @@ namespace AlraDex.ViewTools.Commands
             catch (Exception ex)
             {
                 // Any exception becomes Revit's failure message instead of escaping the command.
-                message = DisplayItem.A(ex);
+                message = AlraDex.Core.RevitErrors.Explain(ex);
                 return Result.Failed;
             }
         }

@@ -1,4 +1,3 @@
-using TitleBlockExport;
 using AlraDex.ViewTools.Models;
 using System;
 using System.Collections.Generic;
@@ -7,9 +6,9 @@ namespace App.FieldEditor
 {
     public interface IValueSource
     {
-        void OpenWithCallback(string name, global::TitleBlockExport.EditGate gate, Action callback);
+        void OpenWithCallback(string name, AlraDex.Core.Queue.WorkGate gate, Action callback);
         ScopeSelection GetSnapshot();
-        ScopeSelection BuildSnapshot(global::TitleBlockExport.ModelChange change, System.Collections.Generic.ICollection<long> firstIds, System.Collections.Generic.ICollection<long> secondIds);
+        ScopeSelection BuildSnapshot(AlraDex.Core.Watch.ModelChange change, System.Collections.Generic.ICollection<long> firstIds, System.Collections.Generic.ICollection<long> secondIds);
         ApplyReport MatchItems(IList<long> ids, IList<ParameterValue> values);
         string DescribeIds(IList<long> ids);
         void SelectByName(string name);

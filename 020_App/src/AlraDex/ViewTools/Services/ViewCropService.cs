@@ -27,12 +27,6 @@ namespace AlraDex.ViewTools.Services
     // Обрезка вида рамкой и 3D-подрезка по выделению.
     public static class ViewCropService
     {
-        /// <summary>
-        /// Padding on every side of the section box, in millimetres; converted to internal units
-        /// before use.
-        /// </summary>
-        private const double MarginMm = 500d;
-
         public static ViewActionResult CropByBox(UIDocument uidoc)
         {
             if (uidoc == null || uidoc.Document == null) return ViewActionResult.Fail("Нет открытой модели.");
@@ -105,9 +99,9 @@ namespace AlraDex.ViewTools.Services
             var boxes = UnionBox(doc, ids);
             if (boxes == null) return ViewActionResult.Invite("У выделенных элементов нет габаритов, резать не по чему.");
 
-            // 500 mm is about 1.64 feet, so the box grows by roughly 3.28 feet in each of X, Y and
-            // Z.
-            var margin = UnitUtils.ConvertToInternalUnits(MarginMm, UnitTypeId.Millimeters);
+            // The margin saved in the section-box settings (500 mm when none is saved), on every
+            // side; 500 mm is about 1.64 feet, so the box grows by roughly 3.28 feet in X, Y and Z.
+            var margin = UnitUtils.ConvertToInternalUnits(App.FieldEditor.MillimetreInput.LoadSavedMillimetres(), UnitTypeId.Millimeters);
             boxes.Min = new XYZ(boxes.Min.X - margin, boxes.Min.Y - margin, boxes.Min.Z - margin);
             boxes.Max = new XYZ(boxes.Max.X + margin, boxes.Max.Y + margin, boxes.Max.Z + margin);
 

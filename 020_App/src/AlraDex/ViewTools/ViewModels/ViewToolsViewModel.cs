@@ -16,6 +16,8 @@ using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
 using AlraDex.ViewTools.Models;
 using AlraDex.ViewTools.Services;
+using SheetItem = App.FieldEditor.SheetRow;
+using ViewItem = App.FieldEditor.ViewRow;
 
 namespace AlraDex.ViewTools.ViewModels
 {
@@ -72,8 +74,8 @@ namespace AlraDex.ViewTools.ViewModels
 
             // Apply is enabled only while some sheet is ticked. Ticks count even on rows the
             // search is hiding.
-            ApplyCommand = new RelayCommand(_ => ApplyNumbers(), _ => Sheets.Any(s => s.IsChecked));
-            OpenViewCommand = new RelayCommand(o => OpenView(o as ViewItem), null);
+            ApplyCommand = new App.FieldEditor.DelegateRevitCommand(_ => ApplyNumbers(), _ => Sheets.Any(s => s.IsChecked));
+            OpenViewCommand = new App.FieldEditor.DelegateRevitCommand(o => OpenView(o as ViewItem), null);
             PreviewCommand = new UiCommand(_ => BuildPreview());
             // The command parameter "1" ticks every sheet and anything else unticks them all.
             CheckAllCommand = new UiCommand(o => SetAllChecks(o != null && o.ToString() == "1"));
@@ -177,13 +179,13 @@ namespace AlraDex.ViewTools.ViewModels
 
         public bool IsFavorites { get { return _tool == ViewTool.Favorites; } }
 
-        public List<Option<ViewTool>> ToolOptions
+        public List<App.FieldEditor.DisplayItem<ViewTool>> ToolOptions
         {
             get
             {
                 return ViewToolInfo.All
                     .Where(i => i.HasWindow)
-                    .Select(i => new Option<ViewTool>(i.Tool, i.Title))
+                    .Select(i => new App.FieldEditor.DisplayItem<ViewTool>(i.Tool, i.Title))
                     .ToList();
             }
         }
@@ -239,7 +241,7 @@ namespace AlraDex.ViewTools.ViewModels
                 row => ElementIds.Number(row.Id),
                 record => record.Key,
                 NewSheet,
-                (row, record) => { if (row.Update(record.Name, record.Number)) moved = true; },
+                (row, record) => { if (row.SetNames(record.Name, record.Number)) moved = true; },
                 _removedSheets);
 
             // The list is ordered by number and the box may be filtering by it,
@@ -343,7 +345,7 @@ namespace AlraDex.ViewTools.ViewModels
                 row => ElementIds.Number(row.Id),
                 record => record.Key,
                 record => NewView(record, saved),
-                (row, record) => { if (row.Update(record.Name, record.Kind, record.SortKey)) moved = true; },
+                (row, record) => { if (row.SetDetails(record.Name, record.Kind, record.SortKey)) moved = true; },
                 _removedViews);
 
             // A starred view the model has taken away keeps its star by UID
@@ -433,7 +435,7 @@ namespace AlraDex.ViewTools.ViewModels
         // --- ModelWatch ----------------------------------------------------
         // Only the tool on screen is put right here; the other tool asks for
         // its own list when someone reaches for it.
-        public WatchMode WatchMode { get { return WatchMode.Model; } }
+        public WatchMode WatchMode { get { return WatchMode.Immediately; } }
         public bool WatchOwnEdits { get { return false; } }
 
         public void ModelChanged(ModelChange change)

@@ -13,7 +13,7 @@ namespace AlraDex.ViewTools.Views {
             DataContext = dc;
             try {
                 // An icon failure is ignored; the window opens without one.
-                Icon = App.FieldEditor.IconRenderer.CreateToolIcon(AlraDex.ViewTools.Models.ViewTool.SectionBoxSettings, 32);
+                Icon = ViewOrganizer.ViewToolIconRenderer.CreateIcon(AlraDex.ViewTools.Models.ViewTool.SectionBoxSettings, 32);
             } catch {
             }
             Loaded += (s, e) => { MarginBox.Focus(); MarginBox.SelectAll(); };

@@ -7,7 +7,6 @@ using Autodesk.Revit.UI;
 using AlraDex.Core.Themes;
 using AlraDex.ViewTools.Models;
 using App.FieldEditor;
-using TitleBlockExport;
 
 namespace AlraDex.ViewTools.Views
 {
@@ -21,7 +20,7 @@ namespace AlraDex.ViewTools.Views
 			InitializeComponent();
 			// A failure to render the icon is swallowed, so the window still opens, only without
 			// an icon.
-			try { Icon = (System.Windows.Media.ImageSource)IconRenderer.CreateToolIcon(ViewTool.TitleBlocks, 32); }
+			try { Icon = ViewOrganizer.ViewToolIconRenderer.CreateIcon(ViewTool.TitleBlocks, 32); }
 			catch { }
 			// Settings are loaded once here and handed to the view model, which owns them from
 			// then on.
