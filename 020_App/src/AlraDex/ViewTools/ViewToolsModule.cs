@@ -15,12 +15,11 @@ namespace AlraDex.ViewTools
             var panel = AlraDex.Core.RibbonHelper.GetOrCreatePanel(app, tabName, "Виды",
                 AlraDex.Core.Ribbon.RibbonSection.Common);
 
-            // A button per tool that has its command; the internal names come from the tools, since
-            // the button texts are hidden strings.
+            // A button per tool, its command named after it; the internal names come from the tools,
+            // since the button texts are hidden strings.
             foreach (ViewToolInfo info in ViewToolInfo.All.Concat(new[] { ViewToolInfo.SectionBoxSettingsInfo }))
             {
                 string command = "AlraDex.ViewTools.Commands." + info.Tool + "Command";
-                if (typeof(ViewToolsModule).Assembly.GetType(command) == null) continue;
                 var data = new PushButtonData("ViewTools" + info.Tool, info.ButtonText,
                     System.Reflection.Assembly.GetExecutingAssembly().Location, command)
                 {

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Data;
 using System.Windows.Input;
-using TitleBlockExport;
+using AlraDex.Core.Queue;
 using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
 using TextData;
@@ -24,11 +24,11 @@ namespace App.FieldEditor
 		private SheetRow _anchor;
 		private bool _bulk;
 
-		private readonly EditGate _gate = new EditGate();
+		private readonly WorkGate _gate = new WorkGate();
 		private readonly Dictionary<long, TitleBlockRecord> _blocks = new Dictionary<long, TitleBlockRecord>();
-		private readonly ItemReserve<long, SheetRow> _sheetReserve = new ItemReserve<long, SheetRow>();
-		private readonly ItemReserve<string, SheetField> _fieldReserve = new ItemReserve<string, SheetField>();
-		private readonly ChangeTracker<long> _told = new ChangeTracker<long>();
+		private readonly RowReserve<long, SheetRow> _sheetReserve = new RowReserve<long, SheetRow>();
+		private readonly RowReserve<string, SheetField> _fieldReserve = new RowReserve<string, SheetField>();
+		private readonly GoneNotice<long> _told = new GoneNotice<long>();
 
 		private HashSet<long> _preselected = new HashSet<long>();
 		private List<long> _frames = new List<long>();
@@ -102,7 +102,7 @@ namespace App.FieldEditor
 
 		public bool IsBusy => _gate.Busy;
 
-		public EditGate Gate => _gate;
+		public WorkGate Gate => _gate;
 
 		public IReadOnlyList<long> Frames => _frames;
 
@@ -228,7 +228,7 @@ namespace App.FieldEditor
 
 		#region IWatchesModel
 
-		public WatchKind WatchMode => WatchKind.Full;
+		public WatchMode WatchMode => WatchMode.Immediately;
 
 		public bool WatchOwnEdits => false;
 
@@ -275,7 +275,7 @@ namespace App.FieldEditor
 			// Runs even when no sheet changed, because the blocks of the checked sheets may have.
 			RebuildFamilies();
 
-			v = TextJoiner.Join(t, u);
+			v = Batching.TextJoiner.JoinSentences(t, u);
 			if (!string.IsNullOrEmpty(v))
 				Status = v;
 		}
@@ -284,7 +284,7 @@ namespace App.FieldEditor
 		{
 			// A null scope makes the sync treat every existing row as in scope.
 			HashSet<long> v = s.Whole ? null : s.SheetScope;
-			SyncResult<SheetRow> w = CollectionSync.Sync(Sheets, s.Sheets, v, r => r.Key, n => n.Key, CreateRow, (r, n) => r.Refresh(n), _sheetReserve);
+			MergeResult<SheetRow> w = RowSync.Merge(Sheets, s.Sheets, v, r => r.Key, n => n.Key, CreateRow, (r, n) => r.Refresh(n), _sheetReserve);
 			List<string> x = new List<string>();
 			List<string> y;
 			List<SheetRow> z;
@@ -299,7 +299,7 @@ namespace App.FieldEditor
 				// silently.
 				if (i.IsChecked)
 				{
-					_told.Remember(i.Key, i.Label);
+					_told.Gone(i.Key, i.Label);
 					x.Add(i.Label);
 				}
 			}
@@ -308,11 +308,11 @@ namespace App.FieldEditor
 			// Restored rows were unhooked on removal, so they must be hooked again like new ones.
 			foreach (SheetRow i in w.Restored)
 				i.Toggled += OnSheetToggled;
-			y = _told.Recover(w.Restored.Select(r => new KeyValuePair<long, string>(r.Key, r.Label)));
+			y = _told.Back(w.Restored.Select(r => new KeyValuePair<long, string>(r.Key, r.Label)));
 			// Sheets sort by number using NameHelpers.Order, with ties broken by name, ignoring
 			// case.
 			z = w.Rows.OrderBy(r => r.Number, NameHelpers.Order).ThenBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
-			CollectionSync.Reorder(Sheets, z);
+			RowSync.Apply(Sheets, z);
 			t = ParameterReports.SheetNameList(x);
 			u = ParameterReports.ParameterNameList(y);
 		}
@@ -329,12 +329,12 @@ namespace App.FieldEditor
 			// kind, and the count is the number of frames. Title blocks come before other
 			// families.
 			List<Triple<string, TitleBlockRecord, int>> types = blocks.GroupBy(s => s.FamilyKey, StringComparer.Ordinal).Select(grp => new Triple<string, TitleBlockRecord, int>(grp.Key, grp.First(), grp.Count())).OrderBy(s => s.First.IsTitleBlock ? 0 : 1).ThenBy(s => s.First.FamilyName, StringComparer.CurrentCultureIgnoreCase).ToList();
-			var families = new List<SheetItem>(CollectionSync.Sync(Families, types, r => r.Key, s => s.Key, CreateFamily, (r, s) => r.Count = s.Count));
+			var families = new List<SheetItem>(RowSync.Merge(Families, types, r => r.Key, s => s.Key, CreateFamily, (r, s) => r.Count = s.Count));
 			// Families dropped by the sync are unhooked so their toggles no longer trigger a
 			// rebuild.
 			foreach (SheetItem i in Families.Where(f => !families.Contains(f)).ToList())
 				i.Toggled -= OnFamilyToggled;
-			CollectionSync.Reorder(Families, families);
+			RowSync.Apply(Families, families);
 
 			// Read after the sync so new families use their stored flag from the settings.
 			var kept = new HashSet<string>(Families.Where(r => r.IsChecked).Select(r => r.Key), StringComparer.Ordinal);
@@ -342,14 +342,14 @@ namespace App.FieldEditor
 			List<TitleBlockRecord> picked = blocks.Where(s => kept.Contains(s.FamilyKey)).OrderBy(s => s.Key).ToList();
 			_frames = picked.Select(s => s.Key).ToList();
 
-			SyncResult<SheetField> g = CollectionSync.Sync(Fields, ParameterReports.SharedParameterRows(picked), null, r => r.Key, q => q.Key, q => new SheetField(q), (r, q) => r.Refresh(q), _fieldReserve);
+			MergeResult<SheetField> g = RowSync.Merge(Fields, ParameterReports.SharedParameterRows(picked), null, r => r.Key, q => q.Key, q => new SheetField(q), (r, q) => r.Refresh(q), _fieldReserve);
 			foreach (SheetField i in g.Removed)
 				i.EditChanged -= OnFieldEdited;
 			foreach (SheetField i in g.Created)
 				i.EditChanged += OnFieldEdited;
 			foreach (SheetField i in g.Restored)
 				i.EditChanged += OnFieldEdited;
-			CollectionSync.Reorder(Fields, g.Rows.OrderBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase).ToList());
+			RowSync.Apply(Fields, g.Rows.OrderBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase).ToList());
 
 			NotifyAll();
 			NotifyFields();
@@ -366,7 +366,7 @@ namespace App.FieldEditor
 
 		#region Commands
 
-		private void OnSheetToggled(SheetRow s)
+		private void OnSheetToggled()
 		{
 			// During a bulk change every row toggle would rebuild; RunBulk rebuilds once
 			// afterwards instead.
@@ -509,7 +509,7 @@ namespace App.FieldEditor
 				ApplyModelChange(s.Fresh);
 
 			// Set after ApplyModelChange, so this text replaces any status it set.
-			Status = _told.Compose(ParameterReports.ReportSummary(s));
+			Status = _told.Tell(ParameterReports.ReportSummary(s));
 
 			NotifyFields();
 

@@ -18,11 +18,27 @@ namespace App.FieldEditor
                 || (text ?? string.Empty).IndexOf(search.Trim(), StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
+        // Rows that pass the test and are not visible, e.g. checked sheets that the search hides.
+        public static int CountMatching<T>(IEnumerable<T> rows, Func<T, bool> test, Func<T, bool> visible)
+        {
+            return rows.Count(row => test(row) && !visible(row));
+        }
+
         // New numbers that repeat or are taken by other sheets, as SheetNumberService.Validate words it; null when none.
         public static string DescribeNameConflicts(IList<string> numbers, IEnumerable<(string number, string name)> others)
         {
             return SheetNumberService.Validate(numbers.Select(n => new AlraDex.ViewTools.Services.SheetRow { NewNumber = n }).ToList(),
                 (others ?? Enumerable.Empty<(string number, string name)>()).Select(o => o.number));
         }
+    }
+
+    // A group's key, its first member and how many it holds.
+    public sealed class Triple<TKey, TFirst, TCount>
+    {
+        public Triple(TKey key, TFirst first, TCount count) { Key = key; First = first; Count = count; }
+
+        public TKey Key { get; }
+        public TFirst First { get; }
+        public TCount Count { get; }
     }
 }

@@ -4,7 +4,7 @@ using Autodesk.Revit.DB;
 using TextData;
 namespace App.FieldEditor;
 
-public class SheetRow : INotifyPropertyChanged
+public partial class SheetRow : INotifyPropertyChanged
 {
 	/// <summary>
 	/// Rows start ticked until the user clears them.

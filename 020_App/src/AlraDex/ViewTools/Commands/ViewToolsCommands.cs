@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using AlraDex.Core;
+using AlraDex.Core.Elements;
 using AlraDex.Core.Views;
 using AlraDex.ViewTools.Models;
 using AlraDex.ViewTools.Services;
@@ -29,6 +32,39 @@ namespace AlraDex.ViewTools.Commands
     public class DatumCommand : ViewToolsWindowCommandBase
     {
         protected override ViewTool Tool => ViewTool.Datum;
+    }
+
+    /// <summary>The title-block fields editor, with the selected sheets (else the active sheet) ticked.</summary>
+    [Transaction(TransactionMode.Manual)]
+    [Regeneration(RegenerationOption.Manual)]
+    public class TitleBlocksCommand : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            try
+            {
+                UIDocument uidoc = commandData.Application.ActiveUIDocument;
+                if (uidoc == null || uidoc.Document == null)
+                {
+                    message = "Откройте модель.";
+                    return Result.Failed;
+                }
+                TelretiaWindow.Show(GetType(), commandData.Application, () => new TitleBlocksWindow(uidoc, Preselected(uidoc)), null);
+                return Result.Succeeded;
+            }
+            catch (Exception ex)
+            {
+                message = RevitErrors.Explain(ex);
+                return Result.Failed;
+            }
+        }
+
+        internal static List<long> Preselected(UIDocument uidoc)
+        {
+            var sheets = uidoc.Selection.GetElementIds().Where(id => uidoc.Document.GetElement(id) is ViewSheet).Select(ElementIds.Number).ToList();
+            if (sheets.Count == 0 && uidoc.ActiveView is ViewSheet active) sheets.Add(ElementIds.Number(active.Id));
+            return sheets;
+        }
     }
 
     /// <summary>The section-box margin: its own small window.</summary>
