@@ -24,6 +24,8 @@ namespace Autodesk.Revit.DB
                     throw new Autodesk.Revit.Exceptions.ArgumentException("The sheet number " + value + " is already in use.");
                 }
 
+                string old = _number;
+                Document?.Undo(() => _number = old);
                 _number = value;
             }
         }

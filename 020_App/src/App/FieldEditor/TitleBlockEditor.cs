@@ -22,10 +22,11 @@ namespace App.FieldEditor
     {
         private const string DialogTitle = "AlraDex: Штампы";
 
-        private readonly Window _window;
+        // The window, kept untyped so that the reading and writing run where WPF can't load.
+        private readonly object _window;
         private readonly UIDocument _uidoc;
 
-        public TitleBlockEditor(Window window, UIDocument uidoc)
+        public TitleBlockEditor(object window, UIDocument uidoc)
         {
             _window = window;
             _uidoc = uidoc;
@@ -36,7 +37,7 @@ namespace App.FieldEditor
         // The callback reads or writes the model, so it runs in Revit's turn; the gate keeps the window busy meanwhile.
         public void OpenWithCallback(string name, WorkGate gate, Action callback)
         {
-            RevitQueue.Post(_window, gate, app => callback(), name);
+            RevitQueue.Post(_window as Window, gate, app => callback(), name);
         }
 
         public ScopeSelection GetSnapshot()
@@ -127,7 +128,7 @@ namespace App.FieldEditor
         // Shows the lines that could not be written.
         public void SelectByName(string name)
         {
-            TelretiaDialog.Message(_window, name, DialogTitle);
+            TelretiaDialog.Message(_window as Window, name, DialogTitle);
         }
 
         private static ParameterRecord Record(Parameter parameter)
