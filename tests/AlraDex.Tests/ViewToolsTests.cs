@@ -249,11 +249,17 @@ namespace AlraDex.Tests
             return (uidoc, view);
         }
 
+        private static View Plan() => new View
+        {
+            Name = "План 1", ViewType = ViewType.FloorPlan,
+            CropBox = new BoundingBoxXYZ { Min = new XYZ(-100, -100, -10), Max = new XYZ(100, 100, 10) },
+        };
+
         // Job 4: the active plan is cropped to the picked rectangle, its height kept and the frame hidden.
         [Fact]
         public void ActiveViewIsCroppedByPickedRectangle()
         {
-            var (uidoc, view) = ViewModel(new View { Name = "План 1", ViewType = ViewType.FloorPlan });
+            var (uidoc, view) = ViewModel(Plan());
             uidoc.Selection.Boxes.Add(new PickedBox { Min = new XYZ(10, 5, 0), Max = new XYZ(2, 1, 0) });
 
             Assert.Equal(Result.Succeeded, Run(new CropByBoxCommand(), uidoc, out string message));
@@ -273,7 +279,7 @@ namespace AlraDex.Tests
             Assert.Equal("У спецификации нет области обрезки.",
                 ViewCropService.CropByBox(ViewModel(new ViewSchedule { Name = "Спецификация", CanBePrinted = false }).uidoc).Message);
 
-            var (uidoc, view) = ViewModel(new View { Name = "План 1", ViewType = ViewType.FloorPlan });
+            var (uidoc, view) = ViewModel(Plan());
             Assert.Null(ViewCropService.CropByBox(uidoc));
             uidoc.Selection.Boxes.Add(new PickedBox { Min = new XYZ(1, 1, 0), Max = new XYZ(1, 5, 0) });
             Assert.Equal("Рамка получилась пустой, обведите область побольше.", InRevit(uidoc.Document, () => ViewCropService.CropByBox(uidoc)).Message);

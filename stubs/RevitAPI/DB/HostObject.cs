@@ -32,7 +32,7 @@ namespace Autodesk.Revit.DB
         Stacked,
     }
 
-    public class WallType : HostObjAttributes
+    public partial class WallType : HostObjAttributes
     {
         public WallKind Kind { get; set; } = WallKind.Basic;
     }
@@ -42,7 +42,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A floor, foundation slabs included.</summary>
-    public class Floor : HostObject
+    public partial class Floor : HostObject
     {
     }
 

@@ -5,7 +5,7 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>A sheet; its number is unique in the document, as its name is.</summary>
-    public class ViewSheet : View
+    public partial class ViewSheet : View
     {
         private string _number = string.Empty;
 
@@ -31,7 +31,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewSchedule : View
+    public partial class ViewSchedule : View
     {
         private readonly TableData _table = new TableData();
 

@@ -16,11 +16,11 @@ namespace Autodesk.Revit.DB
         SystemBrowser,
         DraftingView,
         CeilingPlan,
-        EngineeringPlan,
-        AreaPlan,
+        ThreeD,
         Section,
         Elevation,
-        ThreeD,
+        EngineeringPlan,
+        AreaPlan,
         Detail,
     }
 }
