@@ -328,7 +328,7 @@ namespace App.FieldEditor
 
             _selectionKey = _uidoc != null ? this.CurrentSelectionKey() : 0;
 
-            var planes = AlraDex.ViewTools.Services.DatumExtentService.Collect(_uidoc, _useGrids, _useLevels, out var fromSelection);
+            var planes = AlraDex.ViewTools.Services.DatumExtentService.Collect(_uidoc, _useGrids, _useLevels, out var wholeView);
             _count = planes.Count;
             // Replaced rather than cleared so IsTrackedDatum only sees the keys of the newest
             // scope.
@@ -337,7 +337,7 @@ namespace App.FieldEditor
 
             ScopeText = _count == 0
                 ? TextData.StringTable.Text041()
-                : fromSelection
+                : !wholeView
                     ? TextData.StringTable.Text040() + _count + TextData.StringTable.Text039()
                     : TextData.StringTable.Text038() + _count + TextData.StringTable.Text039();
 
@@ -362,7 +362,7 @@ namespace App.FieldEditor
 
             // Collected again rather than reused, because the model or selection may have changed
             // since the last Refresh. An empty result leaves the status text unchanged.
-            var planes = AlraDex.ViewTools.Services.DatumExtentService.Collect(_uidoc, _useGrids, _useLevels, out var fromSelection);
+            var planes = AlraDex.ViewTools.Services.DatumExtentService.Collect(_uidoc, _useGrids, _useLevels, out _);
             if (planes.Count == 0)
             {
                 return;
