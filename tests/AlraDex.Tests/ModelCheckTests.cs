@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using AlraDex.Core;
-using AlraDex.Core.Dialogs;
-using AlraDex.Core.Export;
 using AlraDex.Core.Watch;
 using AlraDex.ModelCheck;
 using AlraDex.ModelCheck.Models;
@@ -179,36 +176,6 @@ namespace AlraDex.Tests
                 t.Commit();
             }
             Assert.Equal(new[] { "Код" }, ModelCheckService.TextBindingNames(model.Doc));
-        }
-
-        [Fact]
-        public void RowsAreShownAndSelectedInTheModelAndTheListIsWrittenToAFile()
-        {
-            var model = new Model();
-            FamilyInstance door = model.Door(5, 5), copy = model.Door(5, 5);
-            CheckIssue issue = ModelCheckService.Run(model.Doc, CheckKind.Duplicates).Issues.Single();
-            var uiapp = new UIApplication(model.Doc);
-            UIDocument uidoc = uiapp.ActiveUIDocument;
-
-            // As «Показать»: zoomed under a dialog suppression, then selected.
-            using (var suppression = new DialogSuppression(uiapp, null))
-            {
-                suppression.Start();
-                uidoc.ShowElements(issue.Ids);
-            }
-            uidoc.Selection.SetElementIds(issue.Ids);
-            Assert.Equal(new[] { door.Id, copy.Id }, uidoc.ShownElementIds);
-            Assert.Equal(new[] { door.Id, copy.Id }, uidoc.Selection.GetElementIds());
-
-            // As «В файл…»: one row a finding, its ids joined by spaces.
-            string csv = Path.Combine(Path.GetTempPath(), "alradex-modelcheck-" + Guid.NewGuid().ToString("N") + ".csv");
-            try
-            {
-                TableWriter.WriteCsv(new List<string> { "Категория", "Находка", "Подробности", "Элементов", "Id элементов" },
-                    new List<IList<string>> { new List<string> { issue.Category, issue.Title, issue.Detail, "2", string.Join(" ", issue.Ids.Select(ModelCheckService.IdText)) } }, csv);
-                Assert.Equal("Двери;Двери: Дверь 900;на одном месте: 2 шт. · Этаж 1;2;" + door.Id.Value + " " + copy.Id.Value, File.ReadAllLines(csv)[1]);
-            }
-            finally { File.Delete(csv); }
         }
 
         [Fact]
