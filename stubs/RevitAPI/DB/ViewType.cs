@@ -19,5 +19,8 @@ namespace Autodesk.Revit.DB
         ThreeD,
         Section,
         Elevation,
+        EngineeringPlan,
+        AreaPlan,
+        Detail,
     }
 }
