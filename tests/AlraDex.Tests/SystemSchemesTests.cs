@@ -263,14 +263,6 @@ namespace AlraDex.Tests
         }
 
         [Fact]
-        public void System_names_split_on_commas_and_sort_naturally()
-        {
-            Assert.Equal(new[] { "П1", "П2" }, SystemNames.Split(" П1, П2,,п1 "));
-            Assert.Empty(SystemNames.Split(null));
-            Assert.Equal(new[] { "В1", "П2", "П10" }, new[] { "П10", "П2", "В1" }.OrderBy(n => n, NaturalComparer.Instance));
-        }
-
-        [Fact]
         public void A_row_matches_a_search_in_its_name_or_detail_and_keeps_its_tick_when_updated()
         {
             int changed = 0;

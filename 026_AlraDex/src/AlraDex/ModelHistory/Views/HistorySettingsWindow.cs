@@ -9,6 +9,7 @@ using AlraDex.Core.Db;
 using AlraDex.Core.Themes;
 using AlraDex.ModelHistory.Models;
 using TextBox = System.Windows.Controls.TextBox;
+using BackgroundRunner = Background.BackgroundWork;
 
 namespace AlraDex.ModelHistory.Views;
 
