@@ -6,8 +6,8 @@ namespace Autodesk.Revit.DB
         /// <summary>Height above the project's origin, in feet; host-side set-up sets it.</summary>
         public double Elevation { get; set; }
 
-        /// <summary>The level's height in the project; host-side set-up sets it.</summary>
-        public double ProjectElevation { get; set; }
+        /// <summary>The level's height in the project: with no base points here, its Elevation.</summary>
+        public double ProjectElevation { get => Elevation; set => Elevation = value; }
     }
 
     public partial class Grid : Element
