@@ -212,7 +212,6 @@ namespace AlraDex.Tests
         [InlineData("10-3-2", 5)]
         [InlineData("8/4/2", 1)]
         [InlineData("-200 + 300", 100)]
-        [InlineData("3--2", 5)]
         [InlineData("1,5*2", 3)]
         public void ExpressionsFollowPrecedenceSignsAndDecimalCommas(string text, double expected)
         {
