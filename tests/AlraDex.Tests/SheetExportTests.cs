@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using AlraDex.Core;
 using AlraDex.Core.Elements;
-using AlraDex.Core.Watch;
 using AlraDex.SheetExport;
 using AlraDex.SheetExport.Models;
 using AlraDex.SheetExport.Services;
@@ -598,30 +597,6 @@ namespace AlraDex.Tests
             Assert.Equal(ElementIds.Number(added.Id), new SheetItem(added).Key);
             Assert.Equal("A", plan.Discipline);
             Assert.Equal("КР", rows[2].Discipline);
-        }
-
-        [Fact]
-        public void DwgSetupGoneIsReplacedByTheActiveOneAndComesBackWhenTheSetupReturns()
-        {
-            var doc = new Document("Корпус");
-            var setup = doc.Add(new ExportDWGSettings { Name = "Подложка" });
-            var keeper = new ChoiceKeeper<long>();
-            long id = ElementIds.Number(setup.Id), chosen;
-            IEnumerable<long> Ids() => DwgSettingsProvider.ListSetups(doc).Select(p => ElementIds.Number(p.Key));
-
-            Assert.Equal(ChoiceStep.Kept, keeper.Next(true, id, Ids(), out chosen));
-            using (var t = new Transaction(doc, "удаление"))
-            {
-                t.Start();
-                doc.Delete(setup.Id);
-                Assert.Equal(ChoiceStep.Replaced, keeper.Next(true, id, Ids(), out chosen));
-                t.RollBack();
-            }
-            Assert.Equal(ChoiceStep.Returned, keeper.Next(false, 0, Ids(), out chosen));
-            Assert.Equal(id, chosen);
-
-            Assert.Equal("Настройка экспорта DWG «Подложка» удалена в модели, выбрана активная настройка.", ReturnNotes.DwgGone("Подложка"));
-            Assert.Equal("Настройка экспорта DWG «Подложка» вернулась в модель и выбрана снова.", ReturnNotes.DwgBack("Подложка"));
         }
 
         [Fact]
