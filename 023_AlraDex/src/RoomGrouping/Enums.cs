@@ -1,12 +1,12 @@
 using System;
 
-namespace RoomGrouping
+namespace AlraDex.Apartments.Models
 {
     /// <summary>
     /// The explicit numbers pin the stored integer of each member. Reordering the members does not
     /// change these values, but renumbering them would.
     /// </summary>
-    public enum SkipPolicy
+    public enum TypingModeKind
     {
         Always = 0,
         EmptyOnly = 1,
@@ -14,16 +14,16 @@ namespace RoomGrouping
     }
 
     /// <summary>
-    /// These members have fixed integers 0 to 2, with Done as the default(ResultStatus).
+    /// These members have fixed integers 0 to 2, with Done as the default(CalcRowState).
     /// </summary>
-    public enum ResultStatus
+    public enum CalcRowState
     {
         Done = 0,
         Skipped = 1,
         Failed = 2
     }
 
-    public enum ViewSource
+    public enum WorkScope
     {
         ActiveView,
         Project,
@@ -34,7 +34,7 @@ namespace RoomGrouping
     /// These members have no explicit values, so inserting one in the middle shifts the integer of
     /// every member after it.
     /// </summary>
-    public enum AreaField
+    public enum CalcSortKind
     {
         Number,
         Level,
@@ -46,9 +46,9 @@ namespace RoomGrouping
     }
 
     /// <summary>
-    /// Missing is 0, so an unset ValueState field reads as Missing.
+    /// Missing is 0, so an unset AreaValueState field reads as Missing.
     /// </summary>
-    public enum ValueState
+    public enum AreaValueState
     {
         Missing = 0,
         Empty = 1,
@@ -57,28 +57,28 @@ namespace RoomGrouping
     }
 }
 
-namespace Apartments.Core
+namespace AlraDex.Apartments.Models
 {
-    public enum RoundingMode
+    public enum AreaPick
     {
         Rounded,
         Factored
     }
 
-    public enum ParamValueKind
+    public enum AffixSource
     {
         Text,
         Parameter
     }
 
-    public enum QuantityScope
+    public enum ParamGroup
     {
         Main,
         Extra,
         PerLevel
     }
 
-    public enum SpaceKind
+    public enum RoomKind
     {
         Living,
         Service,
@@ -90,14 +90,14 @@ namespace Apartments.Core
     /// The integer of each member equals the number it names: Plain is 0, Zero1 is 1 and Zero2 is
     /// 2.
     /// </summary>
-    public enum ZeroPadding
+    public enum NumberFormat
     {
         Plain = 0,
         Zero1 = 1,
         Zero2 = 2
     }
 
-    public enum ParamType
+    public enum ParamKind
     {
         Text,
         Area,
@@ -109,7 +109,7 @@ namespace Apartments.Core
     /// <summary>
     /// None is 0 and is the default for an unset field.
     /// </summary>
-    public enum ValueType
+    public enum ParamStorage
     {
         None = 0,
         Text = 1,
@@ -118,7 +118,7 @@ namespace Apartments.Core
         ElementId = 4
     }
 
-    public enum ConversionResult
+    public enum ParamFit
     {
         Ok,
         Lossy,

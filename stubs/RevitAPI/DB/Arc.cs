@@ -6,6 +6,8 @@ namespace Autodesk.Revit.DB
     /// <summary>A circular arc through three points.</summary>
     public class Arc : Curve
     {
+        public XYZ Normal { get; set; } = XYZ.BasisZ;
+
         private readonly XYZ _start;
         private readonly XYZ _end;
         private readonly double _sweep;

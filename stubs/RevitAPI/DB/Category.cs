@@ -15,6 +15,8 @@ namespace Autodesk.Revit.DB
 
     public class Category
     {
+        public static Category GetCategory(Document document, BuiltInCategory categoryId) => GetCategory(document, new ElementId(categoryId));
+
         public Category(BuiltInCategory builtInCategory, string name, CategoryType type = CategoryType.Model)
         {
             BuiltInCategory = builtInCategory;

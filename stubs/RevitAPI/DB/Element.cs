@@ -9,6 +9,25 @@ namespace Autodesk.Revit.DB
     /// <summary>An object of a document.</summary>
     public class Element
     {
+        internal bool HasEntity(System.Guid schemaGuid) => _entities.ContainsKey(schemaGuid);
+
+        public Parameter get_Parameter(System.Guid guid) => _parameters.FirstOrDefault(p => p.GUID == guid);
+
+        /// <summary>Host-side set-up: the element's design option (null: main model) and phase status.</summary>
+        public DesignOption DesignOption { get; set; }
+
+        public ElementOnPhaseStatus PhaseStatus { get; set; } = ElementOnPhaseStatus.Existing;
+
+        public ElementOnPhaseStatus GetPhaseStatus(ElementId phaseId) => PhaseStatus;
+
+        public static ChangeType GetChangeTypeElementAddition() => new ChangeType("Addition");
+
+        public static ChangeType GetChangeTypeElementDeletion() => new ChangeType("Deletion");
+
+        public static ChangeType GetChangeTypeGeometry() => new ChangeType("Geometry");
+
+        public static ChangeType GetChangeTypeParameter(ElementId parameterId) => new ChangeType("Parameter " + parameterId);
+
         private List<Parameter> _parameters = new List<Parameter>();
         private bool _deleted;
 

@@ -6,6 +6,10 @@ namespace Autodesk.Revit.DB
     /// <summary>An element's number in its document.</summary>
     public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
     {
+        public static bool operator <(ElementId a, ElementId b) => a.CompareTo(b) < 0;
+
+        public static bool operator >(ElementId a, ElementId b) => a.CompareTo(b) > 0;
+
         public static readonly ElementId InvalidElementId = new ElementId(-1L);
 
         public ElementId(long value)

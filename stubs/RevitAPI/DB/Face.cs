@@ -43,6 +43,8 @@ namespace Autodesk.Revit.DB
 
     public class PlanarFace : Face
     {
+        public IList<CurveLoop> GetEdgesAsCurveLoops() => new List<CurveLoop>();
+
         public PlanarFace(XYZ normal, IList<XYZ> outline)
             : base(outline)
         {

@@ -7,6 +7,21 @@ namespace Autodesk.Revit.DB
 {
     public class FamilyInstance : Element
     {
+        /// <summary>Host-side set-up: the rooms on either side of a door or window, its host and facing.</summary>
+        public Architecture.Room FromRoom { get; set; }
+
+        public Architecture.Room ToRoom { get; set; }
+
+        public Architecture.Room get_FromRoom(Phase phase) => FromRoom;
+
+        public Architecture.Room get_ToRoom(Phase phase) => ToRoom;
+
+        public Element Host { get; set; }
+
+        public FamilySymbol Symbol => Document?.GetElement(TypeId) as FamilySymbol;
+
+        public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
+
         public Transform Transform { get; set; } = Transform.Identity;
 
         public StructuralType StructuralType { get; set; }

@@ -5,6 +5,8 @@ namespace Autodesk.Revit.DB
     /// <summary>A fill pattern: solid or hatched; the hatch lines are not kept.</summary>
     public class FillPattern
     {
+        public FillPatternTarget Target { get; set; } = FillPatternTarget.Drafting;
+
         public FillPattern(bool isSolidFill)
         {
             IsSolidFill = isSolidFill;

@@ -12,6 +12,11 @@ namespace Autodesk.Revit.DB
 
     public class Wall : HostObject
     {
+        /// <summary>Host-side set-up: the wall's thickness and the direction of its exterior.</summary>
+        public double Width { get; set; }
+
+        public XYZ Orientation { get; set; } = XYZ.BasisY;
+
         /// <summary>A curtain wall's grid; null for other walls. Host-side set-up sets it.</summary>
         public CurtainGrid CurtainGrid { get; set; }
 

@@ -3,6 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class Level : Element
     {
+        public double ProjectElevation { get; set; }
+
         /// <summary>Height above the project's origin, in feet; host-side set-up sets it.</summary>
         public double Elevation { get; set; }
     }

@@ -1,8 +1,12 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
+using System.Collections.Generic;
 namespace Autodesk.Revit.DB
 {
     public abstract class Curve : GeometryObject
     {
+        /// <summary>Points along the curve: a line gives its two ends; a curve subclass may give more.</summary>
+        public virtual IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
+
         /// <summary>Every curve here runs between its two end points.</summary>
         public bool IsBound => true;
 

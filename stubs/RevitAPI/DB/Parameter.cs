@@ -18,6 +18,13 @@ namespace Autodesk.Revit.DB
     /// <summary>A value of an element. Holds what was put in; the storage type follows the value.</summary>
     public class Parameter
     {
+        /// <summary>A shared parameter's GUID (Guid.Empty otherwise); host-side set-up sets it.</summary>
+        public System.Guid GUID { get; set; }
+
+        public bool IsShared => GUID != System.Guid.Empty;
+
+        public ElementId Id { get; set; } = ElementId.InvalidElementId;
+
         private object _value;
 
         public Parameter(Element element, Definition definition, object value)

@@ -68,6 +68,8 @@ namespace Autodesk.Revit.DB
 
     public static class SolidUtils
     {
+        public static IList<Solid> SplitVolumes(Solid solid) => new List<Solid> { solid };
+
         public static Solid CreateTransformed(Solid solid, Transform transform) => solid.Transformed(transform);
     }
 

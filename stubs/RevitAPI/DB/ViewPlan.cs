@@ -54,6 +54,13 @@ namespace Autodesk.Revit.DB
 
     public class ViewPlan : View
     {
+        public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
+        {
+            var level = document.GetElement(levelId) as Level;
+            var plan = new ViewPlan { GenLevel = level, LevelId = levelId, TypeId = viewFamilyTypeId, Name = level?.Name ?? string.Empty };
+            return document.Add(plan);
+        }
+
         private PlanViewRange _range = new PlanViewRange();
 
         public ViewPlan()

@@ -12,6 +12,8 @@ namespace Autodesk.Revit.UI
 {
     public class UIControlledApplication
     {
+        public Autodesk.Revit.DB.AddInId ActiveAddInId { get; } = new Autodesk.Revit.DB.AddInId(new System.Guid("3c1f0e5a-6b3d-4f0e-9a55-5a3c2b1d0e23"));
+
         private readonly Dictionary<string, List<RibbonPanel>> _tabs = new Dictionary<string, List<RibbonPanel>>();
 
         public UIControlledApplication()

@@ -1,6 +1,7 @@
 using System.Reflection;
 using Autodesk.Revit.UI;
-using AlraDex.Apartments.Assets;
+using Apartments.Core;
+using Apartments.Icons;
 using AlraDex.Apartments.Commands;
 using AlraDex.Apartments.Services;
 using AlraDex.Core;
@@ -27,7 +28,7 @@ namespace AlraDex.Apartments
         {
             // The panel is fetched by name or created, so other modules asking for the same panel
             // add their buttons to it rather than making a duplicate.
-            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Помещения", RibbonSection.Spaces);
+            var panel = RibbonHelper.GetOrCreatePanel(app, tabName, "Помещения", RibbonSection.Ar);
 
             // Команды лежат в этой же сборке модуля — путь берём из самой сборки.
             var assemblyPath = Assembly.GetExecutingAssembly().Location;
@@ -58,8 +59,7 @@ namespace AlraDex.Apartments
                 // image and never the button or the rest of the panel.
                 try
                 {
-                    button.LargeImage = ApartmentsIcon.Create(32);
-                    button.Image = ApartmentsIcon.Create(16);
+                    SetApartmentsIcons(button);
                 }
                 catch { }
             }
@@ -84,8 +84,7 @@ namespace AlraDex.Apartments
             {
                 try
                 {
-                    viewsButton.LargeImage = ApartmentViewsIcon.Create(32);
-                    viewsButton.Image = ApartmentViewsIcon.Create(16);
+                    SetViewsIcons(viewsButton);
                 }
                 catch { }
             }
@@ -108,12 +107,31 @@ namespace AlraDex.Apartments
             // data and creates the item itself. A failed icon leaves the button without an image.
             try
             {
-                selectData.Image = SelectApartmentIcon.Create(16);
-                selectData.LargeImage = SelectApartmentIcon.Create(32);
+                SetSelectIcons(selectData);
             }
             catch { }
 
             RibbonHelper.Stack(panel, selectData, false);
+        }
+
+        // The icons are set apart from Register, so that an imaging library that cannot be loaded
+        // fails inside the try around each call rather than when Register itself is compiled.
+        private static void SetApartmentsIcons(PushButton button)
+        {
+            button.LargeImage = PlanIconFactory.CreatePlanIcon(32);
+            button.Image = PlanIconFactory.CreatePlanIcon(16);
+        }
+
+        private static void SetViewsIcons(PushButton button)
+        {
+            button.LargeImage = PinIconFactory.CreatePinIcon(32);
+            button.Image = PinIconFactory.CreatePinIcon(16);
+        }
+
+        private static void SetSelectIcons(PushButtonData data)
+        {
+            data.Image = BuildingIconFactory.CreateBuildingIcon(16);
+            data.LargeImage = BuildingIconFactory.CreateBuildingIcon(32);
         }
     }
 }

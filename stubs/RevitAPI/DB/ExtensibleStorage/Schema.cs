@@ -40,6 +40,10 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
     public class SchemaBuilder
     {
+        public SchemaBuilder SetDocumentation(string documentation) => this;
+
+        public FieldBuilder AddMapField(string fieldName, System.Type keyType, System.Type valueType) => new FieldBuilder();
+
         private readonly Guid _guid;
         private string _name;
 

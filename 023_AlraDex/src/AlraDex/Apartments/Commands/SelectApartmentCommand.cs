@@ -6,7 +6,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using ApartmentNumbering;
+using AlraDex.Apartments.Services;
 using Strings = AlraDex.Apartments.Strings;
 using AlraDex.Apartments.Revit;
 using AlraDex.Apartments.Views;
@@ -56,7 +56,7 @@ namespace AlraDex.Apartments.Commands
                 }
 
                 // Ни у одного выделенного помещения нет ID квартиры: объясняем причину и не открываем окно.
-                if (picked.All(r => string.IsNullOrWhiteSpace(ParameterMapper.GetParameterText(r, idParam))))
+                if (picked.All(r => string.IsNullOrWhiteSpace(ParamService.GetText(r, idParam))))
                 {
                     TaskDialog.Show(Title, NoIdMessage(picked, idParam));
                     return Result.Cancelled;

@@ -122,12 +122,12 @@ namespace AlraDex.Apartments.Services
     }
 }
 
-namespace ApartmentNumbering
+namespace AlraDex.Apartments.Models
 {
     /// <summary>
-    /// None is 0, so default(SaveOutcome) is None and is kept apart from the three real outcomes.
+    /// None is 0, so default(ViewState) is None and is kept apart from the three real outcomes.
     /// </summary>
-    public enum SaveOutcome
+    public enum ViewState
     {
         None = 0,
         Exists = 1,
@@ -135,20 +135,22 @@ namespace ApartmentNumbering
         Updated = 3
     }
 
-    public enum RoomIssue
+    public enum AssemblyIssue
     {
         NotEnclosed,
         NoOpenings,
         SingleRoom,
         NoTypicalPair,
-        DoorToVoid
+        DoorToVoid,
+        MembersInMatrix,
+        MatrixNotMatched
     }
 
     /// <summary>
-    /// These values carry no explicit numbers. NotEnclosed also exists in RoomIssue with a
+    /// These values carry no explicit numbers. NotEnclosed also exists in AssemblyIssue with a
     /// different integer (0 there, 2 here).
     /// </summary>
-    public enum ValidationIssue
+    public enum IssueKind
     {
         IdConflict,
         Unplaced,
@@ -162,7 +164,7 @@ namespace ApartmentNumbering
         NotInMatrix
     }
 
-    public enum ErrorCategory
+    public enum ClassifyIssueKind
     {
         Other,
         Conflict,
@@ -176,7 +178,7 @@ namespace ApartmentNumbering
     /// or &amp;. Example: Show | Delete = 0x3.
     /// </summary>
     [Flags]
-    public enum ActionFlags
+    public enum FixActions
     {
         /// <summary>
         /// None is 0, so it cannot be tested with HasFlag, which returns true for 0 on any value.
@@ -206,5 +208,45 @@ namespace ApartmentNumbering
         /// must not reuse one already assigned.
         /// </summary>
         NewTable = 0x40000
+    }
+}
+
+namespace AlraDex.Apartments.Models
+{
+    /// <summary>How a room's area compares with a condition's value.</summary>
+    public enum CompareOp
+    {
+        None,
+        Equal,
+        NotEqual,
+        Greater,
+        GreaterOrEqual,
+        Less,
+        LessOrEqual
+    }
+
+    /// <summary>Why the calculated rows no longer match the model.</summary>
+    public enum CalcStale
+    {
+        None,
+        Changed,
+        Undone,
+        Written
+    }
+
+    /// <summary>Which apartments a calculation run takes.</summary>
+    public enum CalcTarget
+    {
+        All,
+        Checked,
+        Stale
+    }
+
+    /// <summary>The result of one step of «run all»: its text, and whether the chain stops there.</summary>
+    public class StepOutcome
+    {
+        public string Text { get; set; } = string.Empty;
+
+        public bool Stopped { get; set; }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
-using AlraDex.Apartments.ApartmentUpdaters;
+using static AlraDex.Apartments.Services.ApartmentUpdaters;
 using AlraDex.Core;
 
 namespace AlraDex.Apartments.Services
@@ -147,7 +147,7 @@ namespace AlraDex.Apartments.Services
             _newId = null;
             _app = null;
             // Data collected by the updaters is reset together with the subscriptions.
-            ApartmentUpdaters.ApartmentUpdaters.Reset();
+            ApartmentUpdaters.Reset();
         }
 
         /// <summary>Окно квартир открывается и закрывается любым из путей, поэтому у них общий счётчик.</summary>
@@ -163,7 +163,7 @@ namespace AlraDex.Apartments.Services
         {
             // The counter never goes below zero, even if more closes than opens are reported.
             if (_windows > 0) _windows--;
-            ApartmentUpdaters.ApartmentUpdaters.Invalidate();
+            ApartmentUpdaters.Invalidate();
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace AlraDex.Apartments.Services
             // Trailing dots are trimmed before the suffix is added. For example, "X failed."
             // becomes "X failed. Перезапустите Revit." with a single dot.
             Problem = (problem ?? string.Empty).Trim().TrimEnd('.') + ". Перезапустите Revit.";
-            ApartmentUpdaters.ApartmentUpdaters.Log("Квартирография: " + problem
+            ApartmentUpdaters.Log("Квартирография: " + problem
                 + (ex != null ? " (" + ex.GetType().Name + ": " + ex.Message + ")" : string.Empty));
         }
 
@@ -226,22 +226,22 @@ namespace AlraDex.Apartments.Services
         /// </summary>
         private static void OnSynchronizing(object sender, DocumentSynchronizingWithCentralEventArgs e)
         {
-            try { ApartmentUpdaters.ApartmentUpdaters.BeginExchange(e.Document); } catch { }
+            try { ApartmentUpdaters.BeginExchange(e.Document); } catch { }
         }
 
         private static void OnSynchronized(object sender, DocumentSynchronizedWithCentralEventArgs e)
         {
-            try { ApartmentUpdaters.ApartmentUpdaters.EndExchange(e.Document); } catch { }
+            try { ApartmentUpdaters.EndExchange(e.Document); } catch { }
         }
 
         private static void OnReloading(object sender, DocumentReloadingLatestEventArgs e)
         {
-            try { ApartmentUpdaters.ApartmentUpdaters.BeginExchange(e.Document); } catch { }
+            try { ApartmentUpdaters.BeginExchange(e.Document); } catch { }
         }
 
         private static void OnReloaded(object sender, DocumentReloadedLatestEventArgs e)
         {
-            try { ApartmentUpdaters.ApartmentUpdaters.EndExchange(e.Document); } catch { }
+            try { ApartmentUpdaters.EndExchange(e.Document); } catch { }
         }
 
         private static void OnChanged(object sender, DocumentChangedEventArgs e)
@@ -250,9 +250,9 @@ namespace AlraDex.Apartments.Services
             {
                 // Зафиксированная транзакция учитывается только при открытом окне и только своя;
                 // отмена и повтор — всегда.
-                if (e.Operation == UndoOperation.TransactionCommitted) { if (_windows > 0 && (RevitQueue.InWork || FromSuite(e))) ApartmentUpdaters.ApartmentUpdaters.Touch(e.GetDocument()); return; }
+                if (e.Operation == UndoOperation.TransactionCommitted) { if (_windows > 0 && (RevitQueue.InWork || FromSuite(e))) ApartmentUpdaters.Touch(e.GetDocument()); return; }
                 // Undo and redo always mark the document, whether a window is open or not.
-                ApartmentUpdaters.ApartmentUpdaters.Touch(e.GetDocument());
+                ApartmentUpdaters.Touch(e.GetDocument());
             }
             catch { }
         }
@@ -276,7 +276,7 @@ namespace AlraDex.Apartments.Services
         /// </summary>
         private static void OnClosing(object sender, DocumentClosingEventArgs e)
         {
-            try { ApartmentUpdaters.ApartmentUpdaters.Forget(e.Document); } catch { }
+            try { ApartmentUpdaters.Forget(e.Document); } catch { }
         }
     }
 }

@@ -180,7 +180,7 @@ namespace AlraDex.Apartments.Services
             HashSet<ElementId> unassigned = new HashSet<ElementId>();
             using (Transaction tx = ApiContext.Begin(doc, "AlraDex: сбор квартир"))
             {
-                if (settings.PreClean != PreCleanMode.Off)
+                if (settings.PreClean != PreCleanMode.None)
                 {
                     foreach (Room room in working)
                     {
@@ -315,7 +315,7 @@ namespace AlraDex.Apartments.Services
                 }
                 candidates = mine;
             }
-            else if (scope == WorkScope.ActiveLevel)
+            else if (scope == WorkScope.ActiveView)
             {
                 View view = null;
                 try { view = uidoc.ActiveView; }

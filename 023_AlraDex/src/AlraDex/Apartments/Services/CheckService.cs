@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Apartments.Core;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
@@ -172,7 +173,7 @@ namespace AlraDex.Apartments.Services
         // Относится ли проблема к помещению: всё, кроме сирот и избыточных
         public static bool AboutRoom(IssueKind kind)
         {
-            return kind != IssueKind.Orphan && kind != IssueKind.Redundant;
+            return kind != IssueKind.Unplaced && kind != IssueKind.Redundant;
         }
 
         // Проблемы одного помещения так, как их видит «Контроль помещений».

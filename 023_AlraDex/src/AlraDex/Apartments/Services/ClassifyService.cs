@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Apartments.Core;
 using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.DB;
@@ -431,7 +432,7 @@ namespace AlraDex.Apartments.Services
             AreaPickKind pick;
             // A recognised area kind is used directly; otherwise the cell's source text is treated
             // as a room parameter name.
-            if (AreaSourceKinds.TryGetPick(condition.AreaSource, fallback, out pick))
+            if (AreaPresets.TryParsePreset(condition.AreaSource, fallback, out pick))
             {
                 return CalcService.TypeArea(apartment, pick);
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Apartments.Core;
 using System.Linq;
 using AlraDex.Apartments.Models;
 
@@ -19,7 +20,7 @@ namespace AlraDex.Apartments.Services
             {
                 case IssueKind.IdConflict:
                     return FixActions.Show | FixActions.Split
-                        | (levelsOnly ? FixActions.JoinLevels : FixActions.None);
+                        | (levelsOnly ? FixActions.MultiLevel : FixActions.None);
                 case IssueKind.Unplaced:
                     return FixActions.Delete;
                 case IssueKind.NotEnclosed:
@@ -32,7 +33,7 @@ namespace AlraDex.Apartments.Services
                 case IssueKind.PurposeEmpty:
                 case IssueKind.PurposeUnknown:
                     return FixActions.Show | FixActions.Purpose
-                        | (matrixPurpose ? FixActions.MatrixFill : FixActions.None);
+                        | (matrixPurpose ? FixActions.PurposeByMatrix : FixActions.None);
                 case IssueKind.NoName:
                     return FixActions.Show | FixActions.Name;
                 case IssueKind.NotInMatrix:
@@ -58,7 +59,7 @@ namespace AlraDex.Apartments.Services
             bool failed, bool namedMissing, bool unnamedMissing, bool badRow)
         {
             if (conflict)
-                return FixActions.Show | FixActions.Split | (levelsOnly ? FixActions.JoinLevels : FixActions.None);
+                return FixActions.Show | FixActions.Split | (levelsOnly ? FixActions.MultiLevel : FixActions.None);
             FixActions f = FixActions.Show;
             if (declined) f |= FixActions.Purpose;
             // Only one matrix action is offered, in priority order: add the named row, then open
@@ -252,7 +253,7 @@ namespace AlraDex.Apartments.Services
         public static FixActions ForNumbering(bool conflict, bool levelsOnly, bool prefixMixed, bool prefixWritable, bool locked, bool numberSkipped)
         {
             if (conflict)
-                return FixActions.Show | FixActions.Split | (levelsOnly ? FixActions.JoinLevels : FixActions.None);
+                return FixActions.Show | FixActions.Split | (levelsOnly ? FixActions.MultiLevel : FixActions.None);
             // A value can be entered only when the prefix is mixed, writable and the apartment is
             // not locked. A locked apartment instead gets the editor when the number would be
             // skipped or the prefix is mixed.
@@ -297,7 +298,7 @@ namespace AlraDex.Apartments.Services
 
         public static FixActions ForClassifyPlan(bool matched)
         {
-            return FixActions.Show | (matched ? FixActions.None : FixActions.Classification);
+            return FixActions.Show | (matched ? FixActions.None : FixActions.ClassifyRow);
         }
 
         public static FixActions ForClassifyIssue(ClassifyIssueKind kind, bool levelsOnly, bool anyTables)
@@ -306,7 +307,7 @@ namespace AlraDex.Apartments.Services
             {
                 case ClassifyIssueKind.Conflict:
                     return FixActions.Show | FixActions.Split
-                        | (levelsOnly ? FixActions.JoinLevels : FixActions.None);
+                        | (levelsOnly ? FixActions.MultiLevel : FixActions.None);
                 case ClassifyIssueKind.NoTables:
                     // Таблиц нет вовсе: создаёт одну; есть, но выключены: включает.
                     return anyTables ? FixActions.EnableTables : FixActions.NewTable;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using AlraDex.Apartments.Models;
 using System.Linq;
 
 namespace AlraDex.Apartments.Services

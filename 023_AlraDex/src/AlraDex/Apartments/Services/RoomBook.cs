@@ -154,7 +154,7 @@ namespace AlraDex.Apartments.Services
         /// <param name="touched">Gains the old group (when the room left
         /// one) and the new group (when it landed in one) — groups whose
         /// aggregates this call may have moved. May be null.</param>
-        public bool Put(long room, Entry entry, ISet<string> touched)
+        public bool Put(long room, Entry entry, ISet<string> touched = null)
         {
             Entry prev;
             // The previous entry must be read before the map changes, because both the old group

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using AlraDex.Apartments.Models;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;

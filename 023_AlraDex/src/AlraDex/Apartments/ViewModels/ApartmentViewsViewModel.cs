@@ -1102,7 +1102,7 @@ namespace AlraDex.Apartments.ViewModels
         private ApartmentViewsFound _found;
         private ElementId _bookOption;
 
-        public WatchMode WatchMode => WatchMode.Connected;
+        public WatchMode WatchMode => WatchMode.Immediately;
         public bool WatchOwnEdits => false;
 
         private void KeepBook(RoomBook book)

@@ -573,7 +573,7 @@ namespace AlraDex.Apartments.ViewModels
 
         private static bool IsRemark(CalcRowViewModel row)
         {
-            return row != null && row.State != CalcState.Ok;
+            return row != null && row.State != CalcRowState.Done;
         }
 
         private static bool IsRemark(NumberingRow row)

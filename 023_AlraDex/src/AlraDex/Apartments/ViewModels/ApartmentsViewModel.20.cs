@@ -86,7 +86,7 @@ namespace AlraDex.Apartments.ViewModels
 
         #region ==================== ReturnWatch ====================
 
-        public WatchMode WatchMode { get { return WatchMode.Relevance; } }
+        public WatchMode WatchMode { get { return WatchMode.Immediately; } }
 
         public bool WatchOwnEdits { get { return false; } }
 
@@ -149,7 +149,7 @@ namespace AlraDex.Apartments.ViewModels
             // && binds tighter than ||. The refresh runs when a view is activated in front while
             // scope is CurrentView, or when control returns while scope is CurrentView or
             // Selection.
-            if (change.ViewActivated && change.InFront && Scope == WorkScope.CurrentView || change.Returned && (Scope == WorkScope.CurrentView || Scope == WorkScope.Selection))
+            if (change.ViewActivated && change.InFront && Scope == WorkScope.ActiveView || change.Returned && (Scope == WorkScope.ActiveView || Scope == WorkScope.Selection))
                 ScheduleScopeRefresh();
             if (change.Returned && WatchVisible) ReadModelSelection(null);
 

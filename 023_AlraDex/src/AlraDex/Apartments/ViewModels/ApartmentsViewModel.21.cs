@@ -155,7 +155,7 @@ namespace AlraDex.Apartments.ViewModels
         /// </summary>
         static readonly (string Label, IssueKind[] Kinds, bool SplitById)[] CheckGroups =
         {
-            ("одинаковый ID квартиры", new[] { IssueKind.DuplicateId }, true),
+            ("одинаковый ID квартиры", new[] { IssueKind.IdConflict }, true),
             ("неразмещённые помещения", new[] { IssueKind.Unplaced }, false),
             ("неокружённые и избыточные", new[] { IssueKind.NotEnclosed, IssueKind.Redundant }, false),
             ("назначение не задано или не читается", new[] { IssueKind.NoPurposeParameter, IssueKind.PurposeUnreadable, IssueKind.PurposeEmpty, IssueKind.PurposeUnknown }, false),

@@ -424,7 +424,7 @@ namespace AlraDex.Apartments.ViewModels
             // Grouped issues are keyed by their group key, all others by the room id. The kind
             // number prefix keeps two different kinds on the same room from colliding, e.g.
             // "3|12345" versus "5|12345".
-            return issue.Kind == CheckIssueKind.Grouped
+            return issue.Kind == IssueKind.IdConflict
                 ? ((int)issue.Kind).ToString(CultureInfo.InvariantCulture) + "|" + issue.Key
                 : ((int)issue.Kind).ToString(CultureInfo.InvariantCulture) + "|" + issue.Id.Text();
         }
@@ -467,7 +467,7 @@ namespace AlraDex.Apartments.ViewModels
         {
             // A grouped issue contributes all its rooms, any other issue contributes only its
             // single room id. Null ids are filtered out before the deletion check.
-            return Issues.SelectMany(r => r.Issue.Kind != CheckIssueKind.Grouped
+            return Issues.SelectMany(r => r.Issue.Kind != IssueKind.IdConflict
                     ? new List<ElementId> { r.Issue.Id }
                     : r.Issue.RoomIds)
                 .Where(id => id != null);

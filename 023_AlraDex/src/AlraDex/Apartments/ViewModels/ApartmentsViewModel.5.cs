@@ -25,7 +25,7 @@ namespace AlraDex.Apartments.ViewModels
             // не дождалась полной проверки модели.
             // Прочитанная модель честно подтверждает, что помещения нет, так что помещение снимается
             // при любом размере пересчёта. Пересчитанная модель замечание у него уже не выдаст.
-            var gone = Issues.Where(r => r.Issue.Kind != IssueKind.Conflict && scan.IsDeleted(r.Issue.Id)).ToList();
+            var gone = Issues.Where(r => r.Issue.Kind != IssueKind.IdConflict && scan.IsDeleted(r.Issue.Id)).ToList();
             if (gone.Count > 0)
             {
                 // Issue names are made distinct so that one name is shown when every removed row
@@ -93,7 +93,7 @@ namespace AlraDex.Apartments.ViewModels
             var keys = new HashSet<string>(scan.Apartments, StringComparer.CurrentCulture);
             foreach (var row in Issues)
             {
-                if (row.Issue.Kind == IssueKind.Conflict
+                if (row.Issue.Kind == IssueKind.IdConflict
                     && row.Issue.RoomIds.Any(i => scan.RoomChanged(i) || scan.IsDeleted(i)))
                     keys.Add(row.Issue.Key);
             }
@@ -115,7 +115,7 @@ namespace AlraDex.Apartments.ViewModels
             var kept = Issues.Select(r => r.Issue).Where(i =>
                 !(CheckService.AboutRoom(i.Kind) && scan.RoomChanged(i.Id))
                 && i.Kind != IssueKind.Redundant
-                && (i.Kind != IssueKind.Conflict || !keys.Contains(i.Key)));
+                && (i.Kind != IssueKind.IdConflict || !keys.Contains(i.Key)));
 
             var merged = new List<CheckIssue>();
             var seen = new HashSet<string>(StringComparer.Ordinal);
@@ -157,11 +157,11 @@ namespace AlraDex.Apartments.ViewModels
 
             switch (issue.Kind)
             {
-                case IssueKind.Conflict:
+                case IssueKind.IdConflict:
                     lvlOnly = QuickFix.LevelsOnly(RoomsById(issue.RoomIds), Settings);
                     break;
-                case IssueKind.NoPurpose:
-                case IssueKind.NamePurposeMismatch:
+                case IssueKind.PurposeEmpty:
+                case IssueKind.PurposeUnknown:
                     // Назначение подбирается по имени помещения из матрицы
                     MatrixRow matching = MatrixMatch.FindForPurposeFill(_activeSource, issue.RoomName);
                     if (matching != null) forName = QuickFixRules.Clean(matching.Purpose);
@@ -180,7 +180,7 @@ namespace AlraDex.Apartments.ViewModels
             var row = new CheckIssueRow(issue, kind,
                 QuickFixRules.StartText(issue.Kind, issue.Purpose, forName), forName, choices);
 
-            if (issue.Kind == IssueKind.Conflict)
+            if (issue.Kind == IssueKind.IdConflict)
             {
                 row.Advice = QuickFixRules.ConflictAdvice(lvlOnly);
             }

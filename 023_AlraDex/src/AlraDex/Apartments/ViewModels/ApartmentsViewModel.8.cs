@@ -141,7 +141,7 @@ namespace AlraDex.Apartments.ViewModels
             // collected; only the no-level case for CurrentLevel is worked out.
             if (!FilterActive)
             {
-               bool noLevel = Scope == WorkScope.CurrentLevel &&
+               bool noLevel = Scope == WorkScope.ActiveView &&
                               !ApartmentScope.HasLevel(_uidoc.ActiveView);
                ApplyScopeInfo(new ScopeInfo { NoLevel = noLevel });
                return;

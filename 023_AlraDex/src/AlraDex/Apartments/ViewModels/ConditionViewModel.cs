@@ -48,7 +48,7 @@ namespace AlraDex.Apartments.ViewModels
             get => Model.AreaSource;
             set { Model.AreaSource = value; Notify(nameof(AreaSource)); }
         }
-        public List<string> AreaSourcePresets => AreaSourceCatalog.Presets;
+        public List<string> AreaSourcePresets => AreaPresets.Presets;
         public string Error
         {
             get

@@ -22,7 +22,7 @@ namespace AlraDex.Core.Elements
             return id.IntegerValue;
         }
 
-        public static string Text(ElementId id)
+        public static string Text(this ElementId id)
         {
             if (id == null)
             {
