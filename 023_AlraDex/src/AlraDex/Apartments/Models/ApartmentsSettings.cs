@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Text;
 using System.Xml.Serialization;
 using AlraDex.Core;
 
@@ -237,60 +235,28 @@ namespace AlraDex.Apartments.Models
                 .Select(v => v.Trim()).Where(v => v.Length > 0).ToList();
         }
 
-        /// <summary>Имя для набора, оставленного как прежняя копия при синхронизации.</summary>
+        /// <summary>
+        /// Имя копии набора в новом виде: прежнее «Имя - копия» становится «Имя (копия)», как
+        /// копию называет окно; другое имя не меняется.
+        /// </summary>
         public static string RenameOldCopy(string name)
         {
-            return (name ?? string.Empty) + " (прежний)";
+            const string old = " - копия";
+            string value = name ?? string.Empty;
+            return value.EndsWith(old, StringComparison.CurrentCultureIgnoreCase)
+                ? value.Substring(0, value.Length - old.Length) + " (копия)"
+                : value;
         }
 
-        public string ToXml()
-        {
-            var serializer = new XmlSerializer(typeof(ApartmentsSettings));
-            using (var writer = new StringWriter())
-            {
-                serializer.Serialize(writer, this);
-                return writer.ToString();
-            }
-        }
+        public string ToXml() => SettingsFile.ToXml(this);
 
-        public static ApartmentsSettings FromXml(string xml)
-        {
-            var serializer = new XmlSerializer(typeof(ApartmentsSettings));
-            using (var reader = new StringReader(xml ?? string.Empty))
-                return (ApartmentsSettings)serializer.Deserialize(reader);
-        }
+        public static ApartmentsSettings FromXml(string xml) => SettingsFile.FromXml<ApartmentsSettings>(xml);
 
-        public static bool TryFromXml(string xml, out ApartmentsSettings settings)
-        {
-            try
-            {
-                settings = FromXml(xml);
-                return settings != null;
-            }
-            catch (Exception)
-            {
-                settings = null;
-                return false;
-            }
-        }
+        public static bool TryFromXml(string xml, out ApartmentsSettings settings) => SettingsFile.TryFromXml(xml, out settings);
 
         /// <summary>Настройки из файла профиля; без файла или при ошибке чтения — по умолчанию.</summary>
-        public static ApartmentsSettings Load()
-        {
-            try
-            {
-                if (File.Exists(FilePath) && TryFromXml(File.ReadAllText(FilePath, Encoding.UTF8), out ApartmentsSettings loaded))
-                    return loaded;
-            }
-            catch (IOException) { }
-            catch (UnauthorizedAccessException) { }
-            return new ApartmentsSettings();
-        }
+        public static ApartmentsSettings Load() => SettingsFile.Load<ApartmentsSettings>(FilePath);
 
-        public void Save()
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-            File.WriteAllText(FilePath, ToXml(), Encoding.UTF8);
-        }
+        public void Save() => SettingsFile.Save(FilePath, this);
     }
 }

@@ -455,6 +455,31 @@ namespace AlraDex.Apartments.Services
             return 0d;
         }
 
+        /// <summary>Условие с числом: количество жилых комнат или уровней, граница площади.</summary>
+        public static bool IsNumericKind(string kind)
+        {
+            return kind == ConditionKinds.LivingRooms || kind == ConditionKinds.Levels
+                || kind == ConditionKinds.MinArea || kind == ConditionKinds.MaxArea;
+        }
+
+        /// <summary>
+        /// Разбирается ли значение условия: целое не меньше нуля для счётных видов, число для
+        /// площадей. Пустое значение и прочие виды допустимы.
+        /// </summary>
+        public static bool IsValidCondition(string kind, string value)
+        {
+            if (string.IsNullOrWhiteSpace(value)) return true;
+            if (kind == ConditionKinds.LivingRooms || kind == ConditionKinds.Levels) return Int(value.Trim()) >= 0;
+            if (kind == ConditionKinds.MinArea || kind == ConditionKinds.MaxArea)
+            {
+                double number;
+                string text = value.Trim();
+                return double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out number)
+                    || double.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out number);
+            }
+            return true;
+        }
+
         /// <summary>Целое из текста; <c>-1</c>, если не разбирается.</summary>
         private static int Int(string value)
         {

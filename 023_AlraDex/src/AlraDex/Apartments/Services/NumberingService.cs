@@ -26,6 +26,8 @@ namespace AlraDex.Apartments.Services
             public string Now { get; set; } = string.Empty;
             /// <summary>Почему префикс из параметра не взят (значения у помещений разные).</summary>
             public string PrefixRemark { get; set; }
+            /// <summary>Входная дверь не найдена: место квартиры взято по её самому большому помещению.</summary>
+            public bool DoorMissing { get; set; }
             /// <summary>Заблокированная квартира: номер не меняется.</summary>
             public bool Held { get; set; }
             public bool Changed => !Held && !string.Equals(Was, Now, StringComparison.Ordinal);
@@ -48,7 +50,9 @@ namespace AlraDex.Apartments.Services
                     string prefix = held ? string.Empty : Prefix(doc, apartment, settings, out remark);
                     string was = apartment.Number ?? string.Empty;
                     slots.Add(new NumberSlot(group.Key, LowestLevel(apartment), prefix, was, held));
-                    plans.Add(new NumberPlan { Apartment = apartment, Was = was, PrefixRemark = remark, Held = held });
+                    EntryDoor.Result door;
+                    bool doorFound = apartment.Key != null && doors.TryGetValue(apartment.Key, out door) && door.Found;
+                    plans.Add(new NumberPlan { Apartment = apartment, Was = was, PrefixRemark = remark, Held = held, DoorMissing = !doorFound });
                 }
             }
             NumberSequence.Assign(slots, settings);

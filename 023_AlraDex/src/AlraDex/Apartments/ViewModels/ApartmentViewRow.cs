@@ -1,3 +1,4 @@
+using AlraDex.Apartments.Models;
 using Autodesk.Revit.DB;
 using AlraDex.Apartments.Services;
 using System;

@@ -209,18 +209,18 @@ namespace AlraDex.Apartments.ViewModels
                 _templateInfos.Select(t => t.Id), out long chosen);
             switch (step)
             {
-                case ChoiceStep.Gone:
+                case ChoiceStep.Replaced:
                     // The Gone case returns only a note. Settings.ViewTemplate keeps the missing
                     // name, so TemplateError and the "(нет в модели)" option show it.
                     note = "Шаблона «" + was.Name + "» больше нет в модели";
                     break;
-                case ChoiceStep.Follows:
-                case ChoiceStep.Arrived:
+                case ChoiceStep.Kept:
+                case ChoiceStep.Returned:
                     var found = _templateInfos.FirstOrDefault(t => t.Id == chosen);
                     // Arrived and Follows adopt the template's current name, so a renamed template
                     // stays selected.
                     if (found != null) Settings.ViewTemplate = found.Name;
-                    if (found != null && step == ChoiceStep.Arrived) note = ReturnNotes.Template(found.Name);
+                    if (found != null && step == ChoiceStep.Returned) note = ReturnNotes.Template(found.Name);
                     break;
             }
 
@@ -805,10 +805,10 @@ namespace AlraDex.Apartments.ViewModels
             // filter to all levels and produces a note naming the level it had.
             switch (_levelChoice.Next(current.Length > 0, current, LevelOptions.Where(o => o.Value.Length > 0).Select(o => o.Value), out string chosen))
             {
-                case ChoiceStep.Follows: _levelFilter = chosen; break;
-                case ChoiceStep.Arrived:
+                case ChoiceStep.Kept: _levelFilter = chosen; break;
+                case ChoiceStep.Returned:
                     _levelFilter = chosen; note = ReturnNotes.Level(LevelOptions.Where(o => o.Value == chosen).Select(o => o.Display).FirstOrDefault() ?? chosen); break;
-                case ChoiceStep.Gone: _levelFilter = string.Empty; note = "Уровня «" + (was ?? current) + "» в списке больше нет: показаны все уровни"; break;
+                case ChoiceStep.Replaced: _levelFilter = string.Empty; note = "Уровня «" + (was ?? current) + "» в списке больше нет: показаны все уровни"; break;
                 default: _levelFilter = string.Empty; break;
             }
             Notify(nameof(LevelFilter));

@@ -155,7 +155,7 @@ namespace AlraDex.Apartments.ViewModels
         /// A chosen path line always wins: with a path the scheme is "Line" whatever the order
         /// kind.
         /// </summary>
-        public string SchemeMode => !HasPath ? (NumberingOrder != NumberingOrderKind.Snake ? "Rotate" : "Snake") : "Line";
+        public string SchemeMode => !HasPath ? (NumberingOrder != NumberingOrderKind.Rows ? "Rotate" : "Snake") : "Line";
         public bool ShowCornerScheme => SchemeMode == "Rotate";
 
         // Строки помещений первых квартир нужны только в схеме "по кругу" с
@@ -172,6 +172,13 @@ namespace AlraDex.Apartments.ViewModels
 
             _lastConcreteCorner = corner;
             NumberingCorner = corner;
+        }
+
+        // Клик по схеме в образце: «рядами» или «по кругу» (по часовой, если обход был рядами).
+        public void ToggleScheme(string mode)
+        {
+            if (mode == "Snake") NumberingOrder = NumberingOrderKind.Rows;
+            else if (mode == "Rotate" && NumberingOrder == NumberingOrderKind.Rows) NumberingOrder = NumberingOrderKind.Clockwise;
         }
 
         public bool StartRoomsEmpty => StartRoomRows.Count == 0;

@@ -565,9 +565,7 @@ namespace AlraDex.Apartments.ViewModels
 
             void Add(object source, RemarkStage stage)
             {
-                var row = RemarkRow.For(source, stage);
-                rows[source] = row;
-                target.Add(row);
+                AddRemarkRow(source, stage, old, rows, target);
             }
         }
 

@@ -11,7 +11,6 @@ using AlraDex.Apartments.Services;
 using AlraDex.Core;
 using AlraDex.Core.Export;
 using AlraDex.Core.Presets;
-using AlraDex.Core.Results;
 using AlraDex.Core.Views;
 using UiCommand = AlraDex.Core.Views.UiCommand;
 

@@ -1,3 +1,4 @@
+using Apartments.Core;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -75,7 +76,7 @@ namespace AlraDex.Apartments.ViewModels
         /// Conflict parts are left out of the total, so an apartment split into parts counts once.
         /// </summary>
         public string TableCountText =>
-            ApartmentWords.TableCount(
+            Pluralizer.FormatSummary(
                 _allRows.Count(r => !r.IsConflictPart),
                 _staleness.Count,
                 _checkedVisible);
@@ -749,7 +750,7 @@ namespace AlraDex.Apartments.ViewModels
                 }
                 // An apartment with no levels is still titled as spanning one level.
                 var levels = row.Model.Levels.Count > 0 ? row.Model.Levels.Count : 1;
-                return ApartmentWords.CardTitle(row.SortName, row.Model.Rooms.Count, levels);
+                return Pluralizer.FormatApartmentTitle(row.SortName, row.Model.Rooms.Count, levels);
             }
         }
         #endregion

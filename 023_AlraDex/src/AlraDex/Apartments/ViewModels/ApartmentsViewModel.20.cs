@@ -9,9 +9,7 @@ using AlraDex.Apartments.Models;
 using AlraDex.Apartments.Services;
 using AlraDex.Core.Elements;
 using AlraDex.Core;
-using AlraDex.Core.Types;
 using AlraDex.Core.Watch;
-using AlraDex.Settings.Models;
 
 namespace AlraDex.Apartments.ViewModels
 {

@@ -430,10 +430,10 @@ namespace AlraDex.Apartments.ViewModels
                 var row = new CalcRowViewModel(null, key, CalcRowState.Failed,
                     new[] { "ID у двух квартир одинаковый. " + Telretia.QuickFixRules.ConflictAdvice(sameLevel) },
                     Array.Empty<string>(), round);
-                row.Actions = Telretia.QuickFixRules.ForCalc(rowConflict: true, conflictSameLevel: sameLevel,
-                    byPurpose: false, ownError: true,
-                    canReassignMany: false, guessedUnnamed: false,
-                    ruleDefect: false);
+                row.Actions = Telretia.QuickFixRules.ForCalc(true, sameLevel,
+                    false, true,
+                    false, false,
+                    false);
                 row.PurposeChoices = CheckPurposeChoices;
                 rows.Add(row);
             }
@@ -455,10 +455,10 @@ namespace AlraDex.Apartments.ViewModels
             // matrix fix.
             RoomEntry badMatrix = entry.Rooms.FirstOrDefault(r => !r.Guessed
                 && (!string.IsNullOrEmpty(r.MatrixError) || r.NoKind));
-            row.Actions = Telretia.QuickFixRules.ForCalc(rowConflict: false, conflictSameLevel: false,
-                byPurpose: byPurpose, ownError: ownError,
-                canReassignMany: guessed.Count > 0, guessedUnnamed: guessedNoName,
-                ruleDefect: badMatrix != null);
+            row.Actions = Telretia.QuickFixRules.ForCalc(false, false,
+                byPurpose, ownError,
+                guessed.Count > 0, guessedNoName,
+                badMatrix != null);
             row.PurposeChoices = CheckPurposeChoices;
             row.MissingRooms = guessed.Select(r => new KeyValuePair<string, string>(r.Name, r.Purpose)).ToList();
             if (badMatrix != null)

@@ -37,7 +37,7 @@ namespace AlraDex.Apartments.ViewModels
                     // Each removed row is kept with its key and its selection state. Rows come out
                     // of both Issues and _checkSelection, so neither list keeps a row the other
                     // has lost.
-                    _checkGone.Keep(IssueKey(r.Issue), new GoneRow<CheckIssueRow>(r, _checkSelection.Contains(r)));
+                    _checkGone.Keep(IssueKey(r.Issue), new GoneRow<CheckIssueRow>(r, _checkSelection.Contains(r), r.RoomIds.Select(AlraDex.Core.Elements.ElementIds.Number)));
                     Issues.Remove(r);
                 }
                 _checkSelection.RemoveAll(gone.Contains);
@@ -194,10 +194,10 @@ namespace AlraDex.Apartments.ViewModels
             // Without an active source the matrix is taken as empty, so the lists keep only the
             // settings values.
             var rows = _activeSource != null ? _activeSource.Matrix : new List<MatrixRow>();
-            NameList.Sync(CheckPurposeChoices, QuickFixRules.PurposeChoices(
+            AlraDex.Core.Watch.NameList.Sync(CheckPurposeChoices, QuickFixRules.PurposeChoices(
                 Settings.Purposes, ApartmentsSettings.SplitList(Settings.AllowedPurposes),
                 rows.Where(m => m != null).Select(m => m.Purpose)));
-            NameList.Sync(CheckNameChoices, QuickFixRules.NameChoices(rows
+            AlraDex.Core.Watch.NameList.Sync(CheckNameChoices, QuickFixRules.NameChoices(rows
                 .Where(m => m != null).Select(m => m.Name)));
         }
 

@@ -1,3 +1,4 @@
+using Apartments.Core;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,3 +1,4 @@
+using Apartments.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -268,7 +269,7 @@ namespace AlraDex.Apartments.ViewModels
             if (row == null || SelectedTable == null) return;
             var index = SelectedTable.Rows.IndexOf(row.Model);
             if (index < 0) return;
-            var copy = row.Model.Copy();
+            var copy = row.Model.Clone();
             // The copy goes right after the original in both the model and the view list; both use
             // the model index, which relies on Rows mirroring SelectedTable.Rows.
             SelectedTable.Rows.Insert(index + 1, copy);
@@ -400,12 +401,12 @@ namespace AlraDex.Apartments.ViewModels
                     ClassifyPlan.Select(r => r.RowKey),
                     out var rowKey))
                 {
-                    case ChoiceStep.Keep:
+                    case ChoiceStep.Kept:
                         var keptRow = ClassifyPlanRowOf(rowKey);
                         if (keptRow != null && !ReferenceEquals(_selectedClassifyPlan, keptRow))
                             SelectedClassifyPlan = keptRow;
                         return null;
-                    case ChoiceStep.FirstRow:
+                    case ChoiceStep.Returned:
                         var only = ClassifyPlanRowOf(rowKey);
                         string gone = null;
                         // The single remaining row is selected only when no lost rooms are
@@ -420,7 +421,7 @@ namespace AlraDex.Apartments.ViewModels
                         // whether or not a row was selected.
                         _classifyLostRooms = null;
                         return gone;
-                    case ChoiceStep.Cleared:
+                    case ChoiceStep.Replaced:
                         // The lost rooms are stored only on the first loss; while the choice
                         // already has a lost state, the earlier set is kept instead of being
                         // overwritten by a later selection.

@@ -1,3 +1,4 @@
+using Apartments.Core;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -59,8 +60,6 @@ namespace AlraDex.Apartments.ViewModels
 		private string _checkSignature;
 		private bool _checkStale;
 		private ClassifyPlanRow _selectedClassifyPlan;
-		private HashSet<long> _classifyLostRooms;
-		private bool _classifySyncing;
 		private ClassificationRowViewModel _selectedClassifyRow;
 		private ClassificationTable _selectedTable;
 		private bool _classifying;
@@ -279,7 +278,7 @@ namespace AlraDex.Apartments.ViewModels
 			// Rows are matched to incoming problems by model reference, so existing rows, and
 			// their checked state, are reused rather than recreated. Null problems are skipped.
 			var rows = RowSync.Merge(Problems, problems.Where(p => p != null), r => r.Model, p => p,
-				p => new AssemblyProblemRow(p));
+				p => new AssemblyProblemRow(p), null);
 			RowSync.Apply(Problems, rows);
 			// Свежий сбор заменил список целиком; снятое ранее за эту сессию
 			// неактуально и возвращаться не должно.
@@ -319,6 +318,9 @@ namespace AlraDex.Apartments.ViewModels
 		/// <summary>Список замечаний сбора устарел после правки модели. Замечания,
 		/// чьи помещения вернулись в модель, возвращаются в список; замечания по
 		/// удалённым помещениям и квартирам из него убираются.</summary>
+		private bool AssemblyMatter(WatchScan scan) => Problems.Count > 0
+			&& (scan.RoomsTouched || scan.DeletedAny(Problems.Select(p => p.RoomId)));
+
 		private void AssemblyModelChanged(WatchScan scan)
 		{
 			// Scans that do not concern assembly leave the list and the stale flag untouched.

@@ -1,3 +1,4 @@
+using AlraDex.Apartments.Models;
 using System.Collections.Generic;
 using Math = System.Math;
 

@@ -1,26 +1,27 @@
-using ApartmentCalc;
+using AlraDex.Apartments.Models;
+using AlraDex.Apartments.Services;
 using Autodesk.Revit.DB;
 
 namespace AlraDex.Apartments.ViewModels
 {
     public class AssemblyProblemRow : RowBase
     {
-        public AssemblyProblemRow(ProblemModel model)
+        public AssemblyProblemRow(AssemblyProblem model)
         {
-            // A null model becomes an empty ProblemModel, so the forwarding properties never
+            // A null model becomes an empty AssemblyProblem, so the forwarding properties never
             // dereference null.
-            Model = model ?? new ProblemModel();
+            Model = model ?? new AssemblyProblem();
             // Actions are computed once, here, from Issue and CanAdd. They do not follow later
             // changes.
-            Actions = ProblemActionFactory.FromIssue(Model.Issue, Model.CanAdd);
+            Actions = QuickFixRules.ForAssembly(Model.Issue, Model.CanAdd);
         }
 
-        public ProblemModel Model { get; }
-        public EditorAction Actions { get; }
+        public AssemblyProblem Model { get; }
+        public FixActions Actions { get; }
 
         public ElementId Id => Model.Id;
         public ElementId RoomId => Model.RoomId;
-        public ProblemKind Issue => Model.Issue;
+        public AssemblyIssue Issue => Model.Issue;
         public string Display => Model.Display;
         public string Detail => Model.Detail;
         public bool CanAdd => Model.CanAdd;
@@ -37,7 +38,7 @@ namespace AlraDex.Apartments.ViewModels
             }
         }
 
-        public bool AddButton => (Actions & EditorAction.AddToApartment) == EditorAction.AddToApartment;
+        public bool AddButton => (Actions & FixActions.AddToApartment) == FixActions.AddToApartment;
 
         public string ShowTip
         {
@@ -45,7 +46,7 @@ namespace AlraDex.Apartments.ViewModels
             {
                 // A door-to-void issue whose element differs from the room gets the embrasure tip.
                 // Every other case gets the general tip.
-                if (Issue == ProblemKind.DoorToVoid && Id != null && Id != RoomId)
+                if (Issue == AssemblyIssue.DoorToVoid && Id != null && Id != RoomId)
                     return LocalizedText.Messages.FixDoorTipEmbrasure();
                 return LocalizedText.Messages.FixDoorTip();
             }

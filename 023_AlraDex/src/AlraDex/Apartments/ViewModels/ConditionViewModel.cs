@@ -1,17 +1,17 @@
+using Apartments.Core;
+using AlraDex.Apartments.Services;
 using System.Collections.Generic;
-using ApartmentCalc;
-using ApartmentImport;
 
 namespace AlraDex.Apartments.ViewModels
 {
     public class ConditionViewModel : RowBase
     {
         /// <summary>The settings model this row edits.</summary>
-        public ConditionModel Model { get; }
+        public ConditionCell Model { get; }
         /// <summary>
         /// A null model is replaced with a fresh one, so Model is never null.
         /// </summary>
-        public ConditionViewModel(ConditionModel model) { Model = model ?? new ConditionModel(); }
+        public ConditionViewModel(ConditionCell model) { Model = model ?? new ConditionCell(); }
         public List<string> Kinds => ConditionKinds.All;
         public string Kind
         {
@@ -56,11 +56,11 @@ namespace AlraDex.Apartments.ViewModels
                 // A blank value is never an error. Numeric kinds go to the classifier and two
                 // kinds to the parser. Every other kind is never an error.
                 if (string.IsNullOrWhiteSpace(Model.Value)) return null;
-                if (ApartmentClassifier.IsNumericKind(Model.Kind))
-                    return ApartmentClassifier.IsValidCondition(Model.Kind, Model.Value) ? null : LocalizedText.Messages.UZ();
+                if (ClassifyService.IsNumericKind(Model.Kind))
+                    return ClassifyService.IsValidCondition(Model.Kind, Model.Value) ? null : LocalizedText.Messages.UZ();
                 if (Model.Kind != LocalizedText.Messages.NY() && Model.Kind != LocalizedText.Messages.Ny())
                     return null;
-                return ConditionParser.TryParse(Model.Value, out List<ConditionIssue> _, out string _) ? null : LocalizedText.Messages.Qg();
+                return RoomConditions.TryParse(Model.Value, out List<RoomCondition> _, out string _) ? null : LocalizedText.Messages.Qg();
             }
         }
         /// <summary>

@@ -6,7 +6,7 @@ namespace AlraDex.Apartments.ViewModels
     /// <summary>
     /// Adds nothing to the base command and only exposes it under the view-model namespace.
     /// </summary>
-    public class RelayCommand : Revit
+    public class RelayCommand : AlraDex.Core.Views.RevitCommand
     {
         public RelayCommand(Action<object> execute, Predicate<object> canExecute = null)
             : base(execute, canExecute) { }

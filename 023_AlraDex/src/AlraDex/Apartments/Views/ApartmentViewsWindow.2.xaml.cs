@@ -1,11 +1,11 @@
+using AlraDex.Apartments.Services;
+using Apartments.Icons;
+using AlraDex.Apartments.ViewModels;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ApartmentNumbering;
 using Autodesk.Revit.UI;
-using b;
-using RoomGrouping;
 
 namespace AlraDex.Apartments.Views
 {
@@ -15,14 +15,14 @@ namespace AlraDex.Apartments.Views
     /// </summary>
     public partial class ApartmentViewsWindow : Window
     {
-        private readonly CropMaskViewModel _vm;
+        private readonly ApartmentViewsViewModel _vm;
         private bool _counted;
 
         public ApartmentViewsWindow(UIDocument uidoc)
         {
             AlraDex.Core.Themes.ThemeManager.EnsureInitialized();
             InitializeComponent();
-            _vm = new CropMaskViewModel(uidoc) { OwnerWindow = this };
+            _vm = new ApartmentViewsViewModel(uidoc) { OwnerWindow = this };
             _vm.Presets.OwnerWindow = this;
             DataContext = _vm;
 
@@ -30,11 +30,11 @@ namespace AlraDex.Apartments.Views
             {
                 if (_counted) return;
                 _counted = true;
-                UsageTracker.WindowOpened();
+                ApartmentsSession.WindowOpened();
             };
             Closed += (s, e) =>
             {
-                if (_counted) UsageTracker.WindowClosed();
+                if (_counted) ApartmentsSession.WindowClosed();
                 _counted = false;
                 _vm.OnWindowClosed();
             };
@@ -105,7 +105,7 @@ namespace AlraDex.Apartments.Views
             else if (_cropHit == CropRightHit) offsetMm = at.X - 180;
             else if (_cropHit == CropBottomHit) offsetMm = at.Y - 130;
             else offsetMm = 60 - at.X;
-            _vm.SetCropOffset(offsetMm);
+            _vm.DragCrop(offsetMm);
         }
 
         private void CropHit_Up(object sender, MouseButtonEventArgs e)

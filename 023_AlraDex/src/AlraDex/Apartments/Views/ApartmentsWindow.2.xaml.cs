@@ -1,14 +1,13 @@
+using AlraDex.Apartments.ViewModels;
 using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ApartmentNumbering;
 using App.Localization;
 using Apartments.Core;
 using Autodesk.Revit.UI;
 using AlraDex.Apartments.Services;
-using RoomGrouping;
 
 namespace AlraDex.Apartments.Views
 {
@@ -113,18 +112,13 @@ namespace AlraDex.Apartments.Views
                 // count and OnWindowLoaded to one call per opening.
                 if (_opened) return;
                 _opened = true;
-                UsageTracker.WindowOpened();
+                ApartmentsSession.WindowOpened();
                 _vm.OnWindowLoaded();
-            };
-
-            ContentRendered += (s, e) =>
-            {
-                _vm.OnContentRendered();
             };
 
             Closed += (s, e) =>
             {
-                if (_opened) UsageTracker.WindowClosed();
+                if (_opened) ApartmentsSession.WindowClosed();
                 _opened = false;
                 _vm.TableShown = false;
                 _vm.OnWindowClosed();

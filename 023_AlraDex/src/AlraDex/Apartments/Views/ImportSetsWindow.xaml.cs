@@ -23,7 +23,7 @@ public partial class ImportSetsWindow : Window
 		// A failing icon load is swallowed and the window opens without one.
 		try
 		{
-			Icon = (ImageSource)ApartmentImport.AppIconLoader.A(32);
+			Icon = (ImageSource)global::Apartments.Core.PlanIconFactory.CreatePlanIcon(32);
 		}
 		catch
 		{

@@ -1,8 +1,8 @@
+using AlraDex.Apartments.ViewModels;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using App.Localization;
-using RoomGrouping;
 using AlraDex.Core.Themes;
 
 namespace AlraDex.Apartments.Views
@@ -87,7 +87,7 @@ namespace AlraDex.Apartments.Views
             ApartmentsViewModel vm = DataContext as ApartmentsViewModel;
             // The hint is collapsed only when the context is an ApartmentsViewModel and f returns
             // true for this key. Any other context, or none, leaves it visible.
-            Visibility = vm != null && vm.f(SectionKey)
+            Visibility = vm != null && vm.IsHintHidden(SectionKey)
                 ? Visibility.Collapsed
                 : Visibility.Visible;
         }
@@ -98,7 +98,7 @@ namespace AlraDex.Apartments.Views
         /// </summary>
         private void HideClick(object sender, RoutedEventArgs e)
         {
-            (DataContext as ApartmentsViewModel)?.G(SectionKey);
+            (DataContext as ApartmentsViewModel)?.HideHint(SectionKey);
         }
     }
 }

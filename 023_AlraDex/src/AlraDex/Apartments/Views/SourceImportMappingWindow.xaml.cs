@@ -5,10 +5,11 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using ApartmentImport;
 using AlraDex.Apartments.Models;
 using AlraDex.Core.Themes;
 using AlraDex.Core.Views;
+using AlraDex.Core.Xlsx;
+using AlraDex.Apartments.Services;
 
 namespace AlraDex.Apartments.Views;
 
@@ -45,13 +46,13 @@ public partial class SourceImportMappingWindow : Window
 		Title = LocalizedText.Messages.ac();
 		try
 		{
-			Icon = (ImageSource)AppIconLoader.A(32);
+			Icon = (ImageSource)global::Apartments.Core.PlanIconFactory.CreatePlanIcon(32);
 		}
 		catch
 		{
 		}
 
-		foreach (var sheetName in SheetImporter.C(path))
+		foreach (var sheetName in SourceExcel.SheetNames(path))
 		{
 			SheetCombo.Items.Add(sheetName);
 		}
@@ -88,7 +89,7 @@ public partial class SourceImportMappingWindow : Window
 		var useSaved = initial is { Columns: { } columns } && columns.Count == _fields.Length;
 		if (!useSaved && sheetForGuess != null)
 		{
-			guessed = SheetImporter.GetColumnIndexes(Cells(sheetForGuess), _fields);
+			guessed = SourceExcel.GuessColumns(_path, sheetForGuess, _fields);
 		}
 
 		for (var i = 0; i < _fields.Length; i++)
@@ -106,7 +107,7 @@ public partial class SourceImportMappingWindow : Window
 				TextTrimming = TextTrimming.CharacterEllipsis
 			};
 			Grid.SetColumn(textBlock, 0);
-			var columnName = useSaved ? SheetImporter.GetColumnName(initial.Columns[i]) : guessed != null ? SheetImporter.GetColumnName(guessed[i]) : SheetImporter.GetColumnName(i);
+			var columnName = useSaved ? SourceExcel.ColumnLetters(initial.Columns[i]) : guessed != null ? SourceExcel.ColumnLetters(guessed[i]) : SourceExcel.ColumnLetters(i);
 			TextBox textBox = new()
 			{
 				Text = columnName,
@@ -148,7 +149,7 @@ public partial class SourceImportMappingWindow : Window
 		// Ordinal name match: the file is read again only for a different sheet.
 		if (!string.Equals(sheet, _cellsSheet, StringComparison.Ordinal))
 		{
-			_cells = SheetImporter.A(_path, sheet);
+			_cells = XlsxReader.ReadSheet(_path, sheet, out _);
 			_cellsSheet = sheet;
 		}
 
@@ -171,11 +172,11 @@ public partial class SourceImportMappingWindow : Window
 		var cells = Cells(sheet);
 		// An invalid start row previews from row 2; the error itself is shown by CheckColumns.
 		var startRow = StartRow(out _);
-		var maxRow = SheetImporter.GetMaxRow(cells);
+		var maxRow = SourceExcel.LastRow(_path, sheet);
 		RowCountText.Text = maxRow == 0 ? LocalizedText.Messages.aE() : LocalizedText.Messages.aD() + maxRow + (startRow > maxRow ? LocalizedText.Messages.ad() : string.Empty);
 		PreviewList.Items.Clear();
 		// The preview shows at most 8 rows.
-		foreach (var item in SheetImporter.ReadRows(cells, startRow, columns, 8))
+		foreach (var item in SourceExcel.Preview(_path, sheet, startRow, columns, 8))
 		{
 			PreviewList.Items.Add(item);
 		}
@@ -261,7 +262,8 @@ public partial class SourceImportMappingWindow : Window
 		}
 
 		// Accepts 1 to 1,000,000; for example "0" gives a problem text and a start row of 2.
-		problem = ApartmentCalc.NumberParser.A(LocalizedText.Messages.aI(), StartRowBox.Text, 1, StartRowMax, out var row);
+		problem = int.TryParse((StartRowBox.Text ?? string.Empty).Trim(), NumberStyles.Integer, CultureInfo.CurrentCulture, out var row) && row >= 1 && row <= StartRowMax
+			? null : LocalizedText.Messages.aI();
 		return problem == null ? row : 2;
 	}
 
@@ -283,7 +285,7 @@ public partial class SourceImportMappingWindow : Window
 		}
 
 		var startRow = StartRow(out _);
-		var maxRow = SheetImporter.GetMaxRow(Cells(sheet));
+		var maxRow = SourceExcel.LastRow(_path, sheet);
 		// An empty sheet (max row 0) passes; only a start row past the last filled row of a
 		// non-empty sheet is refused.
 		if (maxRow > 0 && startRow > maxRow)
@@ -307,5 +309,19 @@ public partial class SourceImportMappingWindow : Window
 	{
 		base.OnSourceInitialized(e);
 		ThemeManager.TitleBar(this);
+	}
+
+	/// <summary>Колонка по буквам Excel («A», «BC»): номер с нуля; пусто или не буквы — нет.</summary>
+	private static bool ParseColumn(string text, out int column)
+	{
+		var letters = (text ?? string.Empty).Trim().ToUpperInvariant();
+		column = -1;
+		if (letters.Length == 0 || letters.Length > 3 || !letters.All(c => c >= 'A' && c <= 'Z'))
+		{
+			return false;
+		}
+
+		column = XlsxReader.ColToIndex(letters) - 1;
+		return true;
 	}
 }

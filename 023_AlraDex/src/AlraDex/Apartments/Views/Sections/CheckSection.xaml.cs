@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ApartmentRooms;
 using AlraDex.Apartments.ViewModels;
 using AlraDex.Core.Themes;
 
@@ -11,15 +10,15 @@ namespace AlraDex.Apartments.Views.Sections
     /// <summary>The check register: its selection goes to the view model, which can hand rows back to reselect.</summary>
     public partial class CheckSection : UserControl
     {
-        private ApartmentViewModel _vm;
+        private ApartmentsViewModel _vm;
 
         public CheckSection()
         {
             ThemeManager.EnsureInitialized();
             InitializeComponent();
-            // Selection changes made before an ApartmentViewModel is the DataContext are not
+            // Selection changes made before an ApartmentsViewModel is the DataContext are not
             // passed on.
-            IssuesList.SelectionChanged += (s, e) => _vm?.SelectIssues(IssuesList.SelectedItems);
+            IssuesList.SelectionChanged += (s, e) => _vm?.SetCheckSelection(IssuesList.SelectedItems);
             DataContextChanged += OnDataContextChanged;
         }
 
@@ -27,7 +26,7 @@ namespace AlraDex.Apartments.Views.Sections
         {
             // Unhooks the old model so a replaced context no longer reselects rows here.
             if (_vm != null) _vm.CheckSelectionKept -= KeepSelection;
-            _vm = DataContext as ApartmentViewModel;
+            _vm = DataContext as ApartmentsViewModel;
             if (_vm != null) _vm.CheckSelectionKept += KeepSelection;
         }
 

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using ApartmentRooms;
 using AlraDex.Apartments.ViewModels;
 using AlraDex.Core.Themes;
 
@@ -33,13 +32,13 @@ namespace AlraDex.Apartments.Views.Sections
             // rebinding.
             DataContextChanged += (s, e) =>
             {
-                if (e.OldValue is ApartmentViewModel old)
+                if (e.OldValue is ApartmentsViewModel old)
                 {
                     old.ClassifyRowAdded -= FocusResult;
                     old.ClassifyCellRequested -= FocusCell;
                     old.ClassifyTargetRequested -= FocusTarget;
                 }
-                if (e.NewValue is ApartmentViewModel vm)
+                if (e.NewValue is ApartmentsViewModel vm)
                 {
                     vm.ClassifyRowAdded += FocusResult;
                     vm.ClassifyCellRequested += FocusCell;

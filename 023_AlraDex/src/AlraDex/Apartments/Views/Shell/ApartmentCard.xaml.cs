@@ -1,14 +1,14 @@
+using AlraDex.Apartments.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ApartmentRooms;
 using AlraDex.Apartments.Services;
 
 namespace AlraDex.Apartments.Views.Shell;
 
 public partial class ApartmentCard : UserControl
 {
-    private ApartmentViewModel _vm;
+    private ApartmentsViewModel _vm;
     private bool _collapsed;
 
     public ApartmentCard()
@@ -17,9 +17,9 @@ public partial class ApartmentCard : UserControl
 
         // The card subscribes only while loaded, and Loaded picks up any context set earlier.
         // Unloaded drops the handler so the view model no longer holds the card.
-        Loaded      += (s, e) => Attach(DataContext as ApartmentViewModel);
+        Loaded      += (s, e) => Attach(DataContext as ApartmentsViewModel);
         Unloaded    += (s, e) => Attach(null);
-        DataContextChanged += (s, e) => { if (IsLoaded) Attach(e.NewValue as ApartmentViewModel); };
+        DataContextChanged += (s, e) => { if (IsLoaded) Attach(e.NewValue as ApartmentsViewModel); };
     }
 
     /// <summary>Collapsed to its header strip.</summary>
@@ -43,7 +43,7 @@ public partial class ApartmentCard : UserControl
 
     // VM wiring
 
-    private void Attach(ApartmentViewModel vm)
+    private void Attach(ApartmentsViewModel vm)
     {
         // Attaching the same model twice, or null twice, is a no-op, so the handler is never added
         // twice.

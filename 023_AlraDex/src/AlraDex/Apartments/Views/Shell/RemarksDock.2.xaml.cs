@@ -1,7 +1,7 @@
+using AlraDex.Apartments.ViewModels;
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using RoomGrouping;
 using App.Localization;
 
 namespace AlraDex.Apartments.Views.Shell
@@ -38,20 +38,20 @@ namespace AlraDex.Apartments.Views.Shell
             // Passes every selected remark, not just the changed ones; without a view model the
             // selection is dropped.
             var vm = DataContext as ApartmentsViewModel;
-            if (vm != null) vm.SetSelectedRemarks(RemarkList.SelectedItems);
+            if (vm != null) vm.SetRemarkSelection(RemarkList.SelectedItems);
         }
 
         private void More_Click(object sender, RoutedEventArgs e)
         {
             var element = sender as FrameworkElement;
-            var remark = element == null ? null : element.DataContext as RemarkItem;
+            var remark = element == null ? null : element.DataContext as RemarkRow;
             // Clicks from elements not bound to a remark open no menu.
             if (remark == null) return;
 
             // A new menu is built on each click, so it always shows the remark's current actions,
             // opened below the button.
             var menu = new ContextMenu { PlacementTarget = element, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
-            foreach (MenuAction entry in remark.More)
+            foreach (RemarkFix entry in remark.More)
                 menu.Items.Add(new MenuItem { Header = entry.Text, ToolTip = entry.Tip, Command = entry.Command, CommandParameter = entry.Parameter });
             menu.IsOpen = true;
         }

@@ -1,7 +1,7 @@
+using AlraDex.Apartments.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ApartmentRooms;
 using AlraDex.Core.Themes;
 
 namespace AlraDex.Apartments.Views.Stages;
@@ -16,12 +16,12 @@ public partial class NumberingSample : UserControl
     }
 
     /// <summary>
-    /// A missing or non-string tag reaches ToggleScheme as null; without an ApartmentViewModel as
+    /// A missing or non-string tag reaches ToggleScheme as null; without an ApartmentsViewModel as
     /// DataContext the click does nothing.
     /// </summary>
     private void SchemeToggle_Click(object sender, MouseButtonEventArgs e)
     {
-        if (sender is FrameworkElement el && DataContext is ApartmentViewModel vm)
+        if (sender is FrameworkElement el && DataContext is ApartmentsViewModel vm)
             vm.ToggleScheme(el.Tag as string);
     }
 }

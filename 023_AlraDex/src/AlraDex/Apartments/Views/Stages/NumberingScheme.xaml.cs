@@ -1,7 +1,7 @@
+using AlraDex.Apartments.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ApartmentRooms;
 using AlraDex.Core.Themes;
 
 namespace AlraDex.Apartments.Views.Stages;
@@ -18,12 +18,12 @@ public partial class NumberingScheme : UserControl
     }
 
     /// <summary>
-    /// A missing or non-string tag reaches PickCorner as null; without an ApartmentViewModel as
+    /// A missing or non-string tag reaches PickCorner as null; without an ApartmentsViewModel as
     /// DataContext the click does nothing.
     /// </summary>
     private void CornerClick(object sender, MouseButtonEventArgs e)
     {
-        if (sender is FrameworkElement el && DataContext is ApartmentViewModel vm)
+        if (sender is FrameworkElement el && DataContext is ApartmentsViewModel vm)
             vm.PickCorner(el.Tag as string);
     }
 }
