@@ -1,0 +1,263 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using AlraDex.Apartments;
+using AlraDex.Apartments.Models;
+using AlraDex.Apartments.Revit;
+using AlraDex.Apartments.Services;
+using AlraDex.Core.Export;
+using Apartments.Core;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.UI;
+using Xunit;
+
+namespace AlraDex.Tests
+{
+    /// <summary>Part 023, «Квартирография»: its jobs on the Revit stand-in, then the rules they rest on.</summary>
+    [Collection("profile")]
+    public class ApartmentsTests
+    {
+        private const double SqFt = 0.09290304;
+        private static readonly Category RoomCategory = new Category(BuiltInCategory.OST_Rooms, "Помещения");
+
+        /// <summary>
+        /// Two levels; on «Этаж 1» apartment «А» (a living room and a kitchen) and apartment «Б»
+        /// (one living room); every room carries the apartment parameters of the default map.
+        /// </summary>
+        private sealed class Model
+        {
+            public readonly Document Doc = new Document("Дом");
+            public readonly ApartmentsSettings Settings = new ApartmentsSettings();
+            public readonly SourceSet Source = new SourceSet
+            {
+                Name = "Основной",
+                Matrix =
+                {
+                    new MatrixRow { Name = "Жилая комната", Kind = RoomKind.Living, Factor = 1 },
+                    new MatrixRow { Name = "Кухня", Kind = RoomKind.Service, Factor = 1 },
+                    new MatrixRow { Name = "Лоджия", Kind = RoomKind.Unheated, Factor = 0.5 }
+                },
+                Types = { new ApartmentTypeRow { Name = "1к", LivingRooms = 1 }, new ApartmentTypeRow { Name = "2к", LivingRooms = 2 } }
+            };
+            public readonly Level First, Second;
+            public readonly List<Room> Rooms = new List<Room>();
+
+            public Model()
+            {
+                First = Doc.Add(new Level { Name = "Этаж 1", Elevation = 0 });
+                Second = Doc.Add(new Level { Name = "Этаж 2", Elevation = 10 });
+            }
+
+            public Room Room(string name, double squareMetres, string key, Level level = null, double x = 0, double y = 0)
+            {
+                var room = Doc.Add(new Room { Category = RoomCategory, Name = name, Area = squareMetres / SqFt, LevelId = (level ?? First).Id, Location = new LocationPoint(new XYZ(x, y, 0)) });
+                room.Number = room.Id.Value.ToString();
+                foreach (ParamDef def in ApartmentParams.All)
+                    room.SetParameter(Settings.ParamName(def.Key), def.Kind == ParamKind.Text ? (object)string.Empty : def.Kind == ParamKind.Integer || def.Kind == ParamKind.YesNo ? (object)0 : 0.0);
+                room.SetParameter(Settings.ParamName(ApartmentParams.Purpose), "Квартира");
+                room.SetParameter(Settings.ParamName(ApartmentParams.Id), key);
+                Rooms.Add(room);
+                return room;
+            }
+
+            public string Text(Element room, string key) => ParamService.GetText(room, Settings.ParamName(key));
+
+            /// <summary>Runs as the window does: in a Revit turn of the work queue.</summary>
+            public T InRevit<T>(Func<T> work)
+            {
+                T result = default(T);
+                var uiapp = new UIApplication(Doc);
+                AlraDex.Core.RevitQueue.Start();
+                try
+                {
+                    AlraDex.Core.RevitQueue.Post(app => result = work(), "apartments");
+                    ExternalEvent.RunPending(uiapp);
+                }
+                finally { AlraDex.Core.RevitQueue.Stop(); }
+                return result;
+            }
+        }
+
+        [Fact]
+        public void ModulePutsThreeButtonsOnThePanelNamingTheirCommands()
+        {
+            var app = new UIControlledApplication();
+            app.CreateRibbonTab("AlraDex");
+
+            new ApartmentsModule().Register(app, "AlraDex");
+            AlraDex.Core.RibbonHelper.FlushPendingButtons();
+
+            var items = app.GetRibbonPanels("AlraDex").SelectMany(p => p.GetItems()).OfType<PushButton>()
+                .Where(b => b.ClassName.StartsWith("AlraDex.Apartments.", StringComparison.Ordinal)).ToList();
+            Assert.Equal(new[] { "Apartments", "ApartmentViews", "SelectApartment" }, items.Select(b => b.Name));
+            Assert.All(items, b => Assert.True(typeof(IExternalCommand).IsAssignableFrom(typeof(ApartmentsModule).Assembly.GetType(b.ClassName, true))));
+        }
+
+        /// <summary>«А»: a living room and a kitchen on the first level, a loggia on the second; «Б»: one living room.</summary>
+        private static (Model Model, Room[] A, Room B) TwoApartments()
+        {
+            var m = new Model();
+            var a = new[]
+            {
+                m.Room("Жилая комната", 20, "А"),
+                m.Room("Кухня", 10, "А"),
+                m.Room("Лоджия", 4, "А", m.Second)
+            };
+            Room b = m.Room("Жилая комната", 15, "Б", x: 100);
+            return (m, a, b);
+        }
+
+        private static List<ApartmentEntry> Calculated(Model m)
+        {
+            List<Room> rooms = m.Rooms;
+            return CalcService.Build(m.Doc, rooms, m.Settings, m.Source);
+        }
+
+        [Fact]
+        public void CalculationSumsAreasByKindAndFindsTheTypeAndWritesThem()
+        {
+            var (m, a, _) = TwoApartments();
+
+            List<ApartmentEntry> apartments = Calculated(m);
+            OperationResult written = m.InRevit(() => CalcService.Write(m.Doc, apartments, m.Settings, m.Source, null));
+
+            ApartmentEntry first = apartments.Single(x => x.Key == "А");
+            Assert.Equal(20, first.Living, 3);
+            Assert.Equal(30, first.Inner, 3);
+            Assert.Equal(32, first.Total, 3);
+            Assert.Equal(1, first.LivingRooms);
+            Assert.Equal("1к", first.TypeName);
+            Assert.True(written.Ok, string.Join("; ", written.Failures));
+            Assert.Equal("1к", m.Text(a[1], ApartmentParams.ApartmentType));
+        }
+
+        [Fact]
+        public void NumberingGivesNumbersInRowOrderAndWritesThemToTheRooms()
+        {
+            var (m, a, b) = TwoApartments();
+            List<ApartmentEntry> apartments = Calculated(m);
+
+            List<NumberingService.NumberPlan> plans = NumberingService.Plan(m.Doc, apartments, m.Settings, null);
+            OperationResult result = m.InRevit(() => NumberingService.Apply(m.Doc, plans, m.Settings));
+
+            Assert.Equal(new[] { "А", "Б" }, plans.Select(p => p.Key));
+            Assert.Equal(new[] { "1", "2" }, plans.Select(p => p.Now));
+            Assert.Equal(2, result.Apartments);
+            Assert.Equal("1", m.Text(a[2], ApartmentParams.ApartmentNumber));
+            Assert.Equal("2", m.Text(b, ApartmentParams.ApartmentNumber));
+        }
+
+        [Fact]
+        public void ClassificationWritesTheLastMatchingRowOfTheTable()
+        {
+            var (m, a, b) = TwoApartments();
+            foreach (Room room in m.Rooms) room.SetParameter("Класс", string.Empty);
+            var table = new ClassificationTable { Name = "Класс", TargetParameter = "Класс" };
+            table.Rows.Add(new ClassificationRow { Result = "малая", Conditions = { new ConditionCell { Kind = ConditionKinds.LivingRooms, Value = "1" } } });
+            table.Rows.Add(new ClassificationRow { Result = "большая", Conditions = { new ConditionCell { Kind = ConditionKinds.MinArea, Value = "25", AreaSource = string.Empty } } });
+            m.Source.Tables.Add(table);
+
+            var problems = new List<ClassifyIssue>();
+            List<ClassifyService.ClassifyPlan> plan = ClassifyService.Plan(m.Doc, Calculated(m), m.Source, m.Settings, false, problems);
+            OperationResult result = m.InRevit(() => ClassifyService.Apply(m.Doc, plan));
+
+            Assert.Empty(problems);
+            Assert.Equal(2, result.Apartments);
+            Assert.Equal("большая", ParamService.GetText(a[0], "Класс"));
+            Assert.Equal("малая", ParamService.GetText(b, "Класс"));
+        }
+
+        [Fact]
+        public void SelectApartmentFindsEveryRoomWithTheIdsOfThePickedRooms()
+        {
+            var (m, a, _) = TwoApartments();
+
+            List<SelectedApartment> found = SelectedApartment.Of(m.Doc, new[] { a[0] }, Store.Load(m.Doc).Settings);
+
+            Assert.Equal("А", found.Single().Key);
+            Assert.Equal(a.Select(r => r.Id), found.Single().Rooms.Select(r => r.Id).OrderBy(id => id.Value));
+        }
+
+        [Fact]
+        public void CheckReportsUnplacedAndUnnamedRoomsAndDuplicateIds()
+        {
+            var (m, _, _) = TwoApartments();
+            Room unplaced = m.Room("Кладовая", 0, string.Empty);
+            unplaced.Location = null;
+            Room unnamed = m.Room(string.Empty, 5, string.Empty);
+
+            List<CheckIssue> issues = CheckService.Run(m.Doc, m.Rooms, m.Settings, m.Source);
+
+            Assert.Contains(issues, i => i.Kind == IssueKind.Unplaced && i.Id == unplaced.Id);
+            Assert.Contains(issues, i => i.Kind == IssueKind.NoName && i.Id == unnamed.Id);
+        }
+
+        [Fact]
+        public void ReportHasAnApartmentSheetAndARoomSheetWrittenAsCsv()
+        {
+            var (m, _, _) = TwoApartments();
+            List<TableWriter.Table> tables = ReportService.Build(Calculated(m));
+            string path = Path.Combine(Path.GetTempPath(), "alradex-apartments-" + Guid.NewGuid().ToString("N") + ".csv");
+
+            List<string> paths = ReportService.CsvPaths(path, tables);
+            for (int i = 0; i < tables.Count; i++) TableWriter.WriteCsv(tables[i].Header, tables[i].Rows, paths[i]);
+
+            Assert.Equal(2, tables.Count);
+            Assert.Equal(2, tables[0].Rows.Count);
+            Assert.Equal(4, tables[1].Rows.Count);
+            Assert.Contains("Кухня", File.ReadAllText(paths[1]));
+            foreach (string written in paths) File.Delete(written);
+        }
+
+        [Fact]
+        public void SourcesAreKeptInTheProfileAndReadBack()
+        {
+            using (var profile = new TestProfile())
+            {
+                var set = new Model().Source;
+                set.Floors.Add(new TypicalFloorRow { Level = "Этаж 3", Typical = "Этаж 2" });
+
+                SourceStore.Save(new List<SourceSet> { set });
+                SourceSet back = SourceStore.Load().Single();
+
+                Assert.Equal("Основной", back.Name);
+                Assert.Equal(set.Matrix.Select(r => r.Name + r.Factor), back.Matrix.Select(r => r.Name + r.Factor));
+                Assert.Equal("Этаж 2", back.Floors.Single().Typical);
+            }
+        }
+
+        [Fact]
+        public void SourcesGoToAWorkbookAndComeBack()
+        {
+            var set = new Model().Source;
+            string path = Path.Combine(Path.GetTempPath(), "alradex-sources-" + Guid.NewGuid().ToString("N") + ".xlsx");
+
+            SourceExcel.Export(set, path);
+            var back = new SourceSet { Name = "Импорт" };
+            var result = SourceExcel.Import(back, path, SourceExcel.ImportMode.Replace);
+
+            Assert.Equal(set.Matrix.Select(r => r.Name), back.Matrix.Select(r => r.Name));
+            Assert.Equal(0.5, back.Matrix.Single(r => r.Name == "Лоджия").Factor, 3);
+            Assert.Equal(set.Types.Select(t => t.Name), back.Types.Select(t => t.Name));
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void ParameterMapIsSavedInTheModelAndReadBack()
+        {
+            var m = new Model();
+            var map = new Dictionary<string, string> { [ApartmentParams.Id] = "ID квартиры" };
+
+            string error = null;
+            Assert.True(m.InRevit(() => DocumentMapping.Save(m.Doc, map, out error)), error);
+            var settings = new ApartmentsSettings();
+            ParamService.Resolve(m.Doc, settings);
+
+            Assert.Equal("ID квартиры", DocumentMapping.Read(m.Doc)[ApartmentParams.Id]);
+            Assert.Equal("ID квартиры", settings.IdParameter);
+            Assert.Equal(ParamSource.Model, settings.ParamSourceOf(ApartmentParams.Id));
+        }
+    }
+}
