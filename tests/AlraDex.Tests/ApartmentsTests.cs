@@ -42,22 +42,29 @@ namespace AlraDex.Tests
                 Types = { new ApartmentTypeRow { Name = "1к", LivingRooms = 1 }, new ApartmentTypeRow { Name = "2к", LivingRooms = 2 } }
             };
             public readonly Level First, Second;
+            public readonly Phase Phase;
             public readonly List<Room> Rooms = new List<Room>();
 
             public Model()
             {
                 First = Doc.Add(new Level { Name = "Этаж 1", Elevation = 0 });
                 Second = Doc.Add(new Level { Name = "Этаж 2", Elevation = 10 });
+                Phase = Doc.Add(new Phase { Name = "Новая конструкция" });
             }
 
             public Room Room(string name, double squareMetres, string key, Level level = null, double x = 0, double y = 0)
             {
                 var room = Doc.Add(new Room { Category = RoomCategory, Name = name, Area = squareMetres / SqFt, LevelId = (level ?? First).Id, Location = new LocationPoint(new XYZ(x, y, 0)) });
+                double side = Math.Sqrt(room.Area);
+                var corners = new[] { new XYZ(x, y, 0), new XYZ(x + side, y, 0), new XYZ(x + side, y + side, 0), new XYZ(x, y + side, 0) };
+                if (side > 0)
+                    room.Boundary.Add(corners.Select((c, i) => new BoundarySegment(Line.CreateBound(c, corners[(i + 1) % 4]), ElementId.InvalidElementId)).ToList());
                 room.Number = room.Id.Value.ToString();
                 foreach (ParamDef def in ApartmentParams.All)
                     room.SetParameter(Settings.ParamName(def.Key), def.Kind == ParamKind.Text ? (object)string.Empty : def.Kind == ParamKind.Integer || def.Kind == ParamKind.YesNo ? (object)0 : 0.0);
                 room.SetParameter(Settings.ParamName(ApartmentParams.Purpose), "Квартира");
-                room.SetParameter(Settings.ParamName(ApartmentParams.Id), key);
+                room.SetParameter(BuiltInParameter.ROOM_PHASE, Phase.Id);
+                room.SetParameter(Settings.ParamName(ApartmentParams.Id), key).Id = new ElementId(9001L);
                 Rooms.Add(room);
                 return room;
             }
@@ -258,6 +265,92 @@ namespace AlraDex.Tests
             Assert.Equal("ID квартиры", DocumentMapping.Read(m.Doc)[ApartmentParams.Id]);
             Assert.Equal("ID квартиры", settings.IdParameter);
             Assert.Equal(ParamSource.Model, settings.ParamSourceOf(ApartmentParams.Id));
+        }
+
+        [Fact]
+        public void AssemblyGivesRoomsJoinedByADoorOneNewIdAndReportsARoomWithoutOpenings()
+        {
+            var m = new Model();
+            Room living = m.Room("Жилая комната", 20, string.Empty);
+            Room kitchen = m.Room("Кухня", 10, string.Empty, x: 5);
+            Room alone = m.Room("Жилая комната", 15, string.Empty, x: 50);
+            m.Doc.Add(new FamilyInstance { Category = new Category(BuiltInCategory.OST_Doors, "Двери"), FromRoom = living, ToRoom = kitchen, LevelId = m.First.Id, Location = new LocationPoint(new XYZ(2.5, 0, 0)) });
+
+            AssemblyResult result = m.InRevit(() => AssemblyService.Assemble(m.Doc, m.Rooms, m.Settings));
+
+            string key = m.Text(living, ApartmentParams.Id);
+            Assert.True(result.Ok && key.Length > 0, result.Report() + string.Join("; ", result.Problems.Select(p => p.Issue + " " + p.Reason)));
+            Assert.NotEqual(string.Empty, key);
+            Assert.Equal(key, m.Text(kitchen, ApartmentParams.Id));
+            Assert.Equal(string.Empty, m.Text(alone, ApartmentParams.Id));
+            Assert.Equal(AssemblyIssue.NoOpenings, result.Problems.Single().Issue);
+        }
+
+        [Fact]
+        public void ViewsGetOnePlanPerApartmentAndLevelNamedByTheMaskAndARerunAddsNone()
+        {
+            var (m, _, _) = TwoApartments();
+            m.Doc.Add(new ViewFamilyType(ViewFamily.FloorPlan) { Name = "План этажа" });
+            var run = new ApartmentViewsRun { IdParameter = m.Settings.IdParameter, Scale = 50, OffsetMm = 300 };
+
+            ApartmentViewsFound found = ApartmentViewService.Find(m.Doc, run.IdParameter, "Кв. {" + run.IdParameter + "}");
+            ApartmentViewsReport first = m.InRevit(() => ApartmentViewService.Apply(m.Doc, found.Targets, run));
+            ApartmentViewsFound again = ApartmentViewService.Find(m.Doc, run.IdParameter, "Кв. {" + run.IdParameter + "}");
+            ApartmentViewsReport second = m.InRevit(() => ApartmentViewService.Apply(m.Doc, again.Targets, run));
+
+            Assert.True(first.Created == 3, string.Join("; ", first.Failures) + " / " + first.Skipped);
+            Assert.Equal(0, second.Created);
+            Assert.Contains(found.Targets, t => t.ViewName == "Кв. Б");
+            Assert.All(again.Targets, t => Assert.NotNull(t.View));
+        }
+
+        [Fact]
+        public void ColourSchemeIsMadeOnThePlanKeyedByTheApartmentId()
+        {
+            var (m, _, _) = TwoApartments();
+            var plan = m.Doc.Add(new ViewPlan { Name = "Этаж 1", GenLevel = m.First, LevelId = m.First.Id });
+            plan.ColorFillCategoryIds.Add(new ElementId(BuiltInCategory.OST_Rooms));
+            m.Doc.Add(new ColorFillScheme { Name = "Схема 1", CategoryId = new ElementId(BuiltInCategory.OST_Rooms) });
+
+            ColorSchemeResult result = m.InRevit(() => ColorSchemeService.Apply(m.Doc, plan, m.Settings));
+
+            Assert.True(result.Done, result.Message);
+            var scheme = (ColorFillScheme)m.Doc.GetElement(plan.GetColorFillSchemeId(new ElementId(BuiltInCategory.OST_Rooms)));
+            Assert.Equal(new[] { "А", "Б" }, scheme.GetEntries().Select(e => e.GetStringValue()).OrderBy(v => v));
+        }
+
+        [Fact]
+        public void LockedApartmentsKeepTheirNumbers()
+        {
+            var (m, a, b) = TwoApartments();
+            OperationResult locked = m.InRevit(() => ApartmentEdits.SetLock(m.Doc, a, true, m.Settings));
+            b.SetParameter(m.Settings.ParamName(ApartmentParams.ApartmentNumber), "7");
+            a[0].SetParameter(m.Settings.ParamName(ApartmentParams.ApartmentNumber), "9");
+
+            List<NumberingService.NumberPlan> plans = NumberingService.Plan(m.Doc, Calculated(m), m.Settings, null);
+
+            Assert.True(locked.Ok, string.Join("; ", locked.Failures));
+            Assert.True(plans.Single(p => p.Key == "А").Held);
+            Assert.Equal("9", plans.Single(p => p.Key == "А").Now);
+            Assert.Equal("1", plans.Single(p => p.Key == "Б").Now);
+        }
+
+        [Fact]
+        public void CopiedRoomGetsANewIdFromTheUpdater()
+        {
+            using (new TestProfile())
+            {
+                var (m, a, _) = TwoApartments();
+                new ApartmentsSettings { NewIdForCopies = true }.Save();
+                Room copy = m.Room("Жилая комната", 20, "А", x: 300);
+                var updater = new ApartmentUpdaters.NewIdUpdater(new AddInId(Guid.NewGuid()));
+
+                updater.Execute(new UpdaterData(m.Doc, new[] { copy.Id }, null, null));
+
+                Assert.NotEqual("А", m.Text(copy, ApartmentParams.Id));
+                Assert.NotEqual(string.Empty, m.Text(copy, ApartmentParams.Id));
+                Assert.Equal("А", m.Text(a[0], ApartmentParams.Id));
+            }
         }
     }
 }
