@@ -352,5 +352,138 @@ namespace AlraDex.Tests
                 Assert.Equal("А", m.Text(a[0], ApartmentParams.Id));
             }
         }
+
+        private static readonly Guid AutoCalcUpdater = new Guid("62EDCBEE-CEF0-4712-BB52-57D59C1B4450");
+        private static readonly Guid NewIdUpdater = new Guid("8F730694-659F-46F2-AC99-3C672B1606C8");
+
+        [Fact]
+        public void SessionRegistersTheAutoCalcAndNewIdUpdatersWithTheirTriggers()
+        {
+            var app = new UIControlledApplication();
+
+            ApartmentsSession.Start(app);
+            try
+            {
+                Assert.True(UpdaterRegistry.IsUpdaterRegistered(new UpdaterId(app.ActiveAddInId, AutoCalcUpdater)), ApartmentsSession.Problem);
+                Assert.True(UpdaterRegistry.IsUpdaterRegistered(new UpdaterId(app.ActiveAddInId, NewIdUpdater)));
+                Assert.Equal(4, UpdaterRegistry.TriggerCount(new UpdaterId(app.ActiveAddInId, AutoCalcUpdater)));
+            }
+            finally { ApartmentsSession.Stop(); }
+            Assert.False(UpdaterRegistry.IsUpdaterRegistered(new UpdaterId(app.ActiveAddInId, AutoCalcUpdater)));
+        }
+
+        [Fact]
+        public void MergeGivesTheRoomsOfBothApartmentsOneId()
+        {
+            var (m, a, b) = TwoApartments();
+
+            EditResult result = m.InRevit(() => ApartmentEdits.MergeGroups(m.Doc, new List<IList<Room>> { a.Concat(new[] { b }).ToList() }, m.Settings, m.Source));
+
+            Assert.True(result.Ok, string.Join("; ", result.Failures));
+            Assert.Equal(m.Text(a[0], ApartmentParams.Id), m.Text(b, ApartmentParams.Id));
+            Assert.Equal("2", m.Text(b, ApartmentParams.LevelCount));
+        }
+
+        // ---------------------------------------------------------------- rules under the jobs
+
+        [Fact]
+        public void ParameterNamesComeFromTheWindowThenTheModelThenTheProfileThenTheDefault()
+        {
+            var settings = new ApartmentsSettings { ProfileMap = { new ParamMapEntry { Key = ApartmentParams.Purpose, Name = "Назначение" } } };
+            string byDefault = ApartmentParams.Find(ApartmentParams.Purpose).Name;
+
+            Assert.Equal("Назначение", settings.ParamName(ApartmentParams.Purpose));
+            settings.ApplyModelMap(null, new[] { "Другое" });
+            Assert.Equal(byDefault, settings.ParamName(ApartmentParams.Purpose));
+            Assert.Equal("Назначение", settings.AbsentProfileName(ApartmentParams.Purpose));
+            settings.ApplyModelMap(new Dictionary<string, string> { [ApartmentParams.Purpose] = "Функция" }, null);
+            Assert.Equal("Функция", settings.ParamName(ApartmentParams.Purpose));
+            settings.SetParamName(ApartmentParams.Purpose, "Правка");
+            Assert.Equal(ParamSource.Edited, settings.ParamSourceOf(ApartmentParams.Purpose));
+            settings.KeepAsModelMap(settings.EffectiveParamMap());
+            Assert.Equal(0, settings.EditedParamCount);
+            Assert.Equal("Правка", settings.ParamName(ApartmentParams.Purpose));
+        }
+
+        [Fact]
+        public void SettingsSurviveAProfileRoundTripAndABadProfileIsRefused()
+        {
+            var settings = new ApartmentsSettings { StartNumber = "001", NumberingCorner = StartCorner.BottomRight };
+            settings.RoomFilter.Add(new RoomFilterRule { ParameterName = "Секция", Op = FilterOp.Equal, Value = "1" });
+
+            Assert.True(ApartmentsSettings.TryFromXml(settings.ToXml(), out ApartmentsSettings back));
+            Assert.Equal("001", back.StartNumber);
+            Assert.Equal(StartCorner.BottomRight, back.NumberingCorner);
+            Assert.Equal("Секция", back.RoomFilter.Single().ParameterName);
+            Assert.False(ApartmentsSettings.TryFromXml("<ApartmentViewsSettings />", out _));
+        }
+
+        [Fact]
+        public void StartNumberGivesTheFirstNumberAndTheWidthOfEveryNumber()
+        {
+            Assert.Equal((7, 3), (NumberingService.Start("007"), NumberingService.Width("007")));
+            Assert.Equal((1, 1), (NumberingService.Start("0"), NumberingService.Width("x1")));
+            var (m, _, _) = TwoApartments();
+            m.Settings.StartNumber = "01";
+            m.Settings.AddBuildingToNumber = true;
+            m.Settings.Separator = "-";
+            foreach (Room room in m.Rooms) room.SetParameter("Корпус", "К2");
+            m.Settings.BuildingParameter = "Корпус";
+
+            List<NumberingService.NumberPlan> plans = NumberingService.Plan(m.Doc, Calculated(m), m.Settings, null);
+
+            Assert.Equal(new[] { "К2-01", "К2-02" }, plans.Select(p => p.Now));
+        }
+
+        [Fact]
+        public void ViewNameMaskChecksBracesAndBuildsNamesWithoutForbiddenSigns()
+        {
+            Assert.Null(ViewNameMask.Validate("Кв. {Номер} эт. {Этаж}"));
+            Assert.NotNull(ViewNameMask.Validate("Кв. {Номер"));
+            Assert.NotNull(ViewNameMask.Validate("Кв. {}"));
+            Assert.NotNull(ViewNameMask.Validate("Кв: {Номер}"));
+            Assert.Equal(new[] { "Номер", "Этаж" }, ViewNameMask.Parameters("{Номер}/{Этаж}/{Номер}"));
+            Assert.Equal("Кв. 12 эт. 3", ViewNameMask.Build("Кв. {Номер} эт. {Этаж}", "А", p => p == "Номер" ? "1:2" : "3"));
+            Assert.Equal("А", ViewNameMask.Build(string.Empty, "А", p => "x"));
+            Assert.Equal("Кв. {Номер}", ViewNameMask.Insert("Кв. ", 99, "Номер", out int after));
+            Assert.Equal(11, after);
+        }
+
+        [Fact]
+        public void OldCopyNamesTakeTheNewFormAndOtherNamesStay()
+        {
+            Assert.Equal("Основной (копия)", ApartmentsSettings.RenameOldCopy("Основной - копия"));
+            Assert.Equal("Основной", ApartmentsSettings.RenameOldCopy("Основной"));
+            var sets = new List<SourceSet> { new SourceSet { Name = "А (копия)" }, new SourceSet { Name = "А - копия" }, new SourceSet { Name = "Б - копия" } };
+
+            Assert.Equal(2, SourceStore.RenameOldCopies(sets));
+            Assert.Equal(new[] { "А (копия)", "Б (копия)" }, sets.Select(x => x.Name));
+        }
+
+        [Fact]
+        public void CompanyFolderReplacesChangedSetsAndBringsProfiles()
+        {
+            using (var profile = new TestProfile())
+            {
+                string folder = profile.PathOf("org");
+                Directory.CreateDirectory(folder);
+                var shared = new SourceSet { Name = "Основной", Matrix = { new MatrixRow { Name = "Холл" } } };
+                using (FileStream file = File.Create(Path.Combine(folder, OrgSync.SetsFile)))
+                    new System.Xml.Serialization.XmlSerializer(typeof(List<SourceSet>)).Serialize(file, new List<SourceSet> { shared });
+                File.WriteAllText(Path.Combine(folder, "Жилой дом.xml"), new ApartmentsSettings { StartNumber = "100" }.ToXml());
+                var sets = new List<SourceSet> { new SourceSet { Name = "основной" }, new SourceSet { Name = "Свой" } };
+
+                OrgSyncResult result = OrgSync.Run(folder, sets, IntPtr.Zero, 5000);
+                OrgSyncResult again = OrgSync.Run(folder, sets, IntPtr.Zero, 5000);
+
+                Assert.Equal((1, 1), (result.Sets, result.Profiles));
+                Assert.Equal("Холл", sets[0].Matrix.Single().Name);
+                Assert.Equal("Свой", sets[1].Name);
+                Assert.False(again.Changed);
+                Assert.Equal("Жилой дом", OrgSync.BaseName(result.ChangedProfiles.Single()));
+                Assert.True(OrgSync.Run(profile.PathOf("нет"), sets, IntPtr.Zero, 5000).Unavailable);
+                Assert.True(OrgSync.Run(" ", sets, IntPtr.Zero, 5000).NoFolder);
+            }
+        }
     }
 }
