@@ -58,7 +58,7 @@ namespace AlraDex.Tests
                 double side = Math.Sqrt(room.Area);
                 var corners = new[] { new XYZ(x, y, 0), new XYZ(x + side, y, 0), new XYZ(x + side, y + side, 0), new XYZ(x, y + side, 0) };
                 if (side > 0)
-                    room.Boundary.Add(corners.Select((c, i) => new BoundarySegment(Line.CreateBound(c, corners[(i + 1) % 4]), ElementId.InvalidElementId)).ToList());
+                    room.Boundary.Add(corners.Select((c, i) => (Curve)Line.CreateBound(c, corners[(i + 1) % 4])).ToList());
                 room.Number = room.Id.Value.ToString();
                 foreach (ParamDef def in ApartmentParams.All)
                     room.SetParameter(Settings.ParamName(def.Key), def.Kind == ParamKind.Text ? (object)string.Empty : def.Kind == ParamKind.Integer || def.Kind == ParamKind.YesNo ? (object)0 : 0.0);

@@ -13,12 +13,6 @@ namespace Autodesk.Revit.DB
         Inconsistent
     }
 
-    public enum FillPatternTarget
-    {
-        Drafting,
-        Model
-    }
-
     public enum ElementOnPhaseStatus
     {
         None,
@@ -62,23 +56,6 @@ namespace Autodesk.Revit.DB
         public string GetStringValue() => _value;
     }
 
-    /// <summary>A model warning: its kind and the elements it names; the host set-up adds them to the document.</summary>
-    public class FailureMessage
-    {
-        private readonly FailureDefinitionId _id;
-        private readonly List<ElementId> _failing;
-
-        public FailureMessage(FailureDefinitionId id, IEnumerable<ElementId> failing)
-        {
-            _id = id;
-            _failing = failing.ToList();
-        }
-
-        public FailureDefinitionId GetFailureDefinitionId() => _id;
-
-        public ICollection<ElementId> GetFailingElements() => _failing;
-    }
-
     public class FailureDefinitionId
     {
         public FailureDefinitionId(Guid guid) { Guid = guid; }
@@ -105,12 +82,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Document
     {
-        /// <summary>Host-side set-up: the model's warnings.</summary>
-        public List<FailureMessage> Warnings { get; } = new List<FailureMessage>();
-
-        public IList<FailureMessage> GetWarnings() => Warnings.ToList();
-
-        public Element GetElement(string uniqueId) => Elements.FirstOrDefault(e => e.UniqueId == uniqueId);
 
         /// <summary>Host-side set-up: the active design option (invalid: main model).</summary>
         public ElementId ActiveDesignOptionId { get; set; } = ElementId.InvalidElementId;
@@ -137,13 +108,9 @@ namespace Autodesk.Revit.DB
     {
         private readonly Dictionary<ElementId, ElementId> _colorSchemes = new Dictionary<ElementId, ElementId>();
 
-        public BoundingBoxXYZ CropBox { get; set; }
-
         public bool CropBoxActive { get; set; }
 
         public bool CropBoxVisible { get; set; }
-
-        public int Scale { get; set; } = 100;
 
         /// <summary>Host-side set-up: the categories a colour fill can apply to in the view.</summary>
         public List<ElementId> ColorFillCategoryIds { get; } = new List<ElementId>();
@@ -182,10 +149,6 @@ namespace Autodesk.Revit.DB
     }
 
     public class RoofBase : HostObject
-    {
-    }
-
-    public class Ceiling : HostObject
     {
     }
 
@@ -228,18 +191,5 @@ namespace Autodesk.Revit.DB
     {
         public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType) =>
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("Solids are not built by the stand-in.");
-    }
-}
-
-namespace Autodesk.Revit.DB.ExtensibleStorage
-{
-    /// <summary>Passes elements that hold an entity of the schema.</summary>
-    public class ExtensibleStorageFilter : ElementFilter
-    {
-        private readonly Guid _schemaGuid;
-
-        public ExtensibleStorageFilter(Guid schemaGuid) { _schemaGuid = schemaGuid; }
-
-        public override bool PassesFilter(Element element) => element.HasEntity(_schemaGuid);
     }
 }

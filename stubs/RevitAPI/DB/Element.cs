@@ -7,15 +7,11 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>An object of a document.</summary>
-    public class Element
+    public partial class Element
     {
-        internal bool HasEntity(System.Guid schemaGuid) => _entities.ContainsKey(schemaGuid);
-
         public Parameter get_Parameter(System.Guid guid) => _parameters.FirstOrDefault(p => p.GUID == guid);
 
-        /// <summary>Host-side set-up: the element's design option (null: main model) and phase status.</summary>
-        public DesignOption DesignOption { get; set; }
-
+        /// <summary>Host-side set-up: the element's phase status.</summary>
         public ElementOnPhaseStatus PhaseStatus { get; set; } = ElementOnPhaseStatus.Existing;
 
         public ElementOnPhaseStatus GetPhaseStatus(ElementId phaseId) => PhaseStatus;
@@ -61,6 +57,11 @@ namespace Autodesk.Revit.DB
         public ElementId GetTypeId() => TypeId;
 
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
+
+        /// <summary>The element's parameters in the order they were added.</summary>
+        public IList<Parameter> GetOrderedParameters() => _parameters.ToList();
+
+        public IList<Parameter> GetParameters(string name) => _parameters.Where(p => p.Definition.Name == name).ToList();
 
         public Parameter get_Parameter(BuiltInParameter parameter) => _parameters.FirstOrDefault(p => p.BuiltIn == parameter);
 
@@ -140,13 +141,15 @@ namespace Autodesk.Revit.DB
         /// <summary>Host-side set-up: the geometry get_Geometry returns.</summary>
         public GeometryElement Geometry { get; set; }
 
-        public GeometryElement get_Geometry(Options options) => Geometry;
+        public GeometryElement get_Geometry(Options options) => Owned(Geometry);
 
         private System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity> _entities = new System.Collections.Generic.Dictionary<System.Guid, ExtensibleStorage.Entity>();
 
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out ExtensibleStorage.Entity entity) ? entity : new ExtensibleStorage.Entity();
 
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
+
+        public void DeleteEntity(ExtensibleStorage.Schema schema) => _entities.Remove(schema.GUID);
 
         /// <summary>Gives the element another type of its category; the element keeps its id.</summary>
         public ElementId ChangeTypeId(ElementId typeId)
@@ -167,6 +170,9 @@ namespace Autodesk.Revit.DB
         public ExternalFileReference ExternalFile { get; set; }
 
         public bool IsExternalFileReference() => ExternalFile != null;
+
+        /// <summary>The design option the element belongs to, null in the main model; host-side set-up sets it.</summary>
+        public DesignOption DesignOption { get; set; }
 
         public ExternalFileReference GetExternalFileReference() => ExternalFile;
 

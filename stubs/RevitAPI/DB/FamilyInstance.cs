@@ -5,7 +5,7 @@ using Autodesk.Revit.DB.Structure;
 
 namespace Autodesk.Revit.DB
 {
-    public class FamilyInstance : Element
+    public partial class FamilyInstance : Element
     {
         /// <summary>Host-side set-up: the rooms on either side of a door or window, its host and facing.</summary>
         public Architecture.Room FromRoom { get; set; }
@@ -15,8 +15,6 @@ namespace Autodesk.Revit.DB
         public Architecture.Room get_FromRoom(Phase phase) => FromRoom;
 
         public Architecture.Room get_ToRoom(Phase phase) => ToRoom;
-
-        public Element Host { get; set; }
 
         public FamilySymbol Symbol => Document?.GetElement(TypeId) as FamilySymbol;
 
@@ -34,5 +32,8 @@ namespace Autodesk.Revit.DB
 
         /// <summary>The instance this nested one belongs to; host-side set-up sets it.</summary>
         public Element SuperComponent { get; set; }
+
+        /// <summary>True when the transform turns the family's axes left-handed (a mirror image).</summary>
+        public bool Mirrored => Transform.BasisX.CrossProduct(Transform.BasisY).DotProduct(Transform.BasisZ) < 0;
     }
 }

@@ -10,13 +10,8 @@ namespace Autodesk.Revit.DB
     {
     }
 
-    public class Wall : HostObject
+    public partial class Wall : HostObject
     {
-        /// <summary>Host-side set-up: the wall's thickness and the direction of its exterior.</summary>
-        public double Width { get; set; }
-
-        public XYZ Orientation { get; set; } = XYZ.BasisY;
-
         /// <summary>A curtain wall's grid; null for other walls. Host-side set-up sets it.</summary>
         public CurtainGrid CurtainGrid { get; set; }
 
@@ -37,7 +32,7 @@ namespace Autodesk.Revit.DB
         Stacked,
     }
 
-    public class WallType : ElementType
+    public partial class WallType : HostObjAttributes
     {
         public WallKind Kind { get; set; } = WallKind.Basic;
     }
@@ -47,7 +42,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A floor, foundation slabs included.</summary>
-    public class Floor : HostObject
+    public partial class Floor : HostObject
     {
     }
 

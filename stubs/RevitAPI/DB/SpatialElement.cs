@@ -1,56 +1,57 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
+// Host-side set-up: a room's contour is `room.Boundary` (loops of curves, the outer one first); a
+// placed room has a `Location` (a LocationPoint) and an `Area`, an unplaced one neither.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>A room, space or area: area, number, perimeter and the boundary loops the host set-up gives.</summary>
-    public class SpatialElement : Element
-    {
-        public double Area { get; set; }
-
-        public string Number { get; set; } = string.Empty;
-
-        public double Perimeter { get; set; }
-
-        /// <summary>Host-side set-up: the closed boundary loops, outer first.</summary>
-        public List<IList<BoundarySegment>> Boundary { get; } = new List<IList<BoundarySegment>>();
-
-        public Level Level => Document?.GetElement(LevelId) as Level;
-
-        public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) =>
-            new List<IList<BoundarySegment>>(Boundary);
-    }
-
     public enum SpatialElementBoundaryLocation
     {
         Finish,
         Center,
         CoreBoundary,
-        CoreCenter
+        CoreCenter,
     }
 
     public class SpatialElementBoundaryOptions
     {
         public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; }
-
-        public bool StoreFreeBoundaryFaces { get; set; }
     }
 
-    /// <summary>One piece of a room's boundary: its curve and the element that bounds it.</summary>
     public class BoundarySegment
     {
-        public ElementId LinkElementId { get; set; } = ElementId.InvalidElementId;
+        /// <summary>The element that bounds the room along this piece; host-side set-up gives none.</summary>
+        public ElementId ElementId { get; } = ElementId.InvalidElementId;
+
+        public ElementId LinkElementId { get; } = ElementId.InvalidElementId;
 
         private readonly Curve _curve;
 
-        public BoundarySegment(Curve curve, ElementId elementId)
+        internal BoundarySegment(Curve curve)
         {
             _curve = curve;
-            ElementId = elementId ?? ElementId.InvalidElementId;
         }
 
-        public ElementId ElementId { get; }
-
         public Curve GetCurve() => _curve;
+    }
+
+    /// <summary>A room or a space: its contour, area and height limits.</summary>
+    public class SpatialElement : Element
+    {
+        public string Number { get; set; } = string.Empty;
+
+        public double Perimeter { get; set; }
+
+        public Level Level => Document?.GetElement(LevelId) as Level;
+
+        /// <summary>Host-side set-up: the contour's loops; empty for an unplaced or unbounded room.</summary>
+        public List<List<Curve>> Boundary { get; } = new List<List<Curve>>();
+
+        /// <summary>Square feet; host-side set-up sets it (0 for an unplaced or open room).</summary>
+        public double Area { get; set; }
+
+        public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) =>
+            Boundary.Select(loop => (IList<BoundarySegment>)loop.Select(c => new BoundarySegment(c)).ToList()).ToList();
     }
 }

@@ -16,5 +16,8 @@ namespace Autodesk.Revit.DB
         SystemBrowser,
         DraftingView,
         CeilingPlan,
+        ThreeD,
+        Section,
+        Elevation,
     }
 }
