@@ -485,5 +485,16 @@ namespace AlraDex.Tests
                 Assert.True(OrgSync.Run(" ", sets, IntPtr.Zero, 5000).NoFolder);
             }
         }
+
+        [Fact]
+        public void SharedParameterFileHoldsEveryParameterWithItsGuidAndType()
+        {
+            string text = SharedParamFile.AlraDex(false);
+
+            List<SharedParamEntry> rows = SharedParamFile.Parse(text.Split('\n').Select(l => l.TrimEnd('\r')));
+
+            Assert.Equal(ApartmentParams.All.Select(d => d.Guid).OrderBy(g => g), rows.Select(r => r.Guid).OrderBy(g => g));
+            Assert.Equal("AREA", rows.Single(r => r.Guid == ApartmentParams.Find(ApartmentParams.AreaTotal).Guid).DataType);
+        }
     }
 }
