@@ -108,10 +108,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly Dictionary<ElementId, ElementId> _colorSchemes = new Dictionary<ElementId, ElementId>();
 
-        public bool CropBoxActive { get; set; }
-
-        public bool CropBoxVisible { get; set; }
-
         /// <summary>Host-side set-up: the categories a colour fill can apply to in the view.</summary>
         public List<ElementId> ColorFillCategoryIds { get; } = new List<ElementId>();
 
