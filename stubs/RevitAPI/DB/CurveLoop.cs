@@ -8,6 +8,17 @@ namespace Autodesk.Revit.DB
 {
     public class CurveLoop : IEnumerable<Curve>
     {
+        /// <summary>Offset by one distance per curve: done when they are all the same.</summary>
+        public static CurveLoop CreateViaOffset(CurveLoop original, IList<double> offsetDists, XYZ normal)
+        {
+            if (offsetDists.Distinct().Count() != 1)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("Only one offset for the whole loop is done here.");
+            }
+
+            return CreateViaOffset(original, offsetDists[0], normal);
+        }
+
         private const double Gap = 1e-6;
         private readonly List<Curve> _curves = new List<Curve>();
 

@@ -4,5 +4,11 @@ namespace Autodesk.Revit.DB
 {
     public class DesignOption : Element
     {
+        /// <summary>Host-side set-up: the primary option of its set.</summary>
+        public bool IsPrimary { get; set; }
+
+        /// <summary>The document's active option (host-side set-up: `doc.ActiveDesignOptionId`; invalid: main model).</summary>
+        public static ElementId GetActiveDesignOptionId(Document document) => document.ActiveDesignOptionId;
+
     }
 }

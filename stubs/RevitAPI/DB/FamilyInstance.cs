@@ -7,7 +7,18 @@ namespace Autodesk.Revit.DB
 {
     public partial class FamilyInstance : Element
     {
+        /// <summary>Host-side set-up: the rooms on either side of a door or window, its host and facing.</summary>
+        public Architecture.Room FromRoom { get; set; }
+
+        public Architecture.Room ToRoom { get; set; }
+
+        public Architecture.Room get_FromRoom(Phase phase) => FromRoom;
+
+        public Architecture.Room get_ToRoom(Phase phase) => ToRoom;
+
         public FamilySymbol Symbol => Document?.GetElement(TypeId) as FamilySymbol;
+
+        public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
 
         public Transform Transform { get; set; } = Transform.Identity;
 

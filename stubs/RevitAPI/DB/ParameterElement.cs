@@ -24,6 +24,17 @@ namespace Autodesk.Revit.DB
     /// <summary>The definition a parameter of the document holds.</summary>
     public class InternalDefinition : Definition
     {
+        public bool VariesAcrossGroups { get; private set; }
+
+        public void SetAllowVaryBetweenGroups(Document document, bool allowVaryBetweenGroups)
+        {
+            VariesAcrossGroups = allowVaryBetweenGroups;
+        }
+
+        public BuiltInParameter BuiltInParameter { get; set; } = BuiltInParameter.INVALID;
+
+        public ElementId Id { get; set; } = ElementId.InvalidElementId;
+
         public InternalDefinition(string name)
             : base(name)
         {

@@ -21,6 +21,11 @@ namespace Autodesk.Revit.DB
 
     public class BoundarySegment
     {
+        /// <summary>The element that bounds the room along this piece; host-side set-up gives none.</summary>
+        public ElementId ElementId { get; } = ElementId.InvalidElementId;
+
+        public ElementId LinkElementId { get; } = ElementId.InvalidElementId;
+
         private readonly Curve _curve;
 
         internal BoundarySegment(Curve curve)
@@ -34,6 +39,12 @@ namespace Autodesk.Revit.DB
     /// <summary>A room or a space: its contour, area and height limits.</summary>
     public class SpatialElement : Element
     {
+        public string Number { get; set; } = string.Empty;
+
+        public double Perimeter { get; set; }
+
+        public Level Level => Document?.GetElement(LevelId) as Level;
+
         /// <summary>Host-side set-up: the contour's loops; empty for an unplaced or unbounded room.</summary>
         public List<List<Curve>> Boundary { get; } = new List<List<Curve>>();
 

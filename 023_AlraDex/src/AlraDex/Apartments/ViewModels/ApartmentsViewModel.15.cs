@@ -565,15 +565,13 @@ namespace AlraDex.Apartments.ViewModels
 
             void Add(object source, RemarkStage stage)
             {
-                var row = RemarkRow.For(source, stage);
-                rows[source] = row;
-                target.Add(row);
+                AddRemarkRow(source, stage, old, rows, target);
             }
         }
 
         private static bool IsRemark(CalcRowViewModel row)
         {
-            return row != null && row.State != CalcState.Ok;
+            return row != null && row.State != CalcRowState.Done;
         }
 
         private static bool IsRemark(NumberingRow row)
