@@ -384,6 +384,19 @@ namespace AlraDex.Tests
             Assert.Equal("2", m.Text(b, ApartmentParams.LevelCount));
         }
 
+        [Fact]
+        public void SharedParametersAreAddedToTheRoomsAndTheUsersFileIsPutBack()
+        {
+            var m = new Model();
+            m.Doc.Application = new Autodesk.Revit.ApplicationServices.Application { SharedParametersFilename = "own.txt" };
+            m.Doc.Settings.Categories.Add(RoomCategory);
+
+            ParamService.CreateResult result = m.InRevit(() => ParamService.CreateMissing(m.Doc, m.Settings, ApartmentParams.All));
+
+            Assert.True(result.Created == ApartmentParams.All.Count && m.Doc.ParameterBindings.Size == result.Created, string.Join("; ", result.Failures));
+            Assert.Equal("own.txt", m.Doc.Application.SharedParametersFilename);
+        }
+
         // ---------------------------------------------------------------- rules under the jobs
 
         [Fact]

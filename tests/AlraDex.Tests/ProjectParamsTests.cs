@@ -95,7 +95,7 @@ namespace AlraDex.Tests
 
             List<SharedParamItem> items = Read(doc, SharedFile());
 
-            Assert.Equal(new[] { "Общие · Марка узла · TEXT · True", "Отделка · Площадь отделки · area · False" },
+            Assert.Equal(new[] { "Общие · Марка узла · spec.string · True", "Отделка · Площадь отделки · area · False" },
                 items.Select(i => i.Group + " · " + i.Name + " · " + i.TypeName + " · " + i.InProject));
             Assert.Equal("own.txt", _app.SharedParametersFilename);
         }
@@ -198,8 +198,8 @@ namespace AlraDex.Tests
             Assert.Same(again, row.Param);
             Assert.True(row.IsChecked);
             Assert.Equal(new[] { "Detail" }, raised);
-            Assert.Equal("Общие  ·  TEXT  ·  уже в проекте", row.Detail);
-            Assert.Equal("Марка узла Общие TEXT", row.SearchBlob);
+            Assert.Equal("Общие  ·  spec.string  ·  уже в проекте", row.Detail);
+            Assert.Equal("Марка узла Общие spec.string", row.SearchBlob);
         }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
 // A shared-parameter file as Application.OpenSharedParameterFile reads it: tab-separated lines,
 // "#" comments, "*" header lines, then META, GROUP (id, name) and PARAM (guid, name, data type,
-// data category, group id, ...) lines. The data type is kept as given, as the definition's type id.
+// data category, group id, ...) lines. A DATATYPE word is read as its spec (the table below); any other
+// data type is kept as given, as the definition's type id.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,6 +22,15 @@ namespace Autodesk.Revit.DB
         public string Filename { get; }
 
         public DefinitionGroups Groups { get; } = new DefinitionGroups();
+
+        // The DATATYPE words of the files the project writes, and their specs.
+        private static readonly Dictionary<string, ForgeTypeId> Specs = new Dictionary<string, ForgeTypeId>
+        {
+            ["TEXT"] = SpecTypeId.String.Text,
+            ["AREA"] = SpecTypeId.Area,
+            ["CURRENCY"] = SpecTypeId.Currency,
+            ["YESNO"] = SpecTypeId.Boolean.YesNo,
+        };
 
         /// <summary>The file's groups and parameters; null when it is missing or a line is not of its form.</summary>
         internal static DefinitionFile Read(string path)
@@ -46,7 +56,7 @@ namespace Autodesk.Revit.DB
                 }
                 else if (cells[0] == "PARAM" && cells.Length >= 6 && Guid.TryParse(cells[1], out Guid guid) && byId.TryGetValue(cells[5], out DefinitionGroup group))
                 {
-                    group.Definitions.Add(new ExternalDefinition(cells[2], guid, group) { DataType = new ForgeTypeId(cells[3]) });
+                    group.Definitions.Add(new ExternalDefinition(cells[2], guid, group) { DataType = Specs.TryGetValue(cells[3], out ForgeTypeId spec) ? spec : new ForgeTypeId(cells[3]) });
                 }
                 else
                 {
