@@ -342,6 +342,7 @@ namespace AlraDex.Tests
             {
                 var (m, a, _) = TwoApartments();
                 new ApartmentsSettings { NewIdForCopies = true }.Save();
+                ApartmentUpdaters.Reset();
                 Room copy = m.Room("Жилая комната", 20, "А", x: 300);
                 var updater = new ApartmentUpdaters.NewIdUpdater(new AddInId(Guid.NewGuid()));
 
@@ -350,6 +351,23 @@ namespace AlraDex.Tests
                 Assert.NotEqual("А", m.Text(copy, ApartmentParams.Id));
                 Assert.NotEqual(string.Empty, m.Text(copy, ApartmentParams.Id));
                 Assert.Equal("А", m.Text(a[0], ApartmentParams.Id));
+            }
+        }
+
+        [Fact]
+        public void EditedRoomGetsItsApartmentRecalculatedByTheUpdater()
+        {
+            using (new TestProfile())
+            {
+                var (m, _, b) = TwoApartments();
+                new ApartmentsSettings { AutoCalcEnabled = true }.Save();
+                SourceStore.Save(new List<SourceSet> { m.Source });
+                ApartmentUpdaters.Reset();
+                var updater = new ApartmentUpdaters.AutoCalcUpdater(new AddInId(Guid.NewGuid()));
+
+                updater.Execute(new UpdaterData(m.Doc, null, new[] { b.Id }, null));
+
+                Assert.Equal("1к", m.Text(b, ApartmentParams.ApartmentType));
             }
         }
 
