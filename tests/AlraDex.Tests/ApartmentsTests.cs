@@ -199,6 +199,7 @@ namespace AlraDex.Tests
 
             Assert.Contains(issues, i => i.Kind == IssueKind.Unplaced && i.Id == unplaced.Id);
             Assert.Contains(issues, i => i.Kind == IssueKind.NoName && i.Id == unnamed.Id);
+            Assert.Contains(issues, i => i.Kind == IssueKind.IdConflict);
         }
 
         [Fact]
