@@ -42,7 +42,7 @@ namespace AlraDex.Tests
             {
                 XYZ half = exterior.Normalize() * (width / 2);
                 List<XYZ> corners = new[] { start - half, start + half, end - half, end + half }.ToList();
-                var wall = new Wall { Category = new Category(BuiltInCategory.OST_Walls, "Стены"), Location = new LocationCurve(Line.CreateBound(start, end)), Width = width, Orientation = exterior };
+                var wall = new Wall { Category = new Category(BuiltInCategory.OST_Walls, "Стены"), Location = new LocationCurve(Line.CreateBound(start, end)), TypeId = Doc.Add(new WallType { Width = width }).Id, Orientation = exterior };
                 wall.Geometry = Box(new XYZ(corners.Min(p => p.X), corners.Min(p => p.Y), 0), new XYZ(corners.Max(p => p.X), corners.Max(p => p.Y), 10));
                 return Doc.Add(wall);
             }
@@ -53,7 +53,6 @@ namespace AlraDex.Tests
                     Category = new Category(category, category.ToString()),
                     Geometry = Box(min, max),
                     Location = new LocationPoint((min + max) / 2),
-                    Host = host,
                     DependsOn = host?.Id ?? ElementId.InvalidElementId,
                 });
 

@@ -162,8 +162,8 @@ namespace AlraDex.Tests
         public void Numbering_goes_floor_by_floor_along_rows_and_gives_an_integer_parameter_the_bare_number()
         {
             var model = new Model();
-            Level upper = model.Doc.Add(new Level { Name = "Этаж 2", ProjectElevation = Mm(3000) });
-            model.Doc.Add(new Level { Name = "Этаж 1", ProjectElevation = 0 });
+            Level upper = model.Doc.Add(new Level { Name = "Этаж 2", Elevation = Mm(3000) });
+            model.Doc.Add(new Level { Name = "Этаж 1", Elevation = 0 });
             Element far = model.Wall(Mm(5000), Mm(300)), near = model.Wall(Mm(1000), Mm(900)), back = model.Wall(0, Mm(2500));
             Element above = model.Wall(0, 0, Mm(3200));
             above.LevelId = upper.Id;
@@ -254,8 +254,8 @@ namespace AlraDex.Tests
         public void An_element_without_a_level_falls_on_the_last_level_below_it_and_under_all_levels_on_the_lowest()
         {
             var model = new Model();
-            model.Doc.Add(new Level { ProjectElevation = Mm(3000) });
-            model.Doc.Add(new Level { ProjectElevation = 0 });
+            model.Doc.Add(new Level { Elevation = Mm(3000) });
+            model.Doc.Add(new Level { Elevation = 0 });
             Element low = model.Wall(0, 0, Mm(-500)), first = model.Wall(Mm(9000), 0, Mm(2000)), second = model.Wall(0, Mm(5000), Mm(3000));
             foreach (Element wall in new[] { low, first, second }) wall.SetParameter("Номер", "");
 

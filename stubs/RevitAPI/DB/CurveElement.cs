@@ -8,14 +8,7 @@ namespace Autodesk.Revit.DB
 {
     public enum MaterialFunctionAssignment
     {
-        None,
         Structure,
-        Substrate,
-        Insulation,
-        Finish1,
-        Finish2,
-        Membrane,
-        StructuralDeck,
     }
 
     public partial class CompoundStructureLayer

@@ -6,7 +6,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -63,8 +62,6 @@ namespace Autodesk.Revit.DB
         private readonly List<DefinitionGroup> _items = new List<DefinitionGroup>();
 
         public int Size => _items.Count;
-
-        public DefinitionGroup get_Item(string name) => _items.FirstOrDefault(g => g.Name == name);
 
         public DefinitionGroup Create(string name)
         {

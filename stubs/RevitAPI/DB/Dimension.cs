@@ -12,12 +12,9 @@ namespace Autodesk.Revit.DB
     public enum DimensionStyleType
     {
         Linear,
-        Angular,
-        Radial,
-        SpotElevation,
     }
 
-    /// <summary>A dimension type; host-side set-up: `doc.Add(new DimensionType { Name, StyleType })`.</summary>
+    /// <summary>A dimension type; host-side set-up: `doc.Add(new DimensionType { Name })`, linear.</summary>
     public class DimensionType : ElementType
     {
         public DimensionStyleType StyleType { get; set; } = DimensionStyleType.Linear;

@@ -17,7 +17,6 @@ namespace Autodesk.Revit.DB
     public enum PaperPlacementType
     {
         Center,
-        LowerLeft,
         Margins,
     }
 

@@ -63,6 +63,5 @@ namespace Autodesk.Revit.DB
     public enum FillPatternTarget
     {
         Drafting,
-        Model,
     }
 }

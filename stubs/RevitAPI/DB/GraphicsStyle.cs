@@ -6,7 +6,6 @@ namespace Autodesk.Revit.DB
     public enum GraphicsStyleType
     {
         Projection,
-        Cut,
     }
 
     /// <summary>A line style: the element standing for a (sub)category's look.</summary>

@@ -26,7 +26,6 @@ namespace Autodesk.Revit.DB
 
     public enum WallKind
     {
-        Unknown,
         Basic,
         Curtain,
         Stacked,

@@ -8,8 +8,6 @@ namespace Autodesk.Revit.DB
     public enum TagOrientation
     {
         Horizontal,
-        Vertical,
-        AnyModelDirection,
     }
 
     public enum LeaderEndCondition

@@ -6,8 +6,8 @@ namespace Autodesk.Revit.DB
         /// <summary>Height above the project's origin, in feet; host-side set-up sets it.</summary>
         public double Elevation { get; set; }
 
-        /// <summary>The level's height in the project; host-side set-up sets it.</summary>
-        public double ProjectElevation { get; set; }
+        /// <summary>The same height: the stand-in's levels are measured from the project's origin.</summary>
+        public double ProjectElevation => Elevation;
     }
 
     public partial class Grid : DatumPlane

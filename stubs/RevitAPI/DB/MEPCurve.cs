@@ -11,12 +11,8 @@ namespace Autodesk.Revit.DB
     [System.Flags]
     public enum ConnectorType
     {
-        Invalid = 0,
         End = 1,
-        Curve = 2,
         Physical = 3,
-        Reference = 4,
-        Logical = 8,
     }
 
     /// <summary>A pipe, duct, tray or conduit: a straight run with a connector at each end.</summary>

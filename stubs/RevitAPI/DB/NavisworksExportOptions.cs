@@ -18,7 +18,6 @@ namespace Autodesk.Revit.DB
     {
         Model,
         View,
-        SelectedElements,
     }
 
     public class NavisworksExportOptions

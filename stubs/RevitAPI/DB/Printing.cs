@@ -31,8 +31,6 @@ namespace Autodesk.Revit.DB
     public enum MarginType
     {
         NoMargin,
-        PrinterLimit,
-        UserDefined,
     }
 
     public class PaperSize

@@ -7,12 +7,7 @@ namespace Autodesk.Revit.DB
 {
     public enum FindReferenceTarget
     {
-        Element,
-        Mesh,
-        Edge,
-        Curve,
         Face,
-        All,
     }
 
     public class ReferenceWithContext

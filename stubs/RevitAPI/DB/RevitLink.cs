@@ -1,7 +1,7 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
 // Host-side set-up: `new RevitLinkInstance(linkDocument, transform)` added to the host document;
-// its type (`new RevitLinkType()`, added too) is named by TypeId. A null link document is an
-// unloaded link.
+// its type (`new RevitLinkType()`, added too) is named by TypeId. A null link document, or a type whose
+// `FileStatus` is not Loaded, is an unloaded link.
 namespace Autodesk.Revit.DB
 {
     public partial class RevitLinkInstance : Element
@@ -15,7 +15,8 @@ namespace Autodesk.Revit.DB
             _transform = transform ?? Transform.Identity;
         }
 
-        public Document GetLinkDocument() => _linkDocument;
+        public Document GetLinkDocument() =>
+            Document?.GetElement(TypeId) is RevitLinkType type && type.FileStatus != LinkedFileStatus.Loaded ? null : _linkDocument;
 
         public Transform GetTotalTransform() => new Transform(_transform);
 

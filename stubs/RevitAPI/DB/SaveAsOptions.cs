@@ -19,8 +19,6 @@ namespace Autodesk.Revit.DB
     {
         DoNotDetach,
         DetachAndPreserveWorksets,
-        DetachAndDiscardWorksets,
-        ClearTransmittedSaveAsNewCentral,
     }
 
     public class OpenOptions

@@ -17,8 +17,6 @@ namespace Autodesk.Revit.DB
     public enum ScheduleFilterType
     {
         Equal,
-        NotEqual,
-        Contains,
     }
 
     public class ScheduleFieldId
@@ -140,8 +138,6 @@ namespace Autodesk.Revit.DB
         public void SetRowHeight(int row, double height) => _heights[row] = height;
 
         public bool AllowOverrideCellStyle(int row, int column) => true;
-
-        public IList<TableMergedCell> GetMergedCells() => _merges.ToList();
     }
 
     public class TableCellStyleOverrideOptions

@@ -10,8 +10,6 @@ namespace Autodesk.Revit.DB
     {
         Finish,
         Center,
-        CoreBoundary,
-        CoreCenter,
     }
 
     public class SpatialElementBoundaryOptions

@@ -9,10 +9,8 @@ namespace Autodesk.Revit.DB
 {
     public enum SectionType
     {
-        None,
         Header,
         Body,
-        Summary,
         Footer,
     }
 

@@ -12,15 +12,13 @@ namespace Autodesk.Revit.DB
         public Units GetUnits() => _units;
     }
 
-    /// <summary>The display unit of each spec.</summary>
     public enum DigitGroupingSymbol
     {
         Dot,
         Comma,
-        Space,
-        Tick,
     }
 
+    /// <summary>The display unit of each spec.</summary>
     public class Units
     {
         /// <summary>The symbol between groups of thousands; host-side set-up may change it.</summary>

@@ -6,8 +6,6 @@ namespace Autodesk.Revit.DB
     public enum ViewDuplicateOption
     {
         Duplicate,
-        AsDependent,
-        WithDetailing,
     }
 
     public partial class View

@@ -1,6 +1,6 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
-// Host-side set-up: a wall's `Width` and `Orientation` (its exterior side), a door's or window's `Host`; a family's
-// centre planes are references to the instance itself. The side
+// Host-side set-up: a wall's `Orientation` (its exterior side; its width is its type's `Width`), a door's or window's
+// wall as its `DependsOn`; a family's centre planes are references to the instance itself. The side
 // faces of a wall are the faces of its geometry that look to that side.
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +15,8 @@ namespace Autodesk.Revit.DB
 
     public partial class Wall
     {
-        public double Width { get; set; }
+        /// <summary>The width of the wall's type, 0 without one.</summary>
+        public double Width => WallType?.Width ?? 0;
 
         public XYZ Orientation { get; set; }
     }
@@ -24,12 +25,12 @@ namespace Autodesk.Revit.DB
     {
         CenterLeftRight,
         CenterFrontBack,
-        CenterElevation,
     }
 
     public partial class FamilyInstance
     {
-        public Element Host { get; set; }
+        /// <summary>The element the instance goes with (`DependsOn`): a door's or window's wall.</summary>
+        public Element Host => Document?.GetElement(DependsOn);
 
         /// <summary>A family's centre planes pass through the instance's point: one reference to each.</summary>
         public IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType) =>

@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
 {
     public enum CheckoutStatus
     {
-        OwnedByCurrentUser,
         OwnedByOtherUser,
         NotOwned,
     }

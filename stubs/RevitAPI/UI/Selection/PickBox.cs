@@ -8,9 +8,7 @@ namespace Autodesk.Revit.UI.Selection
 {
     public enum PickBoxStyle
     {
-        Crossing,
         Enclosing,
-        Directional,
     }
 
     public class PickedBox
