@@ -10,7 +10,7 @@ namespace Autodesk.Revit.Creation
 
         public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType)
         {
-            Modifiable();
+            _document.CheckModifiable();
             if (references == null || references.Size < 2)
             {
                 throw new Autodesk.Revit.Exceptions.ArgumentException("A dimension needs two references or more.");
@@ -33,7 +33,7 @@ namespace Autodesk.Revit.Creation
 
         public SpotDimension NewSpotElevation(View view, Reference reference, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader)
         {
-            Modifiable();
+            _document.CheckModifiable();
             var spot = new SpotDimension
             {
                 Category = new Category(BuiltInCategory.OST_SpotElevations, "Высотные отметки", CategoryType.Annotation),
@@ -42,14 +42,6 @@ namespace Autodesk.Revit.Creation
             };
             spot.References.Append(reference);
             return _document.Add(spot);
-        }
-
-        private void Modifiable()
-        {
-            if (!_document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
         }
     }
 }

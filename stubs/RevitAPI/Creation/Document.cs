@@ -20,10 +20,7 @@ namespace Autodesk.Revit.Creation
         /// </summary>
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Autodesk.Revit.DB.Structure.StructuralType structuralType)
         {
-            if (!_document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            _document.CheckModifiable();
 
             if (!symbol.IsActive)
             {
@@ -52,10 +49,7 @@ namespace Autodesk.Revit.Creation
 
         public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2)
         {
-            if (!_document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            _document.CheckModifiable();
 
             Category category = connector1.Owner is Pipe
                 ? new Category(BuiltInCategory.OST_PipeFitting, "Соединительные детали трубопроводов")

@@ -61,7 +61,7 @@ namespace Autodesk.Revit.DB
 
         public bool Insert(Definition key, Binding item)
         {
-            Modifiable();
+            _document.CheckModifiable();
             if (_items.Any(p => p.Key.Name == key.Name) || !Accepts(item))
             {
                 return false;
@@ -73,7 +73,7 @@ namespace Autodesk.Revit.DB
 
         public bool ReInsert(Definition key, Binding item)
         {
-            Modifiable();
+            _document.CheckModifiable();
             int at = _items.FindIndex(p => p.Key == key);
             if (at < 0 || !Accepts(item))
             {
@@ -88,14 +88,6 @@ namespace Autodesk.Revit.DB
 
         private static bool Accepts(Binding item) =>
             item is ElementBinding e && e.Categories != null && !e.Categories.IsEmpty && e.Categories.All(c => c.AllowsBoundParameters);
-
-        private void Modifiable()
-        {
-            if (!_document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
-        }
     }
 
     public class DefinitionBindingMapIterator

@@ -25,10 +25,7 @@ namespace Autodesk.Revit.DB
 
         public void SetDatumExtentType(DatumEnds datumEnd, View view, DatumExtentType extentType)
         {
-            if (Document != null && !Document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            Document?.CheckModifiable();
 
             _extents[(view.Id, datumEnd)] = extentType;
         }

@@ -103,10 +103,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Copies the element within its document (a copy with the same values, moved by nothing here).</summary>
         public static ICollection<ElementId> CopyElement(Document document, ElementId elementToCopy, XYZ translation)
         {
-            if (!document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            document.CheckModifiable();
 
             Element element = document.GetElement(elementToCopy)
                 ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element " + elementToCopy + " is not in the document.");
@@ -147,10 +144,7 @@ namespace Autodesk.Revit.DB
 
         private static void Place(Document document, ElementId id, Transform move)
         {
-            if (!document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            document.CheckModifiable();
 
             Element element = document.GetElement(id) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element is not in the document.");
             if (element.Location is LocationCurve located && located.Curve is Line line)

@@ -23,10 +23,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Needs an open transaction, a filled region type and closed loops.</summary>
         public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
         {
-            if (!document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            document.CheckModifiable();
 
             if (!(document.GetElement(typeId) is FilledRegionType) || !(document.GetElement(viewId) is View))
             {

@@ -65,10 +65,7 @@ namespace Autodesk.Revit.DB
     {
         internal static void Check(Document document, ElementId typeId, ElementId levelId)
         {
-            if (!document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            document.CheckModifiable();
 
             if (!(document.GetElement(typeId) is ElementType) || !(document.GetElement(levelId) is Level))
             {

@@ -44,10 +44,7 @@ namespace Autodesk.Revit.DB
         public static IndependentTag Create(Document document, ElementId symbolId, ElementId ownerDBViewId, Reference referenceToTag,
             bool addLeader, TagOrientation tagOrientation, XYZ pnt)
         {
-            if (!document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            document.CheckModifiable();
 
             if (!(document.GetElement(ownerDBViewId) is View))
             {

@@ -22,10 +22,7 @@ namespace Autodesk.Revit.DB
 
         public static void AddInstanceVoidCut(Document document, Element element, Element cuttingInstance)
         {
-            if (!document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            document.CheckModifiable();
 
             if (!CanBeCutWithVoid(element))
             {

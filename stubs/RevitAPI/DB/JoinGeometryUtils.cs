@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
 
         public static void JoinGeometry(Document document, Element firstElement, Element secondElement)
         {
-            Modifiable(document);
+            document.CheckModifiable();
             if (firstElement.Id == secondElement.Id || !Of(document).Add(Pair(firstElement, secondElement)))
             {
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The elements are already joined.");
@@ -31,7 +31,7 @@ namespace Autodesk.Revit.DB
 
         public static void UnjoinGeometry(Document document, Element firstElement, Element secondElement)
         {
-            Modifiable(document);
+            document.CheckModifiable();
             if (!Of(document).Remove(Pair(firstElement, secondElement)))
             {
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The elements are not joined.");
@@ -41,13 +41,5 @@ namespace Autodesk.Revit.DB
         public static ICollection<ElementId> GetJoinedElements(Document document, Element element) =>
             Of(document).Where(p => p.Item1 == element.Id || p.Item2 == element.Id)
                 .Select(p => p.Item1 == element.Id ? p.Item2 : p.Item1).ToList();
-
-        private static void Modifiable(Document document)
-        {
-            if (!document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
-        }
     }
 }

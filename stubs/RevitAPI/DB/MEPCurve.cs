@@ -41,10 +41,7 @@ namespace Autodesk.Revit.DB
         /// </summary>
         internal static ElementId Break(Document document, ElementId id, XYZ point)
         {
-            if (!document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            document.CheckModifiable();
 
             var curve = document.GetElement(id) as MEPCurve;
             Line line = curve?.Line ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element is not a straight MEP curve.");

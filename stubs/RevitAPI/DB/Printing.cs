@@ -99,10 +99,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Saves the current setting as a new named one; refused outside a transaction or for a name in use.</summary>
         public bool SaveAs(string newName)
         {
-            if (!_document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            _document.CheckModifiable();
 
             if (_document.Elements.OfType<PrintSetting>().Any(s => s.Name == newName))
             {

@@ -103,10 +103,7 @@ namespace Autodesk.Revit.DB
         /// <summary>A new link type for the file, named by it; in a transaction.</summary>
         public static LinkLoadResult Create(Document document, ModelPath path, RevitLinkOptions options)
         {
-            if (!document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            document.CheckModifiable();
 
             if (!IsThere(path))
             {
@@ -132,10 +129,7 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public static RevitLinkInstance Create(Document document, ElementId typeId, ImportPlacement placement)
         {
-            if (!document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            document.CheckModifiable();
 
             if (!(document.GetElement(typeId) is RevitLinkType type))
             {

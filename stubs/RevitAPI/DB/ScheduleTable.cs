@@ -92,7 +92,7 @@ namespace Autodesk.Revit.DB
     {
         public static ViewSchedule CreateSchedule(Document document, ElementId categoryId)
         {
-            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
+            document.CheckModifiable();
             var schedule = document.Add(new ViewSchedule());
             schedule.Definition.CategoryId = categoryId;
             schedule.Name = "Спецификация " + schedule.Id;

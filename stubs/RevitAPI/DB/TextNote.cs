@@ -67,7 +67,7 @@ namespace Autodesk.Revit.DB
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, double width, string text, TextNoteOptions options)
         {
-            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
+            document.CheckModifiable();
             if (width != 0 && (width < TextElement.MinimumWidth || width > TextElement.MaximumWidth))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The width is out of range.");
             return document.Add(new TextNote { OwnerViewId = viewId, Coord = position, Width = width, Text = text, Options = options, TypeId = options.TypeId });

@@ -23,7 +23,7 @@ namespace Autodesk.Revit.DB
     {
         public static ViewDrafting Create(Document document, ElementId viewFamilyTypeId)
         {
-            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
+            document.CheckModifiable();
             var view = document.Add(new ViewDrafting { TypeId = viewFamilyTypeId, ViewType = ViewType.DraftingView });
             view.Name = "Чертёжный вид " + view.Id;
             return view;
@@ -45,7 +45,7 @@ namespace Autodesk.Revit.Creation
     {
         public Autodesk.Revit.DB.DetailCurve NewDetailCurve(Autodesk.Revit.DB.View view, Autodesk.Revit.DB.Curve geometryCurve)
         {
-            if (!_document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
+            _document.CheckModifiable();
             return _document.Add(new Autodesk.Revit.DB.DetailCurve { OwnerViewId = view.Id, GeometryCurve = geometryCurve });
         }
     }

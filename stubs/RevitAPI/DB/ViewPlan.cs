@@ -70,10 +70,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Needs an open transaction once the view is in a document.</summary>
         public void SetViewRange(PlanViewRange range)
         {
-            if (Document != null && !Document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            Document?.CheckModifiable();
 
             _range = range.Copy();
         }

@@ -55,10 +55,7 @@ namespace Autodesk.Revit.DB
     {
         public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
         {
-            if (!document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            document.CheckModifiable();
 
             int number = document.Elements.OfType<ViewSheet>().Count() + 1;
             while (document.Elements.OfType<ViewSheet>().Any(s => s.SheetNumber == number.ToString()))
@@ -121,10 +118,7 @@ namespace Autodesk.Revit.DB
     {
         internal static void Check(Document document, ElementId typeId, ViewFamily family)
         {
-            if (!document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            document.CheckModifiable();
 
             if (!(document.GetElement(typeId) is ViewFamilyType type) || type.ViewFamily != family)
             {

@@ -85,10 +85,7 @@ namespace Autodesk.Revit.DB
         /// <summary>A new open user workset, taken by its maker; needs an open transaction and a free name.</summary>
         public static Workset Create(Document doc, string name)
         {
-            if (!doc.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            doc.CheckModifiable();
 
             if (string.IsNullOrWhiteSpace(name) || !WorksetTable.IsWorksetNameUnique(doc, name))
             {
