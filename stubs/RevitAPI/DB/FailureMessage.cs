@@ -8,6 +8,11 @@ namespace Autodesk.Revit.DB
     /// <summary>A warning the document keeps: its text and the elements it names.</summary>
     public class FailureMessage
     {
+        /// <summary>Host-side set-up: the kind of the warning.</summary>
+        public FailureDefinitionId DefinitionId { get; set; }
+
+        public FailureDefinitionId GetFailureDefinitionId() => DefinitionId;
+
         private readonly string _description;
         private readonly List<ElementId> _failing;
 

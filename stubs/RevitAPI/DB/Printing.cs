@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
     public enum PrintRange
     {
         Current,
-        Visible,
         Select,
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Apartments.Core;
 using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.DB;
@@ -431,7 +432,7 @@ namespace AlraDex.Apartments.Services
             AreaPickKind pick;
             // A recognised area kind is used directly; otherwise the cell's source text is treated
             // as a room parameter name.
-            if (AreaSourceKinds.TryGetPick(condition.AreaSource, fallback, out pick))
+            if (AreaPresets.TryParsePreset(condition.AreaSource, fallback, out pick))
             {
                 return CalcService.TypeArea(apartment, pick);
             }
@@ -452,6 +453,31 @@ namespace AlraDex.Apartments.Services
             // When no room has the parameter as a number, the area is 0; a minimum condition then
             // fails for any positive bound.
             return 0d;
+        }
+
+        /// <summary>Условие с числом: количество жилых комнат или уровней, граница площади.</summary>
+        public static bool IsNumericKind(string kind)
+        {
+            return kind == ConditionKinds.LivingRooms || kind == ConditionKinds.Levels
+                || kind == ConditionKinds.MinArea || kind == ConditionKinds.MaxArea;
+        }
+
+        /// <summary>
+        /// Разбирается ли значение условия: целое не меньше нуля для счётных видов, число для
+        /// площадей. Пустое значение и прочие виды допустимы.
+        /// </summary>
+        public static bool IsValidCondition(string kind, string value)
+        {
+            if (string.IsNullOrWhiteSpace(value)) return true;
+            if (kind == ConditionKinds.LivingRooms || kind == ConditionKinds.Levels) return Int(value.Trim()) >= 0;
+            if (kind == ConditionKinds.MinArea || kind == ConditionKinds.MaxArea)
+            {
+                double number;
+                string text = value.Trim();
+                return double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out number)
+                    || double.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out number);
+            }
+            return true;
         }
 
         /// <summary>Целое из текста; <c>-1</c>, если не разбирается.</summary>
