@@ -152,14 +152,16 @@ namespace Autodesk.Revit.DB
     {
     }
 
-    public class SharedParameterElement : Element
+    /// <summary>A shared parameter of the document: a parameter element (its definition) with its GUID.</summary>
+    public class SharedParameterElement : ParameterElement
     {
-        public Guid GuidValue { get; set; }
+        public SharedParameterElement(Definition definition, Guid guidValue)
+            : base(definition)
+        {
+            GuidValue = guidValue;
+        }
 
-        /// <summary>Host-side set-up or parameter creation: the definition it stands for.</summary>
-        public InternalDefinition Definition { get; set; }
-
-        public InternalDefinition GetDefinition() => Definition;
+        public Guid GuidValue { get; }
 
         public static SharedParameterElement Lookup(Document document, Guid guid) =>
             document.Elements.OfType<SharedParameterElement>().FirstOrDefault(e => e.GuidValue == guid);

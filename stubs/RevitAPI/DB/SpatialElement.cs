@@ -37,7 +37,12 @@ namespace Autodesk.Revit.DB
     /// <summary>A room or a space: its contour, area and height limits.</summary>
     public class SpatialElement : Element
     {
-        public string Number { get; set; } = string.Empty;
+        /// <summary>Its ROOM_NUMBER parameter.</summary>
+        public string Number
+        {
+            get => get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString() ?? string.Empty;
+            set => SetParameter(BuiltInParameter.ROOM_NUMBER, value);
+        }
 
         public double Perimeter { get; set; }
 

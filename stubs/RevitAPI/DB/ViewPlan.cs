@@ -57,7 +57,7 @@ namespace Autodesk.Revit.DB
         public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
         {
             var level = document.GetElement(levelId) as Level;
-            var plan = new ViewPlan { GenLevel = level, LevelId = levelId, TypeId = viewFamilyTypeId, Name = level?.Name ?? string.Empty };
+            var plan = new ViewPlan { GenLevel = level, TypeId = viewFamilyTypeId, Name = level?.Name ?? string.Empty };
             return document.Add(plan);
         }
 
@@ -68,8 +68,18 @@ namespace Autodesk.Revit.DB
             ViewType = ViewType.FloorPlan;
         }
 
-        /// <summary>The plan's own level; host-side set-up sets it.</summary>
-        public Level GenLevel { get; set; }
+        private Level _genLevel;
+
+        /// <summary>The plan's own level; host-side set-up sets it, and so the plan's LevelId.</summary>
+        public Level GenLevel
+        {
+            get => _genLevel;
+            set
+            {
+                _genLevel = value;
+                LevelId = value?.Id ?? ElementId.InvalidElementId;
+            }
+        }
 
         /// <summary>A copy: changing it changes the view only through SetViewRange.</summary>
         public PlanViewRange GetViewRange() => _range.Copy();
