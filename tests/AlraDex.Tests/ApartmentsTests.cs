@@ -72,19 +72,8 @@ namespace AlraDex.Tests
             public string Text(Element room, string key) => ParamService.GetText(room, Settings.ParamName(key));
 
             /// <summary>Runs as the window does: in a Revit turn of the work queue.</summary>
-            public T InRevit<T>(Func<T> work)
-            {
-                T result = default(T);
-                var uiapp = new UIApplication(Doc);
-                AlraDex.Core.RevitQueue.Start();
-                try
-                {
-                    AlraDex.Core.RevitQueue.Post(app => result = work(), "apartments");
-                    ExternalEvent.RunPending(uiapp);
-                }
-                finally { AlraDex.Core.RevitQueue.Stop(); }
-                return result;
-            }
+            public T InRevit<T>(Func<T> work) =>
+                RevitTurn.Run(new UIApplication(Doc), "apartments", work);
         }
 
         [Fact]

@@ -24,18 +24,8 @@ namespace AlraDex.Tests
         private static List<string> Names(Document doc, CopyKind kind) => kind.Collect(doc).Select(e => e.Name).OrderBy(n => n).ToList();
 
         /// <summary>Copies as the window's copy button does: in a Revit turn of the work queue.</summary>
-        private static CopyReport CopyInRevit(Document source, Document target, CopyKind kind, List<ElementId> ids, bool skip, ConflictAction policy)
-        {
-            CopyReport report = null;
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => report = CopyService.CopyTo(source, target, kind, ids, skip, policy), "copy");
-                ExternalEvent.RunPending(new UIApplication(target));
-            }
-            finally { RevitQueue.Stop(); }
-            return report;
-        }
+        private static CopyReport CopyInRevit(Document source, Document target, CopyKind kind, List<ElementId> ids, bool skip, ConflictAction policy) =>
+            RevitTurn.Run(new UIApplication(target), "copy", () => CopyService.CopyTo(source, target, kind, ids, skip, policy));
 
         private static ElementType TitleBlock(Document doc, string name, string family)
         {

@@ -82,18 +82,8 @@ namespace AlraDex.Tests
             }
 
             /// <summary>A service call as a window makes it: in a Revit turn of the work queue.</summary>
-            public T InRevit<T>(Func<T> work)
-            {
-                T result = default;
-                RevitQueue.Start();
-                try
-                {
-                    RevitQueue.Post(app => result = work(), "dimensions");
-                    ExternalEvent.RunPending(UiDoc.Application);
-                }
-                finally { RevitQueue.Stop(); }
-                return result;
-            }
+            public T InRevit<T>(Func<T> work) =>
+                RevitTurn.Run(UiDoc.Application, "dimensions", work);
         }
 
         /// <summary>A box between two corners, with its six faces.</summary>

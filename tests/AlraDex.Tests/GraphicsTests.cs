@@ -72,18 +72,8 @@ namespace AlraDex.Tests
         }
 
         /// <summary>Runs an edit as the window's commands do: in a Revit turn of the work queue.</summary>
-        private static T InRevit<T>(Document doc, Func<T> edit)
-        {
-            T result = default(T);
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => result = edit(), "graphics");
-                ExternalEvent.RunPending(new UIApplication(doc));
-            }
-            finally { RevitQueue.Stop(); }
-            return result;
-        }
+        private static T InRevit<T>(Document doc, Func<T> edit) =>
+            RevitTurn.Run(new UIApplication(doc), "graphics", edit);
 
         private static ModelChange Steps(Document doc, params (ChangeOps Op, string Name)[] steps)
         {

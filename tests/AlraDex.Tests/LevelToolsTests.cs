@@ -25,18 +25,8 @@ namespace AlraDex.Tests
         private static readonly Category ScopeBoxes = new Category(BuiltInCategory.OST_VolumeOfInterest, "Области видимости", CategoryType.Annotation);
 
         /// <summary>Runs the work as the window's buttons do: in a Revit turn of the work queue.</summary>
-        private static T InRevit<T>(Document doc, Func<T> work)
-        {
-            T result = default(T);
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => result = work(), "level tools");
-                ExternalEvent.RunPending(new UIApplication(doc));
-            }
-            finally { RevitQueue.Stop(); }
-            return result;
-        }
+        private static T InRevit<T>(Document doc, Func<T> work) =>
+            RevitTurn.Run(new UIApplication(doc), "level tools", work);
 
         private static Level Level(Document doc, string name, double elevation) => doc.Add(new Level { Name = name, Elevation = elevation });
 

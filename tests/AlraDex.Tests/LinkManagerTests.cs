@@ -67,18 +67,8 @@ namespace AlraDex.Tests
         }
 
         /// <summary>Runs the work as the window does: in a Revit turn of the work queue.</summary>
-        private static T InRevit<T>(Model model, Func<T> work)
-        {
-            T result = default(T);
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => result = work(), "links");
-                ExternalEvent.RunPending(model.UiDocument.Application);
-            }
-            finally { RevitQueue.Stop(); }
-            return result;
-        }
+        private static T InRevit<T>(Model model, Func<T> work) =>
+            RevitTurn.Run(model.UiDocument.Application, "links", work);
 
         [Fact]
         public void ModulePutsAButtonOnTheRibbonThatNamesItsCommand()

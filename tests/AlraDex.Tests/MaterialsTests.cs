@@ -76,18 +76,8 @@ namespace AlraDex.Tests
         }
 
         /// <summary>Runs an edit as the window's commands do: in a Revit turn of the work queue.</summary>
-        private static MaterialOpResult InRevit(Document doc, Func<MaterialOpResult> edit)
-        {
-            MaterialOpResult result = null;
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => result = edit(), "materials");
-                ExternalEvent.RunPending(new UIApplication(doc));
-            }
-            finally { RevitQueue.Stop(); }
-            return result;
-        }
+        private static MaterialOpResult InRevit(Document doc, Func<MaterialOpResult> edit) =>
+            RevitTurn.Run(new UIApplication(doc), "materials", edit);
 
         [Fact]
         public void The_module_puts_a_button_on_the_ribbon_that_names_its_command()

@@ -51,18 +51,8 @@ namespace AlraDex.Tests
             return uidoc;
         }
 
-        private static OperationResult Turn(Document doc, Func<OperationResult> run)
-        {
-            OperationResult result = null;
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => result = run(), "сети");
-                ExternalEvent.RunPending(new UIApplication(doc));
-            }
-            finally { RevitQueue.Stop(); }
-            return result;
-        }
+        private static OperationResult Turn(Document doc, Func<OperationResult> run) =>
+            RevitTurn.Run(new UIApplication(doc), "сети", run);
 
         private static Line LineOf(Element element) => (Line)((LocationCurve)element.Location).Curve;
 

@@ -52,18 +52,8 @@ namespace AlraDex.Tests
         /// <summary>The family's X axis turned back: a mirror image.</summary>
         private static Transform Mirror => new Transform(Transform.Identity) { BasisX = new XYZ(-1, 0, 0) };
 
-        private static RemoveResult InRevit(Document doc, Func<RemoveResult> edit)
-        {
-            RemoveResult result = null;
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => result = edit(), "modelcheck");
-                ExternalEvent.RunPending(new UIApplication(doc));
-            }
-            finally { RevitQueue.Stop(); }
-            return result;
-        }
+        private static RemoveResult InRevit(Document doc, Func<RemoveResult> edit) =>
+            RevitTurn.Run(new UIApplication(doc), "modelcheck", edit);
 
         [Fact]
         public void ModulePutsTheFourChecksOnTwoProverkaPanelsWithMirroredApart()

@@ -18,18 +18,8 @@ namespace AlraDex.Tests
         private static readonly Category Walls = new Category(BuiltInCategory.OST_Walls, "Стены");
 
         /// <summary>Runs the service as the window's buttons do: in a Revit turn of the work queue.</summary>
-        private static T InRevit<T>(Document doc, Func<T> work)
-        {
-            T result = default(T);
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => result = work(), "model tools");
-                ExternalEvent.RunPending(new UIApplication(doc));
-            }
-            finally { RevitQueue.Stop(); }
-            return result;
-        }
+        private static T InRevit<T>(Document doc, Func<T> work) =>
+            RevitTurn.Run(new UIApplication(doc), "model tools", work);
 
         private static CleanupTarget Of(List<CleanupTarget> scan, BrowserSection kind) => scan.Single(t => t.Kind == kind);
 

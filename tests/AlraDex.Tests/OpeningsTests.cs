@@ -32,18 +32,8 @@ namespace AlraDex.Tests
         private static double Mm(double mm) => mm / 304.8;
 
         /// <summary>Runs the work in a Revit turn of the work queue, as the windows' buttons do.</summary>
-        private static T InRevit<T>(Document doc, Func<T> work)
-        {
-            T result = default(T);
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => result = work(), "openings");
-                ExternalEvent.RunPending(new UIApplication(doc));
-            }
-            finally { RevitQueue.Stop(); }
-            return result;
-        }
+        private static T InRevit<T>(Document doc, Func<T> work) =>
+            RevitTurn.Run(new UIApplication(doc), "openings", work);
 
         private static T Structure<T>(Document doc, T element, XYZ min, XYZ max) where T : Element
         {

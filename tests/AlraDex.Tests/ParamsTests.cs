@@ -55,18 +55,8 @@ namespace AlraDex.Tests
         private static void LengthOf(Element element, double mm) => element.SetParameter("Длина", Mm(mm)).Definition.DataType = Length;
 
         /// <summary>Runs an edit as the window's commands do (RevitCommand): in a Revit turn of the work queue.</summary>
-        private static ChangeCounts InRevit(Document doc, Func<ChangeCounts> edit)
-        {
-            ChangeCounts result = null;
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => result = edit(), "params");
-                ExternalEvent.RunPending(new UIApplication(doc));
-            }
-            finally { RevitQueue.Stop(); }
-            return result;
-        }
+        private static ChangeCounts InRevit(Document doc, Func<ChangeCounts> edit) =>
+            RevitTurn.Run(new UIApplication(doc), "params", edit);
 
         [Fact]
         public void The_module_puts_a_button_per_tool_each_naming_its_command()

@@ -50,18 +50,8 @@ namespace AlraDex.Tests
         }
 
         /// <summary>Adds as the window's add button does: in a Revit turn of the work queue.</summary>
-        private AddResult AddInRevit(Document doc, IList<SharedParamItem> items, bool instance, params Category[] categories)
-        {
-            AddResult result = null;
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => result = SharedParamService.Add(_app, doc, items, categories, instance), "add");
-                ExternalEvent.RunPending(new UIApplication(doc));
-            }
-            finally { RevitQueue.Stop(); }
-            return result;
-        }
+        private AddResult AddInRevit(Document doc, IList<SharedParamItem> items, bool instance, params Category[] categories) =>
+            RevitTurn.Run(new UIApplication(doc), "add", () => SharedParamService.Add(_app, doc, items, categories, instance));
 
         private static string Bound(Document doc, string name)
         {

@@ -84,18 +84,8 @@ namespace AlraDex.Tests
         }
 
         /// <summary>Runs the work as the window's export runs: in a Revit turn of the work queue.</summary>
-        private static T InRevit<T>(Document doc, Func<T> work)
-        {
-            T result = default(T);
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => result = work(), "экспорт листов");
-                ExternalEvent.RunPending(new UIApplication(doc));
-            }
-            finally { RevitQueue.Stop(); }
-            return result;
-        }
+        private static T InRevit<T>(Document doc, Func<T> work) =>
+            RevitTurn.Run(new UIApplication(doc), "экспорт листов", work);
 
         private static string Names(IEnumerable<string> files) => string.Join("|", files.Select(Path.GetFileName));
 

@@ -88,18 +88,8 @@ namespace AlraDex.Tests
         }
 
         /// <summary>Runs the work as the window's commands do: in a Revit turn of the work queue.</summary>
-        private static T InRevit<T>(Document doc, Func<T> work)
-        {
-            T result = default(T);
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => result = work(), "schemes");
-                ExternalEvent.RunPending(new UIApplication(doc));
-            }
-            finally { RevitQueue.Stop(); }
-            return result;
-        }
+        private static T InRevit<T>(Document doc, Func<T> work) =>
+            RevitTurn.Run(new UIApplication(doc), "schemes", work);
 
         [Fact]
         public void The_module_puts_a_button_on_the_ribbon_that_names_its_command()

@@ -55,18 +55,8 @@ namespace AlraDex.Tests
                 new ImportSettings { LastFile = Book, SheetName = "Ведомость", ViewName = "Ведомость", ViewKind = kind, DrawGrid = true };
 
             /// <summary>As the window's host does: the edit posted to the work queue, run in Revit's turn.</summary>
-            public T InRevit<T>(Func<T> edit)
-            {
-                T result = default(T);
-                RevitQueue.Start();
-                try
-                {
-                    RevitQueue.Post(app => result = edit(), "тест");
-                    ExternalEvent.RunPending(new UIApplication(Doc));
-                }
-                finally { RevitQueue.Stop(); }
-                return result;
-            }
+            public T InRevit<T>(Func<T> edit) =>
+                RevitTurn.Run(new UIApplication(Doc), "тест", edit);
 
             public List<Element> On(View view) =>
                 new FilteredElementCollector(Doc).WhereElementIsNotElementType().Where(e => e.OwnerViewId == view.Id).ToList();

@@ -59,18 +59,8 @@ namespace AlraDex.Tests
             }
 
             /// <summary>An edit as the window's commands make it: in a Revit turn of the work queue.</summary>
-            public PurgeSummary Turn(Func<Document, PurgeSummary> edit)
-            {
-                PurgeSummary result = null;
-                RevitQueue.Start();
-                try
-                {
-                    RevitQueue.Post(app => result = edit(Doc), "типоразмеры");
-                    ExternalEvent.RunPending(new UIApplication(Doc));
-                }
-                finally { RevitQueue.Stop(); }
-                return result;
-            }
+            public PurgeSummary Turn(Func<Document, PurgeSummary> edit) =>
+                RevitTurn.Run(new UIApplication(Doc), "типоразмеры", () => edit(Doc));
         }
 
         private static long N(Element element) => ElementIds.Number(element.Id);

@@ -50,18 +50,8 @@ namespace AlraDex.Tests
         }
 
         /// <summary>Runs an edit as the window does: in a Revit turn of the work queue.</summary>
-        private static T InRevit<T>(Document doc, Func<T> edit)
-        {
-            T result = default(T);
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => result = edit(), "edit");
-                ExternalEvent.RunPending(new UIApplication(doc));
-            }
-            finally { RevitQueue.Stop(); }
-            return result;
-        }
+        private static T InRevit<T>(Document doc, Func<T> edit) =>
+            RevitTurn.Run(new UIApplication(doc), "edit", edit);
 
         private static ModelChange Change(Document doc, long[] modified, long[] deleted)
         {

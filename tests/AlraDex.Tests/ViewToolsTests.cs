@@ -26,18 +26,8 @@ namespace AlraDex.Tests
         private static UIDocument Open(Document doc) => new UIApplication(doc).Open(doc);
 
         /// <summary>Runs the work in Revit's turn, as the window's queue does.</summary>
-        private static T InRevit<T>(Document doc, Func<T> work)
-        {
-            T result = default;
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => result = work(), "виды");
-                ExternalEvent.RunPending(new UIApplication(doc));
-            }
-            finally { RevitQueue.Stop(); }
-            return result;
-        }
+        private static T InRevit<T>(Document doc, Func<T> work) =>
+            RevitTurn.Run(new UIApplication(doc), "виды", work);
 
         private static Result Run(IExternalCommand command, UIDocument uidoc, out string message)
         {

@@ -22,18 +22,8 @@ namespace AlraDex.Tests
         private static readonly Category Dimensions = new Category(BuiltInCategory.OST_Dimensions, "Размеры", CategoryType.Annotation);
 
         /// <summary>Runs the service as the window's buttons do: in a Revit turn of the work queue.</summary>
-        private static WorksetOpResult InRevit(Document doc, Func<WorksetOpResult> work)
-        {
-            WorksetOpResult result = null;
-            RevitQueue.Start();
-            try
-            {
-                RevitQueue.Post(app => result = work(), "worksets");
-                ExternalEvent.RunPending(new UIApplication(doc));
-            }
-            finally { RevitQueue.Stop(); }
-            return result;
-        }
+        private static WorksetOpResult InRevit(Document doc, Func<WorksetOpResult> work) =>
+            RevitTurn.Run(new UIApplication(doc), "worksets", work);
 
         /// <summary>A workshared model of user «я» with the worksets named; the first is active.</summary>
         private static Document Model(params string[] names)
