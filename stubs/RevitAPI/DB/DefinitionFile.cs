@@ -7,7 +7,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -73,8 +72,6 @@ namespace Autodesk.Revit.DB
         private readonly List<DefinitionGroup> _items = new List<DefinitionGroup>();
 
         public int Size => _items.Count;
-
-        public DefinitionGroup get_Item(string name) => _items.FirstOrDefault(g => g.Name == name);
 
         public DefinitionGroup Create(string name)
         {

@@ -11,12 +11,8 @@ namespace Autodesk.Revit.DB
     [System.Flags]
     public enum ConnectorType
     {
-        Invalid = 0,
         End = 1,
-        Curve = 2,
         Physical = 3,
-        Reference = 4,
-        Logical = 8,
     }
 
     /// <summary>A pipe, duct, tray or conduit: a straight run with a connector at each end.</summary>
@@ -45,10 +41,7 @@ namespace Autodesk.Revit.DB
         /// </summary>
         internal static ElementId Break(Document document, ElementId id, XYZ point)
         {
-            if (!document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            document.CheckModifiable();
 
             var curve = document.GetElement(id) as MEPCurve;
             Line line = curve?.Line ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element is not a straight MEP curve.");

@@ -17,8 +17,6 @@ namespace Autodesk.Revit.DB
     public enum ScheduleFilterType
     {
         Equal,
-        NotEqual,
-        Contains,
     }
 
     public class ScheduleFieldId
@@ -94,7 +92,7 @@ namespace Autodesk.Revit.DB
     {
         public static ViewSchedule CreateSchedule(Document document, ElementId categoryId)
         {
-            if (!document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
+            document.CheckModifiable();
             var schedule = document.Add(new ViewSchedule());
             schedule.Definition.CategoryId = categoryId;
             schedule.Name = "Спецификация " + schedule.Id;
@@ -140,8 +138,6 @@ namespace Autodesk.Revit.DB
         public void SetRowHeight(int row, double height) => _heights[row] = height;
 
         public bool AllowOverrideCellStyle(int row, int column) => true;
-
-        public IList<TableMergedCell> GetMergedCells() => _merges.ToList();
     }
 
     public class TableCellStyleOverrideOptions
