@@ -393,6 +393,45 @@ namespace AlraDex.Tests
         }
 
         [Fact]
+        public void CheckFixesWritePurposeAndNameAndSkipLockedRooms()
+        {
+            var (m, a, b) = TwoApartments();
+            Room unnamed = m.Room(string.Empty, 5, string.Empty, x: 200);
+            m.InRevit(() => ApartmentEdits.SetLock(m.Doc, new[] { b }, true, m.Settings));
+
+            OperationResult purpose = m.InRevit(() => QuickFix.WritePurpose(m.Doc, new[] { a[0], b }, " МОП ", m.Settings));
+            OperationResult name = m.InRevit(() => QuickFix.WriteName(m.Doc, new[] { unnamed }, "Кладовая", m.Settings));
+
+            Assert.Equal((1, 1), (purpose.Rooms, purpose.Skipped));
+            Assert.Equal("МОП", m.Text(a[0], ApartmentParams.Purpose));
+            Assert.Equal("Квартира", m.Text(b, ApartmentParams.Purpose));
+            Assert.Equal(1, name.Rooms);
+            Assert.Equal("Кладовая", unnamed.Name);
+        }
+
+        [Fact]
+        public void ApartmentsOverEachOtherOnTwoLevelsPairIntoOneMultiLevelAndDeleteClearsThem()
+        {
+            var m = new Model();
+            Room lower = m.Room("Жилая комната", 20, "Н");
+            Room upper = m.Room("Жилая комната", 15, "В", m.Second);
+            Room apart = m.Room("Кухня", 10, "Д", m.Second, x: 500);
+            var sets = new List<IList<Room>> { new[] { lower }, new[] { upper }, new[] { apart } };
+
+            MultiLevelPlan plan = MultiLevelPairing.Plan(sets.Select((r, i) => ApartmentEdits.Candidate(m.Doc, m.Text(r[0], ApartmentParams.Id), null, r, m.Settings, i)).ToList());
+            EditResult merged = m.InRevit(() => ApartmentEdits.MergeGroups(m.Doc, plan.Groups.Select(g => (IList<Room>)g.Members.SelectMany(c => sets[(int)c.Tag]).ToList()).ToList(), m.Settings, m.Source));
+            EditResult deleted = m.InRevit(() => ApartmentEdits.Delete(m.Doc, new List<IList<Room>> { new[] { apart } }, m.Settings));
+
+            Assert.True(merged.Ok, string.Join("; ", merged.Failures));
+            Assert.Equal(new[] { "В", "Н" }, plan.Groups.Single().Members.Select(c => c.Key).OrderBy(k => k));
+            Assert.Equal(m.Text(lower, ApartmentParams.Id), m.Text(upper, ApartmentParams.Id));
+            Assert.Equal("2", m.Text(upper, ApartmentParams.LevelCount));
+            Assert.Equal((1, 1), (deleted.Apartments, deleted.Rooms));
+            Assert.Equal(string.Empty, m.Text(apart, ApartmentParams.Id));
+            Assert.Equal("Кухня", apart.Name);
+        }
+
+        [Fact]
         public void SharedParametersAreAddedToTheRoomsAndTheUsersFileIsPutBack()
         {
             var m = new Model();

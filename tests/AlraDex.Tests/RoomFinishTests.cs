@@ -25,7 +25,7 @@ namespace AlraDex.Tests
         /// <summary>
         /// Two levels 3300 mm apart; rooms are squares on the first one, 2700 mm high, numbered and named, with the
         /// key parameter «Отделка». Finish types: walls «Штукатурка» (20 mm) and «Плинтус» (10 mm), floor «Линолеум»,
-        /// ceiling «Армстронг»; the shared «ADSK_Номер помещения» is bound to walls.
+        /// ceiling «Армстронг»; the shared «ADSK_Номер помещения» and «ADSK_Наименование помещения» are bound to walls.
         /// </summary>
         private sealed class Model
         {
@@ -48,6 +48,7 @@ namespace AlraDex.Tests
                 using var bind = new Transaction(Doc, "bind");
                 bind.Start();
                 Doc.ParameterBindings.Insert(new Definition("ADSK_Номер помещения"), new InstanceBinding(walls));
+                Doc.ParameterBindings.Insert(new Definition("ADSK_Наименование помещения"), new InstanceBinding(walls));
                 bind.Commit();
             }
 
@@ -189,6 +190,7 @@ namespace AlraDex.Tests
             Assert.Equal(0, first.get_Parameter(BuiltInParameter.WALL_ATTR_ROOM_BOUNDING).AsInteger());
             Assert.Equal(2600 * Mm, first.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble(), 9);
             Assert.Equal("101", first.LookupParameter("ADSK_Номер помещения").AsString());
+            Assert.Equal("Санузел", first.LookupParameter("ADSK_Наименование помещения").AsString());
             // Skirting stands on the floor made under it, 50 mm up; the floor and ceiling take their offsets.
             Wall skirting = walls.First(w => w.TypeId == model.Plinth.Id);
             Assert.Equal(50 * Mm, skirting.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble(), 9);

@@ -44,6 +44,13 @@ namespace Autodesk.Revit.DB
             set => SetParameter(BuiltInParameter.ROOM_NUMBER, value);
         }
 
+        /// <summary>Its ROOM_NAME parameter.</summary>
+        public override string Name
+        {
+            get => get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString() ?? string.Empty;
+            set => SetParameter(BuiltInParameter.ROOM_NAME, value);
+        }
+
         public double Perimeter { get; set; }
 
         public Level Level => Document?.GetElement(LevelId) as Level;
