@@ -133,6 +133,7 @@ namespace AlraDex.Tests
                 Assert.True(RvtLinkService.RepathLink(model.Doc, model.Kr.Id, newKr, out string error));
                 Assert.Equal(newKr, model.Info(model.Kr).Path);
                 Assert.Equal("Загружена", model.Info(model.Kr).StatusLabel);
+                model.Doc.Application.ModelFiles["RSN://srv2/Проект/ОВ.rvt"] = new Document("ОВ");
                 Assert.True(RvtLinkService.RepathLink(model.Doc, model.Ov.Id, "RSN://srv2/Проект/ОВ.rvt", out error));
                 Assert.Equal("RSN://srv2/Проект/ОВ.rvt", model.Info(model.Ov).Path);
 
@@ -171,6 +172,7 @@ namespace AlraDex.Tests
                     out List<string> folders, out List<string> models, out string error), error);
                 Assert.Equal(new[] { "задание.txt", "ИОС.rvt" }, models);
                 string rsn = RevitServerClient.BuildModelRsn(host, new[] { "Проект" }, "ИОС.rvt");
+                model.Doc.Application.ModelFiles[rsn] = new Document("ИОС");
 
                 bool fellBack = true;
                 Assert.True(InRevit(model, () => RvtLinkService.AddLink(model.Doc, rsn, ImportPlacement.Origin, out error, out fellBack)), error);

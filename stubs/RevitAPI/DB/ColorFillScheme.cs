@@ -24,7 +24,9 @@ namespace Autodesk.Revit.DB
 
         public bool IsValidSchemeName(string name) => !string.IsNullOrWhiteSpace(name);
 
-        public bool IsValidParameterDefinitionId(ElementId id) => id != null;
+        /// <summary>A parameter that an element of the scheme's category holds.</summary>
+        public bool IsValidParameterDefinitionId(ElementId id) =>
+            id != null && Document.Elements.Any(e => e.Category?.Id == CategoryId && e.GetOrderedParameters().Any(p => p.Id == id));
 
         public EntryAndSchemeConsistency AreEntriesConsistentWithScheme(IList<ColorFillSchemeEntry> entries) =>
             entries.All(e => e.StorageType == StorageType) ? EntryAndSchemeConsistency.Consistent : EntryAndSchemeConsistency.Inconsistent;

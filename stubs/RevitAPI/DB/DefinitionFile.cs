@@ -55,7 +55,7 @@ namespace Autodesk.Revit.DB
                 }
                 else if (cells[0] == "PARAM" && cells.Length >= 6 && Guid.TryParse(cells[1], out Guid guid) && byId.TryGetValue(cells[5], out DefinitionGroup group))
                 {
-                    group.Definitions.Add(new ExternalDefinition(cells[2], guid, group) { DataType = Specs.TryGetValue(cells[3], out ForgeTypeId spec) ? spec : new ForgeTypeId(cells[3]) });
+                    group.Definitions.Add(new ExternalDefinition(cells[2], guid) { DataType = Specs.TryGetValue(cells[3], out ForgeTypeId spec) ? spec : new ForgeTypeId(cells[3]) });
                 }
                 else
                 {
@@ -113,15 +113,12 @@ namespace Autodesk.Revit.DB
     /// <summary>A parameter of a shared-parameter file.</summary>
     public class ExternalDefinition : Definition
     {
-        internal ExternalDefinition(string name, Guid guid, DefinitionGroup ownerGroup)
+        internal ExternalDefinition(string name, Guid guid)
             : base(name)
         {
             GUID = guid;
-            OwnerGroup = ownerGroup;
         }
 
         public Guid GUID { get; }
-
-        public DefinitionGroup OwnerGroup { get; }
     }
 }

@@ -1,8 +1,8 @@
 // Stand-in for Revit's API: a plain in-memory model, not Revit.
 // Host-side set-up: a link type's `FileStatus` (Loaded by default) and `ExternalFile`;
 // `Document.SharesCoordinatesWith` holds the files (paths) in the document's coordinate hierarchy.
-// A file is there when it is on disk; the stand-in has no Revit Server, so a server path (RSN://)
-// is taken as there.
+// A file is there when it is on disk or is one of the host's model files (`Application.ModelFiles`,
+// where a server path such as RSN://… is set up).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -82,7 +82,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Loaded again when its file is there; not found otherwise.</summary>
         public LinkLoadResult Reload()
         {
-            bool there = IsThere(ExternalFile?.GetAbsolutePath());
+            bool there = IsThere(Document, ExternalFile?.GetAbsolutePath());
             FileStatus = there ? LinkedFileStatus.Loaded : LinkedFileStatus.NotFound;
             return new LinkLoadResult(there ? LinkLoadResultType.LinkLoaded : LinkLoadResultType.LinkNotFound);
         }
@@ -90,7 +90,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Loaded from another file when that file is there; unchanged otherwise.</summary>
         public LinkLoadResult LoadFrom(ModelPath path, WorksetConfiguration config)
         {
-            if (!IsThere(path))
+            if (!IsThere(Document, path))
             {
                 return new LinkLoadResult(LinkLoadResultType.LinkNotFound);
             }
@@ -105,7 +105,7 @@ namespace Autodesk.Revit.DB
         {
             document.CheckModifiable();
 
-            if (!IsThere(path))
+            if (!IsThere(document, path))
             {
                 return new LinkLoadResult(LinkLoadResultType.LinkNotFound);
             }
@@ -114,10 +114,10 @@ namespace Autodesk.Revit.DB
             return new LinkLoadResult(LinkLoadResultType.LinkLoaded) { ElementId = type.Id };
         }
 
-        private static bool IsThere(ModelPath path)
+        private static bool IsThere(Document document, ModelPath path)
         {
             return path != null && !path.Empty
-                && (path.Path.StartsWith("RSN://", StringComparison.OrdinalIgnoreCase) || File.Exists(path.Path));
+                && (File.Exists(path.Path) || document?.Application?.ModelFiles.ContainsKey(path.Path) == true);
         }
     }
 

@@ -9,22 +9,14 @@ namespace Autodesk.Revit.DB
 {
     public class AddInId
     {
-        public AddInId(Guid guid) { Guid = guid; }
-
-        public Guid Guid { get; }
-
-        public Guid GetGUID() => Guid;
+        public AddInId(Guid guid) { }
     }
 
     public class UpdaterId
     {
-        public UpdaterId(AddInId addInId, Guid guid) { AddInId = addInId; Guid = guid; }
-
-        public AddInId AddInId { get; }
+        public UpdaterId(AddInId addInId, Guid guid) { Guid = guid; }
 
         public Guid Guid { get; }
-
-        public Guid GetGUID() => Guid;
 
         public override bool Equals(object obj) => obj is UpdaterId other && other.Guid == Guid;
 
