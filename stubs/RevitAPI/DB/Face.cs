@@ -43,7 +43,7 @@ namespace Autodesk.Revit.DB
 
     public class PlanarFace : Face
     {
-        public IList<CurveLoop> GetEdgesAsCurveLoops() => new List<CurveLoop>();
+        public IList<CurveLoop> GetEdgesAsCurveLoops() => EdgeLoops.Select(loop => CurveLoop.Create(loop.Select(e => e.AsCurve()).ToList())).ToList();
 
         public PlanarFace(XYZ normal, IList<XYZ> outline)
             : base(outline)
