@@ -179,10 +179,7 @@ namespace Autodesk.Revit.DB
         public bool LoadFamily(string filename, IFamilyLoadOptions familyLoadOptions, out Family family)
         {
             family = null;
-            if (!IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            CheckModifiable();
 
             if (!System.IO.File.Exists(filename))
             {

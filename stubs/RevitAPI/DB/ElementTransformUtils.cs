@@ -46,10 +46,7 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentNullException("document or elements");
             }
 
-            if (!destinationDocument.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The destination document is not in a transaction.");
-            }
+            destinationDocument.CheckModifiable();
 
             List<Element> elements = elementsToCopy.Select(id => sourceDocument.GetElement(id)
                 ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element " + id + " is not in the source document.")).ToList();

@@ -103,10 +103,7 @@ namespace Autodesk.Revit.DB
         /// <summary>A new isometric view of the type; needs an open transaction.</summary>
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
         {
-            if (!document.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
+            document.CheckModifiable();
 
             if (!(document.GetElement(viewFamilyTypeId) is ViewFamilyType type) || type.ViewFamily != ViewFamily.ThreeDimensional)
             {

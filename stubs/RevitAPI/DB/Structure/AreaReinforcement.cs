@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB.Structure
         public static AreaReinforcement Create(Document document, Element hostElement, XYZ majorDirection,
             ElementId areaReinforcementTypeId, ElementId rebarBarTypeId, ElementId rebarHookTypeId)
         {
-            Rebar.CheckModifiable(document);
+            document.CheckModifiable();
             if (!(hostElement is Wall || hostElement is Floor) || !(document.GetElement(areaReinforcementTypeId) is AreaReinforcementType))
             {
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The host or the area reinforcement type is not valid.");

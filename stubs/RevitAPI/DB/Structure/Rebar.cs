@@ -47,7 +47,7 @@ namespace Autodesk.Revit.DB.Structure
         public static Rebar CreateFromCurves(Document doc, RebarStyle style, RebarBarType barType, Element host, XYZ norm,
             IList<Curve> curves, BarTerminationsData terminations, bool useExistingShapeIfPossible, bool createNewShape)
         {
-            CheckModifiable(doc);
+            doc.CheckModifiable();
             if (barType == null || curves == null || curves.Count == 0 || RebarHostData.GetRebarHostData(host) == null)
             {
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The bar type, curves or host are not valid for rebar.");
@@ -68,14 +68,6 @@ namespace Autodesk.Revit.DB.Structure
         public ElementId GetHostId() => _hostId;
 
         public RebarShapeDrivenAccessor GetShapeDrivenAccessor() => new RebarShapeDrivenAccessor(this);
-
-        internal static void CheckModifiable(Document doc)
-        {
-            if (!doc.IsModifiable)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not in a transaction.");
-            }
-        }
     }
 
     public class RebarShapeDrivenAccessor

@@ -31,7 +31,7 @@ namespace Autodesk.Revit.DB.Structure
 
         public void SetCommonCoverType(RebarCoverType coverType)
         {
-            Rebar.CheckModifiable(_host.Document);
+            _host.Document.CheckModifiable();
             Covers.AddOrUpdate(_host, coverType);
         }
 

@@ -35,7 +35,7 @@ namespace Autodesk.Revit.DB.Structure
 
         public static RebarCoverType Create(Document doc, string name, double coverDistance)
         {
-            Rebar.CheckModifiable(doc);
+            doc.CheckModifiable();
             return doc.Add(new RebarCoverType { Name = name, CoverDistance = coverDistance });
         }
     }
