@@ -51,7 +51,8 @@ namespace Autodesk.Revit.DB
             set => SetParameter(BuiltInParameter.ROOM_NAME, value);
         }
 
-        public double Perimeter { get; set; }
+        /// <summary>The length of the contour's curves.</summary>
+        public double Perimeter => Boundary.Sum(loop => loop.Sum(c => c.Length));
 
         public Level Level => Document?.GetElement(LevelId) as Level;
 

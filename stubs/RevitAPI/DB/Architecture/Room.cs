@@ -10,8 +10,8 @@ namespace Autodesk.Revit.DB.Architecture
             Category = new Category(BuiltInCategory.OST_Rooms, "Помещения");
         }
 
-        /// <summary>Feet from the base to the upper limit; host-side set-up sets it.</summary>
-        public double UnboundedHeight { get; set; }
+        /// <summary>Feet from the base (level and base offset) to the upper limit (its level, the room's own when unset, and limit offset).</summary>
+        public double UnboundedHeight => (UpperLimit ?? Level)?.Elevation + LimitOffset - Level?.Elevation - BaseOffset ?? 0;
 
         public double BaseOffset
         {
