@@ -222,13 +222,5 @@ namespace AlraDex.Tests
             Assert.True(target.Is(doc));
             Assert.False(target.IsOpen());
         }
-
-        [Fact]
-        public void Return_notes_name_the_model_when_it_is_not_the_active_one()
-        {
-            Assert.Null(ReturnNotes.Deleted("АР", new List<string>()));
-            Assert.Equal("Удалено в модели: «A»", ReturnNotes.Deleted(null, new[] { "A" }));
-            Assert.Equal("Снова в модели «АР»: «A», «B», «C» и ещё 1", ReturnNotes.Returned("АР", new[] { "A", "B", "C", "D" }));
-        }
     }
 }

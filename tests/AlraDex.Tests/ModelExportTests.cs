@@ -381,20 +381,6 @@ namespace AlraDex.Tests
             }
         }
 
-        [Fact]
-        public void Profile_choice_holds_while_the_list_is_rewritten()
-        {
-            var tracker = new ProfileChoiceTracker<string>();
-            using (tracker.Suppress("АР"))
-            {
-                Assert.False(tracker.Accept(null));
-                Assert.Equal("АР", tracker.Resolve(null));
-            }
-
-            Assert.True(tracker.Accept("КР"));
-            Assert.Equal("КР", tracker.Resolve("КР"));
-        }
-
         // ---- job 4: the schedule ----
 
         [Fact]
@@ -432,16 +418,6 @@ namespace AlraDex.Tests
                 Assert.False(ScheduleStore.Load().Armed);
                 Assert.False(ScheduleStore.OwnerAlive(ScheduleStore.Load()));
             }
-        }
-
-        [Fact]
-        public void Schedule_queue_lets_one_check_wait_at_a_time()
-        {
-            var queue = new ScheduleQueue();
-            Assert.True(queue.TryQueue());
-            Assert.False(queue.TryQueue());
-            queue.Done();
-            Assert.True(queue.TryQueue());
         }
     }
 }

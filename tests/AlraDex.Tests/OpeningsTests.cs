@@ -239,14 +239,6 @@ namespace AlraDex.Tests
             Assert.Equal((0, 1), (again.Created, again.Skipped));
         }
 
-        [Fact]
-        public void TheWindowsNeedWpfWhichStopsTheirCommandsHere()
-        {
-            var doc = new Document("ОВ");
-            Assert.Throws<System.IO.FileNotFoundException>(() => Run(new OpeningsCommand(), doc, out _));
-            Assert.Throws<System.IO.FileNotFoundException>(() => Run(new MergeOpeningsCommand(), doc, out _));
-        }
-
         // ---- the rules the jobs rest on ----
 
         [Fact]

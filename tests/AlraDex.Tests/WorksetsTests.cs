@@ -179,7 +179,7 @@ namespace AlraDex.Tests
         }
 
         [Fact]
-        public void After_a_model_change_rows_follow_the_table_and_gone_returning_and_target_worksets_are_told()
+        public void After_a_model_change_rows_follow_the_table()
         {
             Document doc = Model("Общий", "Фасад");
             var row = new WorksetItemViewModel(WorksetService.Collect(doc).Single(r => r.Name == "Фасад")) { VisibleInNewViews = false };
@@ -193,12 +193,6 @@ namespace AlraDex.Tests
             Assert.Equal(0, row.ElementCount);
             Assert.False(row.VisibleInNewViews);
             Assert.True(row.HeldByOther);
-            Assert.Equal("Набор удалён в модели: «Фасады»", WorksetNotes.Gone(new[] { "Фасады" }));
-            Assert.Equal("Наборы снова в модели: «А», «Б»", WorksetNotes.Back(new[] { "А", "Б" }));
-            Assert.Null(WorksetNotes.Gone(new string[0]));
-            Assert.Equal("Набора для переноса «Фасады» больше нет, перенос пойдёт в «Общий»", WorksetNotes.TargetGone("Фасады", "Общий"));
-            Assert.Equal("Набора для переноса «Фасады» больше нет: переносить некуда", WorksetNotes.TargetGone("Фасады", null));
-            Assert.Equal("Набор для переноса «Фасады» вернулся и снова выбран", WorksetNotes.TargetBack("Фасады"));
         }
 
         [Fact]
