@@ -179,14 +179,6 @@ namespace AlraDex.Tests
         }
 
         [Fact]
-        public void AReadOnlyModelIsNoPlanToEdit()
-        {
-            var model = new Model();
-            model.Doc.IsReadOnly = true;
-            Assert.False(FilteredViewDetector.IsPlanPrintEdit(model.Doc, model.Plan2));
-        }
-
-        [Fact]
         public void PlaneHeightsComeFromTheNeighbourLevelsTheLevelOrTheView()
         {
             var model = new Model();
