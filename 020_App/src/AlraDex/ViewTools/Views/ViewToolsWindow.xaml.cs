@@ -34,9 +34,6 @@ namespace AlraDex.ViewTools.Views
             {
                 _vm = new ViewToolsViewModel(uidoc, tool) { OwnerWindow = this };
                 DataContext = _vm;
-                bool numbering = tool == ViewTool.SheetNumbering;
-                SheetList.Visibility = NumberingPanel.Visibility = numbering ? Visibility.Visible : Visibility.Collapsed;
-                ViewList.Visibility = FavoritesPanel.Visibility = numbering ? Visibility.Collapsed : Visibility.Visible;
                 // The list is read in Revit's turn, once the window is there to show it.
                 Loaded += (s, e) => RevitQueue.Post(this, app => _vm.Load(), "виды: список");
             }
