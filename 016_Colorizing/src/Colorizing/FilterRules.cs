@@ -1,4 +1,5 @@
 using Strings;
+using CompareOperator = AlraDex.Graphics.Services.FilterOperator;
 
 namespace Colorizing
 {

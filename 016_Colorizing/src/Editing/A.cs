@@ -27,13 +27,4 @@ namespace Editing
         Greater = 5,
         Less = 6,
     }
-    public enum CollectionAction
-    {
-        /// <summary>
-        /// Zero is the enum default, so an unset CollectionAction means Replace.
-        /// </summary>
-        Replace = 0,
-        Add = 1,
-        Remove = 2,
-    }
 }

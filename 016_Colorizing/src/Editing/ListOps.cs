@@ -3,6 +3,15 @@ using System.Linq;
 
 namespace Editing
 {
+    public enum CollectionAction
+    {
+        /// <summary>
+        /// Zero is the enum default, so an unset CollectionAction means Replace.
+        /// </summary>
+        Replace = 0,
+        Add = 1,
+        Remove = 2,
+    }
     /// <summary>
     /// Pure set arithmetic for a selection of element ids. A pick set either replaces the current
     /// selection, extends it (<see cref="CollectionAction.Add"/>) or trims it

@@ -3,6 +3,42 @@ namespace Strings
 {
     internal static partial class StringTable
     {
+        public static string StringEntry17() => string.Empty;
+        public static string StringEntry18() => string.Empty;
+        public static string StringEntry19() => string.Empty;
+        public static string StringEntry20() => string.Empty;
+        public static string StringEntry21() => string.Empty;
+        public static string StringEntry22() => string.Empty;
+        public static string StringEntry23() => string.Empty;
+        public static string StringEntry24() => string.Empty;
+        public static string StringEntry25() => string.Empty;
+        public static string StringEntry26() => string.Empty;
+        public static string StringEntry27() => string.Empty;
+        public static string StringEntry28() => string.Empty;
+        public static string StringEntry29() => string.Empty;
+        public static string StringEntry30() => string.Empty;
+        public static string StringEntry31() => string.Empty;
+        public static string StringEntry32() => string.Empty;
+        public static string StringEntry33() => string.Empty;
+        public static string StringEntry34() => string.Empty;
+        public static string StringEntry35() => string.Empty;
+        public static string StringEntry36() => string.Empty;
+        public static string StringEntry37() => string.Empty;
+        public static string StringEntry38() => string.Empty;
+        public static string StringEntry39() => string.Empty;
+        public static string StringEntry40() => string.Empty;
+        public static string StringEntry41() => string.Empty;
+        public static string StringEntry42() => string.Empty;
+        public static string StringEntry43() => string.Empty;
+        public static string StringEntry44() => string.Empty;
+        public static string StringEntry45() => string.Empty;
+        public static string StringEntry46() => string.Empty;
+        public static string StringEntry47() => string.Empty;
+        public static string StringEntry48() => string.Empty;
+        public static string StringEntry49() => string.Empty;
+        public static string StringEntry50() => string.Empty;
+        public static string StringEntry52() => string.Empty;
+        public static string StringEntry53() => string.Empty;
         public static string StringEntry63() => string.Empty;
         public static string StringEntry68() => string.Empty;
         public static string StringEntry135() => string.Empty;

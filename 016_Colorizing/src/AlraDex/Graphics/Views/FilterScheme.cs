@@ -4,6 +4,7 @@ using System.Windows.Media;
 using Colorizing;
 using AlraDex.Core.Views;
 using Strings;
+using CompareOperator = AlraDex.Graphics.Services.FilterOperator;
 
 namespace AlraDex.Graphics.Views
 {
@@ -111,11 +112,11 @@ namespace AlraDex.Graphics.Views
             // The active scope is drawn in the accent colour and the other dashed or plain, so the
             // two scopes are told apart.
             dc.DrawRoundedRectangle((Brush)null, wholeModel
-                ? ink.Pen(SchemeRole.Accent, 1.5)
-                : ink.Pen(SchemeRole.FillStrong, 1, SchemeDraw.GhostDash), Model, 4, 4);
+                ? ink.Pen(SchemeRole.New, 1.5)
+                : ink.Pen(SchemeRole.Hint, 1, SchemeDraw.GhostDash), Model, 4, 4);
             dc.DrawRectangle((Brush)null, wholeModel
-                ? ink.Pen(SchemeRole.Outline, 1)
-                : ink.Pen(SchemeRole.Accent, 1.5), View);
+                ? ink.Pen(SchemeRole.Muted, 1)
+                : ink.Pen(SchemeRole.New, 1.5), View);
 
             Caption(dc, ink, StringTable.StringEntry47(), new Point(Model.Left + 5, Model.Top + 3), wholeModel);
             Caption(dc, ink, StringTable.StringEntry48(), new Point(View.Left + 5, View.Top + 3), !wholeModel);
@@ -128,8 +129,8 @@ namespace AlraDex.Graphics.Views
                 var outside = !wholeModel && !FilterRules.IsInsideView(index);
                 var selected = FilterRules.IsHighlighted(currentOperator, wholeModel, index);
 
-                SchemeDraw.Box(dc, ink, box, outside ? SchemeMark.OpenStrong
-                    : selected ? SchemeMark.Accent : SchemeMark.None);
+                SchemeDraw.Box(dc, ink, box, outside ? SchemeMark.Ghost
+                    : selected ? SchemeMark.New : SchemeMark.None);
 
                 var text = FilterRules.PickMark(currentOperator, index);
                 // Tiles with an empty mark get no tag.
@@ -137,12 +138,12 @@ namespace AlraDex.Graphics.Views
                 {
                     var center = new Point(box.X + box.Width / 2, box.Y + box.Height / 2);
                     SchemeDraw.Tag(dc, ink, center, text, outside
-                        ? SchemeRole.FillStrong : selected ? SchemeRole.Accent : SchemeRole.Fill);
+                        ? SchemeRole.Hint : selected ? SchemeRole.New : SchemeRole.Body);
                 }
             }
 
             SchemeDraw.Tag(dc, ink, ConditionAt,
-                FilterRules.GetOperatorName(currentOperator), SchemeRole.Accent);
+                FilterRules.GetOperatorName(currentOperator), SchemeRole.New);
         }
 
         private static void Caption(DrawingContext dc, SchemeInk ink, string text, Point topLeft, bool scope)
@@ -151,7 +152,7 @@ namespace AlraDex.Graphics.Views
             // Text is placed by its centre, so half the measured size is added to keep the
             // top-left corner at topLeft.
             SchemeDraw.Text(dc, ink, text, new Point(topLeft.X + size.Width / 2, topLeft.Y + size.Height / 2),
-                scope ? ink.Of(SchemeRole.Accent) : ink.Of(SchemeRole.FillStrong), 10);
+                scope ? ink.Of(SchemeRole.New) : ink.Of(SchemeRole.Hint), 10);
         }
         #endregion
     }

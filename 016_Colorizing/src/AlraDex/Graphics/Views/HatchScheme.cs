@@ -122,7 +122,7 @@ namespace AlraDex.Graphics.Views
             {
                 // Nothing to fill the region with, but the floorplan is still there,
                 // so the tile keeps its place instead of collapsing.
-                dc.DrawRectangle(null, ink.Pen(SchemeRole.GhostStroke, 1.5, SchemeDraw.GhostDash), inset);
+                dc.DrawRectangle(null, ink.Pen(SchemeRole.Hint, 1.5, SchemeDraw.GhostDash), inset);
                 return;
             }
 
@@ -140,7 +140,7 @@ namespace AlraDex.Graphics.Views
             dc.Pop();
 
             // The region borders again, against the hatching that crosses them.
-            dc.DrawRectangle(null, ink.Pen(SchemeRole.Accent, 1.5), inset);
+            dc.DrawRectangle(null, ink.Pen(SchemeRole.New, 1.5), inset);
         }
 
         private static void Paint(DrawingContext dc, SchemeInk ink, Rect cell, HatchLayer fill, bool front)
@@ -162,8 +162,8 @@ namespace AlraDex.Graphics.Views
             // edge without gaps.
             block.Inflate(1, 1);
 
-            var stroke = front ? ink.Pen(SchemeRole.Accent, 1) : ink.Pen(SchemeRole.Outline, .75);
-            var brush = front ? ink.Of(SchemeRole.Accent) : ink.Of(SchemeRole.Outline);
+            var stroke = front ? ink.Pen(SchemeRole.New, 1) : ink.Pen(SchemeRole.Muted, .75);
+            var brush = front ? ink.Of(SchemeRole.New) : ink.Of(SchemeRole.Muted);
             foreach (var segment in HatchLineGenerator.GenerateHatchLines(fill.Grids, k, block))
             {
                 // Dots are drawn as small filled circles of radius 1.1, lines with the pen.
