@@ -282,7 +282,7 @@ namespace AlraDex.Tests
         }
 
         [Fact]
-        public void A_book_that_is_gone_or_a_range_that_does_not_parse_is_told_and_nothing_is_built()
+        public void A_book_that_is_gone_an_empty_sheet_or_a_range_that_does_not_parse_is_told_and_nothing_is_built()
         {
             using (var model = new Model())
             {
@@ -293,13 +293,16 @@ namespace AlraDex.Tests
                 noPrintArea.Area = ImportArea.PrintArea;
                 ImportSettings noBook = model.Settings();
                 noBook.LastFile = model.Book + ".нет";
+                ImportSettings emptySheet = model.Settings();
+                emptySheet.SheetName = "Пусто"; // as Excel writes it: <dimension ref="A1"/> and no rows
                 TableBuildResult built = null;
 
-                string[] errors = new[] { badRange, noPrintArea, noBook }.Select(s => model.InRevit(() => TableRefresh.Import(model.Doc, s, null, out built))).ToArray();
+                string[] errors = new[] { badRange, noPrintArea, noBook, emptySheet }.Select(s => model.InRevit(() => TableRefresh.Import(model.Doc, s, null, out built))).ToArray();
 
                 Assert.Equal("не понят диапазон «не диапазон» (ожидается вид A1:F20)", errors[0]);
                 Assert.Equal("у листа «Ведомость» не задана область печати", errors[1]);
                 Assert.NotNull(errors[2]);
+                Assert.Equal("лист «Пусто» пуст", errors[3]);
                 Assert.Empty(new FilteredElementCollector(model.Doc).OfClass(typeof(ViewDrafting)));
             }
         }

@@ -947,9 +947,10 @@ namespace AlraDex.Core.Xlsx
                 }
             }
 
-            // With neither a dimension nor cells, the bounds keep the values XlsxSheet starts
-            // with.
-            if (!hasDimension && hasCells)
+            // A sheet without cells has no used range, whatever dimension it declares (Excel
+            // writes "A1" for an empty sheet).
+            if (!hasCells) { sheet.LastRow = 0; sheet.LastCol = 0; }
+            else if (!hasDimension)
             {
                 sheet.FirstRow = minRow; sheet.LastRow = maxRow;
                 sheet.FirstCol = minCol; sheet.LastCol = maxColSeen;
