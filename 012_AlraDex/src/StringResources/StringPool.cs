@@ -39,6 +39,10 @@ namespace StringResources
         public static string GetString301() => string.Empty;
         public static string GetString302() => string.Empty;
         public static string GetString303() => string.Empty;
+        public static string GetString305() => string.Empty;
+        public static string GetString306() => string.Empty;
+        public static string GetString307() => string.Empty;
+        public static string GetString308() => string.Empty;
         public static string GetString309() => string.Empty;
         public static string GetString310() => string.Empty;
         public static string GetString311() => string.Empty;

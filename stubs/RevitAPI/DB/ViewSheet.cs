@@ -14,6 +14,9 @@ namespace Autodesk.Revit.DB
             ViewType = ViewType.DrawingSheet;
         }
 
+        /// <summary>The sheet's extent in its own coordinates (feet); set-up gives it to a sheet that has one.</summary>
+        public BoundingBoxUV Outline { get; set; }
+
         public string SheetNumber
         {
             get => _number;

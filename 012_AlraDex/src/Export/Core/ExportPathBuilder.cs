@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using AlraDex.SheetExport.Models;
 using StringResources;
+using SheetFileNames = AlraDex.SheetExport.Services.FileNaming;
 
 namespace Export.Core
 {
@@ -18,7 +19,7 @@ namespace Export.Core
             // A null output folder is treated as empty text.
             var dir = s.OutputFolder ?? string.Empty;
             if (s.SubfolderByDocument && !string.IsNullOrEmpty(documentName))
-                dir = Path.Combine(dir, SheetFileNames.SanitizeFileName(documentName));
+                dir = Path.Combine(dir, SheetFileNames.Safe(documentName));
             if (s.SubfolderByDate)
                 dir = Path.Combine(dir, now.ToString(StringPool.GetString72()));
             if (s.SubfolderByFormat && !string.IsNullOrEmpty(formatText))

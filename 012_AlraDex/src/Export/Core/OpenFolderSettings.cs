@@ -13,6 +13,8 @@ namespace Export.Core
     /// </summary>
     public static partial class OpenFolderSettings
     {
+        private static string FilePath => AlraDex.Core.ProfileFolder.PathOf("sheet-export-open-folder.txt");
+
         /// <summary>The saved mode; <see cref="OpenFolderMode.Ask"/> if none or if the file is unreadable.</summary>
         public static OpenFolderMode LoadOpenFolderMode()
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using StringResources;
+using PaperSize2 = AlraDex.SheetExport.Models.PaperFormat;
 
 namespace Export.Core
 {
@@ -188,7 +189,7 @@ namespace Export.Core
             }
 
             // Width, height and toleranceMm are all in millimetres here.
-            var iso = PaperSize2.A(size.Value.Width, size.Value.Height, out var orientation, toleranceMm);
+            var iso = PaperSize2.Match(size.Value.Width, size.Value.Height, out var orientation, toleranceMm);
 
             info.Orientation = orientation;
             // Values are rounded to whole millimetres for display only; the unrounded ones were

@@ -5,6 +5,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using B;
 using StringResources;
+using ElementIdHelper = AlraDex.Core.Elements.ElementIds;
 
 namespace Export.Core
 {
@@ -49,7 +50,7 @@ namespace Export.Core
 
                 // Types already seen are skipped. An element whose type id could not be read was
                 // already skipped above.
-                if (!seenTypes.Add(ElementIdHelper.A(typeId))) continue;
+                if (!seenTypes.Add(ElementIdHelper.Number(typeId))) continue;
 
                 GatherFrom(result, ExportScope.TitleBlock, element);
                 // Type parameters share the TitleBlock scope, so a tag may name either an instance
