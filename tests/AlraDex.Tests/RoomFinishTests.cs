@@ -342,6 +342,31 @@ namespace AlraDex.Tests
         }
 
         [Fact]
+        public void Each_section_of_an_L_shaped_room_looks_at_its_own_wall_from_inside()
+        {
+            var model = new Model();
+            model.Doc.Add(new ViewFamilyType(ViewFamily.Section));
+            var plan = model.Doc.Add(new ViewPlan { Name = "План 1" });
+            Room corridor = model.Room("103", "Коридор", "сухая");
+            // A corridor 1 m wide: its vertex average (22333, 2333) lies outside it.
+            XYZ[] corners = { new XYZ(20000, 0, 0), new XYZ(26000, 0, 0), new XYZ(26000, 1000, 0), new XYZ(21000, 1000, 0), new XYZ(21000, 6000, 0), new XYZ(20000, 6000, 0) };
+            corridor.Boundary[0] = corners.Select((c, i) => (Curve)Line.CreateBound(c * Mm, corners[(i + 1) % 6] * Mm)).ToList();
+
+            RevitTurn.Run(() => RoomElevationService.Build(model.Doc, plan, new[] { corridor }, new ElevationSettings()));
+
+            // Each section's depth axis points back into the room, the left of each counter-clockwise segment.
+            XYZ[] eyes = { XYZ.BasisY, -XYZ.BasisX, -XYZ.BasisY, -XYZ.BasisX, -XYZ.BasisY, XYZ.BasisX };
+            Assert.Equal(eyes, Made<ViewSection>(model).Select(s => s.CropBox.Transform.BasisZ), new XyzComparer());
+        }
+
+        private sealed class XyzComparer : IEqualityComparer<XYZ>
+        {
+            public bool Equals(XYZ a, XYZ b) => a.IsAlmostEqualTo(b);
+
+            public int GetHashCode(XYZ point) => 0;
+        }
+
+        [Fact]
         public void A_rule_is_matched_by_the_rooms_key_regardless_of_case_else_the_default_and_the_key_reads_any_storage()
         {
             var settings = new FinishSettings { Rules = { new FinishRule { Key = "Мокрая" }, new FinishRule { Key = " " } } };

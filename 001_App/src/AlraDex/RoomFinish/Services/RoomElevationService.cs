@@ -248,13 +248,9 @@ namespace AlraDex.RoomFinish.Services
             var depth = Math.Max(settings.DepthMm, 50) * MmToFeet;
 
             // Only the outer loop, index 0, is unfolded; inner loops such as columns inside the
-            // room get no sections.
-            var center = Center(loops[0]);
-            if (center == null)
-            {
-                report.Notes.Add(FinishBuilder.Describe(room) + ": не найден центр контура");
-                return views;
-            }
+            // room get no sections. The room lies left of each segment of a counter-clockwise
+            // loop, right of each of a clockwise one.
+            var outside = loops[0].IsCounterclockwise(XYZ.BasisZ) ? 1.0 : -1.0;
 
             var curved = 0;
             var tooShort = 0;
@@ -276,13 +272,8 @@ namespace AlraDex.RoomFinish.Services
                 var dir = (b - a).Normalize();
                 var mid = (a + b) / 2.0;
                 // Две нормали к грани — в помещение и из него. Берём ту, что
-                // смотрит от центра помещения наружу, к стене.
-                var inward = new XYZ(dir.Y, -dir.X, 0).Normalize();
-                // The centre is the average of the vertex points, not the true centroid, so for
-                // strongly concave rooms the side chosen for a segment may differ from the actual
-                // interior.
-                var away = mid - center;
-                XYZ toward = (inward.DotProduct(new XYZ(away.X, away.Y, 0)) < 0) ? -inward : inward;
+                // смотрит из помещения наружу, к стене.
+                var toward = new XYZ(dir.Y, -dir.X, 0).Normalize() * outside;
 
                 // Горизонтальная ось разреза берёт у местной оси X новый X по
                 // вертикальной проекции, у наблюдателя X всегда уходит вправо.
