@@ -13,6 +13,8 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using Planning;
 using Xunit;
+using ElevationKind = App.WallCutting.ViewKind;
+using SheetPlacement = App.WallCutting.BoundaryMode;
 
 namespace AlraDex.Tests
 {

@@ -3,6 +3,8 @@ using Autodesk.Revit.UI;
 using AlraDex.Core;
 using AlraDex.Core.Elements;
 using AlraDex.RoomFinish.Models;
+using ElevationKind = App.WallCutting.ViewKind;
+using SheetPlacement = App.WallCutting.BoundaryMode;
 
 namespace AlraDex.RoomFinish.Services
 {
@@ -35,24 +37,5 @@ namespace AlraDex.RoomFinish.Services
         /// Space between elevations placed on one sheet, in millimetres.
         /// </summary>
         public double SheetGapMm { get; set; } = 10;
-    }
-}
-
-namespace AlraDex.RoomFinish.Services
-{
-    /// <summary>Чем строится развёртка: разрезом на каждую стену или маркой фасада.</summary>
-    public enum ElevationKind
-    {
-        Section = 0,
-        Elevation = 1,
-    }
-
-    /// <summary>Куда кладутся готовые развёртки.</summary>
-    public enum SheetPlacement
-    {
-        None = 0,
-        Existing = 1,
-        OneNew = 2,
-        PerRoom = 3,
     }
 }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using ElevationKind = App.WallCutting.ViewKind;
+using SheetPlacement = App.WallCutting.BoundaryMode;
 
 namespace AlraDex.RoomFinish.Services
 {

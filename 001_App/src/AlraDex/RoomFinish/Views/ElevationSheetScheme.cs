@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
-using BoundaryMode = AlraDex.RoomFinish.Services.SheetPlacement;
+using App.WallCutting;
 using AlraDex.Core.Themes;
 using AlraDex.Core.Views;
 

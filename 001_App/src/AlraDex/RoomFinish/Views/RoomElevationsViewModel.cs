@@ -13,6 +13,8 @@ using AlraDex.Core.Views;
 using AlraDex.Core.Watch;
 using AlraDex.RoomFinish.Services;
 using AlraDex.RoomFinish.ViewModels;
+using ElevationKind = App.WallCutting.ViewKind;
+using SheetPlacement = App.WallCutting.BoundaryMode;
 
 namespace AlraDex.RoomFinish.Views
 {
