@@ -21,6 +21,11 @@ namespace Layout {
             return StringTable.GetString108();
         }
 
+        /// <summary>The tool's file, in the add-in's profile folder.</summary>
+        private static string FilePathForTool(string tool) {
+            return AlraDex.Core.ProfileFolder.PathOf(FileForTool(tool));
+        }
+
         /// <summary>
         /// Any read or parse failure gives null, so the caller keeps its default.
         /// </summary>

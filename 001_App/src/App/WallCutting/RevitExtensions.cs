@@ -330,7 +330,7 @@ public static class PanelCutter
         // Example: start (0,0), end (4,0), outward (0,1), center 1, width 1, depth 0.5 and eps 0.1
         // give (0.5,-0.1), (1.5,-0.1), (1.5,0.5), (0.5,0.5), already counter-clockwise. With
         // outward (0,-1) the order is flipped.
-        return PolygonGeometry.IsCounterClockwise(c) ? c : c.Reverse().ToArray();
+        return PolygonGeometry.IsCounterClockwise(c) ? c : Enumerable.Reverse(c).ToArray();
     }
 
     /// <summary>

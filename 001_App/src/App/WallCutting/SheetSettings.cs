@@ -134,6 +134,9 @@ namespace App.WallCutting
             return settings;
         }
 
+        /// <summary>The per-user settings file, in the add-in's profile folder.</summary>
+        private static string FilePath => AlraDex.Core.ProfileFolder.PathOf("room-elevations.txt");
+
         /// <summary>
         /// Reads the settings file; a missing or unreadable file gives the defaults.
         /// </summary>
