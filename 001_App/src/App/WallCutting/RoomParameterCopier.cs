@@ -211,7 +211,7 @@ public static class RoomParameterCopier
         foreach (Autodesk.Revit.DB.Category category in categories)
         {
             // A null category maps to 0, which matches none of the three categories.
-            long id = category is null ? 0L : global::B.a.A(category.Id);
+            long id = category is null ? 0L : AlraDex.Core.Elements.ElementIds.Number(category.Id);
             if (id == (long)BuiltInCategory.OST_Walls
                 || id == (long)BuiltInCategory.OST_Floors
                 || id == (long)BuiltInCategory.OST_Ceilings)
