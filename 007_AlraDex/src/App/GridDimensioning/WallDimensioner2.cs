@@ -9,6 +9,8 @@ using AlraDex.Dimensions.Services;
 
 namespace App.GridDimensioning
 {
+    using Options = Autodesk.Revit.DB.Options;
+
     /// <summary>
     /// Creates linear dimension strings along straight walls in a view. Each string
     /// references the wall's own faces and, optionally, the faces of hosted inserts

@@ -7,6 +7,7 @@ using Autodesk.Revit.DB;
 
 namespace App.Cells;
 using Localization = global::Localization;
+using Options = Autodesk.Revit.DB.Options;
 
 public static class ProjectParameters
 {

@@ -6,6 +6,8 @@ using Autodesk.Revit.DB.Structure;
 
 namespace App.Rebar
 {
+    using Options = Autodesk.Revit.DB.Options;
+
     /// <summary>
     /// Geometry helpers and host checks used when reinforcing host elements.
     /// </summary>
