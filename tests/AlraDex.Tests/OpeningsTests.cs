@@ -130,6 +130,35 @@ namespace AlraDex.Tests
         }
 
         [Fact]
+        public void WithSolidsOnRoutesAndOnItsCubesTheSearchGivesOneRowPerCrossingWithAStructure()
+        {
+            var model = new Model();
+            GeometryElement Box(XYZ min, XYZ max) => new GeometryElement(new GeometryObject[] { new Solid(1, new[] { min, max }) });
+            // As in Revit, routes carry their solids: a tray meets the pipe on its way through a column.
+            model.Pipe.Geometry = Box(new XYZ(0, -0.2, 4.8), new XYZ(20, 0.2, 5.2));
+            model.Duct.Geometry = Box(new XYZ(29.5, -0.3, 0), new XYZ(30.5, 0.3, 20));
+            Element tray = Structure(model.Doc, new Element { Name = "Лоток", Category = new Category(BuiltInCategory.OST_CableTray, "Кабельные лотки"),
+                Location = new LocationCurve(Line.CreateBound(new XYZ(5, -5, 5), new XYZ(5, 5, 5))) }, new XYZ(4.8, -5, 4.9), new XYZ(5.2, 5, 5.1));
+            Element column = Structure(model.Doc, new Element { Name = "Колонна", Category = new Category(BuiltInCategory.OST_StructuralColumns, "Несущие колонны") }, new XYZ(4.5, 3, 0), new XYZ(5.5, 4, 10));
+            Element block = Structure(model.Doc, new Element { Name = "Блок", Category = Generic }, new XYZ(15, -1, 0), new XYZ(16, 1, 10));
+            var crossings = new[] { (model.Pipe.Id, model.Wall.Id), (model.Pipe.Id, block.Id), (model.Duct.Id, model.Floor.Id), (tray.Id, column.Id) }.OrderBy(p => p.ToString());
+
+            Assert.Equal(crossings, model.Find().Select(c => (c.MepId, c.HostId)).OrderBy(p => p.ToString()));
+
+            // Placed, each cube holds its solid across its route; the next search sees no structure in it.
+            InRevit(model.Doc, () => OpeningPlacer.Place(model.Doc, model.Find(), Symbol(model.Doc, false), Symbol(model.Doc, true), new OpeningSettings()));
+            foreach (FamilyInstance cube in OpeningPlacer.ExistingTasks(model.Doc).Values)
+            {
+                XYZ at = ((LocationPoint)cube.Location).Point;
+                cube.Geometry = Box(at - new XYZ(0.4, 0.4, 0.4), at + new XYZ(0.4, 0.4, 0.4));
+            }
+            List<OpeningCandidate> again = model.Find();
+            OpeningPlacer.MarkExisting(OpeningPlacer.ExistingTasks(model.Doc), again);
+            Assert.Equal(crossings, again.Select(c => (c.MepId, c.HostId)).OrderBy(p => p.ToString()));
+            Assert.All(again, c => Assert.True(c.HasTask));
+        }
+
+        [Fact]
         public void PlacesTasksForCrossingsThenSkipsApprovedRewritesStaleAndRemovesOrphans()
         {
             var model = new Model();

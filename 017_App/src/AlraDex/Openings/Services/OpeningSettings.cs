@@ -47,11 +47,7 @@ namespace AlraDex.Openings.Services
             BuiltInCategory.OST_Ceilings,
             BuiltInCategory.OST_Columns,
             BuiltInCategory.OST_StructuralColumns,
-            BuiltInCategory.OST_Floors,
-            BuiltInCategory.OST_CableTray,
-            BuiltInCategory.OST_CableTrayFitting,
-            BuiltInCategory.OST_PipeCurves,
-            BuiltInCategory.OST_DuctCurves
+            BuiltInCategory.OST_Floors
         };
 
         public static List<OpeningCandidate> Find(Document doc, OpeningSettings settings, System.Action<string> progress = null)
@@ -233,7 +229,8 @@ namespace AlraDex.Openings.Services
         private static IEnumerable<Element> Collect(Document doc, BuiltInCategory[] categories)
         {
             ElementMulticategoryFilter filter = new ElementMulticategoryFilter(categories);
-            return new FilteredElementCollector(doc).WherePasses(filter).WhereElementIsNotElementType().ToElements();
+            // The task cubes this part placed (or copied) are generic models too, and no structure.
+            return new FilteredElementCollector(doc).WherePasses(filter).WhereElementIsNotElementType().Where(e => OpeningPlacer.KeysOf(e).Count == 0);
         }
 
         private static Curve CurveOf(Element element)
