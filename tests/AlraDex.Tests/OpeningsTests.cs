@@ -268,6 +268,19 @@ namespace AlraDex.Tests
             Assert.Equal((0, 1), (again.Created, again.Skipped));
         }
 
+        [Fact]
+        public void RouteFilterDialogKeepsTheSavedRulesAndListsAndMatchesTheRoutesTheyFind()
+        {
+            var records = new List<OpeningRecord> { new OpeningRecord { Kind = "Труба", Type = "Ø100", Diameter = 100 }, new OpeningRecord { Kind = "Труба", Type = "Ø20", Diameter = 20 }, new OpeningRecord { Kind = "Воздуховод", Width = 300 } };
+            var saved = new FilterSet { Rules = { new App.Model.FilterRule { Field = ElementField.Diameter, Op = FilterOperator.Greater, Value = "50" } } };
+
+            var dialog = new App.Relations.FilterViewModel(records, saved);
+
+            Assert.Equal(ElementField.Diameter, dialog.Rules.Single().Field.Value);
+            Assert.Equal(new[] { records[0].Line }, dialog.Found);
+            Assert.Equal(new[] { true, false, false }, records.Select(dialog.Result.IsMatch));
+        }
+
         // ---- the rules the jobs rest on ----
 
         [Fact]
