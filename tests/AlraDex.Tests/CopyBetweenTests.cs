@@ -162,16 +162,17 @@ namespace AlraDex.Tests
         }
 
         [Theory]
-        [InlineData(ElementCategory.Legends, false, true, false, "New 4")]
-        [InlineData(ElementCategory.Legends, true, true, false, "New 4, Skipped 4")]
-        [InlineData(ElementCategory.Legends, true, false, true, "New 4, Renamed 4")]
-        [InlineData(ElementCategory.Materials, true, false, false, "New 4, Reused 4")]
-        [InlineData(ElementCategory.TitleBlocks, true, false, true, "Skipped 4")]
-        public void The_flow_tells_what_the_items_become_in_each_target(ElementCategory kind, bool hasExisting, bool skip, bool abort, string expected)
+        [InlineData(ElementCategory.Legends, 0, true, false, "New 4")]
+        [InlineData(ElementCategory.Legends, 1, true, false, "New 3, Skipped 1")]
+        [InlineData(ElementCategory.Legends, 3, false, true, "New 1, Renamed 3")]
+        [InlineData(ElementCategory.Materials, 4, false, false, "Reused 4")]
+        [InlineData(ElementCategory.TitleBlocks, 1, false, true, "Skipped 4")]
+        public void The_flow_tells_what_the_items_become_in_each_target(ElementCategory kind, int existing, bool skip, bool abort, string expected)
         {
             var targets = new List<CopyFlowTarget> { new CopyFlowTarget("КР", true, true, null) };
 
-            var flow = new CopyFlow(kind, "АР", 4, targets, hasExisting, skip, abort);
+            // as the view model builds it (it needs WPF here): HasExisting, SkipExisting, AbortOnTypes, ExistingCount
+            var flow = new CopyFlow(kind, "АР", 4, targets, existing > 0, skip, abort, existing);
 
             Assert.Equal(expected, string.Join(", ", flow.Breakdown(flow.Slots.Single()).Select(o => o.Key + " " + o.Value)));
         }

@@ -45,7 +45,7 @@ namespace AlraDex.CopyBetween
         public const int MaxSlots = 3;
 
         public CopyFlow(ElementCategory kind, string source, int items, List<CopyFlowTarget> targets,
-            bool hasExisting, bool skip = true, bool abortOnTypes = false)
+            bool hasExisting, bool skip = true, bool abortOnTypes = false, int existing = 0)
         {
             Kind = kind;
             Source = source;
@@ -54,6 +54,7 @@ namespace AlraDex.CopyBetween
             HasExisting = hasExisting;
             Skip = skip;
             AbortOnTypes = abortOnTypes;
+            Existing = existing;
 
             var chosen = Targets.Where(t => t.IsChecked).ToList();
             int single = chosen.Count > MaxSlots ? MaxSlots - 1 : chosen.Count;
@@ -72,16 +73,17 @@ namespace AlraDex.CopyBetween
         public bool HasExisting { get; }
         public bool Skip { get; }
         public bool AbortOnTypes { get; }
+        /// <summary>How many of the checked items have their names taken in the checked targets.</summary>
+        public int Existing { get; }
         public List<FlowSlot> Slots { get; }
 
         /// <summary>The two lines of the empty target box, shown while no target is checked.</summary>
         public string[] Prompt { get; }
 
         /// <summary>
-        /// What the checked items become in a target box. The flow is told that some names are
-        /// taken in the checked targets, not how many: then the tally holds the new copies and the
-        /// outcome of the taken names (skipped; for views a renamed copy; for types and materials the
-        /// target's own kept), each over the checked items. Types whose names are taken stop the
+        /// What the checked items become in a target box: the items whose names are free become new
+        /// copies, the Existing ones whose names are taken are skipped (for views a renamed copy; for
+        /// types and materials the target's own kept). Types whose names are taken stop the
         /// whole copy when the duplicate types policy is to abort: all are skipped.
         /// </summary>
         public List<KeyValuePair<CopyOutcome, int>> Breakdown(FlowSlot slot)
@@ -94,10 +96,10 @@ namespace AlraDex.CopyBetween
                 tally.Add(new KeyValuePair<CopyOutcome, int>(CopyOutcome.Skipped, Items));
                 return tally;
             }
-            tally.Add(new KeyValuePair<CopyOutcome, int>(CopyOutcome.New, Items));
-            if (HasExisting)
+            if (Items > Existing) tally.Add(new KeyValuePair<CopyOutcome, int>(CopyOutcome.New, Items - Existing));
+            if (Existing > 0)
                 tally.Add(new KeyValuePair<CopyOutcome, int>(
-                    Skip ? CopyOutcome.Skipped : types ? CopyOutcome.Reused : CopyOutcome.Renamed, Items));
+                    Skip ? CopyOutcome.Skipped : types ? CopyOutcome.Reused : CopyOutcome.Renamed, Existing));
             return tally;
         }
 
@@ -109,7 +111,7 @@ namespace AlraDex.CopyBetween
 
         private string Key()
         {
-            return string.Join("\n", new object[] { Kind, Source, Items, HasExisting, Skip, AbortOnTypes, string.Join("|", Prompt) }
+            return string.Join("\n", new object[] { Kind, Source, Items, HasExisting, Existing, Skip, AbortOnTypes, string.Join("|", Prompt) }
                 .Concat(Slots.Select(s => s.Title + "\t" + s.Count)));
         }
     }

@@ -254,7 +254,7 @@ namespace AlraDex.CopyBetween.ViewModels
                 CheckedItems,
                 Targets.Select(t => new CopyFlowTarget(
                     t.Title, t.IsChecked, t.CanCheck, v => t.IsChecked = v)).ToList(),
-                HasExisting, SkipExisting, AbortOnTypes);
+                HasExisting, SkipExisting, AbortOnTypes, ExistingCount);
             // Flow is raised only when the outcome really differs, so the many RecalcCounts
             // notifications do not rebind the UI each time.
             if (flow.SameAs(_flow)) return;

@@ -151,7 +151,7 @@ namespace AlraDex.Params.ViewModels
             return string.Join("\n", new[]
             {
                 "source=" + Source,
-                "param=" + (SelectedParam != null ? SelectedParam.Display : string.Empty),
+                "param=" + (SelectedParam != null ? SelectedParam.Name : string.Empty),
             });
         }
 
@@ -190,9 +190,9 @@ namespace AlraDex.Params.ViewModels
                 }
                 else if (key == "param")
                 {
-                    // The parameter is matched by display text against the list loaded now. A
-                    // parameter missing from that list leaves the selection as it is.
-                    var match = ValueParams.FirstOrDefault(x => x.Display == value);
+                    // The parameter is matched by name against the list loaded now, whatever its
+                    // element count. A parameter missing from that list leaves the selection as it is.
+                    var match = ValueParams.FirstOrDefault(x => x.Name == value);
                     if (match != null)
                         SelectedParam = match;
                 }

@@ -598,7 +598,7 @@ namespace AlraDex.Worksets.ViewModels
                     DialogTitle);
                 return;
             }
-            int changed = result.Changed ? 1 : 0;
+            int changed = result.Added;
             CountSelection();
             RecalcMove();
             if (changed > 0)
