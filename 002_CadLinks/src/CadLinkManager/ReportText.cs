@@ -10,7 +10,7 @@ namespace CadLinkManager
     public static class ReportText
     {
         /// <summary>
-        /// At most this many names are passed to z.A by DescribeNames; the rest are left to that
+        /// At most this many names are passed to Glue.Names by DescribeNames; the rest are left to that
         /// call.
         /// </summary>
         public const int NamesShown = 10;
@@ -89,7 +89,7 @@ namespace CadLinkManager
                 return StringTable.GetString70() + left[0] + StringTable.GetString71();
             }
 
-            return StringTable.GetString35() + left.Count + StringTable.GetString72() + z.A(left, NamesShown, null) + StringTable.GetString73();
+            return StringTable.GetString35() + left.Count + StringTable.GetString72() + AlraDex.Core.Watch.Glue.Names(left, NamesShown, null) + StringTable.GetString73();
         }
 
         public static string DescribeCount(int aggregated, bool transformation)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AnnotationShapes = AlraDex.ModelCheck.Models.DuplicateShape;
 
 namespace Annotations
 {
