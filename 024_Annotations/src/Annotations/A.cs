@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Localization;
-using AnnotationShapes = AlraDex.ModelCheck.Models.DuplicateShape;
 
 namespace Annotations
 {

@@ -82,9 +82,9 @@ namespace AlraDex.CopyBetween
 
         /// <summary>
         /// What the checked items become in a target box: the items whose names are free become new
-        /// copies, the Existing ones whose names are taken are skipped (for views a renamed copy; for
-        /// types and materials the target's own kept). Types whose names are taken stop the
-        /// whole copy when the duplicate types policy is to abort: all are skipped.
+        /// copies, and the Existing ones, whose names are taken, are skipped (when not skipped: for views
+        /// a renamed copy; for types and materials the target's own kept). Types whose names are taken
+        /// stop the whole copy when the duplicate types policy is to abort: all are skipped.
         /// </summary>
         public List<KeyValuePair<CopyOutcome, int>> Breakdown(FlowSlot slot)
         {
