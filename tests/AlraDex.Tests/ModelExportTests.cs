@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using AlraDex.Core;
 using AlraDex.Core.Xlsx;
 using AlraDex.ModelExport;
@@ -418,6 +420,26 @@ namespace AlraDex.Tests
                 Assert.False(ScheduleStore.Load().Armed);
                 Assert.False(ScheduleStore.OwnerAlive(ScheduleStore.Load()));
             }
+        }
+
+        // The schedule window (WPF, checked by reading): each resource its constructor looks up is
+        // a style of the built XAML for the control it is given to.
+        [Fact]
+        public void Schedule_window_holds_the_day_button_style_that_its_constructor_looks_up()
+        {
+            string views = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(views, "AlraDex.sln"))) views = Path.GetDirectoryName(views.TrimEnd('/'));
+            views = Path.Combine(views, "025_AlraDex", "src", "AlraDex", "ModelExport", "Views");
+            XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
+            Dictionary<string, string> styles = XDocument.Load(Path.Combine(views, "ScheduleWindow.2.xaml")).Descendants()
+                .Where(e => e.Attribute(x + "Key") != null).ToDictionary(e => (string)e.Attribute(x + "Key"), e => (string)e.Attribute("TargetType"));
+            string code = File.ReadAllText(Path.Combine(views, "ScheduleWindow.cs"));
+
+            var looked = Regex.Matches(code, "FindResource\\(\"(\\w+)\"\\)").Select(m => m.Groups[1].Value).ToList();
+
+            Assert.Equal(new[] { "DayToggle" }, looked);
+            Assert.Equal("ToggleButton", styles["DayToggle"]);
+            Assert.Contains("new System.Windows.Controls.Primitives.ToggleButton", code);
         }
     }
 }

@@ -168,6 +168,29 @@ namespace AlraDex.Tests
             }
         }
 
+        // Job 2: saving the settings restarts the recorder, whose send has nothing queued and leaves the
+        // refusing server alone, so a change made right after is recorded and kept in the queue file.
+        [Fact]
+        public void With_the_server_refusing_a_change_made_right_after_saving_the_settings_reaches_the_queue_file()
+        {
+            using (var profile = new TestProfile())
+            {
+                SaveSettings(Refused());
+                var model = new Model();
+                Element wall = model.Wall("Стена");
+                var recorder = new HistoryRecorder();
+                recorder.Attach(model.App);
+
+                SaveSettings(Refused(), onlyModel: false);
+                recorder.Reset();
+                SpinWait.SpinUntil(() => recorder.LastError != null, 1000);
+                model.Changed(model.Doc, "Стена", new[] { wall }, null, null);
+                recorder.Flush();
+
+                Assert.Equal(new[] { wall.Id.Value }, HistoryQueueFile.Take().Select(e => e.ElementId));
+            }
+        }
+
         [Fact]
         public void Recording_stays_off_until_it_is_enabled_with_a_connection()
         {

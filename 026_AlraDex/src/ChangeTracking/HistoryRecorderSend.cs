@@ -10,9 +10,6 @@ namespace ChangeTracking
 
     public partial class HistoryRecorder
     {
-        /// <summary>Rows in one INSERT: eleven parameters a row stay far below the server's limit.</summary>
-        private const int RowsPerInsert = 500;
-
         /// <summary>
         /// One pass of sending: the queue goes to the database in parts, each acknowledged once
         /// written. A failure puts the unwritten rest back in front of the queue and leaves the
@@ -25,7 +22,9 @@ namespace ChangeTracking
             if (settings == null || !settings.Connection.IsFilled || DateTime.UtcNow < _connectionBadUntil) { return; }
 
             List<HistoryEntry> all = _outbox.BeginSend();
-            int sent = 0, written = 0;
+            if (all.Count == 0) { return; }
+            int written = 0;
+            Exception failure;
             try
             {
                 if (!_schemaChecked)
@@ -34,31 +33,32 @@ namespace ChangeTracking
                     if (!report.Ok) { throw new InvalidOperationException(report.Error); }
                     _schemaChecked = true;
                 }
-                while (sent < all.Count)
+                List<HistoryEntry> unsent = Helpers.BatchHelper.ProcessInBatches(all, Helpers.BatchHelper.Size, part =>
                 {
-                    List<HistoryEntry> part = all.GetRange(sent, Math.Min(RowsPerInsert, all.Count - sent));
                     List<HistoryEntry> kept = Enrich(settings, part);
                     HistoryDatabase.Write(settings.Connection, kept);
-                    _outbox.Acknowledge(part);
-                    sent += part.Count;
                     written += kept.Count;
                     WrittenThisSession += kept.Count;
                     Interlocked.Exchange(ref _lastWrittenTicks, DateTime.UtcNow.Ticks);
-                }
-                _outbox.RequeueInFlight(null);
-                LastError = null;
+                }, _outbox.Acknowledge, out failure);
+                _outbox.RequeueInFlight(unsent);
             }
             catch (Exception ex)
             {
-                _outbox.RequeueInFlight(all.GetRange(sent, all.Count - sent));
-                LastError = ex.Message;
-                _connectionBadUntil = DateTime.UtcNow + RetryEvery;
-                return;
+                _outbox.RequeueInFlight(all);
+                failure = ex;
             }
             finally
             {
                 if (written > 0) { try { Written?.Invoke(); } catch { } }
             }
+            if (failure != null)
+            {
+                LastError = failure.Message;
+                _connectionBadUntil = DateTime.UtcNow + RetryEvery;
+                return;
+            }
+            LastError = null;
             SchedulePurge(settings);
         }
     }
