@@ -862,7 +862,7 @@ namespace ScheduleExport
 
         private string PromptName(string title, string initial)
         {
-            var dlg = new NameInputWindow(title, initial);
+            var dlg = new AlraDex.ModelExport.Views.NameInputWindow(title, initial);
             if (OwnerWindow != null) dlg.Owner = OwnerWindow;
             // Cancel or close returns null, and every caller treats null or whitespace as abort.
             if (!dlg.ShowDialog().GetValueOrDefault()) return null;

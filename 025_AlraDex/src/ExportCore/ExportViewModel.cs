@@ -846,7 +846,7 @@ namespace ExportCore
                 return;
             }
 
-            var window = new AlraDex.ScheduleExport.Views.NameInputWindow(StringTable.TextEntry365(), old);
+            var window = new NameInputWindow(StringTable.TextEntry365(), old);
             if (OwnerWindow != null)
             {
                 window.Owner = OwnerWindow;
