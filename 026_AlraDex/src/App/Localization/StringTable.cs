@@ -8,6 +8,10 @@ namespace App.Localization
         internal static string Text008() => string.Empty;
         internal static string Text009() => string.Empty;
         internal static string Text010() => string.Empty;
+        internal static string Text013() => string.Empty;
+        internal static string Text014() => string.Empty;
+        internal static string Text015() => string.Empty;
+        internal static string Text016() => string.Empty;
         internal static string Text020() => string.Empty;
         internal static string Text038() => string.Empty;
         internal static string Text039() => string.Empty;

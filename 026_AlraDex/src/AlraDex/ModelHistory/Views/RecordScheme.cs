@@ -58,14 +58,14 @@ public sealed class RecordScheme : SchemeElement
         // dimension and the tag, and whether the leader is solid.
         bool keepLink = recording && !ModelOnly;
         // Both boxes share one mark, so they always switch on and off together.
-        SchemeMark on = recording ? SchemeMark.On : SchemeMark.Off;
+        SchemeMark on = recording ? SchemeMark.Body : SchemeMark.Ghost;
 
         // Both elements carry the recording mark.
         SchemeDraw.Box(dc, ink, Wall, on);
         SchemeDraw.Box(dc, ink, Column, on);
 
         // The wall's dimension above it.
-        SchemeRole line = keepLink ? SchemeRole.Success : SchemeRole.Inactive;
+        SchemeRole line = keepLink ? SchemeRole.Kept : SchemeRole.Muted;
         SchemeDraw.Dimension(
             dc, ink, new[] { Wall.TopLeft, Wall.TopRight }, -28, new[] { StringTable.Text013() }, line);
 
