@@ -11,10 +11,10 @@ namespace ChangeTracking
     public partial class HistoryRecorder
     {
         /// <summary>
-        /// One pass of sending: the queue goes to the database in parts, each acknowledged once
-        /// written. A failure puts the unwritten rest back in front of the queue and leaves the
-        /// server alone for RetryEvery. After a pass that reached the database the daily purge is
-        /// considered.
+        /// One pass of sending: with nothing queued the server is left alone; else the queue goes to
+        /// the database in BatchHelper's parts, each acknowledged once written. A failure puts the
+        /// unwritten rest back in front of the queue and leaves the server alone for RetryEvery.
+        /// After a pass that reached the database the daily purge is considered.
         /// </summary>
         private void SendBatches()
         {
