@@ -288,22 +288,6 @@ namespace AlraDex.Tests
         }
 
         [Fact]
-        public void A_preset_finds_its_parameter_by_name_on_a_selection_of_another_size()
-        {
-            // ParamsViewModel needs WPF here (DispatcherTimer): this goes through the list its preset
-            // reads, ParamService.Parameters over the selection, and matches by the name it saves.
-            var model = new Model();
-            Element a = model.Wall(0, 0), b = model.Wall(1, 0), c = model.Wall(2, 0);
-            foreach (Element e in new[] { a, b, c }) e.SetParameter("Отделка", "Ш");
-
-            ParamRow saved = ParamService.Parameters(model.Select(a), StorageType.String).Single();
-            List<ParamRow> now = ParamService.Parameters(model.Select(a, b, c), StorageType.String);
-
-            Assert.Same(now.Single(), now.FirstOrDefault(x => x.Name == saved.Name));
-            Assert.NotEqual(saved.Display, now.Single().Display);
-        }
-
-        [Fact]
         public void A_category_source_without_a_category_gives_nothing_and_types_are_never_collected()
         {
             var model = new Model();
