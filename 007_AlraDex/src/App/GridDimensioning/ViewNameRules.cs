@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Resources;
+using PlanViewMode = PlanDimensions.ToolScope;
 
 namespace App.GridDimensioning
 {
