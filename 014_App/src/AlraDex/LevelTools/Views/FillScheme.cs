@@ -122,17 +122,17 @@ namespace AlraDex.LevelTools.Views
             // flags.
             bool flag = WritesLevel;
             bool flag2 = WritesSection && HasSections;
-            SchemeDraw.Text(dc, ink, StringTable.GetText13(), new Point(72.0, 9.0), ink.Of(SchemeRole.Annotation), 10.0);
-            SchemeDraw.Text(dc, ink, StringTable.GetText14(), new Point(193.0, 9.0), ink.Of(SchemeRole.Annotation), 10.0);
-            SchemeRole role = flag ? SchemeRole.Structure : SchemeRole.Annotation;
-            SchemeDraw.Level(dc, ink, 6.0, 138.0, Level1, StringTable.GetText15(), record: false, role, dashed: !flag);
-            SchemeDraw.Level(dc, ink, 6.0, 138.0, Level2, StringTable.GetText16(), record: false, role, dashed: !flag);
-            SchemeDraw.Level(dc, ink, 6.0, 138.0, Level3, StringTable.GetText17(), record: false, role, dashed: !flag);
-            Element(dc, ink, Wall, flag, StringTable.GetText15(), WallTag, SchemeRole.Highlight);
-            Element(dc, ink, Block, flag, StringTable.GetText16(), BlockTag, SchemeRole.Highlight);
+            SchemeDraw.Text(dc, ink, StringTable.GetText13(), new Point(72.0, 9.0), ink.Of(SchemeRole.Muted), 10.0);
+            SchemeDraw.Text(dc, ink, StringTable.GetText14(), new Point(193.0, 9.0), ink.Of(SchemeRole.Muted), 10.0);
+            SchemeRole role = flag ? SchemeRole.Body : SchemeRole.Muted;
+            SchemeDraw.Level(dc, ink, 6.0, 138.0, Level1, StringTable.GetText15(), markRight: false, role, dashed: !flag);
+            SchemeDraw.Level(dc, ink, 6.0, 138.0, Level2, StringTable.GetText16(), markRight: false, role, dashed: !flag);
+            SchemeDraw.Level(dc, ink, 6.0, 138.0, Level3, StringTable.GetText17(), markRight: false, role, dashed: !flag);
+            Element(dc, ink, Wall, flag, StringTable.GetText15(), WallTag, SchemeRole.New);
+            Element(dc, ink, Block, flag, StringTable.GetText16(), BlockTag, SchemeRole.New);
             // The dropped pointer is highlighted only when the block would actually be tagged,
             // matching the test in Element.
-            SchemeRole role2 = ((flag && HasComposition) ? SchemeRole.Highlight : SchemeRole.Annotation);
+            SchemeRole role2 = ((flag && HasComposition) ? SchemeRole.New : SchemeRole.Muted);
             // The block centre is at x 73, y 75; the dashed line runs to y 98 and the arrow
             // finishes it at Level2, 104.
             double num = Block.Left + Block.Width / 2.0;
@@ -140,8 +140,8 @@ namespace AlraDex.LevelTools.Views
             dc.DrawLine(ink.Pen(role2, 1.0, SchemeDraw.GhostDash), new Point(num, Block.Top + Block.Height / 2.0), point);
             dc.DrawEllipse(ink.Of(role2), null, new Point(num, Block.Top + Block.Height / 2.0), 1.8, 1.8);
             SchemeDraw.Arrow(dc, ink, point, new Point(num, Level2), role2);
-            Pen stroke = ink.Pen(flag2 ? SchemeRole.Accent : SchemeRole.Annotation, flag2 ? 1.2 : 1.0, SchemeDraw.GhostDash);
-            Brush fg = ink.Of(flag2 ? SchemeRole.Accent : SchemeRole.Annotation);
+            Pen stroke = ink.Pen(flag2 ? SchemeRole.New : SchemeRole.Muted, flag2 ? 1.2 : 1.0, SchemeDraw.GhostDash);
+            Brush fg = ink.Of(flag2 ? SchemeRole.New : SchemeRole.Muted);
             (Rect, string)[] array = new (Rect, string)[2]
             {
                 (AreaA, StringTable.GetText18()),
@@ -157,8 +157,8 @@ namespace AlraDex.LevelTools.Views
                 // sits 5 right and 4 below the area's corner.
                 SchemeDraw.Text(dc, ink, item2, new Point(item.Left + 5.0 + size.Width / 2.0, item.Top + 4.0 + size.Height / 2.0), fg, 10.0);
             }
-            Element(dc, ink, PlanA, flag2, StringTable.GetText18(), PlanATag, SchemeRole.Accent);
-            Element(dc, ink, PlanB, flag2, StringTable.GetText19(), PlanBTag, SchemeRole.Accent);
+            Element(dc, ink, PlanA, flag2, StringTable.GetText18(), PlanATag, SchemeRole.New);
+            Element(dc, ink, PlanB, flag2, StringTable.GetText19(), PlanBTag, SchemeRole.New);
         }
         private void Element(DrawingContext dc, SchemeInk ink, Rect box, bool on, string text, Point tagAt, SchemeRole role)
         {
@@ -169,7 +169,7 @@ namespace AlraDex.LevelTools.Views
                 SchemeDraw.Box(dc, ink, box, SchemeMark.None);
                 return;
             }
-            SchemeDraw.Box(dc, ink, box, WholeModel ? SchemeMark.Filled : SchemeMark.Hatched);
+            SchemeDraw.Box(dc, ink, box, WholeModel ? SchemeMark.New : SchemeMark.Ghost);
             Size size = SchemeDraw.Measure(ink, text, 10.0);
             // The leader line ends 4 units before the tag text's left edge, leaving a gap.
             double x = tagAt.X - size.Width / 2.0 - 4.0;
