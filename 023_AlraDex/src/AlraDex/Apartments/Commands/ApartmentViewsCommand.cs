@@ -3,6 +3,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using AlraDex.Apartments.Views;
+using AlraDex.Core.Views;
 
 namespace AlraDex.Apartments.Commands
 {
@@ -25,8 +26,8 @@ namespace AlraDex.Apartments.Commands
 
             try
             {
-                // The modal dialog keeps the command active until the window closes.
-                new ApartmentViewsWindow(uidoc).ShowDialog();
+                // The window opens modeless, so the work its view model posts to Revit runs while it is open.
+                TelretiaWindow.Show(GetType(), data.Application, () => new ApartmentViewsWindow(uidoc), null);
                 return Result.Succeeded;
             }
             catch (Exception ex)
