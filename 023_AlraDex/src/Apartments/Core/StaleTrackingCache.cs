@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using App.Localization;
+using SpaceRecord = AlraDex.Apartments.Models.RoomPrint;
 
 namespace Apartments.Core
 {

@@ -5,6 +5,12 @@ namespace App.Localization
     internal partial class StringTable
     {
         internal static string GetString338() => string.Empty;
+        internal static string FactorFormat() => string.Empty;
+        internal static string AreaFormat() => string.Empty;
+        internal static string TextAt609() => string.Empty;
+        internal static string Od() => string.Empty;
+        internal static string CachedString1052() => string.Empty;
+        internal static string GetString98() => string.Empty;
         internal static string ConditionLivingRooms() => string.Empty;
         internal static string AreaAsTypes() => string.Empty;
         internal static string GetOutlineColor() => string.Empty;

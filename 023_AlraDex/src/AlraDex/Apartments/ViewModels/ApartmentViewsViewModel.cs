@@ -28,6 +28,8 @@ using AlraDex.Core.Watch;
 
 namespace AlraDex.Apartments.ViewModels
 {
+    using ApartmentRooms = AlraDex.Apartments.Services.ApartmentRooms;
+
     /// <summary>
     /// «Виды квартир». Квартира — помещения с одним значением параметра; на каждом её уровне свой
     /// план, обрезанный по границе помещений.

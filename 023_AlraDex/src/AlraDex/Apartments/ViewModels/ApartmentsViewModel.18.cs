@@ -17,6 +17,8 @@ using AlraDex.Core.Watch;
 
 namespace AlraDex.Apartments.ViewModels
 {
+    using RoomGeometry = AlraDex.Apartments.Services.RoomGeometry;
+
     public partial class ApartmentsViewModel : INotifyPropertyChanged, IWatchesModel, IWatchRelevance, IFollowsRevit
     {
         /// <summary>

@@ -111,13 +111,13 @@ namespace AlraDex.Apartments.ViewModels
                 // skips the room walk.
                 if (!_signed.TryGetValue(key, out var signed) || !ReferenceEquals(signed, r.Model))
                 {
-                    _staleness.Update(key, SignatureOf(r.Model));
+                    _staleness.SetValue(key, SignatureOf(r.Model));
                     _signed[key] = r.Model;
                 }
             }
             // Retain must run after the loop, once the set holds every current key. Otherwise
             // apartments that are still present would be forgotten.
-            _staleness.Retain(present);
+            _staleness.RetainKeys(present);
             // Погасшие квартиры забываются.
             foreach (var key in _signed.Keys.Where(k => !present.Contains(k)).ToList())
             {
@@ -132,7 +132,7 @@ namespace AlraDex.Apartments.ViewModels
         /// Подпись квартиры по её помещениям.
         /// </summary>
         internal static string SignatureOf(ApartmentEntry apartment) =>
-            ApartmentStaleness.Signature(apartment.Rooms.Select(r => new RoomPrint(
+            StaleTrackingCache.BuildReport(apartment.Rooms.Select(r => new RoomPrint(
                 r.Id != null ? ElementIds.Number(r.Id) : 0L,
                 r.Purpose,
                 (int)r.Kind,
@@ -165,7 +165,7 @@ namespace AlraDex.Apartments.ViewModels
                 {
                     // Settle records the current signature as the calculated one. Updating _signed
                     // as well keeps TrackStaleness from signing the same model object again.
-                    _staleness.Settle(key, SignatureOf(row.Model));
+                    _staleness.Set(key, SignatureOf(row.Model));
                     _signed[key] = row.Model;
                 }
             }
@@ -254,7 +254,7 @@ namespace AlraDex.Apartments.ViewModels
                     classPlan != null ? classPlan.Was : string.Empty,
                     classifiedNow,
                     classifyStale,
-                    !r.IsConflictPart && _staleness.IsStale(r.Model.Key),
+                    !r.IsConflictPart && _staleness.ContainsStale(r.Model.Key),
                     !r.IsConflictPart && _manualKeys.Contains(r.Model.Key));
             }
             NotifyCard();

@@ -16,6 +16,8 @@ using AlraDex.Core.Watch;
 
 namespace AlraDex.Apartments.ViewModels
 {
+    using ApartmentRooms = AlraDex.Apartments.Services.ApartmentRooms;
+
     public partial class ApartmentsViewModel : INotifyPropertyChanged, IWatchesModel, IWatchRelevance, IFollowsRevit
     {
         public ICommand TransferTypicalCommand { get; private set; }

@@ -13,6 +13,8 @@ using AlraDex.Core.Watch;
 
 namespace AlraDex.Apartments.ViewModels
 {
+    using ApartmentRooms = AlraDex.Apartments.Services.ApartmentRooms;
+
     public partial class ApartmentsViewModel : System.ComponentModel.INotifyPropertyChanged, IWatchesModel, IWatchRelevance, IFollowsRevit
     {
         public string CardKey { get { return _selectedApartment?.Key ?? string.Empty; } }

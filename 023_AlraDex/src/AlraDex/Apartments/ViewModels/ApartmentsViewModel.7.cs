@@ -520,8 +520,8 @@ namespace AlraDex.Apartments.ViewModels
 
         #region Расхождение подсчёта и сохранение
 
-        private readonly ApartmentStaleness _staleness =
-            new ApartmentStaleness();
+        private readonly StaleTrackingCache _staleness =
+            new StaleTrackingCache();
 
         /// <summary>
         /// Signed entries are keyed by apartment key with current-culture comparison, matching the

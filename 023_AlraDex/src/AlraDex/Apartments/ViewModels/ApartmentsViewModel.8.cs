@@ -23,6 +23,8 @@ using AlraDex.Core.Views;
 
 namespace AlraDex.Apartments.ViewModels
 {
+   using ApartmentRooms = AlraDex.Apartments.Services.ApartmentRooms;
+
    public partial class ApartmentsViewModel : INotifyPropertyChanged,
    AlraDex.Core.Watch.IWatchesModel,
    AlraDex.Core.Watch.IWatchRelevance,

@@ -786,49 +786,4 @@ namespace AlraDex.Apartments.ViewModels
 
         public int GetHashCode(INotifyPropertyChanged obj) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj);
     }
-
-    /// <summary>
-    /// Подписи квартир на момент расчёта: квартира устарела, если подпись её помещений теперь
-    /// другая.
-    /// </summary>
-    public class ApartmentStaleness
-    {
-        private readonly Dictionary<string, string> _settled = new Dictionary<string, string>(StringComparer.CurrentCulture);
-        private readonly HashSet<string> _stale = new HashSet<string>(StringComparer.CurrentCulture);
-
-        public int Count => _stale.Count;
-
-        public bool IsStale(string key) => key != null && _stale.Contains(key);
-
-        /// <summary>Новая подпись квартиры: отличается от рассчитанной — квартира устарела.</summary>
-        public void Update(string key, string signature)
-        {
-            if (key == null) return;
-            if (_settled.TryGetValue(key, out string was) && !string.Equals(was, signature, StringComparison.Ordinal)) _stale.Add(key);
-            else if (!_settled.ContainsKey(key)) _settled[key] = signature;
-        }
-
-        /// <summary>Квартира рассчитана с этой подписью.</summary>
-        public void Settle(string key, string signature)
-        {
-            if (key == null) return;
-            _settled[key] = signature;
-            _stale.Remove(key);
-        }
-
-        /// <summary>Остаются только квартиры, которые есть в модели.</summary>
-        public void Retain(ICollection<string> present)
-        {
-            foreach (string key in _settled.Keys.Where(k => !present.Contains(k)).ToList()) _settled.Remove(key);
-            _stale.RemoveWhere(k => !present.Contains(k));
-        }
-
-        /// <summary>Подпись помещений: их отпечатки по порядку номеров.</summary>
-        public static string Signature(IEnumerable<RoomPrint> rooms)
-        {
-            return string.Join("|", rooms.Select(r => string.Join(";", r.Id.ToString(CultureInfo.InvariantCulture), r.Purpose, r.Kind.ToString(CultureInfo.InvariantCulture),
-                    r.Factor.ToString("R", CultureInfo.InvariantCulture), r.Mezzanine ? "1" : "0", r.Area.ToString("R", CultureInfo.InvariantCulture), r.Level))
-                .OrderBy(t => t, StringComparer.Ordinal));
-        }
-    }
 }
