@@ -165,6 +165,48 @@ namespace AlraDex.Tests
             Assert.Equal("малая", ParamService.GetText(b, "Класс"));
         }
 
+        /// <summary>The classify section's «Новая таблица» and «Открыть таблицу» act on these problems of the plan.</summary>
+        [Fact]
+        public void ClassificationWithoutTablesAsksForOneAndATableWithoutTargetIsOpenedOnItself()
+        {
+            var (m, _, _) = TwoApartments();
+            var none = new List<ClassifyIssue>();
+            ClassifyService.Plan(m.Doc, Calculated(m), m.Source, m.Settings, false, none);
+            var table = new ClassificationTable { Name = "Класс" };
+            m.Source.Tables.Add(table);
+            var noTarget = new List<ClassifyIssue>();
+            List<ClassifyService.ClassifyPlan> plan = ClassifyService.Plan(m.Doc, Calculated(m), m.Source, m.Settings, false, noTarget);
+
+            Assert.Equal(ClassifyIssueKind.NoTables, Assert.Single(none).Kind);
+            ClassifyIssue issue = Assert.Single(noTarget);
+            Assert.Equal(ClassifyIssueKind.NoTarget, issue.Kind);
+            Assert.Same(table, issue.Table);
+            Assert.Equal(0, issue.Row);
+            Assert.Empty(plan);
+        }
+
+        /// <summary>The numbering stage's «По корпусам», «Сквозная нумерация» off and «Корпус в номере».</summary>
+        [Fact]
+        public void NumberingByBuildingStartsAgainInEachBuildingWithItsPrefix()
+        {
+            var (m, a, b) = TwoApartments();
+            foreach (Room room in a) room.SetParameter("Корпус", "1");
+            b.SetParameter("Корпус", "2");
+            m.Settings.BuildingParameter = "Корпус";
+            m.Settings.GroupByBuilding = true;
+            m.Settings.ContinuousNumbering = false;
+            m.Settings.AddBuildingToNumber = true;
+            m.Settings.Separator = "-";
+
+            List<NumberingService.NumberPlan> plans = NumberingService.Plan(m.Doc, Calculated(m), m.Settings, null);
+            OperationResult result = m.InRevit(() => NumberingService.Apply(m.Doc, plans, m.Settings));
+
+            Assert.Equal("1-1", plans.Single(p => p.Key == "А").Now);
+            Assert.Equal("2-1", plans.Single(p => p.Key == "Б").Now);
+            Assert.Equal("2-1", m.Text(b, ApartmentParams.ApartmentNumber));
+            Assert.Equal(2, result.Apartments);
+        }
+
         [Fact]
         public void SelectApartmentFindsEveryRoomWithTheIdsOfThePickedRooms()
         {
