@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using DisjointSet = ApartmentNumbering.DisjointSet;
-
 namespace ApartmentCalc
 {
   public static class Deduplicator
