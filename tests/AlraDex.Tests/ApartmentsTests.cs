@@ -337,6 +337,18 @@ namespace AlraDex.Tests
         }
 
         [Fact]
+        public void CopyIdsOfAFoundRowGivesItsRoomsIdsJoinedBySemicolons()
+        {
+            var (m, a, _) = TwoApartments();
+            string id = m.Settings.IdParameter;
+
+            ApartmentViewsFound found = ApartmentViewService.Find(m.Doc, id, "Кв. {" + id + "}");
+            ApartmentViewTarget row = found.Targets.Single(t => t.Value == "А" && t.LevelId == m.First.Id);
+
+            Assert.Equal(a[0].Id.Value + ";" + a[1].Id.Value, ApartmentViewService.RoomIds(row));
+        }
+
+        [Fact]
         public void ColourSchemeIsMadeOnThePlanKeyedByTheApartmentId()
         {
             var (m, _, _) = TwoApartments();
