@@ -604,6 +604,10 @@ namespace AlraDex.SystemSchemes.ViewModels
                 _items = _cache[current];
                 ApplySearch();
             }
+            else if (!ReferenceEquals(_items, _cache[current]))
+            {
+                closed = ShowTab();
+            }
             string message = Glue.Sentences(note, closed);
             if (message != null)
             {
