@@ -71,11 +71,13 @@ namespace App.Isometry
         public static Rect GetBoundingRect(double n)
         {
             double num = ComputeGap(n);
-            // The top-left corner is the far, upper corner pushed outward by the gap on every
-            // axis.
+            // The left edge comes from the far, upper corner and the top edge from the near, upper
+            // corner, both pushed outward by the gap on every axis.
             Point p = ToScreen(Length + num, Y1 + num, Height + num);
-            // The width and height cover the face plus the gap on both sides.
-            return new Rect(p.X, p.Y, 0.7621023553264 * (Y1 + 2.0 * num), Zoom * (Height + 2.0 * num));
+            Point q = ToScreen(Length + num, 0.0 - num, Height + num);
+            // The width and height cover the face plus the gap on both sides, and the height also
+            // includes the slope across the Y span.
+            return new Rect(p.X, q.Y, 0.7621023553264 * (Y1 + 2.0 * num), Zoom * (0.5 * (Y1 + 2.0 * num) + Height + 2.0 * num));
         }
 
         public static Point[] GetCornerPoints(double n)
