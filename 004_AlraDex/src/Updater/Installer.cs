@@ -432,21 +432,18 @@ namespace AlraDex.Updater
         /// </summary>
         private static void KeepUserFamilies(string oldHome, string newHome)
         {
-            try
+            // A failed copy stops the install, so the old folder with its families is kept.
+            string oldFam = Path.Combine(oldHome, "families");
+            if (!Directory.Exists(oldFam)) return;
+            string newFam = Path.Combine(newHome, "families");
+            Directory.CreateDirectory(newFam);
+            foreach (string rfa in Directory.GetFiles(oldFam, "*.rfa"))
             {
-                string oldFam = Path.Combine(oldHome, "families");
-                if (!Directory.Exists(oldFam)) return;
-                string newFam = Path.Combine(newHome, "families");
-                Directory.CreateDirectory(newFam);
-                foreach (string rfa in Directory.GetFiles(oldFam, "*.rfa"))
-                {
-                    string target = Path.Combine(newFam, Path.GetFileName(rfa));
-                    // Files shipped in the package win; only user families missing from it are
-                    // copied.
-                    if (!File.Exists(target)) File.Copy(rfa, target);
-                }
+                string target = Path.Combine(newFam, Path.GetFileName(rfa));
+                // Files shipped in the package win; only user families missing from it are
+                // copied.
+                if (!File.Exists(target)) File.Copy(rfa, target);
             }
-            catch { /* optional */ }
         }
 
         private static void DeleteDirectory(string path)
