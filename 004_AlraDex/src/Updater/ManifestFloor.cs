@@ -49,6 +49,8 @@ namespace AlraDex.Updater
             // share one floor.
             string key = (channel ?? string.Empty).Trim().ToLowerInvariant();
             Dictionary<string, Mark> all = Read(path);
+            floorVersion = string.Empty;
+            if (all == null) return false;
             Mark floor;
             all.TryGetValue(key, out floor);
             // floorVersion is set even on rejection so the caller can report what the manifest was
@@ -77,7 +79,7 @@ namespace AlraDex.Updater
                     string line = raw.Trim();
                     int eq = line.IndexOf('=');
                     // Lines without a key before '=' are skipped. A read failure is logged and
-                    // yields an empty map, so every channel then behaves as having no floor.
+                    // yields null, so the check is refused rather than run without a floor.
                     if (eq <= 0) continue;
                     string[] parts = line.Substring(eq + 1).Trim().Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     if (parts.Length == 0) continue;
@@ -87,6 +89,7 @@ namespace AlraDex.Updater
             catch (Exception ex)
             {
                 try { Log.Warn("граница выпусков не прочитана: " + ex.Message); } catch { }
+                return null;
             }
             return all;
         }
