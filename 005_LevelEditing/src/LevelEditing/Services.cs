@@ -205,7 +205,7 @@ namespace LevelEditing
             double reach = new[] { Bottom, Depth }.Where(v => v.HasValue).Select(v => v.Value).DefaultIfEmpty(0).Min();
             if (reach < -1)
             {
-                LevelInfo below = stories.LastOrDefault(l => l.Mm < -1 && l.Mm <= reach + 1);
+                LevelInfo below = stories.FirstOrDefault(l => l.Mm < -1 && l.Mm >= reach - 1);
                 if (below != null) chosen.Add(below);
             }
             var upper = new List<LevelInfo>();
