@@ -117,6 +117,7 @@ namespace AlraDex.CopyBetween.ViewModels
         private void ApplyPresetNow(string body)
         {
             var itemNames = new List<string>();
+            bool kindChanged = false;
             foreach (var raw in (body ?? string.Empty).Split('\n'))
             {
                 var i = raw.IndexOf('=');
@@ -132,7 +133,10 @@ namespace AlraDex.CopyBetween.ViewModels
                         if (!Enum.TryParse(value, out id)) continue;
                         var kind = Kinds.FirstOrDefault(k => k.Id == id);
                         if (kind == null) continue;
-                        SelectedKind = kind;
+                        if (EqualityComparer<CopyKind>.Default.Equals(_selectedKind, kind)) break;
+                        _selectedKind = kind;
+                        OnChanged("SelectedKind"); OnChanged("Caveat"); OnChanged("HasCaveat");
+                        kindChanged = true;
                         break;
                     case "duplicates":
                         DuplicateTypesPolicy policy;
@@ -145,6 +149,15 @@ namespace AlraDex.CopyBetween.ViewModels
             }
             // Checks are restored by name against the current list, so rows absent from the preset
             // become unchecked. If several rows share a name, all of them get checked.
+            if (kindChanged)
+            {
+                Core.RevitQueue.Post(OwnerWindow, _ =>
+                {
+                    ReloadItems();
+                    foreach (var item in Items) item.IsChecked = itemNames.Contains(item.Name);
+                }, "список объектов источника");
+                return;
+            }
             foreach (var item in Items) item.IsChecked = itemNames.Contains(item.Name);
         }
 
