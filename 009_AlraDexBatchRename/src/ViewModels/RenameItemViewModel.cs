@@ -54,6 +54,7 @@ namespace AlraDex.BatchRename.ViewModels {
 				if (_isChecked != value) {
 					_isChecked = value;
 					OnChanged("IsChecked");
+					OnChanged("IsChanged");
 				}
 			}
 		}
