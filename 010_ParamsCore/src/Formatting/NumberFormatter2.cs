@@ -11,9 +11,9 @@ namespace Formatting {
 
         public static string WrapRange( int n, int o ) {
             // Only n is checked, so o is formatted even when it is zero or negative. The start
-            // comes from WrapNumber, so its closing piece appears before the range separator.
+            // uses the same opening piece as WrapNumber, and the closing piece appears only at the end.
             if ( n > 0 )
-                return WrapNumber( n ) + App.Strings.ResourceStrings.GetCachedString108() + FormatNumber( o ) + App.Strings.ResourceStrings.GetCachedString68();
+                return App.Strings.ResourceStrings.GetCachedString107() + FormatNumber( n ) + App.Strings.ResourceStrings.GetCachedString108() + FormatNumber( o ) + App.Strings.ResourceStrings.GetCachedString68();
             return null;
         }
 
