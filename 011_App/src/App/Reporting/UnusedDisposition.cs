@@ -131,7 +131,7 @@ namespace App.Reporting
         public static string BuildDetail(IEnumerable<KeyValuePair<ElementInfo, ReportState>> judged, int unreadElements, IEnumerable<string> unreadNames)
         {
             List<KeyValuePair<ElementInfo, ReportState>> items = (judged ?? Enumerable.Empty<KeyValuePair<ElementInfo, ReportState>>()).ToList();
-            string text = "Can be deleted: " + (BuildSummary(items) ?? string.Empty);
+            string text = "Not deleted:" + (BuildSummary(items) ?? string.Empty);
             bool unreadComment = items.Any(i => i.Value == ReportState.Unknown);
             // Unread elements are described only when some verdict is Unknown and elements really
             // were unreadable.
