@@ -286,10 +286,10 @@ namespace Export.Core
             {
                 string key = Normalize(size.Name);
                 // A key matches only as a whole prefix, ending at the name's end or at a
-                // non-alphanumeric character, so "A1" would not match "A10". The longest key wins,
+                // non-digit character, so "A1" would not match "A10". The longest key wins,
                 // and on a tie the earlier entry stays.
                 if (name.StartsWith(key, StringComparison.Ordinal)
-                    && (name.Length <= key.Length || !char.IsLetterOrDigit(name[key.Length]))
+                    && (name.Length <= key.Length || !char.IsDigit(name[key.Length]))
                     && (best == null || key.Length > Normalize(best.Name).Length))
                     best = size;
             }
