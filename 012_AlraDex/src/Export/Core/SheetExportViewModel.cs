@@ -2160,6 +2160,10 @@ namespace Export.Core {
             {
                 _selectedPrinter = Settings.PrinterName;
             }
+            else
+            {
+                Settings.PrinterName = _selectedPrinter;
+            }
             if (Settings.Method == AlraDex.SheetExport.Models.ExportMethod.Printer)
             {
                 f();
