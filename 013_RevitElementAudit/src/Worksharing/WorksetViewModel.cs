@@ -221,6 +221,18 @@ namespace Worksharing
         public SourceKind Source
         {
             get { return _source; }
+            set
+            {
+                if (!Set(ref _source, value))
+                    return;
+
+                Notify(nameof(IsByCategories));
+                if (_source == SourceKind.Categories && Categories.Count == 0)
+                    ScanCategories(_keptChecks);
+
+                SelectionPicked();
+                UpdateSource();
+            }
         }
 
         public bool IsByCategories
