@@ -90,7 +90,7 @@ namespace Colorizing
                         double value, other;
                         // A value or a reference that is not a number makes the element fail both
                         // Greater and Less.
-                        if (!TryParseNumber(text, separator, out value) || !TryParseNumber(reference, null, out other))
+                        if (!TryParseNumber(text, separator, out value) || !TryParseNumber(reference, separator, out other))
                         {
                             return false;
                         }
