@@ -131,6 +131,7 @@ namespace Colorizing
         {
             // Each line is key=value; lines with no '=' or an empty key are skipped, and the value
             // keeps any further '=' characters.
+            bool categoryQueued = false;
             foreach (string line in (text ?? string.Empty).Split('\n'))
             {
                 int cut = line.IndexOf('=');
@@ -141,12 +142,17 @@ namespace Colorizing
                 {
                     OptionItem<ElementId> category =
                         Categories.FirstOrDefault(o => o.Display == val);
-                    if (category != null) CategoryId = category.Value;
+                    if (category != null && !Equals(category.Value, _categoryId))
+                    {
+                        CategoryId = category.Value;
+                        categoryQueued = true;
+                    }
                 }
                 else if (key == StringTable.StringEntry103())
                 {
-                    // Only a parameter already present in the current list is accepted.
-                    if (Parameters.Contains(val)) ParameterName = val;
+                    // Only a parameter already present in the current list is accepted, unless a
+                    // category change is queued; its rebuild then resolves the name.
+                    if (Parameters.Contains(val) || categoryQueued) ParameterName = val;
                 }
                 else if (key == StringTable.StringEntry104())
                 {
