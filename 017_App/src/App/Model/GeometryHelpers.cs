@@ -431,7 +431,7 @@ namespace App.Model
 
         public static bool IsNearlyAligned(Vector3 a, Vector3 b)
         {
-            return Math.Abs(Vector3.Dot(a.Normalized(), b.Normalized())) >= Math.Sin(0.17453292519943295);
+            return Math.Abs(Vector3.Dot(a.Normalized(), b.Normalized())) >= Math.Cos(0.17453292519943295);
         }
 
         public static double WrapAngle(double angle)
