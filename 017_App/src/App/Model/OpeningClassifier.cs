@@ -15,7 +15,7 @@ namespace App.Model
             if (!isFloorByCategory && !isWallByCategory && !MentionsRound(profileFamilyName)) return SectionShape.None;
             if (round3d && !rectangular3d) return SectionShape.Round;
             if (rectangular3d && !round3d) return SectionShape.Rectangular;
-            if (!MentionsRectangular(profileFamilyName) && !MentionsRectangular(profileTypeName)) return SectionShape.Rectangular;
+            if (MentionsRectangular(profileFamilyName) || MentionsRectangular(profileTypeName)) return SectionShape.Rectangular;
             return SectionShape.Round;
         }
 
