@@ -43,8 +43,18 @@ namespace App.Relations
         // --- Слой 1: то, что записать не удалось (диск полон, файл занят, сети нет) ---
         private readonly List<string> _memory = new List<string>();
         private readonly object _gate = new object();
+        /// <summary>
+        /// Keeps Reconcile from moving memory rows to the queue file while a flush holds a
+        /// snapshot of them.
+        /// </summary>
+        private readonly object _reconcileGate = new object();
 
         private readonly object _writeGate = new object();
+        /// <summary>
+        /// Set by Forget when rows could not be removed from the queue file. Used only while
+        /// _writeGate is held.
+        /// </summary>
+        private bool _forgetFailed;
         /// <summary>
         /// Used only while _writeGate is held.
         /// </summary>
@@ -114,22 +124,31 @@ namespace App.Relations
                             continue;
                         }
 
-                        string[] memory;
-                        lock (_gate) memory = _memory.ToArray();
-
-                        // File rows come first, then memory rows, and Forget relies on this order.
-                        // Example: 3 file rows, 2 memory rows, 4 persisted gives 3 removed from
-                        // the file and 1 from memory.
-                        string[] snapshot = batch.Concat(memory).ToArray();
-                        // The loop ends only when nothing is queued or the deadline has passed.
-                        if (snapshot.Length == 0) return true;
-
                         string appendProblem;
                         int persisted;
-                        if (TryAppend(queuePath, snapshot, out appendProblem, out persisted))
+                        lock (_reconcileGate)
                         {
-                            Forget(Math.Min(persisted, batch.Count), Math.Max(0, persisted - batch.Count));
-                            continue;
+                            string[] memory;
+                            lock (_gate) memory = _memory.ToArray();
+
+                            // File rows come first, then memory rows, and Forget relies on this order.
+                            // Example: 3 file rows, 2 memory rows, 4 persisted gives 3 removed from
+                            // the file and 1 from memory.
+                            string[] snapshot = batch.Concat(memory).ToArray();
+                            // The loop ends when nothing is queued, the deadline has passed, or
+                            // appended rows cannot leave the queue.
+                            if (snapshot.Length == 0) return true;
+
+                            if (TryAppend(queuePath, snapshot, out appendProblem, out persisted))
+                            {
+                                Forget(Math.Min(persisted, batch.Count), Math.Max(0, persisted - batch.Count));
+                                if (_forgetFailed)
+                                {
+                                    problem = StringTable.GetString625();
+                                    return false;
+                                }
+                                continue;
+                            }
                         }
 
                         problem = appendProblem;
@@ -150,6 +169,7 @@ namespace App.Relations
         /// </summary>
         private void Forget(int fromFile, int fromMemory)
         {
+            _forgetFailed = false;
             if (fromMemory > 0)
             {
                 lock (_gate) _memory.RemoveRange(0, Math.Min(fromMemory, _memory.Count));
@@ -158,11 +178,13 @@ namespace App.Relations
             if (fromFile == 0) return;
             // A longer wait than elsewhere: rows already in the target must leave the queue or
             // they would be sent twice.
-            Lock(_queueLock, TimeSpan.FromSeconds(30), () =>
+            if (!Lock(_queueLock, TimeSpan.FromSeconds(30), () =>
             {
                 List<string> lines = Read();
+                // An unreadable file also reads as empty; it must not be deleted.
+                if (lines.Count == 0) { _forgetFailed = true; return; }
                 Write(lines.Skip(Math.Min(fromFile, lines.Count)).ToList());
-            });
+            })) _forgetFailed = true;
         }
 
         private bool TryAppend(string queuePath, string[] lines, out string problem, out int persisted)
@@ -339,16 +361,26 @@ namespace App.Relations
 
         private void Reconcile()
         {
-            string[] memory;
-            lock (_gate) memory = _memory.ToArray();
-            if (memory.Length == 0) return;
+            // While a flush holds its snapshot the rows stay in memory, and the flush takes them
+            // next; waiting here would hold the caller for the whole append.
+            if (!Monitor.TryEnter(_reconcileGate)) return;
+            try
+            {
+                string[] memory;
+                lock (_gate) memory = _memory.ToArray();
+                if (memory.Length == 0) return;
 
-            bool saved = false;
-            Lock(_queueLock, QueueWait, () => { saved = Write(memory); });
-            if (!saved) return;
+                bool saved = false;
+                Lock(_queueLock, QueueWait, () => { saved = Write(memory); });
+                if (!saved) return;
 
-            // Removes only the rows just saved. Rows added since then stay.
-            lock (_gate) _memory.RemoveRange(0, Math.Min(memory.Length, _memory.Count));
+                // Removes only the rows just saved. Rows added since then stay.
+                lock (_gate) _memory.RemoveRange(0, Math.Min(memory.Length, _memory.Count));
+            }
+            finally
+            {
+                Monitor.Exit(_reconcileGate);
+            }
         }
 
         /// <summary>
@@ -423,6 +455,7 @@ namespace App.Relations
             }
             catch
             {
+                _forgetFailed = true;
             }
         }
 
