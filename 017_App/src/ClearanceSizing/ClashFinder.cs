@@ -19,6 +19,8 @@ namespace ClearanceSizing
             BuiltInCategory.OST_PipeCurves,
             BuiltInCategory.OST_FabricationPipework,
             BuiltInCategory.OST_FlexPipeCurves,
+            BuiltInCategory.OST_CableTray,
+            BuiltInCategory.OST_Conduit,
             BuiltInCategory.OST_ElectricalCircuit
         };
 
