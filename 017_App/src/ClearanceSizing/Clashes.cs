@@ -186,8 +186,8 @@ namespace ClearanceSizing
         private static CurveArray Circle(XYZ center, XYZ xAxis, XYZ yAxis, double diameter)
         {
             CurveArray curves = new CurveArray();
-            curves.Append(Arc.Create(center, diameter, 0, Math.PI, xAxis, yAxis));
-            curves.Append(Arc.Create(center, diameter, Math.PI, 2 * Math.PI, xAxis, yAxis));
+            curves.Append(Arc.Create(center, diameter / 2, 0, Math.PI, xAxis, yAxis));
+            curves.Append(Arc.Create(center, diameter / 2, Math.PI, 2 * Math.PI, xAxis, yAxis));
             return curves;
         }
 
