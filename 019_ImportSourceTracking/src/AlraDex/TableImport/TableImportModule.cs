@@ -240,9 +240,9 @@ namespace AlraDex.TableImport.Views {
           int col = FirstCol + ci;
           XlsxMerge merge = Sheet != null ? Sheet.MergeAt(row, col) : null;
           if (merge != null) {
-            // Only the anchor cell draws a merge. Other cells covered by the merge, and any repeat
-            // of the same merge, are skipped so the merge is painted exactly once.
-            if (!merge.IsAnchor(row, col) || !drawnMerges.Add(merge)) continue;
+            // The first visible cell of a merge (the anchor when it is in view) draws the merge.
+            // Other cells covered by the merge are skipped so the merge is painted exactly once.
+            if (!drawnMerges.Add(merge)) continue;
             Rect rect = RangeRect(merge.RowFrom, merge.ColFrom, merge.RowTo, merge.ColTo);
             if (rect.Width <= 0d || rect.Height <= 0d) continue;
             XlsxCellStyle anchorStyle = Sheet.StyleAt(merge.RowFrom, merge.ColFrom);
