@@ -924,6 +924,9 @@ namespace AlraDex.TableImport.ViewModels
                 if (_missingShown)
                 {
                     _bookError = MissingText(_shownRow.Link);
+                    _loadingBook = false;
+                    RaiseBook();
+                    Recompute();
                     return;
                 }
 
