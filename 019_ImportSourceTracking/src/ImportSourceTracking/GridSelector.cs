@@ -68,9 +68,9 @@ namespace ImportSourceTracking
             }
 
             _view = rect;
-            // A hidden control still stores the new rectangle, so the next render uses it. It just
+            // A collapsed control still stores the new rectangle, so the next render uses it. It just
             // isn't repainted now.
-            if (Visibility == Visibility.Visible)
+            if (Visibility != Visibility.Collapsed)
             {
                 InvalidateVisual();
             }
