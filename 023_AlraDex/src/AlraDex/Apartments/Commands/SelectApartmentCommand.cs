@@ -69,6 +69,10 @@ namespace AlraDex.Apartments.Commands
                 new System.Windows.Interop.WindowInteropHelper(window).Owner = data.Application.MainWindowHandle;
                 return Result.Succeeded;
             }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+            {
+                return Result.Cancelled;
+            }
             catch (Exception ex)
             {
                 message = ex.Message;
