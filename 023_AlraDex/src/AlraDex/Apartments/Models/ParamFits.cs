@@ -75,8 +75,8 @@ namespace AlraDex.Apartments.Models
                     return ParamFit.Wrong;
 
                 case ParamKind.Area:
-                    // For Area, a unitless Double is Ok; a Double with units is Wrong.
-                    if (info.Storage == ParamStorage.Double && !measured)
+                    // For Area, a unitless or area Double is Ok; a Double with other units is Wrong.
+                    if (info.Storage == ParamStorage.Double && (!measured || info.IsArea))
                         return ParamFit.Ok;
                     if (measured)
                     {
