@@ -537,6 +537,10 @@ namespace AlraDex.Apartments.Services
                             {
                                 renamed++;
                                 any = true;
+                                // This write does not fire the auto-calc updater, so its key index
+                                // takes the new ID here.
+                                if (Of(doc).Keys != null)
+                                    Of(doc).Keys[room.Id] = newKey;
                             }
                         }
                         // Apartments counts only the groups in which at least one room was
