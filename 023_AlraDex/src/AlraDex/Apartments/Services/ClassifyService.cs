@@ -334,9 +334,9 @@ namespace AlraDex.Apartments.Services
             // Every enabled row is checked with no early exit, so row order matters: a later
             // matching row overrides an earlier one. A row with no conditions, or only empty
             // cells, matches every apartment.
-            foreach (ClassificationRow row in table.Rows.Where(r => r.Enabled))
+            foreach (ClassificationRow row in table.Rows.Where(r => r != null && r.Enabled))
             {
-                if (row.Conditions.All(c => Match(c, apartment, source, doc)))
+                if ((row.Conditions ?? new List<ConditionCell>()).All(c => Match(c, apartment, source, doc)))
                 {
                     result = row.Result;
                 }
