@@ -51,6 +51,9 @@ namespace AlraDex.Apartments.Services
         // no rooms left in it disappears.
         private readonly Dictionary<string, HashSet<long>> _groups;
 
+        // Room → the group it is linked under, recorded by Link and cleared by Unlink.
+        private readonly Dictionary<long, string> _roomGroups = new Dictionary<long, string>();
+
         // group(entry) → group name; null ⇒ the room groups under nothing.
         public RoomBook(System.Func<Entry, string> group,
                         System.Collections.Generic.IEqualityComparer<string> comparer)
@@ -161,10 +164,10 @@ namespace AlraDex.Apartments.Services
             // and the scope comparison depend on it.
             _rooms.TryGetValue(room, out prev);
 
-            // The old group is computed again from the stored entry, so the strategy must give the
-            // same answer for an entry that has not changed, or Unlink will miss the set the room
-            // is in.
-            string oldGroup = prev != null ? GroupOf(prev) : null;
+            // The old group is the one recorded when the room was last linked, so editing the
+            // stored entry before calling Put again still unlinks the room from the right set.
+            string oldGroup;
+            if (!_roomGroups.TryGetValue(room, out oldGroup)) oldGroup = null;
             if (oldGroup != null)
             {
                 // The old link is removed before the new one is added, so re-adding a room under
@@ -273,11 +276,13 @@ namespace AlraDex.Apartments.Services
             if (!_groups.TryGetValue(group, out ids))
                 _groups[group] = ids = new HashSet<long>();
             ids.Add(room);
+            _roomGroups[room] = group;
         }
 
         private void Unlink(string group, long room)
         {
             HashSet<long> ids;
+            _roomGroups.Remove(room);
             if (!_groups.TryGetValue(group, out ids)) return;
             ids.Remove(room);
             // An emptied set is dropped, so Rooms and AnyInScope give the same answer for a group
