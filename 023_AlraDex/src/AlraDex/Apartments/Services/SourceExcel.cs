@@ -57,8 +57,8 @@ namespace AlraDex.Apartments.Services
                 return prefix;
             }
 
-            // Two sets whose names share the same first characters get identical sheet names after
-            // truncation; DetectSetNames then sees them as one set.
+            // Two sets whose names share the same first characters get identical prefixes after
+            // truncation; ExportAll then replaces the end of the later prefix to keep them distinct.
             return prefix.Substring(0, allowed);
         }
 
@@ -103,11 +103,21 @@ namespace AlraDex.Apartments.Services
         public static void ExportAll(IList<SourceSet> sets, string path)
         {
             var tables = new List<Table>();
+            var usedPrefixes = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
             // Empty or null sets are skipped, so they produce no sheets; if all are skipped an
             // exception is thrown rather than writing an empty workbook.
             foreach (SourceSet set in sets.Where(s => !IsEmpty(s)))
             {
-                tables.AddRange(Tables(set, set.Name));
+                string prefix = TruncateSetPrefix(set.Name) ?? string.Empty;
+                string unique = prefix;
+                for (int n = 2; usedPrefixes.Contains(unique); n++)
+                {
+                    string suffix = "~" + n.ToString(CultureInfo.InvariantCulture);
+                    unique = prefix.Substring(0, Math.Max(0, prefix.Length - suffix.Length)) + suffix;
+                }
+
+                usedPrefixes.Add(unique);
+                tables.AddRange(Tables(set, unique));
             }
 
             if (tables.Count == 0)
