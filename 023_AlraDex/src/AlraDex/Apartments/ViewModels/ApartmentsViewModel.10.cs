@@ -105,16 +105,15 @@ namespace AlraDex.Apartments.ViewModels
             Notify(nameof(ConflictTitle));
         }
 
-        /// <summary>The parts of the clashing apartments among these rooms: one set per ID, on the level of its first room.</summary>
+        /// <summary>The parts of the clashing apartments among these rooms: one set per ID and level.</summary>
         List<KeyValuePair<ApartmentEntry, string>> ConflictParts(IList<Room> rooms, ISet<string> keys)
         {
             var parts = new List<KeyValuePair<ApartmentEntry, string>>();
             var idParam = Settings.ParamName("id");
             var byKey = rooms.Select(r => (Room: r, Key: ParamService.GetText(r, idParam))).Where(p => keys.Contains(p.Key));
-            // Rooms are grouped by their ID with the same culture comparison as the keys; each
-            // group is labelled with the level of its first room, even when its rooms lie on
-            // several levels.
-            foreach (var group in byKey.GroupBy(p => p.Key, StringComparer.CurrentCulture))
+            // Rooms are grouped by their ID and level with the same culture comparison as the keys,
+            // so each group lies on one level and is labelled with it.
+            foreach (var group in byKey.GroupBy(p => p.Key + "@" + ApartmentScope.LevelName(_doc, p.Room), StringComparer.CurrentCulture))
             {
                 var part = group.Select(p => p.Room).ToList();
                 string level = ApartmentScope.LevelName(_doc, part[0]);
