@@ -397,6 +397,7 @@ namespace AlraDex.Apartments.ViewModels
             var picked = ModelPicker.Pick(OwnerWindow, _uidoc, "Выберите линию порядка нумерации",
                 new ModelPicker.CategoryFilter(new[] { BuiltInCategory.OST_Lines }));
             if (!string.IsNullOrEmpty(picked.Error)) { TelretiaDialog.Message(OwnerWindow, picked.Error, "AlraDex: Квартирография"); return; }
+            if (picked.Cancelled) { return; }
 
             var id = _uidoc.Selection.GetElementIds().FirstOrDefault();
             _path = NumberingService.PathFrom(_doc, id);
