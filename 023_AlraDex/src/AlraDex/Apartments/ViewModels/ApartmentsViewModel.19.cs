@@ -153,7 +153,7 @@ namespace AlraDex.Apartments.ViewModels
             // Only the first non-conflict row per key is kept, so duplicate keys settle against
             // that row's model.
             var shown = _allRows
-                .Where(r => !r.IsConflictPart)
+                .Where(r => !r.IsConflictPart && r.Model.Key != null)
                 .GroupBy(r => r.Model.Key, StringComparer.CurrentCulture)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.CurrentCulture);
             // Null, empty and repeated keys are skipped. The manual mark is removed even for keys
