@@ -595,7 +595,9 @@ public static partial class ApartmentBuilder
             {
                 boundedSpaces = new HashSet<ElementId>(
                     SpaceCollector.Collect(doc, element => true)
-                        .Select(space => space.Id));
+                        .OfType<Autodesk.Revit.DB.Mechanical.Space>()
+                        .Where(space => space.Room != null)
+                        .Select(space => space.Room.Id));
             }
             var reason = boundedSpaces.Contains(room.Id)
                 ? "Room is not enclosed, but it has a Bounded Space. Draw its Space boundary, then set its Space to Enclosed and Calculation Type to Automatic in Modify Space."
