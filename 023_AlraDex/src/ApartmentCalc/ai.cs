@@ -67,7 +67,7 @@ namespace ApartmentCalc
                         System.Collections.Generic.List<T> group = groups[index];
                         if (group == null || counts[index] == 0) { continue; }
                         System.Collections.Generic.List<T> original = group.Take(counts[index]).ToList();
-                        if (!original.Any(member => levelSelector(member) == level) || !original.Any(member => string.Equals(NormalizeKey(keySelector, member), key, System.StringComparison.CurrentCulture))) { continue; }
+                        if (!original.Any(member => levelSelector(member) == level && string.Equals(NormalizeKey(keySelector, member), key, System.StringComparison.CurrentCulture))) { continue; }
                         bool named = string.Equals((groupKeySelector(group) ?? string.Empty).Trim(), key, System.StringComparison.CurrentCulture);
                         long order = original.Min(orderSelector);
 
