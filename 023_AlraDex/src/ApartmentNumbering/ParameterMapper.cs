@@ -468,9 +468,13 @@ namespace ApartmentNumbering
 
             // An unchanged value returns false without a write, so the element is not touched and
             // the edit check is skipped.
-            if (Math.Abs(parameter.AsDouble() - asStored) < 1e-9)
+            bool isInteger = parameter.StorageType == Autodesk.Revit.DB.StorageType.Integer;
+            double current = isInteger ? parameter.AsInteger() : parameter.AsDouble();
+            if (Math.Abs(current - asStored) < 1e-9)
                 return false;
 
+            if (isInteger)
+                return ParameterMapper.CanEdit(element, parameter, name, failures) && parameter.Set((int)Math.Round(asStored));
             return ParameterMapper.CanEdit(element, parameter, name, failures) && parameter.Set(asStored);
         }
 
