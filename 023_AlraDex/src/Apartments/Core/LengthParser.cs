@@ -14,8 +14,8 @@ namespace Apartments.Core
             if (string.IsNullOrWhiteSpace(s)) return false;
 
             // The unit suffixes are removed and a comma is read as a decimal point, so "1,5 mm"
-            // becomes "1.5 ".
-            string t = s.Trim().Replace("mm", string.Empty).Replace("m²", string.Empty).Replace(',', '.');
+            // becomes "1.5" once the remaining space is trimmed.
+            string t = s.Trim().Replace("mm", string.Empty).Replace("m²", string.Empty).Replace(',', '.').Trim();
 
             // One leading minus is dropped, so "-500" parses as 500. A second minus makes the text
             // invalid.
