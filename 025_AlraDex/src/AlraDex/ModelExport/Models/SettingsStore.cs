@@ -204,7 +204,7 @@ namespace AlraDex.ModelExport.Models
             ProfilesRead read = ReadProfiles();
 
             // What is on disk goes first; the caller's copy only when the disk had nothing readable.
-            List<ExportProfile> list = read.State == ProfilesState.Ok
+            List<ExportProfile> list = read.State != ProfilesState.Unreadable
                 ? read.Items
                 : (current ?? new List<ExportProfile>()).Select(c => new ExportProfile { Name = c.Name, Settings = Clone(c.Settings) }).ToList();
 
