@@ -76,7 +76,7 @@ namespace App
             HashSet<string> kept = new HashSet<string>(StringComparer.Ordinal);
             if (string.IsNullOrWhiteSpace(families)) return kept;
 
-            foreach (string name in families.Split(';'))
+            foreach (string name in families.Split(';', ','))
             {
                 string key = name.Trim();
                 if (known.Contains(key)) kept.Add(key);
