@@ -29,6 +29,13 @@ namespace AlraDex.Core.Presets
 
         public static List<KeyValuePair<string, string>> Load(string toolKey)
         {
+            bool ok;
+            return Load(toolKey, out ok);
+        }
+
+        private static List<KeyValuePair<string, string>> Load(string toolKey, out bool ok)
+        {
+            ok = true;
             var list = new List<KeyValuePair<string, string>>();
             try
             {
@@ -50,6 +57,7 @@ namespace AlraDex.Core.Presets
             {
                 // A broken per-user file must never stop a tool from opening - the panel
                 // simply has no presets until it is written again.
+                ok = false;
             }
             // Sorted on load as well, so a file edited by hand still lists in the same order the
             // bar shows.
@@ -61,7 +69,9 @@ namespace AlraDex.Core.Presets
             if (string.IsNullOrWhiteSpace(name)) return;
             // Removes every entry that matches once trimmed and case-folded, so duplicates left in
             // the file collapse into one.
-            var all = Load(toolKey).Where(delegate (KeyValuePair<string, string> p) { return !Same(p.Key, name); }).ToList();
+            bool ok;
+            var all = Load(toolKey, out ok).Where(delegate (KeyValuePair<string, string> p) { return !Same(p.Key, name); }).ToList();
+            if (!ok) return;
             all.Add(new KeyValuePair<string, string>(name.Trim(), body ?? string.Empty));
             Write(toolKey, all);
         }
@@ -69,7 +79,9 @@ namespace AlraDex.Core.Presets
         public static void Delete(string toolKey, string name)
         {
             if (string.IsNullOrWhiteSpace(name)) return;
-            var all = Load(toolKey).Where(delegate (KeyValuePair<string, string> p) { return !Same(p.Key, name); }).ToList();
+            bool ok;
+            var all = Load(toolKey, out ok).Where(delegate (KeyValuePair<string, string> p) { return !Same(p.Key, name); }).ToList();
+            if (!ok) return;
             Write(toolKey, all);
         }
 
@@ -79,7 +91,9 @@ namespace AlraDex.Core.Presets
         {
             if (string.IsNullOrWhiteSpace(oldName) || string.IsNullOrWhiteSpace(newName)) return false;
             newName = newName.Trim();
-            var all = Load(toolKey);
+            bool ok;
+            var all = Load(toolKey, out ok);
+            if (!ok) return false;
             int i = all.FindIndex(delegate (KeyValuePair<string, string> p) { return Same(p.Key, oldName); });
             if (i < 0) return false;
             // When only the case changes, the clash check is skipped, so "Wall" can be renamed to
