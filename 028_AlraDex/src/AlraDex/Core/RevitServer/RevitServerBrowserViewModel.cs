@@ -318,6 +318,8 @@ namespace AlraDex.Core.RevitServer
 
         void ResetForHostChange()
         {
+            _loadToken++;
+            IsBusy = false;
             _pathParts.Clear();
             Entries.Clear();
             // The setter is bypassed so the change notification is raised once below with the
