@@ -323,6 +323,7 @@ namespace AlraDex.Core.Ribbon
             {
                 if (entry.Section == RibbonSection.Common)
                 {
+                    live.Add(entry.Section);
                     continue;
                 }
                 try
