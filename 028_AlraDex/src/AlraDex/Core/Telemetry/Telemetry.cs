@@ -276,8 +276,12 @@ namespace AlraDex.Core.Telemetry
             public static void Choose(bool value)
             {
                 Load();
+                // The answer holds for the process even when the file could not be read: it is
+                // not re-read over, and an id is made if none was read.
+                _loaded = true;
                 _enabled = value;
                 _chosen = true;
+                if (string.IsNullOrEmpty(_installId)) _installId = Guid.NewGuid().ToString();
                 Save();
             }
 
@@ -294,8 +298,8 @@ namespace AlraDex.Core.Telemetry
             private static void Load()
             {
                 if (_loaded) return;
-                // _loaded is set before reading, so a failed read is not retried and the defaults
-                // below stick for the process.
+                // _loaded is set before reading; a failed read clears it again, so the next access
+                // retries and nothing is saved over the file.
                 _loaded = true;
                 _enabled = Default;
                 _chosen = false;
@@ -314,6 +318,9 @@ namespace AlraDex.Core.Telemetry
                 }
                 catch
                 {
+                    _loaded = false;
+                    _enabled = false;
+                    return;
                 }
 
                 // A missing or empty installId is created once and saved at once, so later loads
