@@ -722,7 +722,8 @@ namespace AlraDex.Core.Xlsx
                     case DateKind.FracSecond: fmt.Append('.').Append(new string('f', Math.Max(1, t.Count))); break;
                 }
             }
-            return dt.ToString(fmt.ToString(), culture);
+            string pattern = fmt.ToString();
+            return dt.ToString(pattern.Length == 1 ? "%" + pattern : pattern, culture);
         }
 
         private static string RenderElapsed(List<DateTok> toks, double serial, CultureInfo culture)
@@ -730,7 +731,10 @@ namespace AlraDex.Core.Xlsx
             if (serial < 0) serial = 0;
             // Hours are not wrapped at 24: serial 1.5 gives 129600 s, which renders as "36:00:00"
             // for "[h]:mm:ss". Plain hour tokens here also take the total.
-            long totalSeconds = (long)Math.Round(serial * 86400.0, MidpointRounding.AwayFromZero);
+            int fracDigits = 0;
+            foreach (DateTok t in toks) if (t.Kind == DateKind.FracSecond) fracDigits = Math.Max(fracDigits, t.Count);
+            double exact = Math.Round(serial * 86400.0, Math.Min(fracDigits, 15), MidpointRounding.AwayFromZero);
+            long totalSeconds = (long)Math.Floor(exact);
             long hours = totalSeconds / 3600;
             long minutes = (totalSeconds % 3600) / 60;
             long seconds = totalSeconds % 60;
@@ -746,14 +750,14 @@ namespace AlraDex.Core.Xlsx
                         break;
                     case DateKind.Minute:
                     case DateKind.ElapsedMinute:
-                        sb.Append(minutes.ToString(CultureInfo.InvariantCulture).PadLeft(Math.Max(1, t.Count), '0'));
+                        sb.Append((t.Kind == DateKind.ElapsedMinute ? totalSeconds / 60 : minutes).ToString(CultureInfo.InvariantCulture).PadLeft(Math.Max(1, t.Count), '0'));
                         break;
                     case DateKind.Second:
                     case DateKind.ElapsedSecond:
-                        sb.Append(seconds.ToString(CultureInfo.InvariantCulture).PadLeft(Math.Max(1, t.Count), '0'));
+                        sb.Append((t.Kind == DateKind.ElapsedSecond ? totalSeconds : seconds).ToString(CultureInfo.InvariantCulture).PadLeft(Math.Max(1, t.Count), '0'));
                         break;
                     case DateKind.FracSecond:
-                        double frac = ((serial - Math.Floor(serial)) * 86400.0) % 1.0;
+                        double frac = exact - totalSeconds;
                         string s = frac.ToString("F" + t.Count.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
                         int dot = s.IndexOf('.');
                         sb.Append(culture.NumberFormat.NumberDecimalSeparator).Append(dot >= 0 ? s.Substring(dot + 1) : s);
