@@ -174,6 +174,7 @@ namespace App.Store
             var token = ++_loadToken;
             var host = SelectedHost.Trim();
             var folderPath = RevitServerApi.JoinFolders(_pathParts);
+            OnPropertyChanged(nameof(CurrentPathDisplay));
 
             IsBusy = true;
             Status = "Підключення...";
@@ -243,6 +244,7 @@ namespace App.Store
                 _loadToken++;                 // invalidate any in-flight load for the old host
                 IsBusy = false;
                 _pathParts.Clear();
+                OnPropertyChanged(nameof(CurrentPathDisplay));
                 Entries.Clear();
                 // The field is written directly and notified by hand, so this does not pass
                 // through Set again.
