@@ -92,7 +92,7 @@ namespace App.Store
                     request.Headers.TryAddWithoutValidation("Accept", "application/json");
                     request.Headers.TryAddWithoutValidation("User-Name", ToAsciiSlug(Environment.UserName));
                     request.Headers.TryAddWithoutValidation("User-Machine-Name", ToAsciiSlug(Environment.MachineName));
-                    request.Headers.TryAddWithoutValidation("User-Locale", Guid.NewGuid().ToString());
+                    request.Headers.TryAddWithoutValidation("Operation-GUID", Guid.NewGuid().ToString());
 
                     using (var response = Http.Send(request))
                     {
