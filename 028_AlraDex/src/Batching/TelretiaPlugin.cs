@@ -211,7 +211,7 @@ namespace Batching
         {
             string lower = buttonText.ToLowerInvariant();
             foreach (string f in Forbidden)
-                if (lower.StartsWith(f) || lower == f) return true;
+                if (lower.StartsWith(f.ToLowerInvariant()) || lower == f.ToLowerInvariant()) return true;
             return false;
         }
 
