@@ -1195,9 +1195,9 @@ public static class ValueFormatter
         return date.ToString(pattern.ToString(), culture);
     }
 
-    // Render a duration serial with elapsed-time tokens: hours as a total, minutes and
-    // seconds within their hour/minute, fractional seconds with the culture's decimal
-    // separator.
+    // Render a duration serial with elapsed-time tokens: hours as a total, bracketed
+    // minutes and seconds as totals, plain minutes and seconds within their hour/minute,
+    // fractional seconds with the culture's decimal separator.
     private static string FormatElapsed(List<DateToken> tokens, double serial, global::System.Globalization.CultureInfo culture)
     {
         if (serial < 0)
@@ -1207,7 +1207,18 @@ public static class ValueFormatter
 
         // Seconds are rounded once from the serial and then split. For example, 1.5 days is
         // 129,600 s, or 36 hours, so `[h]:mm` shows 36:00.
-        long totalSeconds = (long)Math.Round(serial * 86400.0, MidpointRounding.AwayFromZero);
+        int fracDigits = 0;
+        foreach (DateToken item in tokens)
+        {
+            if (item.Kind == DateTokenKind.FracSecond)
+            {
+                fracDigits = Math.Max(fracDigits, item.Count);
+            }
+        }
+
+        decimal roundedSeconds = decimal.Round((decimal)(serial * 86400.0), Math.Min(fracDigits, 28), MidpointRounding.AwayFromZero);
+        long totalSeconds = (long)decimal.Truncate(roundedSeconds);
+        string fractionText = (roundedSeconds - totalSeconds).ToString(Messages.Cu() + fracDigits.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
         long hours = totalSeconds / 3600;
         long minutes = totalSeconds % 3600 / 60;
         long seconds = totalSeconds % 60;
@@ -1225,21 +1236,24 @@ public static class ValueFormatter
                     result.Append(hours.ToString(CultureInfo.InvariantCulture).PadLeft(Math.Max(1, token.Count), '0'));
                     break;
                 case DateTokenKind.Minute:
-                case DateTokenKind.ElapsedMinute:
                     result.Append(minutes.ToString(CultureInfo.InvariantCulture).PadLeft(Math.Max(1, token.Count), '0'));
                     break;
+                case DateTokenKind.ElapsedMinute:
+                    result.Append((totalSeconds / 60).ToString(CultureInfo.InvariantCulture).PadLeft(Math.Max(1, token.Count), '0'));
+                    break;
                 case DateTokenKind.Second:
-                case DateTokenKind.ElapsedSecond:
                     result.Append(seconds.ToString(CultureInfo.InvariantCulture).PadLeft(Math.Max(1, token.Count), '0'));
                     break;
+                case DateTokenKind.ElapsedSecond:
+                    result.Append(totalSeconds.ToString(CultureInfo.InvariantCulture).PadLeft(Math.Max(1, token.Count), '0'));
+                    break;
                 case DateTokenKind.FracSecond:
-                    // The fraction of a second is read from the unrounded serial and rendered
-                    // invariantly. Only the digits after its point are kept.
-                    double fraction = (serial - Math.Floor(serial)) * 86400d % 1d;
-                    string fractionText = fraction.ToString(Messages.Cu() + token.Count.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+                    // The fraction of a second comes from the same rounding as the whole seconds
+                    // and is rendered invariantly. Only the digits after its point are kept.
                     int point = fractionText.IndexOf('.');
+                    string fractionDigits = point >= 0 ? fractionText.Substring(point + 1) : string.Empty;
                     result.Append(culture.NumberFormat.NumberDecimalSeparator);
-                    result.Append(point >= 0 ? fractionText.Substring(point + 1) : fractionText);
+                    result.Append(fractionDigits.Substring(0, Math.Min(token.Count, fractionDigits.Length)));
                     break;
             }
         }
