@@ -128,7 +128,7 @@ namespace AlraDex.Core.Xlsx
 
                     // Relationship targets are relative to the xl folder, so
                     // "worksheets/sheet1.xml" becomes "xl/worksheets/sheet1.xml".
-                    string sheetPath = target.StartsWith("xl/") ? target.TrimStart('/') : "xl/" + target;
+                    string sheetPath = target.StartsWith("/") || target.StartsWith("xl/") ? target.TrimStart('/') : "xl/" + target;
                     // Loaded before the worksheet because "s" cells hold an index into this list.
                     // A workbook without the part gives an empty list, and every such cell is then
                     // dropped.
