@@ -73,7 +73,7 @@ namespace Batching
             return XmlReader.Create(s, xs);
         }
 
-        /// Text runs inside an inserted-revision element are skipped. The runs are looked up in the
+        /// Text runs inside a deleted-revision element are skipped. The runs are looked up in the
         /// element's own namespace, so a spreadsheet cell or shared string reads like a document paragraph.
         internal static string GetReadableText(XElement el)
         {
@@ -82,8 +82,8 @@ namespace Batching
 
             foreach (XElement txt in el.Descendants(el.Name.Namespace + "t"))
             {
-                // Runs nested at any depth inside an inserted-revision element are dropped.
-                if (txt.Ancestors(DocumentNamespace + "ins").Any()) continue;
+                // Runs nested at any depth inside a deleted-revision element are dropped.
+                if (txt.Ancestors(DocumentNamespace + "del").Any()) continue;
                 sb.Append((string)txt);
             }
             return DecodeEscapedText(sb.ToString());
