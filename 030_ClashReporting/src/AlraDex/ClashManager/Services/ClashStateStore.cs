@@ -116,6 +116,11 @@ namespace AlraDex.ClashManager.Services
         /// <summary>Прочитать статусы по <see cref="ClashItem.QualifiedKey"/>; нет файла — пусто.</summary>
         public static Dictionary<string, ClashStateRecord> Load(string path)
         {
+            return Load(path, false);
+        }
+
+        private static Dictionary<string, ClashStateRecord> Load(string path, bool strict)
+        {
             // Keys are compared ordinally, so keys differing only in case are separate records.
             var byKey = new Dictionary<string, ClashStateRecord>(StringComparer.Ordinal);
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return byKey;
@@ -138,12 +143,12 @@ namespace AlraDex.ClashManager.Services
                     }
                 }
             }
-            catch
+            catch when (!strict)
             {
                 // обрезанный или чужой файл не валит работу: статусы начнутся заново
             }
-            // Any read or parse error yields an empty dictionary; Save then merges as if no file
-            // existed and overwrites it.
+            // Unless strict, any read or parse error yields an empty dictionary; Save reads
+            // strictly so it never overwrites a file it could not read.
             return byKey;
         }
 
@@ -177,7 +182,10 @@ namespace AlraDex.ClashManager.Services
 
             // Re-reading the file just before writing picks up colleagues' edits made since this
             // session loaded it.
-            foreach (KeyValuePair<string, ClashStateRecord> onDisk in Load(path))
+            Dictionary<string, ClashStateRecord> disk;
+            try { disk = Load(path, true); }
+            catch (Exception ex) { return RevitErrors.Explain(ex); }
+            foreach (KeyValuePair<string, ClashStateRecord> onDisk in disk)
             {
                 // Тронутое в этой сессии остаётся нашим; остальное берём с диска,
                 // если у нас его нет или дисковая запись новее.
