@@ -212,10 +212,10 @@ namespace AlraDex.ClashManager.ViewModels
         public static string GridOf(ClashItem item)
         {
             string axis = item != null ? Norm(item.GridLocation) : string.Empty;
-            // Only a " : " with spaces is treated as the separator; a bare ":" with no grid falls
-            // through, and cut > 0 skips a leading separator.
-            int cut = axis.IndexOf(" : ", StringComparison.Ordinal);
-            if (cut > 0) axis = axis.Substring(0, cut).Trim();
+            // The first ":" is the separator; an empty letter part, as in a bare ":", means the
+            // clash has no grid cell.
+            int cut = axis.IndexOf(':');
+            if (cut >= 0) axis = axis.Substring(0, cut).Trim();
             return axis.Length > 0 ? axis : NoGrid;
         }
 
