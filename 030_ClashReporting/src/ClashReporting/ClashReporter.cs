@@ -248,16 +248,18 @@ namespace ClashReporting
             ClashResult first = clashes != null && clashes.Count > 0 ? clashes[0] : null;
             if (first == null) return StringTable.GetString383();
 
-            // This dereferences both participants, so a clash here must have both participant
-            // objects.
+            // A participant that is null counts as having no id.
             bool anyIds = clashes.Any(c => c != null
-                && (c.FirstParticipant.ElementId.HasValue || c.SecondParticipant.ElementId.HasValue));
+                && ((c.FirstParticipant != null && c.FirstParticipant.ElementId.HasValue)
+                    || (c.SecondParticipant != null && c.SecondParticipant.ElementId.HasValue)));
             string subject = clashes.Count > 1 ? StringTable.GetString385() : StringTable.GetString384();
             // Without any ids, the message does not name a file.
             if (!anyIds) return StringTable.GetString386();
 
             return subject + StringTable.GetString387()
-                + (first.FirstParticipant.SourceFile ?? first.SecondParticipant.SourceFile ?? StringTable.GetString388())
+                + ((first.FirstParticipant != null ? first.FirstParticipant.SourceFile : null)
+                   ?? (first.SecondParticipant != null ? first.SecondParticipant.SourceFile : null)
+                   ?? StringTable.GetString388())
                 + StringTable.GetString389();
         }
     }
