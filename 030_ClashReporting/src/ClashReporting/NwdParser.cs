@@ -380,15 +380,29 @@ namespace ClashReporting
             }
             for (int i = 0; i < ElementIdNames.Length; i++)
             {
-                // The substring check against short names like "id" matches almost any name
-                // containing those letters, e.g. "Width" gives rank 7, so the order of
-                // ElementIdNames decides which one wins.
-                if (key.IndexOf(ElementIdNames[i], StringComparison.OrdinalIgnoreCase) >= 0)
+                // The name must stand as a separate word or camel-case part, so "Width" or "Grid"
+                // does not match "id"; the order of ElementIdNames decides which one wins.
+                if (ContainsNameAsWord(key, ElementIdNames[i]))
                     return ElementIdNames.Length + i;
             }
             if (!IsModelIdColumn(key))
                 return -1;
             return 2 * ElementIdNames.Length;
+        }
+
+        private static bool ContainsNameAsWord(string key, string name)
+        {
+            int idx = key.IndexOf(name, StringComparison.OrdinalIgnoreCase);
+            while (idx >= 0)
+            {
+                int end = idx + name.Length;
+                bool startOk = idx == 0 || !char.IsLetter(key[idx - 1]) || (char.IsLower(key[idx - 1]) && char.IsUpper(key[idx]));
+                bool endOk = end >= key.Length || !char.IsLetter(key[end]) || (char.IsLower(key[end - 1]) && char.IsUpper(key[end]));
+                if (startOk && endOk)
+                    return true;
+                idx = key.IndexOf(name, idx + 1, StringComparison.OrdinalIgnoreCase);
+            }
+            return false;
         }
 
         /// <summary>
