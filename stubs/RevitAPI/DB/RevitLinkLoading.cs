@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB
     public enum WorksetConfigurationOption
     {
         CloseAllWorksets,
+        OpenLastViewed,
     }
 
     public class WorksetConfiguration

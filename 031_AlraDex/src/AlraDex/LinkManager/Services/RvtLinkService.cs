@@ -292,9 +292,9 @@ namespace AlraDex.LinkManager.Services
             try
             {
                 ModelPath newPath = Autodesk.Revit.DB.ModelPathUtils.ConvertUserVisiblePathToModelPath(newVisiblePath);
-                // The linked model opens with all its worksets closed, which keeps the load from
-                // pulling in more of the model than needed.
-                WorksetConfiguration wsOpts = new WorksetConfiguration(WorksetConfigurationOption.CloseAllWorksets);
+                // The linked model opens with the worksets that were last open, which keeps the
+                // user's open-workset choices for the link.
+                WorksetConfiguration wsOpts = new WorksetConfiguration(WorksetConfigurationOption.OpenLastViewed);
                 using LinkLoadResult res = lt.LoadFrom(newPath, wsOpts);
                 if (CheckResult(res, "Не удалось переписать путь.", ref error))
                 {
