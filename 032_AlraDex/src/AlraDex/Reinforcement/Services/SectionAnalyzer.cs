@@ -97,6 +97,9 @@ namespace AlraDex.Reinforcement.Services
                 return null;
             }
 
+            var min = bb.Transform.OfPoint(bb.Min);
+            var max = bb.Transform.OfPoint(bb.Max);
+
             double sx = bb.Max.X - bb.Min.X;
             double sy = bb.Max.Y - bb.Min.Y;
             double sz = bb.Max.Z - bb.Min.Z;
@@ -131,9 +134,9 @@ namespace AlraDex.Reinforcement.Services
                 width = sx;
                 height = sy;
                 length = sz;
-                start = bb.Min.Z;
-                u = (bb.Min.X + bb.Max.X) / 2;
-                v = (bb.Min.Y + bb.Max.Y) / 2;
+                start = min.Z;
+                u = (min.X + max.X) / 2;
+                v = (min.Y + max.Y) / 2;
             }
             else
             {
@@ -142,9 +145,9 @@ namespace AlraDex.Reinforcement.Services
                 width = sy;
                 height = sz;
                 length = sx;
-                start = bb.Min.X;
-                u = (bb.Min.Y + bb.Max.Y) / 2;
-                v = (bb.Min.Z + bb.Max.Z) / 2;
+                start = min.X;
+                u = (min.Y + max.Y) / 2;
+                v = (min.Z + max.Z) / 2;
             }
 
             // Форму сечения определяем по отношению объёма солида к объёму
