@@ -45,7 +45,7 @@ namespace ViewFilters
       {
         // Visibility and the enabled switch are not counted here; they are weighed in Hides and
         // Plain.
-        return Line != null || Thick || Dashed || Fill != FillStyle.Off ||
+        return Line != null || Thick || Dashed || Fill != FillStyle.None ||
                Halftone || Transparency > 0 || !string.IsNullOrEmpty(Other);
       }
     }
