@@ -955,6 +955,10 @@ namespace App.Isometric
                 _items = _cache[key];
                 ApplyFilter();
             }
+            else if (!ReferenceEquals(_items, _cache[key]))
+            {
+                itemsMessage = LoadItems();
+            }
 
             string message = TextJoin.Join(new[] { parameterMessage, itemsMessage });
 
