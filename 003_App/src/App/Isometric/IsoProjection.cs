@@ -69,7 +69,8 @@ namespace App.Isometric
         {
             double gap = GapForMm(mm);
             Point corner = Project(Length + gap, DepthMax + gap, Height + gap);
-            return new Rect(corner.X, corner.Y, ScaleX * (DepthMax + (2.0 * gap)), Zoom * (Height + (2.0 * gap)));
+            Point top = Project(Length + gap, DepthMin - gap, Height + gap);
+            return new Rect(corner.X, top.Y, ScaleX * (DepthMax + (2.0 * gap)), Zoom * ((0.5 * (DepthMax + (2.0 * gap))) + Height + (2.0 * gap)));
         }
 
         public static Point[] GapCorners(double mm)
