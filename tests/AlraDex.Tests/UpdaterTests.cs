@@ -174,6 +174,23 @@ namespace AlraDex.Tests
         }
 
         [Fact]
+        public void Install_StopsAndKeepsTheOldFolder_WhenAUserFamilyCannotBeCarriedOver()
+        {
+            string dir = Addins("2024");
+            string own = Path.Combine(dir, "AlraDex", "families", "Own.rfa");
+            Directory.CreateDirectory(Path.GetDirectoryName(own));
+            File.WriteAllText(Path.Combine(dir, "AlraDex.dll"), "old");
+            File.WriteAllText(own, "user");
+            string zip = Path.Combine(_root, "package.zip");
+            File.WriteAllBytes(zip, Package(true));
+            string error;
+            using (new FileStream(own, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.False(Installer.InstallPackage(zip, "2024", null, out error));
+            Assert.Equal("user", File.ReadAllText(own));
+            Assert.Equal("old", File.ReadAllText(Path.Combine(dir, "AlraDex.dll")));
+        }
+
+        [Fact]
         public void SelfUpdate_TrialRollsBackAfterStartsWithoutCycle_AndBlocksThatSample()
         {
             string exe = Path.Combine(_root, "AlraDex.Updater.exe"), fresh = Path.Combine(_root, "download.exe"), error;
