@@ -1168,6 +1168,7 @@ namespace AlraDex.SheetExport.ViewModels {
 
       // An empty printer name in the loaded file keeps the current printer.
       if (!string.IsNullOrEmpty(Settings.PrinterName)) _selectedPrinter = Settings.PrinterName;
+      else Settings.PrinterName = _selectedPrinter;
       if (Settings.Method == ExportMethod.Printer) ApplyPrinter();
       else ClearPaper();
       // Sheet marks are restored after the paper is matched, so stored paper names override the
