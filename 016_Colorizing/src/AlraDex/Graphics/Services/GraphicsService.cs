@@ -572,8 +572,7 @@ namespace AlraDex.Graphics.Services
             var separator = GetDigitSeparator(document);
             foreach (var element in Collect(document, view, categoryId, whole))
             {
-                // Only the element's value is parsed with the project separator; the reference is
-                // parsed without one.
+                // The element's value and the reference are both parsed with the project separator.
                 if (FilterEvaluator.Matches(ReadParameterText(element, name), condition, reference, separator))
                 {
                     ids.Add(element.Id);
