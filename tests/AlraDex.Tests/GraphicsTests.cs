@@ -158,8 +158,9 @@ namespace AlraDex.Tests
             Assert.Equal(new[] { model.B.Id }, Select(FilterOperator.StartsWith, "B"));
             Assert.Equal(3, Select(FilterOperator.NotEmpty, null).Count);
             Assert.Equal(new[] { model.Blank.Id }, Select(FilterOperator.Empty, null));
-            // The document groups thousands with a comma: 1,250 is 1250.
+            // The document groups thousands with a comma: 1,250 is 1250, in a value and in the reference.
             Assert.Equal(new[] { model.A1.Id }, GraphicsService.Select(model.Doc, model.Plan, model.Walls.Id, "Длина", FilterOperator.Greater, "1000", false));
+            Assert.Equal(new[] { model.B.Id }, GraphicsService.Select(model.Doc, model.Plan, model.Walls.Id, "Длина", FilterOperator.Less, "1,000", false));
             model.Doc.GetUnits().DigitGroupingSymbol = DigitGroupingSymbol.Dot;
             Assert.Equal(new[] { model.A1.Id, model.B.Id }, GraphicsService.Select(model.Doc, model.Plan, model.Walls.Id, "Длина", FilterOperator.Less, "1000", false));
             Assert.NotNull(FilterEvaluator.ValidationError(FilterOperator.Greater, "много", GraphicsService.GetDigitSeparator(model.Doc)));
