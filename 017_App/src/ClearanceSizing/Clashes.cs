@@ -660,10 +660,10 @@ namespace ClearanceSizing
 
         public static bool IsAligned(Vector3 first, Vector3 second)
         {
-            // The dot product of unit vectors is compared with sin(10 degrees), about 0.174. This
-            // is true unless the vectors are within about 10 degrees of perpendicular, and either
-            // sign counts, so reversed directions still match.
-            return Math.Abs(Vector3.Dot(first.Normalized(), second.Normalized())) >= Math.Sin(10 * Math.PI / 180);
+            // The dot product of unit vectors is compared with cos(10 degrees), about 0.985. This
+            // is true when the vectors are within about 10 degrees of each other, and either sign
+            // counts, so reversed directions still match.
+            return Math.Abs(Vector3.Dot(first.Normalized(), second.Normalized())) >= Math.Cos(10 * Math.PI / 180);
         }
 
         public static double NormalizeAngle(double angle)
