@@ -65,7 +65,7 @@ namespace AlraDex.TableImport.Views
             // the table scrolls.
             if (view.Equals(_view)) return;
             _view = view;
-            if (Visibility == Visibility.Visible) InvalidateVisual();
+            if (Visibility != Visibility.Collapsed) InvalidateVisual();
         }
 
         private Rect Scale(int r1, int c1, int r2, int c2)
