@@ -322,10 +322,10 @@ namespace ApartmentCalc
         public static string GetMatchingValue(ConditionTable table, Apartment apartment, SourceSet source, Document doc)
         {
             string result = null;
-            IEnumerable<ClassificationRowModel> enumerable = table.Rows.Where((ClassificationRowModel t) => t.Enabled);
+            IEnumerable<ClassificationRowModel> enumerable = table.Rows.Where((ClassificationRowModel t) => t != null && t.Enabled);
             foreach (ClassificationRowModel item in enumerable)
             {
-                if (item.Conditions.All((ConditionModel t) => ConditionHolds(t, apartment, source, doc)))
+                if ((item.Conditions ?? new List<ConditionModel>()).All((ConditionModel t) => ConditionHolds(t, apartment, source, doc)))
                 {
                     // Every enabled row is checked and the last one that holds wins, so later rows
                     // take priority over earlier ones. A row whose condition list is empty always
