@@ -284,6 +284,26 @@ namespace AlraDex.Tests
         }
 
         [Fact]
+        public void SetsWhoseNamesStartAlikeGoToOneWorkbookAndEachComesBack()
+        {
+            var first = new Model().Source;
+            first.Name = "Корпус 1, секция А";
+            var second = new Model().Source;
+            second.Name = "Корпус 1, секция Б";
+            second.Matrix.RemoveAt(0);
+            string path = Path.Combine(Path.GetTempPath(), "alradex-sources-" + Guid.NewGuid().ToString("N") + ".xlsx");
+
+            SourceExcel.ExportAll(new List<SourceSet> { first, second }, path);
+            List<string> names = SourceExcel.DetectSetNames(path);
+            var back = new SourceSet();
+            SourceExcel.ImportNamed(back, path, names.Last(), SourceExcel.ImportMode.Replace);
+
+            Assert.Equal(2, names.Count);
+            Assert.Equal(second.Matrix.Select(r => r.Name), back.Matrix.Select(r => r.Name));
+            File.Delete(path);
+        }
+
+        [Fact]
         public void ParameterMapIsSavedInTheModelAndReadBack()
         {
             var m = new Model();
