@@ -999,7 +999,7 @@ namespace ExportCore
 
             // Fresh read for the batch; falls back to the cached list when unreadable.
             var read = SettingsStore.ReadProfiles();
-            var profiles = read.State == ProfilesState.Ok ? read.Items : _profiles;
+            var profiles = read.State != ProfilesState.Unreadable ? read.Items : _profiles;
 
             int okCount = 0, warnings = 0, errors = 0, skipped = 0;
             try
