@@ -192,15 +192,15 @@ namespace App.Caching
         }
         /// <summary>
         /// When loading with no workset configuration throws a null-argument exception, either the
-        /// Revit or the .NET kind, the load is retried once with all worksets closed.
+        /// Revit or the .NET kind, the load is retried once with the worksets that were last open.
         /// </summary>
         private static LinkLoadResult DoLoadFrom(RevitLinkType t, ModelPath mp)
         {
             try { return t.LoadFrom(mp, null); }
             catch (Autodesk.Revit.Exceptions.ArgumentNullException)
-            { return t.LoadFrom(mp, new WorksetConfiguration(WorksetConfigurationOption.CloseAllWorksets)); }
+            { return t.LoadFrom(mp, new WorksetConfiguration(WorksetConfigurationOption.OpenLastViewed)); }
             catch (System.ArgumentNullException)
-            { return t.LoadFrom(mp, new WorksetConfiguration(WorksetConfigurationOption.CloseAllWorksets)); }
+            { return t.LoadFrom(mp, new WorksetConfiguration(WorksetConfigurationOption.OpenLastViewed)); }
         }
 
         /// <summary>
