@@ -71,6 +71,8 @@ if (boundingBoxXYZ == null)
 q = Resources.StringTable.Text261();
 return null;
 }
+Autodesk.Revit.DB.XYZ min = boundingBoxXYZ.Transform.OfPoint(boundingBoxXYZ.Min);
+Autodesk.Revit.DB.XYZ max = boundingBoxXYZ.Transform.OfPoint(boundingBoxXYZ.Max);
 double num = boundingBoxXYZ.Max.X - boundingBoxXYZ.Min.X;
 double num2 = boundingBoxXYZ.Max.Y - boundingBoxXYZ.Min.Y;
 double num3 = boundingBoxXYZ.Max.Z - boundingBoxXYZ.Min.Z;
@@ -121,18 +123,18 @@ if (axisIsZ)
 hostAxisLength2 = num;
 hostCrossX = num2;
 hostCrossY = num3;
-hostAxisStart = boundingBoxXYZ.Min.Z;
-centerU = (boundingBoxXYZ.Min.X + boundingBoxXYZ.Max.X) / 2.0;
-centerV = (boundingBoxXYZ.Min.Y + boundingBoxXYZ.Max.Y) / 2.0;
+hostAxisStart = min.Z;
+centerU = (min.X + max.X) / 2.0;
+centerV = (min.Y + max.Y) / 2.0;
 }
 else
 {
 hostAxisLength2 = num2;
 hostCrossX = num3;
 hostCrossY = num;
-hostAxisStart = boundingBoxXYZ.Min.X;
-centerU = (boundingBoxXYZ.Min.Y + boundingBoxXYZ.Max.Y) / 2.0;
-centerV = (boundingBoxXYZ.Min.Z + boundingBoxXYZ.Max.Z) / 2.0;
+hostAxisStart = min.X;
+centerU = (min.Y + max.Y) / 2.0;
+centerV = (min.Z + max.Z) / 2.0;
 }
 bool isRound = false;
 try
