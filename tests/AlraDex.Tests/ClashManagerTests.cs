@@ -168,6 +168,18 @@ namespace AlraDex.Tests
             }
         }
 
+        // A state file caught half-written is not saved over, so the colleagues' records in it stay.
+        [Fact]
+        public void Review_state_is_not_saved_over_a_state_file_that_does_not_read()
+        {
+            string torn = "{\"items\":[{\"key\":\"k2\",\"state\":\"Done\"";
+            string path = Temp("Tower.zalvinex.json", torn);
+            var row = new IssueItem(Clash("k1", 1, "A", 2, "B"), null);
+
+            Assert.NotNull(ClashStateStore.Save(path, "Tower", new[] { row.ToData() }, new HashSet<string> { "k1" }));
+            Assert.Equal(torn, File.ReadAllText(path));
+        }
+
         // Job 4: "new since last load" marks per state file.
         [Fact]
         public void New_marks_are_the_keys_added_since_the_last_load()
