@@ -1192,7 +1192,8 @@ public static class ValueFormatter
             }
         }
 
-        return date.ToString(pattern.ToString(), culture);
+        string text = pattern.ToString();
+        return date.ToString(text.Length == 1 ? "%" + text : text, culture);
     }
 
     // Render a duration serial with elapsed-time tokens: hours as a total, bracketed
