@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -56,6 +57,40 @@ namespace AlraDex.Tests
             {
                 File.Delete(path);
             }
+        }
+
+        [Fact]
+        public void XlsxReader_finds_a_sheet_given_by_an_absolute_package_path()
+        {
+            string path = TempFile(".xlsx");
+            try
+            {
+                var sheet = new XlsxReport.Sheet { Name = "Лист" };
+                sheet.Rows.Add(new XlsxReport.Row { Cells = { new XlsxReport.Cell { Text = "Стены" } } });
+                XlsxReport.Write(new List<XlsxReport.Sheet> { sheet }, path);
+                using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Update))
+                {
+                    string name = "xl/_rels/workbook.xml.rels", xml;
+                    using (var reader = new StreamReader(zip.GetEntry(name).Open())) xml = reader.ReadToEnd();
+                    zip.GetEntry(name).Delete();
+                    using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+                        writer.Write(xml.Replace("Target=\"worksheets/", "Target=\"/xl/worksheets/"));
+                }
+                Dictionary<(int Row, string Column), string> cells = XlsxReader.ReadSheet(path, "Лист", out string note);
+                Assert.Null(note);
+                Assert.Equal("Стены", cells[(1, "A")]);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void Elapsed_formats_show_total_minutes_and_whole_seconds_under_the_fraction()
+        {
+            Assert.Equal("90:00", XlsxNumberFormat.Format(90 / 1440.0, "[mm]:ss", CultureInfo.InvariantCulture));
+            Assert.Equal("0:00:01.60", XlsxNumberFormat.Format(1.6 / 86400, "[h]:mm:ss.00", CultureInfo.InvariantCulture));
         }
 
         [Fact]
