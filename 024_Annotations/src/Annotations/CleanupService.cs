@@ -164,7 +164,7 @@ namespace Annotations
         {
             ElementId q = p.GetTypeId();
             if (q != null && q != ElementId.InvalidElementId) return StringTable.GetString102() + ElementIds.ToText(q);
-            return StringTable.GetString99() + ((object)p.Category != null ? p.Category.Name : StringTable.GetString101());
+            return StringTable.GetString99() + (p.Category is not null ? p.Category.Name : StringTable.GetString101());
         }
 
         private static string GetPhaseKey(Element p, bool q)

@@ -1311,7 +1311,7 @@ namespace App.Isometric
 
                     // An invalid ID counts as no value. Display falls back to the element's name,
                     // then to the ID text.
-                    if ((object)id == null || id == ElementId.InvalidElementId)
+                    if (id is null || id == ElementId.InvalidElementId)
                     {
                         return null;
                     }

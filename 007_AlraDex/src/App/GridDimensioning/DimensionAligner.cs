@@ -25,7 +25,7 @@ namespace App.GridDimensioning
         public static List<DimensionAligner.AlignmentEntry> BuildEntries(Document s, Dimension t, XYZ u)
         {
             List<DimensionAligner.AlignmentEntry> v = new List<DimensionAligner.AlignmentEntry>();
-            if ((object)t == null)
+            if (t is null)
             {
                 return v;
             }
@@ -41,7 +41,7 @@ namespace App.GridDimensioning
             catch
             {
             }
-            if ((object)y != null && y.Size >= 2)
+            if (y is not null && y.Size >= 2)
             {
                 for (int z = 0; z < y.Size; z++)
                 {
@@ -183,7 +183,7 @@ namespace App.GridDimensioning
             foreach (Dimension dimension in (IEnumerable<Dimension>)t)
             {
                 DimensionAligner.WholeDimensionWriter eq = new DimensionAligner.WholeDimensionWriter();
-                if ((object)dimension != null)
+                if (dimension is not null)
                 {
                     List<string> a = GetReferenceKeys(s, dimension);
                     DimensionSegmentArray dimensionSegmentArray = (DimensionSegmentArray)null;
@@ -194,7 +194,7 @@ namespace App.GridDimensioning
                     catch
                     {
                     }
-                    if ((object)dimensionSegmentArray != null && dimensionSegmentArray.Size >= 2)
+                    if (dimensionSegmentArray is not null && dimensionSegmentArray.Size >= 2)
                     {
                         for (int index = 0; index < dimensionSegmentArray.Size; ++index)
                         {
@@ -331,7 +331,7 @@ namespace App.GridDimensioning
                 string str = (string)null;
                 try
                 {
-                    if ((object)reference != null)
+                    if (reference is not null)
                     {
                         str = reference.ConvertToStableRepresentation(s);
                     }

@@ -22,7 +22,7 @@ public static class ProjectParameters
         // Names equal under the current culture appear once, so a project parameter named like a
         // built-in label is listed only once.
         HashSet<string> names = new HashSet<string>(global::System.StringComparer.CurrentCulture);
-        if ((object)document == null)
+        if (document is null)
         {
             return new List<string>();
         }
@@ -33,7 +33,7 @@ public static class ProjectParameters
             {
                 Definition definition = iterator.Key;
                 // Type bindings and definitions without a supported kind are left out.
-                if ((object)definition != null && !string.IsNullOrEmpty(definition.Name) && iterator.Current is InstanceBinding && GetValueKind(definition).HasValue
+                if (definition is not null && !string.IsNullOrEmpty(definition.Name) && iterator.Current is InstanceBinding && GetValueKind(definition).HasValue
                     && (only == null || GetValueKind(definition) == only))
                 {
                     names.Add(definition.Name);
@@ -67,7 +67,7 @@ public static class ProjectParameters
 
     private static ValueKind? GetValueKind(Definition definition)
     {
-        if ((object)definition == null)
+        if (definition is null)
         {
             return null;
         }
@@ -107,7 +107,7 @@ public static class ProjectParameters
     /// </summary>
     public static List<ElementId> GetRoomElementIds(Document document)
     {
-        if ((object)document == null)
+        if (document is null)
         {
             return new List<ElementId>();
         }
@@ -131,7 +131,7 @@ public static class ProjectParameters
     private static List<RoomShape> CollectRoomShapes(Document document)
     {
         List<RoomShape> shapes = new List<RoomShape>();
-        if ((object)document == null)
+        if (document is null)
         {
             return shapes;
         }
@@ -150,7 +150,7 @@ public static class ProjectParameters
                 {
                     continue;
                 }
-                if ((object)box == null)
+                if (box is null)
                 {
                     continue;
                 }
@@ -331,7 +331,7 @@ public static class ProjectParameters
         try
         {
             LocationPoint locationPoint = element.Location as LocationPoint;
-            if ((object)locationPoint != null)
+            if (locationPoint is not null)
             {
                 return locationPoint.Point;
             }

@@ -54,7 +54,7 @@ namespace App.Relations
 		{
 			// A null symbol keeps the previous Value and Slab, but Round and Display are still
 			// updated. Id never changes after construction.
-			if ((object)symbol != null)
+			if (symbol is not null)
 			{
 				Value = symbol;
 				Slab = IsSlab(symbol);
