@@ -84,7 +84,7 @@ namespace App.GridDimensioning
         /// <summary>Faces that a run along the direction measures: those facing along it, either way.</summary>
         private static class DirectionMatch
         {
-            internal static bool A(double dot) => Math.Abs(dot) >= 0.9999;
+            internal static bool IsParallel(double dot) => Math.Abs(dot) >= 0.9999;
         }
     }
 }

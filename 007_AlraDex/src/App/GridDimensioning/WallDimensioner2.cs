@@ -374,7 +374,7 @@ namespace App.GridDimensioning
             foreach (var face in GetPlanarFaces(geometry))
             {
                 if (face.Reference == null) continue;
-                if (!DirectionMatch.A(face.FaceNormal.DotProduct(direction))) continue;
+                if (!DirectionMatch.IsParallel(face.FaceNormal.DotProduct(direction))) continue;
                 yield return face.Reference;
             }
         }

@@ -73,11 +73,11 @@ public static class ProjectParameters
         }
         // These checks run before the data type test, so a definition that passes one is never
         // classed as Number. A data type lookup that throws gives no kind.
-        if (global::B.D.a(definition))
+        if (global::B.DefinitionKinds.IsText(definition))
         {
             return ValueKind.Text;
         }
-        if (global::B.D.b(definition))
+        if (global::B.DefinitionKinds.IsInteger(definition))
         {
             return ValueKind.Integer;
         }

@@ -3,16 +3,16 @@ using Autodesk.Revit.DB;
 namespace B
 {
     /// <summary>What kind of value a parameter definition holds (App.Cells' ProjectParameters asks).</summary>
-    public static class D
+    public static class DefinitionKinds
     {
         /// <summary>A text definition.</summary>
-        public static bool a(Definition definition)
+        public static bool IsText(Definition definition)
         {
             return Is(definition, SpecTypeId.String.Text);
         }
 
         /// <summary>An integer definition.</summary>
-        public static bool b(Definition definition)
+        public static bool IsInteger(Definition definition)
         {
             return Is(definition, SpecTypeId.Int.Integer);
         }
