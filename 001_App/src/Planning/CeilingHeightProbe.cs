@@ -208,7 +208,7 @@ namespace Planning
                 return list;
             }
             CurveLoop curveLoop = list2[0];
-            bool zeroArea = BoundaryGeometry.HasZeroArea(curveLoop);
+            bool counterClockwise = BoundaryGeometry.IsCounterClockwise(curveLoop);
             List<IList<Vector2D>> list3 = Enumerable.ToList(Enumerable.Select(list2, (CurveLoop l) => BoundaryGeometry.GetLoopVertices(l)));
             foreach (Curve item in BoundaryGeometry.GetLoopCurves(curveLoop))
             {
@@ -228,7 +228,7 @@ namespace Planning
                 // edge is skipped.
                 if (xYZ2 != null && !(xYZ2.GetLength() < 1E-09))
                 {
-                    XYZ xYZ3 = BoundaryGeometry.InterpolateFlatPoint(xYZ - xYZ2, xYZ + xYZ2, zeroArea);
+                    XYZ xYZ3 = BoundaryGeometry.InterpolateFlatPoint(xYZ - xYZ2, xYZ + xYZ2, counterClockwise);
                     if (!(xYZ3.GetLength() < 1E-09))
                     {
                         double? num = PolygonGeometry.RayHitDistance(new Vector2D(xYZ.X, xYZ.Y), new Vector2D(xYZ3.X, xYZ3.Y), list3, MmToFeet);

@@ -181,7 +181,7 @@ namespace App.WallCutting
             return loop.Cast<Curve>().Where(c => c != null).Sum(c => c.Length);
         }
 
-        public static double GetLoopPerimeter(CurveLoop loop)
+        public static double GetLoopArea(CurveLoop loop)
             => PolygonGeometry.SignedArea(GetLoopVertices(loop));
 
         /// <summary>
@@ -224,7 +224,7 @@ namespace App.WallCutting
             foreach (var point in points) yield return new Vector2D(point.X, point.Y);
         }
 
-        public static bool HasZeroArea(CurveLoop loop)
+        public static bool IsCounterClockwise(CurveLoop loop)
             => PolygonGeometry.IsCounterClockwise(GetLoopVertices(loop));
 
         public static int FindBestLoopIndex(IList<CurveLoop> loops, double pointerY)

@@ -46,7 +46,7 @@ namespace App.WallCutting
                 List<CurveLoop> loops = BoundaryGeometry.GetRoomLoops(room);
                 double perimeter = loops.Sum(l => BoundaryGeometry.MeasureLoopLength(l));
                 double height = WallBuilder.GetRoomHeight(room);
-                double ceilingArea = Math.Abs(loops.Sum(l => BoundaryGeometry.GetLoopPerimeter(l)));
+                double ceilingArea = Math.Abs(loops.Sum(l => BoundaryGeometry.GetLoopArea(l)));
                 double openingsArea = 0;
                 double baseGaps = 0;
 

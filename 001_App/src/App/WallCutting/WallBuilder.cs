@@ -682,7 +682,7 @@ namespace App.WallCutting
             // Edges beside curtain or separator walls, or beside walls whose openings will be cut,
             // are passed as fixed to the analysis.
             List<bool> fixedEdges = curves.Select(curve => IsCutEdge(WallOpeningCutter.FindNearestLineWall(curve, inset, edges), settings)).ToList();
-            bool reversed = BoundaryGeometry.HasZeroArea(loop);
+            bool reversed = BoundaryGeometry.IsCounterClockwise(loop);
             SmoothingResult result = PathAnalysis.Analyze(vertices, inner ? !reversed : reversed, width, settings.JogSmoothMm * MmToFeet, fixedEdges);
             // With nothing smoothed, the analysis masks still line up one to one with the original
             // curves, so they are returned as they are. The result is null only when nothing was

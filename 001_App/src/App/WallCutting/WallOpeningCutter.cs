@@ -82,10 +82,10 @@ namespace App.WallCutting
                     return loops;
                 }
 
-                // Largest absolute GetLoopPerimeter value first, so the biggest loop leads the
+                // Largest absolute loop area first, so the biggest loop leads the
                 // list.
                 var result = bottoms[0].GetEdgesAsCurveLoops()
-                    .OrderByDescending(l => Math.Abs(BoundaryGeometry.GetLoopPerimeter(l)))
+                    .OrderByDescending(l => Math.Abs(BoundaryGeometry.GetLoopArea(l)))
                     .ToList();
                 if (result.Count == 0)
                 {
