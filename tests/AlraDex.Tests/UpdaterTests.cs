@@ -191,6 +191,16 @@ namespace AlraDex.Tests
         }
 
         [Fact]
+        public void FloorCheck_IsRefusedAndKeepsOtherChannels_WhileTheFloorFileCannotBeRead()
+        {
+            string path = Path.Combine(_root, "manifest-floor.txt"), floor;
+            File.WriteAllText(path, "stable=2.0.0\nbeta=1.0.0\n");
+            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.False(ManifestFloor.CheckAndRaise(path, "beta", "1.5.0", string.Empty, out floor));
+            Assert.Contains("stable=2.0.0", File.ReadAllText(path));
+        }
+
+        [Fact]
         public void SelfUpdate_TrialRollsBackAfterStartsWithoutCycle_AndBlocksThatSample()
         {
             string exe = Path.Combine(_root, "AlraDex.Updater.exe"), fresh = Path.Combine(_root, "download.exe"), error;
