@@ -44,40 +44,40 @@ if (solid == null)
 q = Resources.StringTable.Text259();
 return null;
 }
-Autodesk.Revit.DB.Solid solid2;
+Autodesk.Revit.DB.Solid localSolid;
 // Undoing the instance transform lines the bounding box up with the family axes, so its extents
 // are true section sizes rather than world-aligned ones.
 try
 {
-solid2 = Autodesk.Revit.DB.SolidUtils.CreateTransformed(solid, transform.Inverse);
+localSolid = Autodesk.Revit.DB.SolidUtils.CreateTransformed(solid, transform.Inverse);
 }
 catch
 {
 q = Resources.StringTable.Text260();
 return null;
 }
-Autodesk.Revit.DB.BoundingBoxXYZ boundingBoxXYZ;
+Autodesk.Revit.DB.BoundingBoxXYZ localBox;
 try
 {
-boundingBoxXYZ = solid2.GetBoundingBox();
+localBox = localSolid.GetBoundingBox();
 }
 catch
 {
 q = Resources.StringTable.Text261();
 return null;
 }
-if (boundingBoxXYZ == null)
+if (localBox == null)
 {
 q = Resources.StringTable.Text261();
 return null;
 }
-Autodesk.Revit.DB.XYZ min = boundingBoxXYZ.Transform.OfPoint(boundingBoxXYZ.Min);
-Autodesk.Revit.DB.XYZ max = boundingBoxXYZ.Transform.OfPoint(boundingBoxXYZ.Max);
-double num = boundingBoxXYZ.Max.X - boundingBoxXYZ.Min.X;
-double num2 = boundingBoxXYZ.Max.Y - boundingBoxXYZ.Min.Y;
-double num3 = boundingBoxXYZ.Max.Z - boundingBoxXYZ.Min.Z;
+Autodesk.Revit.DB.XYZ min = localBox.Transform.OfPoint(localBox.Min);
+Autodesk.Revit.DB.XYZ max = localBox.Transform.OfPoint(localBox.Max);
+double sizeX = localBox.Max.X - localBox.Min.X;
+double sizeY = localBox.Max.Y - localBox.Min.Y;
+double sizeZ = localBox.Max.Z - localBox.Min.Z;
 // A flat or degenerate box cannot be a bar host, and these extents are later used as divisors.
-if (num < 1E-06 || num2 < 1E-06 || num3 < 1E-06)
+if (sizeX < 1E-06 || sizeY < 1E-06 || sizeZ < 1E-06)
 {
 q = Resources.StringTable.Text262();
 return null;
@@ -102,8 +102,8 @@ default:
 {
 // With no usable hint the longest box extent is taken as the axis; a tie between X and Z resolves
 // to Z.
-axisIsZ = num3 >= num && num3 >= num2;
-axisIsX = !axisIsZ && num >= num2 && num >= num3;
+axisIsZ = sizeZ >= sizeX && sizeZ >= sizeY;
+axisIsX = !axisIsZ && sizeX >= sizeY && sizeX >= sizeZ;
 break;
 }
 }
@@ -112,26 +112,26 @@ if (!axisIsZ && !axisIsX)
 q = Resources.StringTable.Text263();
 return null;
 }
-double hostAxisLength2;
-double hostCrossX;
-double hostCrossY;
+double width;
+double height;
+double length;
 double hostAxisStart;
 double centerU;
 double centerV;
 if (axisIsZ)
 {
-hostAxisLength2 = num;
-hostCrossX = num2;
-hostCrossY = num3;
+width = sizeX;
+height = sizeY;
+length = sizeZ;
 hostAxisStart = min.Z;
 centerU = (min.X + max.X) / 2.0;
 centerV = (min.Y + max.Y) / 2.0;
 }
 else
 {
-hostAxisLength2 = num2;
-hostCrossX = num3;
-hostCrossY = num;
+width = sizeY;
+height = sizeZ;
+length = sizeX;
 hostAxisStart = min.X;
 centerU = (min.Y + max.Y) / 2.0;
 centerV = (min.Z + max.Z) / 2.0;
@@ -139,17 +139,17 @@ centerV = (min.Z + max.Z) / 2.0;
 bool isRound = false;
 try
 {
-double num4 = hostAxisLength2 * hostCrossX * hostCrossY;
-if (num4 > 0.0)
+double boxVolume = width * height * length;
+if (boxVolume > 0.0)
 {
 // Solid volume over box volume is about 1 for a rectangle and about pi/4, roughly 0.785, for a
 // cylinder.
-double num5 = solid2.Volume / num4;
-if (System.Math.Abs(num5 - 1.0) <= 0.06)
+double volumeRatio = localSolid.Volume / boxVolume;
+if (System.Math.Abs(volumeRatio - 1.0) <= 0.06)
 {
 isRound = false;
 }
-else if (System.Math.Abs(num5 - System.Math.PI / 4.0) <= 0.05 && System.Math.Abs(hostAxisLength2 - hostCrossX) / System.Math.Max(hostAxisLength2, hostCrossX) <= 0.05)
+else if (System.Math.Abs(volumeRatio - System.Math.PI / 4.0) <= 0.05 && System.Math.Abs(width - height) / System.Math.Max(width, height) <= 0.05)
 {
 isRound = true;
 }
@@ -170,47 +170,47 @@ return null;
 return new BarSection
 {
 ToWorld = transform,
-Width = hostAxisLength2,
-Height = hostCrossX,
-Length = hostCrossY,
+Width = width,
+Height = height,
+Length = length,
 AxisStart = hostAxisStart,
 CenterU = centerU,
 CenterV = centerV,
 AxisIsZ = axisIsZ,
 IsRound = isRound,
-LocalSolid = solid2
+LocalSolid = localSolid
 };
 }
 /// <summary>
 /// Returns 'Z', 'X' or '?' from the location line, or from the transform Z for a column with no
 /// line.
 /// </summary>
-private static char GetAxisHint(Autodesk.Revit.DB.FamilyInstance p, Autodesk.Revit.DB.Transform q)
+private static char GetAxisHint(Autodesk.Revit.DB.FamilyInstance instance, Autodesk.Revit.DB.Transform transform)
 {
 try
 {
-Autodesk.Revit.DB.XYZ x = null;
-Autodesk.Revit.DB.Line line = (p.Location as Autodesk.Revit.DB.LocationCurve)?.Curve as Autodesk.Revit.DB.Line;
+Autodesk.Revit.DB.XYZ direction = null;
+Autodesk.Revit.DB.Line line = (instance.Location as Autodesk.Revit.DB.LocationCurve)?.Curve as Autodesk.Revit.DB.Line;
 if (line != null)
 {
-x = line.Direction;
+direction = line.Direction;
 }
-else if (p.StructuralType == Autodesk.Revit.DB.Structure.StructuralType.Column)
+else if (instance.StructuralType == Autodesk.Revit.DB.Structure.StructuralType.Column)
 {
-x = q.BasisZ;
+direction = transform.BasisZ;
 }
-if (x == null || x.IsZeroLength())
+if (direction == null || direction.IsZeroLength())
 {
 return '?';
 }
 // The direction is brought into family coordinates so it can be compared with the bounding box
 // axes.
-Autodesk.Revit.DB.XYZ xYZ = q.Inverse.OfVector(x).Normalize();
-if (System.Math.Abs(xYZ.Z) >= AxisCos)
+Autodesk.Revit.DB.XYZ localDirection = transform.Inverse.OfVector(direction).Normalize();
+if (System.Math.Abs(localDirection.Z) >= AxisCos)
 {
 return 'Z';
 }
-if (System.Math.Abs(xYZ.X) >= AxisCos)
+if (System.Math.Abs(localDirection.X) >= AxisCos)
 {
 return 'X';
 }
@@ -220,12 +220,12 @@ catch
 }
 return '?';
 }
-private static Autodesk.Revit.DB.Solid GetLargestSolid(Autodesk.Revit.DB.Element p)
+private static Autodesk.Revit.DB.Solid GetLargestSolid(Autodesk.Revit.DB.Element element)
 {
 Autodesk.Revit.DB.GeometryElement geometryElement;
 try
 {
-geometryElement = p.get_Geometry(new Autodesk.Revit.DB.Options
+geometryElement = element.get_Geometry(new Autodesk.Revit.DB.Options
 {
 DetailLevel = Autodesk.Revit.DB.ViewDetailLevel.Fine
 });
@@ -238,23 +238,23 @@ if (geometryElement == null)
 {
 return null;
 }
-Autodesk.Revit.DB.Solid solid = null;
+Autodesk.Revit.DB.Solid largest = null;
 foreach (Autodesk.Revit.DB.Solid item in EnumerateSolids(geometryElement))
 {
 // Solids at or below 1E-09 volume are skipped, so an element with only empty solids yields null.
-if (!(item.Volume <= 1E-09) && (solid == null || item.Volume > solid.Volume))
+if (!(item.Volume <= 1E-09) && (largest == null || item.Volume > largest.Volume))
 {
-solid = item;
+largest = item;
 }
 }
-return solid;
+return largest;
 }
 /// <summary>
 /// Recurses into nested instances, so solids at any depth are considered.
 /// </summary>
-private static System.Collections.Generic.IEnumerable<Autodesk.Revit.DB.Solid> EnumerateSolids(Autodesk.Revit.DB.GeometryElement p)
+private static System.Collections.Generic.IEnumerable<Autodesk.Revit.DB.Solid> EnumerateSolids(Autodesk.Revit.DB.GeometryElement geometry)
 {
-foreach (Autodesk.Revit.DB.GeometryObject item in p)
+foreach (Autodesk.Revit.DB.GeometryObject item in geometry)
 {
 if (item is Autodesk.Revit.DB.Solid solid)
 {
@@ -278,9 +278,9 @@ if (instanceGeometry == null)
 {
 continue;
 }
-foreach (Autodesk.Revit.DB.Solid item2 in EnumerateSolids(instanceGeometry))
+foreach (Autodesk.Revit.DB.Solid nestedSolid in EnumerateSolids(instanceGeometry))
 {
-yield return item2;
+yield return nestedSolid;
 }
 }
 }
