@@ -120,45 +120,43 @@ namespace AlraDex.LevelTools.Views
         {
             // Level writing alone controls the section side; the plan side needs both section
             // flags.
-            bool flag = WritesLevel;
-            bool flag2 = WritesSection && HasSections;
+            bool sectionOn = WritesLevel;
+            bool planOn = WritesSection && HasSections;
             SchemeDraw.Text(dc, ink, StringTable.GetText13(), new Point(72.0, 9.0), ink.Of(SchemeRole.Muted), 10.0);
             SchemeDraw.Text(dc, ink, StringTable.GetText14(), new Point(193.0, 9.0), ink.Of(SchemeRole.Muted), 10.0);
-            SchemeRole role = flag ? SchemeRole.Body : SchemeRole.Muted;
-            SchemeDraw.Level(dc, ink, 6.0, 138.0, Level1, StringTable.GetText15(), markRight: false, role, dashed: !flag);
-            SchemeDraw.Level(dc, ink, 6.0, 138.0, Level2, StringTable.GetText16(), markRight: false, role, dashed: !flag);
-            SchemeDraw.Level(dc, ink, 6.0, 138.0, Level3, StringTable.GetText17(), markRight: false, role, dashed: !flag);
-            Element(dc, ink, Wall, flag, StringTable.GetText15(), WallTag, SchemeRole.New);
-            Element(dc, ink, Block, flag, StringTable.GetText16(), BlockTag, SchemeRole.New);
+            SchemeRole levelRole = sectionOn ? SchemeRole.Body : SchemeRole.Muted;
+            SchemeDraw.Level(dc, ink, 6.0, 138.0, Level1, StringTable.GetText15(), markRight: false, levelRole, dashed: !sectionOn);
+            SchemeDraw.Level(dc, ink, 6.0, 138.0, Level2, StringTable.GetText16(), markRight: false, levelRole, dashed: !sectionOn);
+            SchemeDraw.Level(dc, ink, 6.0, 138.0, Level3, StringTable.GetText17(), markRight: false, levelRole, dashed: !sectionOn);
+            Element(dc, ink, Wall, sectionOn, StringTable.GetText15(), WallTag, SchemeRole.New);
+            Element(dc, ink, Block, sectionOn, StringTable.GetText16(), BlockTag, SchemeRole.New);
             // The dropped pointer is highlighted only when the block would actually be tagged,
             // matching the test in Element.
-            SchemeRole role2 = ((flag && HasComposition) ? SchemeRole.New : SchemeRole.Muted);
+            SchemeRole pointerRole = ((sectionOn && HasComposition) ? SchemeRole.New : SchemeRole.Muted);
             // The block centre is at x 73, y 75; the dashed line runs to y 98 and the arrow
             // finishes it at Level2, 104.
-            double num = Block.Left + Block.Width / 2.0;
-            Point point = new Point(num, 98.0);
-            dc.DrawLine(ink.Pen(role2, 1.0, SchemeDraw.GhostDash), new Point(num, Block.Top + Block.Height / 2.0), point);
-            dc.DrawEllipse(ink.Of(role2), null, new Point(num, Block.Top + Block.Height / 2.0), 1.8, 1.8);
-            SchemeDraw.Arrow(dc, ink, point, new Point(num, Level2), role2);
-            Pen stroke = ink.Pen(flag2 ? SchemeRole.New : SchemeRole.Muted, flag2 ? 1.2 : 1.0, SchemeDraw.GhostDash);
-            Brush fg = ink.Of(flag2 ? SchemeRole.New : SchemeRole.Muted);
-            (Rect, string)[] array = new (Rect, string)[2]
+            double blockCentreX = Block.Left + Block.Width / 2.0;
+            Point lineEnd = new Point(blockCentreX, 98.0);
+            dc.DrawLine(ink.Pen(pointerRole, 1.0, SchemeDraw.GhostDash), new Point(blockCentreX, Block.Top + Block.Height / 2.0), lineEnd);
+            dc.DrawEllipse(ink.Of(pointerRole), null, new Point(blockCentreX, Block.Top + Block.Height / 2.0), 1.8, 1.8);
+            SchemeDraw.Arrow(dc, ink, lineEnd, new Point(blockCentreX, Level2), pointerRole);
+            Pen stroke = ink.Pen(planOn ? SchemeRole.New : SchemeRole.Muted, planOn ? 1.2 : 1.0, SchemeDraw.GhostDash);
+            Brush fg = ink.Of(planOn ? SchemeRole.New : SchemeRole.Muted);
+            (Rect, string)[] areas = new (Rect, string)[2]
             {
                 (AreaA, StringTable.GetText18()),
                 (AreaB, StringTable.GetText19())
             };
-            foreach ((Rect rect, string text) obj in array)
+            foreach ((Rect rect, string text) in areas)
             {
-                Rect item = obj.rect;
-                string item2 = obj.text;
-                dc.DrawRectangle(null, stroke, item);
-                Size size = SchemeDraw.Measure(ink, item2, 10.0);
+                dc.DrawRectangle(null, stroke, rect);
+                Size size = SchemeDraw.Measure(ink, text, 10.0);
                 // The label's centre is offset by half its measured size, so its top-left corner
                 // sits 5 right and 4 below the area's corner.
-                SchemeDraw.Text(dc, ink, item2, new Point(item.Left + 5.0 + size.Width / 2.0, item.Top + 4.0 + size.Height / 2.0), fg, 10.0);
+                SchemeDraw.Text(dc, ink, text, new Point(rect.Left + 5.0 + size.Width / 2.0, rect.Top + 4.0 + size.Height / 2.0), fg, 10.0);
             }
-            Element(dc, ink, PlanA, flag2, StringTable.GetText18(), PlanATag, SchemeRole.New);
-            Element(dc, ink, PlanB, flag2, StringTable.GetText19(), PlanBTag, SchemeRole.New);
+            Element(dc, ink, PlanA, planOn, StringTable.GetText18(), PlanATag, SchemeRole.New);
+            Element(dc, ink, PlanB, planOn, StringTable.GetText19(), PlanBTag, SchemeRole.New);
         }
         private void Element(DrawingContext dc, SchemeInk ink, Rect box, bool on, string text, Point tagAt, SchemeRole role)
         {
@@ -172,8 +170,8 @@ namespace AlraDex.LevelTools.Views
             SchemeDraw.Box(dc, ink, box, WholeModel ? SchemeMark.New : SchemeMark.Ghost);
             Size size = SchemeDraw.Measure(ink, text, 10.0);
             // The leader line ends 4 units before the tag text's left edge, leaving a gap.
-            double x = tagAt.X - size.Width / 2.0 - 4.0;
-            dc.DrawLine(ink.Pen(SchemeRole.Muted, 1.0), new Point(box.Right, tagAt.Y), new Point(x, tagAt.Y));
+            double leaderEndX = tagAt.X - size.Width / 2.0 - 4.0;
+            dc.DrawLine(ink.Pen(SchemeRole.Muted, 1.0), new Point(box.Right, tagAt.Y), new Point(leaderEndX, tagAt.Y));
             SchemeDraw.Tag(dc, ink, tagAt, text, role);
         }
     }
