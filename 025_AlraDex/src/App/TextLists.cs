@@ -31,21 +31,21 @@ namespace App
             if (items == null) {
                 return null;
             }
-            int num = -1;
+            int index = -1;
             for (int i = 0; i < items.Count; i++) {
                 if (string.Equals(items[i], current, StringComparison.OrdinalIgnoreCase)) {
-                    num = i;
+                    index = i;
                     break;
                 }
             }
-            if (num < 0) {
+            if (index < 0) {
                 return items.FirstOrDefault();
             }
-            if (num + 1 < items.Count) {
-                return items[num + 1];
+            if (index + 1 < items.Count) {
+                return items[index + 1];
             }
-            if (num > 0) {
-                return items[num - 1];
+            if (index > 0) {
+                return items[index - 1];
             }
             return null;
         }
@@ -59,14 +59,14 @@ namespace App
             if (items == null || string.IsNullOrWhiteSpace(oldName) || string.IsNullOrWhiteSpace(newName)) {
                 return false;
             }
-            bool flag = false;
+            bool changed = false;
             for (int i = 0; i < items.Count; i++) {
                 if (string.Equals(items[i], oldName, StringComparison.OrdinalIgnoreCase) && !string.Equals(items[i], newName, StringComparison.Ordinal)) {
                     items[i] = newName;
-                    flag = true;
+                    changed = true;
                 }
             }
-            return flag;
+            return changed;
         }
 
         /// <summary>
@@ -94,15 +94,15 @@ namespace App
             }
             for (int i = 0; i < source.Count; i++) {
                 if (i >= target.Count || !string.Equals(target[i], source[i], StringComparison.Ordinal)) {
-                    int num = -1;
+                    int laterIndex = -1;
                     for (int j = i + 1; j < target.Count; j++) {
                         if (string.Equals(target[j], source[i], StringComparison.Ordinal)) {
-                            num = j;
+                            laterIndex = j;
                             break;
                         }
                     }
-                    if (num >= 0) {
-                        target.RemoveAt(num);
+                    if (laterIndex >= 0) {
+                        target.RemoveAt(laterIndex);
                     }
                     target.Insert(i, source[i]);
                 }
@@ -120,17 +120,17 @@ namespace App
         /// uses 3.
         /// </summary>
         public static string MakeUniqueName(IEnumerable<string> existing, string baseName = "\u041f\u043e \u0443\u043c\u043e\u043b\u0447\u0430\u043d\u0438\u044e") {
-            HashSet<string> hashSet = new HashSet<string>(existing ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
-            if (!hashSet.Contains(baseName)) {
+            HashSet<string> taken = new HashSet<string>(existing ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+            if (!taken.Contains(baseName)) {
                 return baseName;
             }
-            int num = 2;
+            int suffix = 2;
             while (true) {
-                string text = baseName + StringTable.StringAt141() + num.ToString();
-                if (!hashSet.Contains(text)) {
-                    return text;
+                string candidate = baseName + StringTable.StringAt141() + suffix.ToString();
+                if (!taken.Contains(candidate)) {
+                    return candidate;
                 }
-                num++;
+                suffix++;
             }
         }
 
