@@ -29,51 +29,51 @@ private const double Eps = 1E-06;
 /// </summary>
 public static System.Collections.Generic.List<SpacingRun> BuildRuns(double p, double q, double r, double s)
 {
-System.Collections.Generic.List<SpacingRun> list = new System.Collections.Generic.List<SpacingRun>();
+System.Collections.Generic.List<SpacingRun> runs = new System.Collections.Generic.List<SpacingRun>();
 if (p < 0.0 || q <= 0.0)
 {
-return list;
+return runs;
 }
 if (r > 0.0 && s > 0.0)
 {
 // When the two end zones would meet, the whole length uses the end spacing.
 if (2.0 * s >= p)
 {
-list.Add(new SpacingRun(0.0, StepCount(p, r) + 1, r));
-return list;
+runs.Add(new SpacingRun(0.0, StepCount(p, r) + 1, r));
+return runs;
 }
-int num = StepCount(s, r) + 1;
-double num2 = (num - 1) * r;
-double num3 = p - num2;
-list.Add(new SpacingRun(0.0, num, r));
+int endZoneCount = StepCount(s, r) + 1;
+double startZoneEnd = (endZoneCount - 1) * r;
+double endZoneStart = p - startZoneEnd;
+runs.Add(new SpacingRun(0.0, endZoneCount, r));
 // Middle bars fill strictly between the zones, e.g. length 3000, zones ending at 1000 and starting
 // at 2000, spacing 200 gives ceiling(1000/200)-1 = 4 bars.
-int num4 = (int)System.Math.Ceiling((num3 - num2) / q - 1E-06) - 1;
-if (num4 >= 1)
+int middleCount = (int)System.Math.Ceiling((endZoneStart - startZoneEnd) / q - 1E-06) - 1;
+if (middleCount >= 1)
 {
-list.Add(new SpacingRun(num2 + q, num4, q));
+runs.Add(new SpacingRun(startZoneEnd + q, middleCount, q));
 }
-list.Add(new SpacingRun(num3, num, r));
-return list;
+runs.Add(new SpacingRun(endZoneStart, endZoneCount, r));
+return runs;
 }
-list.Add(new SpacingRun(0.0, StepCount(p, q) + 1, q));
-return list;
+runs.Add(new SpacingRun(0.0, StepCount(p, q) + 1, q));
+return runs;
 }
 public static System.Collections.Generic.List<double> ExpandOffsets(System.Collections.Generic.IEnumerable<SpacingRun> p)
 {
-System.Collections.Generic.List<double> list = new System.Collections.Generic.List<double>();
+System.Collections.Generic.List<double> offsets = new System.Collections.Generic.List<double>();
 if (p == null)
 {
-return list;
+return offsets;
 }
-foreach (SpacingRun item in p)
+foreach (SpacingRun run in p)
 {
-for (int i = 0; i < item.Count; i++)
+for (int i = 0; i < run.Count; i++)
 {
-list.Add(item.Offset + i * item.Spacing);
+offsets.Add(run.Offset + i * run.Spacing);
 }
 }
-return System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(list, (double v) => v));
+return System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(offsets, (double v) => v));
 }
 public static int CountBars(System.Collections.Generic.IEnumerable<SpacingRun> p)
 {
@@ -83,11 +83,11 @@ return 0;
 }
 return System.Linq.Enumerable.Sum(p, (SpacingRun b) => b.Count);
 }
-private static int StepCount(double p, double q)
+private static int StepCount(double length, double spacing)
 {
 // The small epsilon keeps an exact multiple such as 1000/200 from flooring to 4 after rounding
 // error.
-return System.Math.Max(0, (int)System.Math.Floor(p / q + 1E-06));
+return System.Math.Max(0, (int)System.Math.Floor(length / spacing + 1E-06));
 }
 }
 }
