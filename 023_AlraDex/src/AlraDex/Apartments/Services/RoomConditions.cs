@@ -142,10 +142,10 @@ namespace AlraDex.Apartments.Services
             // "()" counts as an error, while a missing bracket means no constraint.
             if (condPart.Length == 0) return false;
 
-            bool? mezz;
+            bool? mezzanine;
             string areaPart;
-            if (!SplitMezzanine(condPart, out mezz, out areaPart)) return false;
-            item.Mezzanine = mezz;
+            if (!SplitMezzanine(condPart, out mezzanine, out areaPart)) return false;
+            item.Mezzanine = mezzanine;
             if (areaPart.Length == 0) return true;
 
             CompareOp compareOp;
@@ -258,9 +258,9 @@ namespace AlraDex.Apartments.Services
         {
             if (items == null || items.Count == 0) return true;
             // The rooms are collected once, because each condition scans them again.
-            var list = rooms == null ? new List<RoomEntry>() : rooms.ToList();
+            var roomList = rooms == null ? new List<RoomEntry>() : rooms.ToList();
             // Different conditions may be satisfied by the same room.
-            return items.All(item => list.Any(item.Matches));
+            return items.All(item => roomList.Any(item.Matches));
         }
 
         /// <summary>True when no room satisfies any condition.</summary>
@@ -269,8 +269,8 @@ namespace AlraDex.Apartments.Services
         {
             // With no conditions, NoneOf is vacuously true, the same as ContainsAll.
             if (items == null || items.Count == 0) return true;
-            var list = rooms == null ? new List<RoomEntry>() : rooms.ToList();
-            return !items.Any(item => list.Any(item.Matches));
+            var roomList = rooms == null ? new List<RoomEntry>() : rooms.ToList();
+            return !items.Any(item => roomList.Any(item.Matches));
         }
     }
 }
