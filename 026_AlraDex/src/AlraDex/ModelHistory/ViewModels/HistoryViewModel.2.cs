@@ -176,9 +176,9 @@ namespace AlraDex.ModelHistory.ViewModels
                 var recorder = HistoryRecorder.Instance;
                 if (!recorder.Enabled) return "Запись включится после перезапуска Revit.";
 
-                var text = "Запись идёт. За этот сеанс записано событий: " + recorder.WrittenThisSession + ".";
-                if (!String.IsNullOrEmpty(recorder.LastError)) text += " Последняя ошибка: " + recorder.LastError;
-                return text;
+                var state = "Запись идёт. За этот сеанс записано событий: " + recorder.WrittenThisSession + ".";
+                if (!String.IsNullOrEmpty(recorder.LastError)) state += " Последняя ошибка: " + recorder.LastError;
+                return state;
             }
         }
 
