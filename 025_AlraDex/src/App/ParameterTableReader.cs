@@ -38,14 +38,14 @@ namespace App
       // A null category collection yields an empty set, making both scores 0 and the choice
       // Direct.
       names.known = new HashSet<string>((IEnumerable<string>) knownCategories ?? (IEnumerable<string>) new List<string>(), (IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
-      int num1 = ParameterTableReader.CountKnownCategories(this.Direct, ref names);
-      int num2 = ParameterTableReader.CountKnownCategories(this.Swapped, ref names);
-      if (num2 > num1)
+      int directScore = ParameterTableReader.CountKnownCategories(this.Direct, ref names);
+      int swappedScore = ParameterTableReader.CountKnownCategories(this.Swapped, ref names);
+      if (swappedScore > directScore)
       {
-        note = StringTable.GetString629() + num2.ToString();
+        note = StringTable.GetString629() + swappedScore.ToString();
         return this.Swapped;
       }
-      note = StringTable.GetString630() + num1.ToString();
+      note = StringTable.GetString630() + directScore.ToString();
       return this.Direct;
     }
 
@@ -59,35 +59,35 @@ namespace App
 
     public static bool IsLabelText(string text)
     {
-      string str = (text ?? string.Empty).Trim();
-      if (str.Length == 0)
+      string trimmed = (text ?? string.Empty).Trim();
+      if (trimmed.Length == 0)
         return false;
-      if (ParameterTableReader.IsHashMarker(str))
+      if (ParameterTableReader.IsHashMarker(trimmed))
         return false;
       // Cells made only of dashes, underscores or dots are placeholders, not labels.
-      if (Enumerable.All<char>((IEnumerable<char>) str, (Func<char, bool>) (ch => ch == '-' || ch == '–' || ch == '—' || ch == '_' || ch == '.')))
+      if (Enumerable.All<char>((IEnumerable<char>) trimmed, (Func<char, bool>) (ch => ch == '-' || ch == '–' || ch == '—' || ch == '_' || ch == '.')))
         return false;
-      double result;
+      double number;
       // Commas become dots so "0,5" parses; a number counts as a label only when non-zero, so "0"
       // and "0,0" are rejected.
-      if (double.TryParse(str.Replace(',', '.'), NumberStyles.Float, (IFormatProvider) CultureInfo.InvariantCulture, out result))
-        return Math.Abs(result) > 1E-12;
-      string lowerInvariant = str.ToLowerInvariant();
-      return !(lowerInvariant == "n"
-        || lowerInvariant == "н"
-        || lowerInvariant == StringTable.GetString631()
-        || lowerInvariant == StringTable.GetString632()
-        || lowerInvariant == StringTable.GetString633()
-        || lowerInvariant == StringTable.GetString634()
-        || lowerInvariant == StringTable.GetString635());
+      if (double.TryParse(trimmed.Replace(',', '.'), NumberStyles.Float, (IFormatProvider) CultureInfo.InvariantCulture, out number))
+        return Math.Abs(number) > 1E-12;
+      string lower = trimmed.ToLowerInvariant();
+      return !(lower == "n"
+        || lower == "н"
+        || lower == StringTable.GetString631()
+        || lower == StringTable.GetString632()
+        || lower == StringTable.GetString633()
+        || lower == StringTable.GetString634()
+        || lower == StringTable.GetString635());
     }
 
     public static bool IsHashMarker(string text)
     {
-      string upperInvariant = (text ?? string.Empty).Trim().ToUpperInvariant();
+      string upper = (text ?? string.Empty).Trim().ToUpperInvariant();
       // A marker needs at least two characters and a leading '#'; the comparison is against
       // upper-cased, trimmed text.
-      if (upperInvariant.Length < 2 || upperInvariant[0] != '#')
+      if (upper.Length < 2 || upper[0] != '#')
         return false;
       string[] markers = new string[]
       {
@@ -117,17 +117,17 @@ namespace App
         StringTable.GetString659(),
         StringTable.GetString660()
       };
-      return Enumerable.Contains<string>((IEnumerable<string>) markers, upperInvariant);
+      return Enumerable.Contains<string>((IEnumerable<string>) markers, upper);
     }
 
     public static bool IsBlankOrShort(string text)
     {
-      string s = (text ?? string.Empty).Trim();
+      string trimmed = (text ?? string.Empty).Trim();
       // Anything of two characters or fewer counts as short, whatever it holds.
-      if (s.Length == 0 || s.Length <= 2)
+      if (trimmed.Length == 0 || trimmed.Length <= 2)
         return true;
-      double result;
-      return double.TryParse(s, NumberStyles.Any, (IFormatProvider) CultureInfo.InvariantCulture, out result);
+      double number;
+      return double.TryParse(trimmed, NumberStyles.Any, (IFormatProvider) CultureInfo.InvariantCulture, out number);
     }
 
     internal static double FractionNonNumeric(List<string> values)
