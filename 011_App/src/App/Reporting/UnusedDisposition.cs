@@ -131,18 +131,18 @@ namespace App.Reporting
         public static string BuildDetail(IEnumerable<KeyValuePair<ElementInfo, ReportState>> judged, int unreadElements, IEnumerable<string> unreadNames)
         {
             List<KeyValuePair<ElementInfo, ReportState>> items = (judged ?? Enumerable.Empty<KeyValuePair<ElementInfo, ReportState>>()).ToList();
-            string text = "Not deleted:" + (BuildSummary(items) ?? string.Empty);
-            bool unreadComment = items.Any(i => i.Value == ReportState.Unknown);
+            string detail = "Not deleted:" + (BuildSummary(items) ?? string.Empty);
+            bool anyUnknown = items.Any(i => i.Value == ReportState.Unknown);
             // Unread elements are described only when some verdict is Unknown and elements really
             // were unreadable.
-            if (unreadComment && unreadElements > 0)
+            if (anyUnknown && unreadElements > 0)
             {
                 List<string> names = (unreadNames ?? Enumerable.Empty<string>()).ToList();
-                text += ". Revit's flag couldn't be read for " + unreadElements.ToString(CultureInfo.CurrentCulture)
+                detail += ". Revit's flag couldn't be read for " + unreadElements.ToString(CultureInfo.CurrentCulture)
                     + (names.Count > 0 ? " (" + string.Join(", ", names) + (unreadElements > names.Count ? ", more" : string.Empty) + ")" : string.Empty)
                     + StringTable.GetString122();
             }
-            return text.TrimEnd();
+            return detail.TrimEnd();
         }
 
         // Each distinct name once, followed by how often it occurs; null when there are none.
@@ -159,12 +159,12 @@ namespace App.Reporting
                 .Select(group => group.Key + " " + group.Count().ToString(CultureInfo.CurrentCulture)));
         }
 
-        private static void AddCount(List<string> parts, List<KeyValuePair<ElementInfo, ReportState>> judged, ReportState v, string label)
+        private static void AddCount(List<string> parts, List<KeyValuePair<ElementInfo, ReportState>> judged, ReportState state, string label)
         {
-            int n = judged.Count(i => i.Value == v);
-            if (n > 0)
+            int count = judged.Count(i => i.Value == state);
+            if (count > 0)
             {
-                parts.Add(n.ToString(CultureInfo.CurrentCulture) + " " + label);
+                parts.Add(count.ToString(CultureInfo.CurrentCulture) + " " + label);
             }
         }
     }
