@@ -140,27 +140,27 @@ public string Summary
 {
 get
 {
-List<string> list = new List<string>();
+List<string> placed = new List<string>();
 if (MainBars > 0)
 {
-list.Add(Resources.StringTable.Text265() + MainBars);
+placed.Add(Resources.StringTable.Text265() + MainBars);
 }
 if (Stirrups > 0)
 {
-list.Add(Resources.StringTable.Text266() + Stirrups);
+placed.Add(Resources.StringTable.Text266() + Stirrups);
 }
 if (Meshes > 0)
 {
-list.Add(Resources.StringTable.Text267() + Meshes);
+placed.Add(Resources.StringTable.Text267() + Meshes);
 }
-string text = GroupingHelper.FormatPosition(Foreign);
-string text2 = ((text == null) ? string.Empty : (Resources.StringTable.Text185() + text)) + ((Skipped > 0) ? (Resources.StringTable.Text268() + Skipped) : string.Empty) + ((Busy > 0) ? (Resources.StringTable.Text269() + Busy) : string.Empty);
-string text3 = (string.IsNullOrEmpty(Note) ? string.Empty : (Resources.StringTable.Text185() + Note));
-if (list.Count == 0)
+string foreignPart = GroupingHelper.FormatPosition(Foreign);
+string notPlaced = ((foreignPart == null) ? string.Empty : (Resources.StringTable.Text185() + foreignPart)) + ((Skipped > 0) ? (Resources.StringTable.Text268() + Skipped) : string.Empty) + ((Busy > 0) ? (Resources.StringTable.Text269() + Busy) : string.Empty);
+string notePart = (string.IsNullOrEmpty(Note) ? string.Empty : (Resources.StringTable.Text185() + Note));
+if (placed.Count == 0)
 {
-return Resources.StringTable.Text270() + text2 + text3;
+return Resources.StringTable.Text270() + notPlaced + notePart;
 }
-return Resources.StringTable.Text271() + Hosts + Resources.StringTable.Text272() + string.Join(Resources.StringTable.Text190(), list) + ((Removed > 0) ? (Resources.StringTable.Text273() + Removed) : string.Empty) + text2 + text3;
+return Resources.StringTable.Text271() + Hosts + Resources.StringTable.Text272() + string.Join(Resources.StringTable.Text190(), placed) + ((Removed > 0) ? (Resources.StringTable.Text273() + Removed) : string.Empty) + notPlaced + notePart;
 }
 }
 }
