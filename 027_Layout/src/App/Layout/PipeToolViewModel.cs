@@ -129,12 +129,12 @@ namespace App.Layout
             set {
                 _elevation = value;
                 OnProperty(StringTable.GetString75());
-                double num;
+                double mm;
                 // On a parse failure the last good value is kept; only the flag drops, and Run
                 // reports it through InputError.
-                _elevationOk = LayoutMath.TryParseLength(value, out num);
+                _elevationOk = LayoutMath.TryParseLength(value, out mm);
                 if (_elevationOk) {
-                    _elevationMm = num;
+                    _elevationMm = mm;
                 }
 
                 if (Scheme != null) {
@@ -252,22 +252,22 @@ namespace App.Layout
             } else if (IsSplit) {
                 // Counts curves that cannot be cut; the scope text lists them apart from the
                 // total.
-                int oversized = 0;
+                int uncut = 0;
                 foreach (MEPCurve curve in _curves.Items) {
                     if (!PipeGeometry.IsPipeOrDuct(curve)) {
-                        oversized++;
+                        uncut++;
                     }
                 }
 
                 ScopeText = _curves.Count == 0
                     ? StringTable.GetString81()
                     : StringTable.GetString78() + _curves.Count;
-                if (oversized > 0) {
-                    ScopeText += Environment.NewLine + StringTable.GetString82() + oversized;
+                if (uncut > 0) {
+                    ScopeText += Environment.NewLine + StringTable.GetString82() + uncut;
                 }
 
                 Scheme.LongestMm = _longestSplitMm;
-                Scheme.UncutCount = oversized;
+                Scheme.UncutCount = uncut;
             } else {
                 ScopeText = _curves.Count == 0
                     ? StringTable.GetString83()
@@ -362,24 +362,24 @@ namespace App.Layout
         /// reparses it and updates the scheme.
         /// </summary>
         private void Take() {
-            int drawn = PruneDeleted();
+            int pruned = PruneDeleted();
             if (_curves.Count == 0) {
-                if (drawn > 0) {
-                    StatusText = _untold.Tell(StringTable.GetString90() + drawn + StringTable.GetString91());
+                if (pruned > 0) {
+                    StatusText = _untold.Tell(StringTable.GetString90() + pruned + StringTable.GetString91());
                 }
 
                 return;
             }
 
-            string took = ChangeMessages.ElevationCountMessage(drawn);
-            double? level = PipeGeometry.GetMidElevationMm(_curves.Items[0]);
-            if (!level.HasValue) {
-                StatusText = _untold.Tell(took, StringTable.GetString92());
+            string gone = ChangeMessages.ElevationCountMessage(pruned);
+            double? midElevation = PipeGeometry.GetMidElevationMm(_curves.Items[0]);
+            if (!midElevation.HasValue) {
+                StatusText = _untold.Tell(gone, StringTable.GetString92());
                 return;
             }
 
-            Elevation = level.Value.ToString(StringTable.GetString64(), CultureInfo.CurrentCulture);
-            StatusText = _untold.Tell(took, StringTable.GetString93());
+            Elevation = midElevation.Value.ToString(StringTable.GetString64(), CultureInfo.CurrentCulture);
+            StatusText = _untold.Tell(gone, StringTable.GetString93());
         }
         private void Run() {
             // Deleted items are pruned first so the operation never gets stale elements; each
