@@ -525,12 +525,12 @@ namespace AlraDex.Openings.ViewModels
             var deadRows = new HashSet<CandidateRow>(dead);
             // Dropped rows are kept aside by _droppedRows instead of being discarded, so
             // RestoreRows can put them back when an undo brings the elements back.
-            List<CandidateRow> out_ = _droppedRows.Drop(Rows, row => deadRows.Contains(row));
-            var gone = new HashSet<OpeningCandidate>(out_.Select(row => row.Candidate));
+            List<CandidateRow> dropped = _droppedRows.Drop(Rows, row => deadRows.Contains(row));
+            var gone = new HashSet<OpeningCandidate>(dropped.Select(row => row.Candidate));
             _candidates = _candidates.Where(c => !gone.Contains(c)).ToList();
             OnChanged("CheckedCount");
             OnChanged("PlaceButtonText");
-            return out_;
+            return dropped;
         }
 
         /// <summary>Возвращает уведённые строки, к которым вернулась модель.</summary>
@@ -826,16 +826,16 @@ namespace AlraDex.Openings.ViewModels
                 string key = raw.Substring(0, eq);
                 string value = raw.Substring(eq + 1);
                 double number;
-                bool flag;
+                bool enabled;
                 switch (key)
                 {
                     // Presets are read with the current culture, the same culture Capture wrote
                     // them in; values are not clamped here the way typed text is.
                     case "clearance": if (double.TryParse(value, out number)) ClearanceMm = number; break;
                     case "min": if (double.TryParse(value, out number)) MinSizeMm = number; break;
-                    case "round": if (bool.TryParse(value, out flag)) RoundForRound = flag; break;
-                    case "links": if (bool.TryParse(value, out flag)) SearchInLinks = flag; break;
-                    case "host": if (bool.TryParse(value, out flag)) SearchInHost = flag; break;
+                    case "round": if (bool.TryParse(value, out enabled)) RoundForRound = enabled; break;
+                    case "links": if (bool.TryParse(value, out enabled)) SearchInLinks = enabled; break;
+                    case "host": if (bool.TryParse(value, out enabled)) SearchInHost = enabled; break;
                     // A section value is taken as it is; it cannot hold a line break, because the
                     // body is split on '\n'.
                     case "section": Section = value; break;
