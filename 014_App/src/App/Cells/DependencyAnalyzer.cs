@@ -117,8 +117,8 @@ namespace App.Cells
                 try
                 {
                     // Any Sketch depending on the wall blocks the split.
-                    IList<ElementId> joinedFloors = wall.GetDependentElements(new ElementClassFilter(typeof(Sketch)));
-                    if (joinedFloors != null && joinedFloors.Count > 0)
+                    IList<ElementId> sketches = wall.GetDependentElements(new ElementClassFilter(typeof(Sketch)));
+                    if (sketches != null && sketches.Count > 0)
                     {
                         return StringTable.StoredText113();
                     }
@@ -131,8 +131,8 @@ namespace App.Cells
                 {
                     // Arguments: rectangular openings yes, shadows no, embedded walls yes, shared
                     // embedded inserts yes. Any such insert blocks the split.
-                    IList<ElementId> family = wall.FindInserts(true, false, true, true);
-                    if (family != null && family.Count > 0)
+                    IList<ElementId> inserts = wall.FindInserts(true, false, true, true);
+                    if (inserts != null && inserts.Count > 0)
                     {
                         return StringTable.StoredText114();
                     }
@@ -189,13 +189,13 @@ namespace App.Cells
         {
             try
             {
-                ElementId cat = element.Category != null ? element.Category.Id : null;
-                if (cat == null)
+                ElementId categoryId = element.Category != null ? element.Category.Id : null;
+                if (categoryId == null)
                 {
                     return false;
                 }
-                return cat == new ElementId(BuiltInCategory.OST_Columns)
-                    || cat == new ElementId(BuiltInCategory.OST_StructuralColumns);
+                return categoryId == new ElementId(BuiltInCategory.OST_Columns)
+                    || categoryId == new ElementId(BuiltInCategory.OST_StructuralColumns);
             }
             catch
             {
@@ -299,20 +299,20 @@ namespace App.Cells
 
         private static List<LevelEntry> CollectLevels(Document document)
         {
-            List<LevelEntry> output = new List<LevelEntry>();
+            List<LevelEntry> entries = new List<LevelEntry>();
             foreach (Element item in new FilteredElementCollector(document).OfClass(typeof(Level)))
             {
                 Level level = item as Level;
                 if (!(level == null))
                 {
-                    bool flag = true;
+                    bool isStory = true;
                     try
                     {
-                        Parameter val = level.get_Parameter(BuiltInParameter.LEVEL_IS_BUILDING_STORY);
-                        if (val != null)
+                        Parameter parameter = level.get_Parameter(BuiltInParameter.LEVEL_IS_BUILDING_STORY);
+                        if (parameter != null)
                         {
                             // A level with no readable story flag is treated as a building story.
-                            flag = val.AsInteger() != 0;
+                            isStory = parameter.AsInteger() != 0;
                         }
                     }
                     catch
@@ -322,15 +322,15 @@ namespace App.Cells
                     // The LevelInfo index is the position in this list. Segment keys (BaseKey,
                     // TopKey) are used directly as indexes into it, so the list must not be
                     // reordered or filtered after this point.
-                    output.Add(new LevelEntry
+                    entries.Add(new LevelEntry
                     {
                         Level = level,
-                        Plan = new LevelInfo(output.Count, level.Elevation, flag)
+                        Plan = new LevelInfo(entries.Count, level.Elevation, isStory)
                     });
                 }
             }
 
-            return output;
+            return entries;
         }
 
         private static List<LevelSegment> BuildSegments(Document document, Element element, List<LevelEntry> levels)
@@ -492,25 +492,25 @@ namespace App.Cells
 
         private static DeleteScanResult ScanDelete(Document document, ElementId id)
         {
-            DeleteScanResult output = new DeleteScanResult();
+            DeleteScanResult scan = new DeleteScanResult();
             // Rolled back at once: only the list of what a delete would remove is kept.
             ICollection<ElementId> deleted;
             // The delete is rolled back in finally, even when Delete throws, so the model is
             // unchanged and only the id list survives. This needs an open transaction around it.
-            using (SubTransaction val = new SubTransaction(document))
+            using (SubTransaction subTransaction = new SubTransaction(document))
             {
-                val.Start();
+                subTransaction.Start();
                 try
                 {
                     deleted = document.Delete(id);
                 }
                 finally
                 {
-                    val.RollBack();
+                    subTransaction.RollBack();
                 }
             }
 
-            output.Allowed.Add(ElementIds.Number(id));
+            scan.Allowed.Add(ElementIds.Number(id));
             // Classification runs after the rollback, so GetElement finds the deleted elements
             // again. The order matters: own dependents first, then dimensions, then tags that can
             // be captured. Everything left is harmful.
@@ -524,13 +524,13 @@ namespace App.Cells
                 Element element = document.GetElement(item);
                 if (IsOwnDependent(element, id))
                 {
-                    output.Allowed.Add(ElementIds.Number(item));
+                    scan.Allowed.Add(ElementIds.Number(item));
                     continue;
                 }
 
                 if (element is Dimension)
                 {
-                    output.Dimensions.Add(item);
+                    scan.Dimensions.Add(item);
                     continue;
                 }
 
@@ -540,15 +540,15 @@ namespace App.Cells
                 TagInfo tag = independentTag != null ? CaptureTag(document, independentTag) : null;
                 if (tag != null)
                 {
-                    output.Tags.Add(tag);
+                    scan.Tags.Add(tag);
                 }
                 else
                 {
-                    output.Harmful.Add(item);
+                    scan.Harmful.Add(item);
                 }
             }
 
-            return output;
+            return scan;
         }
 
         private static TagInfo CaptureTag(Document document, IndependentTag tag)
@@ -613,13 +613,13 @@ namespace App.Cells
                     return null;
                 }
 
-                IList<Reference> list = tag.GetTaggedReferences();
-                if (list == null || list.Count != 1)
+                IList<Reference> references = tag.GetTaggedReferences();
+                if (references == null || references.Count != 1)
                 {
                     return null;
                 }
 
-                return tag.GetLeaderEnd(list[0]);
+                return tag.GetLeaderEnd(references[0]);
             }
             catch
             {
@@ -915,9 +915,9 @@ namespace App.Cells
         {
             try
             {
-                string text = element.Category != null ? element.Category.Name : StringTable.StoredText138();
+                string categoryName = element.Category != null ? element.Category.Name : StringTable.StoredText138();
 
-                return text + StringTable.StoredText139() + (element.Name ?? string.Empty) + StringTable.StoredText140() + ElementIds.Text(element.Id);
+                return categoryName + StringTable.StoredText139() + (element.Name ?? string.Empty) + StringTable.StoredText140() + ElementIds.Text(element.Id);
             }
             catch
             {
