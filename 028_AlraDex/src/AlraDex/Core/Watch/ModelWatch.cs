@@ -398,14 +398,14 @@ namespace AlraDex.Core.Watch
                 // How much changed is measured even when the ids behind it are too many to
                 // be gathered.
                 int total = Total(added) + Total(modified) + Total(deleted);
-                long[] numbers = null;
-                long[] changedNumbers = null;
+                long[] addedNumbers = null;
+                long[] modifiedNumbers = null;
                 long[] deletedNumbers = null;
                 // The numbers are taken here, inside the change event.
                 if (total <= MaxIds)
                 {
-                    numbers = Numbers(added);
-                    changedNumbers = Numbers(modified);
+                    addedNumbers = Numbers(added);
+                    modifiedNumbers = Numbers(modified);
                     deletedNumbers = Numbers(deleted);
                 }
 
@@ -413,7 +413,7 @@ namespace AlraDex.Core.Watch
                 object owner = OwnerOf(op, names, now);
 
                 // Recorded for every window on the document, not only for those due now.
-                int recorded = Registry.Record(watchers, owner, op, names, total, numbers, changedNumbers, deletedNumbers, now);
+                int recorded = Registry.Record(watchers, owner, op, names, total, addedNumbers, modifiedNumbers, deletedNumbers, now);
 
                 took.Stop();
                 // Every window on the document is charged the whole event time, which the summary
