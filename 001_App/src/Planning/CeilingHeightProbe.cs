@@ -108,35 +108,35 @@ namespace Planning
             catch
             {
             }
-            List<XYZ> list = GetSamplePoints(room, baseElevation + StartOffset);
-            if (list.Count == 0)
+            List<XYZ> samplePoints = GetSamplePoints(room, baseElevation + StartOffset);
+            if (samplePoints.Count == 0)
             {
                 return result;
             }
-            List<KeyValuePair<double, bool>> list2 = new List<KeyValuePair<double, bool>>();
-            List<KeyValuePair<double, bool>> list3 = new List<KeyValuePair<double, bool>>();
-            foreach (XYZ item in list)
+            List<KeyValuePair<double, bool>> upHits = new List<KeyValuePair<double, bool>>();
+            List<KeyValuePair<double, bool>> downHits = new List<KeyValuePair<double, bool>>();
+            foreach (XYZ sample in samplePoints)
             {
                 // Z is reset for every sample, so the location point's own height does not matter.
                 // Example: base 10 ft gives an origin at 10.164 ft, and an upward hit 8 ft away
                 // gives 18.164 ft.
-                XYZ xYZ = new XYZ(item.X, item.Y, baseElevation + StartOffset);
-                double? num = CastRay(intersector, xYZ, XYZ.BasisZ, out var upFromLink);
-                if (num.HasValue)
+                XYZ origin = new XYZ(sample.X, sample.Y, baseElevation + StartOffset);
+                double? upDistance = CastRay(intersector, origin, XYZ.BasisZ, out var upFromLink);
+                if (upDistance.HasValue)
                 {
-                    list2.Add(new KeyValuePair<double, bool>(xYZ.Z + num.Value, upFromLink));
+                    upHits.Add(new KeyValuePair<double, bool>(origin.Z + upDistance.Value, upFromLink));
                 }
-                double? num2 = CastRay(intersector, xYZ, -XYZ.BasisZ, out var downFromLink);
-                if (num2.HasValue)
+                double? downDistance = CastRay(intersector, origin, -XYZ.BasisZ, out var downFromLink);
+                if (downDistance.HasValue)
                 {
-                    list3.Add(new KeyValuePair<double, bool>(xYZ.Z - num2.Value, downFromLink));
+                    downHits.Add(new KeyValuePair<double, bool>(origin.Z - downDistance.Value, downFromLink));
                 }
             }
-            result.Top = PolygonGeometry.ExtremeClusterValue(Enumerable.Select(list2, (KeyValuePair<double, bool> p) => p.Key), SameLevel, true);
-            result.Bottom = PolygonGeometry.ExtremeClusterValue(Enumerable.Select(list3, (KeyValuePair<double, bool> p) => p.Key), SameLevel, false);
+            result.Top = PolygonGeometry.ExtremeClusterValue(Enumerable.Select(upHits, (KeyValuePair<double, bool> p) => p.Key), SameLevel, true);
+            result.Bottom = PolygonGeometry.ExtremeClusterValue(Enumerable.Select(downHits, (KeyValuePair<double, bool> p) => p.Key), SameLevel, false);
             // Only hits within SameLevel of the chosen value count, so a linked surface at another
             // height does not set FromLink.
-            result.FromLink = AnyFromLink(list2, result.Top) || AnyFromLink(list3, result.Bottom);
+            result.FromLink = AnyFromLink(upHits, result.Top) || AnyFromLink(downHits, result.Bottom);
             return result;
         }
 
@@ -190,35 +190,35 @@ namespace Planning
         /// </summary>
         private static List<XYZ> GetSamplePoints(Room room, double elevation)
         {
-            List<XYZ> list = new List<XYZ>();
+            List<XYZ> points = new List<XYZ>();
             try
             {
                 Autodesk.Revit.DB.LocationPoint locationPoint = ((Element)room).Location as Autodesk.Revit.DB.LocationPoint;
                 if (locationPoint != null && locationPoint.Point != null)
                 {
-                    list.Add(locationPoint.Point);
+                    points.Add(locationPoint.Point);
                 }
             }
             catch
             {
             }
-            List<CurveLoop> list2 = BoundaryGeometry.GetRoomLoops(room);
-            if (list2.Count == 0)
+            List<CurveLoop> loops = BoundaryGeometry.GetRoomLoops(room);
+            if (loops.Count == 0)
             {
-                return list;
+                return points;
             }
-            CurveLoop curveLoop = list2[0];
+            CurveLoop curveLoop = loops[0];
             bool counterClockwise = BoundaryGeometry.IsCounterClockwise(curveLoop);
-            List<IList<Vector2D>> list3 = Enumerable.ToList(Enumerable.Select(list2, (CurveLoop l) => BoundaryGeometry.GetLoopVertices(l)));
-            foreach (Curve item in BoundaryGeometry.GetLoopCurves(curveLoop))
+            List<IList<Vector2D>> loopVertices = Enumerable.ToList(Enumerable.Select(loops, (CurveLoop l) => BoundaryGeometry.GetLoopVertices(l)));
+            foreach (Curve curve in BoundaryGeometry.GetLoopCurves(curveLoop))
             {
-                XYZ xYZ;
-                XYZ xYZ2;
+                XYZ midpoint;
+                XYZ tangent;
                 try
                 {
                     // A curve that cannot be evaluated at its midpoint is skipped.
-                    xYZ = item.Evaluate(0.5, normalized: true);
-                    xYZ2 = item.ComputeDerivatives(0.5, normalized: true).BasisX;
+                    midpoint = curve.Evaluate(0.5, normalized: true);
+                    tangent = curve.ComputeDerivatives(0.5, normalized: true).BasisX;
                 }
                 catch
                 {
@@ -226,33 +226,33 @@ namespace Planning
                 }
                 // A zero tangent or zero inward direction leaves nothing to step along, so that
                 // edge is skipped.
-                if (xYZ2 != null && !(xYZ2.GetLength() < 1E-09))
+                if (tangent != null && !(tangent.GetLength() < 1E-09))
                 {
-                    XYZ xYZ3 = BoundaryGeometry.InterpolateFlatPoint(xYZ - xYZ2, xYZ + xYZ2, counterClockwise);
-                    if (!(xYZ3.GetLength() < 1E-09))
+                    XYZ inward = BoundaryGeometry.InterpolateFlatPoint(midpoint - tangent, midpoint + tangent, counterClockwise);
+                    if (!(inward.GetLength() < 1E-09))
                     {
-                        double? num = PolygonGeometry.RayHitDistance(new Vector2D(xYZ.X, xYZ.Y), new Vector2D(xYZ3.X, xYZ3.Y), list3, MmToFeet);
+                        double? hitDistance = PolygonGeometry.RayHitDistance(new Vector2D(midpoint.X, midpoint.Y), new Vector2D(inward.X, inward.Y), loopVertices, MmToFeet);
                         // A distance of 0 or less means no room to move inward, so the edge adds
                         // no point.
-                        double num2 = PolygonGeometry.ClampToHalfSpan(SampleInset, num);
-                        if (!(num2 <= 0.0))
+                        double inset = PolygonGeometry.ClampToHalfSpan(SampleInset, hitDistance);
+                        if (!(inset <= 0.0))
                         {
-                            XYZ xYZ4 = new XYZ(xYZ.X + xYZ3.X * num2, xYZ.Y + xYZ3.Y * num2, elevation);
-                            bool flag;
+                            XYZ samplePoint = new XYZ(midpoint.X + inward.X * inset, midpoint.Y + inward.Y * inset, elevation);
+                            bool inRoom;
                             try
                             {
                                 // A point outside the room at this elevation, or one where the
                                 // check throws, is dropped.
-                                flag = ((SpatialElement)room).IsPointInRoom(xYZ4);
+                                inRoom = ((SpatialElement)room).IsPointInRoom(samplePoint);
                             }
                             catch
                             {
-                                flag = false;
+                                inRoom = false;
                             }
-                            if (flag)
+                            if (inRoom)
                             {
-                                list.Add(xYZ4);
-                                if (list.Count >= 9)
+                                points.Add(samplePoint);
+                                if (points.Count >= 9)
                                 {
                                     break;
                                 }
@@ -261,7 +261,7 @@ namespace Planning
                     }
                 }
             }
-            return list;
+            return points;
         }
 
         /// <summary>
