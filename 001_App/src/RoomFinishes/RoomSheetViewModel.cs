@@ -113,13 +113,13 @@ public partial class RoomSheetViewModel : INotifyPropertyChanged, AlraDex.Core.W
 		}
 	}
 
-	private void SetKind(ViewKind x)
+	private void SetKind(ViewKind kind)
 	{
-		if (_kind == x)
+		if (_kind == kind)
 		{
 			return;
 		}
-		_kind = x;
+		_kind = kind;
 		OnPropertyChanged(StringTable.GetString33());
 		OnPropertyChanged(StringTable.GetString34());
 	}
@@ -323,25 +323,25 @@ public partial class RoomSheetViewModel : INotifyPropertyChanged, AlraDex.Core.W
 
 	/// <summary>
 	/// Converts a millimetre text to preview pixels: negative or unparsable input gives 0, and the
-	/// result is capped at z. Example: "300" with y=20, z=16 gives 15 px, while "400" gives 20,
-	/// capped to 16.
+	/// result is capped at maxPx. Example: "300" with mmPerPx=20, maxPx=16 gives 15 px, while "400"
+	/// gives 20, capped to 16.
 	/// </summary>
-	private static double ToPixels(string x, double y, double z)
+	private static double ToPixels(string text, double mmPerPx, double maxPx)
 	{
-		return Math.Min(z, Math.Max(0.0, ParseNumber(x, 0.0)) / y);
+		return Math.Min(maxPx, Math.Max(0.0, ParseNumber(text, 0.0)) / mmPerPx);
 	}
 
 	public Geometry Sections
 	{
 		get
 		{
-			double x = SideMarginPx;
+			double sidePx = SideMarginPx;
 			return ParseGeometry(new string[4]
 			{
-				BuildDimensionPath(28.0 - x, 37.0, 112.0 + x, 37.0),
-				BuildDimensionPath(109.0, 34.0 - x, 109.0, 100.0 + x),
-				BuildDimensionPath(109.79 + 0.6757 * x, 97.97 - 0.7371 * x, 87.79 - 0.6757 * x, 121.97 + 0.7371 * x),
-				BuildDimensionPath(31.0, 34.0 - x, 31.0, 124.0 + x)
+				BuildDimensionPath(28.0 - sidePx, 37.0, 112.0 + sidePx, 37.0),
+				BuildDimensionPath(109.0, 34.0 - sidePx, 109.0, 100.0 + sidePx),
+				BuildDimensionPath(109.79 + 0.6757 * sidePx, 97.97 - 0.7371 * sidePx, 87.79 - 0.6757 * sidePx, 121.97 + 0.7371 * sidePx),
+				BuildDimensionPath(31.0, 34.0 - sidePx, 31.0, 124.0 + sidePx)
 			});
 		}
 	}
@@ -354,15 +354,15 @@ public partial class RoomSheetViewModel : INotifyPropertyChanged, AlraDex.Core.W
 		}
 	}
 
-	private static string BuildDimensionPath(double x, double y, double z, double aa)
+	private static string BuildDimensionPath(double startX, double startY, double endX, double endY)
 	{
 		// The result has a tick of half-length 3.5 at each end, perpendicular to the segment:
-		// (num2, num3) is the unit normal (-dy, dx)/length times 3.5. A zero-length segment makes
-		// num 0 and yields NaN coordinates.
-		double num = Math.Sqrt((z - x) * (z - x) + (aa - y) * (aa - y));
-		double num2 = (0.0 - (aa - y)) / num * 3.5;
-		double num3 = (z - x) / num * 3.5;
-		return StringTable.GetString61() + FormatPoint(x, y) + StringTable.GetString62() + FormatPoint(z, aa) + StringTable.GetString63() + FormatPoint(x - num2, y - num3) + StringTable.GetString62() + FormatPoint(x + num2, y + num3) + StringTable.GetString63() + FormatPoint(z - num2, aa - num3) + StringTable.GetString62() + FormatPoint(z + num2, aa + num3);
+		// (tickX, tickY) is the unit normal (-dy, dx)/length times 3.5. A zero-length segment makes
+		// length 0 and yields NaN coordinates.
+		double length = Math.Sqrt((endX - startX) * (endX - startX) + (endY - startY) * (endY - startY));
+		double tickX = (0.0 - (endY - startY)) / length * 3.5;
+		double tickY = (endX - startX) / length * 3.5;
+		return StringTable.GetString61() + FormatPoint(startX, startY) + StringTable.GetString62() + FormatPoint(endX, endY) + StringTable.GetString63() + FormatPoint(startX - tickX, startY - tickY) + StringTable.GetString62() + FormatPoint(startX + tickX, startY + tickY) + StringTable.GetString63() + FormatPoint(endX - tickX, endY - tickY) + StringTable.GetString62() + FormatPoint(endX + tickX, endY + tickY);
 	}
 
 	private static string FormatPoint(double x, double y)
@@ -449,13 +449,13 @@ public partial class RoomSheetViewModel : INotifyPropertyChanged, AlraDex.Core.W
 	{
 		get
 		{
-			PointCollection val = new PointCollection
+			PointCollection points = new PointCollection
 			{
 				new System.Windows.Point(166.0, 50.0 - Math.Max(HeightMarginPx, 1.0)),
 				new System.Windows.Point(166.0, 50.0)
 			};
-			val.Freeze();
-			return val;
+			points.Freeze();
+			return points;
 		}
 	}
 
@@ -475,7 +475,7 @@ public partial class RoomSheetViewModel : INotifyPropertyChanged, AlraDex.Core.W
 	/// </summary>
 	public void ApplyDimension(string x, double y, double z, double aa)
 	{
-		double num;
+		double margin;
 		if (!(x == StringTable.GetString42()))
 		{
 			if (!(x == StringTable.GetString51()))
@@ -484,32 +484,32 @@ public partial class RoomSheetViewModel : INotifyPropertyChanged, AlraDex.Core.W
 				{
 					return;
 				}
-				num = y + aa * 25.0;
+				margin = y + aa * 25.0;
 			}
 			else
 			{
-				num = y - aa * 20.0;
+				margin = y - aa * 20.0;
 			}
 		}
 		else
 		{
-			num = y + z * 20.0;
+			margin = y + z * 20.0;
 		}
 		// Snapped to whole tens of millimetres and never below zero. Example: y=200, z=3.4 gives
 		// 268, which is written as 270. The text is written in the current culture because it goes
 		// back into the editable field.
-		string text = Math.Max(0.0, Math.Round(num / 10.0) * 10.0).ToString(StringTable.GetString67(), System.Globalization.CultureInfo.CurrentCulture);
+		string marginText = Math.Max(0.0, Math.Round(margin / 10.0) * 10.0).ToString(StringTable.GetString67(), System.Globalization.CultureInfo.CurrentCulture);
 		if (x == StringTable.GetString42())
 		{
-			SideMargin = text;
+			SideMargin = marginText;
 		}
 		else if (x == StringTable.GetString51())
 		{
-			HeightMargin = text;
+			HeightMargin = marginText;
 		}
 		else
 		{
-			Depth = text;
+			Depth = marginText;
 		}
 	}
 
@@ -620,10 +620,10 @@ public partial class RoomSheetViewModel : INotifyPropertyChanged, AlraDex.Core.W
 
 	private void LoadSelection()
 	{
-		List<Room> list = new List<Room>();
+		List<Room> selected = new List<Room>();
 		if (_doc == null)
 		{
-			_rooms.Reset(list);
+			_rooms.Reset(selected);
 			ScopeText = StringTable.GetString73();
 			RaiseBuildState();
 			return;
@@ -633,18 +633,18 @@ public partial class RoomSheetViewModel : INotifyPropertyChanged, AlraDex.Core.W
 			// Any failure reading the current selection is swallowed and leaves an empty or
 			// partial room list, so opening the dialog never throws here.
 			ICollection<ElementId> elementIds = _uidoc.Selection.GetElementIds();
-			foreach (ElementId item in elementIds)
+			foreach (ElementId id in elementIds)
 			{
-				if (_doc.GetElement(item) is Room room && !RoomFilters.IsExcluded(room))
+				if (_doc.GetElement(id) is Room room && !RoomFilters.IsExcluded(room))
 				{
-					list.Add(room);
+					selected.Add(room);
 				}
 			}
 		}
 		catch
 		{
 		}
-		_rooms.Reset(list);
+		_rooms.Reset(selected);
 		// A fresh selection starts with no pending removal notices.
 		_told.Clear();
 		UpdateScopeText();
@@ -660,25 +660,25 @@ public partial class RoomSheetViewModel : INotifyPropertyChanged, AlraDex.Core.W
 	{
 		// Ids are captured before removal so the difference can be reported as the rooms that were
 		// dropped.
-		List<long> source = GetRoomIds();
-		int num = _rooms.RemoveDeleted();
-		if (num > 0)
+		List<long> idsBefore = GetRoomIds();
+		int removed = _rooms.RemoveDeleted();
+		if (removed > 0)
 		{
-			_told.Note(StringTable.GetString77(), source.Except(GetRoomIds()));
+			_told.Note(StringTable.GetString77(), idsBefore.Except(GetRoomIds()));
 			UpdateScopeText();
 		}
-		return num;
+		return removed;
 	}
 
 	private int PurgeExcludedRooms()
 	{
-		List<long> source = GetRoomIds();
-		int num = _rooms.RemoveWhere((Room x) => RoomFilters.IsExcluded(x), true);
-		if (num > 0)
+		List<long> idsBefore = GetRoomIds();
+		int removed = _rooms.RemoveWhere((Room x) => RoomFilters.IsExcluded(x), true);
+		if (removed > 0)
 		{
-			_told.Note(StringTable.GetString78(), source.Except(GetRoomIds()));
+			_told.Note(StringTable.GetString78(), idsBefore.Except(GetRoomIds()));
 		}
-		return num;
+		return removed;
 	}
 
 	private List<long> GetRoomIds()
@@ -698,31 +698,31 @@ public partial class RoomSheetViewModel : INotifyPropertyChanged, AlraDex.Core.W
 		{
 			return;
 		}
-		string item = null;
+		string roomsStatus = null;
 		global::a.ChangeResult result = _rooms.Apply(x, (Room rm) => !RoomFilters.IsExcluded(rm));
 		_told.Note(StringTable.GetString77(), result.Deleted);
 		_told.Forget(result.Restored);
-		int num = (result.Modified ? PurgeExcludedRooms() : 0);
-		if (result.Any || num > 0)
+		int excluded = (result.Modified ? PurgeExcludedRooms() : 0);
+		if (result.Any || excluded > 0)
 		{
 			UpdateScopeText();
-			item = Labels.FormatStatus(result.Deleted.Count, result.Restored.Count, num, _rooms.Count);
+			roomsStatus = Labels.FormatStatus(result.Deleted.Count, result.Restored.Count, excluded, _rooms.Count);
 		}
-		string item2 = null;
+		string sheetsStatus = null;
 		if (x.Whole || x.Touches(SheetOptions.Select((ChoiceItem<ElementId> o) => o.Value)) || x.Touches(typeof(ViewSheet)))
 		{
-			item2 = RefreshSheetOptions();
+			sheetsStatus = RefreshSheetOptions();
 		}
-		string item3 = null;
+		string titleBlocksStatus = null;
 		if (x.Whole || x.Touches(TitleBlockOptions.Select((ChoiceItem<ElementId> o) => o.Value)) || x.Touches(CreateTitleBlockTypeFilter()))
 		{
-			item3 = RefreshTitleBlockOptions();
+			titleBlocksStatus = RefreshTitleBlockOptions();
 		}
-		string text = Labels.ConcatParts(item, item2, item3);
+		string status = Labels.ConcatParts(roomsStatus, sheetsStatus, titleBlocksStatus);
 		// A null status means nothing relevant changed, so the previous status text is kept.
-		if (text != null)
+		if (status != null)
 		{
-			StatusText = text;
+			StatusText = status;
 		}
 	}
 
@@ -731,23 +731,23 @@ public partial class RoomSheetViewModel : INotifyPropertyChanged, AlraDex.Core.W
 		return new LogicalAndFilter(new ElementIsElementTypeFilter(), new ElementCategoryFilter(BuiltInCategory.OST_TitleBlocks));
 	}
 
-	private static string GetSheetLabel(ViewSheet x)
+	private static string GetSheetLabel(ViewSheet sheet)
 	{
-		return x.SheetNumber + StringTable.GetString79() + x.Name;
+		return sheet.SheetNumber + StringTable.GetString79() + sheet.Name;
 	}
 
-	private static string GetTitleBlockLabel(FamilySymbol x)
+	private static string GetTitleBlockLabel(FamilySymbol symbol)
 	{
-		if (x.Family == null)
+		if (symbol.Family == null)
 		{
-			return x.Name;
+			return symbol.Name;
 		}
-		return x.Family.Name + StringTable.GetString80() + x.Name;
+		return symbol.Family.Name + StringTable.GetString80() + symbol.Name;
 	}
 
-	private static string FindDisplay(IEnumerable<ChoiceItem<ElementId>> x, ElementId y)
+	private static string FindDisplay(IEnumerable<ChoiceItem<ElementId>> options, ElementId id)
 	{
-		return x.Where((ChoiceItem<ElementId> o) => o.Value == y).Select((ChoiceItem<ElementId> o) => o.Display).FirstOrDefault() ?? string.Empty;
+		return options.Where((ChoiceItem<ElementId> o) => o.Value == id).Select((ChoiceItem<ElementId> o) => o.Display).FirstOrDefault() ?? string.Empty;
 	}
 
 	private void PickRooms()
@@ -777,9 +777,9 @@ public partial class RoomSheetViewModel : INotifyPropertyChanged, AlraDex.Core.W
 		}
 		// Rooms deleted or newly excluded since selection are removed before building, so the
 		// builder never receives stale elements.
-		int num = PurgeDeletedRooms();
-		int num2 = PurgeExcludedRooms();
-		if (num2 > 0)
+		int deleted = PurgeDeletedRooms();
+		int excluded = PurgeExcludedRooms();
+		if (excluded > 0)
 		{
 			UpdateScopeText();
 		}
@@ -787,27 +787,27 @@ public partial class RoomSheetViewModel : INotifyPropertyChanged, AlraDex.Core.W
 		{
 			// With nothing left to build, pending notes are discarded rather than shown later.
 			_told.Drop();
-			if (num > 0 || num2 > 0)
+			if (deleted > 0 || excluded > 0)
 			{
 				StatusText = StringTable.GetString85();
 			}
 			return;
 		}
-		double result;
+		double sideMarginMm;
 		string error;
-		if (!NumberParser.TryParseField(_sideMargin, StringTable.GetString86(), 200.0, out result, out error))
+		if (!NumberParser.TryParseField(_sideMargin, StringTable.GetString86(), 200.0, out sideMarginMm, out error))
 		{
 			AlraDex.Core.Views.TelretiaDialog.Message(OwnerWindow, error, StringTable.GetString83());
 			return;
 		}
-		double result2;
-		if (!NumberParser.TryParseField(_heightMargin, StringTable.GetString87(), 300.0, out result2, out error))
+		double heightMarginMm;
+		if (!NumberParser.TryParseField(_heightMargin, StringTable.GetString87(), 300.0, out heightMarginMm, out error))
 		{
 			AlraDex.Core.Views.TelretiaDialog.Message(OwnerWindow, error, StringTable.GetString83());
 			return;
 		}
-		double result3;
-		if (!NumberParser.TryParseField(_depth, StringTable.GetString88(), 400.0, out result3, out error))
+		double depthMm;
+		if (!NumberParser.TryParseField(_depth, StringTable.GetString88(), 400.0, out depthMm, out error))
 		{
 			AlraDex.Core.Views.TelretiaDialog.Message(OwnerWindow, error, StringTable.GetString83());
 			return;
@@ -818,9 +818,9 @@ public partial class RoomSheetViewModel : INotifyPropertyChanged, AlraDex.Core.W
 			Placement = _placement,
 			SheetId = _sheetId,
 			TitleBlockId = _titleBlockId,
-			SideMarginMm = result,
-			HeightMarginMm = result2,
-			DepthMm = result3,
+			SideMarginMm = sideMarginMm,
+			HeightMarginMm = heightMarginMm,
+			DepthMm = depthMm,
 			NamePattern = _namePattern
 		};
 		ViewBuilder.BuildReport report = ViewBuilder.Build(_doc, viewPlan, _rooms.Items, settings);
@@ -830,66 +830,66 @@ public partial class RoomSheetViewModel : INotifyPropertyChanged, AlraDex.Core.W
 		// New sheets were created, so the sheet list is refreshed to include them.
 		if (report.Sheets > 0)
 		{
-			string text = RefreshSheetOptions();
-			if (text != null)
+			string sheetsStatus = RefreshSheetOptions();
+			if (sheetsStatus != null)
 			{
-				StatusText = Labels.ConcatParts(StatusText, text);
+				StatusText = Labels.ConcatParts(StatusText, sheetsStatus);
 			}
 		}
 		if (report.Failures.Count == 0 && report.Notes.Count == 0)
 		{
 			return;
 		}
-		string text2 = StatusText;
+		string message = StatusText;
 		if (report.Failures.Count > 0)
 		{
 			// The dialog shows at most 10 failures and 15 notes. The count of notes beyond 15 is
 			// reported instead of listing them.
-			text2 = text2 + Environment.NewLine + Environment.NewLine + StringTable.GetString89() + report.Failures.Count + Environment.NewLine + string.Join(Environment.NewLine, report.Failures.Take(10));
+			message = message + Environment.NewLine + Environment.NewLine + StringTable.GetString89() + report.Failures.Count + Environment.NewLine + string.Join(Environment.NewLine, report.Failures.Take(10));
 		}
 		if (report.Notes.Count > 0)
 		{
-			text2 = text2 + Environment.NewLine + Environment.NewLine + StringTable.GetString90() + Environment.NewLine + string.Join(Environment.NewLine, report.Notes.Take(15)) + ((report.Notes.Count > 15) ? (Environment.NewLine + StringTable.GetString92() + (report.Notes.Count - 15)) : StringTable.GetString91());
+			message = message + Environment.NewLine + Environment.NewLine + StringTable.GetString90() + Environment.NewLine + string.Join(Environment.NewLine, report.Notes.Take(15)) + ((report.Notes.Count > 15) ? (Environment.NewLine + StringTable.GetString92() + (report.Notes.Count - 15)) : StringTable.GetString91());
 		}
-		AlraDex.Core.Views.TelretiaDialog.Message(OwnerWindow, text2, StringTable.GetString83());
+		AlraDex.Core.Views.TelretiaDialog.Message(OwnerWindow, message, StringTable.GetString83());
 	}
 
-	private static double ParseNumber(string x, double y)
+	private static double ParseNumber(string text, double fallback)
 	{
-		return NumberParser.ParseOrDefault(x, y);
+		return NumberParser.ParseOrDefault(text, fallback);
 	}
 
-	private void OnPropertyChanged(string x)
+	private void OnPropertyChanged(string propertyName)
 	{
-		this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(x));
+		this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 	}
 
 	/// <summary>
 	/// Returns false and raises nothing when the value is equal, so callers can skip dependent
 	/// notifications.
 	/// </summary>
-	private bool SetField<T>(ref T x, T y, [CallerMemberName] string name = null)
+	private bool SetField<T>(ref T field, T value, [CallerMemberName] string name = null)
 	{
-		if (EqualityComparer<T>.Default.Equals(x, y))
+		if (EqualityComparer<T>.Default.Equals(field, value))
 		{
 			return false;
 		}
-		x = y;
+		field = value;
 		OnPropertyChanged(name);
 		return true;
 	}
 
-	private void ExecuteAddSelection(object x)
+	private void ExecuteAddSelection(object parameter)
 	{
 		PickRooms();
 	}
 
-	private void ExecuteBuild(object x)
+	private void ExecuteBuild(object parameter)
 	{
 		Build();
 	}
 
-	private bool CanExecuteBuild(object x)
+	private bool CanExecuteBuild(object parameter)
 	{
 		return CanBuild;
 	}
