@@ -117,23 +117,23 @@ namespace ApartmentCalc
 
         private static List<TableIssue> CheckTable(ConditionTable table)
         {
-            List<TableIssue> list = new List<TableIssue>();
+            List<TableIssue> issues = new List<TableIssue>();
             // Without a target parameter, only that issue is reported and the rows are not
             // checked.
             if (!HasTargetParameter(table))
             {
-                list.Add(new TableIssue(TableIssueKind.NoTarget, FormatMessage(table.Name), table, 0, null, null));
-                return list;
+                issues.Add(new TableIssue(TableIssueKind.NoTarget, FormatMessage(table.Name), table, 0, null, null));
+                return issues;
             }
 
-            int num = 0;
+            int rowNumber = 0;
             foreach (ClassificationRowModel row in (table.Rows ?? new List<ClassificationRowModel>()))
             {
                 // Row numbers start at 1 and count null and disabled rows too, so they follow the
                 // row's position in the table.
-                num++;
-                List<ConditionModel> list2 = row?.Conditions ?? new List<ConditionModel>();
-                foreach (ConditionModel condition in list2)
+                rowNumber++;
+                List<ConditionModel> conditions = row?.Conditions ?? new List<ConditionModel>();
+                foreach (ConditionModel condition in conditions)
                 {
                     // Empty values are skipped here because ConditionHolds treats them as met.
                     if (condition != null && !string.IsNullOrWhiteSpace(condition.Value))
@@ -142,20 +142,20 @@ namespace ApartmentCalc
                         {
                             if (!IsValidCondition(condition.Kind, condition.Value))
                             {
-                                list.Add(new TableIssue(TableIssueKind.BadCondition, FormatConditionMessage(table.Name, num, condition.Kind, condition.Value), table, num, null, condition));
+                                issues.Add(new TableIssue(TableIssueKind.BadCondition, FormatConditionMessage(table.Name, rowNumber, condition.Kind, condition.Value), table, rowNumber, null, condition));
                             }
                         }
                         else if ((condition.Kind == L.kind_Назначение || condition.Kind == L.kind_Подфильтр) && !ConditionParser.TryParse(condition.Value, out List<ConditionIssue> _, out string _))
                         {
                             // Purpose and subfilter errors give only the row number, without the
                             // kind and value that numeric errors show.
-                            list.Add(new TableIssue(TableIssueKind.BadCondition, FormatIndexedMessage(table.Name, num), table, num, null, condition));
+                            issues.Add(new TableIssue(TableIssueKind.BadCondition, FormatIndexedMessage(table.Name, rowNumber), table, rowNumber, null, condition));
                         }
                     }
                 }
             }
 
-            return list;
+            return issues;
         }
 
         private static bool HasTargetParameter(ConditionTable table)
@@ -173,9 +173,9 @@ namespace ApartmentCalc
                 return;
             }
 
-            foreach (TableIssue row in issues)
+            foreach (TableIssue issue in issues)
             {
-                readErrors.Add(row);
+                readErrors.Add(issue);
             }
         }
 
@@ -187,10 +187,10 @@ namespace ApartmentCalc
         /// </summary>
         public static List<ClassificationResult> Classify(Document doc, IList<Apartment> apartments, SourceSet source, ApartmentsSettings settings, bool enabled, IList<TableIssue> readErrors)
         {
-            List<ClassificationResult> list = new List<ClassificationResult>();
+            List<ClassificationResult> results = new List<ClassificationResult>();
             if (doc == null || apartments == null || source == null || settings == null)
             {
-                return list;
+                return results;
             }
 
             // With no enabled tables, CheckTables receives an empty list and so yields the single
@@ -199,15 +199,15 @@ namespace ApartmentCalc
             if (tables.Count == 0)
             {
                 AddIssues(readErrors, CheckTables(tables));
-                return list;
+                return results;
             }
 
-            HashSet<string> hashSet = null;
+            HashSet<string> purposes = null;
             if (!settings.ClassifyAnyPurpose)
             {
                 // Purposes match without regard to case. Room purposes are trimmed in HasPurpose,
                 // but the set entries are used as given.
-                hashSet = new HashSet<string>(settings.Purposes, StringComparer.CurrentCultureIgnoreCase);
+                purposes = new HashSet<string>(settings.Purposes, StringComparer.CurrentCultureIgnoreCase);
             }
 
             foreach (ConditionTable table in tables)
@@ -221,35 +221,35 @@ namespace ApartmentCalc
                     continue;
                 }
 
-                foreach (Apartment item in apartments)
+                foreach (Apartment apartment in apartments)
                 {
                     // The enabled flag lets locked apartments through.
-                    if (item == null || (item.Locked && !enabled))
+                    if (apartment == null || (apartment.Locked && !enabled))
                     {
                         continue;
                     }
 
-                    if (hashSet != null && !HasPurpose(item, hashSet))
+                    if (purposes != null && !HasPurpose(apartment, purposes))
                     {
                         continue;
                     }
 
-                    string text = GetMatchingValue(table, item, source, doc);
+                    string matchingValue = GetMatchingValue(table, apartment, source, doc);
                     // Now is empty when nothing matched. Apply writes Now without looking at
                     // Matched, so such a row carries an empty value into the write.
-                    list.Add(new ClassificationResult
+                    results.Add(new ClassificationResult
                     {
-                        Apartment = item,
+                        Apartment = apartment,
                         Table = table.Name,
                         Parameter = table.TargetParameter,
-                        Was = GetRoomValue(doc, item, table.TargetParameter),
-                        Now = text ?? string.Empty,
-                        Matched = text != null
+                        Was = GetRoomValue(doc, apartment, table.TargetParameter),
+                        Now = matchingValue ?? string.Empty,
+                        Matched = matchingValue != null
                     });
                 }
             }
 
-            return KeepWinners(list);
+            return KeepWinners(results);
         }
 
         /// <summary>
@@ -259,30 +259,30 @@ namespace ApartmentCalc
         /// </summary>
         private static List<ClassificationResult> KeepWinners(List<ClassificationResult> results)
         {
-            Dictionary<string, ClassificationResult> dictionary = new Dictionary<string, ClassificationResult>(StringComparer.CurrentCulture);
-            List<string> list = new List<string>();
-            foreach (ClassificationResult item in results)
+            Dictionary<string, ClassificationResult> winners = new Dictionary<string, ClassificationResult>(StringComparer.CurrentCulture);
+            List<string> keys = new List<string>();
+            foreach (ClassificationResult result in results)
             {
                 // The "\0" separator keeps keys apart when the apartment key and parameter name
                 // run together, e.g. "A1"+"B" against "A"+"1B". A result without an apartment
                 // groups under an empty key.
-                string key = (item.Apartment != null ? item.Apartment.Key : string.Empty) + "\0" + item.Parameter;
-                if (!dictionary.TryGetValue(key, out var value))
+                string key = (result.Apartment != null ? result.Apartment.Key : string.Empty) + "\0" + result.Parameter;
+                if (!winners.TryGetValue(key, out var kept))
                 {
-                    dictionary[key] = item;
-                    list.Add(key);
+                    winners[key] = result;
+                    keys.Add(key);
                 }
-                else if (item.Matched || !value.Matched)
+                else if (result.Matched || !kept.Matched)
                 {
                     // A matched row always replaces the kept one, and an unmatched row only
                     // replaces an unmatched one, so a match is never lost to a later table.
                     // Example: T1 gives "A" and T2 matches nothing, so "A" stays; if neither
                     // matches, T2's empty row is kept.
-                    dictionary[key] = item;
+                    winners[key] = result;
                 }
             }
 
-            return list.Select((string k) => dictionary[k]).ToList();
+            return keys.Select((string k) => winners[k]).ToList();
         }
 
         /// <summary>Входит ли хотя бы одна комната квартиры в список назначений, отмеченных к расчёту.</summary>
@@ -322,15 +322,15 @@ namespace ApartmentCalc
         public static string GetMatchingValue(ConditionTable table, Apartment apartment, SourceSet source, Document doc)
         {
             string result = null;
-            IEnumerable<ClassificationRowModel> enumerable = table.Rows.Where((ClassificationRowModel t) => t != null && t.Enabled);
-            foreach (ClassificationRowModel item in enumerable)
+            IEnumerable<ClassificationRowModel> rows = table.Rows.Where((ClassificationRowModel t) => t != null && t.Enabled);
+            foreach (ClassificationRowModel row in rows)
             {
-                if ((item.Conditions ?? new List<ConditionModel>()).All((ConditionModel t) => ConditionHolds(t, apartment, source, doc)))
+                if ((row.Conditions ?? new List<ConditionModel>()).All((ConditionModel t) => ConditionHolds(t, apartment, source, doc)))
                 {
                     // Every enabled row is checked and the last one that holds wins, so later rows
                     // take priority over earlier ones. A row whose condition list is empty always
                     // holds, so it wins unless a later row also holds.
-                    result = item.Result;
+                    result = row.Result;
                 }
             }
 
@@ -353,57 +353,57 @@ namespace ApartmentCalc
             {
                 case L.kind_Площадь:
                     {
-                        if (!TryParseInt(text, out int result1))
+                        if (!TryParseInt(text, out int livingRooms))
                         {
                             return false;
                         }
 
-                        return result1 == apartment.LivingRooms;
+                        return livingRooms == apartment.LivingRooms;
                     }
                 case L.kind_КоличествоУровней:
                     {
-                        if (!TryParseInt(text, out int result2))
+                        if (!TryParseInt(text, out int levelCount))
                         {
                             return false;
                         }
 
-                        return result2 == apartment.LevelCount;
+                        return levelCount == apartment.LevelCount;
                     }
                 case L.kind_ПлощадьНе_менее:
                     {
-                        if (!TryParseDouble(text, out double area3))
+                        if (!TryParseDouble(text, out double minArea))
                         {
                             return false;
                         }
 
-                        return GetConditionArea(condition, apartment, source, doc) >= area3;
+                        return GetConditionArea(condition, apartment, source, doc) >= minArea;
                     }
                 case L.kind_ПлощадьНе_более:
                     {
-                        if (!TryParseDouble(text, out double area2))
+                        if (!TryParseDouble(text, out double maxArea))
                         {
                             return false;
                         }
 
-                        return GetConditionArea(condition, apartment, source, doc) <= area2;
+                        return GetConditionArea(condition, apartment, source, doc) <= maxArea;
                     }
                 case L.kind_Назначение:
                     {
-                        if (!ConditionParser.TryParse(text, out List<ConditionIssue> should2, out string _))
+                        if (!ConditionParser.TryParse(text, out List<ConditionIssue> terms, out string _))
                         {
                             return false;
                         }
 
-                        return ConditionParser.Matches(apartment.Rooms, should2);
+                        return ConditionParser.Matches(apartment.Rooms, terms);
                     }
                 case L.kind_Подфильтр:
                     {
-                        if (!ConditionParser.TryParse(text, out List<ConditionIssue> should, out string _))
+                        if (!ConditionParser.TryParse(text, out List<ConditionIssue> terms, out string _))
                         {
                             return false;
                         }
 
-                        return ConditionParser.MatchesSubfilter(apartment.Rooms, should);
+                        return ConditionParser.MatchesSubfilter(apartment.Rooms, terms);
                     }
                 case L.kind_Балкон:
                     {
@@ -418,14 +418,14 @@ namespace ApartmentCalc
                         // Splits at the first '=' only, so the value may itself contain '='.
                         // "H=2=3" gives key "H" and value "2=3". Text without '=' fails the
                         // condition.
-                        string[] array = text.Split(new char[] { '=' }, 2);
-                        if (array.Length < 2)
+                        string[] parts = text.Split(new char[] { '=' }, 2);
+                        if (parts.Length < 2)
                         {
                             return false;
                         }
 
-                        string key = array[0].Trim();
-                        string value = array[1].Trim();
+                        string key = parts[0].Trim();
+                        string value = parts[1].Trim();
                         // Every room must match, and an apartment with no rooms fails.
                         return apartment.Rooms.Count > 0 && apartment.Rooms.All((Room2 t) => RoomParameterEquals(doc, t, key, value));
                     }
@@ -443,8 +443,8 @@ namespace ApartmentCalc
             Room instance = (doc != null && room != null) ? (doc.GetElement(room.Id) as Room) : null;
             // A room that is not in the document or lacks the parameter compares as empty text, so
             // a "Name=" condition holds for it.
-            string text = (instance != null ? RoomParameterUtils.GetParameterText(instance, paramName) : null) ?? string.Empty;
-            return string.Equals(text.Trim(), wanted, StringComparison.CurrentCultureIgnoreCase);
+            string actual = (instance != null ? RoomParameterUtils.GetParameterText(instance, paramName) : null) ?? string.Empty;
+            return string.Equals(actual.Trim(), wanted, StringComparison.CurrentCultureIgnoreCase);
         }
 
         /// <summary>
@@ -456,16 +456,16 @@ namespace ApartmentCalc
             // The source's TypeArea is the fallback for the condition's area source. Without a
             // source, living area is the fallback.
             AreaPickKind fallback = source != null ? (AreaPickKind)source.TypeArea : AreaPickKind.Living;
-            AreaPickKind result;
-            if (AreaSourceCatalog.TryResolve(condition.AreaSource, fallback, out result))
+            AreaPickKind areaKind;
+            if (AreaSourceCatalog.TryResolve(condition.AreaSource, fallback, out areaKind))
             {
-                return ApartmentCalculator.SelectArea(apartment, result);
+                return ApartmentCalculator.SelectArea(apartment, areaKind);
             }
 
-            string text = (condition.AreaSource ?? string.Empty).Trim();
+            string paramName = (condition.AreaSource ?? string.Empty).Trim();
             // With no parameter name or no document, total area is used. Otherwise the first room
             // in the document that yields a number decides.
-            if (text.Length == 0 || doc == null)
+            if (paramName.Length == 0 || doc == null)
             {
                 return ApartmentCalculator.SelectArea(apartment, AreaPickKind.Total);
             }
@@ -477,7 +477,7 @@ namespace ApartmentCalc
                     continue;
                 }
 
-                if (RoomParameterUtils.TryGetNumber(instance, text, true, out double value))
+                if (RoomParameterUtils.TryGetNumber(instance, paramName, true, out double value))
                 {
                     return value;
                 }
@@ -536,8 +536,8 @@ namespace ApartmentCalc
         /// </summary>
         public static bool TryParseDouble(string text, out double result)
         {
-            string text2 = (text ?? string.Empty).Trim();
-            if (double.TryParse(text2, NumberStyles.Float, CultureInfo.CurrentCulture, out result))
+            string trimmed = (text ?? string.Empty).Trim();
+            if (double.TryParse(trimmed, NumberStyles.Float, CultureInfo.CurrentCulture, out result))
             {
                 return true;
             }
@@ -545,7 +545,7 @@ namespace ApartmentCalc
             // The retry replaces commas with dots for the invariant culture, so "12,5" reads as
             // 12.5 in either culture. Thousands separators are not allowed by NumberStyles.Float,
             // so "1 200" fails.
-            return double.TryParse(text2.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out result);
+            return double.TryParse(trimmed.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out result);
         }
 
         /// <summary>
@@ -561,58 +561,58 @@ namespace ApartmentCalc
             }
 
             ApartmentNamer namer = new ApartmentNamer(doc, L.mip_tabl_предв_размещен);
-            List<KeyValuePair<ClassificationResult, List<Room>>> list = new List<KeyValuePair<ClassificationResult, List<Room>>>();
-            foreach (ClassificationResult item in results)
+            List<KeyValuePair<ClassificationResult, List<Room>>> pending = new List<KeyValuePair<ClassificationResult, List<Room>>>();
+            foreach (ClassificationResult result in results)
             {
-                if (item == null || item.Apartment == null)
+                if (result == null || result.Apartment == null)
                 {
                     continue;
                 }
 
                 // Rooms are resolved before the transaction. Rooms no longer in the document are
                 // dropped.
-                List<Room> list2 = (from t in item.Apartment.Rooms.Where((Room2 t) => t != null)
+                List<Room> rooms = (from t in result.Apartment.Rooms.Where((Room2 t) => t != null)
                                     select doc.GetElement(t.Id) as Room into t
                                     where t != null
                                     select t).ToList();
                 // A result with a skip reason is counted as skipped and never reaches the
                 // transaction.
-                string text = namer.GetSkipReason(list2, item.Parameter, item.Now);
-                if (text != null)
+                string skipReason = namer.GetSkipReason(rooms, result.Parameter, result.Now);
+                if (skipReason != null)
                 {
-                    namer.Report(report, ApartmentNamer.Describe(item.Apartment) + " → " + item.Parameter + ": ", text);
+                    namer.Report(report, ApartmentNamer.Describe(result.Apartment) + " → " + result.Parameter + ": ", skipReason);
                     report.Skipped++;
                 }
                 else
                 {
-                    list.Add(new KeyValuePair<ClassificationResult, List<Room>>(item, list2));
+                    pending.Add(new KeyValuePair<ClassificationResult, List<Room>>(result, rooms));
                 }
             }
 
             // No transaction is opened when nothing is left to write.
-            if (list.Count == 0)
+            if (pending.Count == 0)
             {
                 return report;
             }
 
             using (Transaction trans = TransactionHelper.Start(doc, "Расчёт назначений квартир"))
             {
-                foreach (KeyValuePair<ClassificationResult, List<Room>> item2 in list)
+                foreach (KeyValuePair<ClassificationResult, List<Room>> entry in pending)
                 {
-                    ClassificationResult key = item2.Key;
-                    bool flag = false;
-                    foreach (Room item3 in item2.Value)
+                    ClassificationResult result = entry.Key;
+                    bool written = false;
+                    foreach (Room room in entry.Value)
                     {
                         // Each written room counts separately, but an apartment counts once if at
                         // least one of its rooms was written.
-                        if (RoomParameterUtils.TrySetText(item3, key.Parameter, key.Now, report))
+                        if (RoomParameterUtils.TrySetText(room, result.Parameter, result.Now, report))
                         {
                             report.Rooms++;
-                            flag = true;
+                            written = true;
                         }
                     }
 
-                    if (flag)
+                    if (written)
                     {
                         report.Apartments++;
                     }
@@ -620,12 +620,12 @@ namespace ApartmentCalc
 
                 // If the commit fails, a fresh report is returned, so the counts and skip messages
                 // gathered above are dropped. Only the rollback flag and the failure text remain.
-                if (!TransactionHelper.TryCommit(trans, out var text2))
+                if (!TransactionHelper.TryCommit(trans, out var error))
                 {
                     return new ChangeReport
                     {
                         RolledBack = true,
-                        Failures = { TransactionHelper.Format(L.mip_ошибка_неопределен, text2) }
+                        Failures = { TransactionHelper.Format(L.mip_ошибка_неопределен, error) }
                     };
                 }
             }
