@@ -46,51 +46,51 @@ namespace App.Tracking {
         return report;
       }
       // Walks backwards so RemoveAt does not shift items still to be visited.
-      for (int ah = _items.Count - 1; ah >= 0; ah--) {
-        long num = _numbers[ah];
-        ChangeKind tr = batch.KindOf(num);
+      for (int i = _items.Count - 1; i >= 0; i--) {
+        long number = _numbers[i];
+        ChangeKind kind = batch.KindOf(number);
         // A whole-document batch treats every held item as touched.
-        if (!batch.Whole && tr == ChangeKind.None) {
+        if (!batch.Whole && kind == ChangeKind.None) {
           continue;
         }
-        if (tr == ChangeKind.Deleted) {
-          this.RemoveAt(ah, true, report);
+        if (kind == ChangeKind.Deleted) {
+          this.RemoveAt(i, true, report);
           continue;
         }
         report.Modified = true;
-        if (TrackedSet<T0>.SafeTest(isValid, _items[ah])) {
+        if (TrackedSet<T0>.SafeTest(isValid, _items[i])) {
           continue;
         }
         // A held item that has gone invalid is swapped for a fresh fetch in the same slot; if none
         // comes back, it is dropped and remembered.
-        T0 val = TrackedSet<T0>.SafeFetch(fetch, num);
-        if (val != null) {
-          _items[ah] = val;
+        T0 fetched = TrackedSet<T0>.SafeFetch(fetch, number);
+        if (fetched != null) {
+          _items[i] = fetched;
         } else {
-          this.RemoveAt(ah, true, report);
+          this.RemoveAt(i, true, report);
         }
       }
       // Runs after the removals, so items dropped earlier in this call are candidates too.
-      for (int ai = _dropped.Count - 1; ai >= 0; ai--) {
-        long key = _dropped[ai].Key;
+      for (int i = _dropped.Count - 1; i >= 0; i--) {
+        long key = _dropped[i].Key;
         ChangeKind kind = batch.KindOf(key);
-        T0 val2 = (batch.Whole || kind == ChangeKind.Added || kind == ChangeKind.Modified) ? TrackedSet<T0>.SafeFetch(fetch, key) : null;
-        if (val2 != null && filter != null && !TrackedSet<T0>.SafeTest(filter, val2)) {
-          val2 = null;
+        T0 restored = (batch.Whole || kind == ChangeKind.Added || kind == ChangeKind.Modified) ? TrackedSet<T0>.SafeFetch(fetch, key) : null;
+        if (restored != null && filter != null && !TrackedSet<T0>.SafeTest(filter, restored)) {
+          restored = null;
         }
         // Entries not fetched, or rejected by the filter, stay remembered for later batches.
-        if (val2 == null) {
+        if (restored == null) {
           continue;
         }
-        int value = _dropped[ai].Value;
-        _dropped.RemoveAt(ai);
+        int index = _dropped[i].Value;
+        _dropped.RemoveAt(i);
         // If the number is already held, the entry is used up without inserting anything.
         if (!_numbers.Contains(key)) {
           // The old index is capped at the current count: dropped at 5 with 3 items left means
           // inserted at 3.
-          value = System.Math.Min(value, _items.Count);
-          _items.Insert(value, val2);
-          _numbers.Insert(value, key);
+          index = System.Math.Min(index, _items.Count);
+          _items.Insert(index, restored);
+          _numbers.Insert(index, key);
           report.Restored.Add(key);
         }
       }
@@ -104,18 +104,18 @@ namespace App.Tracking {
         // For a whole batch, any held or remembered item counts as changed without checking it.
         return _items.Count > 0 || _dropped.Count > 0;
       }
-      foreach (long num2 in _numbers) {
-        ChangeKind ac = batch.KindOf(num2);
-        if (ac == ChangeKind.Deleted) {
+      foreach (long number in _numbers) {
+        ChangeKind kind = batch.KindOf(number);
+        if (kind == ChangeKind.Deleted) {
           return true;
         }
-        if (includeModified && (ac == ChangeKind.Modified || ac == ChangeKind.Added)) {
+        if (includeModified && (kind == ChangeKind.Modified || kind == ChangeKind.Added)) {
           return true;
         }
       }
-      foreach (var ae in _dropped) {
-        ChangeKind ac2 = batch.KindOf(ae.Key);
-        if (ac2 == ChangeKind.Added || ac2 == ChangeKind.Modified) {
+      foreach (var entry in _dropped) {
+        ChangeKind kind = batch.KindOf(entry.Key);
+        if (kind == ChangeKind.Added || kind == ChangeKind.Modified) {
           return true;
         }
       }
@@ -125,59 +125,59 @@ namespace App.Tracking {
       if (isValid == null) {
         return 0;
       }
-      int num = 0;
-      for (int ad = _items.Count - 1; ad >= 0; ad--) {
-        if (TrackedSet<T0>.SafeTest(isValid, _items[ad])) {
+      int removed = 0;
+      for (int i = _items.Count - 1; i >= 0; i--) {
+        if (TrackedSet<T0>.SafeTest(isValid, _items[i])) {
           continue;
         }
-        T0 val = ((fetch != null) ? TrackedSet<T0>.SafeFetch(fetch, _numbers[ad]) : null);
-        if (val != null) {
-          _items[ad] = val;
+        T0 fetched = ((fetch != null) ? TrackedSet<T0>.SafeFetch(fetch, _numbers[i]) : null);
+        if (fetched != null) {
+          _items[i] = fetched;
           continue;
         }
         // Invalid items are remembered, but nothing is reported.
-        this.RemoveAt(ad, true, null);
-        num++;
+        this.RemoveAt(i, true, null);
+        removed++;
       }
-      return num;
+      return removed;
     }
     public int RemoveWhere(Func<T0, bool> predicate, bool remember = false) {
       if (predicate == null) {
         return 0;
       }
-      int num = 0;
-      for (int ac = _items.Count - 1; ac >= 0; ac--) {
-        bool flag;
+      int removed = 0;
+      for (int i = _items.Count - 1; i >= 0; i--) {
+        bool matches;
         try {
-          flag = predicate(_items[ac]);
+          matches = predicate(_items[i]);
         } catch {
           // A predicate that throws counts as a match, so that item is removed.
-          flag = true;
+          matches = true;
         }
-        if (flag) {
-          this.RemoveAt(ac, remember, null);
-          num++;
+        if (matches) {
+          this.RemoveAt(i, remember, null);
+          removed++;
         }
       }
-      return num;
+      return removed;
     }
     void RemoveAt(int index, bool remember, ChangeReport report) {
-      long num = _numbers[index];
+      long number = _numbers[index];
       if (remember) {
         // Clearing first keeps at most one remembered entry per number.
-        this.Forget(num);
-        _dropped.Add(new KeyValuePair<long, int>(num, index));
+        this.Forget(number);
+        _dropped.Add(new KeyValuePair<long, int>(number, index));
       }
       if (report != null) {
-        report.Deleted.Add(num);
+        report.Deleted.Add(number);
       }
       _items.RemoveAt(index);
       _numbers.RemoveAt(index);
     }
     void Forget(long number) {
-      for (int ab = _dropped.Count - 1; ab >= 0; ab--) {
-        if (_dropped[ab].Key == number) {
-          _dropped.RemoveAt(ab);
+      for (int i = _dropped.Count - 1; i >= 0; i--) {
+        if (_dropped[i].Key == number) {
+          _dropped.RemoveAt(i);
         }
       }
     }
