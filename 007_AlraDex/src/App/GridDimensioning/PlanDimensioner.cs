@@ -465,37 +465,37 @@ namespace App.GridDimensioning
         private static List<List<KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ>>> GroupPiles(List<KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ>> points, double distance, bool toEvery) {
             List<List<KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ>>> groups = new List<List<KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ>>>();
             foreach (KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ> point in points) {
-                List<KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ>> list = null;
-                foreach (List<KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ>> item in groups) {
-                    if ((!toEvery) ? item.Any((KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ> member) => member.Value.DistanceTo(point.Value) <= distance) : item.All((KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ> member) => member.Value.DistanceTo(point.Value) <= distance)) {
-                        list = item;
+                List<KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ>> target = null;
+                foreach (List<KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ>> group in groups) {
+                    if ((!toEvery) ? group.Any((KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ> member) => member.Value.DistanceTo(point.Value) <= distance) : group.All((KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ> member) => member.Value.DistanceTo(point.Value) <= distance)) {
+                        target = group;
                         break;
                     }
                 }
-                if (list == null) {
-                    list = new List<KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ>>();
-                    groups.Add(list);
+                if (target == null) {
+                    target = new List<KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ>>();
+                    groups.Add(target);
                 }
-                list.Add(point);
+                target.Add(point);
             }
             return groups;
         }
 
         private static DimensionChain.Result CreatePileChain(DimensionContext context, List<KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ>> group, Autodesk.Revit.DB.XYZ direction, Autodesk.Revit.DB.XYZ across, Dictionary<Autodesk.Revit.DB.ElementId, ViewAxis> axes, bool horizontal, bool below, List<GridDimensioner.GridLine> grids, AlraDex.Dimensions.PlanDimSettings.PileSettings settings, DimensionResult result) {
-            List<DimensionChain.Entry> list = new List<DimensionChain.Entry>();
+            List<DimensionChain.Entry> entries = new List<DimensionChain.Entry>();
             Autodesk.Revit.DB.Document doc = context.Doc;
-            foreach (KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ> item in group) {
+            foreach (KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ> pile in group) {
                 // Piles rejected as oblique have no recorded axis and are left out of every chain.
-                if (!axes.TryGetValue(item.Key.Id, out ViewAxis value)) {
+                if (!axes.TryGetValue(pile.Key.Id, out ViewAxis axis)) {
                     continue;
                 }
                 // A LeftRight pile measured horizontally uses its CenterLeftRight plane; every
                 // other combination uses CenterFrontBack.
-                bool flag = (horizontal ? (value == ViewAxis.LeftRight) : (value == ViewAxis.FrontBack));
-                FamilyInstanceReferenceType familyInstanceReferenceType = (flag ? FamilyInstanceReferenceType.CenterLeftRight : FamilyInstanceReferenceType.CenterFrontBack);
+                bool useLeftRight = (horizontal ? (axis == ViewAxis.LeftRight) : (axis == ViewAxis.FrontBack));
+                FamilyInstanceReferenceType referenceType = (useLeftRight ? FamilyInstanceReferenceType.CenterLeftRight : FamilyInstanceReferenceType.CenterFrontBack);
                 Autodesk.Revit.DB.Reference reference = null;
                 try {
-                    IList<Autodesk.Revit.DB.Reference> references = item.Key.GetReferences(familyInstanceReferenceType);
+                    IList<Autodesk.Revit.DB.Reference> references = pile.Key.GetReferences(referenceType);
                     if (references != null && references.Count > 0) {
                         reference = references[0];
                     }
@@ -503,38 +503,38 @@ namespace App.GridDimensioning
                 }
                 // Piles whose centre reference is missing or unstable are reported per pile and
                 // omitted. The chain still goes ahead if at least two entries remain.
-                if (!IsStableReference(doc, reference, item.Key.Id)) {
-                    result.Failures.Add($"{Resources.StringTable.GetString294()}{DescribeElement(item.Key)}{Resources.StringTable.GetString295()}{(flag ? Resources.StringTable.GetString297() : Resources.StringTable.GetString296())}{Resources.StringTable.GetString298()}");
+                if (!IsStableReference(doc, reference, pile.Key.Id)) {
+                    result.Failures.Add($"{Resources.StringTable.GetString294()}{DescribeElement(pile.Key)}{Resources.StringTable.GetString295()}{(useLeftRight ? Resources.StringTable.GetString297() : Resources.StringTable.GetString296())}{Resources.StringTable.GetString298()}");
                 } else {
-                    list.Add(new DimensionChain.Entry {
+                    entries.Add(new DimensionChain.Entry {
                         Reference = reference,
-                        At = item.Value.DotProduct(direction)
+                        At = pile.Value.DotProduct(direction)
                     });
                 }
             }
-            if (settings.ToGrids && list.Count > 0) {
-                double low = list.Min((DimensionChain.Entry entry) => entry.At);
-                double high = list.Max((DimensionChain.Entry entry) => entry.At);
+            if (settings.ToGrids && entries.Count > 0) {
+                double low = entries.Min((DimensionChain.Entry entry) => entry.At);
+                double high = entries.Max((DimensionChain.Entry entry) => entry.At);
                 DimensionChain.Entry? lowerGrid = FindNextGrid(grids, direction, low, false);
                 DimensionChain.Entry? upperGrid = FindNextGrid(grids, direction, high, true);
                 if (lowerGrid.HasValue) {
-                    list.Add(lowerGrid.Value);
+                    entries.Add(lowerGrid.Value);
                 }
                 if (upperGrid.HasValue) {
-                    list.Add(upperGrid.Value);
+                    entries.Add(upperGrid.Value);
                 }
             }
-            if (list.Count < 2) {
+            if (entries.Count < 2) {
                 return DimensionChain.Result.Nothing;
             }
             // The line sits one Step beyond the outermost pile of the group on the chosen side.
-            double num = ((!below) ? (group.Max((KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ> member) => member.Value.DotProduct(across)) + context.Step) : (group.Min((KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ> member) => member.Value.DotProduct(across)) - context.Step));
+            double linePosition = ((!below) ? (group.Max((KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ> member) => member.Value.DotProduct(across)) + context.Step) : (group.Min((KeyValuePair<Autodesk.Revit.DB.FamilyInstance, Autodesk.Revit.DB.XYZ> member) => member.Value.DotProduct(across)) - context.Step));
             // The first pile supplies the component outside the plane, normally the pile
             // elevation.
             Autodesk.Revit.DB.XYZ origin = group[0].Value;
-            Autodesk.Revit.DB.XYZ start = ProjectPoint(origin, direction, list.Min((DimensionChain.Entry entry) => entry.At), across, num);
-            Autodesk.Revit.DB.XYZ end = ProjectPoint(origin, direction, list.Max((DimensionChain.Entry entry) => entry.At), across, num);
-            return DimensionChain.Create(context.Doc, context.View, list, start, end, context.Type, 0.0, context.Known, context.Built);
+            Autodesk.Revit.DB.XYZ start = ProjectPoint(origin, direction, entries.Min((DimensionChain.Entry entry) => entry.At), across, linePosition);
+            Autodesk.Revit.DB.XYZ end = ProjectPoint(origin, direction, entries.Max((DimensionChain.Entry entry) => entry.At), across, linePosition);
+            return DimensionChain.Create(context.Doc, context.View, entries, start, end, context.Type, 0.0, context.Known, context.Built);
         }
 
         public static DimensionResult BuildAreaReinforcementDimensions(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.View view, IList<Autodesk.Revit.DB.Structure.AreaReinforcement> areas, AlraDex.Dimensions.PlanDimSettings.AreaSettings settings, Autodesk.Revit.DB.DimensionType type) {
@@ -603,7 +603,7 @@ namespace App.GridDimensioning
         }
 
         private static DimensionChain.Result CreateAreaChain(DimensionContext context, List<DimensionChain.Entry> measured, List<DimensionChain.Entry> across, Autodesk.Revit.DB.XYZ direction, Autodesk.Revit.DB.XYZ crossDirection, bool below, List<GridDimensioner.GridLine> grids, AlraDex.Dimensions.PlanDimSettings.AreaSettings settings) {
-            List<DimensionChain.Entry> list = new List<DimensionChain.Entry>(measured);
+            List<DimensionChain.Entry> entries = new List<DimensionChain.Entry>(measured);
             if (settings.ToGrids) {
                 double low = measured.Min((DimensionChain.Entry entry) => entry.At);
                 double high = measured.Max((DimensionChain.Entry entry) => entry.At);
@@ -611,7 +611,7 @@ namespace App.GridDimensioning
                     if (!(Math.Abs(grid.Direction.DotProduct(direction)) > 0.01)) {
                         double at = grid.Origin.DotProduct(direction);
                         if (!(at < low - 1E-06) && !(at > high + 1E-06)) {
-                            list.Add(new DimensionChain.Entry {
+                            entries.Add(new DimensionChain.Entry {
                                 Reference = grid.Reference,
                                 At = at
                             });
@@ -619,14 +619,14 @@ namespace App.GridDimensioning
                     }
                 }
             }
-            if (list.Count < 2) {
+            if (entries.Count < 2) {
                 return DimensionChain.Result.Nothing;
             }
             double linePosition = (below ? (across.Min((DimensionChain.Entry entry) => entry.At) - context.Step) : (across.Max((DimensionChain.Entry entry) => entry.At) + context.Step));
             Autodesk.Revit.DB.XYZ origin = Autodesk.Revit.DB.XYZ.Zero;
-            Autodesk.Revit.DB.XYZ start = ProjectPoint(origin, direction, list.Min((DimensionChain.Entry entry) => entry.At), crossDirection, linePosition);
-            Autodesk.Revit.DB.XYZ end = ProjectPoint(origin, direction, list.Max((DimensionChain.Entry entry) => entry.At), crossDirection, linePosition);
-            return DimensionChain.Create(context.Doc, context.View, list, start, end, context.Type, 0.0, context.Known, context.Built);
+            Autodesk.Revit.DB.XYZ start = ProjectPoint(origin, direction, entries.Min((DimensionChain.Entry entry) => entry.At), crossDirection, linePosition);
+            Autodesk.Revit.DB.XYZ end = ProjectPoint(origin, direction, entries.Max((DimensionChain.Entry entry) => entry.At), crossDirection, linePosition);
+            return DimensionChain.Create(context.Doc, context.View, entries, start, end, context.Type, 0.0, context.Known, context.Built);
         }
 
         private static string GetElementName(Autodesk.Revit.DB.Element element) {
@@ -664,8 +664,8 @@ namespace App.GridDimensioning
 
         private static List<DimensionChain.Entry> GetFaceEntries(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.View view, Autodesk.Revit.DB.Element element, Autodesk.Revit.DB.XYZ direction) {
             List<DimensionChain.Entry> entries = new List<DimensionChain.Entry>();
-            foreach (Reference item in WallDimensioner2.GetFaceReferences(WallDimensioner2.GetViewGeometry(element, view), direction)) {
-                AddFaceEntry(doc, entries, item, direction);
+            foreach (Reference reference in WallDimensioner2.GetFaceReferences(WallDimensioner2.GetViewGeometry(element, view), direction)) {
+                AddFaceEntry(doc, entries, reference, direction);
             }
             return entries;
         }
@@ -698,10 +698,10 @@ namespace App.GridDimensioning
             if (entries.Count <= 2) {
                 return new List<DimensionChain.Entry>(entries);
             }
-            List<DimensionChain.Entry> list = entries.OrderBy((DimensionChain.Entry entry) => entry.At).ToList();
+            List<DimensionChain.Entry> sorted = entries.OrderBy((DimensionChain.Entry entry) => entry.At).ToList();
             return new List<DimensionChain.Entry> {
-                list[0],
-                list[list.Count - 1]
+                sorted[0],
+                sorted[sorted.Count - 1]
             };
         }
 
@@ -711,15 +711,15 @@ namespace App.GridDimensioning
 
         private static DimensionChain.Entry? FindNearestParallelGrid(List<GridDimensioner.GridLine> grids, Autodesk.Revit.DB.XYZ along, Autodesk.Revit.DB.XYZ measure, Autodesk.Revit.DB.XYZ point) {
             GridDimensioner.GridLine best = null;
-            double num = double.MaxValue;
-            foreach (GridDimensioner.GridLine item in grids) {
+            double bestDistance = double.MaxValue;
+            foreach (GridDimensioner.GridLine grid in grids) {
                 // Keeps only grids parallel to along; the closest along measure wins. On equal
                 // distance the first grid found is kept.
-                if (!(Math.Abs(item.Direction.DotProduct(along)) < 0.9999)) {
-                    double num2 = Math.Abs(item.Origin.DotProduct(measure) - point.DotProduct(measure));
-                    if (!(num2 >= num)) {
-                        best = item;
-                        num = num2;
+                if (!(Math.Abs(grid.Direction.DotProduct(along)) < 0.9999)) {
+                    double distance = Math.Abs(grid.Origin.DotProduct(measure) - point.DotProduct(measure));
+                    if (!(distance >= bestDistance)) {
+                        best = grid;
+                        bestDistance = distance;
                     }
                 }
             }
@@ -738,18 +738,18 @@ namespace App.GridDimensioning
         /// </summary>
         private static DimensionChain.Entry? FindNextGrid(List<GridDimensioner.GridLine> grids, Autodesk.Revit.DB.XYZ direction, double position, bool above) {
             GridDimensioner.GridLine best = null;
-            double num = double.MaxValue;
-            foreach (GridDimensioner.GridLine item in grids) {
-                if (!(Math.Abs(item.Direction.DotProduct(direction)) > 0.01)) {
-                    double num2 = item.Origin.DotProduct(direction);
-                    if (!above || !(num2 <= position)) {
-                        if (!above && num2 >= position) {
+            double bestDistance = double.MaxValue;
+            foreach (GridDimensioner.GridLine grid in grids) {
+                if (!(Math.Abs(grid.Direction.DotProduct(direction)) > 0.01)) {
+                    double at = grid.Origin.DotProduct(direction);
+                    if (!above || !(at <= position)) {
+                        if (!above && at >= position) {
                             continue;
                         }
-                        double num3 = Math.Abs(num2 - position);
-                        if (!(num3 >= num)) {
-                            best = item;
-                            num = num3;
+                        double distance = Math.Abs(at - position);
+                        if (!(distance >= bestDistance)) {
+                            best = grid;
+                            bestDistance = distance;
                         }
                     }
                 }
@@ -818,21 +818,21 @@ namespace App.GridDimensioning
             /// </summary>
             public string Summary {
                 get {
-                    string text = Resources.StringTable.GetString384() + Chains;
-                    List<string> list = new List<string>();
+                    string summary = Resources.StringTable.GetString384() + Chains;
+                    List<string> parts = new List<string>();
                     if (Duplicates > 0) {
-                        list.Add(Resources.StringTable.GetString385() + Duplicates);
+                        parts.Add(Resources.StringTable.GetString385() + Duplicates);
                     }
                     if (Oblique > 0) {
-                        list.Add(Resources.StringTable.GetString389() + Oblique);
+                        parts.Add(Resources.StringTable.GetString389() + Oblique);
                     }
                     if (Skipped > 0) {
-                        list.Add(Resources.StringTable.GetString390() + Skipped);
+                        parts.Add(Resources.StringTable.GetString390() + Skipped);
                     }
-                    if (list.Count > 0) {
-                        text = text + Resources.StringTable.GetString388() + string.Join(Resources.StringTable.GetString110(), list);
+                    if (parts.Count > 0) {
+                        summary = summary + Resources.StringTable.GetString388() + string.Join(Resources.StringTable.GetString110(), parts);
                     }
-                    return text;
+                    return summary;
                 }
             }
 
