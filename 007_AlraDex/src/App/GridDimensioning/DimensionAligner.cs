@@ -24,44 +24,44 @@ namespace App.GridDimensioning
         /// </summary>
         public static List<DimensionAligner.AlignmentEntry> BuildEntries(Document s, Dimension t, XYZ u)
         {
-            List<DimensionAligner.AlignmentEntry> v = new List<DimensionAligner.AlignmentEntry>();
+            List<DimensionAligner.AlignmentEntry> entries = new List<DimensionAligner.AlignmentEntry>();
             if (t is null)
             {
-                return v;
+                return entries;
             }
-            string w = GetDimensionKey(t);
-            List<string> x = GetReferenceKeys(s, t);
+            string dimensionKey = GetDimensionKey(t);
+            List<string> keys = GetReferenceKeys(s, t);
             // Segments can throw on some dimensions; that case is treated the same as a
             // single-segment dimension.
-            DimensionSegmentArray y = (DimensionSegmentArray)null;
+            DimensionSegmentArray segments = null;
             try
             {
-                y = t.Segments;
+                segments = t.Segments;
             }
             catch
             {
             }
-            if (y is not null && y.Size >= 2)
+            if (segments is not null && segments.Size >= 2)
             {
-                for (int z = 0; z < y.Size; z++)
+                for (int i = 0; i < segments.Size; i++)
                 {
-                    DimensionSegment aa = y[z];
+                    DimensionSegment segment = segments[i];
                     // Segment numbers start at 1 so that they differ from 0, which marks a whole
                     // single-segment dimension.
-                    v.Add(new DimensionAligner.AlignmentEntry()
+                    entries.Add(new DimensionAligner.AlignmentEntry()
                     {
-                        Slot = CreateItem((IList<string>)x, z, GetOrigin(aa), GetValue(aa), ReadLabel(aa), u, w, z + 1),
-                        TextPosition = GetTextPosition(aa)
+                        Slot = CreateItem(keys, i, GetOrigin(segment), GetValue(segment), ReadLabel(segment), u, dimensionKey, i + 1),
+                        TextPosition = GetTextPosition(segment)
                     });
                 }
-                return v;
+                return entries;
             }
-            v.Add(new DimensionAligner.AlignmentEntry()
+            entries.Add(new DimensionAligner.AlignmentEntry()
             {
-                Slot = CreateItem((IList<string>)x, 0, GetOrigin(t), GetValue(t), ReadLabel(t), u, w, 0),
+                Slot = CreateItem(keys, 0, GetOrigin(t), GetValue(t), ReadLabel(t), u, dimensionKey, 0),
                 TextPosition = GetTextPosition(t)
             });
-            return v;
+            return entries;
         }
 
         /// <summary>
@@ -85,33 +85,33 @@ namespace App.GridDimensioning
             {
                 return;
             }
-            List<AnnotationItem> list1 = System.Linq.Enumerable.ToList<AnnotationItem>(System.Linq.Enumerable.Select<DimensionAligner.AlignmentEntry, AnnotationItem>((IEnumerable<DimensionAligner.AlignmentEntry>)t, DimensionAligner.PredicateCache.SlotSelector ?? (DimensionAligner.PredicateCache.SlotSelector = new Func<DimensionAligner.AlignmentEntry, AnnotationItem>(DimensionAligner.PredicateCache.Instance.SlotOf))));
-            List<DimensionAligner.AlignmentTarget> list2 = BuildTargets(s, u, v);
-            // numArray has one slot per target, holding the index of the matched entry or a
+            List<AnnotationItem> savedSlots = System.Linq.Enumerable.ToList<AnnotationItem>(System.Linq.Enumerable.Select<DimensionAligner.AlignmentEntry, AnnotationItem>((IEnumerable<DimensionAligner.AlignmentEntry>)t, DimensionAligner.PredicateCache.SlotSelector ?? (DimensionAligner.PredicateCache.SlotSelector = new Func<DimensionAligner.AlignmentEntry, AnnotationItem>(DimensionAligner.PredicateCache.Instance.SlotOf))));
+            List<DimensionAligner.AlignmentTarget> targets = BuildTargets(s, u, v);
+            // matches has one slot per target, holding the index of the matched entry or a
             // negative value when no entry matched that target.
-            int[] numArray = AnnotationMatcher.MatchByPairAndTolerance((IList<AnnotationItem>)list1, (IList<AnnotationItem>)System.Linq.Enumerable.ToList<AnnotationItem>(System.Linq.Enumerable.Select<DimensionAligner.AlignmentTarget, AnnotationItem>((IEnumerable<DimensionAligner.AlignmentTarget>)list2, DimensionAligner.PredicateCache.TargetSlotSelector ?? (DimensionAligner.PredicateCache.TargetSlotSelector = new Func<DimensionAligner.AlignmentTarget, AnnotationItem>(DimensionAligner.PredicateCache.Instance.SlotOf)))), Tolerance);
-            List<AnnotationItem> mList = new List<AnnotationItem>();
-            bool flag = false;
-            for (int index = 0; index < list2.Count; ++index)
+            int[] matches = AnnotationMatcher.MatchByPairAndTolerance(savedSlots, (IList<AnnotationItem>)System.Linq.Enumerable.ToList<AnnotationItem>(System.Linq.Enumerable.Select<DimensionAligner.AlignmentTarget, AnnotationItem>(targets, DimensionAligner.PredicateCache.TargetSlotSelector ?? (DimensionAligner.PredicateCache.TargetSlotSelector = new Func<DimensionAligner.AlignmentTarget, AnnotationItem>(DimensionAligner.PredicateCache.Instance.SlotOf)))), Tolerance);
+            List<AnnotationItem> labelFailures = new List<AnnotationItem>();
+            bool hasPositions = false;
+            for (int index = 0; index < targets.Count; ++index)
             {
-                if (numArray[index] >= 0)
+                if (matches[index] >= 0)
                 {
-                    DimensionAligner.AlignmentEntry en = t[numArray[index]];
-                    if (en.TextPosition != null)
+                    DimensionAligner.AlignmentEntry entry = t[matches[index]];
+                    if (entry.TextPosition != null)
                     {
-                        flag = true;
+                        hasPositions = true;
                     }
                     // Label failures are collected so they are reported with the unmatched entries
                     // rather than aborting the remaining targets.
-                    if (en.Slot.Label != null && !en.Slot.Label.IsEmpty)
+                    if (entry.Slot.Label != null && !entry.Slot.Label.IsEmpty)
                     {
                         try
                         {
-                            list2[index].SetLabel(en.Slot.Label);
+                            targets[index].SetLabel(entry.Slot.Label);
                         }
                         catch
                         {
-                            mList.Add(en.Slot);
+                            labelFailures.Add(entry.Slot);
                         }
                     }
                 }
@@ -119,24 +119,24 @@ namespace App.GridDimensioning
             // Text positions are written only after a regenerate, because the label changes above
             // may move the text. Targets are rebuilt so the writers hold fresh segments from the
             // regenerated dimension.
-            if (flag)
+            if (hasPositions)
             {
                 s.Regenerate();
-                list2 = BuildTargets(s, u, v);
-                // The index bound also checks numArray because the rebuilt target list could
+                targets = BuildTargets(s, u, v);
+                // The index bound also checks matches because the rebuilt target list could
                 // differ in length from the first one.
-                for (int index = 0; index < list2.Count && index < numArray.Length; ++index)
+                for (int index = 0; index < targets.Count && index < matches.Length; ++index)
                 {
-                    if (numArray[index] >= 0)
+                    if (matches[index] >= 0)
                     {
-                        XYZ position = t[numArray[index]].TextPosition;
+                        XYZ position = t[matches[index]].TextPosition;
                         if (position != null)
                         {
                             try
                             {
                                 // A position that cannot be set is ignored on purpose and is not
                                 // reported.
-                                list2[index].SetPosition(position);
+                                targets[index].SetPosition(position);
                             }
                             catch
                             {
@@ -145,15 +145,15 @@ namespace App.GridDimensioning
                     }
                 }
             }
-            List<AnnotationItem> m1 = AnnotationMatcher.SelectUnmatched((IList<AnnotationItem>)list1, numArray);
-            m1.AddRange((IEnumerable<AnnotationItem>)mList);
+            List<AnnotationItem> unmatched = AnnotationMatcher.SelectUnmatched(savedSlots, matches);
+            unmatched.AddRange(labelFailures);
             // A null description means there is nothing to report, and w is left untouched.
-            string str = AnnotationMatcher.DescribeAnnotations((IList<AnnotationItem>)m1);
-            if (str == null)
+            string description = AnnotationMatcher.DescribeAnnotations(unmatched);
+            if (description == null)
             {
                 return;
             }
-            w.Add(str);
+            w.Add(description);
         }
 
         /// <summary>
@@ -161,12 +161,12 @@ namespace App.GridDimensioning
         /// </summary>
         public static bool HasLabeledEntries(Document s, Dimension t, XYZ u)
         {
-            List<DimensionAligner.AlignmentEntry> en = BuildEntries(s, t, u);
-            if (en.Count == 0)
+            List<DimensionAligner.AlignmentEntry> entries = BuildEntries(s, t, u);
+            if (entries.Count == 0)
             {
                 return false;
             }
-            return en.Any<DimensionAligner.AlignmentEntry>(DimensionAligner.PredicateCache.LabeledFilter ?? (DimensionAligner.PredicateCache.LabeledFilter = new Func<DimensionAligner.AlignmentEntry, bool>(DimensionAligner.PredicateCache.Instance.HasLabel)));
+            return entries.Any<DimensionAligner.AlignmentEntry>(DimensionAligner.PredicateCache.LabeledFilter ?? (DimensionAligner.PredicateCache.LabeledFilter = new Func<DimensionAligner.AlignmentEntry, bool>(DimensionAligner.PredicateCache.Instance.HasLabel)));
         }
 
         /// <summary>
@@ -175,189 +175,189 @@ namespace App.GridDimensioning
         /// dimension. Null dimensions are skipped.
         /// </summary>
         private static List<DimensionAligner.AlignmentTarget> BuildTargets(
-          Document s,
-          IList<Dimension> t,
-          XYZ u)
+          Document doc,
+          IList<Dimension> dimensions,
+          XYZ direction)
         {
-            List<DimensionAligner.AlignmentTarget> eoList = new List<DimensionAligner.AlignmentTarget>();
-            foreach (Dimension dimension in (IEnumerable<Dimension>)t)
+            List<DimensionAligner.AlignmentTarget> targets = new List<DimensionAligner.AlignmentTarget>();
+            foreach (Dimension dimension in dimensions)
             {
-                DimensionAligner.WholeDimensionWriter eq = new DimensionAligner.WholeDimensionWriter();
+                DimensionAligner.WholeDimensionWriter wholeWriter = new DimensionAligner.WholeDimensionWriter();
                 if (dimension is not null)
                 {
-                    List<string> a = GetReferenceKeys(s, dimension);
-                    DimensionSegmentArray dimensionSegmentArray = (DimensionSegmentArray)null;
+                    List<string> keys = GetReferenceKeys(doc, dimension);
+                    DimensionSegmentArray segments = null;
                     try
                     {
-                        dimensionSegmentArray = dimension.Segments;
+                        segments = dimension.Segments;
                     }
                     catch
                     {
                     }
-                    if (dimensionSegmentArray is not null && dimensionSegmentArray.Size >= 2)
+                    if (segments is not null && segments.Size >= 2)
                     {
-                        for (int index = 0; index < dimensionSegmentArray.Size; ++index)
+                        for (int index = 0; index < segments.Size; ++index)
                         {
                             // A new writer is created for each segment so that every closure holds
                             // its own segment and does not share the loop variable.
-                            DimensionAligner.SegmentWriter er = new DimensionAligner.SegmentWriter();
-                            er.segment = dimensionSegmentArray[index];
-                            eoList.Add(new DimensionAligner.AlignmentTarget()
+                            DimensionAligner.SegmentWriter segmentWriter = new DimensionAligner.SegmentWriter();
+                            segmentWriter.segment = segments[index];
+                            targets.Add(new DimensionAligner.AlignmentTarget()
                             {
-                                Slot = CreateItem((IList<string>)a, index, GetOrigin(er.segment), GetValue(er.segment), (DimensionLabel)null, u, (string)null, index + 1),
-                                SetLabel = new Action<DimensionLabel>(er.ApplyLabel),
-                                SetPosition = new Action<XYZ>(er.ApplyPosition)
+                                Slot = CreateItem(keys, index, GetOrigin(segmentWriter.segment), GetValue(segmentWriter.segment), (DimensionLabel)null, direction, (string)null, index + 1),
+                                SetLabel = new Action<DimensionLabel>(segmentWriter.ApplyLabel),
+                                SetPosition = new Action<XYZ>(segmentWriter.ApplyPosition)
                             });
                         }
                     }
                     else
                     {
-                        eq.whole = dimension;
-                        eoList.Add(new DimensionAligner.AlignmentTarget()
+                        wholeWriter.whole = dimension;
+                        targets.Add(new DimensionAligner.AlignmentTarget()
                         {
-                            Slot = CreateItem((IList<string>)a, 0, GetOrigin(eq.whole), GetValue(eq.whole), (DimensionLabel)null, u, (string)null, 0),
-                            SetLabel = new Action<DimensionLabel>(eq.ApplyLabel),
-                            SetPosition = new Action<XYZ>(eq.ApplyPosition)
+                            Slot = CreateItem(keys, 0, GetOrigin(wholeWriter.whole), GetValue(wholeWriter.whole), (DimensionLabel)null, direction, (string)null, 0),
+                            SetLabel = new Action<DimensionLabel>(wholeWriter.ApplyLabel),
+                            SetPosition = new Action<XYZ>(wholeWriter.ApplyPosition)
                         });
                     }
                 }
             }
-            return eoList;
+            return targets;
         }
 
         /// <summary>
         /// Only non-empty parts are copied, so an empty saved part never clears text the rebuilt
         /// segment already has.
         /// </summary>
-        private static void ApplyLabel(DimensionLabel s, DimensionSegment t)
+        private static void ApplyLabel(DimensionLabel label, DimensionSegment segment)
         {
-            if (!string.IsNullOrEmpty(s.ValueOverride))
+            if (!string.IsNullOrEmpty(label.ValueOverride))
             {
-                t.ValueOverride = s.ValueOverride;
+                segment.ValueOverride = label.ValueOverride;
             }
-            if (!string.IsNullOrEmpty(s.Prefix))
+            if (!string.IsNullOrEmpty(label.Prefix))
             {
-                t.Prefix = s.Prefix;
+                segment.Prefix = label.Prefix;
             }
-            if (!string.IsNullOrEmpty(s.Suffix))
+            if (!string.IsNullOrEmpty(label.Suffix))
             {
-                t.Suffix = s.Suffix;
+                segment.Suffix = label.Suffix;
             }
-            if (!string.IsNullOrEmpty(s.Above))
+            if (!string.IsNullOrEmpty(label.Above))
             {
-                t.Above = s.Above;
+                segment.Above = label.Above;
             }
-            if (string.IsNullOrEmpty(s.Below))
+            if (string.IsNullOrEmpty(label.Below))
             {
                 return;
             }
-            t.Below = s.Below;
+            segment.Below = label.Below;
         }
 
-        private static void ApplyLabel(DimensionLabel s, Dimension t)
+        private static void ApplyLabel(DimensionLabel label, Dimension dimension)
         {
-            if (!string.IsNullOrEmpty(s.ValueOverride))
+            if (!string.IsNullOrEmpty(label.ValueOverride))
             {
-                t.ValueOverride = s.ValueOverride;
+                dimension.ValueOverride = label.ValueOverride;
             }
-            if (!string.IsNullOrEmpty(s.Prefix))
+            if (!string.IsNullOrEmpty(label.Prefix))
             {
-                t.Prefix = s.Prefix;
+                dimension.Prefix = label.Prefix;
             }
-            if (!string.IsNullOrEmpty(s.Suffix))
+            if (!string.IsNullOrEmpty(label.Suffix))
             {
-                t.Suffix = s.Suffix;
+                dimension.Suffix = label.Suffix;
             }
-            if (!string.IsNullOrEmpty(s.Above))
+            if (!string.IsNullOrEmpty(label.Above))
             {
-                t.Above = s.Above;
+                dimension.Above = label.Above;
             }
-            if (string.IsNullOrEmpty(s.Below))
+            if (string.IsNullOrEmpty(label.Below))
             {
                 return;
             }
-            t.Below = s.Below;
+            dimension.Below = label.Below;
         }
 
         /// <summary>
-        /// The keys are the references on either side of segment t. A missing reference gets a
-        /// random GUID so it can never match anything. At is the origin's distance along x, or NaN
-        /// when either the origin or x is missing.
+        /// The keys are the references on either side of segment index. A missing reference gets a
+        /// random GUID so it can never match anything. At is the origin's distance along direction,
+        /// or NaN when either the origin or direction is missing.
         /// </summary>
         private static AnnotationItem CreateItem(
-          IList<string> s,
-          int t,
-          XYZ u,
-          double v,
-          DimensionLabel w,
-          XYZ x,
-          string y,
-          int z)
+          IList<string> keys,
+          int index,
+          XYZ origin,
+          double value,
+          DimensionLabel label,
+          XYZ direction,
+          string owner,
+          int number)
         {
             return new AnnotationItem()
             {
-                KeyA = t < s.Count ? s[t] : Guid.NewGuid().ToString(),
-                KeyB = t + 1 < s.Count ? s[t + 1] : Guid.NewGuid().ToString(),
-                At = u != null && x != null ? u.DotProduct(x) : double.NaN,
-                Value = v,
-                Label = w,
-                Owner = y,
-                Number = z
+                KeyA = index < keys.Count ? keys[index] : Guid.NewGuid().ToString(),
+                KeyB = index + 1 < keys.Count ? keys[index + 1] : Guid.NewGuid().ToString(),
+                At = origin != null && direction != null ? origin.DotProduct(direction) : double.NaN,
+                Value = value,
+                Label = label,
+                Owner = owner,
+                Number = number
             };
         }
 
         /// <summary>
-        /// Returns one key per reference, in order, so that index t and t+1 bracket segment t. A
+        /// Returns one key per reference, in order, so that index i and i+1 bracket segment i. A
         /// reference without a stable representation gets a unique GUID, which keeps the count and
         /// positions intact.
         /// </summary>
-        private static List<string> GetReferenceKeys(Document s, Dimension t)
+        private static List<string> GetReferenceKeys(Document doc, Dimension dimension)
         {
-            List<string> stringList = new List<string>();
-            ReferenceArray referenceArray = (ReferenceArray)null;
+            List<string> keys = new List<string>();
+            ReferenceArray references = null;
             try
             {
-                referenceArray = t.References;
+                references = dimension.References;
             }
             catch
             {
             }
-            if (referenceArray == null)
+            if (references == null)
             {
-                return stringList;
+                return keys;
             }
-            foreach (Reference reference in referenceArray)
+            foreach (Reference reference in references)
             {
-                string str = (string)null;
+                string key = null;
                 try
                 {
                     if (reference is not null)
                     {
-                        str = reference.ConvertToStableRepresentation(s);
+                        key = reference.ConvertToStableRepresentation(doc);
                     }
                 }
                 catch
                 {
                 }
-                stringList.Add(string.IsNullOrEmpty(str) ? Guid.NewGuid().ToString() : str);
+                keys.Add(string.IsNullOrEmpty(key) ? Guid.NewGuid().ToString() : key);
             }
-            return stringList;
+            return keys;
         }
 
         /// <summary>
         /// Returns null when the label properties cannot be read.
         /// </summary>
-        private static DimensionLabel ReadLabel(DimensionSegment s)
+        private static DimensionLabel ReadLabel(DimensionSegment segment)
         {
             try
             {
                 return new DimensionLabel()
                 {
-                    ValueOverride = s.ValueOverride,
-                    Prefix = s.Prefix,
-                    Suffix = s.Suffix,
-                    Above = s.Above,
-                    Below = s.Below
+                    ValueOverride = segment.ValueOverride,
+                    Prefix = segment.Prefix,
+                    Suffix = segment.Suffix,
+                    Above = segment.Above,
+                    Below = segment.Below
                 };
             }
             catch
@@ -366,17 +366,17 @@ namespace App.GridDimensioning
             }
         }
 
-        private static DimensionLabel ReadLabel(Dimension s)
+        private static DimensionLabel ReadLabel(Dimension dimension)
         {
             try
             {
                 return new DimensionLabel()
                 {
-                    ValueOverride = s.ValueOverride,
-                    Prefix = s.Prefix,
-                    Suffix = s.Suffix,
-                    Above = s.Above,
-                    Below = s.Below
+                    ValueOverride = dimension.ValueOverride,
+                    Prefix = dimension.Prefix,
+                    Suffix = dimension.Suffix,
+                    Above = dimension.Above,
+                    Below = dimension.Below
                 };
             }
             catch
@@ -385,11 +385,11 @@ namespace App.GridDimensioning
             }
         }
 
-        private static XYZ GetOrigin(DimensionSegment s)
+        private static XYZ GetOrigin(DimensionSegment segment)
         {
             try
             {
-                return s.Origin;
+                return segment.Origin;
             }
             catch
             {
@@ -397,11 +397,11 @@ namespace App.GridDimensioning
             }
         }
 
-        private static XYZ GetOrigin(Dimension s)
+        private static XYZ GetOrigin(Dimension dimension)
         {
             try
             {
-                return s.Origin;
+                return dimension.Origin;
             }
             catch
             {
@@ -409,12 +409,12 @@ namespace App.GridDimensioning
             }
         }
 
-        private static double GetValue(DimensionSegment s)
+        private static double GetValue(DimensionSegment segment)
         {
             try
             {
-                double? nullable = s.Value;
-                return !nullable.HasValue ? double.NaN : nullable.Value;
+                double? value = segment.Value;
+                return !value.HasValue ? double.NaN : value.Value;
             }
             catch
             {
@@ -422,12 +422,12 @@ namespace App.GridDimensioning
             }
         }
 
-        private static double GetValue(Dimension s)
+        private static double GetValue(Dimension dimension)
         {
             try
             {
-                double? nullable = s.Value;
-                return !nullable.HasValue ? double.NaN : nullable.Value;
+                double? value = dimension.Value;
+                return !value.HasValue ? double.NaN : value.Value;
             }
             catch
             {
@@ -439,11 +439,11 @@ namespace App.GridDimensioning
         /// Returns null when the text cannot be moved, which is how an entry signals that it has no
         /// position to restore.
         /// </summary>
-        private static XYZ GetTextPosition(DimensionSegment s)
+        private static XYZ GetTextPosition(DimensionSegment segment)
         {
             try
             {
-                return !s.IsTextPositionAdjustable() ? (XYZ)null : s.TextPosition;
+                return !segment.IsTextPositionAdjustable() ? (XYZ)null : segment.TextPosition;
             }
             catch
             {
@@ -451,11 +451,11 @@ namespace App.GridDimensioning
             }
         }
 
-        private static XYZ GetTextPosition(Dimension s)
+        private static XYZ GetTextPosition(Dimension dimension)
         {
             try
             {
-                return !s.IsTextPositionAdjustable() ? (XYZ)null : s.TextPosition;
+                return !dimension.IsTextPositionAdjustable() ? (XYZ)null : dimension.TextPosition;
             }
             catch
             {
