@@ -456,8 +456,8 @@ namespace App.Cells
                 // farther than that from its segment, for example because SetParam skipped a
                 // read-only parameter, the split stops.
                 if (!TryGetVerticalExtent(document, piece, out pieceBottom, out pieceTop)
-                    || Math.Abs(pieceBottom - segment.Bottom) > 0.0032808398950131233
-                    || Math.Abs(pieceTop - segment.Top) > 0.0032808398950131233)
+                    || Math.Abs(pieceBottom - segment.Bottom) > LevelCalculator.Tolerance
+                    || Math.Abs(pieceTop - segment.Top) > LevelCalculator.Tolerance)
                 {
                     throw new InvalidOperationException(StringTable.StoredText131() + (i + 1) + StringTable.StoredText132());
                 }

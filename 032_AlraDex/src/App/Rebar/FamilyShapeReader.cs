@@ -145,11 +145,11 @@ if (boxVolume > 0.0)
 // Solid volume over box volume is about 1 for a rectangle and about pi/4, roughly 0.785, for a
 // cylinder.
 double volumeRatio = localSolid.Volume / boxVolume;
-if (System.Math.Abs(volumeRatio - 1.0) <= 0.06)
+if (System.Math.Abs(volumeRatio - 1.0) <= RectangleTolerance)
 {
 isRound = false;
 }
-else if (System.Math.Abs(volumeRatio - System.Math.PI / 4.0) <= 0.05 && System.Math.Abs(width - height) / System.Math.Max(width, height) <= 0.05)
+else if (System.Math.Abs(volumeRatio - RoundRatio) <= RoundTolerance && System.Math.Abs(width - height) / System.Math.Max(width, height) <= 0.05)
 {
 isRound = true;
 }

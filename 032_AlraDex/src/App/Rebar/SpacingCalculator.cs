@@ -48,7 +48,7 @@ double endZoneStart = p - startZoneEnd;
 runs.Add(new SpacingRun(0.0, endZoneCount, r));
 // Middle bars fill strictly between the zones, e.g. length 3000, zones ending at 1000 and starting
 // at 2000, spacing 200 gives ceiling(1000/200)-1 = 4 bars.
-int middleCount = (int)System.Math.Ceiling((endZoneStart - startZoneEnd) / q - 1E-06) - 1;
+int middleCount = (int)System.Math.Ceiling((endZoneStart - startZoneEnd) / q - Eps) - 1;
 if (middleCount >= 1)
 {
 runs.Add(new SpacingRun(startZoneEnd + q, middleCount, q));
@@ -87,7 +87,7 @@ private static int StepCount(double length, double spacing)
 {
 // The small epsilon keeps an exact multiple such as 1000/200 from flooring to 4 after rounding
 // error.
-return System.Math.Max(0, (int)System.Math.Floor(length / spacing + 1E-06));
+return System.Math.Max(0, (int)System.Math.Floor(length / spacing + Eps));
 }
 }
 }
