@@ -119,7 +119,7 @@ namespace App
         /// free suffix starts at 2; if baseName and baseName+separator+2 both exist, the result
         /// uses 3.
         /// </summary>
-        public static string MakeUniqueName(IEnumerable<string> existing, string baseName = "\u041f\u043e \u0443\u043c\u043e\u043b\u0447\u0430\u043d\u0438\u044e") {
+        public static string MakeUniqueName(IEnumerable<string> existing, string baseName = DefaultName) {
             HashSet<string> taken = new HashSet<string>(existing ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
             if (!taken.Contains(baseName)) {
                 return baseName;
