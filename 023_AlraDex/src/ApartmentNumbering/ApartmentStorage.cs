@@ -16,7 +16,7 @@ namespace ApartmentNumbering
         /// The schema identity is fixed by this GUID, and data already saved in projects is found
         /// only through it, so changing it orphans that data.
         /// </summary>
-        public static readonly Guid SchemaGuid = new Guid("7A2C41F0-9B6E-4D3A-A8C5-RXBMAP0001");
+        public static readonly Guid SchemaGuid = new Guid("F617E2DD-779D-4818-874E-295F0063DC26");
         public const string StorageName = "AlraDex: квартирография";
         public const string TransactionName = "AlraDex: связка параметров квартирографии";
 
