@@ -22,7 +22,7 @@ namespace AlraDex.ModelExport.Views
         private const double GridRight = Left + Columns * CellW;
         private const double GridBottom = Top + Rows * CellH;
 
-        private Dictionary<(int Col, string Row), string> _cells;
+        private Dictionary<(int Row, string Col), string> _cells;
         private int _foundCol, _foundRow;
         private bool _read, _dim;
         private int _hoverCol, _hoverRow;
@@ -45,7 +45,7 @@ namespace AlraDex.ModelExport.Views
         // the viewport state underneath Show
         private int _col0 = 1, _row0 = 1, _lastCol = 1, _lastRow = 1;
 
-        public void Show(Dictionary<(int Col, string Row), string> cells,
+        public void Show(Dictionary<(int Row, string Col), string> cells,
             int typedCol, int typedRow, int foundCol, int foundRow,
             bool read, bool dim, string source = null)
         {
@@ -62,8 +62,8 @@ namespace AlraDex.ModelExport.Views
             _lastCol = _lastRow = 1;
             if (_cells != null && _cells.Count > 0)
             {
-                _lastCol = _cells.Keys.Max(k => k.Col);
-                _lastRow = _cells.Keys.Max(k => k.Col);
+                _lastCol = _cells.Keys.Max(k => AlraDex.Core.Xlsx.XlsxReader.ColToIndex(k.Col));
+                _lastRow = _cells.Keys.Max(k => k.Row);
             }
             int was0 = _col0, was1 = _row0;
             // The first call, or a fragment from another source (case ignored), places the window
@@ -131,8 +131,8 @@ namespace AlraDex.ModelExport.Views
             int row = Math.Min(_typedRow, _foundRow > 0 ? _foundRow : _typedRow);
             if (_cells != null && _cells.Count > 0)
             {
-                col = Math.Min(col, _cells.Keys.Min(k => k.Col));
-                row = Math.Min(row, _cells.Keys.Min(k => k.Col));
+                col = Math.Min(col, _cells.Keys.Min(k => AlraDex.Core.Xlsx.XlsxReader.ColToIndex(k.Col)));
+                row = Math.Min(row, _cells.Keys.Min(k => k.Row));
             }
             col = Math.Max(1, col - 1);
             row = Math.Max(1, row - 1);
