@@ -174,12 +174,9 @@ namespace AlraDex.Apartments.Views
             }
             else if (tab == EditorTab)
             {
-                if (_prep)
-                {
-                    // The editor opened from preparation is shown as a section.
-                    _prep = false;
-                    _section = true;
-                }
+                // The editor, opened from preparation or from work mode, is shown as a section.
+                _prep = false;
+                _section = true;
             }
             else if (tab == ClassifyTab)
             {

@@ -117,13 +117,9 @@ namespace AlraDex.Apartments.Views
             }
             else if (tab == EditorTab)
             {
-                // The editor tab opens as a section only when coming from preparation. In work
-                // mode the current mode flags stay.
-                if (_prep)
-                {
-                    _prep = false;
-                    _section = true;
-                }
+                // The editor tab opens as a section, from preparation or from work mode.
+                _prep = false;
+                _section = true;
             }
             else if (tab == ClassifyTab)
             {
