@@ -3,13 +3,13 @@ namespace ClearanceSizing
     using System;// string.Empty, StringComparison
     /// <summary>
     /// Without either flag, only a round-looking name keeps the element in. When the two explicit
-    /// flags conflict or are both unset, the shape is Rectangular unless either name looks
-    /// rectangular, in which case it is Round.
+    /// flags conflict or are both unset, the shape is Rectangular when either name looks
+    /// rectangular, and Round otherwise.
     /// </summary>
     public static class ShapeClassifier
     {
         /// Shape an element settles; the explicit flags decide, else the names.
-        public static ShapeClass Classify(System.Boolean primary, System.Boolean secondary, System.String name, System.String otherName, System.Boolean roundFlag, System.Boolean rectangularFlag) { if (!primary && !secondary && !LooksRound(name)) { return ShapeClass.None; } if (roundFlag && !rectangularFlag) { return ShapeClass.Round; } if (rectangularFlag && !roundFlag) { return ShapeClass.Rectangular; } if (!LooksRectangular(name) && !LooksRectangular(otherName)) return ShapeClass.Rectangular; return ShapeClass.Round; }
+        public static ShapeClass Classify(System.Boolean primary, System.Boolean secondary, System.String name, System.String otherName, System.Boolean roundFlag, System.Boolean rectangularFlag) { if (!primary && !secondary && !LooksRound(name)) { return ShapeClass.None; } if (roundFlag && !rectangularFlag) { return ShapeClass.Round; } if (rectangularFlag && !roundFlag) { return ShapeClass.Rectangular; } if (LooksRectangular(name) || LooksRectangular(otherName)) return ShapeClass.Rectangular; return ShapeClass.Round; }
         public static System.Boolean LooksRound(System.String text) { return ContainsText(text, Resources.StringTable.GetString225()) || ContainsText(text, Resources.StringTable.GetString226()); }
         public static System.Boolean LooksRectangular(System.String text) { return ContainsText(text, Resources.StringTable.GetString227()) || ContainsText(text, Resources.StringTable.GetString170()); }
         /// <summary>
