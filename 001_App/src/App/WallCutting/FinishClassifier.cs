@@ -33,7 +33,7 @@ namespace App.WallCutting
                 // The plinth limit is inclusive: a wall 350 mm tall is a base, one 351 mm tall is
                 // a wall finish. A height that cannot be read falls above the limit, so the wall
                 // is treated as a wall finish.
-                return IsCurtainWall(wall) ? (FinishKind?)null : (FinishKind?)(BoundingHeightMm(wall) <= PlinthMaxMm ? FinishKind.Base : FinishKind.Wall);
+                return IsCurtainWall(wall) ? (FinishKind?)null : (FinishKind?)(BoundingHeightMm(wall) <= PlinthMaxMm ? FinishKind.Base : FinishKind.Walls);
             }
             return null;
         }
